@@ -1,0 +1,214 @@
+/*
+ * Gives the public view of one connected client session, backed by an internal coqri object that
+ * supplies the identifier, state, endpoints, timestamps and user. A thread-local slot records
+ * which session the current thread serves: smxxg attaches this session to the slot and returns a
+ * disposable, and a thread already serving another session is refused. Protocol-specific
+ * properties check whether the backing object is the SSH type xsrfk or the FTP type luaeo and fall
+ * back to defaults otherwise. Close and CloseAsync end the session through the backing object, and
+ * SendMessage writes text to the streams of its SSH sub-sessions.
+ */
+using System;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using dalvino;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
+
+namespace Rebex.Net.Servers
+{
+   /// <summary>
+   /// Represents a single session form the client that is connected to the server at the moment. Allows manipulation with current session, e.g. close the session or collect session information.
+   /// </summary>
+   public class ServerSession
+   {
+      /// <summary>
+      /// Reads the thread-local slot, so the value is null on any thread that has not attached a
+      /// session through smxxg.
+      /// </summary>
+      public static ServerSession Current => currentSession.Value;
+
+      /// <summary>
+      /// Sets current <see cref="ServerSession"/> on this thread and resets it when the returned object is disposed.
+      /// </summary>
+      internal IDisposable smxxg()
+      {
+         EnsureNoForeignSession();
+         // When the slot is empty, a tzhqn holding this session and the slot is returned. When
+         // this session is already attached, default(wqtka) is returned instead, so nested calls
+         // do not own the slot again.
+         return currentSession.Value == null ? new tzhqn<ServerSession>(this, currentSession) : (IDisposable)default(wqtka);
+      }
+
+      /// <summary>
+      /// ThreadLocal gives each thread its own slot, so sessions served on different threads do not
+      /// see each other.
+      /// </summary>
+      private static readonly ThreadLocal<ServerSession> currentSession = new ThreadLocal<ServerSession>();
+
+      /// <summary>
+      /// Defends against attempt to change session on existing thread.
+      /// </summary>
+      private void EnsureNoForeignSession()
+      {
+         var current = currentSession.Value;
+
+         // Re-attaching the same session is allowed; only a different session already on this
+         // thread throws.
+         if (current != null && current != this)
+         {
+            throw new Exception("Could not attach new session on this thread. Found existing and unexpected foreign session. This can be sign of the significant problems in the server (UserfileSystem class) logic.");
+         }
+      }
+
+      /// <summary>
+      /// Every public property and method reads from or delegates to this backing object, which the
+      /// constructor assigns and nothing replaces.
+      /// </summary>
+      internal coqri yyjkg { get; }
+
+      /// <summary>
+      /// Gets the unique session identifier.
+      /// </summary>
+      public int Id => yyjkg.nutme;
+
+      /// <summary>
+      /// Gets a user-defined context for a protocol session or null. Use this to pass user defined session related data between session created and closed event handlers.
+      /// </summary>
+      public object Context { get; internal set; }
+
+      /// <summary>
+      /// Gets a session state.
+      /// </summary>
+      public SessionState State => (SessionState)yyjkg.rtnpg;
+
+      // SSH only
+      /// <summary>
+      /// Gets the symmetric algorithm type used for encrypting data sent to client. Returns a default value for non-SSH sessions.
+      /// </summary>
+      public SshCipher Cipher => (yyjkg as xsrfk)?.sysxh ?? SshCipher.uwpnc;
+
+      /// <summary>
+      /// Gets a value indicating whether this <see cref="ServerSession"/> runs over SSH.
+      /// </summary>
+      public bool IsSsh => yyjkg is xsrfk;
+
+
+      // FTP only:
+      /// <summary>
+      /// Returns if FTP session is encrypted (secured) and defines the encryption algorithm.
+      /// </summary>
+      public TlsCipher TlsCipher => (yyjkg as luaeo)?.czabt ?? TlsCipher.rjhxf;
+
+      /// <summary>
+      /// Gets a value indicating whether this <see cref="ServerSession"/> is speaking FTP protocol.
+      /// </summary>
+      public bool IsFtp => yyjkg is luaeo;
+
+      // SSH only:
+      /// <summary>
+      /// Returns information about the SSH client of the session. The result is null for non-SSH sessions.
+      /// </summary>
+      public SshClientInfo GetRemoteInfo() => (yyjkg as xsrfk)?.jcqwr() as SshClientInfo;
+
+      /// <summary>
+      /// Gets the user name of the user authenticated into the <see cref="ServerSession"/>.
+      /// </summary>
+      public string UserName => User?.Name;
+
+      /// <summary>
+      /// Gets the <see cref="Rebex.Net.Servers.ServerUser"/> account data referencing the authenticated <see cref="ServerSession"/>.
+      /// </summary>
+      public ServerUser User => yyjkg.mgjwv as ServerUser;
+
+      /// <summary>
+      /// Gets the IP address of the remote client to which the session is connected.
+      /// </summary>
+      public IPAddress ClientAddress => fichz.qgfls(yyjkg.mzert);
+
+      /// <summary>
+      /// Gets the <see cref="EndPoint"/> of the remote connected client
+      /// </summary>
+      public EndPoint ClientEndPoint => yyjkg.mzert;
+
+      /// <summary>
+      /// Gets the IP address of the server to which the session is connected from the client.
+      /// </summary>
+      public IPAddress ServerAddress => fichz.qgfls(yyjkg.pwvne);
+
+      /// <summary>
+      /// Gets the <see cref="EndPoint"/> of the server to which the session is connected from the client
+      /// </summary>
+      public EndPoint ServerEndPoint => yyjkg.pwvne;
+
+      /// <summary>
+      /// Gets the timespan of the session existence on the server.
+      /// </summary>
+      public TimeSpan Duration => DateTime.UtcNow - yyjkg.voplt;
+
+      /// <summary>
+      /// Gets the UTC date and time of the last activity in the session.
+      /// </summary>
+      public DateTime LastActivity => yyjkg.gawen;
+
+      /// <summary>
+      /// Gets the software identifier send by client during the connection. Typically carrying information about operating system and version.
+      /// </summary>
+      public string ClientSoftwareIdentifier => yyjkg.fwkkp;
+
+      internal Task lwqqo => yyjkg.orstv;
+
+      internal ServerSession(coqri session)
+      {
+         yyjkg = session;
+      }
+
+      /// <summary>
+      /// Closes the <see cref="ServerSession"/>. Can be called multiple times even by multiple threads.
+      /// </summary>
+      public void Close()
+      {
+         // Runs CloseAsync and passes the resulting task to ltlue.hsqne, giving synchronous
+         // callers the same close path.
+         ltlue.hsqne(this.CloseAsync());
+      }
+
+      public async Task CloseAsync()
+      {
+         // ConfigureAwait(false) lets the continuation run without returning to the caller's
+         // synchronization context.
+         await yyjkg.hdhli().ConfigureAwait(false);
+      }
+
+      public async Task DisposeAsync()
+      {
+         await yyjkg.DisposeAsync().ConfigureAwait(false);
+      }
+
+      public void SendMessage(string message)
+      {
+         if (message == null)
+         {
+            throw new ArgumentNullException(nameof(message));
+         }
+
+         // The text is encoded once with EncodingTools.Default, and the same buffer is written to
+         // every matching sub-session.
+         byte[] buf = EncodingTools.Default.GetBytes(message);
+
+         foreach (ibsms session in yyjkg.bjhnz())
+         {
+            // Only sub-sessions whose jgrxz is an hbqvb receive the message; all others are
+            // skipped without error.
+            if (session.jgrxz is hbqvb sshsession)
+            {
+               pgqgw stream = sshsession.mdoak;
+
+               // the stream may not be present yet
+               stream?.mbuwi(buf, 0, buf.Length);
+            }
+         }
+      }
+   }
+}

@@ -1,0 +1,409 @@
+/*
+ * Hosts the one FTP module of a server. Each accepted socket is screened, then wrapped in a luaeo
+ * connection and a ServerSession, and stored in a dictionary keyed by an increasing session id.
+ * That dictionary is shared by the accept path, the close handler and the session enumeration, so
+ * every access locks syncRoot. Login, authentication, validation and file system lookup hand the
+ * session to the server and turn its results into simple tuples. Shutdown either passes each
+ * session's close task to ltlue.urcox without awaiting it, or awaits the closes one after another.
+ */
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+using Rebex.Net.Servers.Ftp;
+using Rebex.Security.Certificates;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+
+
+namespace dalvino
+{
+    internal class FtpModuleHost : ServerModuleHost
+	{
+		/// <summary>
+		/// Static, so every host in the process draws from one counter; Interlocked.Increment gives
+		/// concurrent accepts distinct ids starting at 1.
+		/// </summary>
+		private static int sessionCounter;
+		private readonly Server server;
+		private readonly Type serverType;
+		private readonly FtpModule ftpModule;
+		private readonly SslMode sslMode;
+		private readonly object syncRoot;
+		private readonly Dictionary<int, ServerSession> sessions;
+		/// <summary>
+		/// Set by the first successful Add, so any later module, even another FtpModule, is
+		/// refused.
+		/// </summary>
+		private bool moduleBound;
+		private FileServerSettings settings;
+
+		public FileServerSettings FileSettings
+		{
+			get
+			{
+				return this.settings;
+			}
+			private set
+			{
+				this.settings = value;
+			}
+		}
+
+		public FtpModuleHost(Server server, FtpModule ftpModule, SslMode sslMode) : base(server)
+		{
+			this.syncRoot = new object();
+			this.server = server;
+			this.ftpModule = ftpModule;
+			this.sslMode = sslMode;
+			this.serverType = server.GetType();
+			this.sessions = new Dictionary<int, ServerSession>();
+			this.FileSettings = (FileServerSettings)server.Settings;
+		}
+
+		/// <summary>
+		/// Implicit mode always needs a certificate and None never does. In the remaining mode, one
+		/// is needed when control protection is Required, or when it is Optional and data
+		/// protection is Required; Optional control with Optional data gives false.
+		/// </summary>
+		public bool RequiresCertificate
+		{
+			get
+			{
+				bool result;
+				if (this.sslMode == SslMode.Implicit)
+				{
+					result = true;
+				}
+				else
+				{
+					if (this.sslMode == SslMode.None)
+					{
+						result = false;
+					}
+					else
+					{
+						result = (this.FileSettings.FtpControlProtection == FtpProtection.Required || (this.FileSettings.FtpControlProtection == FtpProtection.Optional && this.FileSettings.FtpDataProtection == FtpProtection.Required));
+					}
+				}
+				return result;
+			}
+		}
+
+		protected internal override void Add(ServerModule module)
+		{
+			if (!(module is FtpModule))
+			{
+				throw new NotSupportedException("The " + module.Name + " module cannot be hosted as an FTP subsystem.");
+			}
+			if (this.moduleBound)
+			{
+				throw new NotSupportedException("Module of same kind is already bound.");
+			}
+			this.moduleBound = true;
+			base.Add(module);
+		}
+
+		internal override void rxrbr(xvjbg channel, object state, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		{
+			throw new NotSupportedException("FTP module host does not support custom channels.");
+		}
+
+		internal override void sjnxw(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		{
+			// Only the socket's own endpoint objects are accepted; anything else is treated as a
+			// custom socket and refused.
+			if (socket.LocalEndPoint == localEndPoint && socket.RemoteEndPoint == remoteEndPoint)
+			{
+				this.jmkzs(socket);
+				return;
+			}
+			throw new NotSupportedException("FTP module host does not support custom sockets.");
+		}
+
+		internal override void jmkzs(Socket socket)
+		{
+			// -1 means no id has been taken yet, and true means this method still owns the socket;
+			// the finally block closes it unless ownership was passed on.
+			int sessionId = -1;
+			bool closeSocket = true;
+			EndPoint remoteEndPoint;
+			luaeo connection;
+			ServerSession serverSession;
+			try
+			{
+				remoteEndPoint = socket.RemoteEndPoint;
+				this.server.cgjai(LogLevel.Debug, "Accepted FTP connection from {0}.", new object[]
+				{
+					remoteEndPoint
+				});
+				if (!(remoteEndPoint is IPEndPoint))
+				{
+					this.server.cgjai(LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", new object[]
+					{
+						remoteEndPoint
+					});
+					return;
+				}
+				string message;
+				int extra;
+				object context;
+				// A false result rejects the client. With a message, a 421 reply carrying it is
+				// written before closing; without one, the finally block simply closes the socket.
+				if (!this.server.jbdld(remoteEndPoint, socket.LocalEndPoint, out context, out message, out extra))
+				{
+					if (string.IsNullOrEmpty(message))
+					{
+						this.server.cgjai(LogLevel.Debug, "Rejecting FTP connection from {0}.", new object[]
+						{
+							remoteEndPoint
+						});
+					}
+					else
+					{
+						if (this.server.zuygz(LogLevel.Debug))
+						{
+							// Line breaks are replaced with spaces so the logged message stays on
+							// one line.
+							this.server.buzei(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", new object[]
+							{
+								remoteEndPoint,
+								message.Replace("\r\n", " ").Replace("\n", " ")
+							});
+						}
+						ArraySegment<byte> buffer = mfyql.kqbpc("421", message, this.FileSettings.FtpEncoding);
+						// The asynchronous write now owns the socket and closes it when the write
+						// task ends, so the finally block must not close it first.
+						closeSocket = false;
+						ltlue.hsqne(ltlue.nvzlt(wabda.mfyxu(socket, buffer), new Action<Task>(task => socket.Close())));
+					}
+					return;
+				}
+				// Takes the server certificates, plus chains from key certificates for which nhbjt
+				// returns false.
+				List<CertificateChain> list = new List<CertificateChain>();
+				foreach (CertificateChain item in this.server.Certificates)
+				{
+					list.Add(item);
+				}
+				foreach (SshPrivateKey privateKey in this.server.Keys)
+				{
+					Certificate certificate = privateKey.Certificate;
+					if (certificate != null && !this.server.nhbjt(certificate.Thumbprint))
+					{
+						CertificateChain certificateChain = privateKey.GetCertificateChain();
+						if (certificateChain != null)
+						{
+							list.Add(certificateChain);
+						}
+					}
+				}
+				// The connection is dropped before a session id is taken, so refused clients use
+				// up no ids.
+				if (this.RequiresCertificate && list.Count == 0)
+				{
+					this.server.buzei(LogLevel.Error, "Rejecting FTP connection from {0} (no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).", new object[]
+					{
+						remoteEndPoint,
+						this.sslMode,
+						this.FileSettings.FtpControlProtection,
+						this.FileSettings.FtpDataProtection
+					});
+					return;
+				}
+				sessionId = Interlocked.Increment(ref FtpModuleHost.sessionCounter);
+				connection = new luaeo(this, sessionId, socket, this.sslMode, list.ToArray(), message);
+				serverSession = new ServerSession(connection);
+				serverSession.Context = context;
+				connection.yqzml(serverSession);
+				// The session is registered before ownership is released, so the close handler can
+				// always find it.
+				lock (this.syncRoot)
+				{
+					this.sessions.Add(sessionId, serverSession);
+				}
+				closeSocket = false;
+			}
+			catch (Exception ex)
+			{
+				// If the failure came before the increment, the id is still -1; removing a key
+				// that is not there does nothing.
+				lock (this.syncRoot)
+				{
+					this.sessions.Remove(sessionId);
+				}
+				this.server.cgjai(LogLevel.Info, "Error while initializing session: {0}", new object[]
+				{
+					ex
+				});
+				return;
+			}
+			finally
+			{
+				if (closeSocket)
+				{
+					socket.Close();
+				}
+			}
+			// Kept outside the first try so that a failure here is reported against the session
+			// through cjqti. The close handler is attached before fkzou is called.
+			try
+			{
+				this.server.ptatm(LogLevel.Info, this.serverType, sessionId, "Started on connection from {0}.", new object[]
+				{
+					remoteEndPoint
+				});
+				connection.oxwwe = this.server.LogWriter;
+				connection.ommsx += this.OnConnectionClosed;
+				connection.fkzou();
+			}
+			catch (Exception ex)
+			{
+				lock (this.syncRoot)
+				{
+					this.sessions.Remove(sessionId);
+				}
+				this.server.cjqti(serverSession, this.serverType, ex);
+			}
+		}
+
+		private void OnConnectionClosed(object sender, tysva<Exception> e)
+		{
+			luaeo connection = (luaeo)sender;
+			lock (this.syncRoot)
+			{
+				// Removing the id first makes the rest run at most once per connection; later
+				// calls, or a session already removed after a start failure, return here.
+				if (!this.sessions.Remove(connection.nutme))
+				{
+					return;
+				}
+			}
+			ServerSession serverSession = (ServerSession)connection.xkkev;
+			if (e.zwfui != null)
+			{
+				this.server.cjqti(serverSession, this.serverType, e.zwfui);
+			}
+			this.server.ptatm(LogLevel.Info, this.serverType, connection.nutme, "Closed connection from {0}.", new object[]
+			{
+				serverSession.ClientEndPoint
+			});
+			this.server.drgnn(serverSession);
+		}
+
+		internal async Task<Tuple<bool, ServerUser, string>> BeginLoginAsync(ServerSession session, string userName)
+		{
+			Server.jjpqy result = await ltlue.aratg<Server.jjpqy>(this.server.mfhuz(session, userName), false);
+			AuthenticationMethods methods = result.lhpqd;
+			ServerUser user = result.tadiu;
+			// The first value is true when the server returned a user or the returned methods
+			// include Password; the third carries the server's message.
+			return new Tuple<bool, ServerUser, string>(user != null || (methods & AuthenticationMethods.Password) != 0, user, result.iuvhq);
+		}
+
+		internal async Task<Tuple<ServerUser, string>> AuthenticateAsync(ServerSession session, string userName, string password)
+		{
+			bool allowPartial = false;
+			Server.oowpm credentials = new Server.oowpm(password);
+			Server.ifbsp result = await ltlue.aratg<Server.ifbsp>(this.server.htrwb(session, userName, credentials, allowPartial), false);
+			ServerUser user = result.bbqct;
+			bool isPartial = result.igzzq;
+			// A partial success counts as a failure: the user is cleared, so the attempt is logged
+			// and returned as failed.
+			if (user != null && isPartial)
+			{
+				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Partial authentication not supported for FTP.", new object[]
+				{
+					userName
+				});
+				user = null;
+			}
+			if (user != null)
+			{
+				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' succeeded.", new object[]
+				{
+					userName
+				});
+			}
+			else
+			{
+				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' failed.", new object[]
+				{
+					userName
+				});
+			}
+			return new Tuple<ServerUser, string>(user, result.iuaat);
+		}
+
+		internal async Task<Tuple<bool, string>> ValidateAsync(ServerSession session, string first, string second, string third)
+		{
+			return await ltlue.aratg<Tuple<bool, string>>(this.server.yvdpd(session, first, second, third), false);
+		}
+
+		internal ezbjy CreateSessionHandler(ServerSession session, ServerUser user)
+		{
+			return new ifprc(this.server, this.ftpModule, this, session, user);
+		}
+
+		internal kdtwp GetFileSystem(ServerSession session, ServerUser user, ezbjy handler)
+		{
+			// Only a FileServerUser on a FileServer gets its own file system, which must exist and
+			// have a root "/". Any other pairing gets a new eyxbk.
+			FileServerUser fileServerUser = user as FileServerUser;
+			FileServer fileServer = this.server as FileServer;
+			if (fileServerUser != null && fileServer != null)
+			{
+				kdtwp fileSystem = fileServerUser.cqsvp(fileServer, session, handler);
+				if (fileSystem == null)
+				{
+					throw new FtpSessionException("File system not available.", false);
+				}
+				if (fileSystem.sbhrh("/") == null)
+				{
+					throw new FtpSessionException("Virtual root directory does not exist.", false);
+				}
+				return fileSystem;
+			}
+			else
+			{
+				return new eyxbk();
+			}
+		}
+
+		/// <summary>
+		/// Returns an array copied under the lock, so callers can loop while closing sessions
+		/// remove themselves from the dictionary.
+		/// </summary>
+		internal override IEnumerable<ServerSession> leixe()
+		{
+			IEnumerable<ServerSession> result;
+			lock (this.syncRoot)
+			{
+				ServerSession[] array = new ServerSession[this.sessions.Count];
+				this.sessions.Values.CopyTo(array, 0);
+				result = array;
+			}
+			return result;
+		}
+
+		internal override void vsqla()
+		{
+			foreach (ServerSession serverSession in this.leixe())
+			{
+				ltlue.urcox(serverSession.CloseAsync());
+			}
+		}
+
+		internal override async Task gptsg()
+		{
+			foreach (ServerSession serverSession in this.leixe())
+			{
+				await ltlue.qmzbh(serverSession.CloseAsync(), false);
+			}
+		}
+	}
+}

@@ -1,0 +1,158 @@
+/*
+ * Decides whether SSH tunnel requests may go ahead, and opens outgoing ones. Each method builds a
+ * TunnelRequestedEventArgs and passes it to the server's fykvy, and a request proceeds only when
+ * that call returns true and Accept is still true. Every refusal is logged.
+ * OpenOutgoingTunnelAsync then resolves the host, connects a TCP socket and wraps it in a channel
+ * whose close handler logs the closing and raises a tunnel-closed event.
+ */
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Rebex;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Protocols.Ssh.Packets;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+
+namespace dalvino;
+
+internal class TunnelRequestHandler
+{
+	public static bool CanStartListening(Server server, ServerUser user, ServerSession session, string address, int port)
+	{
+		Type moduleType = typeof(TunnelingModule);
+		string logSource = "Tunnel";
+		FileServer fileServer = server as FileServer;
+		// Only a FileServer can approve; for any other server type the request is always rejected
+		// and logged.
+		if (fileServer != null)
+		{
+			TunnelRequestedEventArgs e = new TunnelRequestedEventArgs(user, session, address, port, TunnelRequestType.StartListening);
+			bool allowed = fileServer.fykvy(session, e);
+			if (e.Accept && allowed)
+			{
+				return true;
+			}
+		}
+		server.gklfn(LogLevel.Debug, moduleType, 0, logSource, "Rejected request to start reverse tunnel listener at '{0}:{1}'.", new object[] { address, port });
+		return false;
+	}
+
+	public static bool CanAcceptIncomingTunnel(Server server, ServerUser user, ServerSession session, Socket socket)
+	{
+		IPEndPoint remoteEndPoint = socket.RemoteEndPoint as IPEndPoint;
+		string address;
+		int port;
+		if (remoteEndPoint != null)
+		{
+			address = remoteEndPoint.Address.ToString();
+			port = remoteEndPoint.Port;
+		}
+		else
+		{
+			address = "0.0.0.0";
+			port = 0;
+		}
+		Type moduleType = typeof(TunnelingModule);
+		FileServer fileServer = server as FileServer;
+		if (fileServer != null)
+		{
+			TunnelRequestedEventArgs e = new TunnelRequestedEventArgs(user, session, address, port, TunnelRequestType.IncomingTunnel);
+			bool allowed = fileServer.fykvy(session, e);
+			if (e.Accept && allowed)
+			{
+				return true;
+			}
+		}
+		server.gklfn(LogLevel.Debug, moduleType, 0, "Tunnel", "Rejected reverse tunneling request from '{0}:{1}'.", new object[] { address, port });
+		return false;
+	}
+
+	public static async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(FileServer server, ServerUser user, ServerSession session, int id, string host, int port)
+	{
+		Type moduleType = typeof(TunnelingModule);
+		string logSource = "Tunnel";
+		EndPoint remoteEndPoint = null;
+
+		TunnelRequestedEventArgs request = new TunnelRequestedEventArgs(user, session, host, port, TunnelRequestType.OutgoingTunnel);
+		bool allowed = server.fykvy(session, request);
+		if (!request.Accept || !allowed)
+		{
+			server.gklfn(LogLevel.Info, moduleType, id, logSource, "Rejected tunneling request to '{0}:{1}'.", new object[] { host, port });
+			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED;
+		}
+
+		aeilu channel = null;
+		try
+		{
+			IPEndPoint endPoint = wabda.umlwx(host, port);
+			// When umlwx gives no end point, the host name is looked up asynchronously and bgcia
+			// picks the end point for the port; a lookup failure is logged and ends the request as
+			// connect-failed.
+			if (endPoint == null)
+			{
+				try
+				{
+					IPHostEntry hostEntry = await ltlue.aratg<IPHostEntry>(wabda.tuvgh(host), false);
+					endPoint = wabda.bgcia(hostEntry, port);
+				}
+				catch (Exception ex)
+				{
+					server.gklfn(LogLevel.Error, moduleType, id, logSource, "Unable to resolve host name '{0}': {1}", new object[] { host, ex });
+					return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+				}
+			}
+
+			Exception error = null;
+			try
+			{
+				Socket socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				await ltlue.qmzbh(ztpwc.iqkxe(socket, endPoint), false);
+				zoxlp stream = new zoxlp(socket);
+				// Captured before the channel is built, because the close handler below reads it
+				// to fill in TunnelClosedEventArgs.
+				remoteEndPoint = socket.RemoteEndPoint;
+				channel = new aeilu("direct-tcpip", stream, remoteEndPoint, id, typeof(TunnelingModule), server.LogWriter);
+				channel.mfpny += (sender, e) =>
+				{
+					// zwfui decides which of the two messages is logged; in both cases the
+					// tunnel-closed event is raised with the same session, end point and id.
+					if (e.zwfui != null)
+					{
+						server.gklfn(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}': {2}", new object[] { host, port, e.zwfui });
+					}
+					else
+					{
+						server.gklfn(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}'.", new object[] { host, port });
+					}
+					TunnelClosedEventArgs closed = new TunnelClosedEventArgs(session, remoteEndPoint, id, TunnelRequestType.OutgoingTunnel);
+					server.womoj(session, closed);
+				};
+			}
+			catch (Exception ex)
+			{
+				server.gklfn(LogLevel.Error, moduleType, id, logSource, "Unable to connect to '{0}:{1}': {2}", new object[] { host, port, ex });
+				error = ex;
+			}
+
+			// A channel is disposed only if it was created before the failure; the caller then
+			// receives connect-failed.
+			if (error != null)
+			{
+				if (channel != null)
+				{
+					await ltlue.qmzbh(channel.DisposeAsync(), false);
+				}
+				return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+			}
+
+			return (mbpbc)channel;
+		}
+		catch (Exception ex)
+		{
+			server.cjqti(session, moduleType, ex);
+			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+		}
+	}
+}

@@ -1,0 +1,293 @@
+/*
+ * Per-session context that a module uses to reach the server. It copies the user's name and group,
+ * takes the text encoding and log writer from the FileServer, and exposes settings, the user's
+ * file system, shell-command dispatch and logging through the ezbjy interface. Each instance gets
+ * a process-wide increasing id. When the server is not a FileServer, encoding falls back to UTF-8
+ * and no log writer is kept. In that case the file-system, option and shell-command members return
+ * their empty results.
+ */
+using System;
+using System.Threading;
+using Rebex;
+using Rebex.IO;
+using Rebex.Net.Protocols.Ssh.Packets;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+using dalvino;
+
+namespace dalvino
+{
+    internal class ifprc : ezbjy
+    {
+        private readonly string userName;
+
+        private readonly string groupName;
+
+        private readonly FileServer fileServer;
+
+        private readonly ServerModule module;
+
+        private readonly ServerModuleHost moduleHost;
+
+        private readonly ServerSession session;
+
+        private readonly FileServerUser user;
+
+        private readonly System.Text.Encoding encoding;
+
+        private readonly int id;
+
+        private readonly ILogWriter logWriter;
+
+        /// <summary>
+        /// Shared by all instances and changed only through Interlocked in jgdfr.
+        /// </summary>
+        private static int lastId;
+
+        public int ettmj
+        {
+            get
+            {
+                return id;
+            }
+        }
+
+        public ifprc(Server server, ServerModule serverModule, ServerModuleHost host, ServerSession serverSession, ServerUser serverUser)
+        {
+            // The first instance created in the process gets id 1, the next gets 2, and so on,
+            // even across threads.
+            id = jgdfr();
+            fileServer = server as FileServer;
+            module = serverModule;
+            moduleHost = host;
+            session = serverSession;
+            user = FileServerUser.ukrfw(serverUser);
+            // Name and group are read once here, so assigning new values on serverUser later is
+            // not seen through bfvwm and vrbqj.
+            userName = serverUser.Name;
+            groupName = serverUser.Group;
+            if (fileServer != null)
+            {
+                encoding = fileServer.vlivf(serverModule);
+                logWriter = fileServer.LogWriter;
+                return;
+            }
+            // Reached only when server is not a FileServer. logWriter then stays null, which turns
+            // every logging method into a no-op.
+            encoding = System.Text.Encoding.UTF8;
+        }
+
+        public static int jgdfr()
+        {
+            return Interlocked.Increment(ref lastId);
+        }
+
+        T ezbjy.oxnsx<T>(axcci option, T defaultValue)
+        {
+            T result = defaultValue;
+            // Only string options are looked up. For any other T, or when the server has no value,
+            // defaultValue is returned, so an int option always yields its default.
+            if (fileServer != null && typeof(T) == typeof(string))
+            {
+                string text = fileServer.vwifk(option);
+                if (text != null)
+                {
+                    result = (T)((object)text);
+                }
+            }
+            return result;
+        }
+
+        kdtwp ezbjy.lkmgx()
+        {
+            if (fileServer == null)
+            {
+                // Without a FileServer there is no file system, which SftpModule turns into a null
+                // handler.
+                return null;
+            }
+            return user.cqsvp(fileServer, session, this);
+        }
+
+        string ezbjy.oftko()
+        {
+            return user.vmcqs();
+        }
+
+        string ezbjy.bfvwm
+        {
+            get
+            {
+                return userName;
+            }
+        }
+
+        string ezbjy.vrbqj
+        {
+            get
+            {
+                return groupName;
+            }
+        }
+
+        object ezbjy.iosrm
+        {
+            get
+            {
+                return user.hcbeh();
+            }
+        }
+
+        int ezbjy.grgnk
+        {
+            get
+            {
+                return fileServer.Settings.SftpMaxVersion;
+            }
+        }
+
+        int ezbjy.zzmel
+        {
+            get
+            {
+                return fileServer.Settings.SftpMaxSendQueueLength;
+            }
+        }
+
+        int ezbjy.ohpkv
+        {
+            get
+            {
+                return fileServer.Settings.tktqr;
+            }
+        }
+
+        bool ezbjy.icgso
+        {
+            get
+            {
+                return fileServer.Settings.AcceptWindowsPaths;
+            }
+        }
+
+        int ezbjy.oxwiy
+        {
+            get
+            {
+                return fileServer.Settings.nuvzp;
+            }
+        }
+
+        int ezbjy.lwigb
+        {
+            get
+            {
+                return fileServer.Settings.zuyzm;
+            }
+        }
+
+        int ezbjy.zfwse
+        {
+            get
+            {
+                return fileServer.Settings.vnnmj;
+            }
+        }
+
+        LogLevel ezbjy.icvou
+        {
+            get
+            {
+                return fileServer.Settings.wjllo;
+            }
+        }
+
+        bool ezbjy.cfdme(hbqvb shell, ixuxg console, string command, wsqhv arguments, out int exitCode, out lkhad action)
+        {
+            exitCode = 0;
+            action = null;
+            if (fileServer == null)
+            {
+                return false;
+            }
+            ServerUser serverUser = user.hcbeh();
+
+            var shellCommandEventArgs = new ShellCommandEventArgs(serverUser, command, arguments, session, console, shell.zufvh);
+            // A false result from the server means no handler took the command, and the caller
+            // gets false with exit code 0 and no action.
+            if (!fileServer.wyqvr(session, shellCommandEventArgs))
+            {
+                return false;
+            }
+            exitCode = shellCommandEventArgs.ExitCode;
+            // An Action set by the handler is wrapped in komiw together with the possibly changed
+            // Arguments and returned as true. Otherwise the result is the event args' ylbkr.
+            if (shellCommandEventArgs.Action != null)
+            {
+                action = new komiw(serverUser, shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
+                return true;
+            }
+            return shellCommandEventArgs.ylbkr;
+        }
+
+        System.Text.Encoding ezbjy.pzwdn()
+        {
+            return encoding;
+        }
+
+        void ezbjy.exbck(qcfml source, Exception exception)
+        {
+            fileServer.cjqti(session, module.GetType(), exception);
+        }
+
+        bool ezbjy.uyigm(LogLevel level)
+        {
+            // A message is written only when its level is not below the writer's Level.
+            return logWriter != null && logWriter.Level <= level;
+        }
+
+        void ezbjy.xryyl(LogLevel level, string message)
+        {
+            if (logWriter != null && logWriter.Level <= level)
+            {
+                // Each entry carries the module type, session id and module name, so lines from
+                // different sessions can be told apart.
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, message);
+            }
+        }
+
+        void ezbjy.mevgn(LogLevel level, string format, object arg0)
+        {
+            if (logWriter != null && logWriter.Level <= level)
+            {
+                // The level check comes before formatting, so the arguments are not formatted when
+                // the message would be dropped.
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.uaohe(format, arg0));
+            }
+        }
+
+        void ezbjy.ybpnq(LogLevel level, string format, object arg0, object arg1)
+        {
+            if (logWriter != null && logWriter.Level <= level)
+            {
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.gzyuo(format, arg0, arg1));
+            }
+        }
+
+        void ezbjy.lflaf(LogLevel level, string format, object arg0, object arg1, object arg2)
+        {
+            if (this.logWriter != null && this.logWriter.Level <= level)
+            {
+                this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, adgom.bdktt(format, arg0, arg1, arg2));
+            }
+        }
+
+        void ezbjy.igwwz(LogLevel level, string format, params object[] args)
+        {
+            if (logWriter != null && logWriter.Level <= level)
+            {
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.wvncn(format, args));
+            }
+        }
+    }
+}

@@ -1,0 +1,985 @@
+/*
+ * Runs the life of one SSH channel subsystem on top of a Rebex channel read stream: initialize,
+ * start once, accept incoming data, take end of input, stop, and dispose, while subclasses supply
+ * the actual work through abstract hooks. Each asynchronous entry point is a hand-written state
+ * machine struct that resumes at the await it suspended on. Two shared completion objects, started
+ * and stopped, let callers observe the start result and the end of the stop hook. A stop guard
+ * chooses which of several concurrent stop paths runs the stop hook; the others wait for stopped.
+ * Disposal always stops first and only then disposes the receive stream, and stop requests
+ * arriving after disposal has begun are ignored.
+ */
+namespace dalvino
+{
+    using System;
+    using System.Diagnostics;
+    /// <summary>
+    /// Subclasses implement the five abstract hooks; this base adds ordering, logging and error
+    /// containment around them, so a hook never has to guard against being called out of lifecycle
+    /// order by these entry points.
+    /// </summary>
+    internal abstract class mduap : mbpbc, yrtwy, dtjic
+    {
+        /// <summary>
+        /// Carried by the InvalidOperationException that saief puts on its returned task when
+        /// started has already completed.
+        /// </summary>
+        private const string InvalidLifecycleMessage = "Invalid SshChannelSubsystem lifecycle. Start method must be called exactly once.";
+        private readonly zdxhe logger;
+        private readonly int instanceId;
+        private readonly Rebex.Net.SshChannelReadStream receiver;
+        /// <summary>
+        /// The same object as receiver, viewed through lhuns; incoming data (sjeav) and end-of-file
+        /// (pwzcs) go through this view, while disposal and gfltj use receiver.
+        /// </summary>
+        private readonly lhuns receiveBuffer;
+        /// <summary>
+        /// Completed by hdwmr only after the stop hook has finished, whether it succeeded or threw;
+        /// late stop callers wait on this task.
+        /// </summary>
+        private readonly dvmob<vyykz> stopped;
+        /// <summary>
+        /// Completed by saief when the start hook succeeds, or given the hook's exception when it
+        /// fails; hdwmr also calls ddjsp on it once stopping ends.
+        /// </summary>
+        private readonly dvmob<vyykz> started;
+        /// <summary>
+        /// Raised with Interlocked.Increment by every DisposeAsync call and never lowered; any
+        /// positive value makes pbgvr drop stop requests and iihux throw.
+        /// </summary>
+        private int disposeCount;
+        /// <summary>
+        /// zijzf picks the caller that runs the stop hook inside hdwmr, and kkhin makes awnff drop
+        /// data once a stop is requested.
+        /// </summary>
+        private readonly smszp stopGuard;
+        /// <summary>
+        /// Set to true by hoidm and dvtbd; nothing shown here ever resets it.
+        /// </summary>
+        private bool endOfInput;
+        /// <summary>
+        /// Reached only through mbpbc.cejzn, which passes its arguments on unchanged.
+        /// </summary>
+        protected abstract void wpgnh(string name, int firstValue, int secondValue);
+        /// <summary>
+        /// Initialization hook awaited by hlwxk after the channel has passed the null check.
+        /// </summary>
+        protected abstract System.Threading.Tasks.Task pquoo(qcfml channel, string argument);
+        /// <summary>
+        /// Start hook awaited by saief; its outcome decides whether started completes or faults.
+        /// </summary>
+        protected abstract System.Threading.Tasks.Task qryyi();
+        /// <summary>
+        /// Stop hook. Through hdwmr it runs only for the caller that wins stopGuard.zijzf, and its
+        /// exceptions there are logged, not rethrown. awnff also calls it directly with swzna after
+        /// a processing error.
+        /// </summary>
+        protected abstract System.Threading.Tasks.Task bufwu(mduap.tdozx reason);
+        /// <summary>
+        /// Returned unchanged by dtjic.rglqc.
+        /// </summary>
+        protected abstract System.Threading.Tasks.Task qddur();
+        /// <summary>
+        /// True once Stop or end-of-file has been seen; the setter is private, so only this class
+        /// raises it.
+        /// </summary>
+        public bool vdsfg
+        {
+            get
+            {
+                return this.endOfInput;
+            }
+            private set
+            {
+                this.endOfInput = value;
+            }
+        }
+        /// <summary>
+        /// Null arguments throw here, synchronously, before any state exists; everything else in
+        /// the class assumes receiver and logger are non-null.
+        /// </summary>
+        protected mduap(Rebex.Net.SshChannelReadStream receiver, zdxhe logger)
+        {
+            if (receiver == null)
+            {
+                throw new System.ArgumentNullException("receiver");
+            }
+            if (logger == null)
+            {
+                throw new System.ArgumentNullException("logger");
+            }
+            this.receiver = receiver;
+            // receiveBuffer is not a second stream: it is the receiver itself, so data and
+            // end-of-file go to the same stream that nzfsq later disposes.
+            this.receiveBuffer = receiver;
+            this.logger = logger;
+            this.stopGuard = new smszp();
+            this.stopped = new dvmob<vyykz>();
+            this.started = new dvmob<vyykz>();
+            // The value from xklnl<mduap>.qlhrc() is fixed for the object's lifetime and exposed
+            // through faxrz.
+            this.instanceId = xklnl<mduap>.qlhrc();
+        }
+        /// <summary>
+        /// Writes under the "SSH" category with no level check of its own; the filtering helpers
+        /// below check the level before calling it.
+        /// </summary>
+        protected void mzahd(Rebex.LogLevel level, string message)
+        {
+            this.logger.qnuoq(level, "SSH", message);
+        }
+        /// <summary>
+        /// Conditional, so calls compile away entirely, argument expressions included, unless
+        /// SSH_CHECKED_BUILD is defined where the caller is compiled.
+        /// </summary>
+        [System.Diagnostics.Conditional("SSH_CHECKED_BUILD")]
+        protected void xzjpu<TA1>(Rebex.LogLevel level, string format, TA1 argument)
+        {
+            if (this.logger == null)
+            {
+                return;
+            }
+            // Compares levels as integers and returns before adgom.uaohe formats anything, so
+            // messages under the logger's level cost no formatting.
+            if ((int)level < (int)this.logger.Level)
+            {
+                return;
+            }
+            this.mzahd(level, adgom.uaohe(format, (object)argument));
+        }
+        [System.Diagnostics.Conditional("SSH_CHECKED_BUILD")]
+        protected void qetzt(Rebex.LogLevel level, string message)
+        {
+            if (this.logger == null)
+            {
+                return;
+            }
+            if ((int)level < (int)this.logger.Level)
+            {
+                return;
+            }
+            this.mzahd(level, message);
+        }
+        /// <summary>
+        /// Stop reason handed to hdwmr and the stop hook: StopAsync uses gewgn, disposal wuukn, a
+        /// processing error swzna, and a stop request vwjui for a read stream, aoroi for a write
+        /// stream and qtlox for any other source.
+        /// </summary>
+        protected enum tdozx : int
+        {
+            xpndu = 0, wuukn = 1, gewgn = 2, swzna = 3, vwjui = 4, aoroi = 5, qtlox = 6, 
+        }
+        /// <summary>
+        /// Runs the stop hook at most once per stopGuard claim: the winner awaits bufwu(reason),
+        /// then completes started and stopped; the others await stopped, except swzna callers, who
+        /// return at once without waiting.
+        /// </summary>
+        [sidfm(typeof(mduap.DoStopStateMachine))]
+        protected virtual System.Threading.Tasks.Task hdwmr(mduap.tdozx reason)
+        {
+            mduap.DoStopStateMachine stateMachine = new mduap.DoStopStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.reason = reason;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.DoStopStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        /// <summary>
+        /// state is -1 on entry and while running, 0 while waiting on stopped, 1 while waiting on
+        /// the stop hook, and -2 once the returned task is settled.
+        /// </summary>
+        private struct DoStopStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            public mduap.tdozx reason;
+            private ngrfd<vyykz> stoppedAwaiter;
+            private hqfpm stopAwaiter;
+            void cvgta.wtttd()
+            {
+                // step is a local copy so that the finally block further down can tell a real
+                // finish (step below zero) from a mere suspension (step set to 1 just before
+                // returning).
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    bool runStop;
+                    // Resumed after waiting for another caller's stop: reading the awaiter's
+                    // result rethrows any fault, and then the method ends without running the
+                    // hook.
+                    if (step == 0)
+                    {
+                        ngrfd<vyykz> awaiter = this.stoppedAwaiter;
+                        this.stoppedAwaiter = default(ngrfd<vyykz>);
+                        step = -1;
+                        this.state = -1;
+                        awaiter.gecah();
+                        runStop = false;
+                    }
+                    else if (step == 1 || self.stopGuard.zijzf())
+                    {
+                        runStop = true;
+                    }
+                    else if (this.reason == mduap.tdozx.swzna)
+                    {
+                        runStop = false;
+                    }
+                    else
+                    {
+                        // A losing caller waits on the stopped task; it is released by the finally
+                        // block below once the winner's hook has finished.
+                        ngrfd<vyykz> awaitable = ltlue.aratg<vyykz>(self.stopped.zcpmj, false);
+                        ngrfd<vyykz> awaiter = awaitable.qwkjg();
+                        if (!awaiter.kvxwb)
+                        {
+                            this.state = 0;
+                            this.stoppedAwaiter = awaiter;
+                            this.builder.nxrzg<ngrfd<vyykz>, mduap.DoStopStateMachine>(ref awaiter, ref this);
+                            return;
+                        }
+                        awaiter.gecah();
+                        runStop = false;
+                    }
+                    if (runStop)
+                    {
+                        try
+                        {
+                            try
+                            {
+                                hqfpm awaiter;
+                                // First pass starts the hook; state 1 picks up the awaiter saved
+                                // before suspending.
+                                if (step != 1)
+                                {
+                                    hqfpm awaitable = ltlue.qmzbh(self.bufwu(this.reason), false);
+                                    awaiter = awaitable.ohaja();
+                                    if (!awaiter.jibhw)
+                                    {
+                                        // step becomes 1 before returning so the enclosing finally
+                                        // sees a non-negative step and does not complete stopped
+                                        // early; e.g. a hook that is still pending leaves stopped
+                                        // incomplete until the resume at state 1 sets step to -1.
+                                        step = 1;
+                                        this.state = 1;
+                                        this.stopAwaiter = awaiter;
+                                        this.builder.nxrzg<hqfpm, mduap.DoStopStateMachine>(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = this.stopAwaiter;
+                                    this.stopAwaiter = default(hqfpm);
+                                    step = -1;
+                                    this.state = -1;
+                                }
+                                awaiter.njicj();
+                            }
+                            catch (System.Exception ex)
+                            {
+                                // Hook failures end here: they are logged as errors, and the task
+                                // returned by hdwmr still completes successfully.
+                                dahha.hgrzr(self.logger, Rebex.LogLevel.Error, "SSH", "SshChannelSubsystem.DoStopAsync finished with error: {0}", ex);
+                            }
+                        }
+                        finally
+                        {
+                            if (step < 0)
+                            {
+                                // Runs after both success and failure of the hook; completing
+                                // stopped here is what releases every caller waiting at the
+                                // stopped await.
+                                self.started.ddjsp();
+                                self.stopped.vjgnv(vyykz.rqihx);
+                            }
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    // Only faults thrown outside the inner handlers reach here, such as an
+                    // exception read from the stopped awaiter; they fault the returned task.
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                // Hands the boxed state machine to the builder so later resumptions run on that
+                // copy.
+                this.builder.grrza(stateMachine);
+            }
+        }
+        public virtual string gdajx
+        {
+            get
+            {
+                // Fixed name that matches the text used in every log message of this class.
+                return "SshChannelSubsystem";
+            }
+        }
+        public virtual int faxrz
+        {
+            get
+            {
+                // Value taken once in the constructor.
+                return this.instanceId;
+            }
+        }
+        public virtual System.Type vpbyj
+        {
+            get
+            {
+                // Reports Rebex.Net.SshChannel as the handled type for every instance of this
+                // base.
+                return typeof(Rebex.Net.SshChannel);
+            }
+        }
+        [sidfm(typeof(mduap.InitializeStateMachine))]
+        public System.Threading.Tasks.Task hlwxk(qcfml channel, string argument)
+        {
+            mduap.InitializeStateMachine stateMachine = new mduap.InitializeStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.channel = channel;
+            stateMachine.argument = argument;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.InitializeStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        [sidfm(typeof(mduap.StartStateMachine))]
+        public System.Threading.Tasks.Task saief()
+        {
+            mduap.StartStateMachine stateMachine = new mduap.StartStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.StartStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        private struct InitializeStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public qcfml channel;
+            public mduap owner;
+            public string argument;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    hqfpm awaiter;
+                    if (step != 0)
+                    {
+                        if (this.channel == null)
+                        {
+                            throw new System.ArgumentNullException("channel");
+                        }
+                        self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.InitializeAsync called.");
+                        hqfpm awaitable = ltlue.qmzbh(self.pquoo(this.channel, this.argument), false);
+                        awaiter = awaitable.ohaja();
+                        if (!awaiter.jibhw)
+                        {
+                            this.state = 0;
+                            this.pendingAwaiter = awaiter;
+                            this.builder.nxrzg<hqfpm, mduap.InitializeStateMachine>(ref awaiter, ref this);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        awaiter = this.pendingAwaiter;
+                        this.pendingAwaiter = default(hqfpm);
+                        this.state = -1;
+                    }
+                    awaiter.njicj();
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        private struct StartStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    // Checked only on first entry: if started has already completed, successfully
+                    // or not, a second call gets a faulted task carrying InvalidLifecycleMessage
+                    // and the hook is not run.
+                    if (step != 0 && self.started.zcpmj.IsCompleted)
+                    {
+                        throw new System.InvalidOperationException(InvalidLifecycleMessage);
+                    }
+                    try
+                    {
+                        hqfpm awaiter;
+                        if (step != 0)
+                        {
+                            self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StartAsync called.");
+                            hqfpm awaitable = ltlue.qmzbh(self.qryyi(), false);
+                            awaiter = awaitable.ohaja();
+                            if (!awaiter.jibhw)
+                            {
+                                step = 0;
+                                this.state = 0;
+                                this.pendingAwaiter = awaiter;
+                                this.builder.nxrzg<hqfpm, mduap.StartStateMachine>(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            awaiter = this.pendingAwaiter;
+                            this.pendingAwaiter = default(hqfpm);
+                            step = -1;
+                            this.state = -1;
+                        }
+                        awaiter.njicj();
+                        // started completes only after the hook's awaiter has returned without
+                        // throwing.
+                        self.started.vjgnv(vyykz.rqihx);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", adgom.uaohe("SshChannelSubsystem.StartAsync failed with exception.", ex));
+                        // The start hook's exception is moved onto started and logged, so the task
+                        // returned by saief still completes successfully.
+                        self.started.pnzgd(ex);
+                    }
+                    finally
+                    {
+                        // Skipped when the method is only suspending at state 0, so "finished" is
+                        // logged once.
+                        if (step < 0)
+                        {
+                            self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StartAsync finished.");
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        public System.Threading.Tasks.Task fvjrf
+        {
+            get
+            {
+                // Completes when the start hook succeeds and faults with its exception when it
+                // fails.
+                return this.started.zcpmj;
+            }
+        }
+        public System.Threading.Tasks.Task rvfwr
+        {
+            get
+            {
+                // Completes only after hdwmr's winning caller has finished the stop hook.
+                return this.stopped.zcpmj;
+            }
+        }
+        int mbpbc.gfltj
+        {
+            get
+            {
+                // Forwarded from the receive stream; this class adds nothing to the value.
+                return this.receiver.llauw;
+            }
+        }
+        public zdxhe ffeeh
+        {
+            get
+            {
+                return this.logger;
+            }
+        }
+        public smszp oiveu
+        {
+            get
+            {
+                return this.stopGuard;
+            }
+        }
+        /// <summary>
+        /// Passes one chunk of incoming data to the receive stream. Empty data and data that
+        /// arrives after a stop request are dropped with a completed task; a rejected write is only
+        /// logged. If the write throws, the returned task runs the stop hook and then fails with
+        /// the original exception.
+        /// </summary>
+        public System.Threading.Tasks.Task awnff(lqewi<byte> data)
+        {
+            mduap.ProcessClosure closure = new mduap.ProcessClosure();
+            if (data.iawts)
+            {
+                this.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync received empty data. Data ignored.");
+                return gqifz.nazqk;
+            }
+            // kkhin reflects the stop guard, so once any stop path has claimed it, further data
+            // never reaches the receive buffer.
+            if (this.stopGuard.kkhin)
+            {
+                this.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem Stop requested. Data in Process method ignored.");
+                return gqifz.nazqk;
+            }
+            closure.error = null;
+            try
+            {
+                // A false result means the buffer discarded the chunk; the discarded byte count
+                // (data.sqbbo) is logged and processing goes on normally.
+                if (!this.receiveBuffer.sjeav(data))
+                {
+                    dahha.wijya(this.ffeeh, Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync - discarded {0} bytes.", (object)data.sqbbo);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                closure.error = ex;
+                dahha.wijya(this.ffeeh, Rebex.LogLevel.Error, "SSH", "An error occurred while running SshChannelSubsystem.ProcessAsync method: {0}", ex);
+            }
+            if (closure.error != null)
+            {
+                // Calls the stop hook directly with swzna rather than through hdwmr, so stopGuard
+                // is not claimed here and stopped is not completed by this path; closure.Rethrow
+                // then makes the result fault with the saved exception.
+                return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(this.bufwu(mduap.tdozx.swzna)), new System.Action<System.Threading.Tasks.Task>(closure.Rethrow)));
+            }
+            return gqifz.nazqk;
+        }
+        /// <summary>
+        /// Carries the processing exception to the continuation that runs after the stop hook.
+        /// </summary>
+        private sealed class ProcessClosure
+        {
+            public System.Exception error;
+            public ProcessClosure() : base()
+            {
+            }
+            internal void Rethrow(System.Threading.Tasks.Task task)
+            {
+                // Ignores the finished stop task and rethrows the stored exception, so a fault of
+                // the stop hook itself does not replace the original error.
+                gyqxi.bebtn(this.error);
+            }
+        }
+        [sidfm(typeof(mduap.StopStateMachine))]
+        public System.Threading.Tasks.Task hoidm()
+        {
+            mduap.StopStateMachine stateMachine = new mduap.StopStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.StopStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        private struct StopStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    try
+                    {
+                        hqfpm awaiter;
+                        if (step != 0)
+                        {
+                            self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StopAsync called.");
+                            // End of input is marked and the buffer closed before the stop hook
+                            // runs, so the hook already sees the buffer closed.
+                            self.vdsfg = true;
+                            // The buffer's accept or reject result is ignored here, unlike in
+                            // dvtbd.
+                            self.receiveBuffer.pwzcs();
+                            hqfpm awaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.gewgn), false);
+                            awaiter = awaitable.ohaja();
+                            if (!awaiter.jibhw)
+                            {
+                                step = 0;
+                                this.state = 0;
+                                this.pendingAwaiter = awaiter;
+                                this.builder.nxrzg<hqfpm, mduap.StopStateMachine>(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            awaiter = this.pendingAwaiter;
+                            this.pendingAwaiter = default(hqfpm);
+                            step = -1;
+                            this.state = -1;
+                        }
+                        awaiter.njicj();
+                    }
+                    catch (System.Exception ex)
+                    {
+                        // Failures are logged at Verbose and swallowed, so this task always
+                        // completes successfully.
+                        dahha.hgrzr(self.ffeeh, Rebex.LogLevel.Verbose, "SSH", "StopAsync method failed with exception: {0}", ex);
+                    }
+                    finally
+                    {
+                        if (step < 0)
+                        {
+                            self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StopAsync finished.");
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        /// <summary>
+        /// Handles end of file from the peer; it does not stop the subsystem, it only marks end of
+        /// input and closes the receive buffer.
+        /// </summary>
+        System.Threading.Tasks.Task mbpbc.dvtbd()
+        {
+            this.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync called.");
+            // EOF before a successful start is logged as an error but still handled in full below.
+            if (!this.started.zcpmj.IsCompleted)
+            {
+                this.ffeeh.qnuoq(Rebex.LogLevel.Error, "SSH", "Ssh Channel EOF received in invalid state. EOF ignored.");
+            }
+            this.vdsfg = true;
+            if (!this.receiveBuffer.pwzcs())
+            {
+                this.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync - receive buffer rejected EndOfFile request.");
+            }
+            this.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync finished.");
+            // Always returns gqifz.yyvnn; any failure here would be thrown synchronously rather
+            // than carried on a task.
+            return gqifz.yyvnn;
+        }
+        [sidfm(typeof(mduap.DisposeStateMachine))]
+        public System.Threading.Tasks.Task DisposeAsync()
+        {
+            mduap.DisposeStateMachine stateMachine = new mduap.DisposeStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.DisposeStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        private struct DisposeStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    hqfpm awaiter;
+                    if (step != 0)
+                    {
+                        self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.DisposeAsync called.");
+                        // Counted before nzfsq starts, so stop requests arriving during the
+                        // disposal are already dropped by pbgvr.
+                        System.Threading.Interlocked.Increment(ref self.disposeCount);
+                        hqfpm awaitable = ltlue.qmzbh(self.nzfsq(), false);
+                        awaiter = awaitable.ohaja();
+                        if (!awaiter.jibhw)
+                        {
+                            this.state = 0;
+                            this.pendingAwaiter = awaiter;
+                            this.builder.nxrzg<hqfpm, mduap.DisposeStateMachine>(ref awaiter, ref this);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        awaiter = this.pendingAwaiter;
+                        this.pendingAwaiter = default(hqfpm);
+                        this.state = -1;
+                    }
+                    awaiter.njicj();
+                    // Reached only after nzfsq has completed successfully.
+                    System.GC.SuppressFinalize((object)self);
+                    self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.DisposeAsync finished.");
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        [sidfm(typeof(mduap.DisposeCoreStateMachine))]
+        protected virtual System.Threading.Tasks.Task nzfsq()
+        {
+            mduap.DisposeCoreStateMachine stateMachine = new mduap.DisposeCoreStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.DisposeCoreStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        private struct DisposeCoreStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    hqfpm awaiter;
+                    // State 1 resumes after the stream's disposal and only reads its result; state
+                    // 0 resumes after the stop and goes on to dispose the stream.
+                    if (step == 1)
+                    {
+                        awaiter = this.pendingAwaiter;
+                        this.pendingAwaiter = default(hqfpm);
+                        this.state = -1;
+                    }
+                    else
+                    {
+                        if (step == 0)
+                        {
+                            awaiter = this.pendingAwaiter;
+                            this.pendingAwaiter = default(hqfpm);
+                            this.state = -1;
+                        }
+                        else
+                        {
+                            // hdwmr swallows the stop hook's errors, so a failing hook does not
+                            // stop the stream's disposal; on a repeated disposal this caller
+                            // normally loses the guard and waits for stopped.
+                            hqfpm stopAwaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.wuukn), false);
+                            awaiter = stopAwaitable.ohaja();
+                            if (!awaiter.jibhw)
+                            {
+                                this.state = 0;
+                                this.pendingAwaiter = awaiter;
+                                this.builder.nxrzg<hqfpm, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        awaiter.njicj();
+                        // The stream's disposal is started only after the stop has finished; a
+                        // fault from it propagates to DisposeAsync's task.
+                        hqfpm disposeAwaitable = ltlue.qmzbh(self.receiver.DisposeAsync(), false);
+                        awaiter = disposeAwaitable.ohaja();
+                        if (!awaiter.jibhw)
+                        {
+                            this.state = 1;
+                            this.pendingAwaiter = awaiter;
+                            this.builder.nxrzg<hqfpm, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
+                            return;
+                        }
+                    }
+                    awaiter.njicj();
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        /// <summary>
+        /// Passes the three values straight to the wpgnh hook.
+        /// </summary>
+        void mbpbc.cejzn(string name, int firstValue, int secondValue)
+        {
+            this.wpgnh(name, firstValue, secondValue);
+        }
+        /// <summary>
+        /// Returns the qddur hook's task unchanged.
+        /// </summary>
+        System.Threading.Tasks.Task dtjic.rglqc()
+        {
+            return this.qddur();
+        }
+        [sidfm(typeof(mduap.StopRequestStateMachine))]
+        System.Threading.Tasks.Task dtjic.pbgvr(object source)
+        {
+            mduap.StopRequestStateMachine stateMachine = new mduap.StopRequestStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.owner = this;
+            stateMachine.source = source;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mduap.StopRequestStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+        private struct StopRequestStateMachine : cvgta
+        {
+            public int state;
+            public smmdc builder;
+            public mduap owner;
+            public object source;
+            private hqfpm pendingAwaiter;
+            void cvgta.wtttd()
+            {
+                int step = this.state;
+                mduap self = this.owner;
+                try
+                {
+                    // disposeCount is read only on first entry, so a disposal that starts while
+                    // this request is suspended does not cut it short.
+                    if (step == 0 || self.disposeCount <= 0)
+                    {
+                        try
+                        {
+                            if (step != 0)
+                            {
+                                // A null source skips the stop entirely; because step stays -1,
+                                // the finally block still logs "finished".
+                                if (this.source != null)
+                                {
+                                    mduap.tdozx reason = mduap.tdozx.qtlox;
+                                    System.Type type = this.source.GetType();
+                                    // Compares exact runtime types, so a subclass of either Rebex
+                                    // stream falls through to qtlox; e.g. a plain
+                                    // SshChannelWriteStream gives aoroi, while any other object
+                                    // gives qtlox.
+                                    if (type == typeof(Rebex.Net.SshChannelWriteStream))
+                                    {
+                                        reason = mduap.tdozx.aoroi;
+                                    }
+                                    else if (type == typeof(Rebex.Net.SshChannelReadStream))
+                                    {
+                                        reason = mduap.tdozx.vwjui;
+                                    }
+                                    self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", adgom.uaohe("IStopRequestHandler.StopAsync called. Request source: {0}", (object)reason));
+                                    hqfpm awaitable = ltlue.qmzbh(self.hdwmr(reason), false);
+                                    hqfpm awaiter = awaitable.ohaja();
+                                    if (!awaiter.jibhw)
+                                    {
+                                        step = 0;
+                                        this.state = 0;
+                                        this.pendingAwaiter = awaiter;
+                                        this.builder.nxrzg<hqfpm, mduap.StopRequestStateMachine>(ref awaiter, ref this);
+                                        return;
+                                    }
+                                    awaiter.njicj();
+                                }
+                            }
+                            else
+                            {
+                                hqfpm awaiter = this.pendingAwaiter;
+                                this.pendingAwaiter = default(hqfpm);
+                                step = -1;
+                                this.state = -1;
+                                awaiter.njicj();
+                            }
+                        }
+                        catch (System.Exception ex)
+                        {
+                            // Logged at Verbose and swallowed, as in hoidm, so the requester never
+                            // sees a failure.
+                            dahha.hgrzr(self.ffeeh, Rebex.LogLevel.Verbose, "SSH", "IStopRequestHandler.StopAsync failed with exception: {0}", ex);
+                        }
+                        finally
+                        {
+                            if (step < 0)
+                            {
+                                self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "IStopRequestHandler.StopAsync finished.");
+                            }
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    this.state = -2;
+                    this.builder.psipr(ex);
+                    return;
+                }
+                this.state = -2;
+                this.builder.psczt();
+            }
+            [DebuggerHidden]
+            void cvgta.mlebh(cvgta stateMachine)
+            {
+                this.builder.grrza(stateMachine);
+            }
+        }
+        /// <summary>
+        /// DEBUG-only check: calls vanish from other builds, and in DEBUG builds it throws
+        /// ObjectDisposedException once DisposeAsync has been called at least once.
+        /// </summary>
+        [Conditional("DEBUG")]
+        protected void iihux()
+        {
+            if (this.disposeCount > 0)
+            {
+                throw new System.ObjectDisposedException("SshChannelSubsystem");
+            }
+        }
+    }
+}

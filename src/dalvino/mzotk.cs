@@ -1,0 +1,247 @@
+/*
+ * Opens a forwarded connection for a channel and tears it down again as one awaitable operation.
+ * fqlqz loads a resumable state machine with the channel, both endpoints, host, port and
+ * parameters, then starts it. The machine builds an mzotk over that channel, awaits its ptwfx call
+ * with host and port, does one read from the channel, and then disposes the channel. The mzotk is
+ * disposed whether or not those steps fail. Any failure is rethrown only after that disposal, so
+ * it becomes the failure of the returned task.
+ */
+using dalvino;
+
+namespace dalvino
+{
+    internal class mzotk : xsrfk
+    {
+        /// <summary>
+        /// Copies every argument into a fresh state machine and marks it as not started with state
+        /// -1. It then hands the machine to the builder's lolev and returns the task exposed by the
+        /// builder's nktle.
+        /// </summary>
+        [sidfm(typeof(mzotk.ForwardingStateMachine))]
+        internal static System.Threading.Tasks.Task fqlqz(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
+        {
+            mzotk.ForwardingStateMachine stateMachine = new mzotk.ForwardingStateMachine();
+            stateMachine.builder = smmdc.toyes();
+            stateMachine.channel = channel;
+            stateMachine.localEndPoint = localEndPoint;
+            stateMachine.remoteEndPoint = remoteEndPoint;
+            stateMachine.host = host;
+            stateMachine.port = port;
+            stateMachine.parameters = parameters;
+            stateMachine.state = -1;
+            stateMachine.builder.lolev<mzotk.ForwardingStateMachine>(ref stateMachine);
+            return stateMachine.builder.nktle;
+        }
+
+        /// <summary>
+        /// This forwarder always reports false. In paiiz the value comes from the provider's
+        /// options instead.
+        /// </summary>
+        internal override bool autcf => false;
+
+        /// <summary>
+        /// Passes its own type, zero for both integer options and furmv.hwouw to the base. Callers
+        /// choose only the channel, the endpoints and the parameters.
+        /// </summary>
+        public mzotk(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, furmv.hwouw, parameters)
+        {
+        }
+
+        /// <summary>
+        /// State values are -1 for running or not yet started, 0 to 3 for suspended at one of the
+        /// four awaits, and -2 for finished. Each suspension saves its awaiter in a field so the
+        /// next call to wtttd can resume at that point.
+        /// </summary>
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private struct ForwardingStateMachine : dalvino.cvgta
+        {
+            public int state;
+
+            public smmdc builder;
+
+            public xvjbg channel;
+
+            public System.Net.EndPoint localEndPoint;
+
+            public System.Net.EndPoint remoteEndPoint;
+
+            public Rebex.Net.SshParameters parameters;
+
+            public string host;
+
+            public int port;
+
+            /// <summary>
+            /// Created only on the first entry and kept across suspensions. It is set to null on
+            /// both the success exit and the failure exit.
+            /// </summary>
+            private mzotk forwarder;
+
+            /// <summary>
+            /// Holds a failure from the connect, read or channel-dispose step until the forwarder
+            /// has been disposed.
+            /// </summary>
+            private System.Exception pendingException;
+
+            /// <summary>
+            /// Shared by the awaits at states 0, 2 and 3, which use the same awaiter type. The read
+            /// at state 1 uses pendingReadAwaiter.
+            /// </summary>
+            private hqfpm pendingAwaiter;
+
+            private ngrfd<int> pendingReadAwaiter;
+
+            void dalvino.cvgta.wtttd()
+            {
+                // Reading state once into a local lets each branch below test where to resume.
+                // State 3 skips the inner try entirely because only the forwarder disposal is left
+                // to finish.
+                int currentState = state;
+                try
+                {
+                    hqfpm awaiter;
+                    if (currentState != 3)
+                    {
+                        if (currentState < 0)
+                        {
+                            // Runs only on the first entry. A resumed machine must keep using the
+                            // forwarder it created before it suspended.
+                            forwarder = new mzotk(channel, localEndPoint, remoteEndPoint, parameters);
+                            pendingException = null;
+                        }
+                        try
+                        {
+                            if (currentState < 1)
+                            {
+                                if (currentState == 0)
+                                {
+                                    // Resuming after the connect: take the saved awaiter, clear
+                                    // the field and mark the machine running before reading the
+                                    // result.
+                                    awaiter = pendingAwaiter;
+                                    pendingAwaiter = default(hqfpm);
+                                    state = currentState = -1;
+                                }
+                                else
+                                {
+                                    // If this call has not completed, the machine records state 0,
+                                    // saves the awaiter, asks the builder to call wtttd again
+                                    // later and returns. The same pattern guards every await
+                                    // below.
+                                    awaiter = ltlue.qmzbh(forwarder.ptwfx(host, port), false).ohaja();
+                                    if (!awaiter.jibhw)
+                                    {
+                                        state = currentState = 0;
+                                        pendingAwaiter = awaiter;
+                                        builder.nxrzg(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                // Getting the result rethrows any failure from ptwfx. That failure
+                                // lands in the catch below, which skips both the read and the
+                                // channel disposal.
+                                awaiter.njicj();
+                            }
+                            if (currentState < 2)
+                            {
+                                ngrfd<int> readAwaiter;
+                                if (currentState == 1)
+                                {
+                                    readAwaiter = pendingReadAwaiter;
+                                    pendingReadAwaiter = default(ngrfd<int>);
+                                    state = currentState = -1;
+                                }
+                                else
+                                {
+                                    // A single read into a 4096-byte buffer, with 5000 passed as
+                                    // the third argument. The returned int is discarded, so only
+                                    // whether the read completes or fails matters here.
+                                    readAwaiter = ltlue.aratg<int>(kdkxh.ctgjd(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).qwkjg();
+                                    if (!readAwaiter.kvxwb)
+                                    {
+                                        state = currentState = 1;
+                                        pendingReadAwaiter = readAwaiter;
+                                        builder.nxrzg(ref readAwaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                readAwaiter.gecah();
+                            }
+                            if (currentState == 2)
+                            {
+                                awaiter = pendingAwaiter;
+                                pendingAwaiter = default(hqfpm);
+                                state = currentState = -1;
+                            }
+                            else
+                            {
+                                // The channel is disposed only after the connect and the read have
+                                // both succeeded.
+                                awaiter = ltlue.qmzbh(channel.DisposeAsync(), false).ohaja();
+                                if (!awaiter.jibhw)
+                                {
+                                    state = currentState = 2;
+                                    pendingAwaiter = awaiter;
+                                    builder.nxrzg(ref awaiter, ref this);
+                                    return;
+                                }
+                            }
+                            awaiter.njicj();
+                        }
+                        catch (System.Exception exception)
+                        {
+                            // Stored instead of thrown so that the forwarder disposal below still
+                            // runs.
+                            pendingException = exception;
+                        }
+                        // Runs after both success and failure of the steps above.
+                        awaiter = ltlue.qmzbh(forwarder.DisposeAsync(), false).ohaja();
+                        if (!awaiter.jibhw)
+                        {
+                            state = currentState = 3;
+                            pendingAwaiter = awaiter;
+                            builder.nxrzg(ref awaiter, ref this);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        awaiter = pendingAwaiter;
+                        pendingAwaiter = default(hqfpm);
+                        state = currentState = -1;
+                    }
+                    awaiter.njicj();
+                    // Rethrown only now, after the disposals. The outer catch turns it into the
+                    // task's failure.
+                    System.Exception exceptionToThrow = pendingException;
+                    if (exceptionToThrow != null)
+                    {
+                        throw exceptionToThrow;
+                    }
+                    pendingException = null;
+                }
+                catch (System.Exception exception)
+                {
+                    // Any failure, including a rethrown stored one, ends the machine at -2 and
+                    // passes the exception to the builder's psipr.
+                    state = -2;
+                    forwarder = null;
+                    builder.psipr(exception);
+                    return;
+                }
+                // Normal completion: mark the machine finished and complete the builder without a
+                // value.
+                state = -2;
+                forwarder = null;
+                builder.psczt();
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void dalvino.cvgta.mlebh(dalvino.cvgta p0)
+            {
+                // Hands the given cvgta on to the builder's grrza unchanged.
+                builder.grrza(p0);
+            }
+        }
+    }
+}

@@ -1,0 +1,162 @@
+/*
+ * Server-side session that draws its settings, host keys and handler from an sxhll provider. tyzot
+ * turns a negotiated key-exchange name and host-key algorithm into an exchange object. wkxnb
+ * accepts only the connection service. ellcx builds a ubujm handler that carries the name stored
+ * through fvxlm, so fvxlm must be set before ellcx if the handler is to see it. The remaining
+ * overrides forward to the provider and pass this session along.
+ */
+using System;
+using System.Threading.Tasks;
+using Rebex.Net;
+using dalvino;
+
+namespace dalvino
+{
+    internal class paiiz : xsrfk
+    {
+        /// <summary>
+        /// Never null once construction finishes. Each override reaches the options through pxwob
+        /// every time, with nothing cached.
+        /// </summary>
+        private readonly sxhll provider;
+
+        private int number;
+
+        private string name;
+
+        public int pokpj
+        {
+            get
+            {
+                return number;
+            }
+            set
+            {
+                number = value;
+            }
+        }
+
+        public string fvxlm
+        {
+            get
+            {
+                return name;
+            }
+            set
+            {
+                name = value;
+            }
+        }
+
+        internal override bool autcf => provider.pxwob().vibcn;
+
+        protected override Task<utywb> avumn(bool flag)
+        {
+            return provider.rhcre(this, flag);
+        }
+
+        /// <summary>
+        /// Uses furmv.tjqsk, the same value this session passes to its base constructor.
+        /// </summary>
+        internal override qjldy ybrbj(string algorithmName, bool option)
+        {
+            return new qjldy(provider.pxwob(), this, furmv.tjqsk, algorithmName, option);
+        }
+
+        internal override meeyz tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+        {
+            // The host key is looked up before the exchange name is checked. A missing key
+            // therefore throws even for a name the switch would not recognise.
+            quxyt serverOptions = provider.pxwob();
+            yelpj serverKey = serverOptions.ojkfd(hostKeyAlgorithm);
+            if (serverKey == null)
+            {
+                throw new SshException(false, gbvrc.ptwxn, "Server key not found.");
+            }
+            // Matching is exact and case-sensitive. Elliptic names become a fohip with the
+            // identifier string shown, and fixed-group names become a dpuig with the number shown.
+            // Names that share a case, such as the two curve25519 spellings or group14 with sha1
+            // or sha256, receive identical arguments.
+            switch (keyExchangeAlgorithm)
+            {
+                case "ecdh-sha2-nistp256":
+                    return new fohip(this, serverOptions, serverKey, "1.2.840.10045.3.1.7");
+                case "ecdh-sha2-nistp384":
+                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.34");
+                case "ecdh-sha2-nistp521":
+                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.35");
+                case "ecdh-sha2-1.3.132.0.10":
+                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.10");
+                case "curve25519-sha256@libssh.org":
+                case "curve25519-sha256":
+                    return new fohip(this, serverOptions, serverKey, "1.3.101.110");
+                case "diffie-hellman-group1-sha1":
+                    return new dpuig(this, serverOptions, serverKey, 2);
+                case "diffie-hellman-group14-sha256":
+                case "diffie-hellman-group14-sha1":
+                    return new dpuig(this, serverOptions, serverKey, 14);
+                case "diffie-hellman-group15-sha512":
+                    return new dpuig(this, serverOptions, serverKey, 15);
+                case "diffie-hellman-group16-sha512":
+                    return new dpuig(this, serverOptions, serverKey, 16);
+                case "diffie-hellman-group17-sha512":
+                    return new dpuig(this, serverOptions, serverKey, 17);
+                case "diffie-hellman-group18-sha512":
+                    return new dpuig(this, serverOptions, serverKey, 18);
+                // Both group-exchange names use the dpuig constructor that takes no number.
+                case "diffie-hellman-group-exchange-sha256":
+                case "diffie-hellman-group-exchange-sha1":
+                    return new dpuig(this, serverOptions, serverKey);
+                // The hybrid names add a second identifier string and an explicit hash. The first
+                // two use SHA256 and the last uses SHA384.
+                case "mlkem768x25519-sha256":
+                    return new fohip(this, serverOptions, serverKey, "1.3.101.110", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
+                case "mlkem768nistp256-sha256":
+                    return new fohip(this, serverOptions, serverKey, "1.2.840.10045.3.1.7", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
+                case "mlkem1024nistp384-sha384":
+                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.34", "2.16.840.1.101.3.4.4.3", Rebex.Security.Cryptography.HashingAlgorithmId.SHA384);
+                default:
+                    // An unlisted name returns null instead of throwing, so callers must handle
+                    // null.
+                    return null;
+            }
+        }
+
+        internal override ttrvz ellcx()
+        {
+            ubujm handler = new ubujm(this, provider);
+            // name is still null here if fvxlm was never set.
+            handler.fevur(name);
+            return handler;
+        }
+
+        internal zolfu wkxnb(string serviceName, qbgkr context)
+        {
+            // String inequality is ordinal and case-sensitive, so any other service name throws,
+            // and so does null.
+            if (serviceName != "ssh-connection")
+            {
+                throw new SshException(true, gbvrc.nyuux, "Service not supported by the server.");
+            }
+            return new wiatt(context, this);
+        }
+
+        /// <summary>
+        /// The null checks run only after the base constructor has already received channel. The
+        /// base is always given furmv.tjqsk, whatever ownerType is.
+        /// </summary>
+        public paiiz(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
+            : base(channel, localEndPoint, remoteEndPoint, ownerType, optionA, optionB, furmv.tjqsk, parameters)
+        {
+            if (channel == null)
+            {
+                throw new ArgumentNullException("channel");
+            }
+            if (provider == null)
+            {
+                throw new ArgumentNullException("provider");
+            }
+            this.provider = provider;
+        }
+    }
+}
