@@ -114,10 +114,10 @@ namespace dalvino
             // keyboard-interactive support leads to a false result rather than an exception.
             var mfaAuth = (provider == null ? this.session : provider.sblvi()) as vzrcc;
             // The out parameter must be assigned on every path, including the one where no vzrcc
-            // is found and eyvqu is never called.
+            // is found and GetMfaCallbackFunc is never called.
             tags = null;
-            handler = mfaAuth == null ? null : mfaAuth.eyvqu(out tags);
-            // True only when a handler was actually obtained; a null from eyvqu also gives false.
+            handler = mfaAuth == null ? null : mfaAuth.GetMfaCallbackFunc(out tags);
+            // True only when a handler was actually obtained; a null from GetMfaCallbackFunc also gives false.
             return handler != null;
         }
 

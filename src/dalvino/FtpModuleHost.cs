@@ -54,6 +54,15 @@ namespace dalvino
 			}
 		}
 
+		/// <summary>The server this host serves; its sessions raise its events and log through it.</summary>
+		internal Server Server
+		{
+			get
+			{
+				return this.server;
+			}
+		}
+
 		public FtpModuleHost(Server server, FtpModule ftpModule, SslMode sslMode) : base(server)
 		{
 			this.syncRoot = new object();
@@ -137,13 +146,13 @@ namespace dalvino
 			try
 			{
 				remoteEndPoint = socket.RemoteEndPoint;
-				this.server.cgjai(LogLevel.Debug, "Accepted FTP connection from {0}.", new object[]
+				this.server.Log(LogLevel.Debug, "Accepted FTP connection from {0}.", new object[]
 				{
 					remoteEndPoint
 				});
 				if (!(remoteEndPoint is IPEndPoint))
 				{
-					this.server.cgjai(LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", new object[]
+					this.server.Log(LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", new object[]
 					{
 						remoteEndPoint
 					});
@@ -154,22 +163,22 @@ namespace dalvino
 				object context;
 				// A false result rejects the client. With a message, a 421 reply carrying it is
 				// written before closing; without one, the finally block simply closes the socket.
-				if (!this.server.jbdld(remoteEndPoint, socket.LocalEndPoint, out context, out message, out extra))
+				if (!this.server.OnConnecting(socket.LocalEndPoint, remoteEndPoint, out context, out message, out extra))
 				{
 					if (string.IsNullOrEmpty(message))
 					{
-						this.server.cgjai(LogLevel.Debug, "Rejecting FTP connection from {0}.", new object[]
+						this.server.Log(LogLevel.Debug, "Rejecting FTP connection from {0}.", new object[]
 						{
 							remoteEndPoint
 						});
 					}
 					else
 					{
-						if (this.server.zuygz(LogLevel.Debug))
+						if (this.server.IsLogEnabled(LogLevel.Debug))
 						{
 							// Line breaks are replaced with spaces so the logged message stays on
 							// one line.
-							this.server.buzei(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", new object[]
+							this.server.Log(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", new object[]
 							{
 								remoteEndPoint,
 								message.Replace("\r\n", " ").Replace("\n", " ")
@@ -183,8 +192,8 @@ namespace dalvino
 					}
 					return;
 				}
-				// Takes the server certificates, plus chains from key certificates for which nhbjt
-				// returns false.
+				// Takes the server certificates, plus chains from key certificates whose thumbprint
+				// is not among them already.
 				List<CertificateChain> list = new List<CertificateChain>();
 				foreach (CertificateChain item in this.server.Certificates)
 				{
@@ -193,7 +202,7 @@ namespace dalvino
 				foreach (SshPrivateKey privateKey in this.server.Keys)
 				{
 					Certificate certificate = privateKey.Certificate;
-					if (certificate != null && !this.server.nhbjt(certificate.Thumbprint))
+					if (certificate != null && !this.server.HasCertificate(certificate.Thumbprint))
 					{
 						CertificateChain certificateChain = privateKey.GetCertificateChain();
 						if (certificateChain != null)
@@ -206,7 +215,7 @@ namespace dalvino
 				// up no ids.
 				if (this.RequiresCertificate && list.Count == 0)
 				{
-					this.server.buzei(LogLevel.Error, "Rejecting FTP connection from {0} (no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).", new object[]
+					this.server.Log(LogLevel.Error, "Rejecting FTP connection from {0} (no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).", new object[]
 					{
 						remoteEndPoint,
 						this.sslMode,
@@ -236,7 +245,7 @@ namespace dalvino
 				{
 					this.sessions.Remove(sessionId);
 				}
-				this.server.cgjai(LogLevel.Info, "Error while initializing session: {0}", new object[]
+				this.server.Log(LogLevel.Info, "Error while initializing session: {0}", new object[]
 				{
 					ex
 				});
@@ -250,10 +259,10 @@ namespace dalvino
 				}
 			}
 			// Kept outside the first try so that a failure here is reported against the session
-			// through cjqti. The close handler is attached before fkzou is called.
+			// through OnError. The close handler is attached before fkzou is called.
 			try
 			{
-				this.server.ptatm(LogLevel.Info, this.serverType, sessionId, "Started on connection from {0}.", new object[]
+				this.server.LogFtp(LogLevel.Info, this.serverType, sessionId, "Started on connection from {0}.", new object[]
 				{
 					remoteEndPoint
 				});
@@ -267,7 +276,7 @@ namespace dalvino
 				{
 					this.sessions.Remove(sessionId);
 				}
-				this.server.cjqti(serverSession, this.serverType, ex);
+				this.server.OnError(serverSession, this.serverType, ex);
 			}
 		}
 
@@ -286,37 +295,39 @@ namespace dalvino
 			ServerSession serverSession = (ServerSession)connection.xkkev;
 			if (e.zwfui != null)
 			{
-				this.server.cjqti(serverSession, this.serverType, e.zwfui);
+				this.server.OnError(serverSession, this.serverType, e.zwfui);
 			}
-			this.server.ptatm(LogLevel.Info, this.serverType, connection.nutme, "Closed connection from {0}.", new object[]
+			this.server.LogFtp(LogLevel.Info, this.serverType, connection.nutme, "Closed connection from {0}.", new object[]
 			{
 				serverSession.ClientEndPoint
 			});
-			this.server.drgnn(serverSession);
+			this.server.OnDisconnect(serverSession);
 		}
 
 		internal async Task<Tuple<bool, ServerUser, string>> BeginLoginAsync(ServerSession session, string userName)
 		{
-			Server.jjpqy result = await ltlue.aratg<Server.jjpqy>(this.server.mfhuz(session, userName), false);
-			AuthenticationMethods methods = result.lhpqd;
-			ServerUser user = result.tadiu;
+			Server.PreAuthenticationResponse result = await ltlue.aratg<Server.PreAuthenticationResponse>(this.server.OnPreAuthenticationAsync(session, userName), false);
+			// A null result (a failed handler) refuses the login.
+			AuthenticationMethods methods = result?.AllowedMethods ?? AuthenticationMethods.None;
+			ServerUser user = result?.User;
 			// The first value is true when the server returned a user or the returned methods
 			// include Password; the third carries the server's message.
-			return new Tuple<bool, ServerUser, string>(user != null || (methods & AuthenticationMethods.Password) != 0, user, result.iuvhq);
+			return new Tuple<bool, ServerUser, string>(user != null || (methods & AuthenticationMethods.Password) != 0, user, result?.CustomMessage);
 		}
 
 		internal async Task<Tuple<ServerUser, string>> AuthenticateAsync(ServerSession session, string userName, string password)
 		{
 			bool allowPartial = false;
-			Server.oowpm credentials = new Server.oowpm(password);
-			Server.ifbsp result = await ltlue.aratg<Server.ifbsp>(this.server.htrwb(session, userName, credentials, allowPartial), false);
-			ServerUser user = result.bbqct;
-			bool isPartial = result.igzzq;
+			Server.AuthenticationCredentials credentials = new Server.AuthenticationCredentials(password);
+			Server.AuthenticationResponse result = await ltlue.aratg<Server.AuthenticationResponse>(this.server.OnAuthenticationAsync(session, userName, credentials, allowPartial), false);
+			// A null result (a failed handler) counts as a failed attempt.
+			ServerUser user = result?.User;
+			bool isPartial = result?.ChangePassword ?? false;
 			// A partial success counts as a failure: the user is cleared, so the attempt is logged
 			// and returned as failed.
 			if (user != null && isPartial)
 			{
-				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Partial authentication not supported for FTP.", new object[]
+				this.server.LogFtp(LogLevel.Info, this.serverType, session.Id, "Partial authentication not supported for FTP.", new object[]
 				{
 					userName
 				});
@@ -324,24 +335,24 @@ namespace dalvino
 			}
 			if (user != null)
 			{
-				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' succeeded.", new object[]
+				this.server.LogFtp(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' succeeded.", new object[]
 				{
 					userName
 				});
 			}
 			else
 			{
-				this.server.ptatm(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' failed.", new object[]
+				this.server.LogFtp(LogLevel.Info, this.serverType, session.Id, "Authentication for '{0}' failed.", new object[]
 				{
 					userName
 				});
 			}
-			return new Tuple<ServerUser, string>(user, result.iuaat);
+			return new Tuple<ServerUser, string>(user, result?.CustomMessage);
 		}
 
 		internal async Task<Tuple<bool, string>> ValidateAsync(ServerSession session, string first, string second, string third)
 		{
-			return await ltlue.aratg<Tuple<bool, string>>(this.server.yvdpd(session, first, second, third), false);
+			return await ltlue.aratg<Tuple<bool, string>>(this.server.OnChangePasswordAsync(session, first, second, third), false);
 		}
 
 		internal ezbjy CreateSessionHandler(ServerSession session, ServerUser user)
@@ -357,12 +368,12 @@ namespace dalvino
 			FileServer fileServer = this.server as FileServer;
 			if (fileServerUser != null && fileServer != null)
 			{
-				kdtwp fileSystem = fileServerUser.cqsvp(fileServer, session, handler);
+				kdtwp fileSystem = fileServerUser.GetSessionFileSystem(fileServer, session, handler);
 				if (fileSystem == null)
 				{
 					throw new FtpSessionException("File system not available.", false);
 				}
-				if (fileSystem.sbhrh("/") == null)
+				if (fileSystem.GetItemInfo("/") == null)
 				{
 					throw new FtpSessionException("Virtual root directory does not exist.", false);
 				}

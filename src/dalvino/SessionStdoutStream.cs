@@ -29,9 +29,9 @@ namespace dalvino
 			this.name = name;
 			this.args = args;
 			this.action = action;
-			this.escape = context.qfhhd;
-			this.sessionOptions = context.tlvxj;
-			this.console = new Rebex.Net.Servers.SshConsole(this, user, context.btwxw, escape);
+			this.escape = context.CurrentDirectory;
+			this.sessionOptions = context.FileSystem;
+			this.console = new Rebex.Net.Servers.SshConsole(this, user, context.IsAuthenticated, escape);
 		}
 
 		protected override void dgfjb()
@@ -50,7 +50,7 @@ namespace dalvino
 
 			if (errorMessage != null)
 			{
-				uuniz("{0}: {1}", name, errorMessage);
+				WriteLine("{0}: {1}", name, errorMessage);
 				// A recorded error is never reported with exit code 0.
 				if (exitCode == 0)
 					exitCode = 127;

@@ -67,7 +67,7 @@ namespace dalvino {
         /// or until any other request clears them.
         /// </summary>
         private byte[] pendingPublicKey;
-        private Server.ifbsp pendingKeyResult;
+        private Server.AuthenticationResponse pendingKeyResult;
         private const string MethodNone = "none";
         private const string MethodPassword = "password";
         private const string MethodKeyboardInteractive = "keyboard-interactive";
@@ -83,7 +83,7 @@ namespace dalvino {
             this.userName = userName;
             // Both values are copied into fields here, so they stay fixed for this session.
             FileServerSettings settings = this.server.Settings;
-            disableSessionAuthentication = settings.psmvu;
+            disableSessionAuthentication = settings.AllowAuthenticationWithAnyKey;
             machineFqdn = settings.zzxml;
         }
         /// <summary>
@@ -100,10 +100,11 @@ namespace dalvino {
             if (!authenticationAllowed) {
                 return;
             }
-            Server.jjpqy info = await server.mfhuz(session, userName).ConfigureAwait(false);
-            AuthenticationMethods methods = info.lhpqd;
-            ServerUser user = info.tadiu;
-            SshAuthenticationMethod sshMethods = info.dnqdv;
+            Server.PreAuthenticationResponse info = await server.OnPreAuthenticationAsync(session, userName).ConfigureAwait(false);
+            // A faulted handler task gives null: treated as no methods.
+            AuthenticationMethods methods = info?.AllowedMethods ?? AuthenticationMethods.None;
+            ServerUser user = info?.User;
+            SshAuthenticationMethod sshMethods = info?.MethodFilter ?? SshAuthenticationMethod.None;
             // A method is offered only if the store allows it for this user and the server's SSH
             // settings allow it.
             sshMethods &= server.Settings.SshParameters.AuthenticationMethods;
@@ -193,32 +194,32 @@ namespace dalvino {
                 return false;
             }
             ClearPendingKey();
-            Tuple<bool, string> result = await server.yvdpd(session, userName, oldPassword, newPassword).ConfigureAwait(false);
-            return result.Item1;
+            Tuple<bool, string> result = await server.OnChangePasswordAsync(session, userName, oldPassword, newPassword).ConfigureAwait(false);
+            return result != null && result.Item1;
         }
         private void LogMessage(LogLevel level, string message, params object[] args) {
-            server.vxcrh(level, server.GetType(), session.Id, message, args);
+            server.Log(level, server.GetType(), session.Id, message, args);
         }
         /// <summary>
         /// Clears the pending key, then asks the store. A null answer becomes a result with no
         /// user, which every caller treats as failure. Example: step one returns user A, step two
         /// user B, so step two is logged and fails.
         /// </summary>
-        private async Task<Server.ifbsp> AuthenticateAsync(Server.oowpm request) {
+        private async Task<Server.AuthenticationResponse> AuthenticateAsync(Server.AuthenticationCredentials request) {
             ClearPendingKey();
-            Server.ifbsp result = await server.htrwb(session, userName, request, partiallyAuthenticated).ConfigureAwait(false);
+            Server.AuthenticationResponse result = await server.OnAuthenticationAsync(session, userName, request, partiallyAuthenticated).ConfigureAwait(false);
             if (result == null) {
-                return new Server.ifbsp(null, false, null);
+                return new Server.AuthenticationResponse(null, false, null);
             }
             // A None user passes through unchanged and does not pin sessionUser.
-            if (result.bbqct != ServerUser.None) {
+            if (result.User != ServerUser.None) {
                 if (sessionUser != null) {
-                    if (result.bbqct != sessionUser) {
+                    if (result.User != sessionUser) {
                         LogMessage(LogLevel.Debug, "Authentication for '{0}' failed due to user mismatch.", userName);
-                        return new Server.ifbsp(null, false, null);
+                        return new Server.AuthenticationResponse(null, false, null);
                     }
                 } else {
-                    sessionUser = result.bbqct;
+                    sessionUser = result.User;
                 }
             }
             return result;
@@ -228,22 +229,22 @@ namespace dalvino {
                 return null;
             }
             LogMessage(LogLevel.Info, "Authenticating '{0}' using a password.", userName);
-            Server.oowpm request = new Server.oowpm(password);
-            Server.ifbsp result = await AuthenticateAsync(request).ConfigureAwait(false);
-            if (result.bbqct != ServerUser.None) {
-                if (result.nxhut) {
+            Server.AuthenticationCredentials request = new Server.AuthenticationCredentials(password);
+            Server.AuthenticationResponse result = await AuthenticateAsync(request).ConfigureAwait(false);
+            if (result.User != ServerUser.None) {
+                if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.bbqct));
+                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
                 }
                 // Partial success drops both password-style methods, since both come from the
                 // store's Password flag; if nothing remains, control falls through to failure.
-                if (result.igzzq) {
+                if (result.ChangePassword) {
                     availableMethods.Remove(MethodPassword);
                     availableMethods.Remove(MethodKeyboardInteractive);
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.bbqct);
+                        return new calzg(availableMethods, result.User);
                     }
                 }
             }
@@ -269,12 +270,12 @@ namespace dalvino {
                 return true;
             }
             LogMessage(LogLevel.Info, "Authenticating '{0}' with '{1}' key (SHA256:{2})", userName, keyAlgorithm, key.Fingerprint);
-            Server.oowpm request = new Server.oowpm(key, keyAlgorithm);
-            Server.ifbsp result = await AuthenticateAsync(request).ConfigureAwait(false);
-            bool furtherRequired = result.igzzq;
+            Server.AuthenticationCredentials request = new Server.AuthenticationCredentials(key, keyAlgorithm);
+            Server.AuthenticationResponse result = await AuthenticateAsync(request).ConfigureAwait(false);
+            bool furtherRequired = result.ChangePassword;
             // Full or partial acceptance both keep the key and result so nlsfn can reuse them
             // after verifying the signature.
-            if (result.nxhut | furtherRequired) {
+            if (result.IsAuthenticated | furtherRequired) {
                 if (furtherRequired) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' will succeed partially when signature has been verified.", userName);
                 } else {
@@ -323,19 +324,19 @@ namespace dalvino {
                 return null;
             }
             LogMessage(LogLevel.Info, "Authenticating '{0}' using SSPI.", userName);
-            Server.oowpm request = new Server.oowpm(context);
-            Server.ifbsp result = await AuthenticateAsync(request).ConfigureAwait(false);
-            if (result.bbqct != ServerUser.None) {
-                if (result.nxhut) {
+            Server.AuthenticationCredentials request = new Server.AuthenticationCredentials(context);
+            Server.AuthenticationResponse result = await AuthenticateAsync(request).ConfigureAwait(false);
+            if (result.User != ServerUser.None) {
+                if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.bbqct));
+                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
                 }
-                if (result.igzzq) {
+                if (result.ChangePassword) {
                     availableMethods.Remove(MethodGssapiWithMic);
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.bbqct);
+                        return new calzg(availableMethods, result.User);
                     }
                 }
             }
@@ -355,7 +356,7 @@ namespace dalvino {
                 LogMessage(LogLevel.Info, "Authentication for '{0}' failed due to invalid signature.", userName);
                 return null;
             }
-            Server.ifbsp result = null;
+            Server.AuthenticationResponse result = null;
             // A pending result for the same key is used once and then cleared, so no second store
             // call is needed.
             if (pendingPublicKey != null && oyaur.apljw(pendingPublicKey, key.GetPublicKey())) {
@@ -363,24 +364,24 @@ namespace dalvino {
                 ClearPendingKey();
             }
             // With no usable pending result, the store is asked with the signature included.
-            if (result == null || result.bbqct == ServerUser.None) {
+            if (result == null || result.User == ServerUser.None) {
                 LogMessage(LogLevel.Info, "Authenticating '{0}' with '{1}' key (SHA256:{2})", userName, keyAlgorithm, key.Fingerprint);
-                Server.oowpm request = new Server.oowpm(key, signature, data, keyAlgorithm);
+                Server.AuthenticationCredentials request = new Server.AuthenticationCredentials(key, data, signature, keyAlgorithm);
                 result = await AuthenticateAsync(request).ConfigureAwait(false);
             }
-            if (result.bbqct != ServerUser.None) {
-                if (result.nxhut) {
+            if (result.User != ServerUser.None) {
+                if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.bbqct));
+                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
                 }
-                if (result.igzzq) {
+                if (result.ChangePassword) {
                     // Partial success removes only publickey; if no method remains the login
                     // fails.
                     availableMethods.Remove(MethodPublicKey);
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.bbqct);
+                        return new calzg(availableMethods, result.User);
                     }
                 }
             }

@@ -377,7 +377,7 @@ namespace dalvino
     /// GetOption&lt;T&gt; returns the type of defaultValue, so one call names both the fallback and
     /// the expected type. TryExecute returns a bool and sets both resultCode and operation.
     /// </summary>
-    internal interface IServerContext
+    internal interface IServerContext : Rebex.Net.Servers.ServerTools.ILogWriter
     {
         T GetOption<T>(axcci key, T defaultValue);
         int ReadTimeout { get; }
@@ -411,6 +411,9 @@ namespace dalvino
         void Log(LogLevel level, string format, object arg0, object arg1);
         void Log(LogLevel level, string format, object arg0, object arg1, object arg2);
         void Log(LogLevel level, string format, params object[] args);
+        // The session file system logs through the same writer.
+        void Rebex.Net.Servers.ServerTools.ILogWriter.Write(LogLevel level, string format, params object[] args) => Log(level, format, args);
+        bool Rebex.Net.Servers.ServerTools.ILogWriter.IsEnabled(LogLevel level) => IsLogEnabled(level);
     }
     /// <summary>
     /// Initialize takes the key as a slice of an array (offset and length) together with
@@ -452,13 +455,13 @@ namespace dalvino
         Value15=15,
     }
     /// <summary>
-    /// SetInfo takes the vhaib type that IFileSystemProvider.GetInfo returns and SetInfo accepts,
-    /// so item details pass between them without conversion.
+    /// SetItemInfo takes the vhaib type that IFileSystemProvider.GetItemInfo returns and SetItemInfo
+    /// accepts, so item details pass between them without conversion.
     /// </summary>
     internal interface IItemInfoTarget
     {
-        void SetEnabled(bool enabled);
-        void SetInfo(vhaib info);
+        void Close(bool closeRequested);
+        void SetItemInfo(vhaib info);
     }
     /// <summary>
     /// Two-byte TLS named group numbers; the five groups run in sequence from 256 (0x0100) to 260
@@ -660,11 +663,12 @@ namespace dalvino
     }
     internal enum OpenModeKind: int
     {
-        Value1=1,
-        Value2=2,
-        Value3=3,
-        Value4=4,
-        Value5=5,
+        CreateNew=1,
+        Create=2,
+        Open=3,
+        OpenOrCreate=4,
+        Truncate=5,
+        Append=6,
     }
     internal enum AccessKind: int
     {
@@ -1020,12 +1024,12 @@ namespace dalvino
         Value2=2,
     }
     /// <summary>
-    /// OpenStream takes the same path, OpenModeKind and rmgth options as OpenFile but returns rvvfo
+    /// OpenFileAsync takes the same path, OpenModeKind and rmgth options as OpenFile but returns rvvfo
     /// instead of pvcya.
     /// </summary>
     internal interface IFileStreamProvider : IFileSystemProvider
     {
-        rvvfo OpenStream(string path, OpenModeKind mode, rmgth options);
+        rvvfo OpenFileAsync(string path, OpenModeKind mode, rmgth options);
     }
     internal interface ITransformSink
     {
@@ -1043,12 +1047,12 @@ namespace dalvino
         pvcya OpenFile(string path, OpenModeKind mode, rmgth options);
         void DeleteFile(string path);
         void CreateDirectory(string path);
-        void DeleteDirectory(string path);
-        vhaib GetInfo(string path);
-        void SetInfo(string path, vhaib info);
-        void Move(string source, string target);
-        void CreateLink(string path, string target);
-        yazyk GetSpaceInfo();
+        void RemoveDirectory(string path);
+        vhaib GetItemInfo(string path);
+        void SetItemInfo(string path, vhaib info);
+        void MoveFile(string source, string target);
+        void CopyFile(string source, string target);
+        yazyk GetFeatures();
     }
     internal enum SelectionKind: int
     {

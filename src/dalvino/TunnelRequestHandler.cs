@@ -1,7 +1,7 @@
 /*
  * Decides whether SSH tunnel requests may go ahead, and opens outgoing ones. Each method builds a
- * TunnelRequestedEventArgs and passes it to the server's fykvy, and a request proceeds only when
- * that call returns true and Accept is still true. Every refusal is logged.
+ * TunnelRequestedEventArgs and passes it to the server's OnTunnelRequested, and a request proceeds
+ * only when that call returns true and Accept is still true. Every refusal is logged.
  * OpenOutgoingTunnelAsync then resolves the host, connects a TCP socket and wraps it in a channel
  * whose close handler logs the closing and raises a tunnel-closed event.
  */
@@ -29,13 +29,13 @@ internal class TunnelRequestHandler
 		if (fileServer != null)
 		{
 			TunnelRequestedEventArgs e = new TunnelRequestedEventArgs(user, session, address, port, TunnelRequestType.StartListening);
-			bool allowed = fileServer.fykvy(session, e);
+			bool allowed = fileServer.OnTunnelRequested(session, e);
 			if (e.Accept && allowed)
 			{
 				return true;
 			}
 		}
-		server.gklfn(LogLevel.Debug, moduleType, 0, logSource, "Rejected request to start reverse tunnel listener at '{0}:{1}'.", new object[] { address, port });
+		server.LogWithSource(LogLevel.Debug, moduleType, 0, logSource, "Rejected request to start reverse tunnel listener at '{0}:{1}'.", new object[] { address, port });
 		return false;
 	}
 
@@ -59,13 +59,13 @@ internal class TunnelRequestHandler
 		if (fileServer != null)
 		{
 			TunnelRequestedEventArgs e = new TunnelRequestedEventArgs(user, session, address, port, TunnelRequestType.IncomingTunnel);
-			bool allowed = fileServer.fykvy(session, e);
+			bool allowed = fileServer.OnTunnelRequested(session, e);
 			if (e.Accept && allowed)
 			{
 				return true;
 			}
 		}
-		server.gklfn(LogLevel.Debug, moduleType, 0, "Tunnel", "Rejected reverse tunneling request from '{0}:{1}'.", new object[] { address, port });
+		server.LogWithSource(LogLevel.Debug, moduleType, 0, "Tunnel", "Rejected reverse tunneling request from '{0}:{1}'.", new object[] { address, port });
 		return false;
 	}
 
@@ -76,10 +76,10 @@ internal class TunnelRequestHandler
 		EndPoint remoteEndPoint = null;
 
 		TunnelRequestedEventArgs request = new TunnelRequestedEventArgs(user, session, host, port, TunnelRequestType.OutgoingTunnel);
-		bool allowed = server.fykvy(session, request);
+		bool allowed = server.OnTunnelRequested(session, request);
 		if (!request.Accept || !allowed)
 		{
-			server.gklfn(LogLevel.Info, moduleType, id, logSource, "Rejected tunneling request to '{0}:{1}'.", new object[] { host, port });
+			server.LogWithSource(LogLevel.Info, moduleType, id, logSource, "Rejected tunneling request to '{0}:{1}'.", new object[] { host, port });
 			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED;
 		}
 
@@ -99,7 +99,7 @@ internal class TunnelRequestHandler
 				}
 				catch (Exception ex)
 				{
-					server.gklfn(LogLevel.Error, moduleType, id, logSource, "Unable to resolve host name '{0}': {1}", new object[] { host, ex });
+					server.LogWithSource(LogLevel.Error, moduleType, id, logSource, "Unable to resolve host name '{0}': {1}", new object[] { host, ex });
 					return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 				}
 			}
@@ -120,19 +120,19 @@ internal class TunnelRequestHandler
 					// tunnel-closed event is raised with the same session, end point and id.
 					if (e.zwfui != null)
 					{
-						server.gklfn(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}': {2}", new object[] { host, port, e.zwfui });
+						server.LogWithSource(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}': {2}", new object[] { host, port, e.zwfui });
 					}
 					else
 					{
-						server.gklfn(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}'.", new object[] { host, port });
+						server.LogWithSource(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}'.", new object[] { host, port });
 					}
 					TunnelClosedEventArgs closed = new TunnelClosedEventArgs(session, remoteEndPoint, id, TunnelRequestType.OutgoingTunnel);
-					server.womoj(session, closed);
+					server.OnTunnelClosed(session, closed);
 				};
 			}
 			catch (Exception ex)
 			{
-				server.gklfn(LogLevel.Error, moduleType, id, logSource, "Unable to connect to '{0}:{1}': {2}", new object[] { host, port, ex });
+				server.LogWithSource(LogLevel.Error, moduleType, id, logSource, "Unable to connect to '{0}:{1}': {2}", new object[] { host, port, ex });
 				error = ex;
 			}
 
@@ -147,11 +147,11 @@ internal class TunnelRequestHandler
 				return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 			}
 
-			return (mbpbc)channel;
+			return channel;
 		}
 		catch (Exception ex)
 		{
-			server.cjqti(session, moduleType, ex);
+			server.OnError(session, moduleType, ex);
 			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 		}
 	}

@@ -70,7 +70,7 @@ namespace dalvino
 			syncRoot = new object();
 			server = fileServer;
 			serverType = server.GetType();
-			serverNumber = server.zruee;
+			serverNumber = server.Id;
 			sessions = new ConcurrentDictionary<int, ygbyo>();
 			callbacks = new SessionCallbacks(fileServer, this);
 			subsystems = new ConcurrentDictionary<string, SshSubsystemModule>();
@@ -122,7 +122,7 @@ namespace dalvino
 			if (module != null)
 			{
 				ifprc context = new ifprc(server, module, this, session, user);
-				server.vxcrh(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, context.ettmj);
+				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, context.ettmj);
 				channel = module.ctcfj(context, out errorMessage);
 			}
 			else
@@ -135,7 +135,7 @@ namespace dalvino
 				{
 					errorMessage = "Unable to initialize '" + subsystemName + "' subsystem.";
 				}
-				server.vxcrh(Rebex.LogLevel.Debug, serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
+				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
 			}
 			else
 			{
@@ -146,7 +146,7 @@ namespace dalvino
 
 		/// <summary>
 		/// Reverse tunneling needs all three: a TunnelingModule registered as "tunneling", non-null
-		/// settings with EnableReverseTunneling, and approval from crolp.phrdn; if any is missing
+		/// settings with EnableReverseTunneling, and approval from TunnelRequestHandler.CanStartListening; if any is missing
 		/// the result is false.
 		/// </summary>
 		internal override bool vonbl(ServerUser user, ServerSession session, string address, int port)
@@ -157,7 +157,7 @@ namespace dalvino
 				return false;
 			}
 			FileServerSettings settings = server.Settings;
-			if (!((settings != null && settings.EnableReverseTunneling) ? crolp.phrdn(server, user, session, address, port) : false))
+			if (!((settings != null && settings.EnableReverseTunneling) ? TunnelRequestHandler.CanStartListening(server, user, session, address, port) : false))
 			{
 				return false;
 			}
@@ -166,7 +166,7 @@ namespace dalvino
 
 		/// <summary>
 		/// channelId stays 0 whenever the request is refused; a fresh id from ifprc.jgdfr is drawn
-		/// only after crolp.rgnqu accepts the socket.
+		/// only after TunnelRequestHandler.CanAcceptIncomingTunnel accepts the socket.
 		/// </summary>
 		internal override bool wbpxp(ServerUser user, ServerSession session, Socket socket, out int channelId)
 		{
@@ -176,7 +176,7 @@ namespace dalvino
 			{
 				return false;
 			}
-			if (!crolp.rgnqu(server, user, session, socket))
+			if (!TunnelRequestHandler.CanAcceptIncomingTunnel(server, user, session, socket))
 			{
 				return false;
 			}
@@ -195,9 +195,9 @@ namespace dalvino
 			{
 				Type moduleType = typeof(TunnelingModule);
 				string category = "Tunnel";
-				server.gklfn(Rebex.LogLevel.Debug, moduleType, channelId, category, "Client rejected reverse tunnel from '{0}'.", endPoint);
+				server.LogWithSource(Rebex.LogLevel.Debug, moduleType, channelId, category, "Client rejected reverse tunnel from '{0}'.", endPoint);
 				TunnelClosedEventArgs tunnelClosedEventArgs = new TunnelClosedEventArgs(session, endPoint, channelId, TunnelRequestType.IncomingTunnel);
-				server.womoj(session, tunnelClosedEventArgs);
+				server.OnTunnelClosed(session, tunnelClosedEventArgs);
 			}
 		}
 
@@ -210,7 +210,7 @@ namespace dalvino
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
 			{
-				server.vxcrh(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, channelId);
+				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, channelId);
 				zoxlp input = new zoxlp(socket);
 				// The remote endpoint is read once and captured, so the close handler below logs
 				// and reports this value instead of reading the socket again.
@@ -224,14 +224,14 @@ namespace dalvino
 				{
 					if (e.zwfui != null)
 					{
-						server.gklfn(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}': {1}", remoteEndPoint, e.zwfui);
+						server.LogWithSource(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}': {1}", remoteEndPoint, e.zwfui);
 					}
 					else
 					{
-						server.gklfn(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}'.", remoteEndPoint);
+						server.LogWithSource(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}'.", remoteEndPoint);
 					}
 					TunnelClosedEventArgs tunnelClosedEventArgs = new TunnelClosedEventArgs(session, remoteEndPoint, channelId, TunnelRequestType.IncomingTunnel);
-					server.womoj(session, tunnelClosedEventArgs);
+					server.OnTunnelClosed(session, tunnelClosedEventArgs);
 				};
 				return tunnel;
 			}
@@ -241,7 +241,7 @@ namespace dalvino
 		/// <summary>
 		/// Handles a client request to open a tunnel to host:port. Without a TunnelingModule the
 		/// request is refused with SSH_OPEN_ADMINISTRATIVELY_PROHIBITED; otherwise a new channel id
-		/// is drawn and the open is delegated to crolp.wzzgz.
+		/// is drawn and the open is delegated to TunnelRequestHandler.OpenOutgoingTunnelAsync.
 		/// </summary>
 		internal override async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> oqbei(ServerUser user, ServerSession session, string host, int port)
 		{
@@ -249,10 +249,10 @@ namespace dalvino
 			if (module is TunnelingModule)
 			{
 				int id = ifprc.jgdfr();
-				server.vxcrh(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, id);
-				return await ltlue.aratg(crolp.wzzgz(server, user, session, id, host, port), false);
+				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, id);
+				return await ltlue.aratg(TunnelRequestHandler.OpenOutgoingTunnelAsync(server, user, session, id, host, port), false);
 			}
-			server.vxcrh(Rebex.LogLevel.Debug, serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", host, port);
+			server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", host, port);
 			return new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED);
 		}
 
@@ -274,13 +274,18 @@ namespace dalvino
 			{
 				foreach (KeyValuePair<int, ygbyo> keyValuePair in array)
 				{
-					ltlue.urcox(ltlue.dxmry(keyValuePair.Value.tattg.DisposeAsync()));
-					ltlue.urcox(keyValuePair.Value.wvvlt);
+					// an id reserved in rxrbr has no session yet
+					if (keyValuePair.Value.Session == null)
+					{
+						continue;
+					}
+					ltlue.urcox(ltlue.dxmry(keyValuePair.Value.Session.DisposeAsync()));
+					ltlue.urcox(keyValuePair.Value.SessionStartTask);
 				}
 			}
 			catch (Exception ex)
 			{
-				server.cgjai(Rebex.LogLevel.Error, "Error while closing session: {0}", ex);
+				server.Log(Rebex.LogLevel.Error, "Error while closing session: {0}", ex);
 			}
 		}
 
@@ -304,8 +309,12 @@ namespace dalvino
 					List<Task> list = new List<Task>(array.Length * 2);
 					foreach (KeyValuePair<int, ygbyo> keyValuePair in array)
 					{
-						ServerSession session = keyValuePair.Value.tattg;
-						list.Add(keyValuePair.Value.wvvlt);
+						ServerSession session = keyValuePair.Value.Session;
+						if (session == null)
+						{
+							continue;
+						}
+						list.Add(keyValuePair.Value.SessionStartTask);
 						list.Add(ltlue.dxmry(session.DisposeAsync()));
 					}
 					await ltlue.qmzbh(gqifz.lxezn(list), false);
@@ -313,12 +322,12 @@ namespace dalvino
 			}
 			catch (Exception ex)
 			{
-				server.cgjai(Rebex.LogLevel.Error, "Error while closing session: {0}", ex);
+				server.Log(Rebex.LogLevel.Error, "Error while closing session: {0}", ex);
 			}
 		}
 
 		/// <summary>
-		/// Entry point for a raw accepted socket; server.jbdld decides. A rejection without a
+		/// Entry point for a raw accepted socket; server.OnConnecting decides. A rejection without a
 		/// reason closes the socket silently, a rejection with a reason is sent to the client
 		/// through mzotk.fqlqz, and an accepted connection goes on to rxrbr.
 		/// </summary>
@@ -326,11 +335,11 @@ namespace dalvino
 		{
 			try
 			{
-				server.cgjai(Rebex.LogLevel.Debug, "Accepted connection from {0}.", remoteEndPoint);
-				bool accepted = server.jbdld(remoteEndPoint, localEndPoint, out var context, out var rejectReason, out var rejectCode);
+				server.Log(Rebex.LogLevel.Debug, "Accepted connection from {0}.", remoteEndPoint);
+				bool accepted = server.OnConnecting(localEndPoint, remoteEndPoint, out var context, out var rejectReason, out var rejectCode);
 				if (!accepted)
 				{
-					server.cgjai(Rebex.LogLevel.Debug, "Rejecting connection from {0}.", remoteEndPoint);
+					server.Log(Rebex.LogLevel.Debug, "Rejecting connection from {0}.", remoteEndPoint);
 				}
 				if (!accepted && rejectReason == null)
 				{
@@ -351,7 +360,7 @@ namespace dalvino
 			catch (Exception ex)
 			{
 				// Any failure while accepting closes the socket here, so it is not left open.
-				server.cgjai(Rebex.LogLevel.Info, "Error while accepting session: {0}", ex);
+				server.Log(Rebex.LogLevel.Info, "Error while accepting session: {0}", ex);
 				socket.Close();
 			}
 		}
@@ -395,7 +404,7 @@ namespace dalvino
 			catch (Exception ex)
 			{
 				error = ex;
-				server.cgjai(Rebex.LogLevel.Info, "Error while initializing session: {0}", ex);
+				server.Log(Rebex.LogLevel.Info, "Error while initializing session: {0}", ex);
 				sessions.TryRemove(sessionId, out var _);
 			}
 			if (error != null)
@@ -432,7 +441,7 @@ namespace dalvino
 			{
 				try
 				{
-					server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
 					connection.oxwwe = server.LogWriter;
 					await ltlue.qmzbh(connection.tlntq(), false);
 				}
@@ -443,18 +452,18 @@ namespace dalvino
 					sessions.TryRemove(sessionId, out var _);
 					int errorCode = (ex is SocketException socketException) ? wabda.qaxhq(socketException) : 0;
 					// These two socket error codes are logged as a client abort and are not
-					// reported; any other failure is also passed to server.cjqti.
+					// reported; any other failure is also passed to server.OnError.
 					if (errorCode == 10053 || errorCode == 10054)
 					{
-						server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "Connection from {0} aborted by client before negotiation.", remoteEndPoint);
+						server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Connection from {0} aborted by client before negotiation.", remoteEndPoint);
 					}
 					else
 					{
-						server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "Connection from {0} failed before negotiation: {1}", remoteEndPoint, ex);
-						server.cjqti(session, serverType, ex);
+						server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Connection from {0} failed before negotiation: {1}", remoteEndPoint, ex);
+						server.OnError(session, serverType, ex);
 					}
-					server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "Closed connection from {0}.", session.ClientEndPoint);
-					server.drgnn(session);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Closed connection from {0}.", session.ClientEndPoint);
+					server.OnDisconnect(session);
 					return;
 				}
 				Exception exception = null;
@@ -465,7 +474,7 @@ namespace dalvino
 				catch (Exception ex2)
 				{
 					exception = ex2;
-					server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while waiting for session {0} completion: {1}", connection.nutme, ex2);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while waiting for session {0} completion: {1}", connection.nutme, ex2);
 				}
 				try
 				{
@@ -475,7 +484,7 @@ namespace dalvino
 				}
 				catch (Exception ex3)
 				{
-					server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while calling OnClosed for session {0} : {1}", connection.nutme, ex3);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while calling OnClosed for session {0} : {1}", connection.nutme, ex3);
 				}
 			}
 			finally
@@ -485,13 +494,13 @@ namespace dalvino
 				// sessions may already be null after dispose, and the id may already be gone after
 				// the negotiation failure path, so both cases are handled and only logged.
 				bool removed = concurrentDictionary != null && concurrentDictionary.TryRemove(sessionId, out var _);
-				server.buzei(Rebex.LogLevel.Debug, "StartSessionAsync: Session {0} {1}.", connection.nutme, removed ? "removed from Sessions collection" : "not found. Already removed from Sessions collection");
+				server.Log(Rebex.LogLevel.Debug, "StartSessionAsync: Session {0} {1}.", connection.nutme, removed ? "removed from Sessions collection" : "not found. Already removed from Sessions collection");
 			}
 		}
 
 		/// <summary>
-		/// Reports the close error through server.cjqti unless it is an SshException with amebv
-		/// true, then logs and calls drgnn. With a null error only the log and drgnn run.
+		/// Reports the close error through server.OnError unless it is an SshException with amebv
+		/// true, then logs and calls OnDisconnect. With a null error only the log and OnDisconnect run.
 		/// </summary>
 		private void OnSessionClosed(object sender, tysva<Exception> e)
 		{
@@ -501,10 +510,10 @@ namespace dalvino
 			Exception value = e.zwfui;
 			if (value != null && ((value as SshException)?.amebv ?? false) != true)
 			{
-				server.cjqti(serverSession, serverType, e.zwfui);
+				server.OnError(serverSession, serverType, e.zwfui);
 			}
-			server.vxcrh(Rebex.LogLevel.Info, serverType, sessionId, "Closed connection from {0}.", serverSession.ClientEndPoint);
-			server.drgnn(serverSession);
+			server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Closed connection from {0}.", serverSession.ClientEndPoint);
+			server.OnDisconnect(serverSession);
 		}
 
 		/// <summary>
@@ -558,11 +567,11 @@ namespace dalvino
 					return key;
 				}
 			}
-			// For X.509 lookups, the keys in server.xjdvw are tried only after server.Keys finds
+			// For X.509 lookups, the keys in server.CertificateKeys are tried only after server.Keys finds
 			// nothing.
 			if (kind == KeyKind.X509Certificate)
 			{
-				foreach (SshPrivateKey key2 in server.xjdvw)
+				foreach (SshPrivateKey key2 in server.CertificateKeys)
 				{
 					if (pgrsl.yksyh(key2.Certificate, algorithm))
 					{
@@ -585,7 +594,7 @@ namespace dalvino
 				return Enumerable.Empty<ServerSession>();
 			}
 			return from entry in concurrentDictionary.Values
-				select entry.tattg into session
+				select entry.Session into session
 				where session != null
 				select session;
 		}
@@ -663,7 +672,7 @@ namespace dalvino
 			public async Task<utywb> rhcre(coqri connection, bool flag)
 			{
 				ServerSession session = (ServerSession)connection.xkkev;
-				return await ltlue.aratg(server.loawz(session, flag), false);
+				return await ltlue.aratg(server.OnPreNegotiationAsync(session, flag), false);
 			}
 
 			/// <summary>

@@ -61,14 +61,14 @@ namespace dalvino
             module = serverModule;
             moduleHost = host;
             session = serverSession;
-            user = FileServerUser.ukrfw(serverUser);
+            user = FileServerUser.From(serverUser);
             // Name and group are read once here, so assigning new values on serverUser later is
-            // not seen through bfvwm and vrbqj.
+            // not seen through ServerName and RootPath.
             userName = serverUser.Name;
             groupName = serverUser.Group;
             if (fileServer != null)
             {
-                encoding = fileServer.vlivf(serverModule);
+                encoding = fileServer.GetModuleEncoding(serverModule);
                 logWriter = fileServer.LogWriter;
                 return;
             }
@@ -82,14 +82,14 @@ namespace dalvino
             return Interlocked.Increment(ref lastId);
         }
 
-        T ezbjy.oxnsx<T>(axcci option, T defaultValue)
+        T ezbjy.GetOption<T>(axcci option, T defaultValue)
         {
             T result = defaultValue;
             // Only string options are looked up. For any other T, or when the server has no value,
             // defaultValue is returned, so an int option always yields its default.
             if (fileServer != null && typeof(T) == typeof(string))
             {
-                string text = fileServer.vwifk(option);
+                string text = fileServer.GetShellEnvironmentValue(option);
                 if (text != null)
                 {
                     result = (T)((object)text);
@@ -98,7 +98,7 @@ namespace dalvino
             return result;
         }
 
-        kdtwp ezbjy.lkmgx()
+        kdtwp ezbjy.GetFileSystem()
         {
             if (fileServer == null)
             {
@@ -106,15 +106,15 @@ namespace dalvino
                 // handler.
                 return null;
             }
-            return user.cqsvp(fileServer, session, this);
+            return user.GetSessionFileSystem(fileServer, session, this);
         }
 
-        string ezbjy.oftko()
+        string ezbjy.GetGreeting()
         {
-            return user.vmcqs();
+            return user.GetInitialVirtualPath();
         }
 
-        string ezbjy.bfvwm
+        string ezbjy.ServerName
         {
             get
             {
@@ -122,7 +122,7 @@ namespace dalvino
             }
         }
 
-        string ezbjy.vrbqj
+        string ezbjy.RootPath
         {
             get
             {
@@ -130,7 +130,7 @@ namespace dalvino
             }
         }
 
-        object ezbjy.iosrm
+        object ezbjy.Tag
         {
             get
             {
@@ -138,7 +138,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.grgnk
+        int ezbjy.ReadTimeout
         {
             get
             {
@@ -146,7 +146,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.zzmel
+        int ezbjy.WriteTimeout
         {
             get
             {
@@ -154,15 +154,15 @@ namespace dalvino
             }
         }
 
-        int ezbjy.ohpkv
+        int ezbjy.IdleTimeout
         {
             get
             {
-                return fileServer.Settings.tktqr;
+                return fileServer.Settings.SftpChannelBufferSize;
             }
         }
 
-        bool ezbjy.icgso
+        bool ezbjy.IsSecure
         {
             get
             {
@@ -170,39 +170,39 @@ namespace dalvino
             }
         }
 
-        int ezbjy.oxwiy
+        int ezbjy.BufferSize
         {
             get
             {
-                return fileServer.Settings.nuvzp;
+                return fileServer.Settings.SftpReadPermissions;
             }
         }
 
-        int ezbjy.lwigb
+        int ezbjy.MaxConnections
         {
             get
             {
-                return fileServer.Settings.zuyzm;
+                return fileServer.Settings.SftpWritePermissions;
             }
         }
 
-        int ezbjy.zfwse
+        int ezbjy.MaxLineLength
         {
             get
             {
-                return fileServer.Settings.vnnmj;
+                return fileServer.Settings.SftpDirectoryPermissions;
             }
         }
 
-        LogLevel ezbjy.icvou
+        LogLevel ezbjy.MinimumLogLevel
         {
             get
             {
-                return fileServer.Settings.wjllo;
+                return fileServer.Settings.FileSystemErrorLogLevel;
             }
         }
 
-        bool ezbjy.cfdme(hbqvb shell, ixuxg console, string command, wsqhv arguments, out int exitCode, out lkhad action)
+        bool ezbjy.TryExecute(hbqvb shell, ixuxg console, string command, wsqhv arguments, out int exitCode, out lkhad action)
         {
             exitCode = 0;
             action = null;
@@ -212,10 +212,10 @@ namespace dalvino
             }
             ServerUser serverUser = user.hcbeh();
 
-            var shellCommandEventArgs = new ShellCommandEventArgs(serverUser, command, arguments, session, console, shell.zufvh);
+            var shellCommandEventArgs = new ShellCommandEventArgs(serverUser, command, arguments, session, console, shell.ClientAddress);
             // A false result from the server means no handler took the command, and the caller
             // gets false with exit code 0 and no action.
-            if (!fileServer.wyqvr(session, shellCommandEventArgs))
+            if (!fileServer.OnShellCommand(session, shellCommandEventArgs))
             {
                 return false;
             }
@@ -227,26 +227,26 @@ namespace dalvino
                 action = new komiw(serverUser, shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
                 return true;
             }
-            return shellCommandEventArgs.ylbkr;
+            return shellCommandEventArgs.m_onWriteCalled;
         }
 
-        System.Text.Encoding ezbjy.pzwdn()
+        System.Text.Encoding ezbjy.GetEncoding()
         {
             return encoding;
         }
 
-        void ezbjy.exbck(qcfml source, Exception exception)
+        void ezbjy.ReportError(qcfml source, Exception exception)
         {
-            fileServer.cjqti(session, module.GetType(), exception);
+            fileServer.OnError(session, module.GetType(), exception);
         }
 
-        bool ezbjy.uyigm(LogLevel level)
+        bool ezbjy.IsLogEnabled(LogLevel level)
         {
             // A message is written only when its level is not below the writer's Level.
             return logWriter != null && logWriter.Level <= level;
         }
 
-        void ezbjy.xryyl(LogLevel level, string message)
+        void ezbjy.Log(LogLevel level, string message)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -256,7 +256,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.mevgn(LogLevel level, string format, object arg0)
+        void ezbjy.Log(LogLevel level, string format, object arg0)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -266,7 +266,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.ybpnq(LogLevel level, string format, object arg0, object arg1)
+        void ezbjy.Log(LogLevel level, string format, object arg0, object arg1)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -274,7 +274,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.lflaf(LogLevel level, string format, object arg0, object arg1, object arg2)
+        void ezbjy.Log(LogLevel level, string format, object arg0, object arg1, object arg2)
         {
             if (this.logWriter != null && this.logWriter.Level <= level)
             {
@@ -282,7 +282,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.igwwz(LogLevel level, string format, params object[] args)
+        void ezbjy.Log(LogLevel level, string format, params object[] args)
         {
             if (logWriter != null && logWriter.Level <= level)
             {

@@ -102,36 +102,36 @@ namespace dalvino
 			_shellType = shellType;
 
 			// A context that supplies no file system gets an eyxbk instance instead.
-			_vfs = context.lkmgx();
+			_vfs = context.GetFileSystem();
 			if (_vfs == null)
 			{
 				_vfs = new eyxbk();
 			}
 
-			_currentDirectory = context.oftko();
+			_currentDirectory = context.GetGreeting();
 			// HOME is set before the directory check, so it keeps the configured path even when
 			// the working directory falls back.
 			_environment["HOME"] = _currentDirectory;
-			vhaib dir = _vfs.sbhrh(_currentDirectory);
+			vhaib dir = _vfs.GetItemInfo(_currentDirectory);
 			// A lookup that returns null or a non-directory moves the working directory to "/",
 			// unless it already is "/".
-			if (dir == null || dir.ywgga != Rebex.IO.ItemType.Directory)
+			if (dir == null || dir.Type != Rebex.IO.ItemType.Directory)
 			{
 				if (_currentDirectory != "/")
 				{
-					_vfs.sbhrh("/");
+					_vfs.GetItemInfo("/");
 					_currentDirectory = "/";
 				}
 			}
 
-			_environment["USER"] = _context.bfvwm;
-			_environment["SHELL"] = _context.oxnsx<string>(axcci.uxcdf, "bash"); // "$SHELL: The file name of the user's login shell.  If this is unset, the program substitutes the value of the 'pw_shell' database field..."
-			_environment["HOSTNAME"] = context.oxnsx<string>(axcci.unlwz, "localhost"); // "$HOSTNAME: The host name of this machine."
+			_environment["USER"] = _context.ServerName;
+			_environment["SHELL"] = _context.GetOption<string>(axcci.Name, "bash"); // "$SHELL: The file name of the user's login shell.  If this is unset, the program substitutes the value of the 'pw_shell' database field..."
+			_environment["HOSTNAME"] = context.GetOption<string>(axcci.HostName, "localhost"); // "$HOSTNAME: The host name of this machine."
 			// PWD holds the value after fallback: a configured "/home/x" that does not exist gives
 			// HOME "/home/x" and PWD "/".
 			_environment["PWD"] = _currentDirectory; // 'The PWD variable contains the name of the current working directory; it is set by the cd built-in command in bash'
-			_environment["OSTYPE"] = context.oxnsx<string>(axcci.omnuq, "Rebex Virtual Shell");
-			_environment["OSVERSION"] = context.oxnsx<string>(axcci.fxuoz, "1.0");
+			_environment["OSTYPE"] = context.GetOption<string>(axcci.SystemType, "Rebex Virtual Shell");
+			_environment["OSVERSION"] = context.GetOption<string>(axcci.SystemVersion, "1.0");
 
 			_iostopSourceShellProc = new CancellationTokenSource();
 			_instopSourceCommand = new CancellationTokenSource();
@@ -204,11 +204,11 @@ namespace dalvino
 			{
 				if (subsystem == null)
 				{
-					_context.xryyl(Rebex.LogLevel.Debug, "Starting 'shell' subsystem.");
+					_context.Log(Rebex.LogLevel.Debug, "Starting 'shell' subsystem.");
 				}
 				else
 				{
-					_context.mevgn(Rebex.LogLevel.Debug, "Starting 'exec' subsystem for: {0}.", subsystem);
+					_context.Log(Rebex.LogLevel.Debug, "Starting 'exec' subsystem for: {0}.", subsystem);
 				}
 
 				_init = new hhmoh(this, _context, subsystem);
@@ -249,12 +249,12 @@ namespace dalvino
 			return RunCommandProcessing(_iostopSourceShellProc.Token);
 		}
 
-		bool hbqvb.cqjyh { get { return oiveu.kkhin; } }
+		bool hbqvb.IsSecure { get { return oiveu.kkhin; } }
 
 		/// <summary>
 		/// Refused once oiveu.kkhin is set, the same flag exposed through cqjyh.
 		/// </summary>
-		Stream hbqvb.uudez()
+		Stream hbqvb.OpenInput()
 		{
 			if (oiveu.kkhin)
 			{
@@ -269,7 +269,7 @@ namespace dalvino
 		/// check inside the lock makes concurrent first callers share one instance. Both write
 		/// streams share _outWriteState and differ only in their last argument.
 		/// </summary>
-		Stream hbqvb.cgzkg()
+		Stream hbqvb.OpenOutput()
 		{
 			if (_stdin == null)
 			{
@@ -295,7 +295,7 @@ namespace dalvino
 			return _stdin;
 		}
 
-		Stream hbqvb.qauok()
+		Stream hbqvb.OpenError()
 		{
 			if (_stdErr == null)
 			{
@@ -313,7 +313,7 @@ namespace dalvino
 
 					if (_stdErr == null)
 					{
-						_stdErr = new SshChannelWriteStream(thisChannel, this, _outWriteState, ohzrg.mmxlc, 2);
+						_stdErr = new SshChannelWriteStream(thisChannel, this, _outWriteState, ohzrg.mmxlc, 1);
 					}
 				}
 			}
@@ -332,14 +332,14 @@ namespace dalvino
 			{
 				try
 				{
-					// Failures here are logged and reported through exbck but never stop the rest
+					// Failures here are logged and reported through ReportError but never stop the rest
 					// of the teardown.
-					childInit.pczkd();
+					childInit.Cancel();
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
-					_context.exbck(_channel, ex);
+					_context.Log(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.ReportError(_channel, ex);
 				}
 			}
 
@@ -350,12 +350,12 @@ namespace dalvino
 				{
 					// This block is skipped for tdozx.swzna, the option RunCommandProcessing
 					// passes to hdwmr when it ends.
-					_init.pczkd();
+					_init.Cancel();
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
-					_context.exbck(_channel, ex);
+					_context.Log(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.ReportError(_channel, ex);
 				}
 
 				// Give the shell a moment to finish on its own.
@@ -364,19 +364,19 @@ namespace dalvino
 					try
 					{
 						// After owugt, waits at most _shellTerminationDelay through cyzwn.skjbv. A
-						// timeout is only reported through exbck, and cancellation follows either
+						// timeout is only reported through ReportError, and cancellation follows either
 						// way.
-						_init.owugt();
+						_init.Complete();
 						await ltlue.aratg(cyzwn.skjbv(_shellProcTask, TimeSpan.FromMilliseconds(_shellTerminationDelay)), false);
 					}
 					catch (TimeoutException ex)
 					{
-						_context.exbck(_channel, ex);
+						_context.ReportError(_channel, ex);
 					}
 					catch (Exception ex)
 					{
-						_context.mevgn(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
-						_context.exbck(_channel, ex);
+						_context.Log(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+						_context.ReportError(_channel, ex);
 					}
 
 					// Stop the shell processing task.
@@ -389,8 +389,8 @@ namespace dalvino
 					}
 					catch (Exception ex)
 					{
-						_context.mevgn(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
-						_context.exbck(_channel, ex);
+						_context.Log(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+						_context.ReportError(_channel, ex);
 					}
 				}
 			}
@@ -400,11 +400,11 @@ namespace dalvino
 				try
 				{
 					// Runs after the runner has been handled; failures here are only logged.
-					childInit.owugt();
+					childInit.Complete();
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.Log(Rebex.LogLevel.Error, "Shell.DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
 				}
 			}
 
@@ -432,7 +432,7 @@ namespace dalvino
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.Log(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
 				}
 			}
 
@@ -444,7 +444,7 @@ namespace dalvino
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.Log(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
 				}
 			}
 
@@ -456,7 +456,7 @@ namespace dalvino
 				}
 				catch (Exception ex)
 				{
-					_context.mevgn(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
+					_context.Log(Rebex.LogLevel.Error, "DoStopSshChannelSubsystemCore encountered an error: {0}", ex);
 				}
 			}
 
@@ -476,7 +476,7 @@ namespace dalvino
 					// An SshException with amebv set is not logged.
 					if (sshException == null || !sshException.amebv)
 					{
-						_context.mevgn(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", ex);
+						_context.Log(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", ex);
 					}
 				}
 			}
@@ -519,22 +519,22 @@ namespace dalvino
 		/// </summary>
 		private async Task<int?> RunCommandProcessing(CancellationToken cancel)
 		{
-			_context.xryyl(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync started.");
+			_context.Log(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync started.");
 			int? exitStatus = null;
 			try
 			{
 				await ltlue.qmzbh(fvjrf, false);
-				await ltlue.qmzbh(cyzwn.eeyga(_init.qawgo(cancel), cancel), false);
-				exitStatus = await ltlue.aratg(cyzwn.ihdji<int>(_init.wmaab, cancel), false);
+				await ltlue.qmzbh(cyzwn.eeyga(_init.WaitAsync(cancel), cancel), false);
+				exitStatus = await ltlue.aratg(cyzwn.ihdji<int>(_init.Result, cancel), false);
 			}
 			catch (OperationCanceledException)
 			{
-				_context.xryyl(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync canceled.");
+				_context.Log(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync canceled.");
 			}
 			catch (Exception ex)
 			{
-				_context.mevgn(Rebex.LogLevel.Error, "Shell.RunProcessingLoopAsync failed with error: {0}", ex);
-				_context.exbck(_channel, ex);
+				_context.Log(Rebex.LogLevel.Error, "Shell.RunProcessingLoopAsync failed with error: {0}", ex);
+				_context.ReportError(_channel, ex);
 			}
 			finally
 			{
@@ -545,24 +545,24 @@ namespace dalvino
 			try
 			{
 				await ltlue.qmzbh(hdwmr(tdozx.swzna), false);
-				_context.xryyl(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync finished.");
+				_context.Log(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync finished.");
 			}
 			catch (Exception ex)
 			{
-				_context.mevgn(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync failed when calling Stop: {0}", ex);
-				_context.exbck(_channel, ex);
+				_context.Log(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync failed when calling Stop: {0}", ex);
+				_context.ReportError(_channel, ex);
 			}
 
 			return exitStatus;
 		}
 
-		string hbqvb.zufvh { get { return _environmentString; } }
-		string hbqvb.aenuo { get { return _context.bfvwm; } }
-		Encoding hbqvb.ketow { get { return _context.pzwdn(); } }
+		string hbqvb.ClientAddress { get { return _environmentString; } }
+		string hbqvb.UserName { get { return _context.ServerName; } }
+		Encoding hbqvb.Encoding { get { return _context.GetEncoding(); } }
 		/// <summary>
 		/// The setter keeps PWD in step with the working directory.
 		/// </summary>
-		string hbqvb.qfhhd
+		string hbqvb.CurrentDirectory
 		{
 			get
 			{
@@ -575,20 +575,20 @@ namespace dalvino
 			}
 		}
 
-		kkpmh hbqvb.tlvxj { get { return _vfs; } }
-		IDictionary<string, string> hbqvb.zrgcr { get { return _environment; } }
-		pgqgw hbqvb.mdoak { get { return _terminalSettings; } }
+		kkpmh hbqvb.FileSystem { get { return _vfs; } }
+		IDictionary<string, string> hbqvb.Variables { get { return _environment; } }
+		pgqgw hbqvb.Transfer { get { return _terminalSettings; } }
 		/// <summary>
 		/// True once wpgnh has supplied a terminal name.
 		/// </summary>
-		bool hbqvb.btwxw { get { return _terminal != null; } }
+		bool hbqvb.IsAuthenticated { get { return _terminal != null; } }
 
 
 		/// <summary>
 		/// An Scp session answers true for every command line. Otherwise only the exact text "exit"
 		/// does, so "exit " or "Exit" gives false.
 		/// </summary>
-		bool hbqvb.dvxnf(string commandLine)
+		bool hbqvb.IsEnabled(string commandLine)
 		{
 			if (_shellType == ShellType.Scp)
 			{
@@ -607,7 +607,7 @@ namespace dalvino
 		/// can be canceled, and only that linked source is disposed. _childInit lets bufwu stop the
 		/// command during teardown.
 		/// </summary>
-		async Task<int> hbqvb.synlz(lkhad cmd, CancellationToken ct)
+		async Task<int> hbqvb.WaitAsync(lkhad cmd, CancellationToken ct)
 		{
 			ct.ThrowIfCancellationRequested();
 
@@ -623,8 +623,8 @@ namespace dalvino
 			{
 				_childInit = cmd;
 
-				await ltlue.qmzbh(cmd.qawgo(linkedSource.Token), false);
-				return await ltlue.aratg(cyzwn.ihdji<int>(cmd.wmaab, linkedSource.Token), false);
+				await ltlue.qmzbh(cmd.WaitAsync(linkedSource.Token), false);
+				return await ltlue.aratg(cyzwn.ihdji<int>(cmd.Result, linkedSource.Token), false);
 			}
 			finally
 			{
@@ -642,21 +642,21 @@ namespace dalvino
 		/// reading wmaab. Only the session's command token can cancel the wait, and errors are
 		/// logged and rethrown.
 		/// </summary>
-		int hbqvb.iledr(lkhad cmd)
+		int hbqvb.Wait(lkhad cmd)
 		{
 			try
 			{
 				CancellationTokenSource linkedSource = _instopSourceCommand;
 				_childInit = cmd;
 
-				cmd.uhlha();
-				ltlue.urcox(cyzwn.ihdji<int>(cmd.wmaab, linkedSource.Token));
+				cmd.Start();
+				ltlue.urcox(cyzwn.ihdji<int>(cmd.Result, linkedSource.Token));
 
-				return ltlue.byiwv<int>(cmd.wmaab);
+				return ltlue.byiwv<int>(cmd.Result);
 			}
 			catch (Exception ex)
 			{
-				_context.mevgn(Rebex.LogLevel.Error, "Shell.Execute encountered an error: {0}", ex);
+				_context.Log(Rebex.LogLevel.Error, "Shell.Execute encountered an error: {0}", ex);
 				throw;
 			}
 			finally
@@ -665,14 +665,14 @@ namespace dalvino
 			}
 		}
 
-		void hbqvb.bllgf(Exception exception)
+		void hbqvb.ReportError(Exception exception)
 		{
-			_context.exbck(_channel, exception);
+			_context.ReportError(_channel, exception);
 		}
 
-		void hbqvb.vsdyo(Rebex.LogLevel level, string text)
+		void hbqvb.Log(Rebex.LogLevel level, string text)
 		{
-			_context.xryyl(level, text);
+			_context.Log(level, text);
 		}
 
 		/// <summary>
@@ -717,7 +717,7 @@ namespace dalvino
 
 			void Rebex.ILogWriter.Write(Rebex.LogLevel level, Type type, int instanceHashCode, string objectType, string text)
 			{
-				_context.mevgn(level, "{0}", text);
+				_context.Log(level, "{0}", text);
 			}
 
 			/// <summary>
@@ -725,7 +725,7 @@ namespace dalvino
 			/// </summary>
 			void Rebex.ILogWriter.Write(Rebex.LogLevel level, Type type, int instanceHashCode, string objectType, string text, byte[] buffer, int offset, int count)
 			{
-				_context.mevgn(level, "{0} [data not logged]", text);
+				_context.Log(level, "{0} [data not logged]", text);
 			}
 		}
 	}

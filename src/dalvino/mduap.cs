@@ -468,7 +468,7 @@ namespace dalvino
                     }
                     catch (System.Exception ex)
                     {
-                        self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", adgom.uaohe("SshChannelSubsystem.StartAsync failed with exception.", ex));
+                        self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", adgom.uaohe("SshChannelSubsystem.StartAsync failed with exception: {0}", ex));
                         // The start hook's exception is moved onto started and logged, so the task
                         // returned by saief still completes successfully.
                         self.started.pnzgd(ex);

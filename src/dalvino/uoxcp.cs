@@ -114,7 +114,7 @@ namespace dalvino
         private readonly int maxProtocolVersion;
         /// <summary>
         /// Permission bits merged into reported attributes. writablePermissions is added only for
-        /// items without dmakg.mppjz; filePermissions or directoryPermissions is then added by item
+        /// items without dmakg.ReadOnly; filePermissions or directoryPermissions is then added by item
         /// type.
         /// </summary>
         private readonly uint filePermissions;
@@ -211,20 +211,20 @@ namespace dalvino
             started = new dvmob<vyykz>();
             stopped = new dvmob<vyykz>();
             this.context = context;
-            encoding = context.pzwdn();
-            homeDirectory = context.oftko();
-            resolvePathFlag = context.icgso;
-            maxProtocolVersion = context.grgnk;
-            filePermissions = (uint)context.oxwiy;
-            writablePermissions = (uint)context.lwigb;
-            directoryPermissions = (uint)context.zfwse;
-            ownerName = context.bfvwm;
-            groupName = context.vrbqj;
+            encoding = context.GetEncoding();
+            homeDirectory = context.GetGreeting();
+            resolvePathFlag = context.IsSecure;
+            maxProtocolVersion = context.ReadTimeout;
+            filePermissions = (uint)context.BufferSize;
+            writablePermissions = (uint)context.MaxConnections;
+            directoryPermissions = (uint)context.MaxLineLength;
+            ownerName = context.ServerName;
+            groupName = context.RootPath;
             // Only the group name is tested here; CreateAttributes also requires a non-empty owner
             // before reporting either name.
             hasOwnerGroup = !string.IsNullOrEmpty(groupName);
-            fileSystemErrorLogLevel = context.icvou;
-            maxPendingSends = context.zzmel;
+            fileSystemErrorLogLevel = context.MinimumLogLevel;
+            maxPendingSends = context.WriteTimeout;
             // Small positive limits are raised to 16; zero or negative leaves sendSlots null, so
             // sends are never throttled. For example, a configured 5 becomes 16, while 8 stays 8.
             if (maxPendingSends > 0 && maxPendingSends < 8)
@@ -241,7 +241,7 @@ namespace dalvino
             fileSystem = fs;
             // The helper from fs supplies path combining, path normalization and the fsync
             // capability flag used at init.
-            fileSystemHelper = fs.milmw();
+            fileSystemHelper = fs.GetFeatures();
             disposeCount = 0;
             stopState = new smszp();
         }
@@ -253,27 +253,27 @@ namespace dalvino
         /// </summary>
         private static int GetReceiveBufferSize(ezbjy context)
         {
-            int size = context.ohpkv;
+            int size = context.IdleTimeout;
             if (size <= 0)
             {
                 size = fmksp;
             }
             if (size != fmksp)
             {
-                context.mevgn(LogLevel.Verbose, "Receive buffer size: {0}", (object)size);
+                context.Log(LogLevel.Verbose, "Receive buffer size: {0}", (object)size);
             }
             return size;
         }
 
         /// <summary>
-        /// Reports an error to the host through context.exbck. A failure inside that callback is
+        /// Reports an error to the host through context.ReportError. A failure inside that callback is
         /// only logged, so it cannot break the loop that reported the error.
         /// </summary>
         private void NotifyError(Exception error)
         {
             try
             {
-                context.exbck(channel, error);
+                context.ReportError(channel, error);
             }
             catch (Exception ex)
             {
@@ -415,7 +415,7 @@ namespace dalvino
                 // Completing stopped releases callers waiting in the early-return branch above and
                 // anyone awaiting rvfwr.
                 stopped.vjgnv(vyykz.rqihx);
-                context.mevgn(LogLevel.Debug, "Sftp.StopSftpCoreAsync finished (source: {0}).", (object)source);
+                context.Log(LogLevel.Debug, "Sftp.StopSftpCoreAsync finished (source: {0}).", (object)source);
             }
         }
 
@@ -427,7 +427,7 @@ namespace dalvino
         {
             try
             {
-                context.mevgn(LogLevel.Error, message, error);
+                context.Log(LogLevel.Error, message, error);
             }
             catch (Exception)
             {
@@ -435,7 +435,7 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Resolves a client path against homeDirectory through fileSystemHelper.fcwco. An empty
+        /// Resolves a client path against homeDirectory through fileSystemHelper.CombinePath. An empty
         /// path means the home directory itself. An ArgumentException from the helper becomes a
         /// protocol error, which ProcessRequestAsync turns into a failure status.
         /// </summary>
@@ -447,7 +447,7 @@ namespace dalvino
             }
             try
             {
-                return fileSystemHelper.fcwco(homeDirectory, path);
+                return fileSystemHelper.CombinePath(homeDirectory, path);
             }
             catch (ArgumentException)
             {
@@ -615,12 +615,12 @@ namespace dalvino
                 group = null;
             }
 
-            // writablePermissions is added only when the dmakg.mppjz bit is clear. The switch then
+            // writablePermissions is added only when the dmakg.ReadOnly bit is clear. The switch then
             // merges in the fixed type bits and the permission set for the item kind. Devices and
             // unknown kinds assign the value with =, so they never carry writablePermissions.
-            uint permissions = (item.ljptq & dmakg.mppjz) == 0 ? writablePermissions : 0u;
+            uint permissions = (item.Attributes & dmakg.ReadOnly) == 0 ? writablePermissions : 0u;
             xrmbb type;
-            switch (item.ywgga)
+            switch (item.Type)
             {
                 case ItemType.Directory:
                     permissions |= 16384u;
@@ -644,10 +644,10 @@ namespace dalvino
                     break;
             }
 
-            DateTime accessed = item.vewzl;
-            DateTime modified = item.mqrti;
-            DateTime created = item.uwxhn;
-            return new psqmi(protocolVersion, flags, item.mraut, 0, 0, owner, group, permissions, type, created, accessed, modified);
+            DateTime accessed = item.Accessed;
+            DateTime modified = item.Modified;
+            DateTime created = item.Created;
+            return new psqmi(protocolVersion, flags, item.Length, 0, 0, owner, group, permissions, type, created, accessed, modified);
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace dalvino
             {
                 longName = null;
             }
-            return new gcgzs(item.xlcdr, longName, CreateAttributes(item));
+            return new gcgzs(item.Name, longName, CreateAttributes(item));
         }
 
         /// <summary>
@@ -721,13 +721,13 @@ namespace dalvino
             {
                 if ((flags & aopdy.lrqgj) != 0)
                 {
-                    return haxgx.xjlgn;
+                    return haxgx.Create;
                 }
                 if ((flags & aopdy.ceqar) != 0)
                 {
-                    return haxgx.zxjdu;
+                    return haxgx.CreateNew;
                 }
-                return haxgx.iktaj;
+                return haxgx.OpenOrCreate;
             }
             if ((flags & aopdy.lrqgj) != 0)
             {
@@ -737,7 +737,7 @@ namespace dalvino
             {
                 return default(haxgx);
             }
-            return haxgx.smgku;
+            return haxgx.Open;
         }
 
         /// <summary>
@@ -749,11 +749,11 @@ namespace dalvino
             rmgth access = default(rmgth);
             if ((flags & aopdy.ekome) != 0)
             {
-                access |= rmgth.uzsys;
+                access |= rmgth.Read;
             }
             if ((flags & aopdy.nzsqr) != 0)
             {
-                access |= rmgth.ehewa;
+                access |= rmgth.Write;
             }
             return access;
         }
@@ -772,7 +772,7 @@ namespace dalvino
             {
                 if (type != rfmli.itapt)
                 {
-                    context.mevgn(LogLevel.Debug, "Unexpected SFTP packet type {0} received. Expected SSH_FXP_INIT.", (object)(int)type);
+                    context.Log(LogLevel.Debug, "Unexpected SFTP packet type {0} received. Expected SSH_FXP_INIT.", (object)(int)type);
                     return false;
                 }
                 await ProcessInitAsync(packet).ConfigureAwait(false);
@@ -781,7 +781,7 @@ namespace dalvino
 
             if (type == rfmli.itapt)
             {
-                context.xryyl(LogLevel.Debug, "Unexpected SSH_FXP_INIT packet received.");
+                context.Log(LogLevel.Debug, "Unexpected SSH_FXP_INIT packet received.");
                 return false;
             }
 
@@ -858,14 +858,14 @@ namespace dalvino
             }
             catch (ynlec ex)
             {
-                context.mevgn(LogLevel.Debug, "SFTP packet parser error: {0}", ex.Message);
+                context.Log(LogLevel.Debug, "SFTP packet parser error: {0}", ex.Message);
                 // The reply task is only started here and awaited after the try statement, which
                 // keeps every await out of the catch blocks.
                 errorResponse = SendStatusAsync(requestId, ybsdf.nekhu, "Error while parsing request.");
             }
             catch (SftpProtocolException ex)
             {
-                context.mevgn(LogLevel.Debug, "SFTP protocol error: {0}", ex.Message);
+                context.Log(LogLevel.Debug, "SFTP protocol error: {0}", ex.Message);
                 errorResponse = SendStatusAsync(requestId, ybsdf.mhnve, ex.Message);
             }
             catch (FilesystemException ex)
@@ -889,11 +889,11 @@ namespace dalvino
                 // example, code 5 logs as (0x00000005).
                 if (ex.NativeErrorCode != 0 && ex.Status == default(FilesystemExceptionStatus))
                 {
-                    context.lflaf(fileSystemErrorLogLevel, "Filesystem access error: {0} (0x{1:X8}){2}", message, (object)ex.NativeErrorCode, detail);
+                    context.Log(fileSystemErrorLogLevel, "Filesystem access error: {0} (0x{1:X8}){2}", message, (object)ex.NativeErrorCode, detail);
                 }
                 else
                 {
-                    context.ybpnq(fileSystemErrorLogLevel, "Filesystem access error: {0}{1}", message, detail);
+                    context.Log(fileSystemErrorLogLevel, "Filesystem access error: {0}{1}", message, detail);
                 }
                 // The client gets the outer message only, mapped to a status code by
                 // SendFilesystemErrorAsync.
@@ -988,19 +988,19 @@ namespace dalvino
 
             // Position caches the file pointer, so a seek is issued only when the requested offset
             // differs. Text-mode handles never seek, and append targets always reposition with
-            // yspjc.aqkvj, ignoring the client's offset.
+            // yspjc.End, ignoring the client's offset.
             if (!source.IsTextMode && sourceOffset != source.Position)
             {
-                source.Position = sourceFile.nzvbl(yspjc.nflbh, sourceOffset);
+                source.Position = sourceFile.Seek(yspjc.Begin, sourceOffset);
             }
 
             if (target.IsAppend)
             {
-                target.Position = targetFile.nzvbl(yspjc.aqkvj, 0L);
+                target.Position = targetFile.Seek(yspjc.End, 0L);
             }
             else if (!target.IsTextMode && targetOffset != target.Position)
             {
-                target.Position = targetFile.nzvbl(yspjc.nflbh, targetOffset);
+                target.Position = targetFile.Seek(yspjc.Begin, targetOffset);
             }
 
             // Example: a length of 100000 gives a 65536-byte buffer; the first pass reads 65536,
@@ -1021,7 +1021,7 @@ namespace dalvino
                         break;
                     }
 
-                    int read = await sourceFile.cxczg(buffer, 0, count).ConfigureAwait(false);
+                    int read = await sourceFile.ReadAsync(buffer, 0, count).ConfigureAwait(false);
                     // A read reporting a negative count, or more bytes than requested, is treated
                     // as a protocol error.
                     if (read < 0 || read > count)
@@ -1040,7 +1040,7 @@ namespace dalvino
                         length -= read;
                     }
 
-                    await targetFile.nteqf(buffer, 0, read).ConfigureAwait(false);
+                    await targetFile.WriteAsync(buffer, 0, read).ConfigureAwait(false);
                     target.Position += read;
                 }
             }
@@ -1069,15 +1069,15 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Opens the named file just for this request, with haxgx.smgku and read access. It is
-        /// always closed with nynlz(true) before any hashing error is rethrown, so a failed check
+        /// Opens the named file just for this request, with haxgx.Open and read access. It is
+        /// always closed with CloseAsync(true) before any hashing error is rethrown, so a failed check
         /// never leaves the file open.
         /// </summary>
         private async Task ProcessCheckFileNameAsync(knhvf packet, int requestId)
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
-            rvvfo file = fileSystem.dgjuq(path, haxgx.smgku, rmgth.uzsys);
+            rvvfo file = fileSystem.OpenFileAsync(path, haxgx.Open, rmgth.Read);
             Exception error = null;
             try
             {
@@ -1088,7 +1088,7 @@ namespace dalvino
                 error = ex;
             }
 
-            await file.nynlz(true).ConfigureAwait(false);
+            await file.CloseAsync(true).ConfigureAwait(false);
             if (error != null)
             {
                 throw error;
@@ -1171,7 +1171,7 @@ namespace dalvino
 
                 // The seek result must equal the requested offset; otherwise a status is sent and
                 // nothing is hashed.
-                if (file.nzvbl(yspjc.nflbh, offset) != offset)
+                if (file.Seek(yspjc.Begin, offset) != offset)
                 {
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Unable to seek to offset.").ConfigureAwait(false);
                     return;
@@ -1225,7 +1225,7 @@ namespace dalvino
             }
 
             // fsync is advertised only when the file system helper reports support for it.
-            if (fileSystemHelper.wdxdm)
+            if (fileSystemHelper.SupportsFlush)
             {
                 extensions.omfjm(FsyncExtension);
                 extensions.omfjm("1");
@@ -1245,7 +1245,7 @@ namespace dalvino
                 supported = SupportedData.Value;
             }
 
-            context.mevgn(LogLevel.Debug, "Using SFTPv{0}.", (object)protocolVersion);
+            context.Log(LogLevel.Debug, "Using SFTPv{0}.", (object)protocolVersion);
             zjcqd version = new zjcqd(protocolVersion, extensions.kdynf(), supported);
             // The processing loop reuses this same packet object for every later request, so
             // setting its encoding here makes all later strings decode with the negotiated
@@ -1282,11 +1282,11 @@ namespace dalvino
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
-            pbwiq directory = fileSystem.wueww(path, "*");
+            pbwiq directory = fileSystem.OpenDirectory(path, "*");
             HandleInfo handle = AddHandle(path, directory, null, false, false);
             if (handle == null)
             {
-                directory.pzlye(false);
+                directory.Close(false);
                 throw new SftpProtocolException("SFTP subsystem already closed.");
             }
             await SendHandleAsync(requestId, handle.Id).ConfigureAwait(false);
@@ -1380,11 +1380,11 @@ namespace dalvino
 
             new psqmi(packet, protocolVersion);
             string fullPath = GetFullPath(path);
-            rvvfo file = fileSystem.dgjuq(fullPath, openMode, accessMode);
+            rvvfo file = fileSystem.OpenFileAsync(fullPath, openMode, accessMode);
             HandleInfo handle = AddHandle(fullPath, null, file, isAppend, isTextMode);
             if (handle == null)
             {
-                await file.nynlz(false).ConfigureAwait(false);
+                await file.CloseAsync(false).ConfigureAwait(false);
                 throw new SftpProtocolException("SFTP subsystem already closed.");
             }
 
@@ -1444,7 +1444,7 @@ namespace dalvino
                 // Text-mode handles never seek, so their offsets are ignored.
                 if (!handle.IsTextMode && offset != handle.Position)
                 {
-                    handle.Position = file.nzvbl(yspjc.nflbh, offset);
+                    handle.Position = file.Seek(yspjc.Begin, offset);
                 }
 
                 // lyihn is asked for 13 plus the capped count, so the reads can write into the
@@ -1455,7 +1455,7 @@ namespace dalvino
 
                 while (remaining > 0)
                 {
-                    int read = await file.cxczg(buffer, 13 + total, remaining).ConfigureAwait(false);
+                    int read = await file.ReadAsync(buffer, 13 + total, remaining).ConfigureAwait(false);
                     if (read < 0 || read > remaining)
                     {
                         throw new SftpProtocolException("Invalid read result.");
@@ -1534,14 +1534,14 @@ namespace dalvino
             try
             {
                 // Append handles ignore the client's offset and always reposition with
-                // yspjc.aqkvj; text-mode handles never seek.
+                // yspjc.End; text-mode handles never seek.
                 if (handle.IsAppend)
                 {
-                    handle.Position = file.nzvbl(yspjc.aqkvj, 0L);
+                    handle.Position = file.Seek(yspjc.End, 0L);
                 }
                 else if (!handle.IsTextMode && offset != handle.Position)
                 {
-                    handle.Position = file.nzvbl(yspjc.nflbh, offset);
+                    handle.Position = file.Seek(yspjc.Begin, offset);
                 }
 
                 // The data is sliced out of the packet's buffer without copying. A contiguous
@@ -1552,7 +1552,7 @@ namespace dalvino
                 {
                     if (data.glmaa)
                     {
-                        await file.nteqf(data.poxmu, data.mpewp, data.sqbbo).ConfigureAwait(false);
+                        await file.WriteAsync(data.poxmu, data.mpewp, data.sqbbo).ConfigureAwait(false);
                         handle.Position += data.sqbbo;
                     }
                     else
@@ -1584,7 +1584,7 @@ namespace dalvino
             {
                 if (segment.glmaa)
                 {
-                    await file.nteqf(segment.poxmu, segment.mpewp, segment.sqbbo).ConfigureAwait(false);
+                    await file.WriteAsync(segment.poxmu, segment.mpewp, segment.sqbbo).ConfigureAwait(false);
                     handle.Position += segment.sqbbo;
                 }
                 else
@@ -1596,7 +1596,7 @@ namespace dalvino
 
         /// <summary>
         /// Returns the next batch of entries from a directory handle. Items come from repeated
-        /// lyvqc calls until it returns null; when a call yields no entries at all, an
+        /// Read calls until it returns null; when a call yields no entries at all, an
         /// end-of-directory status is sent.
         /// </summary>
         private async Task ProcessReadDirAsync(knhvf packet, int requestId)
@@ -1623,7 +1623,7 @@ namespace dalvino
             // when the count passes MaxNamesPerResponse.
             do
             {
-                vhaib item = directory.lyvqc();
+                vhaib item = directory.Read();
                 if (item == null)
                 {
                     break;
@@ -1667,28 +1667,28 @@ namespace dalvino
                         }
                         else
                         {
-                            fileSystem.crtcx(path, info);
+                            fileSystem.SetItemInfo(path, info);
                         }
                         break;
                     }
                 case rfmli.dxuxf:
-                    fileSystem.mpxwn(path);
+                    fileSystem.DeleteFile(path);
                     break;
                 case rfmli.pdqpt:
                     {
                         vhaib info = ToItemInfo(new psqmi(packet, protocolVersion));
-                        // Attribute requests setting any dsnah.tygdu bit are refused before
+                        // Attribute requests setting any dsnah.Length bit are refused before
                         // anything is created.
-                        if ((info.jsemy & dsnah.tygdu) != 0)
+                        if ((info.Fields & dsnah.Length) != 0)
                         {
                             await SendStatusAsync(requestId, ybsdf.mhnve, "Cannot set specified flags.").ConfigureAwait(false);
                             return;
                         }
-                        fileSystem.ukakh(path);
+                        fileSystem.CreateDirectory(path);
                         break;
                     }
                 case rfmli.znfpe:
-                    fileSystem.pwfup(path);
+                    fileSystem.RemoveDirectory(path);
                     break;
                 case rfmli.zgjvh:
                     await SendPacketAsync(requestId, new zswyo(new gcgzs(protocolVersion, path))).ConfigureAwait(false);
@@ -1712,14 +1712,14 @@ namespace dalvino
                                     await SendStatusAsync(requestId, ybsdf.ljmvg, "Unsupported rename flag.").ConfigureAwait(false);
                                     return;
                                 }
-                                if ((flags & RenameOverwrite) == 0u && fileSystem.sbhrh(newPath) != null)
+                                if ((flags & RenameOverwrite) == 0u && fileSystem.GetItemInfo(newPath) != null)
                                 {
                                     await SendStatusAsync(requestId, ybsdf.jdhod, "Already exists.").ConfigureAwait(false);
                                     return;
                                 }
                             }
                         }
-                        fileSystem.sudth(path, newPath);
+                        fileSystem.MoveFile(path, newPath);
                         break;
                     }
                 case rfmli.qooae:
@@ -1772,8 +1772,8 @@ namespace dalvino
                 packet.rijty();
             }
 
-            // A null result from sbhrh means the item does not exist.
-            vhaib item = fileSystem.sbhrh(path);
+            // A null result from GetItemInfo means the item does not exist.
+            vhaib item = fileSystem.GetItemInfo(path);
             if (item == null)
             {
                 await SendStatusAsync(requestId, ybsdf.zpmuz, "File not found.").ConfigureAwait(false);
@@ -1800,7 +1800,7 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Flushes a file handle through vqcbl. A NotSupportedException becomes an unsupported
+        /// Flushes a file handle through LockAsync. A NotSupportedException becomes an unsupported
         /// status, and directory handles get OK without any flush.
         /// </summary>
         private async Task ProcessFsyncAsync(knhvf packet, int requestId)
@@ -1817,7 +1817,7 @@ namespace dalvino
                 bool supported;
                 try
                 {
-                    await file.vqcbl().ConfigureAwait(false);
+                    await file.LockAsync().ConfigureAwait(false);
                     supported = true;
                 }
                 catch (NotSupportedException)
@@ -1842,7 +1842,7 @@ namespace dalvino
         private string ReadPath(knhvf packet)
         {
             string path = packet.vfwfd();
-            context.mevgn(LogLevel.Verbose, "Resolving path: {0}", path);
+            context.Log(LogLevel.Verbose, "Resolving path: {0}", path);
             path = qlzjn.aeyis(path, fileSystemHelper, resolvePathFlag);
             return path;
         }
@@ -1942,7 +1942,6 @@ namespace dalvino
         {
             knhvf packet = packetPool.helop();
             packet.aluhz = encoding;
-            byte[] buffer = packet.sacih();
             packet.sivvv = 0;
             packet.gcewk(0);
             packet.kiydc((byte)response.qqcfe);
@@ -1951,6 +1950,8 @@ namespace dalvino
                 packet.gcewk(requestId.Value);
             }
             response.cozyn(packet);
+            // Taken after cozyn: a large reply may have grown the packet into a new array.
+            byte[] buffer = packet.sacih();
             int length = packet.sivvv;
             // The length field excludes its own 4 bytes. Only the low three bytes are written, so
             // byte 0 keeps the zero from the placeholder; a 50-byte packet gets 46.
@@ -1972,18 +1973,18 @@ namespace dalvino
             {
                 try
                 {
-                    context.xryyl(LogLevel.Debug, "Sftp.InitiateSendAsync will wait for slot in send queue.");
+                    context.Log(LogLevel.Debug, "Sftp.InitiateSendAsync will wait for slot in send queue.");
                     await sendSlots.rdohb(sendLoopCts.Token).ConfigureAwait(false);
-                    context.xryyl(LogLevel.Debug, "Sftp.InitiateSendAsync acquired slot in send queue.");
+                    context.Log(LogLevel.Debug, "Sftp.InitiateSendAsync acquired slot in send queue.");
                 }
                 catch (OperationCanceledException)
                 {
-                    context.mevgn(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", (object)packet.sivvv);
+                    context.Log(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", (object)packet.sivvv);
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    context.ybpnq(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, (object)packet.sivvv);
+                    context.Log(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, (object)packet.sivvv);
                     throw;
                 }
             }
@@ -2003,7 +2004,7 @@ namespace dalvino
             try
             {
                 await started.zcpmj.ConfigureAwait(false);
-                context.xryyl(LogLevel.Debug, "Sftp.RunSendDataLoop started.");
+                context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop started.");
                 knhvf packet = null;
                 lqewi<byte> data = lqewi<byte>.tsqdy;
                 while (true)
@@ -2040,9 +2041,9 @@ namespace dalvino
                         lqewi<byte> buffer = packet.gqdsw();
                         data = buffer.yhsdn(0, packet.sivvv);
                         int count = data.sqbbo;
-                        if (context.uyigm(LogLevel.Verbose))
+                        if (context.IsLogEnabled(LogLevel.Verbose))
                         {
-                            context.mevgn(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", (object)count);
+                            context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", (object)count);
                         }
 
                         // moeig may accept only part of the data; the rest goes out in further
@@ -2051,9 +2052,9 @@ namespace dalvino
                         {
                             int sent = await channel.moeig(data, token).ConfigureAwait(false);
                             data = data.aokgb(sent);
-                            if (context.uyigm(LogLevel.Verbose))
+                            if (context.IsLogEnabled(LogLevel.Verbose))
                             {
-                                context.mevgn(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sent {0} bytes.", (object)sent);
+                                context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sent {0} bytes.", (object)sent);
                             }
                         }
 
@@ -2091,9 +2092,9 @@ namespace dalvino
                             pending = remaining.wusgr(packet);
                         }
 
-                        if (context.uyigm(LogLevel.Debug))
+                        if (context.IsLogEnabled(LogLevel.Debug))
                         {
-                            context.mevgn(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", (object)pending.Value.cnorh);
+                            context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", (object)pending.Value.cnorh);
                         }
                         // Later sends use no token, so the drain cannot be cancelled a second
                         // time.
@@ -2112,14 +2113,14 @@ namespace dalvino
                 int abandoned = pending.Value.cnorh;
                 if (ex is OperationCanceledException)
                 {
-                    if (context.uyigm(LogLevel.Debug))
+                    if (context.IsLogEnabled(LogLevel.Debug))
                     {
-                        context.mevgn(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Abandoned send requests: {0}.", (object)abandoned);
+                        context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Abandoned send requests: {0}.", (object)abandoned);
                     }
                 }
-                else if (context.uyigm(LogLevel.Debug))
+                else if (context.IsLogEnabled(LogLevel.Debug))
                 {
-                    context.ybpnq(LogLevel.Debug, "Sftp.RunSendDataLoop. Error while sending data: {0}. Abandoned send request {1}", ex, (object)abandoned);
+                    context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop. Error while sending data: {0}. Abandoned send request {1}", ex, (object)abandoned);
                 }
             }
 
@@ -2128,7 +2129,7 @@ namespace dalvino
                 // Whatever ended the loop triggers shutdown; a loop caller returns at once if
                 // shutdown is already under way.
                 await StopCoreAsync(StopSource.SendLoop).ConfigureAwait(false);
-                context.xryyl(LogLevel.Debug, "Sftp.RunSendDataLoop finished.");
+                context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop finished.");
             }
             catch (Exception ex)
             {
@@ -2194,10 +2195,10 @@ namespace dalvino
             {
                 throw new ArgumentNullException("channel");
             }
-            context.xryyl(LogLevel.Debug, "Sftp.InitializeAsync called.");
+            context.Log(LogLevel.Debug, "Sftp.InitializeAsync called.");
             this.channel = channel;
             isWinScp = channel.fwkkp.StartsWith("WinSCP", StringComparison.Ordinal);
-            context.xryyl(LogLevel.Debug, "Sftp.InitializeAsync finished.");
+            context.Log(LogLevel.Debug, "Sftp.InitializeAsync finished.");
             return gqifz.yyvnn;
         }
 
@@ -2222,11 +2223,11 @@ namespace dalvino
             }
             try
             {
-                context.xryyl(LogLevel.Debug, "Sftp.StartAsync called.");
+                context.Log(LogLevel.Debug, "Sftp.StartAsync called.");
                 processingLoopTask = gqifz.wuqjh(new Func<Task>(StartProcessingLoop));
                 sendLoopTask = gqifz.wuqjh(new Func<Task>(StartSendLoop));
                 started.vjgnv(vyykz.rqihx);
-                context.xryyl(LogLevel.Debug, "Sftp.StartAsync completed.");
+                context.Log(LogLevel.Debug, "Sftp.StartAsync completed.");
                 return gqifz.yyvnn;
             }
             catch (Exception ex)
@@ -2247,12 +2248,12 @@ namespace dalvino
         {
             if (data.iawts)
             {
-                context.xryyl(LogLevel.Debug, "Sftp.ProcessAsync received empty data. Data ignored.");
+                context.Log(LogLevel.Debug, "Sftp.ProcessAsync received empty data. Data ignored.");
                 return gqifz.nazqk;
             }
             if (stopState.kkhin)
             {
-                context.xryyl(LogLevel.Debug, "Sftp Stop requested. Data in Process method ignored.");
+                context.Log(LogLevel.Debug, "Sftp Stop requested. Data in Process method ignored.");
                 return gqifz.nazqk;
             }
 
@@ -2293,7 +2294,7 @@ namespace dalvino
                     HashSet<byte[]> buffers = new HashSet<byte[]>();
                     packet = new knhvf();
                     packet.aluhz = encoding;
-                    context.xryyl(LogLevel.Debug, "Sftp.RunProcessingLoopAsync started.");
+                    context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync started.");
 
                     while (true)
                     {
@@ -2378,7 +2379,7 @@ namespace dalvino
                         packet.qtcmc(data.yhsdn(4, length));
                         if (!await ProcessRequestAsync(packet).ConfigureAwait(false))
                         {
-                            context.xryyl(LogLevel.Debug, "ProcessRequestAsync in Sftp.RunProcessingLoopAsync returned false.");
+                            context.Log(LogLevel.Debug, "ProcessRequestAsync in Sftp.RunProcessingLoopAsync returned false.");
                             break;
                         }
 
@@ -2400,14 +2401,14 @@ namespace dalvino
                     // Cancelled by StopCoreAsync: chunks still queued are discarded and only
                     // counted for the log.
                     lqewi<byte>[] abandoned = receivedDataQueue.znabz();
-                    if (context.uyigm(LogLevel.Debug))
+                    if (context.IsLogEnabled(LogLevel.Debug))
                     {
-                        context.ybpnq(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", (object)abandoned.Length, (object)data.cnorh);
+                        context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", (object)abandoned.Length, (object)data.cnorh);
                     }
                 }
                 catch (Exception ex)
                 {
-                    context.mevgn(LogLevel.Debug, "Sftp.RunProcessingLoopAsync loop failed: {0}", ex);
+                    context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync loop failed: {0}", ex);
                     NotifyError(ex);
                 }
             }
@@ -2422,13 +2423,13 @@ namespace dalvino
 
             try
             {
-                context.xryyl(LogLevel.Debug, "Sftp.RunProcessingLoopAsync is ending.");
+                context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync is ending.");
                 await StopCoreAsync(StopSource.ProcessingLoop).ConfigureAwait(false);
-                context.xryyl(LogLevel.Debug, "Sftp.RunProcessingLoopAsync finished.");
+                context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync finished.");
             }
             catch (Exception ex)
             {
-                context.mevgn(LogLevel.Debug, "Sftp.RunProcessingLoopAsync failed when calling Stop: {0}", ex);
+                context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync failed when calling Stop: {0}", ex);
                 NotifyError(ex);
             }
         }
@@ -2505,10 +2506,10 @@ namespace dalvino
         /// </summary>
         public Task dvtbd()
         {
-            context.xryyl(LogLevel.Debug, "Sftp.IAsyncSubSystem.EndOfFileAsync called.");
+            context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.EndOfFileAsync called.");
             if (!started.zcpmj.IsCompleted)
             {
-                context.xryyl(LogLevel.Error, "Ssh Channel EOF received in invalid state. EOF ignored.");
+                context.Log(LogLevel.Error, "Ssh Channel EOF received in invalid state. EOF ignored.");
             }
             receivedDataQueue.tdowb(lqewi<byte>.tsqdy);
             return gqifz.yyvnn;
@@ -2519,7 +2520,7 @@ namespace dalvino
         /// </summary>
         public Task hoidm()
         {
-            context.xryyl(LogLevel.Debug, "Sftp.IAsyncSubSystem.StopAsync called.");
+            context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.StopAsync called.");
             return ltlue.dxmry(StopCoreAsync(StopSource.StopRequest));
         }
 
@@ -2529,11 +2530,11 @@ namespace dalvino
         /// </summary>
         public async Task DisposeAsync()
         {
-            context.xryyl(LogLevel.Debug, "Sftp.IAsyncSubSystem.DisposeAsync called.");
+            context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.DisposeAsync called.");
             Interlocked.Increment(ref disposeCount);
             await pjrnb().ConfigureAwait(false);
             GC.SuppressFinalize(this);
-            context.xryyl(LogLevel.Debug, "Sftp.IAsyncSubSystem.DisposeAsync finished.");
+            context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.DisposeAsync finished.");
         }
 
         /// <summary>
@@ -2643,11 +2644,11 @@ namespace dalvino
             {
                 if (FileHandle != null)
                 {
-                    await FileHandle.nynlz(flag).ConfigureAwait(false);
+                    await FileHandle.CloseAsync(flag).ConfigureAwait(false);
                 }
                 else
                 {
-                    ItemHandle.pzlye(flag);
+                    ItemHandle.Close(flag);
                 }
             }
 
@@ -2659,11 +2660,11 @@ namespace dalvino
             {
                 if (FileHandle != null)
                 {
-                    FileHandle.hgrwj(info);
+                    FileHandle.SetItemInfo(info);
                 }
                 else
                 {
-                    ItemHandle.hgrwj(info);
+                    ItemHandle.SetItemInfo(info);
                 }
                 Position = null;
             }

@@ -24,26 +24,26 @@ namespace dalvino
 		private readonly Func<Func<object>, object> invoker;
 
 		/// <summary>
-		/// The object returned by wueww is wrapped in a qvlbj sharing the same invoker, so later
+		/// The object returned by OpenDirectory is wrapped in a qvlbj sharing the same invoker, so later
 		/// calls on that result also go through the invoker.
 		/// </summary>
-		pbwiq kkpmh.wueww(string path, string argument) => new qvlbj((pbwiq)invoker(() => inner.wueww(path, argument)), invoker);
+		pbwiq kkpmh.OpenDirectory(string path, string argument) => new qvlbj((pbwiq)invoker(() => inner.OpenDirectory(path, argument)), invoker);
 
-		pvcya kkpmh.foxjt(string path, haxgx mode, rmgth access) => (pvcya)invoker(() => inner.foxjt(path, mode, access));
+		pvcya kkpmh.OpenFile(string path, haxgx mode, rmgth access) => (pvcya)invoker(() => inner.OpenFile(path, mode, access));
 
-		rvvfo kdtwp.dgjuq(string path, haxgx mode, rmgth access) => (rvvfo)invoker(() => quoim.gyqwb(inner.foxjt(path, mode, access)));
+		rvvfo kdtwp.OpenFileAsync(string path, haxgx mode, rmgth access) => (rvvfo)invoker(() => quoim.ToAsync(inner.OpenFile(path, mode, access)));
 
-		void kkpmh.ukakh(string path) => invoker(() => { inner.ukakh(path); return null; });
-		void kkpmh.pwfup(string path) => invoker(() => { inner.pwfup(path); return null; });
-		void kkpmh.mpxwn(string path) => invoker(() => { inner.mpxwn(path); return null; });
-		vhaib kkpmh.sbhrh(string path) => (vhaib)invoker(() => inner.sbhrh(path));
-		void kkpmh.crtcx(string path, vhaib info) => invoker(() => { inner.crtcx(path, info); return null; });
-		void kkpmh.yejbx(string path, string argument) => invoker(() => { inner.yejbx(path, argument); return null; });
+		void kkpmh.CreateDirectory(string path) => invoker(() => { inner.CreateDirectory(path); return null; });
+		void kkpmh.RemoveDirectory(string path) => invoker(() => { inner.RemoveDirectory(path); return null; });
+		void kkpmh.DeleteFile(string path) => invoker(() => { inner.DeleteFile(path); return null; });
+		vhaib kkpmh.GetItemInfo(string path) => (vhaib)invoker(() => inner.GetItemInfo(path));
+		void kkpmh.SetItemInfo(string path, vhaib info) => invoker(() => { inner.SetItemInfo(path, info); return null; });
+		void kkpmh.CopyFile(string path, string argument) => invoker(() => { inner.CopyFile(path, argument); return null; });
 
-		void kkpmh.sudth(string path, string argument) => invoker(() => { inner.sudth(path, argument); return null; });
+		void kkpmh.MoveFile(string path, string argument) => invoker(() => { inner.MoveFile(path, argument); return null; });
 		/// <summary>
-		/// milmw is the only member that calls the inner file system directly, without the invoker.
+		/// GetFeatures is the only member that calls the inner file system directly, without the invoker.
 		/// </summary>
-		yazyk kkpmh.milmw() => inner.milmw();
+		yazyk kkpmh.GetFeatures() => inner.GetFeatures();
 	}
 }

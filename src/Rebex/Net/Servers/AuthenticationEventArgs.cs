@@ -1,5 +1,5 @@
 /*
- * Carries one authentication attempt, with the credentials read live from the oowpm data:
+ * Carries one authentication attempt, with the credentials read live from the AuthenticationCredentials data:
  * password, public key and handle. The handler calls Accept with a user, AcceptPartially to
  * confirm the credentials without logging in (SSH), or Reject. acceptedUser stays null until the
  * handler accepts, so doing nothing rejects. Signature details are readable as named options
@@ -15,7 +15,7 @@ namespace Rebex.Net.Servers
 	/// </summary>
 	public class AuthenticationEventArgs : AuthenticationBaseEventArgs, dalvino.dktgt
 	{
-		readonly Core.Server.oowpm m_authData;
+		readonly Core.Server.AuthenticationCredentials m_authData;
 		Rebex.Security.Certificates.CertificateChain m_certificate;
 
 		ServerUser m_acceptedUser;
@@ -31,7 +31,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string Password
 		{
-			get { return m_authData.afeut; }
+			get { return m_authData.Password; }
 		}
 
 
@@ -40,7 +40,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public SshPublicKey Key
 		{
-			get { return m_authData.mjiba; }
+			get { return m_authData.PublicKey; }
 		}
 
 
@@ -61,7 +61,7 @@ namespace Rebex.Net.Servers
 
 		internal IntPtr AuthHandle
 		{
-			get { return m_authData.kgtaj; }
+			get { return m_authData.Token; }
 		}
 
 
@@ -93,9 +93,9 @@ namespace Rebex.Net.Servers
 		/// <param name="user">The ServerUser object to be used for the session.</param>
 		public void Accept(ServerUser user)
 		{
-			// ServerUser.None counts as a real user only when the KeyOnly flag (mkbll) is set;
+			// ServerUser.None counts as a real user only when the KeyOnly flag (IsQuery) is set;
 			// otherwise it becomes null, so the call acts like Reject.
-			if (user == ServerUser.None && !m_authData.mkbll)
+			if (user == ServerUser.None && !m_authData.IsQuery)
 				user = null;
 			acceptedUser = user;
 			// A full accept clears any earlier AcceptPartially call.
@@ -173,19 +173,19 @@ namespace Rebex.Net.Servers
 			switch (name)
 			{
 				case KeyOnlyOption:
-					return m_authData.mkbll;
+					return m_authData.IsQuery;
 				case KeyAlgorithmOption:
-					return m_authData.ayoqi;
+					return m_authData.Algorithm;
 				case SignedDataOption:
-					return m_authData.zsgbr;
+					return m_authData.Data;
 				case SignatureOption:
-					var value = m_authData.lscme;
+					var value = m_authData.Signature;
 					if (value != null)
 					{
 						string oid;
 						// A present signature is run through SshPublicKey.ffbxj and the out oid is
 						// discarded; a null signature is returned as null.
-						value = SshPublicKey.ffbxj(m_authData.lscme, out oid);
+						value = SshPublicKey.ffbxj(m_authData.Signature, out oid);
 					}
 					return value;
 				default:
@@ -201,7 +201,7 @@ namespace Rebex.Net.Servers
 
 		#endregion
 
-		internal AuthenticationEventArgs(string username, ServerSession session, ServerUserCollection users, Core.Server.oowpm authData, bool partially)
+		internal AuthenticationEventArgs(string username, ServerSession session, ServerUserCollection users, Core.Server.AuthenticationCredentials authData, bool partially)
 			: base(username, session, users)
 		{
 			m_authData = authData;
@@ -209,7 +209,7 @@ namespace Rebex.Net.Servers
 
 			// The certificate comes from the public key when one was supplied; otherwise it comes
 			// from the session's luaeo, if there is one.
-			SshPublicKey key = authData.mjiba;
+			SshPublicKey key = authData.PublicKey;
 			if (key != null)
 				Certificate = key.GetCertificateChain();
 			else

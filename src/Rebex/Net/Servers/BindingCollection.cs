@@ -163,9 +163,9 @@ namespace Rebex.Net.Servers
 					continue;
 				// IPAddress.Equals compares family and bytes, so a binding on IPAddress.Any does
 				// not match a query for a specific address.
-				if (address != null && !address.Equals(binding.nnlpv))
+				if (address != null && !address.Equals(binding.Address))
 					continue;
-				if (port >= 0 && binding.nthxb != port)
+				if (port >= 0 && binding.Port != port)
 					continue;
 				result.m_bindings.Add(binding);
 			}

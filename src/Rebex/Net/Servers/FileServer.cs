@@ -53,7 +53,7 @@ namespace Rebex.Net.Servers
 			// One FileServerSettings instance is assigned to both the base Settings and the
 			// settings field, so changes made through either property reach the same object.
 			base.Settings = this.settings = new FileServerSettings();
-			this.users = new FileServerUserCollection(serverUsers);
+			this.users = new FileServerUserCollection(UsersInternal);
 		}
 
 		//
@@ -103,7 +103,7 @@ namespace Rebex.Net.Servers
 			if (modules == null)
 				throw new ArgumentException("Collection cannot be empty.");
 			FileServerModuleHost host = new FileServerModuleHost(this);
-			CreateServerContext(host);
+			AddModuleHost(host);
 			foreach (FileServerProtocol p in modules)
 			{
 				ServerModule m = GetModule(p);
@@ -213,13 +213,13 @@ namespace Rebex.Net.Servers
 		/// The result is built from true when nobody subscribes, from false when the handler or its
 		/// task throws, and otherwise from the event arguments.
 		/// </summary>
-		internal override async Task<Server.PreNegotiationResult> OnPreNegotiationAsync(ServerSession session, bool sslNegotiated)
+		internal override async Task<Server.PreNegotiationResponse> OnPreNegotiationAsync(ServerSession session, bool sslNegotiated)
 		{
 			// check state
 			var h = this.PreNegotiation;
 			if (h == null)
 			{
-				return new Server.PreNegotiationResult(true);
+				return new Server.PreNegotiationResponse(true);
 			}
 
 			// fire event
@@ -227,10 +227,10 @@ namespace Rebex.Net.Servers
 
 			// The handler runs inside the session's acquired context, which the using block
 			// releases even if the handler throws.
-			using (session.AcquireContext())
+			using (session.smxxg())
 			{
 				try { h(this, args); }
-				catch (Exception e) { this.LogUncatchedException(e, "PreNegotiation"); return new Server.PreNegotiationResult(false); }
+				catch (Exception e) { this.OnHandlerException(e, "PreNegotiation"); return new Server.PreNegotiationResponse(false); }
 			}
 
 			// execute asynchronous tasks
@@ -240,14 +240,14 @@ namespace Rebex.Net.Servers
 			if (t != null)
 			{
 				try { await t.ConfigureAwait(false); }
-				catch (Exception e) { this.LogUncatchedException(e, "PreNegotiation"); return new Server.PreNegotiationResult(false); }
+				catch (Exception e) { this.OnHandlerException(e, "PreNegotiation"); return new Server.PreNegotiationResponse(false); }
 			}
 			// This copy happens only after the task completes, so the session gets whatever
 			// context the handler or its task left in args.Context. Both exception paths return
 			// before this line and leave session.Context unchanged.
 			session.Context = args.Context;
 
-			return new Server.PreNegotiationResult(args);
+			return new Server.PreNegotiationResponse(args);
 		}
 	}
 }

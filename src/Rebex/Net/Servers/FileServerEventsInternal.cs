@@ -1,7 +1,7 @@
 /*
  * Raises the server's public events for internal callers and supplies per-module settings: which
  * file system to use, which text encoding to use, and shell environment values. Each On method
- * reads its delegate into a local once, runs it inside session.AcquireContext, and logs handler
+ * reads its delegate into a local once, runs it inside session.smxxg, and logs handler
  * exceptions instead of rethrowing them. The return values differ by event. With no subscriber,
  * PathAccessAuthorization allows access, ShellCommand reports false and TunnelRequested reports
  * true. A handler that throws gives false for all three.
@@ -9,6 +9,7 @@
 using System;
 using System.Text;
 using Rebex.Net.Servers.Core;
+using Rebex.Net.Servers.Ftp;
 
 namespace Rebex.Net.Servers
 {
@@ -34,10 +35,10 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				FileTransferredEventArgs args = new FileTransferredEventArgs(session, user, path, length, failed);
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try { h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "FileDownloaded"); }
+					catch (Exception e) { this.OnHandlerException(e, "FileDownloaded"); }
 				}
 			}
 		}
@@ -61,10 +62,10 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				FileTransferredEventArgs args = new FileTransferredEventArgs(session, user, path, length, failed);
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try { h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "FileUploaded"); }
+					catch (Exception e) { this.OnHandlerException(e, "FileUploaded"); }
 				}
 			}
 		}
@@ -90,13 +91,13 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				PathAccessAuthorizationEventArgs args = new PathAccessAuthorizationEventArgs(session, user, virtualPath, operation, action);
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try { h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "PathAccessAuthorization"); return false; }
-					// Access is granted only if a handler ran without throwing and left args.Allow
-					// true.
-					return args.Allow;
+					catch (Exception e) { this.OnHandlerException(e, "PathAccessAuthorization"); return false; }
+					// Access is granted only if a handler ran without throwing and left the
+					// result allowed.
+					return args.Result;
 				}
 			}
 			else
@@ -123,10 +124,10 @@ namespace Rebex.Net.Servers
 			EventHandler<ShellCommandEventArgs> h = this.ShellCommand;
 			if (h != null)
 			{
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try { h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "ShellCommand"); return false; }
+					catch (Exception e) { this.OnHandlerException(e, "ShellCommand"); return false; }
 					return true;
 				}
 			}
@@ -152,10 +153,10 @@ namespace Rebex.Net.Servers
 			EventHandler<TunnelRequestedEventArgs> h = this.TunnelRequested;
 			if (h != null)
 			{
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try	{ h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "TunnelRequested"); return false; }
+					catch (Exception e) { this.OnHandlerException(e, "TunnelRequested"); return false; }
 					return true;
 				}
 			}
@@ -180,10 +181,10 @@ namespace Rebex.Net.Servers
 			EventHandler<TunnelClosedEventArgs> h = this.TunnelClosed;
 			if (h != null)
 			{
-				using (session.AcquireContext())
+				using (session.smxxg())
 				{
 					try { h(this, args); }
-					catch (Exception e) { this.LogUncatchedException(e, "TunnelClosed"); }
+					catch (Exception e) { this.OnHandlerException(e, "TunnelClosed"); }
 				}
 			}
 		}
@@ -224,6 +225,17 @@ namespace Rebex.Net.Servers
 				return new VolatileFileSystem(this.settings.FileShareMode, this.settings.MaxCachedDirectories);
 			else
 				return new NativeFileSystem(this.settings.FileShareMode, this.settings.MaxCachedDirectories);
+		}
+
+		private ServerFileSystem defaultFileSystem;
+
+		/// <summary>
+		/// Serves the users given a local folder: built on first use and then shared by all
+		/// sessions, so files kept in memory stay there between sessions.
+		/// </summary>
+		internal ServerFileSystem GetDefaultFileSystemProvider()
+		{
+			return System.Threading.LazyInitializer.EnsureInitialized(ref this.defaultFileSystem, this.CreateFilesystem);
 		}
 
 		//

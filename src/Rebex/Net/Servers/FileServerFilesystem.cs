@@ -23,7 +23,7 @@ namespace Rebex.Net.Servers
 
 		private IDisposable Lock()
 		{
-			return session.EnterUserThread();
+			return session.smxxg();
 		}
 
 		private void Log(LogLevel level, string format, params object[] args)
@@ -52,7 +52,7 @@ namespace Rebex.Net.Servers
 				? FileSystemOperation.List 
 				: FileSystemOperation.Read;
 
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				chrootJail = new ChrootJail(basePath, baseImplementation);
 			}
@@ -74,7 +74,7 @@ namespace Rebex.Net.Servers
 			try
 			{
 				PathInfo pathInfo = chrootJail.GetPathInfo(path);
-				result = server.RaisePathAccessEvent(session, user, pathInfo, operation, action);
+				result = server.OnPathAccessAuthorization(session, user, pathInfo, operation, action);
 			}
 			catch (Exception ex)
 			{
@@ -97,7 +97,7 @@ namespace Rebex.Net.Servers
 			try
 			{
 				PathInfo pathInfo = chrootJail.GetPathInfo(path);
-				server.RaiseFileDownloadedEvent(session, user, pathInfo, bytesDownloaded, hasFailed);
+				server.OnFileDownloaded(session, user, pathInfo, bytesDownloaded, hasFailed);
 			}
 			catch (Exception ex)
 			{
@@ -114,7 +114,7 @@ namespace Rebex.Net.Servers
 			try
 			{
 				PathInfo pathInfo = chrootJail.GetPathInfo(path);
-				server.RaiseFileUploadedEvent(session, user, pathInfo, bytesUploaded, hasFailed);
+				server.OnFileUploaded(session, user, pathInfo, bytesUploaded, hasFailed);
 			}
 			catch (Exception ex)
 			{
@@ -147,14 +147,19 @@ namespace Rebex.Net.Servers
 					break;
 
 				case FileOpenMode.CreateNew:
-					createRequest = false;
+					operation |= FileSystemOperation.Write | FileSystemOperation.Create;
+					createRequest = true;
 					break;
 
 				case FileOpenMode.Open:
-					operation |= FileSystemOperation.Create;
+					createRequest = false;
 					break;
 
 				case FileOpenMode.OpenOrCreate:
+					operation |= FileSystemOperation.Write | FileSystemOperation.Create;
+					break;
+
+				case FileOpenMode.Truncate:
 					operation |= FileSystemOperation.Write;
 					createRequest = true;
 					break;
@@ -167,7 +172,7 @@ namespace Rebex.Net.Servers
 
 		IFileServerDirectory IFileServerFilesystem.OpenDirectory(string path, string expression)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
@@ -186,7 +191,7 @@ namespace Rebex.Net.Servers
 
 		IAsyncFileServerFile IAsyncFileServerFilesystem.OpenFileAsync(string path, FileOpenMode mode, FileOpenAccess access)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				FileSystemOperation operation;
 				bool? createRequest;
@@ -198,7 +203,7 @@ namespace Rebex.Net.Servers
 					AuthorizeAccess(path, operation, FileServerAction.OpenFile);
 					
 					FilesystemItem requestedItem;
-					if (server.ReportFileUploads && createRequest == null)
+					if (server.HasFileUploadedEventHandlers && createRequest == null)
 					{
 						requestedItem = chrootJail.GetItemInfo(path);
 						createRequest = requestedItem == null;
@@ -219,7 +224,7 @@ namespace Rebex.Net.Servers
 
 		IFileServerFile IFileServerFilesystem.OpenFile(string path, FileOpenMode mode, FileOpenAccess access)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				FileSystemOperation operation;
 				bool? createRequest;
@@ -231,7 +236,7 @@ namespace Rebex.Net.Servers
 					AuthorizeAccess(path, operation, FileServerAction.OpenFile);
 					
 					FilesystemItem requestedItem;
-					if (server.ReportFileUploads && createRequest == null)
+					if (server.HasFileUploadedEventHandlers && createRequest == null)
 					{
 						requestedItem = chrootJail.GetItemInfo(path);
 						createRequest = requestedItem == null;
@@ -252,7 +257,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.CreateDirectory(string path)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
@@ -270,7 +275,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.RemoveDirectory(string path)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
                 bool result = false;
 				try
@@ -288,7 +293,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.DeleteFile(string path)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
@@ -306,7 +311,7 @@ namespace Rebex.Net.Servers
 
 		FilesystemItem IFileServerFilesystem.GetItemInfo(string path)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				FilesystemItem item = null;
 				bool result = false;
@@ -327,7 +332,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.SetItemInfo(string path, FilesystemItem item)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
@@ -345,7 +350,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.CopyFile(string sourceFileName, string targetFileName)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
@@ -365,12 +370,12 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.MoveFile(string sourceFileName, string targetFileName)
 		{
-			using (session.EnterUserThread())
+			using (session.smxxg())
 			{
 				bool result = false;
 				try
 				{
-					FilesystemItem item = server.HandleDirectoryRenames ? chrootJail.GetItemInfo(sourceFileName) : null;
+					FilesystemItem item = server.HasPathAccessAuthorizationEventHandlers ? chrootJail.GetItemInfo(sourceFileName) : null;
 					if (item != null && item.Type == ItemType.Directory)
 					{
 						AuthorizeAccess(targetFileName, FileSystemOperation.Create, FileServerAction.CreateDirectory);

@@ -64,6 +64,8 @@ namespace Rebex.Net.Servers
 		/// FileShareMask sets it.
 		/// </summary>
 		private FileShare m_fileShareMask;
+
+		private int m_maxCachedDirectories = 1000;
 		private string m_shellHostName;
 		private string m_shellWelcomeMessage;
 		private bool m_forceShellWelcomeMessage;
@@ -175,6 +177,11 @@ namespace Rebex.Net.Servers
 		public FileShare FileShareMode { get { return m_fileShareMode; } set { m_fileShareMode = value; } }
 
 		internal FileShare FileShareMask { get { return m_fileShareMask; } set { m_fileShareMask = value; } }
+
+		/// <summary>
+		/// How many directory listings a server file system keeps cached (0 means no limit).
+		/// </summary>
+		internal int MaxCachedDirectories { get { return m_maxCachedDirectories; } set { m_maxCachedDirectories = value; } }
 
 		/// <summary>
 		/// Gets or sets host name to be used by the SSH shell.
@@ -346,7 +353,7 @@ namespace Rebex.Net.Servers
 			set
 			{
 				// The bounds are inclusive, in bytes: 131072 (128 × 1024) up to 67108864 (64 ×
-				// 1024 × 1024). Writes through InternalSetAdvancedSetting also reach this check.
+				// 1024 × 1024). Writes through iqqui also reach this check.
 				if (value < 128 * 1024 || value > 64 * 1024 * 1024)
 					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
@@ -383,6 +390,11 @@ namespace Rebex.Net.Servers
 			get { return m_allowAuthenticationWithAnyKey; }
 			set { m_allowAuthenticationWithAnyKey = value; }
 		}
+
+		/// <summary>
+		/// Host name for GSSAPI service targets; null means the machine name.
+		/// </summary>
+		internal string zzxml { get; set; }
 
 		/// <summary>
 		/// Log level of filesystem errors.
@@ -609,7 +621,7 @@ namespace Rebex.Net.Servers
 		{
 			// The FTP-specific value is used when set; otherwise the inherited MaxIdleDuration is
 			// used. Seconds become milliseconds, so FtpMaxIdleDuration = 45 gives 45000.
-			get { return FtpMaxIdleDuration.GetValueOrDefault(MaxIdleDuration) * 1000; }
+			get { return FtpMaxIdleDuration.GetValueOrDefault(MaxIdleDuration) * 1000L; }
 		}
 
 		/// <summary>
@@ -643,7 +655,7 @@ namespace Rebex.Net.Servers
 		internal long FtpDataTransferMaxIdleDurationMilliseconds
 		{
 			// The stored seconds times 1000, so the default 30 yields 30000.
-			get { return m_ftpDataTransferMaxIdleDuration * 1000; }
+			get { return m_ftpDataTransferMaxIdleDuration * 1000L; }
 		}
 
 		/// <summary>
@@ -891,7 +903,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <inheritdoc />
-		internal override object InternalGetAdvancedSetting(string name)
+		internal override object lqdvv(string name)
 		{
 			// The keys are the property names produced by nameof, so renaming a property changes
 			// the accepted key. Names not listed fall through to the base class, and values come
@@ -915,12 +927,12 @@ namespace Rebex.Net.Servers
 				case nameof(FtpSoftwareVersion):
 					return FtpSoftwareVersion;
 				default:
-					return base.InternalGetAdvancedSetting(name);
+					return base.lqdvv(name);
 			}
 		}
 
 		/// <inheritdoc />
-		internal override void InternalSetAdvancedSetting(string name, object value)
+		internal override void iqqui(string name, object value)
 		{
 			switch (name)
 			{
@@ -969,7 +981,7 @@ namespace Rebex.Net.Servers
 
 				default:
 					// Unlisted names are passed unchanged to the base class implementation.
-					base.InternalSetAdvancedSetting(name, value);
+					base.iqqui(name, value);
 					break;
 			}
 		}

@@ -114,7 +114,7 @@ namespace Rebex.Net.Servers
                 this.shellType = shellType;
                 return;
             default:
-                throw ThrowHelper.InvalidEnumValue("shellType", shellType, "Unsupported shell type.");
+                throw TF.CreateEnumOutOfRangeException("shellType", shellType, "Unsupported shell type.");
             }
         }
 

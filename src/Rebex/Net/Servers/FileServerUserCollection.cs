@@ -4,8 +4,8 @@
  * lacks with null or ShellType.Default and forwards to the internal five-argument Add. That method
  * constructs the user, passes it to the inherited Add(user) and returns it. These methods only
  * forward, so the checks listed in the exception docs are made by the FileServerUser constructor
- * or the inherited Add, not here. SafeCast hands each stored ServerUser to
- * FileServerUser.FromServerUser for conversion.
+ * or the inherited Add, not here. llykh hands each stored ServerUser to
+ * FileServerUser.From for conversion.
  */
 using System;
 using System.Collections.Generic;
@@ -31,11 +31,11 @@ namespace Rebex.Net.Servers
 		// location: helper
 		//
 
-		internal override FileServerUser SafeCast(ServerUser user)
+		internal override FileServerUser llykh(ServerUser user)
 		{
 			// Conversion of each stored ServerUser is left entirely to
-			// FileServerUser.FromServerUser.
-			return FileServerUser.FromServerUser(user);
+			// FileServerUser.From.
+			return FileServerUser.From(user);
 		}
 
 		//

@@ -203,7 +203,7 @@ namespace Rebex.Net.Servers
             // skipped without error.
             if (session.jgrxz is hbqvb sshsession)
             {
-               pgqgw stream = sshsession.mdoak;
+               pgqgw stream = sshsession.Transfer;
 
                // the stream may not be present yet
                stream?.mbuwi(buf, 0, buf.Length);

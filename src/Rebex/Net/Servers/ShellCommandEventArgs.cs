@@ -26,7 +26,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		private Func<string[], SshConsole, int> m_actionDelegate;
 		private ServerSession session;
-		private dalvino.ixuxg m_stream;
+		private dalvino.IReplyWriter m_stream;
 		private string m_subsystemName;
 		private int m_exitCode;
 		private bool m_writeCalled;
@@ -119,11 +119,11 @@ namespace Rebex.Net.Servers
 
 			try
 			{
-				m_stream.vzfwz(value);
+				m_stream.WriteValue(value);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.mmbzq();
+				throw SshConsole.ChannelClosedException();
 			}
 		}
 
@@ -135,11 +135,11 @@ namespace Rebex.Net.Servers
 			m_onWriteCalled = true;
 			try
 			{
-				m_stream.brkhn(value);
+				m_stream.WriteFinal(value);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.mmbzq();
+				throw SshConsole.ChannelClosedException();
 			}
 		}
 
@@ -151,11 +151,11 @@ namespace Rebex.Net.Servers
 			m_onWriteCalled = true;
 			try
 			{
-				m_stream.zztzh(format, args);
+				m_stream.WriteLines(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.mmbzq();
+				throw SshConsole.ChannelClosedException();
 			}
 		}
 
@@ -167,11 +167,11 @@ namespace Rebex.Net.Servers
 			m_onWriteCalled = true;
 			try
 			{
-				m_stream.uuniz(format, args);
+				m_stream.WriteLine(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.mmbzq();
+				throw SshConsole.ChannelClosedException();
 			}
 		}
 
@@ -183,15 +183,15 @@ namespace Rebex.Net.Servers
 			m_onWriteCalled = true;
 			try
 			{
-				m_stream.pnmjh();
+				m_stream.Flush();
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.mmbzq();
+				throw SshConsole.ChannelClosedException();
 			}
 		}
 
-		internal ShellCommandEventArgs(ServerUser user, string command, dalvino.wsqhv commandArguments, ServerSession session, dalvino.ixuxg stream, string subName)
+		internal ShellCommandEventArgs(ServerUser user, string command, dalvino.wsqhv commandArguments, ServerSession session, dalvino.IReplyWriter stream, string subName)
 		{
 			m_user = user;
 			m_command = command;

@@ -21,6 +21,7 @@ using System.Threading.Tasks;
 using Rebex.Security.Cryptography;
 using Rebex.Security.Certificates;
 using Rebex.Net;
+using dalvino;
 
 namespace Rebex.Net.Servers.Core
 {
@@ -134,9 +135,9 @@ namespace Rebex.Net.Servers.Core
 		/// Always accepts, with no message and reason 0. The session and isSsh arguments are not
 		/// used here. Being virtual, a derived server can supply its own pre-negotiation decision.
 		/// </summary>
-		internal virtual Task<PreNegotiationResponse> OnConnectingAsync(ServerSession session, bool isSsh)
+		internal virtual Task<PreNegotiationResponse> OnPreNegotiationAsync(ServerSession session, bool isSsh)
 		{
-			return TaskEx.FromResult(new PreNegotiationResponse(true));
+			return gqifz.vyptj(new PreNegotiationResponse(true));
 		}
 
 		/// <summary>
@@ -174,7 +175,7 @@ namespace Rebex.Net.Servers.Core
 
 				// Only the synchronous handler call runs inside the session scope. Awaiting e.Task
 				// below happens outside it.
-				using (session.SessionScope())
+				using (session.smxxg())
 				{
 					try
 					{
@@ -196,7 +197,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await TaskUtils.ConfigureAwait(handlerTask, false);
+						await ltlue.qmzbh(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -208,8 +209,8 @@ namespace Rebex.Net.Servers.Core
 				}
 
 				allowedAuthMethods = e.AcceptedMethods;
-				user = e.User;
-				authMethodFilter = e.MethodFilter;
+				user = e.acceptedUser;
+				authMethodFilter = e.SshAuthMethod;
 				customMessage = e.CustomMessage;
 				// The session context is replaced with whatever the args hold after the handler
 				// ran.
@@ -259,7 +260,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				var e = new AuthenticationEventArgs(username, session, userCollection, method, changePassword);
 
-				using (session.SessionScope())
+				using (session.smxxg())
 				{
 					try
 					{
@@ -279,7 +280,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await TaskUtils.ConfigureAwait(handlerTask, false);
+						await ltlue.qmzbh(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -288,9 +289,9 @@ namespace Rebex.Net.Servers.Core
 					}
 				}
 
-				user = e.authUser;
+				user = e.acceptedUser;
 				sessionContext = e.Context;
-				changePassword = e.PasswordShouldBeChanged;
+				changePassword = e.AcceptingPartially;
 				customMessage = e.CustomMessage;
 			}
 
@@ -322,7 +323,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				var pcea = new ChangePasswordEventArgs(username, session, userCollection, oldPassword, newPassword);
 
-				using (session.SessionScope())
+				using (session.smxxg())
 				{
 					try
 					{
@@ -340,7 +341,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await TaskUtils.ConfigureAwait(handlerTask, false);
+						await ltlue.qmzbh(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -351,7 +352,7 @@ namespace Rebex.Net.Servers.Core
 
 				session.Context = pcea.Context;
 
-				return new Tuple<bool, string>(pcea.SaveChange, pcea.CustomMessage);
+				return new Tuple<bool, string>(pcea.Accepted, pcea.CustomMessage);
 			}
 			return new Tuple<bool, string>(false, "Password changing not allowed.");
 		}
@@ -372,7 +373,7 @@ namespace Rebex.Net.Servers.Core
 			var handler = Connecting;
 			if (handler != null)
 			{
-				var e = new ConnectingEventArgs(localEndPoint, remoteEndPoint);
+				var e = new ConnectingEventArgs(remoteEndPoint, localEndPoint);
 				try
 				{
 					handler(this, e);
@@ -413,7 +414,7 @@ namespace Rebex.Net.Servers.Core
 			if (d != null)
 			{
 				var ev = new DisconnectedEventArgs(session);
-				using (session.SessionScope())
+				using (session.smxxg())
 				{
 					try
 					{
@@ -460,7 +461,7 @@ namespace Rebex.Net.Servers.Core
 				if (eOccurred != null)
 				{
 					var info = new ErrorEventArgs(session, sender, ex);
-					using (session.SessionScope())
+					using (session.smxxg())
 					{
 						try
 						{
@@ -680,12 +681,17 @@ namespace Rebex.Net.Servers.Core
 
 		internal IEnumerable<SshPrivateKey> CertificateKeys
 		{
-			get { return certificates.Keys; }
+			get { return certificates.tvhny; }
+		}
+
+		internal bool HasCertificate(string thumbprint)
+		{
+			return certificates.nhvou(thumbprint);
 		}
 
 		internal bool HasKeyAlgorithm(string name)
 		{
-			return certificates.HasKeyAlgorithm(name);
+			return certificates.nhvou(name);
 		}
 
 		/// <summary>
@@ -728,7 +734,7 @@ namespace Rebex.Net.Servers.Core
 		/// Created once and reused by every Sessions enumeration. It keeps sessions in every state
 		/// except Disconnected.
 		/// </summary>
-		static readonly Func<ServerSession, bool> activeSession = (session) => session.State != ServerSessionState.Disconnected;
+		static readonly Func<ServerSession, bool> activeSession = (session) => session.State != SessionState.Disconnected;
 
 		/// <summary>
 		/// Starts the <see cref="Server"/> asynchronously.
@@ -749,7 +755,7 @@ namespace Rebex.Net.Servers.Core
 				StartCore();
 				foreach (var listener in endpoints.Values)
 				{
-					await TaskUtils.ConfigureAwait(StartListenerAsync(listener), false);
+					await ltlue.qmzbh(StartListenerAsync(listener), false);
 				}
 				started = true;
 				Log(LogLevel.Info, "Server started.");
@@ -774,7 +780,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (listener.Active)
 					{
-						await TaskUtils.ConfigureAwait(StopListenerAsync(listener), false);
+						await ltlue.qmzbh(StopListenerAsync(listener), false);
 					}
 				}
 				catch (Exception ex)
@@ -808,7 +814,7 @@ namespace Rebex.Net.Servers.Core
 				StartCore();
 				foreach (var binding in endpoints.Values)
 				{
-					TaskUtils.ForceSynchronous(StartListenerAsync(binding));
+					ltlue.hsqne(StartListenerAsync(binding));
 				}
 				started = true;
 				Log(LogLevel.Info, "Server started.");
@@ -821,7 +827,7 @@ namespace Rebex.Net.Servers.Core
 					{
 						if (binding.Active)
 						{
-							TaskUtils.ForceSynchronous(StopListenerAsync(binding));
+							ltlue.hsqne(StopListenerAsync(binding));
 						}
 					}
 					lock (lock_sync)
@@ -888,18 +894,18 @@ namespace Rebex.Net.Servers.Core
 					}
 
 					var ftpHost = listener.UserState as FtpModuleHost;
-					if (ftpHost != null && ftpHost.UsesTls)
+					if (ftpHost != null && ftpHost.RequiresCertificate)
 					{
 						needsCertificates = true;
 					}
 				}
 
-				if (needsKeys && keys.Count == 0 && !certificates.ContainsSshKeys())
+				if (needsKeys && keys.Count == 0 && !certificates.iprvf())
 				{
 					throw new InvalidOperationException("No SSH server keys found in FileServer.Keys collection. Add some keys before starting the server.");
 				}
 
-				if (needsCertificates && certificates.Count == 0 && !keys.ContainsCertificates())
+				if (needsCertificates && certificates.Count == 0 && !keys.HasCertificates())
 				{
 					throw new InvalidOperationException("No X.509 certificates found in FileServer.Certificates collection. Add some keys before starting the server.");
 				}
@@ -947,7 +953,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				try
 				{
-					TaskUtils.ForceSynchronous(StopListenerAsync(listener.Value));
+					ltlue.hsqne(StopListenerAsync(listener.Value));
 				}
 				catch (Exception ex)
 				{
@@ -961,7 +967,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						host.Close();
+						host.vsqla();
 					}
 					catch (Exception ex)
 					{
@@ -970,7 +976,7 @@ namespace Rebex.Net.Servers.Core
 				}
 			}
 
-			lock (endpoints)
+			lock (lock_sync)
 			{
 				isRunning = false;
 				keys.IsReadOnly = false;
@@ -1011,7 +1017,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				try
 				{
-					await TaskUtils.ConfigureAwait(StopListenerAsync(listener.Value), false);
+					await ltlue.qmzbh(StopListenerAsync(listener.Value), false);
 				}
 				catch (Exception ex)
 				{
@@ -1027,7 +1033,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						tasks.Add(host.CloseAsync());
+						tasks.Add(host.gptsg());
 					}
 					catch (Exception ex)
 					{
@@ -1039,7 +1045,7 @@ namespace Rebex.Net.Servers.Core
 				// from its own Exception. A cancellation is ignored.
 				try
 				{
-					await TaskUtils.ConfigureAwait(TaskEx.WhenAll(tasks), false);
+					await ltlue.qmzbh(gqifz.lxezn(tasks), false);
 				}
 				catch (OperationCanceledException)
 				{
@@ -1076,14 +1082,14 @@ namespace Rebex.Net.Servers.Core
 				return;
 			}
 
-			await TaskUtils.ConfigureAwait(listener.StopAsync(), false);
+			await ltlue.qmzbh(listener.StopAsync(), false);
 
 			Log(LogLevel.Info, "No longer listening for connections at {0}.", listener.Port);
 		}
 
 		async Task StartListenerAsync(RbxTcpListener listener)
 		{
-			await TaskUtils.ConfigureAwait(listener.StartAsync(), false);
+			await ltlue.qmzbh(listener.StartAsync(), false);
 
 			// The log line names only the listener's port, not its address.
 			Log(LogLevel.Info, "Listening for connections at {0}.", listener.Port);
@@ -1129,7 +1135,7 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var listener in listeners.Values)
 			{
-				TaskUtils.ForceSynchronous(TaskUtils.IgnoreExceptions(listener.CloseAsync()));
+				ltlue.hsqne(ltlue.dxmry(listener.CloseAsync()));
 			}
 			foreach (var host in hosts)
 			{
@@ -1170,14 +1176,14 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var listener in listeners.Values)
 			{
-				tasks.Add(TaskUtils.IgnoreExceptions(listener.CloseAsync()));
+				tasks.Add(ltlue.dxmry(listener.CloseAsync()));
 			}
 			foreach (var host in hosts)
 			{
-				tasks.Add(TaskUtils.IgnoreExceptions(host.DisposeAsync()));
+				tasks.Add(ltlue.dxmry(host.DisposeAsync()));
 			}
 
-			await TaskUtils.ConfigureAwait(TaskEx.WhenAll(tasks), false);
+			await ltlue.qmzbh(gqifz.lxezn(tasks), false);
 
 			hosts.Clear();
 			listeners.Clear();
@@ -1223,7 +1229,7 @@ namespace Rebex.Net.Servers.Core
 		public void Bind(IPEndPoint endPoint, ServerModule module)
 		{
 			// Blocks the calling thread on BindInternal, which does the null checks.
-			TaskUtils.ForceSynchronous(BindInternal(endPoint, module));
+			ltlue.hsqne(BindInternal(endPoint, module));
 		}
 
 		/// <summary>
@@ -1233,7 +1239,7 @@ namespace Rebex.Net.Servers.Core
 		/// <param name="module">Module to be bound.</param>
 		public async Task BindAsync(IPEndPoint endPoint, ServerModule module)
 		{
-			await TaskUtils.ConfigureAwait(BindInternal(endPoint, module), false);
+			await ltlue.qmzbh(BindInternal(endPoint, module), false);
 		}
 
 		/// <summary>
@@ -1245,7 +1251,7 @@ namespace Rebex.Net.Servers.Core
 			if (module == null)
 				throw new ArgumentNullException(nameof(module));
 
-			await TaskUtils.ConfigureAwait(BindInternal(new IPEndPoint(IPAddress.Any, module.GetDefaultPort()), module), false);
+			await ltlue.qmzbh(BindInternal(new IPEndPoint(IPAddress.Any, module.GetDefaultPort()), module), false);
 		}
 
 		/// <summary>
@@ -1258,7 +1264,7 @@ namespace Rebex.Net.Servers.Core
 			if (module == null)
 				throw new ArgumentNullException(nameof(module));
 
-			await TaskUtils.ConfigureAwait(BindInternal(new IPEndPoint(IPAddress.Any, port), module), false);
+			await ltlue.qmzbh(BindInternal(new IPEndPoint(IPAddress.Any, port), module), false);
 		}
 
 
@@ -1280,7 +1286,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Module is not bound.");
 			}
 
-			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
+			ltlue.hsqne(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1300,7 +1306,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Endpoint is not bound.");
 			}
 
-			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
+			ltlue.hsqne(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1320,7 +1326,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Address is not bound.");
 			}
 
-			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
+			ltlue.hsqne(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1332,7 +1338,7 @@ namespace Rebex.Net.Servers.Core
 			if (port <= 0 || port > 0xFFFF)
 			{
 				// Valid ports are 1 through 65535, so 0 or 70000 throw before any lookup.
-				throw CoreHelpers.CreateInvalidParameterException("port", port, "Invalid port.");
+				throw yhhcy.hjtkz("port", port, "Invalid port.");
 			}
 
 			var bindings = bindingCollection.GetBindings(port);
@@ -1341,7 +1347,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Port is not bound.");
 			}
 
-			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
+			ltlue.hsqne(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1355,7 +1361,7 @@ namespace Rebex.Net.Servers.Core
 			var currentBindings = bindingCollection.Clone();
 			if (currentBindings.Count > 0)
 			{
-				TaskUtils.ForceSynchronous(UnbindAsync(currentBindings));
+				ltlue.hsqne(UnbindAsync(currentBindings));
 			}
 		}
 
@@ -1367,7 +1373,7 @@ namespace Rebex.Net.Servers.Core
 			var currentBindings = bindingCollection.Clone();
 			if (currentBindings.Count > 0)
 			{
-				await TaskUtils.ConfigureAwait(UnbindAsync(currentBindings), false);
+				await ltlue.qmzbh(UnbindAsync(currentBindings), false);
 			}
 		}
 
@@ -1388,7 +1394,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Module is not bound.");
 			}
 
-			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
+			await ltlue.qmzbh(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1408,7 +1414,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Endpoint is not bound.");
 			}
 
-			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
+			await ltlue.qmzbh(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1428,7 +1434,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Address is not bound.");
 			}
 
-			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
+			await ltlue.qmzbh(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1439,7 +1445,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (port <= 0 || port > 0xFFFF)
 			{
-				throw CoreHelpers.CreateInvalidParameterException("port", port, "Invalid port.");
+				throw yhhcy.hjtkz("port", port, "Invalid port.");
 			}
 
 			var bindings = bindingCollection.GetBindings(port);
@@ -1448,13 +1454,13 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Port is not bound.");
 			}
 
-			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
+			await ltlue.qmzbh(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
 		/// Handles each binding in turn: it finds the listener for the binding's IP endpoint,
-		/// removes the module from that listener's host, and then drops the binding. A host with
-		/// KeepAlive set keeps its listener and stays in the table. Otherwise the listener is
+		/// removes the module from that listener's host, and then drops the binding. A host that
+		/// still holds other modules keeps its listener and stays in the table. Otherwise the listener is
 		/// removed from the table, closed and logged, and the host is disposed. A missing piece
 		/// throws, leaving the earlier bindings already removed.
 		/// </summary>
@@ -1489,19 +1495,20 @@ namespace Rebex.Net.Servers.Core
 				if (!bindingCollection.Remove(binding)) {
 					throw new InvalidOperationException("Unable to remove binding.");
 				}
+				modules.Remove(binding.Module);
 
-				// When KeepAlive is set, the listener and host stay in the table untouched, and
-				// the loop moves on to the next binding.
-				if (moduleHost.KeepAlive) continue;
+				// While the host still holds other modules, the listener and host stay in the
+				// table untouched, and the loop moves on to the next binding.
+				if (moduleHost.uynbj) continue;
 
 				RbxTcpListener removed;
 				endpoints.TryRemove(endPoint, out removed);
 
-				await TaskUtils.ConfigureAwait(listener.CloseAsync(), false);
+				await ltlue.qmzbh(listener.CloseAsync(), false);
 
 				Log(LogLevel.Info, "No longer listening for connections at {0}.", listener.Port);
 
-				await TaskUtils.ConfigureAwait(moduleHost.DisposeAsync(), false);
+				await ltlue.qmzbh(moduleHost.DisposeAsync(), false);
 			}
 		}
 
@@ -1556,8 +1563,8 @@ namespace Rebex.Net.Servers.Core
 				}
 				else
 				{
-					await TaskUtils.ConfigureAwait(newListener.CloseAsync(), false);
-					await TaskUtils.ConfigureAwait(moduleHost.DisposeAsync(), false);
+					await ltlue.qmzbh(newListener.CloseAsync(), false);
+					await ltlue.qmzbh(moduleHost.DisposeAsync(), false);
 				}
 			}
 
@@ -1575,7 +1582,7 @@ namespace Rebex.Net.Servers.Core
 			// whatever state it already had.
 			if (!addEndpoint && running)
 			{
-				await TaskUtils.ConfigureAwait(StartListenerAsync(listener), false);
+				await ltlue.qmzbh(StartListenerAsync(listener), false);
 			}
 		}
 
@@ -1596,7 +1603,7 @@ namespace Rebex.Net.Servers.Core
 					continue;
 				}
 
-				foreach (var session in host.GetSessions())
+				foreach (var session in host.leixe())
 				{
 					if (predicate(session))
 					{

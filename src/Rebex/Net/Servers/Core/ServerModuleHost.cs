@@ -4,7 +4,8 @@
  * wrapped in epena, and are handed to the abstract sjnxw or rxrbr that a derived host implements.
  * Modules are kept in one collection used by Add, Remove and uynbj, while the virtual forwarding
  * and subsystem hooks refuse by default. Disposal runs once across Dispose and DisposeAsync,
- * guarded by an interlocked counter, and ends by passing the host to the owning Server's kmphk.
+ * guarded by an interlocked counter, and ends by passing the host to the owning Server's
+ * RemoveModuleHost.
  */
 using System;
 using System.Collections.Generic;
@@ -164,11 +165,11 @@ namespace Rebex.Net.Servers.Core
             // Exception: {1}". Otherwise it is logged as written.
             if (exception != null)
             {
-                owner.vxcrh(level, GetType(), 0, "{0} Exception: {1}", new object[] { message, exception });
+                owner.Log(level, GetType(), 0, "{0} Exception: {1}", new object[] { message, exception });
             }
             else
             {
-                owner.bbyxe(level, GetType(), 0, message);
+                owner.Log(level, GetType(), 0, message);
             }
         }
 
@@ -234,9 +235,9 @@ namespace Rebex.Net.Servers.Core
             if (Interlocked.Increment(ref disposeState) != Disposed)
                 return;
 
-            Dispose(false);
+            Dispose(true);
 
-            owner.kmphk(this);
+            owner.RemoveModuleHost(this);
             GC.SuppressFinalize(this);
         }
 
@@ -248,7 +249,7 @@ namespace Rebex.Net.Servers.Core
             // which then run in the same order as in Dispose.
             await ltlue.qmzbh(DisposeAsyncCore(), false);
             Dispose(false);
-            owner.kmphk(this);
+            owner.RemoveModuleHost(this);
             GC.SuppressFinalize(this);
         }
 

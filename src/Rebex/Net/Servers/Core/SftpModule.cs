@@ -32,7 +32,7 @@ namespace Rebex.Net.Servers.Core
         internal override mbpbc ctcfj(ezbjy context, out string errorMessage)
         {
             errorMessage = null;
-            var fileSystem = context.lkmgx();
+            var fileSystem = context.GetFileSystem();
             // A missing file system yields null, with errorMessage still null.
             if (fileSystem == null)
                 return null;
@@ -42,7 +42,7 @@ namespace Rebex.Net.Servers.Core
             {
                 // Resolving "/" up front turns an inaccessible or missing root into an error
                 // message when the session starts.
-                rootNode = fileSystem.sbhrh("/");
+                rootNode = fileSystem.GetItemInfo("/");
             }
             catch (FilesystemException ex)
             {

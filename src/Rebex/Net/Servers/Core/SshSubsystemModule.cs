@@ -84,13 +84,13 @@ namespace Rebex.Net.Servers.Core
 
         internal static ShellType kukzc(ezbjy context)
         {
-            // A context whose iosrm is not a FileServerUser, including a null one, yields
+            // A context whose Tag is not a FileServerUser, including a null one, yields
             // ShellType.Empty instead of failing.
-            var fileServerUser = context.iosrm as FileServerUser;
+            var fileServerUser = context.Tag as FileServerUser;
             if (fileServerUser == null)
                 return ShellType.Empty;
 
-            return fileServerUser.jumqs;
+            return fileServerUser.EffectiveShellType;
         }
 
         protected internal override ServerModuleHost CreateHost(Server server)

@@ -1,0 +1,11 @@
+namespace Rebex.IO.FileSystem
+{
+	/// <summary>
+	/// Path services of a file system provider; its paths are written as "DiskPrefix:path".
+	/// </summary>
+	internal interface IPath
+	{
+		string DiskPrefix { get; }
+		bool DirectoryExists(PhysicalPath path);
+	}
+}

@@ -1,0 +1,13 @@
+/*
+ * Reason codes of SSH_MSG_CHANNEL_OPEN_FAILURE (RFC 4254, 5.1).
+ */
+namespace Rebex.Net.Protocols.Ssh.Packets
+{
+	internal enum SSH_OPEN_RESULT
+	{
+		SSH_OPEN_ADMINISTRATIVELY_PROHIBITED = 1,
+		SSH_OPEN_CONNECT_FAILED = 2,
+		SSH_OPEN_UNKNOWN_CHANNEL_TYPE = 3,
+		SSH_OPEN_RESOURCE_SHORTAGE = 4,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Rebex.Net
+{
+	/// <summary>
+	/// Named by SshLibrary.cs contracts only; values are cast onto it.
+	/// </summary>
+	internal enum SshAuthenticationAgentType
+	{
+	}
+}

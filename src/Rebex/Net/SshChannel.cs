@@ -1,0 +1,538 @@
+/*
+ * One channel of the SSH connection service (RFC 4254, sections 5 and 6) on the server side. It
+ * keeps both windows: the client's (how much we may still send, raised by WINDOW_ADJUST) and ours
+ * (how much the client may still send, re-opened through pnxlb up to the handler's free space).
+ * A session channel gets its handler from a shell, exec or subsystem request; data and EOF that
+ * arrive before it are kept and handed over once it is started. exit-status, EOF and CLOSE are
+ * each sent once.
+ */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using dalvino;
+using Rebex;
+
+namespace Rebex.Net
+{
+    internal class SshChannel : qcfml, ibsms
+    {
+        private const byte MsgWindowAdjust = 93;
+        private const byte MsgData = 94;
+        private const byte MsgExtendedData = 95;
+        private const byte MsgEof = 96;
+        private const byte MsgClose = 97;
+        private const byte MsgRequest = 98;
+        private const byte MsgSuccess = 99;
+        private const byte MsgFailure = 100;
+
+        private readonly wiatt connection;
+        private readonly int localId;
+        private readonly int maxPacket;
+        private readonly object sync = new object();
+        private uint remoteId;
+        private long remoteWindow;
+        private int remoteMaxPacket;
+        private int localWindow;
+        private mbpbc handler;
+        private TaskCompletionSource<bool> windowChanged = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        private bool eofSent;
+        private bool closeSent;
+        private bool closeReceived;
+        private bool aborted;
+        // Kept until a handler exists.
+        private List<lqewi<byte>> pendingData;
+        private bool pendingEof;
+        private string terminalType;
+        private int columns;
+        private int rows;
+        private bool hasTerminal;
+
+        public SshChannel(wiatt connection, int localId, int localWindow, int maxPacket)
+        {
+            this.connection = connection;
+            this.localId = localId;
+            this.localWindow = localWindow;
+            this.maxPacket = maxPacket;
+            Environment = new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// Variables the client sent with env requests.
+        /// </summary>
+        public IDictionary<string, string> Environment { get; }
+
+        public int qoaby
+        {
+            get { return localId; }
+        }
+
+        public string fwkkp
+        {
+            get { return connection.Transport.fwkkp; }
+        }
+
+        public object jgrxz
+        {
+            get { return handler; }
+        }
+
+        internal bool IsClosed
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return closeSent && closeReceived || aborted;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Takes the client's side of the channel from its open or open-confirmation message.
+        /// </summary>
+        internal void SetRemote(uint id, uint window, uint packetSize)
+        {
+            remoteId = id;
+            remoteWindow = window;
+            remoteMaxPacket = (int)Math.Min(packetSize, int.MaxValue);
+        }
+
+        /// <summary>
+        /// Binds a handler that already exists when the channel opens (tunnels).
+        /// </summary>
+        internal void SetHandler(mbpbc channelHandler)
+        {
+            handler = channelHandler;
+        }
+
+        public Task<int> moeig(lqewi<byte> data, CancellationToken cancellationToken)
+        {
+            return SendDataAsync(-1, data, cancellationToken);
+        }
+
+        public Task<int> SendExtendedAsync(int dataType, lqewi<byte> data, CancellationToken cancellationToken)
+        {
+            return SendDataAsync(dataType, data, cancellationToken);
+        }
+
+        /// <summary>
+        /// Sends as much of data as the client's window and packet size allow, waiting while the
+        /// window is closed. dataType -1 is plain data, anything else extended data of that type.
+        /// </summary>
+        private async Task<int> SendDataAsync(int dataType, lqewi<byte> data, CancellationToken cancellationToken)
+        {
+            int count;
+            while (true)
+            {
+                Task changed;
+                lock (sync)
+                {
+                    if (closeSent || closeReceived || aborted)
+                    {
+                        throw new SshException(true, gbvrc.ByApplication, "Channel is closed.");
+                    }
+                    count = (int)Math.Min(Math.Min(remoteWindow, (long)remoteMaxPacket), (long)data.cnorh);
+                    if (count > 0 || data.iawts)
+                    {
+                        remoteWindow -= count;
+                        break;
+                    }
+                    changed = windowChanged.Task;
+                }
+                await changed.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            if (count == 0)
+            {
+                return 0;
+            }
+            using (knhvf packet = new knhvf(count + 16))
+            {
+                if (dataType < 0)
+                {
+                    packet.kiydc(MsgData);
+                    packet.zuacj(remoteId);
+                }
+                else
+                {
+                    packet.kiydc(MsgExtendedData);
+                    packet.zuacj(remoteId);
+                    packet.gcewk(dataType);
+                }
+                packet.gcewk(count);
+                WriteSegments(packet, data.yhsdn(0, count));
+                await connection.Transport.SendAsync(packet).ConfigureAwait(false);
+            }
+            return count;
+        }
+
+        private static void WriteSegments(knhvf packet, lqewi<byte> data)
+        {
+            if (data.glmaa)
+            {
+                packet.WriteRaw(data.poxmu, data.mpewp, data.sqbbo);
+                return;
+            }
+            foreach (lqewi<byte> segment in data.jmild)
+            {
+                WriteSegments(packet, segment);
+            }
+        }
+
+        /// <summary>
+        /// Re-opens the client's window up to the handler's free receive space. Small increases are
+        /// held back while the client still has at least half of that space.
+        /// </summary>
+        public async Task pnxlb()
+        {
+            int increase;
+            lock (sync)
+            {
+                if (handler == null || closeSent || closeReceived || aborted)
+                {
+                    return;
+                }
+                int desired = handler.gfltj;
+                increase = desired - localWindow;
+                if (increase <= 0 || increase < desired / 4 && localWindow >= desired / 2)
+                {
+                    return;
+                }
+                localWindow += increase;
+            }
+            using (knhvf packet = new knhvf(16))
+            {
+                packet.kiydc(MsgWindowAdjust);
+                packet.zuacj(remoteId);
+                packet.gcewk(increase);
+                await connection.Transport.SendAsync(packet).ConfigureAwait(false);
+            }
+        }
+
+        public async Task clhyc(int? exitStatus)
+        {
+            bool sendStatus;
+            bool sendEof;
+            lock (sync)
+            {
+                if (closeSent || aborted)
+                {
+                    return;
+                }
+                closeSent = true;
+                sendStatus = exitStatus.HasValue && !closeReceived;
+                sendEof = !eofSent && !closeReceived;
+                eofSent = true;
+            }
+            windowChanged.TrySetResult(true);
+            if (sendStatus)
+            {
+                using (knhvf packet = new knhvf(64))
+                {
+                    packet.kiydc(MsgRequest);
+                    packet.zuacj(remoteId);
+                    packet.urkny("exit-status");
+                    packet.WriteBoolean(false);
+                    packet.gcewk(exitStatus.Value);
+                    await connection.Transport.SendAsync(packet).ConfigureAwait(false);
+                }
+            }
+            if (sendEof)
+            {
+                await SendSimpleAsync(MsgEof).ConfigureAwait(false);
+            }
+            await SendSimpleAsync(MsgClose).ConfigureAwait(false);
+            connection.Forget(this);
+        }
+
+        private async Task SendSimpleAsync(byte messageNumber)
+        {
+            using (knhvf packet = new knhvf(16))
+            {
+                packet.kiydc(messageNumber);
+                packet.zuacj(remoteId);
+                await connection.Transport.SendAsync(packet).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Handles a channel message (93 to 100) addressed to this channel. Never waits for the
+        /// handler to stop: a close runs that on its own task.
+        /// </summary>
+        internal async Task HandleAsync(byte messageNumber, knhvf packet)
+        {
+            switch (messageNumber)
+            {
+                case MsgWindowAdjust:
+                    {
+                        uint add = packet.rijty();
+                        TaskCompletionSource<bool> changed;
+                        lock (sync)
+                        {
+                            remoteWindow += add;
+                            changed = windowChanged;
+                            windowChanged = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                        }
+                        changed.TrySetResult(true);
+                        break;
+                    }
+                case MsgData:
+                    await ReceiveDataAsync(packet).ConfigureAwait(false);
+                    break;
+                case MsgExtendedData:
+                    {
+                        // Nothing reads client stderr: the data is dropped and its window given back.
+                        packet.rijty();
+                        int length = packet.slwwt();
+                        lock (sync)
+                        {
+                            localWindow -= length;
+                        }
+                        await pnxlb().ConfigureAwait(false);
+                        break;
+                    }
+                case MsgEof:
+                    {
+                        mbpbc current;
+                        lock (sync)
+                        {
+                            current = handler;
+                            pendingEof = current == null;
+                        }
+                        if (current != null)
+                        {
+                            await current.dvtbd().ConfigureAwait(false);
+                        }
+                        break;
+                    }
+                case MsgClose:
+                    await ReceiveCloseAsync().ConfigureAwait(false);
+                    break;
+                case MsgRequest:
+                    await HandleRequestAsync(packet).ConfigureAwait(false);
+                    break;
+                default:
+                    // SUCCESS and FAILURE answer requests this side never sends with want-reply.
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Copies the data into an array of its own from jwnkq.xplab (the handler may return it
+        /// there) and passes it on, or keeps it while there is no handler yet.
+        /// </summary>
+        private async Task ReceiveDataAsync(knhvf packet)
+        {
+            int length = packet.slwwt();
+            int start = packet.nhsxq;
+            if (length < 0 || length > packet.sivvv - start)
+            {
+                throw new SshException(false, gbvrc.xgjue, "Malformed channel data.");
+            }
+            if (length > maxPacket)
+            {
+                throw new SshException(false, gbvrc.xgjue, "Channel packet too long.");
+            }
+            lqewi<byte> source = packet.gqdsw().yhsdn(start, length);
+            packet.nhsxq = start + length;
+            if (length == 0)
+            {
+                return;
+            }
+            byte[] chunk = jwnkq.xplab.Rent(length);
+            Buffer.BlockCopy(source.poxmu, source.mpewp, chunk, 0, length);
+            lqewi<byte> data = new lqewi<byte>(chunk, 0, length);
+            mbpbc current;
+            lock (sync)
+            {
+                localWindow -= length;
+                current = handler;
+                if (current == null)
+                {
+                    if (pendingData == null)
+                    {
+                        pendingData = new List<lqewi<byte>>();
+                    }
+                    pendingData.Add(data);
+                    return;
+                }
+            }
+            await current.awnff(data).ConfigureAwait(false);
+        }
+
+        private async Task ReceiveCloseAsync()
+        {
+            bool answer;
+            mbpbc current;
+            lock (sync)
+            {
+                closeReceived = true;
+                answer = !closeSent && !aborted;
+                closeSent = true;
+                current = handler;
+            }
+            windowChanged.TrySetResult(true);
+            if (answer)
+            {
+                await SendSimpleAsync(MsgClose).ConfigureAwait(false);
+            }
+            connection.Forget(this);
+            if (current != null)
+            {
+                ltlue.urcox(StopHandlerAsync(current));
+            }
+        }
+
+        /// <summary>
+        /// Ends the channel without messages, when the session itself ends.
+        /// </summary>
+        internal Task AbortAsync()
+        {
+            mbpbc current;
+            lock (sync)
+            {
+                if (aborted)
+                {
+                    return Task.CompletedTask;
+                }
+                aborted = true;
+                current = handler;
+            }
+            windowChanged.TrySetResult(true);
+            return current != null ? StopHandlerAsync(current) : Task.CompletedTask;
+        }
+
+        private async Task StopHandlerAsync(mbpbc current)
+        {
+            try
+            {
+                await current.hoidm().ConfigureAwait(false);
+            }
+            finally
+            {
+                await current.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+
+        private async Task HandleRequestAsync(knhvf packet)
+        {
+            string type = packet.quhus();
+            bool wantReply = packet.ReadBoolean();
+            bool success = false;
+            switch (type)
+            {
+                case "pty-req":
+                    terminalType = packet.quhus();
+                    columns = packet.slwwt();
+                    rows = packet.slwwt();
+                    hasTerminal = true;
+                    if (handler != null)
+                    {
+                        handler.cejzn(terminalType, columns, rows);
+                    }
+                    success = true;
+                    break;
+                case "window-change":
+                    columns = packet.slwwt();
+                    rows = packet.slwwt();
+                    if (handler != null)
+                    {
+                        handler.cejzn(terminalType, columns, rows);
+                    }
+                    success = true;
+                    break;
+                case "env":
+                    {
+                        string name = packet.quhus();
+                        Environment[name] = packet.quhus();
+                        success = true;
+                        break;
+                    }
+                case "shell":
+                case "exec":
+                case "subsystem":
+                    if (handler == null)
+                    {
+                        string argument = packet.nhsxq < packet.sivvv ? packet.quhus() : null;
+                        success = await StartHandlerAsync(type == "subsystem" ? argument : null, type == "exec" ? argument : null, wantReply).ConfigureAwait(false);
+                        return;
+                    }
+                    break;
+            }
+            if (wantReply)
+            {
+                await SendSimpleAsync(success ? MsgSuccess : MsgFailure).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Gets the handler from the user's modules (a null subsystem means the shell; exec passes
+        /// the command), binds it, answers the request and starts it; then hands over what arrived
+        /// meanwhile and opens the window to the handler's receive space.
+        /// </summary>
+        private async Task<bool> StartHandlerAsync(string subsystem, string command, bool wantReply)
+        {
+            string error;
+            mbpbc created = connection.User.plwit(subsystem, command, out error);
+            if (created == null)
+            {
+                connection.Transport.ffdrn(LogLevel.Info, "Channel {0}: {1}", localId, error);
+                if (wantReply)
+                {
+                    await SendSimpleAsync(MsgFailure).ConfigureAwait(false);
+                }
+                return false;
+            }
+            if (hasTerminal)
+            {
+                created.cejzn(terminalType, columns, rows);
+            }
+            await created.hlwxk(this, command).ConfigureAwait(false);
+            List<lqewi<byte>> data;
+            bool eof;
+            lock (sync)
+            {
+                handler = created;
+                data = pendingData;
+                pendingData = null;
+                eof = pendingEof;
+            }
+            if (wantReply)
+            {
+                await SendSimpleAsync(MsgSuccess).ConfigureAwait(false);
+            }
+            // Not awaited: a shell's start may run until its command ends.
+            ltlue.urcox(RunHandlerAsync(created));
+            if (data != null)
+            {
+                foreach (lqewi<byte> chunk in data)
+                {
+                    await created.awnff(chunk).ConfigureAwait(false);
+                }
+            }
+            if (eof)
+            {
+                await created.dvtbd().ConfigureAwait(false);
+            }
+            await pnxlb().ConfigureAwait(false);
+            return true;
+        }
+
+        /// <summary>
+        /// Starts the handler; a failed start closes the channel.
+        /// </summary>
+        internal async Task RunHandlerAsync(mbpbc current)
+        {
+            try
+            {
+                await current.saief().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                connection.Transport.ffdrn(LogLevel.Error, "Channel {0}: start failed: {1}", localId, ex);
+                await clhyc(null).ConfigureAwait(false);
+                await StopHandlerAsync(current).ConfigureAwait(false);
+            }
+        }
+    }
+}

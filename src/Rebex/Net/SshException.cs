@@ -1,0 +1,25 @@
+using System;
+using dalvino;
+
+namespace Rebex.Net
+{
+	/// <summary>
+	/// An SSH protocol failure. The session ends with a DISCONNECT carrying the reason.
+	/// </summary>
+	public class SshException : Exception
+	{
+		/// <summary>
+		/// True when the failure is expected and is not reported as a session error.
+		/// </summary>
+		internal bool amebv { get; }
+
+		internal gbvrc Reason { get; }
+
+		internal SshException(bool quiet, gbvrc reason, string message)
+			: base(message)
+		{
+			amebv = quiet;
+			Reason = reason;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Rebex.Security.Cryptography
+{
+	/// <summary>
+	/// Named by SshLibrary.cs contracts only; values are cast onto it.
+	/// </summary>
+	internal enum SymmetricKeyAlgorithmId
+	{
+	}
+}

@@ -1,0 +1,10 @@
+/*
+ * TLS alert level; gcyag is fatal.
+ */
+namespace dalvino
+{
+    internal enum lqxex : byte
+    {
+        gcyag = 2,
+    }
+}

@@ -1,0 +1,74 @@
+/*
+ * Task helpers: configured awaits (the awaitables hqfpm/ngrfd), blocking waits for synchronous
+ * callers, fire-and-forget with the exception observed, and continuations.
+ */
+using System;
+using System.Threading.Tasks;
+
+namespace dalvino
+{
+	internal static class ltlue
+	{
+		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
+		public static hqfpm qmzbh(Task task, bool continueOnCapturedContext)
+		{
+			return new hqfpm(task.ConfigureAwait(continueOnCapturedContext));
+		}
+
+		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
+		public static ngrfd<T> aratg<T>(Task<T> task, bool continueOnCapturedContext)
+		{
+			return new ngrfd<T>(task.ConfigureAwait(continueOnCapturedContext));
+		}
+
+		/// <summary>Blocks until the task ends; rethrows its exception unwrapped.</summary>
+		public static void hsqne(Task task)
+		{
+			task.GetAwaiter().GetResult();
+		}
+
+		/// <summary>Blocks until the task ends and returns its result.</summary>
+		public static T byiwv<T>(Task<T> task)
+		{
+			return task.GetAwaiter().GetResult();
+		}
+
+		/// <summary>Lets the task run on without waiting; its exception is observed.</summary>
+		public static void urcox(Task task)
+		{
+			if (task != null && !task.IsCompleted)
+			{
+				task.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
+			}
+			else if (task != null && task.IsFaulted)
+			{
+				_ = task.Exception;
+			}
+		}
+
+		/// <summary>A task that completes when the given one does, never faulted or cancelled.</summary>
+		public static async Task dxmry(Task task)
+		{
+			try
+			{
+				await task.ConfigureAwait(false);
+			}
+			catch
+			{
+				// ignored by design
+			}
+		}
+
+		/// <summary>Runs the action once the task has ended (in any state).</summary>
+		public static Task nvzlt(Task task, Action<Task> continuation)
+		{
+			return task.ContinueWith(continuation, TaskScheduler.Default);
+		}
+
+		/// <summary>The task of a continuation, ended with the continuation's own exception, if any.</summary>
+		public static async Task tgivz(Task task)
+		{
+			await task.ConfigureAwait(false);
+		}
+	}
+}

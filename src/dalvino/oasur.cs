@@ -1,0 +1,9 @@
+/*
+ * Serializable state carried by a siexk.
+ */
+namespace dalvino
+{
+    internal class oasur
+    {
+    }
+}

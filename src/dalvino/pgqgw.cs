@@ -1,0 +1,35 @@
+/*
+ * The pseudo-terminal of a shell session: the terminal type and size from pty-req and
+ * window-change, and mbuwi, which puts raw bytes (ServerSession.SendMessage) on the shell's output.
+ */
+using System.IO;
+
+namespace dalvino
+{
+	internal class pgqgw
+	{
+		private readonly hbqvb shell;
+		private string terminal;
+		private int columns;
+		private int rows;
+
+		public pgqgw(hbqvb shell)
+		{
+			this.shell = shell;
+		}
+
+		public void mnbev(string terminal, int columns, int rows)
+		{
+			this.terminal = terminal;
+			this.columns = columns;
+			this.rows = rows;
+		}
+
+		public void mbuwi(byte[] buffer, int offset, int count)
+		{
+			Stream output = shell.OpenOutput();
+			output.Write(buffer, offset, count);
+			output.Flush();
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System.Net;
+using System.Threading.Tasks;
+
+namespace dalvino
+{
+	/// <summary>
+	/// The host of server sessions: pre-negotiation answer, authentication modules and key
+	/// exchange answers.
+	/// </summary>
+	internal interface sxhll
+	{
+		/// <summary>Asks the host whether the session may negotiate (again, on a re-key).</summary>
+		Task<utywb> rhcre(coqri connection, bool renegotiation);
+
+		/// <summary>The authentication module for a service and user.</summary>
+		pskyv scnuo(coqri connection, EndPoint endPoint, string service, string user);
+
+		quxyt pxwob();
+	}
+}

@@ -1,0 +1,23 @@
+using System.Threading.Tasks;
+
+namespace dalvino
+{
+	/// <summary>
+	/// The SSH service that runs user authentication; the transport hands it messages 50 to 79.
+	/// </summary>
+	internal abstract class ttrvz
+	{
+		/// <summary>
+		/// Handles one message; packet is read from just past the message number.
+		/// </summary>
+		internal abstract Task HandleMessageAsync(byte messageNumber, knhvf packet);
+
+		/// <summary>
+		/// Called once when the transport ends.
+		/// </summary>
+		internal virtual Task CloseAsync()
+		{
+			return Task.CompletedTask;
+		}
+	}
+}

@@ -1,0 +1,315 @@
+/*
+ * The ssh-userauth service (RFC 4252, keyboard-interactive from RFC 4256). For each request it
+ * takes the pskyv of the named service and user from the provider (a new one whenever the client
+ * changes either), accepts only the methods that module lists and hands each credential to it. A
+ * full success starts the connection service; a partial one answers FAILURE with partial success
+ * and the methods left. When the user object gives a multi-factor callback, a full success first
+ * asks for a code through keyboard-interactive. keyboard-interactive alone asks for the password.
+ * The banner goes out before the first reply; the MaxAuthenticationAttempts-th failure ends the
+ * session (the "none" probe is not counted).
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Rebex.Net;
+
+namespace dalvino
+{
+	internal class ubujm : ttrvz
+	{
+		private const byte MsgRequest = 50;
+		private const byte MsgFailure = 51;
+		private const byte MsgSuccess = 52;
+		private const byte MsgBanner = 53;
+		private const byte MsgPkOk = 60;
+		private const byte MsgInfoRequest = 60;
+		private const byte MsgInfoResponse = 61;
+		private const string KeyboardInteractive = "keyboard-interactive";
+
+		private readonly paiiz transport;
+		private readonly sxhll provider;
+		private string banner;
+		private pskyv module;
+		private string moduleService;
+		private string moduleUser;
+		private int failures;
+		private bool authenticated;
+		/// <summary>
+		/// Which keyboard-interactive prompt awaits its INFO_RESPONSE; any new request drops it.
+		/// </summary>
+		private bool passwordPrompt;
+		private bool codePrompt;
+		/// <summary>
+		/// Set after a full success whose user has a multi-factor callback: the login completes
+		/// only when the callback accepts a code.
+		/// </summary>
+		private qbgkr mfaUser;
+		private Func<string, Task<bool?>> mfaCallback;
+
+		public ubujm(paiiz transport, sxhll provider)
+		{
+			this.transport = transport;
+			this.provider = provider;
+		}
+
+		/// <summary>
+		/// Sets the banner text; null or empty sends none.
+		/// </summary>
+		internal void fevur(string banner)
+		{
+			this.banner = banner;
+		}
+
+		internal override Task HandleMessageAsync(byte messageNumber, knhvf packet)
+		{
+			// Requests after a success are ignored (RFC 4252 section 5.1), and so is a response
+			// no prompt asked for.
+			if (authenticated)
+				return Task.CompletedTask;
+			if (messageNumber == MsgRequest)
+				return ProcessRequestAsync(packet);
+			if (messageNumber == MsgInfoResponse && (passwordPrompt || codePrompt))
+				return ProcessInfoResponseAsync(packet);
+			return Task.CompletedTask;
+		}
+
+		private async Task ProcessRequestAsync(knhvf packet)
+		{
+			string user = packet.vfwfd();
+			string service = packet.vfwfd();
+			string method = packet.vfwfd();
+			passwordPrompt = false;
+			codePrompt = false;
+
+			if (!string.IsNullOrEmpty(banner))
+			{
+				using (knhvf message = new knhvf())
+				{
+					message.kiydc(MsgBanner);
+					message.urkny(banner);
+					message.urkny("");
+					await transport.SendAsync(message).ConfigureAwait(false);
+				}
+				banner = null;
+			}
+
+			if (module == null || user != moduleUser || service != moduleService)
+			{
+				module = provider.scnuo(transport, transport.mzert, service, user);
+				moduleUser = user;
+				moduleService = service;
+				mfaUser = null;
+				mfaCallback = null;
+			}
+			await module.vtglb().ConfigureAwait(false);
+			if (!module.duogx())
+				throw new SshException(false, gbvrc.nyuux, "Service not supported by the server.");
+
+			// The first factor has succeeded: only the code prompt is left.
+			if (mfaUser != null)
+			{
+				if (method == KeyboardInteractive)
+				{
+					codePrompt = true;
+					await SendInfoRequestAsync("Verification code: ").ConfigureAwait(false);
+				}
+				else
+				{
+					await SendFailureAsync(new[] { KeyboardInteractive }, true).ConfigureAwait(false);
+				}
+				return;
+			}
+
+			calzg result = null;
+			switch (method == "none" || module.ezxyj().Contains(method) ? method : null)
+			{
+				case "none":
+					qbgkr externalUser = module.cexbz();
+					if (externalUser != null)
+						await SucceedAsync(externalUser).ConfigureAwait(false);
+					else
+						await SendFailureAsync(module.ezxyj(), false).ConfigureAwait(false);
+					return;
+
+				case "password":
+					bool change = packet.ReadBoolean();
+					string password = packet.vfwfd();
+					if (change)
+					{
+						// A change the ChangePassword event saves logs in with the new password.
+						string newPassword = packet.vfwfd();
+						if (await module.oifth(password, newPassword).ConfigureAwait(false))
+							result = await module.fjhmi(newPassword).ConfigureAwait(false);
+					}
+					else
+					{
+						result = await module.fjhmi(password).ConfigureAwait(false);
+					}
+					break;
+
+				case "publickey":
+					bool signed = packet.ReadBoolean();
+					string algorithm = packet.vfwfd();
+					byte[] blob = packet.ReadBinary();
+					SshPublicKey key;
+					try
+					{
+						key = new SshPublicKey(blob);
+					}
+					catch (Exception)
+					{
+						// A key the server cannot read is refused like a wrong one.
+						break;
+					}
+					if (!signed)
+					{
+						if (await module.kkeyk(key, algorithm).ConfigureAwait(false))
+						{
+							using (knhvf message = new knhvf())
+							{
+								message.kiydc(MsgPkOk);
+								message.urkny(algorithm);
+								message.ebxxw(blob);
+								await transport.SendAsync(message).ConfigureAwait(false);
+							}
+							return;
+						}
+						break;
+					}
+					byte[] signature = packet.ReadBinary();
+					// The client signed the session id and the request up to the signature.
+					byte[] data;
+					using (knhvf signedData = new knhvf())
+					{
+						signedData.ebxxw(transport.SessionId);
+						signedData.kiydc(MsgRequest);
+						signedData.urkny(user);
+						signedData.urkny(service);
+						signedData.urkny(method);
+						signedData.WriteBoolean(true);
+						signedData.urkny(algorithm);
+						signedData.ebxxw(blob);
+						data = signedData.cnxlu();
+					}
+					result = await module.nlsfn(key, signature, data, algorithm).ConfigureAwait(false);
+					break;
+
+				case KeyboardInteractive:
+					// The module has no prompts of its own, so the password is asked for.
+					if (module.jxryg() == null)
+					{
+						passwordPrompt = true;
+						await SendInfoRequestAsync("Password: ").ConfigureAwait(false);
+						return;
+					}
+					break;
+			}
+			await CompleteAsync(result).ConfigureAwait(false);
+		}
+
+		private async Task ProcessInfoResponseAsync(knhvf packet)
+		{
+			int count = packet.slwwt();
+			string answer = count == 1 ? packet.vfwfd() : null;
+			if (passwordPrompt)
+			{
+				passwordPrompt = false;
+				calzg result = answer == null ? null : await module.fjhmi(answer).ConfigureAwait(false);
+				await CompleteAsync(result).ConfigureAwait(false);
+				return;
+			}
+
+			bool? accepted = answer == null ? false : await mfaCallback(answer).ConfigureAwait(false);
+			// No decision yet: the code is asked for again.
+			if (accepted == null)
+			{
+				await SendInfoRequestAsync("Verification code: ").ConfigureAwait(false);
+				return;
+			}
+			codePrompt = false;
+			if (accepted == true)
+			{
+				await SucceedAsync(mfaUser).ConfigureAwait(false);
+				return;
+			}
+			CountFailure();
+			await SendFailureAsync(new[] { KeyboardInteractive }, false).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// Answers a credential check: null is a failure, a multi-factor result a partial success,
+		/// and a full success either logs in or waits for the user's code.
+		/// </summary>
+		private async Task CompleteAsync(calzg result)
+		{
+			if (result == null)
+			{
+				CountFailure();
+				await SendFailureAsync(module.ezxyj(), false).ConfigureAwait(false);
+				return;
+			}
+			if (result.IsMultiFactor)
+			{
+				await SendFailureAsync(result.AdditionalMethods, true).ConfigureAwait(false);
+				return;
+			}
+			Func<string, Task<bool?>> callback;
+			IDictionary<string, object> options;
+			if (result.TryGetKeyboardInteractiveHandler(out callback, out options))
+			{
+				mfaUser = result.Provider;
+				mfaCallback = callback;
+				await SendFailureAsync(new[] { KeyboardInteractive }, true).ConfigureAwait(false);
+				return;
+			}
+			await SucceedAsync(result.Provider).ConfigureAwait(false);
+		}
+
+		private void CountFailure()
+		{
+			failures++;
+			int limit = transport.pokpj;
+			if (limit > 0 && failures >= limit)
+				throw new SshException(false, gbvrc.NoMoreAuthMethodsAvailable, "Too many authentication attempts.");
+		}
+
+		private async Task SucceedAsync(qbgkr user)
+		{
+			authenticated = true;
+			transport.mgjwv = user.sblvi();
+			transport.SetConnectionService(transport.wkxnb(moduleService, user));
+			using (knhvf message = new knhvf())
+			{
+				message.kiydc(MsgSuccess);
+				await transport.SendAsync(message).ConfigureAwait(false);
+			}
+		}
+
+		private async Task SendFailureAsync(IEnumerable<string> methods, bool partialSuccess)
+		{
+			using (knhvf message = new knhvf())
+			{
+				message.kiydc(MsgFailure);
+				message.WriteNameList(methods);
+				message.WriteBoolean(partialSuccess);
+				await transport.SendAsync(message).ConfigureAwait(false);
+			}
+		}
+
+		private async Task SendInfoRequestAsync(string prompt)
+		{
+			using (knhvf message = new knhvf())
+			{
+				message.kiydc(MsgInfoRequest);
+				message.urkny("");
+				message.urkny("");
+				message.urkny("");
+				message.gcewk(1);
+				message.urkny(prompt);
+				message.WriteBoolean(false);
+				await transport.SendAsync(message).ConfigureAwait(false);
+			}
+		}
+	}
+}

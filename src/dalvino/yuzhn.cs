@@ -1,0 +1,10 @@
+/*
+ * Extensions of a certificate entry; kctfl is none.
+ */
+namespace dalvino
+{
+    internal enum yuzhn
+    {
+        kctfl = 0,
+    }
+}
