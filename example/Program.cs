@@ -1,5 +1,6 @@
 // Starts a file server: SFTP, shell and tunnels on one port, FTP on another (and implicit FTPS on a
-// third when a PFX certificate is given) for one user with a root folder. Runs until Enter or Ctrl+C.
+// third when a PFX certificate is given) for one user with a root folder, with two custom shell
+// commands. Runs until Enter or Ctrl+C.
 using System;
 using System.Net;
 using System.Threading;
@@ -38,6 +39,26 @@ static class Program
 				server.Settings.FtpControlProtection = FtpProtection.Disabled;
 				server.Settings.FtpDataProtection = FtpProtection.Disabled;
 			}
+
+			// custom shell commands: "hello [name]" answers with exit code 0, "echo" reads a line and writes it back
+			server.ShellCommand += (sender, e) =>
+			{
+				switch (e.Command)
+				{
+					case "hello":
+						e.WriteLine("Hello, {0}!", e.Arguments.Length > 0 ? e.Arguments[0] : e.User.Name);
+						break;
+					case "echo":
+						e.Action = (arguments, console) =>
+						{
+							console.WriteLine(console.ReadLine());
+							return 0;
+						};
+						break;
+				}
+			};
+			// lets clients ask for remote forwarding (ssh -R)
+			server.Settings.EnableReverseTunneling = true;
 
 			server.LogWriter = new ConsoleLogWriter();
 			server.Start();

@@ -759,7 +759,7 @@ namespace dalvino
 			ezbjy handler = host.CreateSessionHandler(session, authenticated);
 			kdtwp fs = host.GetFileSystem(session, authenticated, handler);
 
-			string initial = Normalize((authenticated as FileServerUser)?.GetInitialVirtualPath() ?? "/");
+			string initial = fs.GetFeatures().CombinePath("/", (authenticated as FileServerUser)?.GetInitialVirtualPath() ?? "/");
 			vhaib item = TryGetItem(fs, initial);
 			currentPath = item != null && item.Type == ItemType.Directory ? initial : "/";
 
@@ -781,29 +781,7 @@ namespace dalvino
 			{
 				return currentPath;
 			}
-			return Normalize(path.StartsWith("/", StringComparison.Ordinal) ? path : currentPath + "/" + path);
-		}
-
-		private static string Normalize(string path)
-		{
-			List<string> parts = new List<string>();
-			foreach (string part in path.Split('/'))
-			{
-				if (part.Length == 0 || part == ".")
-				{
-					continue;
-				}
-				if (part == "..")
-				{
-					if (parts.Count > 0)
-					{
-						parts.RemoveAt(parts.Count - 1);
-					}
-					continue;
-				}
-				parts.Add(part);
-			}
-			return "/" + string.Join("/", parts);
+			return fileSystem.GetFeatures().CombinePath(currentPath, path);
 		}
 
 		private static string Quote(string path)
