@@ -6,6 +6,8 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// SSH user authentication (password, public key, keyboard-interactive, none, partial success,
@@ -14,17 +16,6 @@ namespace Security.Tests
 	{
 		const string User = "alice";
 		const string Password = "secret";
-
-		static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
-
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
 
 		sealed class TestServer : IDisposable
 		{

@@ -7,6 +7,8 @@ using Rebex.Net.Servers;
 using Rebex.Security.Certificates;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// FTP and FTPS through FluentFTP: login, listings, transfers (passive in a port range and
@@ -25,15 +27,6 @@ namespace Security.Tests
 			Directory.Delete(root, true);
 		}
 
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
 		// A server with user alice/secret in the temp root; without a certificate FTP is plain.
 		FileServer NewServer(FileServerProtocol protocol, bool certificate, out int port, Action<FileServer> setup = null)
 		{
@@ -42,7 +35,7 @@ namespace Security.Tests
 			server.Users.Add("alice", "secret", root);
 			if (certificate)
 			{
-				server.Certificates.Add(CertificateChain.LoadPfx(Path.Combine(AppContext.BaseDirectory, "Data", "Keys", "cert.pfx"), "test"));
+				server.Certificates.Add(CertificateChain.LoadPfx(DataFile("Keys/cert.pfx"), "test"));
 			}
 			else
 			{
@@ -240,7 +233,7 @@ namespace Security.Tests
 		[Fact]
 		public void Ftps_ClientCertificate_ReachesAuthenticationEvent()
 		{
-			string pfx = Path.Combine(AppContext.BaseDirectory, "Data", "Keys", "cert.pfx");
+			string pfx = DataFile("Keys/cert.pfx");
 			string thumbprint = CertificateChain.LoadPfx(pfx, "test").LeafCertificate.Thumbprint;
 			NewServer(FileServerProtocol.FtpImplicit, true, out int port, s => s.Authentication += (sender, e) =>
 			{

@@ -5,22 +5,14 @@ using Rebex.Net;
 using Rebex.Net.Servers;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// Server core: Start's refusals, Bind/Unbind and the Bindings lookups, Start/Stop of the
 	// listeners, and the Connecting event (rejection closes SSH, answers FTP with 421).
 	public class ServerTests
 	{
-		static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
-
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
 
 		static IPEndPoint Loopback(int port) => new IPEndPoint(IPAddress.Loopback, port);
 

@@ -10,6 +10,8 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// SFTP over the SSH connection service, driven by SSH.NET; the SFTP extensions as raw packets.
@@ -25,14 +27,11 @@ namespace Security.Tests
 
 		public SftpTests()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			port = FreePort();
 
 			root = Directory.CreateDirectory(Path.Combine(top, "root")).FullName;
 			File.WriteAllText(Path.Combine(top, "outside.txt"), "outside");
-			server.Keys.Add(new SshPrivateKey(Path.Combine(AppContext.BaseDirectory, "Data", "auth_host_ed25519")));
+			server.Keys.Add(new SshPrivateKey(DataFile("auth_host_ed25519")));
 			server.Bind(new IPEndPoint(IPAddress.Loopback, port), FileServerProtocol.Sftp);
 			server.Users.Add(User, Password, root);
 		}
@@ -114,7 +113,7 @@ namespace Security.Tests
 		public void SubsystemNotBound_RequestRefused()
 		{
 			using var other = new FileServer();
-			other.Keys.Add(new SshPrivateKey(Path.Combine(AppContext.BaseDirectory, "Data", "auth_host_ed25519")));
+			other.Keys.Add(new SshPrivateKey(DataFile("auth_host_ed25519")));
 			other.Bind(new IPEndPoint(IPAddress.Loopback, port), FileServerProtocol.Shell);
 			other.Users.Add(User, Password, root);
 			other.Start();

@@ -7,6 +7,8 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// Shell, exec, the ShellCommand event and SCP, driven by SSH.NET.
@@ -21,12 +23,9 @@ namespace Security.Tests
 
 		public ShellTests()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			port = FreePort();
 
-			server.Keys.Add(new SshPrivateKey(Path.Combine(AppContext.BaseDirectory, "Data", "auth_host_ed25519")));
+			server.Keys.Add(new SshPrivateKey(DataFile("auth_host_ed25519")));
 			server.Bind(new IPEndPoint(IPAddress.Loopback, port), FileServerProtocol.Shell);
 			server.Users.Add(User, Password, root);
 			server.Users.Add("nobody", Password);

@@ -8,6 +8,8 @@ using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// SSH transport: every key exchange the server lists, the ciphers, host key algorithms no
@@ -15,16 +17,6 @@ namespace Security.Tests
 	// server's own primitives (packet buffer, ciphers, DH/ECDH, ML-KEM).
 	public class TransportTests
 	{
-		static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
-
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
 
 		sealed class TestServer : IDisposable
 		{

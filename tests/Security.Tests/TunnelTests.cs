@@ -6,6 +6,8 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Xunit;
 
+using static Security.Tests.TestHelpers;
+
 namespace Security.Tests
 {
 	// Local (direct-tcpip) and remote (tcpip-forward) port forwarding, driven by SSH.NET.
@@ -19,15 +21,6 @@ namespace Security.Tests
 		readonly TcpListener echo = new TcpListener(IPAddress.Loopback, 0);
 		readonly List<TunnelClosedEventArgs> closed = new List<TunnelClosedEventArgs>();
 		readonly SemaphoreSlim closedSignal = new SemaphoreSlim(0);
-
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
 
 		int EchoPort => ((IPEndPoint)echo.LocalEndpoint).Port;
 
@@ -54,7 +47,7 @@ namespace Security.Tests
 				}
 			});
 
-			server.Keys.Add(new SshPrivateKey(Path.Combine(AppContext.BaseDirectory, "Data", "auth_host_ed25519")));
+			server.Keys.Add(new SshPrivateKey(DataFile("auth_host_ed25519")));
 			server.Bind(new IPEndPoint(IPAddress.Loopback, port), FileServerProtocol.Tunneling);
 			server.Users.Add(User, Password);
 			server.TunnelClosed += (s, e) => { lock (closed) closed.Add(e); closedSignal.Release(); };
