@@ -310,7 +310,8 @@ namespace dalvino
 
         /// <summary>
         /// Opens a forwarded-tcpip channel to the client for a connection accepted by a forwarding
-        /// listener. On confirmation the handler is bound and started and true is returned; false
+        /// listener. The handler is bound before the open is sent, since the client's data may follow
+        /// its confirmation at once; on confirmation the handler is started and true is returned; false
         /// means the client refused (or the session is over).
         /// </summary>
         internal async Task<bool> OpenForwardedChannelAsync(string connectedAddress, int connectedPort, string originAddress, int originPort, mbpbc handler)
@@ -321,6 +322,7 @@ namespace dalvino
                 return false;
             }
             channel.SetHandler(handler);
+            await handler.hlwxk(channel, null).ConfigureAwait(false);
             TaskCompletionSource<bool> confirmed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (channels)
             {
@@ -344,7 +346,6 @@ namespace dalvino
                 RemoveChannel(channel);
                 return false;
             }
-            await handler.hlwxk(channel, null).ConfigureAwait(false);
             ltlue.urcox(channel.RunHandlerAsync(handler));
             return true;
         }

@@ -21,6 +21,7 @@ namespace Security.Tests
 		readonly TcpListener echo = new TcpListener(IPAddress.Loopback, 0);
 		readonly List<TunnelClosedEventArgs> closed = new List<TunnelClosedEventArgs>();
 		readonly SemaphoreSlim closedSignal = new SemaphoreSlim(0);
+		byte[] greeting = Array.Empty<byte>(); // what the echo target writes before it reads
 
 		int EchoPort => ((IPEndPoint)echo.LocalEndpoint).Port;
 
@@ -38,6 +39,7 @@ namespace Security.Tests
 						using (c)
 						{
 							var s = c.GetStream();
+							await s.WriteAsync(greeting);
 							var buffer = new byte[4096];
 							int n;
 							while ((n = await s.ReadAsync(buffer)) > 0)
@@ -69,8 +71,9 @@ namespace Security.Tests
 			return client;
 		}
 
-		// Sends bytes through the forwarded port and returns what came back (empty when it was closed).
-		static byte[] RoundTrip(int localPort, byte[] data)
+		// Sends bytes through the forwarded port and returns what came back, the target's greeting first
+		// (empty when it was closed).
+		byte[] RoundTrip(int localPort, byte[] data)
 		{
 			using var c = new TcpClient();
 			c.Connect(IPAddress.Loopback, localPort);
@@ -81,7 +84,7 @@ namespace Security.Tests
 			var buffer = new byte[4096];
 			try
 			{
-				while (result.Length < data.Length)
+				while (result.Length < greeting.Length + data.Length)
 				{
 					int n = s.Read(buffer, 0, buffer.Length);
 					if (n <= 0)
@@ -142,10 +145,17 @@ namespace Security.Tests
 				var forward = new ForwardedPortRemote(IPAddress.Loopback, (uint)remote, IPAddress.Loopback, (uint)EchoPort);
 				client.AddForwardedPort(forward);
 				forward.Start();
+				// A target that speaks first: its greeting reaches the channel as soon as it is open.
+				greeting = "220 ready\r\n"u8.ToArray();
 				byte[] data = { 10, 20, 30, 40 };
-				Assert.Equal(data, RoundTrip(remote, data));
-				Assert.True(closedSignal.Wait(TimeSpan.FromSeconds(10)));
-				Assert.Equal(TunnelRequestType.IncomingTunnel, closed[0].Type);
+				const int Connections = 20;
+				for (int i = 0; i < Connections; i++)
+				{
+					Assert.Equal(greeting.Concat(data), RoundTrip(remote, data));
+					Assert.True(closedSignal.Wait(TimeSpan.FromSeconds(10)));
+				}
+				Assert.False(closedSignal.Wait(TimeSpan.FromMilliseconds(500)));
+				Assert.All(closed, e => Assert.Equal(TunnelRequestType.IncomingTunnel, e.Type));
 			}
 		}
 	}
