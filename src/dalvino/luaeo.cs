@@ -85,8 +85,8 @@ namespace dalvino
 			this.chains = chains;
 			this.connectMessage = connectMessage;
 			this.encoding = settings.FtpEncoding;
-			// Implicit FTPS protects data connections from the start.
-			this.dataProtected = sslMode == SslMode.Implicit;
+			// Implicit FTPS protects data connections from the start, unless the settings disable that.
+			this.dataProtected = sslMode == SslMode.Implicit && settings.FtpDataProtection != FtpProtection.Disabled;
 		}
 
 		/// <summary>Raised once when the session is over, with the error that ended it or null.</summary>

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using FluentFTP;
 using FluentFTP.Exceptions;
@@ -263,6 +265,63 @@ namespace Security.Tests
 			using var client = Client(port, encryption: FtpEncryptionMode.Explicit);
 			client.Connect();
 			Assert.Equal("534", client.Execute("PROT C").Code);
+		}
+
+		// TLS 1.3 as a client with the server's default settings; the certificate is not checked.
+		static SslStream Tls13(TcpClient connection)
+		{
+			var tls = new SslStream(connection.GetStream(), false, (sender, certificate, chain, errors) => true);
+			tls.AuthenticateAsClient(new SslClientAuthenticationOptions { TargetHost = "localhost", EnabledSslProtocols = SslProtocols.Tls13 });
+			return tls;
+		}
+
+		[Fact]
+		public void Ftps_Tls13Upload_ClientClosingWithoutReading_ArrivesWhole()
+		{
+			NewServer(FileServerProtocol.FtpImplicit, true, out int port);
+			using var control = new TcpClient("127.0.0.1", port);
+			using var tls = Tls13(control);
+			var reader = new StreamReader(tls, Encoding.ASCII);
+			var writer = new StreamWriter(tls, Encoding.ASCII) { AutoFlush = true };
+			string Reply(string command)
+			{
+				if (command != null)
+					writer.Write(command + "\r\n");
+				string line;
+				while ((line = reader.ReadLine()).Length < 4 || line[3] != ' ')
+				{
+				}
+				return line;
+			}
+			Assert.StartsWith("220", Reply(null));
+			Reply("USER alice");
+			Assert.StartsWith("230", Reply("PASS secret"));
+			Reply("TYPE I");
+			string[] pasv = Reply("PASV").Split('(', ')')[1].Split(',');
+			int dataPort = int.Parse(pasv[4]) * 256 + int.Parse(pasv[5]);
+
+			var content = new byte[2 * 1024 * 1024];
+			new Random(3).NextBytes(content);
+			Assert.StartsWith("150", Reply("STOR big.bin"));
+			using (var data = new TcpClient("127.0.0.1", dataPort))
+			{
+				// like curl: send all, then close without reading what the server sent after the handshake
+				Tls13(data).Write(content);
+			}
+			Assert.StartsWith("226", Reply(null));
+			Assert.Equal(content, File.ReadAllBytes(Path.Combine(root, "big.bin")));
+		}
+
+		[Fact]
+		public void Ftps_ImplicitWithDataProtectionDisabled_ListsOverPlainData()
+		{
+			NewServer(FileServerProtocol.FtpImplicit, true, out int port, s => s.Settings.FtpDataProtection = FtpProtection.Disabled);
+			File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+			using var client = Client(port, encryption: FtpEncryptionMode.Implicit);
+			client.Config.DataConnectionEncryption = false;
+			client.Connect();
+			Assert.Equal("534", client.Execute("PROT P").Code);
+			Assert.Contains(client.GetListing("/"), i => i.Name == "a.txt");
 		}
 	}
 }

@@ -2,7 +2,8 @@
  * One TLS connection over a stream. The framework's SslStream does the TLS work; this class picks
  * the protocol versions and renegotiation from TlsParameters, builds the server certificate context
  * from a CertificateChain (one per leaf thumbprint, reused so later connections can resume the
- * session), keeps the client's certificate chain, and tells the negotiated cipher.
+ * session), keeps the client's certificate chain, and tells the negotiated cipher. The session
+ * tickets that TLS 1.3 sends after the handshake wait for the next write (TicketHoldingStream).
  */
 using System;
 using System.Collections.Concurrent;
@@ -24,11 +25,13 @@ namespace Rebex.Net
 		private static readonly ConcurrentDictionary<string, SslStreamCertificateContext> contexts = new ConcurrentDictionary<string, SslStreamCertificateContext>(StringComparer.Ordinal);
 
 		private readonly SslStream stream;
+		private readonly TicketHoldingStream transport;
 
 		internal TlsSocket(Stream inner)
 		{
 			// The inner stream stays open, so CCC can go on over it after the TLS shutdown.
-			stream = new SslStream(inner, true, OnRemoteCertificate);
+			transport = new TicketHoldingStream(inner);
+			stream = new SslStream(transport, true, OnRemoteCertificate);
 		}
 
 		/// <summary>The decrypted stream.</summary>
@@ -55,6 +58,7 @@ namespace Rebex.Net
 				CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
 			};
 			await stream.AuthenticateAsServerAsync(options, cancellationToken).ConfigureAwait(false);
+			transport.Holding = false;
 			Cipher = new TlsCipher(GetVersion(stream.SslProtocol), stream.NegotiatedCipherSuite.ToString());
 		}
 
@@ -130,5 +134,76 @@ namespace Rebex.Net
 			}
 		}
 #pragma warning restore SYSLIB0039
+
+		/// <summary>
+		/// The stream under the SslStream. Under TLS 1.3 the server's session tickets follow the
+		/// handshake unasked; a client that only sends (an FTPS upload) leaves them unread, and its
+		/// close then resets the connection, losing data still on its way. So what the handshake writes
+		/// as encrypted records (the tickets) is held and goes out before the next write.
+		/// </summary>
+		private sealed class TicketHoldingStream : Stream
+		{
+			private const byte ApplicationDataRecord = 23;
+
+			private readonly Stream inner;
+			private byte[] held;
+
+			/// <summary>True while the handshake runs.</summary>
+			internal bool Holding = true;
+
+			internal TicketHoldingStream(Stream inner)
+			{
+				this.inner = inner;
+			}
+
+			public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+			{
+				if (Holding && buffer.Length > 0 && buffer.Span[0] == ApplicationDataRecord)
+				{
+					held = held == null ? buffer.ToArray() : [.. held, .. buffer.Span];
+					return;
+				}
+				if (held != null)
+				{
+					byte[] tickets = held;
+					held = null;
+					await inner.WriteAsync(tickets, cancellationToken).ConfigureAwait(false);
+				}
+				await inner.WriteAsync(buffer, cancellationToken).ConfigureAwait(false);
+			}
+
+			public override void Write(byte[] buffer, int offset, int count)
+			{
+				WriteAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
+			}
+
+			public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+			{
+				return inner.ReadAsync(buffer, cancellationToken);
+			}
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return inner.Read(buffer, offset, count);
+			}
+
+			public override Task FlushAsync(CancellationToken cancellationToken)
+			{
+				return inner.FlushAsync(cancellationToken);
+			}
+
+			public override void Flush()
+			{
+				inner.Flush();
+			}
+
+			public override bool CanRead => true;
+			public override bool CanWrite => true;
+			public override bool CanSeek => false;
+			public override long Length => throw new NotSupportedException();
+			public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+			public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+			public override void SetLength(long value) => throw new NotSupportedException();
+		}
 	}
 }
