@@ -711,9 +711,9 @@ namespace dalvino
 			}
 
 			/// <summary>
-			/// Builds the host key algorithm list to offer. Each key adds the ids it can sign with
-			/// to a set and its algorithm to a flag set; certificate keys and certificate chains
-			/// add their flags through PakAlgAddKeyAlg. slukm turns the flags into an ordered list,
+			/// Builds the host key algorithm list to offer. Each key, in Keys or held by a chain in
+			/// Certificates, adds the ids it can sign with to a set and its algorithm to a flag set;
+			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. slukm turns the flags into an ordered list,
 			/// and only ids present in the set are kept.
 			/// </summary>
 			public override string[] fmmnu()
@@ -723,7 +723,7 @@ namespace dalvino
 				SshHostKeyAlgorithm certificateAlgorithms = SshHostKeyAlgorithm.None;
 				int certificateKeySize = 0;
 				HashSet<string> hashSet = new HashSet<string>();
-				foreach (SshPrivateKey key in server.Keys)
+				foreach (SshPrivateKey key in server.Keys.Concat(server.CertificateKeys))
 				{
 					Certificate certificate = key.Certificate;
 					string keyAlgorithmId = key.KeyAlgorithmId;
@@ -888,6 +888,8 @@ namespace dalvino
 				case "rsa-sha2-512":
 					return host.FindKey(SshHostKeyAlgorithm.RSA, KeyKind.Plain);
 				case "ssh-rsa-sha256@ssh.com":
+				case "ssh-rsa-sha384@ssh.com":
+				case "ssh-rsa-sha512@ssh.com":
 				case "rsa-sha2-256":
 					return host.FindKey(SshHostKeyAlgorithm.RSA);
 				case "ssh-rsa":

@@ -48,6 +48,19 @@ namespace Security.Tests
 		}
 
 		[Theory]
+		[InlineData("dsa.key", "9LiT8L3QNIwN5myvGrVppiiEPAMe0PZvDzBstNXzTho")]
+		[InlineData("dsa_pem.key", "K5XjoblNCM60Die+NM/R/5z7oG2Ff8IrlC6scAInCdE")]
+		[InlineData("dsa_pkcs8.pem", "K5XjoblNCM60Die+NM/R/5z7oG2Ff8IrlC6scAInCdE")]
+		public void DsaKey_SignsAndVerifies(string file, string fingerprint)
+		{
+			var key = new SshPrivateKey(DataFile(file));
+			Assert.Equal(SshHostKeyAlgorithm.DSS, key.KeyAlgorithm);
+			Assert.Equal("ssh-dss", key.KeyAlgorithmId);
+			Assert.Equal(fingerprint, new SshPublicKey(key.wtbyi("ssh-dss")).Fingerprint);
+			SignsAndVerifies(key, "ssh-dss");
+		}
+
+		[Theory]
 		[InlineData("rsa-sha2-256")]
 		[InlineData("rsa-sha2-512")]
 		public void RsaKey_SignsWithSha2(string algorithm)

@@ -325,11 +325,22 @@ namespace Security.Tests
 		[InlineData("transport_rsa.pfx", "x509v3-sign-rsa")]
 		[InlineData("transport_rsa.pfx", "x509v3-rsa2048-sha256")]
 		[InlineData("transport_rsa.pfx", "x509v3-sign-rsa-sha256@ssh.com")]
+		[InlineData("Keys/rsa.key", "ssh-rsa-sha384@ssh.com")]
+		[InlineData("Keys/rsa.key", "ssh-rsa-sha512@ssh.com")]
 		public void HostKey_SignsExchangeHash(string keyFile, string hostKeyAlgorithm)
 		{
 			using var server = new TestServer(null, keyFile);
 			using var client = new Client(server.Port);
 			client.Exchange("curve25519-sha256", hostKeyAlgorithm);
+			client.RequestService("ssh-userauth");
+		}
+
+		[Fact]
+		public void HostKey_FromCertificatesAlone_IsOfferedAndServed()
+		{
+			using var server = new TestServer(s => s.Certificates.Add(CertificateChain.LoadPfx(DataFile("transport_rsa.pfx"), "test")));
+			using var client = new Client(server.Port);
+			client.Exchange("curve25519-sha256", "x509v3-rsa2048-sha256");
 			client.RequestService("ssh-userauth");
 		}
 

@@ -22,7 +22,8 @@ namespace Rebex.Net
 
 		/// <summary>
 		/// Loads an unencrypted private key file as ssh-keygen writes it: OpenSSH format, PKCS#1,
-		/// SEC 1 or PKCS#8 PEM (RSA, ECDSA, Ed25519, and PKCS#8 ML-DSA and composite ML-DSA keys).
+		/// OpenSSL DSA, SEC 1 or PKCS#8 PEM (RSA, DSA, ECDSA, Ed25519, and PKCS#8 ML-DSA and
+		/// composite ML-DSA keys).
 		/// An OpenSSH host certificate in path + "-cert.pub" comes with the key.
 		/// </summary>
 		public SshPrivateKey(string path)
@@ -39,6 +40,13 @@ namespace Rebex.Net
 					var rsa = RSA.Create();
 					rsa.ImportRSAPrivateKey(data, out _);
 					key = new AsymmetricKeyAlgorithm { Rsa = rsa, Oid = AsymmetricKeyAlgorithm.RsaOid };
+					break;
+				case "DSA PRIVATE KEY":
+					// version, p, q, g, y, x
+					AsnReader dsa = new AsnReader(data, AsnEncodingRules.DER).ReadSequence();
+					dsa.ReadInteger();
+					byte[] Integer() => dsa.ReadIntegerBytes().ToArray();
+					key = AsymmetricKeyAlgorithm.FromDsa(Integer(), Integer(), Integer(), Integer(), Integer());
 					break;
 				case "EC PRIVATE KEY":
 					key = AsymmetricKeyAlgorithm.FromEcPrivateKey(data);
@@ -162,6 +170,9 @@ namespace Rebex.Net
 					var rsa = RSA.Create();
 					rsa.ImportRSAPrivateKey(writer.Encode(), out _);
 					return new AsymmetricKeyAlgorithm { Rsa = rsa, Oid = AsymmetricKeyAlgorithm.RsaOid };
+				case 1:
+					// p, q, g, y, x
+					return AsymmetricKeyAlgorithm.FromDsa(Next(), Next(), Next(), Next(), Next());
 				case 2:
 					Next();
 					return AsymmetricKeyAlgorithm.FromEd25519Seed(Next()[..32]);

@@ -56,7 +56,9 @@ namespace Rebex.Net
 					Key = new AsymmetricKeyAlgorithm { Rsa = System.Security.Cryptography.RSA.Create(new System.Security.Cryptography.RSAParameters { Exponent = Trim(e), Modulus = Trim(n) }), Oid = Oids[0] };
 					break;
 				case 1:
-					throw new NotSupportedException("DSS keys are not supported.");
+					// p, q, g, y
+					Key = AsymmetricKeyAlgorithm.FromDsa(ReadString(blob, ref pos), ReadString(blob, ref pos), ReadString(blob, ref pos), ReadString(blob, ref pos), null);
+					break;
 				case 3:
 				case 4:
 				case 5:
@@ -158,6 +160,11 @@ namespace Rebex.Net
 			{
 				var parameters = key.Rsa.ExportParameters(false);
 				return Strings(Encoding.ASCII.GetBytes(Names[0]), oyaur.zulrr(parameters.Exponent), oyaur.zulrr(parameters.Modulus));
+			}
+			if (key.Dsa != null)
+			{
+				var parameters = key.Dsa.ExportParameters(false);
+				return Strings(Encoding.ASCII.GetBytes(Names[1]), oyaur.zulrr(parameters.P), oyaur.zulrr(parameters.Q), oyaur.zulrr(parameters.G), oyaur.zulrr(parameters.Y));
 			}
 			if (key.Ec != null)
 			{

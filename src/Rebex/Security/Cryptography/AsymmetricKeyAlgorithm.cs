@@ -174,6 +174,10 @@ namespace Rebex.Security.Cryptography
 					var rsa = RSA.Create();
 					rsa.ImportPkcs8PrivateKey(der, out _);
 					return new AsymmetricKeyAlgorithm { Rsa = rsa, Oid = oid };
+				case DsaOid:
+					var dsa = DSA.Create();
+					dsa.ImportPkcs8PrivateKey(der, out _);
+					return new AsymmetricKeyAlgorithm { Dsa = dsa, Oid = oid };
 				case EcOid:
 					var ec = ECDsa.Create();
 					ec.ImportPkcs8PrivateKey(der, out _);
@@ -208,6 +212,16 @@ namespace Rebex.Security.Cryptography
 				ml = MLDsa.ImportPrivateSeed(algorithm, reader.ReadSequence().ReadOctetString());
 			}
 			return new AsymmetricKeyAlgorithm { Ml = ml, Oid = oid };
+		}
+
+		/// <summary>
+		/// A DSA key from p, q, g, y and, for a private key, x, as unsigned big-endian values.
+		/// </summary>
+		internal static AsymmetricKeyAlgorithm FromDsa(byte[] p, byte[] q, byte[] g, byte[] y, byte[] x)
+		{
+			int n = p.AsSpan().TrimStart((byte)0).Length, m = q.AsSpan().TrimStart((byte)0).Length;
+			var parameters = new DSAParameters { P = Pad(p, n), Q = Pad(q, m), G = Pad(g, n), Y = Pad(y, n), X = x == null ? null : Pad(x, m) };
+			return new AsymmetricKeyAlgorithm { Dsa = DSA.Create(parameters), Oid = DsaOid };
 		}
 
 		internal static AsymmetricKeyAlgorithm FromEcPrivateKey(byte[] der)
