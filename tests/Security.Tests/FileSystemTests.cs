@@ -212,7 +212,7 @@ namespace Security.Tests
 		public void UsersFileSystemProvider_IsUsed()
 		{
 			var server = new FileServer();
-			var provider = new FileSystemProvider(new VolatileFileSystem(FileShare.Read, 0));
+			var provider = new FileSystemProvider();
 			var user = new FileServerUser("user", "pass", provider, root);
 			int calls = 0;
 			((IOptions)user).SetOption("RunImpersonatedFunc", (Func<Func<object>, object>)(f => { calls++; return f(); }));
@@ -239,6 +239,15 @@ namespace Security.Tests
 			Assert.Equal(new[] { ".hidden", "keep.txt" }, List(Open(server, user), "/"));
 			server.Settings.ShowHiddenItems = false;
 			Assert.Equal(new[] { "keep.txt" }, List(Open(server, user), "/"));
+
+			// An item made in memory is hidden as the disk hides the same new name, so both list alike.
+			var memoryServer = new FileServer();
+			memoryServer.Settings.UseNativeFilesystem = false;
+			memoryServer.Settings.ShowHiddenItems = false;
+			var memory = Open(memoryServer, user);
+			Write(memory, "/.memdot", "m");
+			Write(Open(server, user), "/.memdot", "m");
+			Assert.Equal(List(Open(server, user), "/"), List(memory, "/"));
 		}
 
 		[Fact]

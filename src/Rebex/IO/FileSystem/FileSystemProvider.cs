@@ -4,6 +4,7 @@
  */
 using System;
 using System.Threading;
+using Rebex.Net.Servers;
 
 namespace Rebex.IO.FileSystem
 {
@@ -16,6 +17,22 @@ namespace Rebex.IO.FileSystem
 
 		private readonly CoreFileSystemProvider coreProvider;
 		private readonly string diskPrefix;
+
+		/// <summary>
+		/// Creates a provider over the library's in-memory file system: a user given it sees the
+		/// contents of the root folder on disk, and every change the user makes is kept in memory
+		/// only. Its share mode and directory cache limit are the defaults of FileServerSettings.
+		/// </summary>
+		public FileSystemProvider()
+			: this(InMemory())
+		{
+		}
+
+		private static CoreFileSystemProvider InMemory()
+		{
+			FileServerSettings defaults = new FileServerSettings();
+			return new VolatileFileSystem(defaults.FileShareMode, defaults.MaxCachedDirectories);
+		}
 
 		internal FileSystemProvider(CoreFileSystemProvider coreProvider)
 		{

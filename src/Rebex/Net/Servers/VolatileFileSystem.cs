@@ -95,6 +95,9 @@ namespace Rebex.Net.Servers
 			node.Name = name;
 			node.IsDirectory = isDirectory;
 			node.Created = node.Modified = node.Accessed = DateTime.UtcNow;
+			// Hidden by the rule the disk gives a new name: outside Windows, a dot-name is hidden.
+			if (!OperatingSystem.IsWindows() && name.StartsWith('.'))
+				node.Attributes |= FilesystemItemAttributes.Hidden;
 			if (isDirectory)
 				node.Children = new Dictionary<string, Node>(comparer);
 			else
