@@ -713,8 +713,8 @@ namespace dalvino
 			/// <summary>
 			/// Builds the host key algorithm list to offer. Each key, in Keys or held by a chain in
 			/// Certificates, adds the ids it can sign with to a set and its algorithm to a flag set;
-			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. slukm turns the flags into an ordered list,
-			/// and only ids present in the set are kept.
+			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. slukm
+			/// turns the flags into an ordered list, and only ids present in the set are kept.
 			/// </summary>
 			public override string[] fmmnu()
 			{
