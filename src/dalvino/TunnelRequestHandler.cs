@@ -105,9 +105,10 @@ internal class TunnelRequestHandler
 			}
 
 			Exception error = null;
+			Socket socket = null;
 			try
 			{
-				Socket socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				await ltlue.qmzbh(ztpwc.iqkxe(socket, endPoint), false);
 				zoxlp stream = new zoxlp(socket);
 				// Captured before the channel is built, because the close handler below reads it
@@ -136,13 +137,17 @@ internal class TunnelRequestHandler
 				error = ex;
 			}
 
-			// A channel is disposed only if it was created before the failure; the caller then
-			// receives connect-failed.
+			// A channel is disposed if it was created before the failure, otherwise the bare
+			// socket is closed; the caller then receives connect-failed.
 			if (error != null)
 			{
 				if (channel != null)
 				{
 					await ltlue.qmzbh(channel.DisposeAsync(), false);
+				}
+				else if (socket != null)
+				{
+					socket.Close();
 				}
 				return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 			}

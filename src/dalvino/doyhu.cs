@@ -423,10 +423,11 @@ namespace dalvino
 			else
 			{
 				// The task starts before the entry is stored, so the placeholder stays in the
-				// table until this assignment.
+				// table until this update; a session that already ended has removed it, and is
+				// not stored again.
 				Task task = RunSessionAsync(connection, serverSession, sessionId, remoteEndPoint);
 				ygbyo entry = new ygbyo(serverSession, task);
-				sessions[sessionId] = entry;
+				sessions?.TryUpdate(sessionId, entry, default(ygbyo));
 			}
 		}
 
@@ -449,7 +450,7 @@ namespace dalvino
 				{
 					// Negotiation failed, so the id is freed at once and the session closes
 					// without going through OnSessionClosed.
-					sessions.TryRemove(sessionId, out var _);
+					sessions?.TryRemove(sessionId, out var _);
 					int errorCode = (ex is SocketException socketException) ? wabda.qaxhq(socketException) : 0;
 					// These two socket error codes are logged as a client abort and are not
 					// reported; any other failure is also passed to server.OnError.

@@ -458,7 +458,7 @@ namespace dalvino
         /// <summary>
         /// Stores a handle in the first null slot, or at the end when no slot is free, and gives it
         /// that index as its id. For example, with slots [A, null, C] a new handle gets id 1; with
-        /// [A, B] it gets id 2. Throws once kkhin is set.
+        /// [A, B] it gets id 2. Returns null once kkhin is set.
         /// </summary>
         private HandleInfo AddHandle(string path, fiqdk itemHandle, rvvfo fileHandle, bool isAppend = false, bool isTextMode = false)
         {
@@ -466,7 +466,7 @@ namespace dalvino
             {
                 if (stopState.kkhin)
                 {
-                    throw new SftpProtocolException("SFTP subsystem already closed.");
+                    return null;
                 }
                 int index = handles.IndexOf(null);
                 bool append = false;
@@ -1189,7 +1189,7 @@ namespace dalvino
             // An empty hash result is reported to the client as end of file.
             if (hashes.Length == 0)
             {
-                await SendStatusAsync(requestId, ybsdf.mhnve, "End-of-file reached while computing hashes.").ConfigureAwait(false);
+                await SendStatusAsync(requestId, ybsdf.szhtq, "End-of-file reached while computing hashes.").ConfigureAwait(false);
                 return;
             }
 
@@ -1484,6 +1484,7 @@ namespace dalvino
             // are returned even when end of file followed them.
             if (endOfFile && total == 0)
             {
+                response.Dispose();
                 await SendStatusAsync(requestId, ybsdf.szhtq, "End of file.").ConfigureAwait(false);
                 return;
             }

@@ -167,9 +167,12 @@ namespace Security.Tests
 			Assert.True(File.Exists(Path.Combine(root, "keep.txt")));
 			Assert.Contains("DeleteFile /keep.txt", seen);
 
-			error = Assert.Throws<FilesystemException>(() => fs.OpenFileAsync("/new.txt", FileOpenMode.CreateNew, FileOpenAccess.Write));
-			Assert.Equal(FilesystemExceptionStatus.AccessDenied, error.Status);
-			Assert.False(File.Exists(Path.Combine(root, "new.txt")));
+			foreach (var mode in new[] { FileOpenMode.CreateNew, FileOpenMode.OpenOrCreate })
+			{
+				error = Assert.Throws<FilesystemException>(() => fs.OpenFileAsync("/new.txt", mode, FileOpenAccess.Write));
+				Assert.Equal(FilesystemExceptionStatus.AccessDenied, error.Status);
+				Assert.False(File.Exists(Path.Combine(root, "new.txt")));
+			}
 
 			// A plain download asks for Read only, so denying Create and Delete leaves it allowed.
 			Assert.Equal("keep", Read(fs, "/keep.txt"));

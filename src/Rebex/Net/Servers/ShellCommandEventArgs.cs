@@ -77,7 +77,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string RawArguments
 		{
-			get { return m_args.bankq; }
+			get { return m_args != null ? m_args.bankq : string.Empty; }
 		}
 
 		/// <summary>
