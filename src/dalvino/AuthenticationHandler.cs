@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Rebex.Net.Servers;
 
 namespace dalvino
 {
@@ -92,7 +93,7 @@ namespace dalvino
 
             this.AdditionalMethods = additionalAuthenticationMethods;
             this.IsMultiFactor = true;
-            // The session is not checked for null. If it is null, or is not a vzrcc,
+            // The session is not checked for null. If it is null, or is not a ICallbackFactory,
             // TryGetKeyboardInteractiveHandler returns false in this mode.
             this.session = session;
         }
@@ -110,10 +111,10 @@ namespace dalvino
         /// <returns>True if the keyboard interactive authentication delegate is available.</returns>
         internal bool TryGetKeyboardInteractiveHandler(out Func<string, Task<bool?>> handler, out IDictionary<string, Object> tags) {
             var provider = this.Provider;
-            // The as cast gives null when the source is not a vzrcc, so an object without
+            // The as cast gives null when the source is not a ICallbackFactory, so an object without
             // keyboard-interactive support leads to a false result rather than an exception.
-            var mfaAuth = (provider == null ? this.session : provider.sblvi()) as vzrcc;
-            // The out parameter must be assigned on every path, including the one where no vzrcc
+            var mfaAuth = (provider == null ? this.session : provider.sblvi()) as ICallbackFactory;
+            // The out parameter must be assigned on every path, including the one where no ICallbackFactory
             // is found and GetMfaCallbackFunc is never called.
             tags = null;
             handler = mfaAuth == null ? null : mfaAuth.GetMfaCallbackFunc(out tags);

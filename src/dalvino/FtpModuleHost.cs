@@ -355,12 +355,12 @@ namespace dalvino
 			return await ltlue.aratg<Tuple<bool, string>>(this.server.OnChangePasswordAsync(session, first, second, third), false);
 		}
 
-		internal ezbjy CreateSessionHandler(ServerSession session, ServerUser user)
+		internal IServerContext CreateSessionHandler(ServerSession session, ServerUser user)
 		{
 			return new ifprc(this.server, this.ftpModule, this, session, user);
 		}
 
-		internal kdtwp GetFileSystem(ServerSession session, ServerUser user, ezbjy handler)
+		internal IFileStreamProvider GetFileSystem(ServerSession session, ServerUser user, IServerContext handler)
 		{
 			// Only a FileServerUser on a FileServer gets its own file system, which must exist and
 			// have a root "/". Any other pairing gets a new eyxbk.
@@ -368,7 +368,7 @@ namespace dalvino
 			FileServer fileServer = this.server as FileServer;
 			if (fileServerUser != null && fileServer != null)
 			{
-				kdtwp fileSystem = fileServerUser.GetSessionFileSystem(fileServer, session, handler);
+				IFileStreamProvider fileSystem = fileServerUser.GetSessionFileSystem(fileServer, session, handler);
 				if (fileSystem == null)
 				{
 					throw new FtpSessionException("File system not available.", false);

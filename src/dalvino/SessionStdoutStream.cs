@@ -17,13 +17,13 @@ namespace dalvino
 		readonly string name;
 		readonly string[] args;
 		readonly string escape;
-		readonly kkpmh sessionOptions;
+		readonly IFileSystemProvider sessionOptions;
 		private string errorMessage;
 		private int exitCode;
 		private Rebex.Net.Servers.SshConsole console;
 		private Func<string[], Rebex.Net.Servers.SshConsole, int> action;
 
-		public SessionStdoutStream(Rebex.Net.Servers.ServerUser user, hbqvb context, string name, string[] args, Func<string[], Rebex.Net.Servers.SshConsole, int> action)
+		public SessionStdoutStream(Rebex.Net.Servers.ServerUser user, ISessionContext context, string name, string[] args, Func<string[], Rebex.Net.Servers.SshConsole, int> action)
 			: base(context)
 		{
 			this.name = name;

@@ -224,7 +224,7 @@ namespace dalvino {
             }
             return result;
         }
-        async Task<calzg> pskyv.fjhmi(string password) {
+        async Task<AuthenticationHandler> pskyv.fjhmi(string password) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -234,7 +234,7 @@ namespace dalvino {
             if (result.User != ServerUser.None) {
                 if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
+                    return new AuthenticationHandler(new AuthenticatedUser(moduleHost, session, result.User));
                 }
                 // Partial success drops both password-style methods, since both come from the
                 // store's Password flag; if nothing remains, control falls through to failure.
@@ -244,7 +244,7 @@ namespace dalvino {
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.User);
+                        return new AuthenticationHandler(availableMethods, result.User);
                     }
                 }
             }
@@ -319,7 +319,7 @@ namespace dalvino {
         /// Runs after the SSPI exchange; a partial success removes only gssapi-with-mic from the
         /// offered methods.
         /// </summary>
-        async Task<calzg> pskyv.duhjr(IntPtr context) {
+        async Task<AuthenticationHandler> pskyv.duhjr(IntPtr context) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -329,14 +329,14 @@ namespace dalvino {
             if (result.User != ServerUser.None) {
                 if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
+                    return new AuthenticationHandler(new AuthenticatedUser(moduleHost, session, result.User));
                 }
                 if (result.ChangePassword) {
                     availableMethods.Remove(MethodGssapiWithMic);
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.User);
+                        return new AuthenticationHandler(availableMethods, result.User);
                     }
                 }
             }
@@ -347,7 +347,7 @@ namespace dalvino {
         /// Signed public key request: the signature is checked before anything else, and a bad one
         /// also drops the pending key.
         /// </summary>
-        async Task<calzg> pskyv.nlsfn(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm) {
+        async Task<AuthenticationHandler> pskyv.nlsfn(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -372,7 +372,7 @@ namespace dalvino {
             if (result.User != ServerUser.None) {
                 if (result.IsAuthenticated) {
                     LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
-                    return new calzg(new AuthenticatedUser(moduleHost, session, result.User));
+                    return new AuthenticationHandler(new AuthenticatedUser(moduleHost, session, result.User));
                 }
                 if (result.ChangePassword) {
                     // Partial success removes only publickey; if no method remains the login
@@ -381,7 +381,7 @@ namespace dalvino {
                     if (availableMethods.Count > 0) {
                         LogMessage(LogLevel.Info, "Authentication for '{0}' succeeded partially.", userName);
                         partiallyAuthenticated = true;
-                        return new calzg(availableMethods, result.User);
+                        return new AuthenticationHandler(availableMethods, result.User);
                     }
                 }
             }

@@ -6,7 +6,10 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.IO;
+using Rebex.IO.FileSystem;
 using Rebex.Net;
+using Rebex.Net.Servers;
 using Rebex.Net.Tls13;
 using Rebex.Security.Cryptography;
 using Rebex.Security.Cryptography.Pkcs;
@@ -379,7 +382,7 @@ namespace dalvino
     /// </summary>
     internal interface IServerContext : Rebex.Net.Servers.ServerTools.ILogWriter
     {
-        T GetOption<T>(axcci key, T defaultValue);
+        T GetOption<T>(ShellEnvironmentValue key, T defaultValue);
         int ReadTimeout { get; }
         int WriteTimeout { get; }
         int IdleTimeout { get; }
@@ -455,13 +458,13 @@ namespace dalvino
         Value15=15,
     }
     /// <summary>
-    /// SetItemInfo takes the vhaib type that IFileSystemProvider.GetItemInfo returns and SetItemInfo
+    /// SetItemInfo takes the FilesystemItem type that IFileSystemProvider.GetItemInfo returns and SetItemInfo
     /// accepts, so item details pass between them without conversion.
     /// </summary>
     internal interface IItemInfoTarget
     {
         void Close(bool closeRequested);
-        void SetItemInfo(vhaib info);
+        void SetItemInfo(FilesystemItem info);
     }
     /// <summary>
     /// Two-byte TLS named group numbers; the five groups run in sequence from 256 (0x0100) to 260
@@ -1024,12 +1027,12 @@ namespace dalvino
         Value2=2,
     }
     /// <summary>
-    /// OpenFileAsync takes the same path, OpenModeKind and rmgth options as OpenFile but returns rvvfo
-    /// instead of pvcya.
+    /// OpenFileAsync takes the same path, OpenModeKind and NodeContentAccess options as OpenFile but returns IAsyncFileServerFile
+    /// instead of IFileServerFile.
     /// </summary>
     internal interface IFileStreamProvider : IFileSystemProvider
     {
-        rvvfo OpenFileAsync(string path, OpenModeKind mode, rmgth options);
+        IAsyncFileServerFile OpenFileAsync(string path, OpenModeKind mode, NodeContentAccess options);
     }
     internal interface ITransformSink
     {
@@ -1043,16 +1046,16 @@ namespace dalvino
     internal delegate Task<int> AsyncSegmentCallback<T>(System.ArraySegment<T> segment);
     internal interface IFileSystemProvider
     {
-        pbwiq OpenDirectory(string path, string pattern);
-        pvcya OpenFile(string path, OpenModeKind mode, rmgth options);
+        IFileServerDirectory OpenDirectory(string path, string pattern);
+        IFileServerFile OpenFile(string path, OpenModeKind mode, NodeContentAccess options);
         void DeleteFile(string path);
         void CreateDirectory(string path);
         void RemoveDirectory(string path);
-        vhaib GetItemInfo(string path);
-        void SetItemInfo(string path, vhaib info);
+        FilesystemItem GetItemInfo(string path);
+        void SetItemInfo(string path, FilesystemItem info);
         void MoveFile(string source, string target);
         void CopyFile(string source, string target);
-        yazyk GetFeatures();
+        FilesystemFeatures GetFeatures();
     }
     internal enum SelectionKind: int
     {

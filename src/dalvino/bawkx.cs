@@ -12,16 +12,16 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal abstract class bawkx : SshConsoleImpl, lkhad, ixuxg
+	internal abstract class bawkx : SshConsoleImpl, IPendingOperation, IReplyWriter
 	{
 		private readonly TaskCompletionSource<int> result = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
 		private Task run;
 		private volatile bool stopRequested;
 		private int exitCode;
 
-		protected readonly hbqvb shell;
+		protected readonly ISessionContext shell;
 
-		protected bawkx(hbqvb shell)
+		protected bawkx(ISessionContext shell)
 			: base(shell)
 		{
 			this.shell = shell;
@@ -89,22 +89,22 @@ namespace dalvino
 
 		public Task<int> Result { get { return result.Task; } }
 
-		void ixuxg.WriteLines(string format, params object[] args)
+		void IReplyWriter.WriteLines(string format, params object[] args)
 		{
 			Write(format, args);
 		}
 
-		void ixuxg.WriteValue(object value)
+		void IReplyWriter.WriteValue(object value)
 		{
 			Write(value);
 		}
 
-		void ixuxg.WriteFinal(object value)
+		void IReplyWriter.WriteFinal(object value)
 		{
 			WriteLine(value);
 		}
 
-		void ixuxg.Flush()
+		void IReplyWriter.Flush()
 		{
 			WriteLine();
 		}

@@ -5,6 +5,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using Rebex.Net.Servers;
 using Rebex.Security.Cryptography;
 
 namespace dalvino
@@ -35,7 +36,7 @@ namespace dalvino
         /// 0. With blockSize 0 the result is one hash of the whole range; otherwise one hash per
         /// block (the last may be shorter), concatenated. Nothing read gives an empty result.
         /// </summary>
-        public static async Task<byte[]> aoinn(rvvfo file, IHashTransform hash, long length, uint blockSize)
+        public static async Task<byte[]> aoinn(IAsyncFileServerFile file, IHashTransform hash, long length, uint blockSize)
         {
             byte[] buffer = new byte[65536];
             System.IO.MemoryStream result = new System.IO.MemoryStream();

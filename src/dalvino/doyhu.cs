@@ -54,7 +54,7 @@ namespace dalvino
 		/// exists, and the placeholder is replaced once the run task starts. The field becomes null
 		/// after dispose, which leixe and RunSessionAsync check for.
 		/// </summary>
-		private ConcurrentDictionary<int, ygbyo> sessions;
+		private ConcurrentDictionary<int, SessionStartEntry> sessions;
 
 		private readonly SessionCallbacks callbacks;
 
@@ -71,7 +71,7 @@ namespace dalvino
 			server = fileServer;
 			serverType = server.GetType();
 			serverNumber = server.Id;
-			sessions = new ConcurrentDictionary<int, ygbyo>();
+			sessions = new ConcurrentDictionary<int, SessionStartEntry>();
 			callbacks = new SessionCallbacks(fileServer, this);
 			subsystems = new ConcurrentDictionary<string, SshSubsystemModule>();
 		}
@@ -264,7 +264,7 @@ namespace dalvino
 		/// </summary>
 		internal override void vsqla()
 		{
-			KeyValuePair<int, ygbyo>[] array;
+			KeyValuePair<int, SessionStartEntry>[] array;
 			lock (syncRoot)
 			{
 				array = sessions.ToArray();
@@ -272,7 +272,7 @@ namespace dalvino
 			}
 			try
 			{
-				foreach (KeyValuePair<int, ygbyo> keyValuePair in array)
+				foreach (KeyValuePair<int, SessionStartEntry> keyValuePair in array)
 				{
 					// an id reserved in rxrbr has no session yet
 					if (keyValuePair.Value.Session == null)
@@ -295,7 +295,7 @@ namespace dalvino
 		/// </summary>
 		internal override async Task gptsg()
 		{
-			KeyValuePair<int, ygbyo>[] array;
+			KeyValuePair<int, SessionStartEntry>[] array;
 			lock (syncRoot)
 			{
 				array = sessions.ToArray();
@@ -307,7 +307,7 @@ namespace dalvino
 				{
 					// Two tasks per session, so with 3 sessions the list holds 6 tasks.
 					List<Task> list = new List<Task>(array.Length * 2);
-					foreach (KeyValuePair<int, ygbyo> keyValuePair in array)
+					foreach (KeyValuePair<int, SessionStartEntry> keyValuePair in array)
 					{
 						ServerSession session = keyValuePair.Value.Session;
 						if (session == null)
@@ -386,7 +386,7 @@ namespace dalvino
 					// thread moved lastSessionId first or when the id is still held in the table.
 					sessionId = (current + 1) & 0xFFFFF;
 					int previous = Interlocked.CompareExchange(ref lastSessionId, sessionId, current);
-					if (previous == current && sessionId != 0 && sessions.TryAdd(sessionId, default(ygbyo)))
+					if (previous == current && sessionId != 0 && sessions.TryAdd(sessionId, default(SessionStartEntry)))
 					{
 						break;
 					}
@@ -426,8 +426,8 @@ namespace dalvino
 				// table until this update; a session that already ended has removed it, and is
 				// not stored again.
 				Task task = RunSessionAsync(connection, serverSession, sessionId, remoteEndPoint);
-				ygbyo entry = new ygbyo(serverSession, task);
-				sessions?.TryUpdate(sessionId, entry, default(ygbyo));
+				SessionStartEntry entry = new SessionStartEntry(serverSession, task);
+				sessions?.TryUpdate(sessionId, entry, default(SessionStartEntry));
 			}
 		}
 
@@ -491,7 +491,7 @@ namespace dalvino
 			finally
 			{
 				await ltlue.qmzbh(connection.DisposeAsync(), false);
-				ConcurrentDictionary<int, ygbyo> concurrentDictionary = sessions;
+				ConcurrentDictionary<int, SessionStartEntry> concurrentDictionary = sessions;
 				// sessions may already be null after dispose, and the id may already be gone after
 				// the negotiation failure path, so both cases are handled and only logged.
 				bool removed = concurrentDictionary != null && concurrentDictionary.TryRemove(sessionId, out var _);
@@ -589,7 +589,7 @@ namespace dalvino
 		/// </summary>
 		internal override IEnumerable<ServerSession> leixe()
 		{
-			ConcurrentDictionary<int, ygbyo> concurrentDictionary = sessions;
+			ConcurrentDictionary<int, SessionStartEntry> concurrentDictionary = sessions;
 			if (concurrentDictionary == null)
 			{
 				return Enumerable.Empty<ServerSession>();
@@ -670,7 +670,7 @@ namespace dalvino
 				return server.Settings.SshParameters;
 			}
 
-			public async Task<utywb> rhcre(coqri connection, bool flag)
+			public async Task<NegotiationResponse> rhcre(coqri connection, bool flag)
 			{
 				ServerSession session = (ServerSession)connection.xkkev;
 				return await ltlue.aratg(server.OnPreNegotiationAsync(session, flag), false);
@@ -960,13 +960,13 @@ namespace dalvino
 			}
 
 			/// <summary>
-			/// Creates a new xomhp for each request, bound to this server, this host and the
+			/// Creates a new SshAuthenticationModule for each request, bound to this server, this host and the
 			/// connection's session.
 			/// </summary>
 			pskyv sxhll.scnuo(coqri connection, EndPoint endPoint, string p2, string p3)
 			{
 				ServerSession serverSession = (ServerSession)connection.xkkev;
-				return new xomhp(server, host, serverSession, endPoint, p2, p3);
+				return new SshAuthenticationModule(server, host, serverSession, endPoint, p2, p3);
 			}
 
 			/// <summary>

@@ -3,28 +3,30 @@
  * change is refused.
  */
 using Rebex.IO;
+using Rebex.IO.FileSystem;
+using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal class eyxbk : kdtwp
+	internal class eyxbk : IFileStreamProvider
 	{
-		private static readonly yazyk features = new yazyk(false);
+		private static readonly FilesystemFeatures features = new FilesystemFeatures(false);
 
 		private static FilesystemException Denied()
 		{
 			return new FilesystemException(FilesystemExceptionStatus.AccessDenied);
 		}
 
-		public pbwiq OpenDirectory(string path, string pattern) { throw new FilesystemException(FilesystemExceptionStatus.PathNotFound); }
-		public pvcya OpenFile(string path, haxgx mode, rmgth access) { throw Denied(); }
-		public rvvfo OpenFileAsync(string path, haxgx mode, rmgth access) { throw Denied(); }
+		public IFileServerDirectory OpenDirectory(string path, string pattern) { throw new FilesystemException(FilesystemExceptionStatus.PathNotFound); }
+		public IFileServerFile OpenFile(string path, OpenModeKind mode, NodeContentAccess access) { throw Denied(); }
+		public IAsyncFileServerFile OpenFileAsync(string path, OpenModeKind mode, NodeContentAccess access) { throw Denied(); }
 		public void DeleteFile(string path) { throw Denied(); }
 		public void CreateDirectory(string path) { throw Denied(); }
 		public void RemoveDirectory(string path) { throw Denied(); }
-		public vhaib GetItemInfo(string path) { return null; }
-		public void SetItemInfo(string path, vhaib info) { throw Denied(); }
+		public FilesystemItem GetItemInfo(string path) { return null; }
+		public void SetItemInfo(string path, FilesystemItem info) { throw Denied(); }
 		public void MoveFile(string source, string target) { throw Denied(); }
 		public void CopyFile(string source, string target) { throw Denied(); }
-		public yazyk GetFeatures() { return features; }
+		public FilesystemFeatures GetFeatures() { return features; }
 	}
 }

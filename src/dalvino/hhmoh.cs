@@ -3,7 +3,7 @@
  * shell: it shows the welcome message, then prompts, reads lines and runs them until exit or the
  * end of input. With a command (exec) it runs that one line. A line runs `exit`, else what a
  * ShellCommand handler answers (its output, or its Action on a console), else a built-in command
- * the shell type permits (hbqvb.IsEnabled): `scp -t` / `scp -f`, the classic SCP protocol over the
+ * the shell type permits (ISessionContext.IsEnabled): `scp -t` / `scp -f`, the classic SCP protocol over the
  * user's file system. Anything else gets an error line and exit code 127. The exit code of the
  * last command is the result.
  */
@@ -13,6 +13,7 @@ using System.IO;
 using System.Text;
 using Rebex.IO;
 using Rebex.IO.FileSystem;
+using Rebex.Net.Servers;
 
 namespace dalvino
 {
@@ -20,11 +21,11 @@ namespace dalvino
 	{
 		private const int CommandNotFound = 127;
 
-		private readonly ezbjy context;
+		private readonly IServerContext context;
 		private readonly string command;
 		private int lastExitCode;
 
-		public hhmoh(hbqvb shell, ezbjy context, string command)
+		public hhmoh(ISessionContext shell, IServerContext context, string command)
 			: base(shell)
 		{
 			this.context = context;
@@ -36,14 +37,14 @@ namespace dalvino
 			bool exit;
 			if (command != null)
 			{
-				string logon = context.GetOption<string>(axcci.LogonMessage, null);
+				string logon = context.GetOption<string>(ShellEnvironmentValue.LogonMessage, null);
 				if (!string.IsNullOrEmpty(logon) && !command.StartsWith("scp ", StringComparison.Ordinal))
 					WriteLine(logon);
 				simeu(RunLine(command, out exit));
 				return;
 			}
 
-			string welcome = context.GetOption<string>(axcci.WelcomeMessage, null);
+			string welcome = context.GetOption<string>(ShellEnvironmentValue.WelcomeMessage, null);
 			if (!string.IsNullOrEmpty(welcome))
 				WriteLine(welcome);
 
@@ -62,7 +63,7 @@ namespace dalvino
 
 		private string GetPrompt()
 		{
-			string prompt = context.GetOption<string>(axcci.Prompt, null);
+			string prompt = context.GetOption<string>(ShellEnvironmentValue.Prompt, null);
 			if (prompt != null)
 				return prompt;
 			string host;
@@ -88,7 +89,7 @@ namespace dalvino
 			}
 
 			int exitCode;
-			lkhad action;
+			IPendingOperation action;
 			if (context.TryExecute(shell, this, name, arguments, out exitCode, out action))
 			{
 				if (action != null)
@@ -162,7 +163,7 @@ namespace dalvino
 		private sealed class Scp
 		{
 			private readonly hhmoh owner;
-			private readonly kkpmh fs;
+			private readonly IFileSystemProvider fs;
 			private readonly Stream input;
 			private readonly Stream output;
 			private readonly Encoding encoding;
@@ -204,7 +205,7 @@ namespace dalvino
 				return slash < 0 ? trimmed : trimmed.Substring(slash + 1);
 			}
 
-			private vhaib GetInfo(string path)
+			private FilesystemItem GetInfo(string path)
 			{
 				try
 				{
@@ -216,7 +217,7 @@ namespace dalvino
 				}
 			}
 
-			private static bool IsDirectory(vhaib item)
+			private static bool IsDirectory(FilesystemItem item)
 			{
 				return item != null && item.Type == ItemType.Directory;
 			}
@@ -291,7 +292,7 @@ namespace dalvino
 			private void SetTimes(string path, DateTime? modified, DateTime? accessed)
 			{
 				if (preserve && modified.HasValue)
-					fs.SetItemInfo(path, new vhaib(null, null, null, null, null, modified, accessed));
+					fs.SetItemInfo(path, new FilesystemItem(null, null, null, null, null, modified, accessed));
 			}
 
 			// scp -t: receives files into target.
@@ -386,7 +387,7 @@ namespace dalvino
 						}
 						try
 						{
-							vhaib existing = GetInfo(path);
+							FilesystemItem existing = GetInfo(path);
 							if (existing == null)
 								fs.CreateDirectory(path);
 							else if (!IsDirectory(existing))
@@ -414,7 +415,7 @@ namespace dalvino
 			private void ReceiveFile(string path, long length, DateTime? modified, DateTime? accessed)
 			{
 				string error = null;
-				pvcya file = null;
+				IFileServerFile file = null;
 				try
 				{
 					file = fs.OpenFile(path, OpenModeKind.Create, NodeContentAccess.Write);
@@ -481,7 +482,7 @@ namespace dalvino
 				return errors > 0 ? 1 : 0;
 			}
 
-			private void SendTimes(vhaib item)
+			private void SendTimes(FilesystemItem item)
 			{
 				if (preserve)
 					Send("T" + ToUnixTime(item.Modified) + " 0 " + ToUnixTime(item.Accessed) + " 0\n");
@@ -489,7 +490,7 @@ namespace dalvino
 
 			private void SendItem(string path, string name)
 			{
-				vhaib item = GetInfo(path);
+				FilesystemItem item = GetInfo(path);
 				if (item == null)
 				{
 					SendError(name + ": No such file or directory");
@@ -511,10 +512,10 @@ namespace dalvino
 						return;
 
 					List<string> children = new List<string>();
-					pbwiq directory = fs.OpenDirectory(path, "*");
+					IFileServerDirectory directory = fs.OpenDirectory(path, "*");
 					try
 					{
-						vhaib child;
+						FilesystemItem child;
 						while ((child = directory.Read()) != null)
 						{
 							if (child.Name != "." && child.Name != "..")
@@ -533,7 +534,7 @@ namespace dalvino
 					return;
 				}
 
-				pvcya file;
+				IFileServerFile file;
 				try
 				{
 					file = fs.OpenFile(path, OpenModeKind.Open, NodeContentAccess.Read);

@@ -1,7 +1,7 @@
 /*
  * Per-session context that a module uses to reach the server. It copies the user's name and group,
  * takes the text encoding and log writer from the FileServer, and exposes settings, the user's
- * file system, shell-command dispatch and logging through the ezbjy interface. Each instance gets
+ * file system, shell-command dispatch and logging through the IServerContext interface. Each instance gets
  * a process-wide increasing id. When the server is not a FileServer, encoding falls back to UTF-8
  * and no log writer is kept. In that case the file-system, option and shell-command members return
  * their empty results.
@@ -17,7 +17,7 @@ using dalvino;
 
 namespace dalvino
 {
-    internal class ifprc : ezbjy
+    internal class ifprc : IServerContext
     {
         private readonly string userName;
 
@@ -82,7 +82,7 @@ namespace dalvino
             return Interlocked.Increment(ref lastId);
         }
 
-        T ezbjy.GetOption<T>(axcci option, T defaultValue)
+        T IServerContext.GetOption<T>(ShellEnvironmentValue option, T defaultValue)
         {
             T result = defaultValue;
             // Only string options are looked up. For any other T, or when the server has no value,
@@ -98,7 +98,7 @@ namespace dalvino
             return result;
         }
 
-        kdtwp ezbjy.GetFileSystem()
+        IFileStreamProvider IServerContext.GetFileSystem()
         {
             if (fileServer == null)
             {
@@ -109,12 +109,12 @@ namespace dalvino
             return user.GetSessionFileSystem(fileServer, session, this);
         }
 
-        string ezbjy.GetGreeting()
+        string IServerContext.GetGreeting()
         {
             return user.GetInitialVirtualPath();
         }
 
-        string ezbjy.ServerName
+        string IServerContext.ServerName
         {
             get
             {
@@ -122,7 +122,7 @@ namespace dalvino
             }
         }
 
-        string ezbjy.RootPath
+        string IServerContext.RootPath
         {
             get
             {
@@ -130,7 +130,7 @@ namespace dalvino
             }
         }
 
-        object ezbjy.Tag
+        object IServerContext.Tag
         {
             get
             {
@@ -138,7 +138,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.ReadTimeout
+        int IServerContext.ReadTimeout
         {
             get
             {
@@ -146,7 +146,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.WriteTimeout
+        int IServerContext.WriteTimeout
         {
             get
             {
@@ -154,7 +154,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.IdleTimeout
+        int IServerContext.IdleTimeout
         {
             get
             {
@@ -162,7 +162,7 @@ namespace dalvino
             }
         }
 
-        bool ezbjy.IsSecure
+        bool IServerContext.IsSecure
         {
             get
             {
@@ -170,7 +170,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.BufferSize
+        int IServerContext.BufferSize
         {
             get
             {
@@ -178,7 +178,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.MaxConnections
+        int IServerContext.MaxConnections
         {
             get
             {
@@ -186,7 +186,7 @@ namespace dalvino
             }
         }
 
-        int ezbjy.MaxLineLength
+        int IServerContext.MaxLineLength
         {
             get
             {
@@ -194,7 +194,7 @@ namespace dalvino
             }
         }
 
-        LogLevel ezbjy.MinimumLogLevel
+        LogLevel IServerContext.MinimumLogLevel
         {
             get
             {
@@ -202,7 +202,7 @@ namespace dalvino
             }
         }
 
-        bool ezbjy.TryExecute(hbqvb shell, ixuxg console, string command, wsqhv arguments, out int exitCode, out lkhad action)
+        bool IServerContext.TryExecute(ISessionContext shell, IReplyWriter console, string command, wsqhv arguments, out int exitCode, out IPendingOperation action)
         {
             exitCode = 0;
             action = null;
@@ -220,33 +220,33 @@ namespace dalvino
                 return false;
             }
             exitCode = shellCommandEventArgs.ExitCode;
-            // An Action set by the handler is wrapped in komiw together with the possibly changed
+            // An Action set by the handler is wrapped in SessionStdoutStream together with the possibly changed
             // Arguments and returned as true. Otherwise the result is the event args' ylbkr.
             if (shellCommandEventArgs.Action != null)
             {
-                action = new komiw(serverUser, shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
+                action = new SessionStdoutStream(serverUser, shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
                 return true;
             }
             return shellCommandEventArgs.m_onWriteCalled;
         }
 
-        System.Text.Encoding ezbjy.GetEncoding()
+        System.Text.Encoding IServerContext.GetEncoding()
         {
             return encoding;
         }
 
-        void ezbjy.ReportError(qcfml source, Exception exception)
+        void IServerContext.ReportError(qcfml source, Exception exception)
         {
             fileServer.OnError(session, module.GetType(), exception);
         }
 
-        bool ezbjy.IsLogEnabled(LogLevel level)
+        bool IServerContext.IsLogEnabled(LogLevel level)
         {
             // A message is written only when its level is not below the writer's Level.
             return logWriter != null && logWriter.Level <= level;
         }
 
-        void ezbjy.Log(LogLevel level, string message)
+        void IServerContext.Log(LogLevel level, string message)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -256,7 +256,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.Log(LogLevel level, string format, object arg0)
+        void IServerContext.Log(LogLevel level, string format, object arg0)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -266,7 +266,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.Log(LogLevel level, string format, object arg0, object arg1)
+        void IServerContext.Log(LogLevel level, string format, object arg0, object arg1)
         {
             if (logWriter != null && logWriter.Level <= level)
             {
@@ -274,7 +274,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.Log(LogLevel level, string format, object arg0, object arg1, object arg2)
+        void IServerContext.Log(LogLevel level, string format, object arg0, object arg1, object arg2)
         {
             if (this.logWriter != null && this.logWriter.Level <= level)
             {
@@ -282,7 +282,7 @@ namespace dalvino
             }
         }
 
-        void ezbjy.Log(LogLevel level, string format, params object[] args)
+        void IServerContext.Log(LogLevel level, string format, params object[] args)
         {
             if (logWriter != null && logWriter.Level <= level)
             {

@@ -19,9 +19,10 @@ namespace dalvino
 	using System.Threading.Tasks;
 	using Rebex.Net.Servers;
 	using Rebex;
+	using Rebex.IO;
 	using Rebex.Net;
 
-	internal class jdpic : mduap, hbqvb
+	internal class jdpic : mduap, ISessionContext
 	{
 		/// <summary>
 		/// Milliseconds bufwu waits for the processing task after calling owugt on the runner,
@@ -38,7 +39,7 @@ namespace dalvino
 		/// </summary>
 		private readonly object _stdInGate;
 		private readonly string _environmentString;
-		private readonly ezbjy _context;
+		private readonly IServerContext _context;
 		private readonly ShellType _shellType;
 		private readonly SshChannelReadStream _readStream;
 		private SshChannelWriteStream _stdin;
@@ -49,16 +50,16 @@ namespace dalvino
 		/// never ran, bufwu sees IsCompleted and skips waiting.
 		/// </summary>
 		private Task<int?> _shellProcTask;
-		private lkhad _init;
+		private IPendingOperation _init;
 		/// <summary>
 		/// Command currently run by synlz or iledr, cleared in their finally blocks; bufwu stops it
 		/// before the runner.
 		/// </summary>
-		private lkhad _childInit;
+		private IPendingOperation _childInit;
 		private string _terminal;
 		private int _columns;
 		private int _rows;
-		private readonly kkpmh _vfs;
+		private readonly IFileSystemProvider _vfs;
 		private string _currentDirectory;
 		private readonly ConcurrentDictionary<string, string> _environment;
 		/// <summary>
@@ -80,12 +81,12 @@ namespace dalvino
 		/// Creates the read stream itself, so the private constructor always receives a non-null
 		/// stream to own.
 		/// </summary>
-		public jdpic(ezbjy context, ShellType shellType, string environment, lkhad init = null)
+		public jdpic(IServerContext context, ShellType shellType, string environment, IPendingOperation init = null)
 			: this(context, shellType, environment, new SshChannelReadStream(131072, null, ohzrg.mmxlc | ohzrg.ijqpc), init)
 		{
 		}
 
-		private jdpic(ezbjy context, ShellType shellType, string environment, SshChannelReadStream readStream = null, lkhad init = null)
+		private jdpic(IServerContext context, ShellType shellType, string environment, SshChannelReadStream readStream = null, IPendingOperation init = null)
 			: base(readStream, yihnw.fwkkq(context))
 		{
 			_stdInGate = new object();
@@ -112,7 +113,7 @@ namespace dalvino
 			// HOME is set before the directory check, so it keeps the configured path even when
 			// the working directory falls back.
 			_environment["HOME"] = _currentDirectory;
-			vhaib dir = _vfs.GetItemInfo(_currentDirectory);
+			FilesystemItem dir = _vfs.GetItemInfo(_currentDirectory);
 			// A lookup that returns null or a non-directory moves the working directory to "/",
 			// unless it already is "/".
 			if (dir == null || dir.Type != Rebex.IO.ItemType.Directory)
@@ -125,13 +126,13 @@ namespace dalvino
 			}
 
 			_environment["USER"] = _context.ServerName;
-			_environment["SHELL"] = _context.GetOption<string>(axcci.Name, "bash"); // "$SHELL: The file name of the user's login shell.  If this is unset, the program substitutes the value of the 'pw_shell' database field..."
-			_environment["HOSTNAME"] = context.GetOption<string>(axcci.HostName, "localhost"); // "$HOSTNAME: The host name of this machine."
+			_environment["SHELL"] = _context.GetOption<string>(ShellEnvironmentValue.Name, "bash"); // "$SHELL: The file name of the user's login shell.  If this is unset, the program substitutes the value of the 'pw_shell' database field..."
+			_environment["HOSTNAME"] = context.GetOption<string>(ShellEnvironmentValue.HostName, "localhost"); // "$HOSTNAME: The host name of this machine."
 			// PWD holds the value after fallback: a configured "/home/x" that does not exist gives
 			// HOME "/home/x" and PWD "/".
 			_environment["PWD"] = _currentDirectory; // 'The PWD variable contains the name of the current working directory; it is set by the cd built-in command in bash'
-			_environment["OSTYPE"] = context.GetOption<string>(axcci.SystemType, "Rebex Virtual Shell");
-			_environment["OSVERSION"] = context.GetOption<string>(axcci.SystemVersion, "1.0");
+			_environment["OSTYPE"] = context.GetOption<string>(ShellEnvironmentValue.SystemType, "Rebex Virtual Shell");
+			_environment["OSVERSION"] = context.GetOption<string>(ShellEnvironmentValue.SystemVersion, "1.0");
 
 			_iostopSourceShellProc = new CancellationTokenSource();
 			_instopSourceCommand = new CancellationTokenSource();
@@ -249,12 +250,12 @@ namespace dalvino
 			return RunCommandProcessing(_iostopSourceShellProc.Token);
 		}
 
-		bool hbqvb.IsSecure { get { return oiveu.kkhin; } }
+		bool ISessionContext.IsSecure { get { return oiveu.kkhin; } }
 
 		/// <summary>
 		/// Refused once oiveu.kkhin is set, the same flag exposed through cqjyh.
 		/// </summary>
-		Stream hbqvb.OpenInput()
+		Stream ISessionContext.OpenInput()
 		{
 			if (oiveu.kkhin)
 			{
@@ -269,7 +270,7 @@ namespace dalvino
 		/// check inside the lock makes concurrent first callers share one instance. Both write
 		/// streams share _outWriteState and differ only in their last argument.
 		/// </summary>
-		Stream hbqvb.OpenOutput()
+		Stream ISessionContext.OpenOutput()
 		{
 			if (_stdin == null)
 			{
@@ -295,7 +296,7 @@ namespace dalvino
 			return _stdin;
 		}
 
-		Stream hbqvb.OpenError()
+		Stream ISessionContext.OpenError()
 		{
 			if (_stdErr == null)
 			{
@@ -324,10 +325,10 @@ namespace dalvino
 		protected override async Task bufwu(tdozx options)
 		{
 			// Stop the running command (if any).
-			lkhad thisInit = _init;
+			IPendingOperation thisInit = _init;
 			// Both runners are read once here, so synlz clearing _childInit during teardown does
 			// not change what gets stopped.
-			lkhad childInit = _childInit;
+			IPendingOperation childInit = _childInit;
 			if (childInit != null)
 			{
 				try
@@ -556,13 +557,13 @@ namespace dalvino
 			return exitStatus;
 		}
 
-		string hbqvb.ClientAddress { get { return _environmentString; } }
-		string hbqvb.UserName { get { return _context.ServerName; } }
-		Encoding hbqvb.Encoding { get { return _context.GetEncoding(); } }
+		string ISessionContext.ClientAddress { get { return _environmentString; } }
+		string ISessionContext.UserName { get { return _context.ServerName; } }
+		Encoding ISessionContext.Encoding { get { return _context.GetEncoding(); } }
 		/// <summary>
 		/// The setter keeps PWD in step with the working directory.
 		/// </summary>
-		string hbqvb.CurrentDirectory
+		string ISessionContext.CurrentDirectory
 		{
 			get
 			{
@@ -575,20 +576,20 @@ namespace dalvino
 			}
 		}
 
-		kkpmh hbqvb.FileSystem { get { return _vfs; } }
-		IDictionary<string, string> hbqvb.Variables { get { return _environment; } }
-		pgqgw hbqvb.Transfer { get { return _terminalSettings; } }
+		IFileSystemProvider ISessionContext.FileSystem { get { return _vfs; } }
+		IDictionary<string, string> ISessionContext.Variables { get { return _environment; } }
+		pgqgw ISessionContext.Transfer { get { return _terminalSettings; } }
 		/// <summary>
 		/// True once wpgnh has supplied a terminal name.
 		/// </summary>
-		bool hbqvb.IsAuthenticated { get { return _terminal != null; } }
+		bool ISessionContext.IsAuthenticated { get { return _terminal != null; } }
 
 
 		/// <summary>
 		/// An Scp session answers true for every command line. Otherwise only the exact text "exit"
 		/// does, so "exit " or "Exit" gives false.
 		/// </summary>
-		bool hbqvb.IsEnabled(string commandLine)
+		bool ISessionContext.IsEnabled(string commandLine)
 		{
 			if (_shellType == ShellType.Scp)
 			{
@@ -607,7 +608,7 @@ namespace dalvino
 		/// can be canceled, and only that linked source is disposed. _childInit lets bufwu stop the
 		/// command during teardown.
 		/// </summary>
-		async Task<int> hbqvb.WaitAsync(lkhad cmd, CancellationToken ct)
+		async Task<int> ISessionContext.WaitAsync(IPendingOperation cmd, CancellationToken ct)
 		{
 			ct.ThrowIfCancellationRequested();
 
@@ -642,7 +643,7 @@ namespace dalvino
 		/// reading wmaab. Only the session's command token can cancel the wait, and errors are
 		/// logged and rethrown.
 		/// </summary>
-		int hbqvb.Wait(lkhad cmd)
+		int ISessionContext.Wait(IPendingOperation cmd)
 		{
 			try
 			{
@@ -665,12 +666,12 @@ namespace dalvino
 			}
 		}
 
-		void hbqvb.ReportError(Exception exception)
+		void ISessionContext.ReportError(Exception exception)
 		{
 			_context.ReportError(_channel, exception);
 		}
 
-		void hbqvb.Log(Rebex.LogLevel level, string text)
+		void ISessionContext.Log(Rebex.LogLevel level, string text)
 		{
 			_context.Log(level, text);
 		}
@@ -681,7 +682,7 @@ namespace dalvino
 		/// </summary>
 		private class yihnw : Rebex.ILogWriter
 		{
-			public static zdxhe fwkkq(ezbjy context)
+			public static zdxhe fwkkq(IServerContext context)
 			{
 				if (context == null)
 				{
@@ -691,10 +692,10 @@ namespace dalvino
 				return new zdxhe(typeof(jdpic), 0, new jdpic.yihnw(context));
 			}
 
-			private readonly ezbjy _context;
+			private readonly IServerContext _context;
 			private Rebex.LogLevel _level;
 
-			private yihnw(ezbjy context)
+			private yihnw(IServerContext context)
 			{
 				this._context = context;
 				// Level starts at Verbose, but neither Write method reads it; every level is

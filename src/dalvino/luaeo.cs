@@ -19,6 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
 using Rebex.IO;
+using Rebex.IO.FileSystem;
 using Rebex.Net;
 using Rebex.Net.Servers;
 using Rebex.Net.Servers.Core;
@@ -57,7 +58,7 @@ namespace dalvino
 		private bool userGiven;
 		private ServerUser preAuthenticatedUser;
 		private ServerUser user;
-		private kdtwp fileSystem;
+		private IFileStreamProvider fileSystem;
 		private string currentPath = "/";
 
 		// transfer parameters
@@ -756,11 +757,11 @@ namespace dalvino
 
 		private async Task LoginAsync(ServerUser authenticated, string message)
 		{
-			ezbjy handler = host.CreateSessionHandler(session, authenticated);
-			kdtwp fs = host.GetFileSystem(session, authenticated, handler);
+			IServerContext handler = host.CreateSessionHandler(session, authenticated);
+			IFileStreamProvider fs = host.GetFileSystem(session, authenticated, handler);
 
 			string initial = fs.GetFeatures().CombinePath("/", (authenticated as FileServerUser)?.GetInitialVirtualPath() ?? "/");
-			vhaib item = TryGetItem(fs, initial);
+			FilesystemItem item = TryGetItem(fs, initial);
 			currentPath = item != null && item.Type == ItemType.Directory ? initial : "/";
 
 			fileSystem = fs;
@@ -789,7 +790,7 @@ namespace dalvino
 			return "\"" + path.Replace("\"", "\"\"") + "\"";
 		}
 
-		private static vhaib TryGetItem(kdtwp fs, string path)
+		private static FilesystemItem TryGetItem(IFileStreamProvider fs, string path)
 		{
 			try
 			{
@@ -801,9 +802,9 @@ namespace dalvino
 			}
 		}
 
-		private vhaib GetItem(string path)
+		private FilesystemItem GetItem(string path)
 		{
-			vhaib item = fileSystem.GetItemInfo(path);
+			FilesystemItem item = fileSystem.GetItemInfo(path);
 			if (item == null)
 			{
 				throw new FtpSessionException(path + ": No such file or directory.", false);
@@ -814,7 +815,7 @@ namespace dalvino
 		private async Task ChangeDirectoryAsync(string argument)
 		{
 			string path = Resolve(argument);
-			vhaib item = GetItem(path);
+			FilesystemItem item = GetItem(path);
 			if (item.Type != ItemType.Directory)
 			{
 				await ReplyAsync("550", argument + ": Not a directory.").ConfigureAwait(false);
@@ -864,7 +865,7 @@ namespace dalvino
 
 		private async Task SizeAsync(string argument)
 		{
-			vhaib item = GetItem(Resolve(argument));
+			FilesystemItem item = GetItem(Resolve(argument));
 			if (item.Type != ItemType.File)
 			{
 				await ReplyAsync("550", argument + ": Not a regular file.").ConfigureAwait(false);
@@ -875,7 +876,7 @@ namespace dalvino
 
 		private async Task ModificationTimeAsync(string argument)
 		{
-			vhaib item = GetItem(Resolve(argument));
+			FilesystemItem item = GetItem(Resolve(argument));
 			await ReplyAsync("213", FormatMachineTime(item.Modified)).ConfigureAwait(false);
 		}
 
@@ -976,13 +977,13 @@ namespace dalvino
 				path = StripListOptions(argument);
 			}
 			path = Resolve(path);
-			vhaib target = GetItem(path);
+			FilesystemItem target = GetItem(path);
 			if (!await CheckDataProtectionAsync().ConfigureAwait(false))
 			{
 				return;
 			}
 
-			List<vhaib> items = new List<vhaib>();
+			List<FilesystemItem> items = new List<FilesystemItem>();
 			if (target.Type == ItemType.Directory)
 			{
 				items = ReadDirectory(path);
@@ -999,7 +1000,7 @@ namespace dalvino
 
 			StringBuilder sb = new StringBuilder();
 			DateTime now = DateTime.UtcNow;
-			foreach (vhaib item in items)
+			foreach (FilesystemItem item in items)
 			{
 				switch (format)
 				{
@@ -1029,13 +1030,13 @@ namespace dalvino
 			return rest;
 		}
 
-		private List<vhaib> ReadDirectory(string path)
+		private List<FilesystemItem> ReadDirectory(string path)
 		{
-			List<vhaib> items = new List<vhaib>();
-			pbwiq directory = fileSystem.OpenDirectory(path, "*");
+			List<FilesystemItem> items = new List<FilesystemItem>();
+			IFileServerDirectory directory = fileSystem.OpenDirectory(path, "*");
 			try
 			{
-				vhaib item;
+				FilesystemItem item;
 				while ((item = directory.Read()) != null)
 				{
 					items.Add(item);
@@ -1049,10 +1050,10 @@ namespace dalvino
 		}
 
 		/// <summary>An ls -l line: "drwxr-xr-x 1 owner group size Mon dd HH:mm name".</summary>
-		private string FormatLong(vhaib item, DateTime now)
+		private string FormatLong(FilesystemItem item, DateTime now)
 		{
 			bool directory = item.Type == ItemType.Directory;
-			bool readOnly = (item.Attributes & dmakg.ReadOnly) != 0;
+			bool readOnly = (item.Attributes & FilesystemItemAttributes.ReadOnly) != 0;
 			string permissions = directory ? (readOnly ? "dr-xr-xr-x" : "drwxr-xr-x") : (readOnly ? "-r--r--r--" : "-rw-r--r--");
 			DateTime modified = ToUtc(item.Modified);
 			string date = Math.Abs((now - modified).TotalDays) < 180
@@ -1064,10 +1065,10 @@ namespace dalvino
 		}
 
 		/// <summary>MLSD/MLST facts (RFC 3659), each followed by ';'.</summary>
-		private string FormatFacts(vhaib item)
+		private string FormatFacts(FilesystemItem item)
 		{
 			bool directory = item.Type == ItemType.Directory;
-			bool readOnly = (item.Attributes & dmakg.ReadOnly) != 0;
+			bool readOnly = (item.Attributes & FilesystemItemAttributes.ReadOnly) != 0;
 			StringBuilder sb = new StringBuilder();
 			sb.Append("type=").Append(directory ? "dir" : "file").Append(';');
 			if (!directory)
@@ -1092,7 +1093,7 @@ namespace dalvino
 		private async Task MachineStatusAsync(string argument)
 		{
 			string path = Resolve(argument);
-			vhaib item = GetItem(path);
+			FilesystemItem item = GetItem(path);
 			FtpReplyLines lines = new FtpReplyLines();
 			lines.Add("Listing " + path);
 			lines.Add(" " + FormatFacts(item) + " " + path);
@@ -1116,11 +1117,11 @@ namespace dalvino
 			}
 
 			string path = Resolve(StripListOptions(argument));
-			vhaib target = GetItem(path);
-			List<vhaib> items = target.Type == ItemType.Directory ? ReadDirectory(path) : new List<vhaib> { target };
+			FilesystemItem target = GetItem(path);
+			List<FilesystemItem> items = target.Type == ItemType.Directory ? ReadDirectory(path) : new List<FilesystemItem> { target };
 			DateTime now = DateTime.UtcNow;
 			lines.Add("Status of " + path + ":");
-			foreach (vhaib item in items)
+			foreach (FilesystemItem item in items)
 			{
 				lines.Add(FormatLong(item, now));
 			}
@@ -1139,7 +1140,7 @@ namespace dalvino
 				offset = 0;
 			}
 			string path = Resolve(argument);
-			vhaib item = GetItem(path);
+			FilesystemItem item = GetItem(path);
 			if (item.Type != ItemType.File)
 			{
 				await ReplyAsync("550", argument + ": Not a regular file.").ConfigureAwait(false);
@@ -1150,10 +1151,10 @@ namespace dalvino
 				return;
 			}
 
-			rvvfo file = fileSystem.OpenFileAsync(path, haxgx.Open, rmgth.Read);
+			IAsyncFileServerFile file = fileSystem.OpenFileAsync(path, OpenModeKind.Open, NodeContentAccess.Read);
 			if (offset > 0)
 			{
-				file.Seek(yspjc.Begin, offset);
+				file.Seek(FileSeekOrigin.Begin, offset);
 			}
 			bool binary = binaryType;
 			await StartTransferAsync("Opening data connection for " + argument + ".", async (stream, cancel) =>
@@ -1193,25 +1194,25 @@ namespace dalvino
 				return;
 			}
 			string path;
-			rvvfo file;
+			IAsyncFileServerFile file;
 			if (unique)
 			{
 				path = UniquePath(argument);
-				file = fileSystem.OpenFileAsync(path, haxgx.CreateNew, rmgth.Write);
+				file = fileSystem.OpenFileAsync(path, OpenModeKind.CreateNew, NodeContentAccess.Write);
 			}
 			else
 			{
 				path = Resolve(argument);
 				// REST n then STOR writes from n on; APPE writes at the end. Otherwise the file is
 				// replaced.
-				file = fileSystem.OpenFileAsync(path, append || offset > 0 ? haxgx.OpenOrCreate : haxgx.Create, rmgth.Write);
+				file = fileSystem.OpenFileAsync(path, append || offset > 0 ? OpenModeKind.OpenOrCreate : OpenModeKind.Create, NodeContentAccess.Write);
 				if (append)
 				{
-					file.Seek(yspjc.End, 0);
+					file.Seek(FileSeekOrigin.End, 0);
 				}
 				else if (offset > 0)
 				{
-					file.Seek(yspjc.Begin, offset);
+					file.Seek(FileSeekOrigin.Begin, offset);
 				}
 			}
 

@@ -8,6 +8,7 @@
 using System;
 using System.Threading.Tasks;
 using Rebex.Net;
+using Rebex.Net.Servers.Core;
 using dalvino;
 
 namespace dalvino
@@ -50,7 +51,7 @@ namespace dalvino
 
         internal override bool autcf => provider.pxwob().vibcn;
 
-        protected override Task<utywb> avumn(bool flag)
+        protected override Task<NegotiationResponse> avumn(bool flag)
         {
             return provider.rhcre(this, flag);
         }
@@ -63,7 +64,7 @@ namespace dalvino
             return new qjldy(provider.pxwob(), this, furmv.tjqsk, algorithmName, option);
         }
 
-        internal override meeyz tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+        internal override KeyExchangeNegotiation tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
         {
             // The host key is looked up before the exchange name is checked. A missing key
             // therefore throws even for a name the switch would not recognise.
@@ -73,48 +74,48 @@ namespace dalvino
             {
                 throw new SshException(false, gbvrc.ptwxn, "Server key not found.");
             }
-            // Matching is exact and case-sensitive. Elliptic names become a fohip with the
-            // identifier string shown, and fixed-group names become a dpuig with the number shown.
+            // Matching is exact and case-sensitive. Elliptic names become a EllipticCurveNegotiation with the
+            // identifier string shown, and fixed-group names become a DiffieHellmanNegotiation with the number shown.
             // Names that share a case, such as the two curve25519 spellings or group14 with sha1
             // or sha256, receive identical arguments.
             switch (keyExchangeAlgorithm)
             {
                 case "ecdh-sha2-nistp256":
-                    return new fohip(this, serverOptions, serverKey, "1.2.840.10045.3.1.7");
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.2.840.10045.3.1.7");
                 case "ecdh-sha2-nistp384":
-                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.34");
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.132.0.34");
                 case "ecdh-sha2-nistp521":
-                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.35");
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.132.0.35");
                 case "ecdh-sha2-1.3.132.0.10":
-                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.10");
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.132.0.10");
                 case "curve25519-sha256@libssh.org":
                 case "curve25519-sha256":
-                    return new fohip(this, serverOptions, serverKey, "1.3.101.110");
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.101.110");
                 case "diffie-hellman-group1-sha1":
-                    return new dpuig(this, serverOptions, serverKey, 2);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 2);
                 case "diffie-hellman-group14-sha256":
                 case "diffie-hellman-group14-sha1":
-                    return new dpuig(this, serverOptions, serverKey, 14);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 14);
                 case "diffie-hellman-group15-sha512":
-                    return new dpuig(this, serverOptions, serverKey, 15);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 15);
                 case "diffie-hellman-group16-sha512":
-                    return new dpuig(this, serverOptions, serverKey, 16);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 16);
                 case "diffie-hellman-group17-sha512":
-                    return new dpuig(this, serverOptions, serverKey, 17);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 17);
                 case "diffie-hellman-group18-sha512":
-                    return new dpuig(this, serverOptions, serverKey, 18);
-                // Both group-exchange names use the dpuig constructor that takes no number.
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey, 18);
+                // Both group-exchange names use the DiffieHellmanNegotiation constructor that takes no number.
                 case "diffie-hellman-group-exchange-sha256":
                 case "diffie-hellman-group-exchange-sha1":
-                    return new dpuig(this, serverOptions, serverKey);
+                    return new DiffieHellmanNegotiation(this, serverOptions, serverKey);
                 // The hybrid names add a second identifier string and an explicit hash. The first
                 // two use SHA256 and the last uses SHA384.
                 case "mlkem768x25519-sha256":
-                    return new fohip(this, serverOptions, serverKey, "1.3.101.110", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.101.110", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
                 case "mlkem768nistp256-sha256":
-                    return new fohip(this, serverOptions, serverKey, "1.2.840.10045.3.1.7", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.2.840.10045.3.1.7", "2.16.840.1.101.3.4.4.2", Rebex.Security.Cryptography.HashingAlgorithmId.SHA256);
                 case "mlkem1024nistp384-sha384":
-                    return new fohip(this, serverOptions, serverKey, "1.3.132.0.34", "2.16.840.1.101.3.4.4.3", Rebex.Security.Cryptography.HashingAlgorithmId.SHA384);
+                    return new EllipticCurveNegotiation(this, serverOptions, serverKey, "1.3.132.0.34", "2.16.840.1.101.3.4.4.3", Rebex.Security.Cryptography.HashingAlgorithmId.SHA384);
                 default:
                     // An unlisted name returns null instead of throwing, so callers must handle
                     // null.

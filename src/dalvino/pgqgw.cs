@@ -8,12 +8,12 @@ namespace dalvino
 {
 	internal class pgqgw
 	{
-		private readonly hbqvb shell;
+		private readonly ISessionContext shell;
 		private string terminal;
 		private int columns;
 		private int rows;
 
-		public pgqgw(hbqvb shell)
+		public pgqgw(ISessionContext shell)
 		{
 			this.shell = shell;
 		}

@@ -24,14 +24,14 @@ namespace dalvino
 
 		Task<bool> oifth(string oldPassword, string newPassword);
 
-		Task<calzg> fjhmi(string password);
+		Task<AuthenticationHandler> fjhmi(string password);
 
 		Task<bool> kkeyk(SshPublicKey key, string keyAlgorithm);
 
 		Rebex.Security.Authentication.SspiAuthentication wkhen(IEnumerable<ObjectIdentifier> preferredMechanisms, out ObjectIdentifier selectedMechanism);
 
-		Task<calzg> duhjr(IntPtr context);
+		Task<AuthenticationHandler> duhjr(IntPtr context);
 
-		Task<calzg> nlsfn(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm);
+		Task<AuthenticationHandler> nlsfn(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm);
 	}
 }

@@ -11,7 +11,7 @@ namespace dalvino
 {
     internal static class qlzjn
     {
-        public static string aeyis(string path, yazyk helper, bool acceptWindowsPaths)
+        public static string aeyis(string path, FilesystemFeatures helper, bool acceptWindowsPaths)
         {
             if (!acceptWindowsPaths)
             {
@@ -33,7 +33,7 @@ namespace dalvino
         /// Example: "-rw-r--r--    1 user     group        1024 Mar 04 13:05 file.txt"; items older
         /// than half a year (or in the future) show the year instead of the time.
         /// </summary>
-        public static string nrqlq(vhaib item, DateTime now, bool isWinScp, ezbjy context, int linkCount)
+        public static string nrqlq(FilesystemItem item, DateTime now, bool isWinScp, IServerContext context, int linkCount)
         {
             // The same permission bits CreateAttributes reports.
             uint permissions = (item.Attributes & FilesystemItemAttributes.ReadOnly) == 0 ? (uint)context.MaxConnections : 0u;

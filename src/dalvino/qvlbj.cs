@@ -2,23 +2,25 @@
  * A directory listing whose calls run through the invoker of the vnujp that opened it.
  */
 using System;
+using Rebex.IO;
+using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal class qvlbj : pbwiq
+	internal class qvlbj : IFileServerDirectory
 	{
-		private readonly pbwiq inner;
+		private readonly IFileServerDirectory inner;
 		private readonly Func<Func<object>, object> invoker;
 
-		public qvlbj(pbwiq directory, Func<Func<object>, object> invoke)
+		public qvlbj(IFileServerDirectory directory, Func<Func<object>, object> invoke)
 		{
 			inner = directory;
 			invoker = invoke;
 		}
 
-		public vhaib Read() => (vhaib)invoker(() => inner.Read());
+		public FilesystemItem Read() => (FilesystemItem)invoker(() => inner.Read());
 
-		public void SetItemInfo(vhaib info) => invoker(() => { inner.SetItemInfo(info); return null; });
+		public void SetItemInfo(FilesystemItem info) => invoker(() => { inner.SetItemInfo(info); return null; });
 
 		public void Close(bool closeRequested) => invoker(() => { inner.Close(closeRequested); return null; });
 	}

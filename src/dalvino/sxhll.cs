@@ -1,5 +1,6 @@
 using System.Net;
 using System.Threading.Tasks;
+using Rebex.Net.Servers.Core;
 
 namespace dalvino
 {
@@ -10,7 +11,7 @@ namespace dalvino
 	internal interface sxhll
 	{
 		/// <summary>Asks the host whether the session may negotiate (again, on a re-key).</summary>
-		Task<utywb> rhcre(coqri connection, bool renegotiation);
+		Task<NegotiationResponse> rhcre(coqri connection, bool renegotiation);
 
 		/// <summary>The authentication module for a service and user.</summary>
 		pskyv scnuo(coqri connection, EndPoint endPoint, string service, string user);

@@ -121,7 +121,7 @@ namespace dalvino
 				return;
 			}
 
-			calzg result = null;
+			AuthenticationHandler result = null;
 			switch (method == "none" || module.ezxyj().Contains(method) ? method : null)
 			{
 				case "none":
@@ -215,7 +215,7 @@ namespace dalvino
 			if (passwordPrompt)
 			{
 				passwordPrompt = false;
-				calzg result = answer == null ? null : await module.fjhmi(answer).ConfigureAwait(false);
+				AuthenticationHandler result = answer == null ? null : await module.fjhmi(answer).ConfigureAwait(false);
 				await CompleteAsync(result).ConfigureAwait(false);
 				return;
 			}
@@ -241,7 +241,7 @@ namespace dalvino
 		/// Answers a credential check: null is a failure, a multi-factor result a partial success,
 		/// and a full success either logs in or waits for the user's code.
 		/// </summary>
-		private async Task CompleteAsync(calzg result)
+		private async Task CompleteAsync(AuthenticationHandler result)
 		{
 			if (result == null)
 			{

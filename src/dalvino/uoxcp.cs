@@ -14,6 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
 using Rebex.IO;
+using Rebex.IO.FileSystem;
+using Rebex.Net.Servers;
 using Rebex.Security.Cryptography;
 
 namespace dalvino
@@ -114,7 +116,7 @@ namespace dalvino
         private readonly int maxProtocolVersion;
         /// <summary>
         /// Permission bits merged into reported attributes. writablePermissions is added only for
-        /// items without dmakg.ReadOnly; filePermissions or directoryPermissions is then added by item
+        /// items without FilesystemItemAttributes.ReadOnly; filePermissions or directoryPermissions is then added by item
         /// type.
         /// </summary>
         private readonly uint filePermissions;
@@ -128,9 +130,9 @@ namespace dalvino
         /// </summary>
         private readonly bool hasOwnerGroup;
         private readonly LogLevel fileSystemErrorLogLevel;
-        private readonly kdtwp fileSystem;
-        private readonly yazyk fileSystemHelper;
-        private readonly ezbjy context;
+        private readonly IFileStreamProvider fileSystem;
+        private readonly FilesystemFeatures fileSystemHelper;
+        private readonly IServerContext context;
         private qcfml channel;
         /// <summary>
         /// Set in hlwxk from the channel's client string and passed to the long-name formatter used
@@ -188,7 +190,7 @@ namespace dalvino
         private readonly smszp stopState;
         private Task sendLoopTask;
 
-        public uoxcp(ezbjy context, kdtwp fs)
+        public uoxcp(IServerContext context, IFileStreamProvider fs)
         {
             if (context == null)
             {
@@ -251,7 +253,7 @@ namespace dalvino
         /// values; only a size other than the default is logged. For example, 0 gives 524288 with
         /// no log entry, while 131072 is returned and logged.
         /// </summary>
-        private static int GetReceiveBufferSize(ezbjy context)
+        private static int GetReceiveBufferSize(IServerContext context)
         {
             int size = context.IdleTimeout;
             if (size <= 0)
@@ -460,7 +462,7 @@ namespace dalvino
         /// that index as its id. For example, with slots [A, null, C] a new handle gets id 1; with
         /// [A, B] it gets id 2. Returns null once kkhin is set.
         /// </summary>
-        private HandleInfo AddHandle(string path, fiqdk itemHandle, rvvfo fileHandle, bool isAppend = false, bool isTextMode = false)
+        private HandleInfo AddHandle(string path, IItemInfoTarget itemHandle, IAsyncFileServerFile fileHandle, bool isAppend = false, bool isTextMode = false)
         {
             lock (handles)
             {
@@ -588,7 +590,7 @@ namespace dalvino
         /// time flags and use a different owner flag. Owner and group are sent only when both names
         /// are configured.
         /// </summary>
-        private psqmi CreateAttributes(vhaib item)
+        private psqmi CreateAttributes(FilesystemItem item)
         {
             mxtxi flags = mxtxi.bzipm | mxtxi.Permissions;
             mxtxi ownerFlag;
@@ -615,10 +617,10 @@ namespace dalvino
                 group = null;
             }
 
-            // writablePermissions is added only when the dmakg.ReadOnly bit is clear. The switch then
+            // writablePermissions is added only when the FilesystemItemAttributes.ReadOnly bit is clear. The switch then
             // merges in the fixed type bits and the permission set for the item kind. Devices and
             // unknown kinds assign the value with =, so they never carry writablePermissions.
-            uint permissions = (item.Attributes & dmakg.ReadOnly) == 0 ? writablePermissions : 0u;
+            uint permissions = (item.Attributes & FilesystemItemAttributes.ReadOnly) == 0 ? writablePermissions : 0u;
             xrmbb type;
             switch (item.Type)
             {
@@ -654,7 +656,7 @@ namespace dalvino
         /// Version 3 and below get a preformatted long name from qlzjn.nrqlq, built with the shared
         /// timestamp now; later versions send no long name.
         /// </summary>
-        private gcgzs CreateNameEntry(vhaib item, DateTime now)
+        private gcgzs CreateNameEntry(FilesystemItem item, DateTime now)
         {
             string longName;
             if (protocolVersion < 4)
@@ -669,11 +671,11 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Converts a client's attribute block into a vhaib that carries only the fields whose
+        /// Converts a client's attribute block into a FilesystemItem that carries only the fields whose
         /// flags are set; type, attributes and name stay unset. Below version 4, one flag covers
         /// both access and modify time; later versions flag each time separately.
         /// </summary>
-        private static vhaib ToItemInfo(psqmi attributes)
+        private static FilesystemItem ToItemInfo(psqmi attributes)
         {
             mxtxi flags = attributes.nqitk;
             DateTime? accessed = null;
@@ -707,53 +709,53 @@ namespace dalvino
             {
                 length = attributes.jvaas;
             }
-            return new vhaib(default(ItemType?), default(dmakg?), null, length, created, modified, accessed);
+            return new FilesystemItem(default(ItemType?), default(FilesystemItemAttributes?), null, length, created, modified, accessed);
         }
 
         /// <summary>
         /// Maps version 3-4 open flags to an open mode. With nkezt set, lrqgj wins over ceqar.
-        /// Without nkezt, either of those two makes it return default(haxgx), which
+        /// Without nkezt, either of those two makes it return default(OpenModeKind), which
         /// ProcessOpenAsync rejects as an invalid mode.
         /// </summary>
-        private static haxgx GetOpenMode(aopdy flags)
+        private static OpenModeKind GetOpenMode(aopdy flags)
         {
             if ((flags & aopdy.nkezt) != 0)
             {
                 if ((flags & aopdy.lrqgj) != 0)
                 {
-                    return haxgx.Create;
+                    return OpenModeKind.Create;
                 }
                 if ((flags & aopdy.ceqar) != 0)
                 {
-                    return haxgx.CreateNew;
+                    return OpenModeKind.CreateNew;
                 }
-                return haxgx.OpenOrCreate;
+                return OpenModeKind.OpenOrCreate;
             }
             if ((flags & aopdy.lrqgj) != 0)
             {
-                return default(haxgx);
+                return default(OpenModeKind);
             }
             if ((flags & aopdy.ceqar) != 0)
             {
-                return default(haxgx);
+                return default(OpenModeKind);
             }
-            return haxgx.Open;
+            return OpenModeKind.Open;
         }
 
         /// <summary>
         /// Builds the access mode from the two access bits. With neither bit set the result is
-        /// default(rmgth), and ProcessOpenAsync refuses the open.
+        /// default(NodeContentAccess), and ProcessOpenAsync refuses the open.
         /// </summary>
-        private static rmgth GetAccessMode(aopdy flags)
+        private static NodeContentAccess GetAccessMode(aopdy flags)
         {
-            rmgth access = default(rmgth);
+            NodeContentAccess access = default(NodeContentAccess);
             if ((flags & aopdy.ekome) != 0)
             {
-                access |= rmgth.Read;
+                access |= NodeContentAccess.Read;
             }
             if ((flags & aopdy.nzsqr) != 0)
             {
-                access |= rmgth.Write;
+                access |= NodeContentAccess.Write;
             }
             return access;
         }
@@ -946,7 +948,7 @@ namespace dalvino
             {
                 return;
             }
-            rvvfo sourceFile = source.FileHandle;
+            IAsyncFileServerFile sourceFile = source.FileHandle;
             if (source.IsAppend)
             {
                 await SendStatusAsync(requestId, ybsdf.mhnve, "Cannot read in append mode.").ConfigureAwait(false);
@@ -971,7 +973,7 @@ namespace dalvino
             {
                 return;
             }
-            rvvfo targetFile = target.FileHandle;
+            IAsyncFileServerFile targetFile = target.FileHandle;
 
             long targetOffset = await ReadOffsetAsync(packet, requestId).ConfigureAwait(false);
             if (targetOffset < 0L)
@@ -988,19 +990,19 @@ namespace dalvino
 
             // Position caches the file pointer, so a seek is issued only when the requested offset
             // differs. Text-mode handles never seek, and append targets always reposition with
-            // yspjc.End, ignoring the client's offset.
+            // FileSeekOrigin.End, ignoring the client's offset.
             if (!source.IsTextMode && sourceOffset != source.Position)
             {
-                source.Position = sourceFile.Seek(yspjc.Begin, sourceOffset);
+                source.Position = sourceFile.Seek(FileSeekOrigin.Begin, sourceOffset);
             }
 
             if (target.IsAppend)
             {
-                target.Position = targetFile.Seek(yspjc.End, 0L);
+                target.Position = targetFile.Seek(FileSeekOrigin.End, 0L);
             }
             else if (!target.IsTextMode && targetOffset != target.Position)
             {
-                target.Position = targetFile.Seek(yspjc.Begin, targetOffset);
+                target.Position = targetFile.Seek(FileSeekOrigin.Begin, targetOffset);
             }
 
             // Example: a length of 100000 gives a 65536-byte buffer; the first pass reads 65536,
@@ -1069,7 +1071,7 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Opens the named file just for this request, with haxgx.Open and read access. It is
+        /// Opens the named file just for this request, with OpenModeKind.Open and read access. It is
         /// always closed with CloseAsync(true) before any hashing error is rethrown, so a failed check
         /// never leaves the file open.
         /// </summary>
@@ -1077,7 +1079,7 @@ namespace dalvino
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
-            rvvfo file = fileSystem.OpenFileAsync(path, haxgx.Open, rmgth.Read);
+            IAsyncFileServerFile file = fileSystem.OpenFileAsync(path, OpenModeKind.Open, NodeContentAccess.Read);
             Exception error = null;
             try
             {
@@ -1100,7 +1102,7 @@ namespace dalvino
         /// brdvf.aoinn, and replies with the chosen algorithm name and the hash bytes. A block size
         /// of zero is allowed; 1 to 255 is refused. Handles in append or text mode are refused.
         /// </summary>
-        private async Task ComputeHashesAsync(knhvf packet, int requestId, rvvfo file, HandleInfo handle)
+        private async Task ComputeHashesAsync(knhvf packet, int requestId, IAsyncFileServerFile file, HandleInfo handle)
         {
             string algorithms = packet.quhus();
             long offset = await ReadOffsetAsync(packet, requestId).ConfigureAwait(false);
@@ -1171,7 +1173,7 @@ namespace dalvino
 
                 // The seek result must equal the requested offset; otherwise a status is sent and
                 // nothing is hashed.
-                if (file.Seek(yspjc.Begin, offset) != offset)
+                if (file.Seek(FileSeekOrigin.Begin, offset) != offset)
                 {
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Unable to seek to offset.").ConfigureAwait(false);
                     return;
@@ -1282,7 +1284,7 @@ namespace dalvino
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
-            pbwiq directory = fileSystem.OpenDirectory(path, "*");
+            IFileServerDirectory directory = fileSystem.OpenDirectory(path, "*");
             HandleInfo handle = AddHandle(path, directory, null, false, false);
             if (handle == null)
             {
@@ -1300,8 +1302,8 @@ namespace dalvino
         private async Task ProcessOpenAsync(knhvf packet, int requestId)
         {
             string path = ReadPath(packet);
-            haxgx openMode;
-            rmgth accessMode;
+            OpenModeKind openMode;
+            NodeContentAccess accessMode;
             bool isAppend;
             bool isTextMode;
 
@@ -1318,14 +1320,14 @@ namespace dalvino
                 aopdy flags = (aopdy)openFlags;
 
                 openMode = GetOpenMode(flags);
-                if (openMode == default(haxgx))
+                if (openMode == default(OpenModeKind))
                 {
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Invalid file open mode.").ConfigureAwait(false);
                     return;
                 }
 
                 accessMode = GetAccessMode(flags);
-                if (accessMode == default(rmgth))
+                if (accessMode == default(NodeContentAccess))
                 {
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Invalid file access mode.").ConfigureAwait(false);
                     return;
@@ -1351,7 +1353,7 @@ namespace dalvino
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Unsupported file access mode.").ConfigureAwait(false);
                     return;
                 }
-                accessMode = (rmgth)access;
+                accessMode = (NodeContentAccess)access;
 
                 // Example: openFlags 0x0A has AppendDataFlag set and low bits 2, giving
                 // disposition 3 and isAppend true. Low bits of 5, 6 or 7 give 6 to 8 and are
@@ -1362,7 +1364,7 @@ namespace dalvino
                     await SendStatusAsync(requestId, ybsdf.mhnve, "Invalid file open mode.").ConfigureAwait(false);
                     return;
                 }
-                openMode = (haxgx)disposition;
+                openMode = (OpenModeKind)disposition;
 
                 // Atomic append is accepted only together with plain append.
                 if ((openFlags & AppendDataAtomicFlag) != 0 && (openFlags & AppendDataFlag) == 0)
@@ -1380,7 +1382,7 @@ namespace dalvino
 
             new psqmi(packet, protocolVersion);
             string fullPath = GetFullPath(path);
-            rvvfo file = fileSystem.OpenFileAsync(fullPath, openMode, accessMode);
+            IAsyncFileServerFile file = fileSystem.OpenFileAsync(fullPath, openMode, accessMode);
             HandleInfo handle = AddHandle(fullPath, null, file, isAppend, isTextMode);
             if (handle == null)
             {
@@ -1419,7 +1421,7 @@ namespace dalvino
             {
                 return;
             }
-            rvvfo file = handle.FileHandle;
+            IAsyncFileServerFile file = handle.FileHandle;
             if (handle.IsAppend)
             {
                 await SendStatusAsync(requestId, ybsdf.mhnve, "Cannot read in append mode.").ConfigureAwait(false);
@@ -1444,7 +1446,7 @@ namespace dalvino
                 // Text-mode handles never seek, so their offsets are ignored.
                 if (!handle.IsTextMode && offset != handle.Position)
                 {
-                    handle.Position = file.Seek(yspjc.Begin, offset);
+                    handle.Position = file.Seek(FileSeekOrigin.Begin, offset);
                 }
 
                 // lyihn is asked for 13 plus the capped count, so the reads can write into the
@@ -1512,7 +1514,7 @@ namespace dalvino
             {
                 return;
             }
-            rvvfo file = handle.FileHandle;
+            IAsyncFileServerFile file = handle.FileHandle;
 
             long offset = await ReadOffsetAsync(packet, requestId).ConfigureAwait(false);
             if (offset < 0L)
@@ -1535,14 +1537,14 @@ namespace dalvino
             try
             {
                 // Append handles ignore the client's offset and always reposition with
-                // yspjc.End; text-mode handles never seek.
+                // FileSeekOrigin.End; text-mode handles never seek.
                 if (handle.IsAppend)
                 {
-                    handle.Position = file.Seek(yspjc.End, 0L);
+                    handle.Position = file.Seek(FileSeekOrigin.End, 0L);
                 }
                 else if (!handle.IsTextMode && offset != handle.Position)
                 {
-                    handle.Position = file.Seek(yspjc.Begin, offset);
+                    handle.Position = file.Seek(FileSeekOrigin.Begin, offset);
                 }
 
                 // The data is sliced out of the packet's buffer without copying. A contiguous
@@ -1579,7 +1581,7 @@ namespace dalvino
         /// advancing Position after each write. If one write fails, ProcessWriteAsync clears
         /// Position.
         /// </summary>
-        private static async Task WriteSegmentsAsync(lqewi<byte> data, rvvfo file, HandleInfo handle)
+        private static async Task WriteSegmentsAsync(lqewi<byte> data, IAsyncFileServerFile file, HandleInfo handle)
         {
             foreach (lqewi<byte> segment in data.jmild)
             {
@@ -1608,7 +1610,7 @@ namespace dalvino
                 return;
             }
 
-            pbwiq directory = handle.ItemHandle as pbwiq;
+            IFileServerDirectory directory = handle.ItemHandle as IFileServerDirectory;
             if (directory == null)
             {
                 await SendStatusAsync(requestId, ybsdf.mhnve, "Not a directory handle.").ConfigureAwait(false);
@@ -1624,7 +1626,7 @@ namespace dalvino
             // when the count passes MaxNamesPerResponse.
             do
             {
-                vhaib item = directory.Read();
+                FilesystemItem item = directory.Read();
                 if (item == null)
                 {
                     break;
@@ -1660,7 +1662,7 @@ namespace dalvino
                     {
                         // If the path is open as a handle, the attributes go through that handle,
                         // which also clears its cached position.
-                        vhaib info = ToItemInfo(new psqmi(packet, protocolVersion));
+                        FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
                         HandleInfo handle = FindHandleByPath(path);
                         if (handle != null)
                         {
@@ -1677,10 +1679,10 @@ namespace dalvino
                     break;
                 case rfmli.pdqpt:
                     {
-                        vhaib info = ToItemInfo(new psqmi(packet, protocolVersion));
-                        // Attribute requests setting any dsnah.Length bit are refused before
+                        FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
+                        // Attribute requests setting any FilesystemItemFields.Length bit are refused before
                         // anything is created.
-                        if ((info.Fields & dsnah.Length) != 0)
+                        if ((info.Fields & FilesystemItemFields.Length) != 0)
                         {
                             await SendStatusAsync(requestId, ybsdf.mhnve, "Cannot set specified flags.").ConfigureAwait(false);
                             return;
@@ -1774,7 +1776,7 @@ namespace dalvino
             }
 
             // A null result from GetItemInfo means the item does not exist.
-            vhaib item = fileSystem.GetItemInfo(path);
+            FilesystemItem item = fileSystem.GetItemInfo(path);
             if (item == null)
             {
                 await SendStatusAsync(requestId, ybsdf.zpmuz, "File not found.").ConfigureAwait(false);
@@ -1795,7 +1797,7 @@ namespace dalvino
             {
                 return;
             }
-            vhaib info = ToItemInfo(new psqmi(packet, protocolVersion));
+            FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
             handle.SetAttributes(info);
             await SendOkAsync(requestId).ConfigureAwait(false);
         }
@@ -1812,7 +1814,7 @@ namespace dalvino
                 return;
             }
 
-            rvvfo file = handle.FileHandle;
+            IAsyncFileServerFile file = handle.FileHandle;
             if (file != null)
             {
                 bool supported;
@@ -2610,10 +2612,10 @@ namespace dalvino
             public readonly bool IsAppend;
             public readonly bool IsTextMode;
             public long? Position;
-            public readonly fiqdk ItemHandle;
-            public readonly rvvfo FileHandle;
+            public readonly IItemInfoTarget ItemHandle;
+            public readonly IAsyncFileServerFile FileHandle;
 
-            public HandleInfo(int id, string path, fiqdk itemHandle, rvvfo fileHandle, bool isAppend, bool isTextMode)
+            public HandleInfo(int id, string path, IItemInfoTarget itemHandle, IAsyncFileServerFile fileHandle, bool isAppend, bool isTextMode)
             {
                 if (path == null)
                 {
@@ -2657,7 +2659,7 @@ namespace dalvino
             /// Applies attributes through the held handle and clears Position, so the next read or
             /// write seeks explicitly.
             /// </summary>
-            public void SetAttributes(vhaib info)
+            public void SetAttributes(FilesystemItem info)
             {
                 if (FileHandle != null)
                 {

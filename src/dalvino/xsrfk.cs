@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
 using Rebex.Net;
+using Rebex.Net.Servers.Core;
 using Rebex.Security.Cryptography;
 
 namespace dalvino
@@ -64,7 +65,7 @@ namespace dalvino
 		private byte[] serverVersion;
 		private byte[] serverKexInit;
 		private qjldy serverKexInitPacket;
-		private meeyz negotiation;
+		private KeyExchangeNegotiation negotiation;
 		private HashingAlgorithm kexHash;
 		private HashingAlgorithmId kexHashId;
 		private string[] chosen;
@@ -136,9 +137,9 @@ namespace dalvino
 		internal abstract bool autcf { get; }
 
 		/// <summary>The pre-negotiation answer; null accepts.</summary>
-		protected virtual Task<utywb> avumn(bool renegotiation)
+		protected virtual Task<NegotiationResponse> avumn(bool renegotiation)
 		{
-			return Task.FromResult<utywb>(null);
+			return Task.FromResult<NegotiationResponse>(null);
 		}
 
 		/// <summary>The KEXINIT to send, or null when this session offers no key exchange.</summary>
@@ -148,7 +149,7 @@ namespace dalvino
 		}
 
 		/// <summary>The key-exchange object for the negotiated names, or null.</summary>
-		internal virtual meeyz tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+		internal virtual KeyExchangeNegotiation tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
 		{
 			return null;
 		}
@@ -253,7 +254,7 @@ namespace dalvino
 		/// </summary>
 		private async Task<bool> PreNegotiateAsync(bool renegotiation)
 		{
-			utywb response = await avumn(renegotiation).ConfigureAwait(false);
+			NegotiationResponse response = await avumn(renegotiation).ConfigureAwait(false);
 			if (response == null || response.Accept)
 				return true;
 			ffdrn(LogLevel.Info, "Refused by the pre-negotiation handler.");

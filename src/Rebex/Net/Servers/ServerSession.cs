@@ -199,9 +199,9 @@ namespace Rebex.Net.Servers
 
          foreach (ibsms session in yyjkg.bjhnz())
          {
-            // Only sub-sessions whose jgrxz is an hbqvb receive the message; all others are
+            // Only sub-sessions whose jgrxz is an ISessionContext receive the message; all others are
             // skipped without error.
-            if (session.jgrxz is hbqvb sshsession)
+            if (session.jgrxz is ISessionContext sshsession)
             {
                pgqgw stream = sshsession.Transfer;
 

@@ -1,6 +1,6 @@
 /*
  * Carries one shell or subsystem command request to the host. The handler can answer in two ways.
- * It can write output at once through the Write methods, which go to the session's ixuxg stream.
+ * It can write output at once through the Write methods, which go to the session's IReplyWriter stream.
  * Or it can set Action, a delegate with the same signature that SessionStdoutStream runs with an
  * SshConsole, whose return value becomes the exit code. ExitCode starts at 0. m_onWriteCalled
  * records whether any direct write was attempted.

@@ -7,12 +7,13 @@
 using System;
 using System.IO;
 using System.Text;
+using dalvino;
 
 namespace Rebex.Net.Servers
 {
 	internal class SshConsoleImpl
 	{
-		private readonly hbqvb shell;
+		private readonly ISessionContext shell;
 		private readonly Decoder decoder;
 		private readonly byte[] inByte = new byte[1];
 		private readonly char[] inChars = new char[2];
@@ -20,7 +21,7 @@ namespace Rebex.Net.Servers
 		private int inIndex;
 		private bool afterCr;
 
-		protected SshConsoleImpl(hbqvb shell)
+		protected SshConsoleImpl(ISessionContext shell)
 		{
 			this.shell = shell;
 			this.decoder = shell.Encoding.GetDecoder();

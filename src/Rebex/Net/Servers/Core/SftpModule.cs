@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
 
-        internal override mbpbc ctcfj(ezbjy context, out string errorMessage)
+        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             var fileSystem = context.GetFileSystem();
@@ -37,7 +37,7 @@ namespace Rebex.Net.Servers.Core
             if (fileSystem == null)
                 return null;
 
-            vhaib rootNode;
+            FilesystemItem rootNode;
             try
             {
                 // Resolving "/" up front turns an inaccessible or missing root into an error

@@ -62,14 +62,14 @@ namespace Rebex.Net.Servers.Core
             return name;
         }
 
-        internal override mbpbc ctcfj(ezbjy context, out string errorMessage)
+        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             // Users that are not a FileServerUser get ShellType.Empty here.
             var shellType = kukzc(context);
             try
             {
-                return new jdpic(context, shellType, shellName, (lkhad)null);
+                return new jdpic(context, shellType, shellName, (IPendingOperation)null);
             }
             catch (FilesystemException ex)
             {

@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
         
-        internal override mbpbc ctcfj(ezbjy context, out string errorMessage)
+        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             return null; // not supported
