@@ -1,8 +1,9 @@
 /*
- * Task helpers: configured awaits (the awaitables hqfpm/ngrfd), blocking waits for synchronous
+ * Task helpers: configured awaits, blocking waits for synchronous
  * callers, fire-and-forget with the exception observed, and continuations.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace dalvino
@@ -10,15 +11,15 @@ namespace dalvino
 	internal static class ltlue
 	{
 		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
-		public static hqfpm qmzbh(Task task, bool continueOnCapturedContext)
+		public static ConfiguredTaskAwaitable qmzbh(Task task, bool continueOnCapturedContext)
 		{
-			return new hqfpm(task.ConfigureAwait(continueOnCapturedContext));
+			return task.ConfigureAwait(continueOnCapturedContext);
 		}
 
 		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
-		public static ngrfd<T> aratg<T>(Task<T> task, bool continueOnCapturedContext)
+		public static ConfiguredTaskAwaitable<T> aratg<T>(Task<T> task, bool continueOnCapturedContext)
 		{
-			return new ngrfd<T>(task.ConfigureAwait(continueOnCapturedContext));
+			return task.ConfigureAwait(continueOnCapturedContext);
 		}
 
 		/// <summary>Blocks until the task ends; rethrows its exception unwrapped.</summary>

@@ -12,6 +12,7 @@ namespace dalvino
 {
     using System;
     using System.Diagnostics;
+    using System.Runtime.CompilerServices;
     /// <summary>
     /// Subclasses implement the five abstract hooks; this base adds ordering, logging and error
     /// containment around them, so a hook never has to guard against being called out of lifecycle
@@ -173,30 +174,30 @@ namespace dalvino
         /// then completes started and stopped; the others await stopped, except swzna callers, who
         /// return at once without waiting.
         /// </summary>
-        [sidfm(typeof(mduap.DoStopStateMachine))]
+        [AsyncStateMachine(typeof(mduap.DoStopStateMachine))]
         protected virtual System.Threading.Tasks.Task hdwmr(mduap.tdozx reason)
         {
             mduap.DoStopStateMachine stateMachine = new mduap.DoStopStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.reason = reason;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.DoStopStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.DoStopStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
         /// <summary>
         /// state is -1 on entry and while running, 0 while waiting on stopped, 1 while waiting on
         /// the stop hook, and -2 once the returned task is settled.
         /// </summary>
-        private struct DoStopStateMachine : cvgta
+        private struct DoStopStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
             public mduap.tdozx reason;
-            private ngrfd<vyykz> stoppedAwaiter;
-            private hqfpm stopAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable<vyykz>.ConfiguredTaskAwaiter stoppedAwaiter;
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter stopAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 // step is a local copy so that the finally block further down can tell a real
                 // finish (step below zero) from a mere suspension (step set to 1 just before
@@ -211,11 +212,11 @@ namespace dalvino
                     // hook.
                     if (step == 0)
                     {
-                        ngrfd<vyykz> awaiter = this.stoppedAwaiter;
-                        this.stoppedAwaiter = default(ngrfd<vyykz>);
+                        ConfiguredTaskAwaitable<vyykz>.ConfiguredTaskAwaiter awaiter = this.stoppedAwaiter;
+                        this.stoppedAwaiter = default(ConfiguredTaskAwaitable<vyykz>.ConfiguredTaskAwaiter);
                         step = -1;
                         this.state = -1;
-                        awaiter.gecah();
+                        awaiter.GetResult();
                         runStop = false;
                     }
                     else if (step == 1 || self.stopGuard.zijzf())
@@ -230,16 +231,16 @@ namespace dalvino
                     {
                         // A losing caller waits on the stopped task; it is released by the finally
                         // block below once the winner's hook has finished.
-                        ngrfd<vyykz> awaitable = ltlue.aratg<vyykz>(self.stopped.zcpmj, false);
-                        ngrfd<vyykz> awaiter = awaitable.qwkjg();
-                        if (!awaiter.kvxwb)
+                        ConfiguredTaskAwaitable<vyykz> awaitable = ltlue.aratg<vyykz>(self.stopped.zcpmj, false);
+                        ConfiguredTaskAwaitable<vyykz>.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
+                        if (!awaiter.IsCompleted)
                         {
                             this.state = 0;
                             this.stoppedAwaiter = awaiter;
-                            this.builder.nxrzg<ngrfd<vyykz>, mduap.DoStopStateMachine>(ref awaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable<vyykz>.ConfiguredTaskAwaiter, mduap.DoStopStateMachine>(ref awaiter, ref this);
                             return;
                         }
-                        awaiter.gecah();
+                        awaiter.GetResult();
                         runStop = false;
                     }
                     if (runStop)
@@ -248,14 +249,14 @@ namespace dalvino
                         {
                             try
                             {
-                                hqfpm awaiter;
+                                ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                                 // First pass starts the hook; state 1 picks up the awaiter saved
                                 // before suspending.
                                 if (step != 1)
                                 {
-                                    hqfpm awaitable = ltlue.qmzbh(self.bufwu(this.reason), false);
-                                    awaiter = awaitable.ohaja();
-                                    if (!awaiter.jibhw)
+                                    ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.bufwu(this.reason), false);
+                                    awaiter = awaitable.GetAwaiter();
+                                    if (!awaiter.IsCompleted)
                                     {
                                         // step becomes 1 before returning so the enclosing finally
                                         // sees a non-negative step and does not complete stopped
@@ -264,18 +265,18 @@ namespace dalvino
                                         step = 1;
                                         this.state = 1;
                                         this.stopAwaiter = awaiter;
-                                        this.builder.nxrzg<hqfpm, mduap.DoStopStateMachine>(ref awaiter, ref this);
+                                        this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.DoStopStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                 }
                                 else
                                 {
                                     awaiter = this.stopAwaiter;
-                                    this.stopAwaiter = default(hqfpm);
+                                    this.stopAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                                     step = -1;
                                     this.state = -1;
                                 }
-                                awaiter.njicj();
+                                awaiter.GetResult();
                             }
                             catch (System.Exception ex)
                             {
@@ -302,18 +303,18 @@ namespace dalvino
                     // Only faults thrown outside the inner handlers reach here, such as an
                     // exception read from the stopped awaiter; they fault the returned task.
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
                 // Hands the boxed state machine to the builder so later resumptions run on that
                 // copy.
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
         public virtual string gdajx
@@ -341,43 +342,43 @@ namespace dalvino
                 return typeof(Rebex.Net.SshChannel);
             }
         }
-        [sidfm(typeof(mduap.InitializeStateMachine))]
+        [AsyncStateMachine(typeof(mduap.InitializeStateMachine))]
         public System.Threading.Tasks.Task hlwxk(qcfml channel, string argument)
         {
             mduap.InitializeStateMachine stateMachine = new mduap.InitializeStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.channel = channel;
             stateMachine.argument = argument;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.InitializeStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.InitializeStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        [sidfm(typeof(mduap.StartStateMachine))]
+        [AsyncStateMachine(typeof(mduap.StartStateMachine))]
         public System.Threading.Tasks.Task saief()
         {
             mduap.StartStateMachine stateMachine = new mduap.StartStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.StartStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.StartStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        private struct InitializeStateMachine : cvgta
+        private struct InitializeStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public qcfml channel;
             public mduap owner;
             public string argument;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
                 try
                 {
-                    hqfpm awaiter;
+                    ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                     if (step != 0)
                     {
                         if (this.channel == null)
@@ -385,46 +386,46 @@ namespace dalvino
                             throw new System.ArgumentNullException("channel");
                         }
                         self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.InitializeAsync called.");
-                        hqfpm awaitable = ltlue.qmzbh(self.pquoo(this.channel, this.argument), false);
-                        awaiter = awaitable.ohaja();
-                        if (!awaiter.jibhw)
+                        ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.pquoo(this.channel, this.argument), false);
+                        awaiter = awaitable.GetAwaiter();
+                        if (!awaiter.IsCompleted)
                         {
                             this.state = 0;
                             this.pendingAwaiter = awaiter;
-                            this.builder.nxrzg<hqfpm, mduap.InitializeStateMachine>(ref awaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.InitializeStateMachine>(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
                         awaiter = this.pendingAwaiter;
-                        this.pendingAwaiter = default(hqfpm);
+                        this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                         this.state = -1;
                     }
-                    awaiter.njicj();
+                    awaiter.GetResult();
                 }
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
-        private struct StartStateMachine : cvgta
+        private struct StartStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
@@ -439,29 +440,29 @@ namespace dalvino
                     }
                     try
                     {
-                        hqfpm awaiter;
+                        ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                         if (step != 0)
                         {
                             self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StartAsync called.");
-                            hqfpm awaitable = ltlue.qmzbh(self.qryyi(), false);
-                            awaiter = awaitable.ohaja();
-                            if (!awaiter.jibhw)
+                            ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.qryyi(), false);
+                            awaiter = awaitable.GetAwaiter();
+                            if (!awaiter.IsCompleted)
                             {
                                 step = 0;
                                 this.state = 0;
                                 this.pendingAwaiter = awaiter;
-                                this.builder.nxrzg<hqfpm, mduap.StartStateMachine>(ref awaiter, ref this);
+                                this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.StartStateMachine>(ref awaiter, ref this);
                                 return;
                             }
                         }
                         else
                         {
                             awaiter = this.pendingAwaiter;
-                            this.pendingAwaiter = default(hqfpm);
+                            this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                             step = -1;
                             this.state = -1;
                         }
-                        awaiter.njicj();
+                        awaiter.GetResult();
                         // started completes only after the hook's awaiter has returned without
                         // throwing.
                         self.started.vjgnv(vyykz.rqihx);
@@ -486,16 +487,16 @@ namespace dalvino
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
         public System.Threading.Tasks.Task fvjrf
@@ -598,23 +599,23 @@ namespace dalvino
                 gyqxi.bebtn(this.error);
             }
         }
-        [sidfm(typeof(mduap.StopStateMachine))]
+        [AsyncStateMachine(typeof(mduap.StopStateMachine))]
         public System.Threading.Tasks.Task hoidm()
         {
             mduap.StopStateMachine stateMachine = new mduap.StopStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.StopStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.StopStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        private struct StopStateMachine : cvgta
+        private struct StopStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
@@ -622,7 +623,7 @@ namespace dalvino
                 {
                     try
                     {
-                        hqfpm awaiter;
+                        ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                         if (step != 0)
                         {
                             self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StopAsync called.");
@@ -632,25 +633,25 @@ namespace dalvino
                             // The buffer's accept or reject result is ignored here, unlike in
                             // dvtbd.
                             self.receiveBuffer.pwzcs();
-                            hqfpm awaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.gewgn), false);
-                            awaiter = awaitable.ohaja();
-                            if (!awaiter.jibhw)
+                            ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.gewgn), false);
+                            awaiter = awaitable.GetAwaiter();
+                            if (!awaiter.IsCompleted)
                             {
                                 step = 0;
                                 this.state = 0;
                                 this.pendingAwaiter = awaiter;
-                                this.builder.nxrzg<hqfpm, mduap.StopStateMachine>(ref awaiter, ref this);
+                                this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.StopStateMachine>(ref awaiter, ref this);
                                 return;
                             }
                         }
                         else
                         {
                             awaiter = this.pendingAwaiter;
-                            this.pendingAwaiter = default(hqfpm);
+                            this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                             step = -1;
                             this.state = -1;
                         }
-                        awaiter.njicj();
+                        awaiter.GetResult();
                     }
                     catch (System.Exception ex)
                     {
@@ -669,16 +670,16 @@ namespace dalvino
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
         /// <summary>
@@ -703,52 +704,52 @@ namespace dalvino
             // than carried on a task.
             return gqifz.yyvnn;
         }
-        [sidfm(typeof(mduap.DisposeStateMachine))]
+        [AsyncStateMachine(typeof(mduap.DisposeStateMachine))]
         public System.Threading.Tasks.Task DisposeAsync()
         {
             mduap.DisposeStateMachine stateMachine = new mduap.DisposeStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.DisposeStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.DisposeStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        private struct DisposeStateMachine : cvgta
+        private struct DisposeStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
                 try
                 {
-                    hqfpm awaiter;
+                    ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                     if (step != 0)
                     {
                         self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.DisposeAsync called.");
                         // Counted before nzfsq starts, so stop requests arriving during the
                         // disposal are already dropped by pbgvr.
                         System.Threading.Interlocked.Increment(ref self.disposeCount);
-                        hqfpm awaitable = ltlue.qmzbh(self.nzfsq(), false);
-                        awaiter = awaitable.ohaja();
-                        if (!awaiter.jibhw)
+                        ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.nzfsq(), false);
+                        awaiter = awaitable.GetAwaiter();
+                        if (!awaiter.IsCompleted)
                         {
                             this.state = 0;
                             this.pendingAwaiter = awaiter;
-                            this.builder.nxrzg<hqfpm, mduap.DisposeStateMachine>(ref awaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.DisposeStateMachine>(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
                         awaiter = this.pendingAwaiter;
-                        this.pendingAwaiter = default(hqfpm);
+                        this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                         this.state = -1;
                     }
-                    awaiter.njicj();
+                    awaiter.GetResult();
                     // Reached only after nzfsq has completed successfully.
                     System.GC.SuppressFinalize((object)self);
                     self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.DisposeAsync finished.");
@@ -756,47 +757,47 @@ namespace dalvino
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
-        [sidfm(typeof(mduap.DisposeCoreStateMachine))]
+        [AsyncStateMachine(typeof(mduap.DisposeCoreStateMachine))]
         protected virtual System.Threading.Tasks.Task nzfsq()
         {
             mduap.DisposeCoreStateMachine stateMachine = new mduap.DisposeCoreStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.DisposeCoreStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.DisposeCoreStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        private struct DisposeCoreStateMachine : cvgta
+        private struct DisposeCoreStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
                 try
                 {
-                    hqfpm awaiter;
+                    ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                     // State 1 resumes after the stream's disposal and only reads its result; state
                     // 0 resumes after the stop and goes on to dispose the stream.
                     if (step == 1)
                     {
                         awaiter = this.pendingAwaiter;
-                        this.pendingAwaiter = default(hqfpm);
+                        this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                         this.state = -1;
                     }
                     else
@@ -804,7 +805,7 @@ namespace dalvino
                         if (step == 0)
                         {
                             awaiter = this.pendingAwaiter;
-                            this.pendingAwaiter = default(hqfpm);
+                            this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                             this.state = -1;
                         }
                         else
@@ -812,44 +813,44 @@ namespace dalvino
                             // hdwmr swallows the stop hook's errors, so a failing hook does not
                             // stop the stream's disposal; on a repeated disposal this caller
                             // normally loses the guard and waits for stopped.
-                            hqfpm stopAwaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.wuukn), false);
-                            awaiter = stopAwaitable.ohaja();
-                            if (!awaiter.jibhw)
+                            ConfiguredTaskAwaitable stopAwaitable = ltlue.qmzbh(self.hdwmr(mduap.tdozx.wuukn), false);
+                            awaiter = stopAwaitable.GetAwaiter();
+                            if (!awaiter.IsCompleted)
                             {
                                 this.state = 0;
                                 this.pendingAwaiter = awaiter;
-                                this.builder.nxrzg<hqfpm, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
+                                this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
                                 return;
                             }
                         }
-                        awaiter.njicj();
+                        awaiter.GetResult();
                         // The stream's disposal is started only after the stop has finished; a
                         // fault from it propagates to DisposeAsync's task.
-                        hqfpm disposeAwaitable = ltlue.qmzbh(self.receiver.DisposeAsync(), false);
-                        awaiter = disposeAwaitable.ohaja();
-                        if (!awaiter.jibhw)
+                        ConfiguredTaskAwaitable disposeAwaitable = ltlue.qmzbh(self.receiver.DisposeAsync(), false);
+                        awaiter = disposeAwaitable.GetAwaiter();
+                        if (!awaiter.IsCompleted)
                         {
                             this.state = 1;
                             this.pendingAwaiter = awaiter;
-                            this.builder.nxrzg<hqfpm, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.DisposeCoreStateMachine>(ref awaiter, ref this);
                             return;
                         }
                     }
-                    awaiter.njicj();
+                    awaiter.GetResult();
                 }
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
         /// <summary>
@@ -866,25 +867,25 @@ namespace dalvino
         {
             return this.qddur();
         }
-        [sidfm(typeof(mduap.StopRequestStateMachine))]
+        [AsyncStateMachine(typeof(mduap.StopRequestStateMachine))]
         System.Threading.Tasks.Task dtjic.pbgvr(object source)
         {
             mduap.StopRequestStateMachine stateMachine = new mduap.StopRequestStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.owner = this;
             stateMachine.source = source;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mduap.StopRequestStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mduap.StopRequestStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
-        private struct StopRequestStateMachine : cvgta
+        private struct StopRequestStateMachine : IAsyncStateMachine
         {
             public int state;
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
             public mduap owner;
             public object source;
-            private hqfpm pendingAwaiter;
-            void cvgta.wtttd()
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
+            void IAsyncStateMachine.MoveNext()
             {
                 int step = this.state;
                 mduap self = this.owner;
@@ -917,26 +918,26 @@ namespace dalvino
                                         reason = mduap.tdozx.vwjui;
                                     }
                                     self.ffeeh.qnuoq(Rebex.LogLevel.Debug, "SSH", adgom.uaohe("IStopRequestHandler.StopAsync called. Request source: {0}", (object)reason));
-                                    hqfpm awaitable = ltlue.qmzbh(self.hdwmr(reason), false);
-                                    hqfpm awaiter = awaitable.ohaja();
-                                    if (!awaiter.jibhw)
+                                    ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.hdwmr(reason), false);
+                                    ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
+                                    if (!awaiter.IsCompleted)
                                     {
                                         step = 0;
                                         this.state = 0;
                                         this.pendingAwaiter = awaiter;
-                                        this.builder.nxrzg<hqfpm, mduap.StopRequestStateMachine>(ref awaiter, ref this);
+                                        this.builder.AwaitUnsafeOnCompleted<ConfiguredTaskAwaitable.ConfiguredTaskAwaiter, mduap.StopRequestStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
-                                    awaiter.njicj();
+                                    awaiter.GetResult();
                                 }
                             }
                             else
                             {
-                                hqfpm awaiter = this.pendingAwaiter;
-                                this.pendingAwaiter = default(hqfpm);
+                                ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = this.pendingAwaiter;
+                                this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                                 step = -1;
                                 this.state = -1;
-                                awaiter.njicj();
+                                awaiter.GetResult();
                             }
                         }
                         catch (System.Exception ex)
@@ -957,16 +958,16 @@ namespace dalvino
                 catch (System.Exception ex)
                 {
                     this.state = -2;
-                    this.builder.psipr(ex);
+                    this.builder.SetException(ex);
                     return;
                 }
                 this.state = -2;
-                this.builder.psczt();
+                this.builder.SetResult();
             }
             [DebuggerHidden]
-            void cvgta.mlebh(cvgta stateMachine)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                this.builder.grrza(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
         /// <summary>

@@ -6,6 +6,7 @@
  * disposed whether or not those steps fail. Any failure is rethrown only after that disposal, so
  * it becomes the failure of the returned task.
  */
+using System.Runtime.CompilerServices;
 using dalvino;
 
 namespace dalvino
@@ -14,14 +15,14 @@ namespace dalvino
     {
         /// <summary>
         /// Copies every argument into a fresh state machine and marks it as not started with state
-        /// -1. It then hands the machine to the builder's lolev and returns the task exposed by the
-        /// builder's nktle.
+        /// -1. It then hands the machine to the builder's Start and returns the task exposed by the
+        /// builder's Task.
         /// </summary>
-        [sidfm(typeof(mzotk.ForwardingStateMachine))]
+        [AsyncStateMachine(typeof(mzotk.ForwardingStateMachine))]
         internal static System.Threading.Tasks.Task fqlqz(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
         {
             mzotk.ForwardingStateMachine stateMachine = new mzotk.ForwardingStateMachine();
-            stateMachine.builder = smmdc.toyes();
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.channel = channel;
             stateMachine.localEndPoint = localEndPoint;
             stateMachine.remoteEndPoint = remoteEndPoint;
@@ -29,8 +30,8 @@ namespace dalvino
             stateMachine.port = port;
             stateMachine.parameters = parameters;
             stateMachine.state = -1;
-            stateMachine.builder.lolev<mzotk.ForwardingStateMachine>(ref stateMachine);
-            return stateMachine.builder.nktle;
+            stateMachine.builder.Start<mzotk.ForwardingStateMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
 
         /// <summary>
@@ -50,14 +51,14 @@ namespace dalvino
         /// <summary>
         /// State values are -1 for running or not yet started, 0 to 3 for suspended at one of the
         /// four awaits, and -2 for finished. Each suspension saves its awaiter in a field so the
-        /// next call to wtttd can resume at that point.
+        /// next call to MoveNext can resume at that point.
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ForwardingStateMachine : dalvino.cvgta
+        private struct ForwardingStateMachine : IAsyncStateMachine
         {
             public int state;
 
-            public smmdc builder;
+            public AsyncTaskMethodBuilder builder;
 
             public xvjbg channel;
 
@@ -87,11 +88,11 @@ namespace dalvino
             /// Shared by the awaits at states 0, 2 and 3, which use the same awaiter type. The read
             /// at state 1 uses pendingReadAwaiter.
             /// </summary>
-            private hqfpm pendingAwaiter;
+            private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
-            private ngrfd<int> pendingReadAwaiter;
+            private ConfiguredTaskAwaitable<int>.ConfiguredTaskAwaiter pendingReadAwaiter;
 
-            void dalvino.cvgta.wtttd()
+            void IAsyncStateMachine.MoveNext()
             {
                 // Reading state once into a local lets each branch below test where to resume.
                 // State 3 skips the inner try entirely because only the forwarder disposal is left
@@ -99,7 +100,7 @@ namespace dalvino
                 int currentState = state;
                 try
                 {
-                    hqfpm awaiter;
+                    ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
                     if (currentState != 3)
                     {
                         if (currentState < 0)
@@ -119,36 +120,36 @@ namespace dalvino
                                     // the field and mark the machine running before reading the
                                     // result.
                                     awaiter = pendingAwaiter;
-                                    pendingAwaiter = default(hqfpm);
+                                    pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                                     state = currentState = -1;
                                 }
                                 else
                                 {
                                     // If this call has not completed, the machine records state 0,
-                                    // saves the awaiter, asks the builder to call wtttd again
+                                    // saves the awaiter, asks the builder to call MoveNext again
                                     // later and returns. The same pattern guards every await
                                     // below.
-                                    awaiter = ltlue.qmzbh(forwarder.ptwfx(host, port), false).ohaja();
-                                    if (!awaiter.jibhw)
+                                    awaiter = ltlue.qmzbh(forwarder.ptwfx(host, port), false).GetAwaiter();
+                                    if (!awaiter.IsCompleted)
                                     {
                                         state = currentState = 0;
                                         pendingAwaiter = awaiter;
-                                        builder.nxrzg(ref awaiter, ref this);
+                                        builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                         return;
                                     }
                                 }
                                 // Getting the result rethrows any failure from ptwfx. That failure
                                 // lands in the catch below, which skips both the read and the
                                 // channel disposal.
-                                awaiter.njicj();
+                                awaiter.GetResult();
                             }
                             if (currentState < 2)
                             {
-                                ngrfd<int> readAwaiter;
+                                ConfiguredTaskAwaitable<int>.ConfiguredTaskAwaiter readAwaiter;
                                 if (currentState == 1)
                                 {
                                     readAwaiter = pendingReadAwaiter;
-                                    pendingReadAwaiter = default(ngrfd<int>);
+                                    pendingReadAwaiter = default(ConfiguredTaskAwaitable<int>.ConfiguredTaskAwaiter);
                                     state = currentState = -1;
                                 }
                                 else
@@ -156,37 +157,37 @@ namespace dalvino
                                     // A single read into a 4096-byte buffer, with 5000 passed as
                                     // the third argument. The returned int is discarded, so only
                                     // whether the read completes or fails matters here.
-                                    readAwaiter = ltlue.aratg<int>(kdkxh.ctgjd(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).qwkjg();
-                                    if (!readAwaiter.kvxwb)
+                                    readAwaiter = ltlue.aratg<int>(kdkxh.ctgjd(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).GetAwaiter();
+                                    if (!readAwaiter.IsCompleted)
                                     {
                                         state = currentState = 1;
                                         pendingReadAwaiter = readAwaiter;
-                                        builder.nxrzg(ref readAwaiter, ref this);
+                                        builder.AwaitUnsafeOnCompleted(ref readAwaiter, ref this);
                                         return;
                                     }
                                 }
-                                readAwaiter.gecah();
+                                readAwaiter.GetResult();
                             }
                             if (currentState == 2)
                             {
                                 awaiter = pendingAwaiter;
-                                pendingAwaiter = default(hqfpm);
+                                pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                                 state = currentState = -1;
                             }
                             else
                             {
                                 // The channel is disposed only after the connect and the read have
                                 // both succeeded.
-                                awaiter = ltlue.qmzbh(channel.DisposeAsync(), false).ohaja();
-                                if (!awaiter.jibhw)
+                                awaiter = ltlue.qmzbh(channel.DisposeAsync(), false).GetAwaiter();
+                                if (!awaiter.IsCompleted)
                                 {
                                     state = currentState = 2;
                                     pendingAwaiter = awaiter;
-                                    builder.nxrzg(ref awaiter, ref this);
+                                    builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                     return;
                                 }
                             }
-                            awaiter.njicj();
+                            awaiter.GetResult();
                         }
                         catch (System.Exception exception)
                         {
@@ -195,22 +196,22 @@ namespace dalvino
                             pendingException = exception;
                         }
                         // Runs after both success and failure of the steps above.
-                        awaiter = ltlue.qmzbh(forwarder.DisposeAsync(), false).ohaja();
-                        if (!awaiter.jibhw)
+                        awaiter = ltlue.qmzbh(forwarder.DisposeAsync(), false).GetAwaiter();
+                        if (!awaiter.IsCompleted)
                         {
                             state = currentState = 3;
                             pendingAwaiter = awaiter;
-                            builder.nxrzg(ref awaiter, ref this);
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
                         awaiter = pendingAwaiter;
-                        pendingAwaiter = default(hqfpm);
+                        pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
                         state = currentState = -1;
                     }
-                    awaiter.njicj();
+                    awaiter.GetResult();
                     // Rethrown only now, after the disposals. The outer catch turns it into the
                     // task's failure.
                     System.Exception exceptionToThrow = pendingException;
@@ -223,24 +224,24 @@ namespace dalvino
                 catch (System.Exception exception)
                 {
                     // Any failure, including a rethrown stored one, ends the machine at -2 and
-                    // passes the exception to the builder's psipr.
+                    // passes the exception to the builder's SetException.
                     state = -2;
                     forwarder = null;
-                    builder.psipr(exception);
+                    builder.SetException(exception);
                     return;
                 }
                 // Normal completion: mark the machine finished and complete the builder without a
                 // value.
                 state = -2;
                 forwarder = null;
-                builder.psczt();
+                builder.SetResult();
             }
 
             [System.Diagnostics.DebuggerHidden]
-            void dalvino.cvgta.mlebh(dalvino.cvgta p0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine p0)
             {
-                // Hands the given cvgta on to the builder's grrza unchanged.
-                builder.grrza(p0);
+                // Hands the given IAsyncStateMachine on to the builder's SetStateMachine unchanged.
+                builder.SetStateMachine(p0);
             }
         }
     }
