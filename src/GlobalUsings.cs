@@ -6,7 +6,6 @@ global using IFileServerHandle = dalvino.IItemInfoTarget;
 global using FileOpenMode = dalvino.OpenModeKind;
 global using FileOpenAccess = Rebex.IO.FileSystem.NodeContentAccess;
 global using VirtualObject = Rebex.Net.Servers.PathInfo;
-global using CallbackFileSystemProvider = dalvino.vnujp;
 global using SessionFileSystem = Rebex.Net.Servers.FileServerFilesystem;
 global using IShellFileService = dalvino.IServerContext;
 global using SshPrivateKeyCollection = dalvino.HostKeyCollection;

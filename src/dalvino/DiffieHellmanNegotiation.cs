@@ -33,7 +33,7 @@ namespace dalvino
         //
         private Rebex.Security.Cryptography.DiffieHellmanParameters parameters;
         private readonly quxyt protocol;
-        private kptge groupRequest;
+        private KexDhGexRequestMessage groupRequest;
 
         /// <summary>
         /// In Diffie-Hellman key exchange, the shared secret if directly sent to the hash function.
@@ -141,20 +141,20 @@ namespace dalvino
                 }
 
                 // groupRequest is kept in a field because ComputeExchangeHash reads its sizes and
-                // its cnkrm flag during the second call.
-                this.groupRequest = new kptge(packetParser, initPacket);
+                // its IsOldFormat flag during the second call.
+                this.groupRequest = new KexDhGexRequestMessage(packetParser, initPacket);
 
                 int[] acceptedSizes = this.protocol.rqjtp();
-                int preferredSize = this.groupRequest.jiwtq;
+                int preferredSize = this.groupRequest.PreferredSize;
                 int finalSize = 0;
                 // Scans acceptedSizes in their given order and keeps the last size within
-                // gijzp..lpwpt. It stops at the first in-range size that is at least jiwtq.
+                // MinSize..MaxSize. It stops at the first in-range size that is at least PreferredSize.
                 // Example: sizes {1024, 2048, 4096}, bounds 1024..8192, preferred 2048 gives 1024,
                 // then 2048, and stops. With preferred 8192 it ends at 4096. If no size is in
                 // range, the result stays 0.
                 for (int j = 0; j < acceptedSizes.Length; j++) {
                     int value = acceptedSizes[j];
-                    if (this.groupRequest.gijzp <= value && value <= this.groupRequest.lpwpt) {
+                    if (this.groupRequest.MinSize <= value && value <= this.groupRequest.MaxSize) {
                         //We want higher bit available (RFC 4419)
                         finalSize = value;
                         if (finalSize >= preferredSize)
@@ -166,7 +166,7 @@ namespace dalvino
                 // chosen size. Short-circuit evaluation means fcgec is only called with a nonzero
                 // size.
                 if (finalSize == 0 || !this.protocol.fcgec(finalSize, out this.parameters)) {
-                    throw new SshException(true, gbvrc.xgjue, adgom.bdktt("Requested key size [{0},{1},{2}] is not supported.", groupRequest.gijzp, groupRequest.jiwtq, groupRequest.lpwpt));
+                    throw new SshException(true, gbvrc.xgjue, StringHelper.Format("Requested key size [{0},{1},{2}] is not supported.", groupRequest.MinSize, groupRequest.PreferredSize, groupRequest.MaxSize));
                 }
 
                 this.transport.ffdrn(Rebex.LogLevel.Debug, "Using {0}-bit ephemeral Diffie-Hellman key.", finalSize);
@@ -184,7 +184,7 @@ namespace dalvino
                 return true;
             }
 
-            lyeei reply;
+            DhClientInitMessage reply;
 
             // In the second step, group exchange accepts only bwlpu and fixed mode accepts only
             // puxwe; each is parsed by its own reply class.
@@ -193,14 +193,14 @@ namespace dalvino
                     throw new SshException(true, gbvrc.xgjue, "Unexpected packet received.");
                 }
 
-                reply = new knzwg(packetParser);
+                reply = new KexDhGexInitMessage(packetParser);
             }
             else {
                 if (initPacket != nxzjz.puxwe) {
                     throw new SshException(true, gbvrc.xgjue, "Unexpected packet received.");
                 }
 
-                reply = new drqas(packetParser);
+                reply = new KexDhInitMessage(packetParser);
             }
 
             // Generate shared key and encode in the same way
@@ -246,22 +246,22 @@ namespace dalvino
         /// <param name="reply">Packet from the client.</param>
         /// <param name="clientKey">The client's public value.</param>
         /// <param name="serverKey">The server's public value.</param>
-        protected void GenerateSharedKey(lyeei reply, out byte[] clientKey, out byte[] serverKey) {
+        protected void GenerateSharedKey(DhClientInitMessage reply, out byte[] clientKey, out byte[] serverKey) {
             using (var dh = new AsymmetricKeyAlgorithm()) {
                 // Uses the parameters fixed by the constructor, or those chosen by fcgec in the
                 // first group-exchange call.
                 dh.ImportKey(this.parameters);
 
-                clientKey = reply.xdnwd;
+                clientKey = reply.ClientPublicValue;
 
-                var secret = dh.cmdwu(clientKey);
+                var secret = dh.DeriveSharedSecret(clientKey);
 
                 // Encode share secret and compute exchange hash.
                 this.sharedSecret = oyaur.zulrr(secret);
 
                 // The server's public value is read before the using block disposes the algorithm
                 // object.
-                serverKey = dh.smawj();
+                serverKey = dh.GetPublicValue();
             }
         }
 
@@ -282,17 +282,17 @@ namespace dalvino
             output.ebxxw(hostKey);
 
             if (this.isGroupExchange) {
-                // When cnkrm is set, only the preferred size is hashed. Otherwise the lower bound,
+                // When IsOldFormat is set, only the preferred size is hashed. Otherwise the lower bound,
                 // preferred size and upper bound are hashed in that order, matching the request
                 // that was received.
-                if (!this.groupRequest.cnkrm) {
-                    output.gcewk(this.groupRequest.gijzp);
+                if (!this.groupRequest.IsOldFormat) {
+                    output.gcewk(this.groupRequest.MinSize);
                 }
 
-                output.gcewk(this.groupRequest.jiwtq);
+                output.gcewk(this.groupRequest.PreferredSize);
 
-                if (!this.groupRequest.cnkrm) {
-                    output.gcewk(this.groupRequest.lpwpt);
+                if (!this.groupRequest.IsOldFormat) {
+                    output.gcewk(this.groupRequest.MaxSize);
                 }
 
                 output.wtzoo(this.parameters.P);

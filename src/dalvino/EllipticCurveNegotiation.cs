@@ -96,7 +96,7 @@ namespace dalvino
         public override async Task<bool> NegotiateAsync(nxzjz initPacket, knhvf packetParser) {
             // There is no group step: the single client packet is parsed straight into the
             // key-exchange data.
-            fwyel reply = new fwyel(packetParser);
+            KexEcdhInitMessage reply = new KexEcdhInitMessage(packetParser);
 
             // Generate shared key and encode in the same way as it is done in 'string' encoding.
             byte[] gexa, serverKey;
@@ -131,7 +131,7 @@ namespace dalvino
         /// <param name="reply">Packet from the client.</param>
         /// <param name="clientKey">The client's public value.</param>
         /// <param name="serverKey">The server's public value.</param>
-        protected void GenerateSharedKey(fwyel reply, out byte[] clientKey, out byte[] serverKey) {
+        protected void GenerateSharedKey(KexEcdhInitMessage reply, out byte[] clientKey, out byte[] serverKey) {
             using (var dh = new AsymmetricKeyAlgorithm()) {
                 // A new key pair on the named curve is generated for every negotiation.
                 dh.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, this.curveName);
@@ -139,11 +139,11 @@ namespace dalvino
                 if (this.postQuantumAlgorithm != null) {
                     // The server's own curve public value is read first, because the combined
                     // server value is built from it.
-                    var ownKey = dh.smawj();
+                    var ownKey = dh.GetPublicValue();
 
-                    clientKey = reply.ixrvp();
+                    clientKey = reply.GetClientValue();
 
-                    int postQuantumKeySize = zuaki.uanzx(this.postQuantumAlgorithm);
+                    int postQuantumKeySize = MLKemHelper.GetEncapsulationKeyLength(this.postQuantumAlgorithm);
                     // The client's value holds the post-quantum part first and the curve part
                     // after it. Example: a 132-byte value with a post-quantum size of 100 leaves a
                     // 32-byte curve key starting at offset 100.
@@ -162,11 +162,11 @@ namespace dalvino
                     Array.Copy(clientKey, 0, postQuantumKey, 0, postQuantumKeySize);
                     Array.Copy(clientKey, postQuantumKeySize, classicalKey, 0, classicalKeySize);
 
-                    // The KEM object is built from the client's post-quantum key, and pieij
+                    // The KEM object is built from the client's post-quantum key, and Encapsulate
                     // outputs kemCipher and kSecret for the server side.
-                    using (var pqKem = zuaki.basiu(this.postQuantumAlgorithm, postQuantumKey)) {
+                    using (var pqKem = MLKemHelper.CreateEncapsulator(this.postQuantumAlgorithm, postQuantumKey)) {
                         byte[] kemCipher, kSecret;
-                        pqKem.pieij(out kemCipher, out kSecret);
+                        pqKem.Encapsulate(out kemCipher, out kSecret);
 
                         // The server's public value is built by oyaur.wmujt from kemCipher and
                         // then ownKey, the same post-quantum-first order used to split the
@@ -175,7 +175,7 @@ namespace dalvino
 
                         // The curve secret is computed only from the curve part of the client's
                         // value.
-                        byte[] classicalSecret = dh.cmdwu(classicalKey);
+                        byte[] classicalSecret = dh.DeriveSharedSecret(classicalKey);
 
                         // Compute the final shared secret k = hash(s_classic,s_pq)
                         sharedSecret = HashingAlgorithm.ComputeHash(hashAlgorithmId, oyaur.wmujt(kSecret, classicalSecret));
@@ -184,12 +184,12 @@ namespace dalvino
                 else {
                     // Without a post-quantum scheme, the whole client value is the curve public
                     // key.
-                    clientKey = reply.ixrvp();
+                    clientKey = reply.GetClientValue();
 
-                    serverKey = dh.smawj();
+                    serverKey = dh.GetPublicValue();
 
                     // RFC 5656: Encode shared secret as in 'mpint' encoding
-                    byte[] secret = dh.cmdwu(clientKey);
+                    byte[] secret = dh.DeriveSharedSecret(clientKey);
                     // Encoded with oyaur.zulrr, as the plain Diffie-Hellman negotiation also does.
                     this.sharedSecret = oyaur.zulrr(secret);
                 }

@@ -117,24 +117,24 @@ namespace dalvino
 			base.Add(module);
 		}
 
-		internal override void rxrbr(xvjbg channel, object state, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		internal override void AcceptChannel(ISessionChannel channel, object state, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
 			throw new NotSupportedException("FTP module host does not support custom channels.");
 		}
 
-		internal override void sjnxw(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		internal override void AcceptConnection(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
 			// Only the socket's own endpoint objects are accepted; anything else is treated as a
 			// custom socket and refused.
 			if (socket.LocalEndPoint == localEndPoint && socket.RemoteEndPoint == remoteEndPoint)
 			{
-				this.jmkzs(socket);
+				this.AcceptSocket(socket);
 				return;
 			}
 			throw new NotSupportedException("FTP module host does not support custom sockets.");
 		}
 
-		internal override void jmkzs(Socket socket)
+		internal override void AcceptSocket(Socket socket)
 		{
 			// -1 means no id has been taken yet, and true means this method still owns the socket;
 			// the finally block closes it unless ownership was passed on.
@@ -389,7 +389,7 @@ namespace dalvino
 		/// Returns an array copied under the lock, so callers can loop while closing sessions
 		/// remove themselves from the dictionary.
 		/// </summary>
-		internal override IEnumerable<ServerSession> leixe()
+		internal override IEnumerable<ServerSession> GetSessions()
 		{
 			IEnumerable<ServerSession> result;
 			lock (this.syncRoot)
@@ -401,17 +401,17 @@ namespace dalvino
 			return result;
 		}
 
-		internal override void vsqla()
+		internal override void CloseSessions()
 		{
-			foreach (ServerSession serverSession in this.leixe())
+			foreach (ServerSession serverSession in this.GetSessions())
 			{
 				ltlue.urcox(serverSession.CloseAsync());
 			}
 		}
 
-		internal override async Task gptsg()
+		internal override async Task CloseSessionsAsync()
 		{
-			foreach (ServerSession serverSession in this.leixe())
+			foreach (ServerSession serverSession in this.GetSessions())
 			{
 				await ltlue.qmzbh(serverSession.CloseAsync(), false);
 			}

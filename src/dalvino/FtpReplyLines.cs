@@ -48,22 +48,22 @@ namespace dalvino
 
 		public void AddFormat(string format, object arg0)
 		{
-			this.Add(adgom.uaohe(format, arg0));
+			this.Add(StringHelper.Format(format, arg0));
 		}
 
 		public void AddFormat(string format, object arg0, object arg1)
 		{
-			this.Add(adgom.gzyuo(format, arg0, arg1));
+			this.Add(StringHelper.Format(format, arg0, arg1));
 		}
 
 		public void AddFormat(string format, object arg0, object arg1, object arg2)
 		{
-			this.Add(adgom.bdktt(format, arg0, arg1, arg2));
+			this.Add(StringHelper.Format(format, arg0, arg1, arg2));
 		}
 
 		public void AddFormat(string format, params object[] args)
 		{
-			this.Add(adgom.hapyi(format, args));
+			this.Add(StringHelper.FormatArray(format, args));
 		}
 
 		public void Clear()

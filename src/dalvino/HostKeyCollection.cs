@@ -153,7 +153,7 @@ internal class HostKeyCollection : ICollection<SshPrivateKey>, IEnumerable<SshPr
 		}
 		if (keys.ContainsKey(algorithm))
 		{
-			throw new InvalidOperationException(adgom.uaohe("Already contains a {0} key.", algorithm));
+			throw new InvalidOperationException(StringHelper.Format("Already contains a {0} key.", algorithm));
 		}
 		// Only certificate-backed keys reach this test, since certificate stays null in every
 		// other case.
@@ -193,7 +193,7 @@ internal class HostKeyCollection : ICollection<SshPrivateKey>, IEnumerable<SshPr
 
 	/// <summary>
 	/// Without a certificate the key's own KeyAlgorithm is returned unchanged. With one, RSA and
-	/// DSA map directly, while ECDsa and MLDsa also depend on the OID string returned by kfhwc. Any
+	/// DSA map directly, while ECDsa and MLDsa also depend on the OID string returned by GetKeyCurveOid. Any
 	/// unmatched algorithm or OID falls back to the bare Certificate value, which Add rejects.
 	/// </summary>
 	private static SshHostKeyAlgorithm GetHostKeyAlgorithm(SshPrivateKey key)
@@ -211,7 +211,7 @@ internal class HostKeyCollection : ICollection<SshPrivateKey>, IEnumerable<SshPr
 		case KeyAlgorithm.DSA:
 			return SshHostKeyAlgorithm.DSS | SshHostKeyAlgorithm.Certificate;
 		case KeyAlgorithm.ECDsa:
-			switch (certificate.kfhwc())
+			switch (certificate.GetKeyCurveOid())
 			{
 			case "1.2.840.10045.3.1.7":
 				return SshHostKeyAlgorithm.Certificate | SshHostKeyAlgorithm.ECDsaNistP256;
@@ -223,7 +223,7 @@ internal class HostKeyCollection : ICollection<SshPrivateKey>, IEnumerable<SshPr
 				return SshHostKeyAlgorithm.Certificate;
 			}
 		case KeyAlgorithm.MLDsa:
-			switch (certificate.kfhwc())
+			switch (certificate.GetKeyCurveOid())
 			{
 			case "2.16.840.1.101.3.4.3.17":
 				return SshHostKeyAlgorithm.Certificate | SshHostKeyAlgorithm.MLDsa44;

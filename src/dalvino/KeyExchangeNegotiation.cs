@@ -19,7 +19,7 @@ namespace dalvino
     /// <summary>
     /// Base class of key-exchange negotiation.
     /// </summary>
-    internal abstract class KeyExchangeNegotiation : yrtwy {
+    internal abstract class KeyExchangeNegotiation : IDisposableAsync {
         private const int NotDisposed = 0;
         private const int Disposed = 1;
 

@@ -2,7 +2,7 @@
  * Runs a shell command's action delegate and reports the result as the command's exit code. The
  * action receives the arguments and an SshConsole built over this stream and the user. An
  * exception from the action becomes an error line that names the command, with exit code 127. The
- * final code is then passed to simeu.
+ * final code is then passed to SetExitCode.
  */
 using System;
 using System.IO;
@@ -12,7 +12,7 @@ using System.Security.Cryptography;
 
 namespace dalvino
 {
-	internal class SessionStdoutStream : bawkx
+	internal class SessionStdoutStream : ShellCommandBase
 	{
 		readonly string name;
 		readonly string[] args;
@@ -34,7 +34,7 @@ namespace dalvino
 			this.console = new Rebex.Net.Servers.SshConsole(this, user, context.IsAuthenticated, escape);
 		}
 
-		protected override void dgfjb()
+		protected override void Execute()
 		{
 			try
 			{
@@ -56,11 +56,11 @@ namespace dalvino
 					exitCode = 127;
 			}
 
-			simeu(exitCode);
+			SetExitCode(exitCode);
 		}
 
-		public Stream StdinStream { get { return nnmlk; } }
-		public Stream StdoutStream { get { return hdvgp; } }
-		public Stream StderrStream { get { return qhhtj; } }
+		public Stream StdinStream { get { return InputStream; } }
+		public Stream StdoutStream { get { return OutputStream; } }
+		public Stream StderrStream { get { return ErrorStream; } }
 	}
 }

@@ -3,7 +3,7 @@
  * ciphers, compression and protocol extensions, and converts between them and other forms. Static
  * helpers turn an SshHostKeyAlgorithm value, including two OR-combined composite values, into its
  * host key name, and tell certificate names apart by their suffix. Other helpers turn ML-DSA and
- * composite signature names into dotted object identifiers, or read a key's glhne label to get its
+ * composite signature names into dotted object identifiers, or read a key's CompositeLabel label to get its
  * composite name. No state is shared, so these methods can be called in any order.
  */
 using System;
@@ -190,12 +190,12 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Compares the key's glhne label exactly and case-sensitively with two fixed labels; any
+		/// Compares the key's CompositeLabel label exactly and case-sensitively with two fixed labels; any
 		/// other label gives null.
 		/// </summary>
 		internal static string GetCompositeKeyAlgorithmName(AsymmetricKeyAlgorithm key)
 		{
-			switch (key.glhne)
+			switch (key.CompositeLabel)
 			{
 				case "MLDSA44-Ed25519-SHA512":
 					return SshMLDsa44Ed25519;

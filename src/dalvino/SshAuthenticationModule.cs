@@ -84,7 +84,7 @@ namespace dalvino {
             // Both values are copied into fields here, so they stay fixed for this session.
             FileServerSettings settings = this.server.Settings;
             disableSessionAuthentication = settings.AllowAuthenticationWithAnyKey;
-            machineFqdn = settings.zzxml;
+            machineFqdn = settings.GssapiHostName;
         }
         /// <summary>
         /// Builds the method list once per instance. Example: the store allows Password, but the
@@ -351,7 +351,7 @@ namespace dalvino {
             if (!authenticationAllowed) {
                 return null;
             }
-            if (!key.empqg(signature, data, keyAlgorithm)) {
+            if (!key.VerifySignature(signature, data, keyAlgorithm)) {
                 ClearPendingKey();
                 LogMessage(LogLevel.Info, "Authentication for '{0}' failed due to invalid signature.", userName);
                 return null;
@@ -409,26 +409,26 @@ namespace dalvino {
                 this.user = user;
             }
             mbpbc qbgkr.plwit(string name, string argument, out string error) {
-                return moduleHost.agbaq(user, session, name, out error);
+                return moduleHost.OpenSubsystemChannel(user, session, name, out error);
             }
             bool qbgkr.vwhdy(string host, int port) {
-                return moduleHost.vonbl(user, session, host, port);
+                return moduleHost.CanStartListening(user, session, host, port);
             }
             bool qbgkr.uyhyo(Socket socket, out int port) {
-                return moduleHost.wbpxp(user, session, socket, out port);
+                return moduleHost.TryAcceptIncomingTunnel(user, session, socket, out port);
             }
             void qbgkr.jhshc(EndPoint endPoint, int port) {
-                moduleHost.wauxq(session, endPoint, port);
+                moduleHost.OnIncomingTunnelRejected(session, endPoint, port);
             }
             aeilu qbgkr.iooea(Socket socket, int port) {
-                return moduleHost.zqyrh(session, socket, port);
+                return moduleHost.CreateIncomingTunnelChannel(session, socket, port);
             }
             /// <summary>
             /// Public rather than an explicit qbgkr member, so callers can reach it on the class
             /// type.
             /// </summary>
             public Task<vmtoo<Rebex.Net.Protocols.Ssh.Packets.SSH_OPEN_RESULT, mbpbc>> njybw(string host, int port) {
-                return moduleHost.oqbei(user, session, host, port);
+                return moduleHost.OpenOutgoingTunnelAsync(user, session, host, port);
             }
             object qbgkr.sblvi() {
                 return user;

@@ -20,18 +20,18 @@ namespace dalvino
     /// <summary>
     /// Has the same base list as IFastChannel plus vubff, so an implementation must also supply
     /// SendAsync and ShutdownAsync from IAsyncSender. The two read overloads take the same pair of
-    /// ctiwg&lt;gmheu&gt; arguments, once as options and once as cancel options, and differ only by
+    /// Optional&lt;Tls13Secret&gt; arguments, once as options and once as cancel options, and differ only by
     /// the trailing direct flag.
     /// </summary>
-    internal interface IAsyncChannel : xvjbg, IAsyncSender, coinl, IDisposable, yrtwy, mwqly, vubff
+    internal interface IAsyncChannel : ISessionChannel, IAsyncSender, coinl, IDisposable, IDisposableAsync, mwqly, vubff
     {
-        Task SendMessageAsync(bztko message);
-        Task WriteAllAsync(wjaar buffer);
-        Task ReadIntoAsync(umdpk buffer);
-        Task<int> ReadAsync(djigx buffer, ctiwg<gmheu> options, ctiwg<gmheu> cancelOptions);
-        Task<int> ReadDirectAsync(djigx buffer, ctiwg<gmheu> options, ctiwg<gmheu> cancelOptions, bool direct);
-        Task<bcfcl> WaitForDataAsync();
-        Task WaitForDataOrEndAsync(ctiwg<gmheu> options);
+        Task SendMessageAsync(ChannelMessage message);
+        Task WriteAllAsync(WriteBuffer buffer);
+        Task ReadIntoAsync(ReadIntoBuffer buffer);
+        Task<int> ReadAsync(ReadBuffer buffer, Optional<Tls13Secret> options, Optional<Tls13Secret> cancelOptions);
+        Task<int> ReadDirectAsync(ReadBuffer buffer, Optional<Tls13Secret> options, Optional<Tls13Secret> cancelOptions, bool direct);
+        Task<DataWaitResult> WaitForDataAsync();
+        Task WaitForDataOrEndAsync(Optional<Tls13Secret> options);
     }
     internal enum StateKind: int
     {
@@ -164,14 +164,14 @@ namespace dalvino
         On=1,
     }
     /// <summary>
-    /// The same return type rnkby is produced from a default, from a Rebex PKCS PrivateKeyInfo or
+    /// The same return type KeyInfo is produced from a default, from a Rebex PKCS PrivateKeyInfo or
     /// from a PublicKeyInfo.
     /// </summary>
     internal interface IKeyInfoFactory
     {
-        rnkby CreateDefault();
-        rnkby FromPrivateKeyInfo(PrivateKeyInfo privateKeyInfo);
-        rnkby FromPublicKeyInfo(PublicKeyInfo publicKeyInfo);
+        KeyInfo CreateDefault();
+        KeyInfo FromPrivateKeyInfo(PrivateKeyInfo privateKeyInfo);
+        KeyInfo FromPublicKeyInfo(PublicKeyInfo publicKeyInfo);
     }
     /// <summary>
     /// Default is 111 = 1+2+4+8+32+64, so it sets every named option except Option16. Default &amp;
@@ -231,13 +231,13 @@ namespace dalvino
     }
     /// <summary>
     /// Has the same Sign and Verify shape as IHashSignatureProvider, which adds Supports so that a
-    /// caller can test an mgbtc first. Sign takes data, while Verify takes a hash and the signature
+    /// caller can test an SigningHashAlgorithm first. Sign takes data, while Verify takes a hash and the signature
     /// to check.
     /// </summary>
     internal interface IHashSigner
     {
-        byte[] Sign(byte[] data, mgbtc hashAlgorithm);
-        bool Verify(byte[] hash, byte[] signature, mgbtc hashAlgorithm);
+        byte[] Sign(byte[] data, SigningHashAlgorithm hashAlgorithm);
+        bool Verify(byte[] hash, byte[] signature, SigningHashAlgorithm hashAlgorithm);
     }
     internal enum ModeKind: int
     {
@@ -279,8 +279,8 @@ namespace dalvino
     /// </summary>
     internal interface IRecordEncoder
     {
-        cjnxc<qptez> EncodeRecord(lqewi<byte> data, TlsRecordType recordType, ctiwg<ajhki> cipher, yhwkk mode);
-        cjnxc<qptez> EncodeVersionedRecord(lqewi<byte> data, TlsRecordType recordType, TlsWireVersion version, ctiwg<ajhki> cipher, yhwkk mode);
+        Result<EncodedRecord> EncodeRecord(lqewi<byte> data, TlsRecordType recordType, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
+        Result<EncodedRecord> EncodeVersionedRecord(lqewi<byte> data, TlsRecordType recordType, TlsWireVersion version, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
     }
     /// <summary>
     /// Matches, member for member, the shape of .NET's SymmetricAlgorithm (Key, IV, KeySize,
@@ -305,12 +305,12 @@ namespace dalvino
         Value0=0,
     }
     /// <summary>
-    /// The transport parameter is xvjbg, which IAsyncChannel and IFastChannel both implement, so
+    /// The transport parameter is ISessionChannel, which IAsyncChannel and IFastChannel both implement, so
     /// either kind of channel can be passed in as the transport for a new one.
     /// </summary>
-    internal interface IChannelFactory : yrtwy
+    internal interface IChannelFactory : IDisposableAsync
     {
-        kxfpo CreateChannel(xvjbg transport, int bufferSize, mldsi owner, whxtd uri);
+        ChannelHandle CreateChannel(ISessionChannel transport, int bufferSize, ResourceOwner owner, ChannelUri uri);
     }
     /// <summary>
     /// Items go in through Add or AddAsync. TakeAsync is the only member that removes an item and
@@ -330,7 +330,7 @@ namespace dalvino
     /// </summary>
     internal interface IKeyState : IDisposable
     {
-        piuaa Algorithm { get; }
+        CipherAlgorithmInfo Algorithm { get; }
         knhvf CreateTransform();
         lqewi<byte> Key { get; }
         lqewi<byte> IV { get; }
@@ -346,16 +346,16 @@ namespace dalvino
         public const AsymmetricKeyAlgorithmId Algorithm10=(AsymmetricKeyAlgorithmId)10;
     }
     /// <summary>
-    /// Every method takes raw key bytes and the same prlcz parameters. The updater and finalizer
-    /// both extend nidzb, and the DSA and ElGamal verifiers declared here return int from Verify,
+    /// Every method takes raw key bytes and the same PrimitiveParameters parameters. The updater and finalizer
+    /// both extend IKeyedHash, and the DSA and ElGamal verifiers declared here return int from Verify,
     /// not bool.
     /// </summary>
     internal interface IPrimitiveFactory
     {
-        IKeyedHashFinalizer CreateFinalizer(byte[] key, prlcz parameters);
-        IKeyedHashUpdater CreateUpdater(byte[] key, prlcz parameters);
-        IDsaVerifier CreateDsaVerifier(byte[] key, prlcz parameters);
-        IElGamalVerifier CreateElGamalVerifier(byte[] key, prlcz parameters);
+        IKeyedHashFinalizer CreateFinalizer(byte[] key, PrimitiveParameters parameters);
+        IKeyedHashUpdater CreateUpdater(byte[] key, PrimitiveParameters parameters);
+        IDsaVerifier CreateDsaVerifier(byte[] key, PrimitiveParameters parameters);
+        IElGamalVerifier CreateElGamalVerifier(byte[] key, PrimitiveParameters parameters);
     }
     /// <summary>
     /// Lookups are keyed by StandardCipherSuite: IsSupported answers for one suite and
@@ -363,11 +363,11 @@ namespace dalvino
     /// </summary>
     internal interface ICipherSuiteProvider : IDisposable
     {
-        pglli GetCipherInfo(StandardCipherSuite suite);
+        KeyAlgorithmInfo GetCipherInfo(StandardCipherSuite suite);
         bool IsSupported(StandardCipherSuite suite);
-        ljcuj GetHashInfo(StandardCipherSuite suite);
-        fzphx GetKeyDerivation(StandardCipherSuite suite);
-        piuaa GetAlgorithm(StandardCipherSuite suite);
+        IVAlgorithmInfo GetHashInfo(StandardCipherSuite suite);
+        KeyDerivationInfo GetKeyDerivation(StandardCipherSuite suite);
+        CipherAlgorithmInfo GetAlgorithm(StandardCipherSuite suite);
         lqewi<StandardCipherSuite> GetSupportedSuites();
     }
     [Flags]
@@ -400,9 +400,9 @@ namespace dalvino
         object Tag { get; }
         string ServerName { get; }
         string RootPath { get; }
-        bool TryExecute(ISessionContext session, IReplyWriter writer, string command, wsqhv state, out int resultCode, out IPendingOperation operation);
+        bool TryExecute(ISessionContext session, IReplyWriter writer, string command, CommandArguments state, out int resultCode, out IPendingOperation operation);
         System.Text.Encoding GetEncoding();
-        void ReportError(qcfml source, Exception error);
+        void ReportError(IOutgoingChannel source, Exception error);
         bool IsLogEnabled(LogLevel level);
         void Log(LogLevel level, string message);
         /// <summary>
@@ -432,14 +432,14 @@ namespace dalvino
     }
     internal interface IStatusSource
     {
-        umscf Status { get; }
+        SourceStatus Status { get; }
 
     }
     /// <summary>
-    /// Extends zdacl, so the same counter can go to IAeadCipher.SetSequence and to
+    /// Extends ISequenceNumberSource, so the same counter can go to IAeadCipher.SetSequence and to
     /// IHandshakeProcessor.Process. Next returns ulong, giving a 64-bit counting range.
     /// </summary>
-    internal interface ISequenceCounter : zdacl
+    internal interface ISequenceCounter : ISequenceNumberSource
     {
         ulong Next();
     }
@@ -519,12 +519,12 @@ namespace dalvino
         Value3=3,
     }
     /// <summary>
-    /// Takes one handshake message with a context, a ctiwg&lt;xutyl&gt; reader
-    /// (ITls12CipherFactory.CreateReader returns xutyl) and the shared ISequenceCounter.
+    /// Takes one handshake message with a context, a Optional&lt;IRecordProtectionReader&gt; reader
+    /// (ITls12CipherFactory.CreateReader returns IRecordProtectionReader) and the shared ISequenceCounter.
     /// </summary>
     internal interface IHandshakeProcessor
     {
-        cjnxc<atswg> Process(lqewi<byte> message, ctiwg<bbuan> context, ctiwg<xutyl> reader, ISequenceCounter sequence);
+        Result<HandshakeResult> Process(lqewi<byte> message, Optional<HandshakeContext> context, Optional<IRecordProtectionReader> reader, ISequenceCounter sequence);
     }
     internal enum RoleKind: int
     {
@@ -542,18 +542,18 @@ namespace dalvino
         public const SshOptions Bit22=(SshOptions)4194304;
     }
     /// <summary>
-    /// Each operation has a plain form and a From form that also takes a dvdko pool. The Cleared
-    /// variants have the same parameters as the plain ones, and every allocation takes an mldsi
+    /// Each operation has a plain form and a From form that also takes a SegmentPool pool. The Cleared
+    /// variants have the same parameters as the plain ones, and every allocation takes an ResourceOwner
     /// owner.
     /// </summary>
     internal interface ISegmentAllocator : IDisposable
     {
-        uqfoq Allocate(int size, mldsi owner);
-        uqfoq AllocateCleared(int size, mldsi owner);
-        uqfoq AllocateFrom(int size, dvdko pool, mldsi owner);
-        uqfoq AllocateClearedFrom(int size, dvdko pool, mldsi owner);
-        uqfoq Copy(uqfoq segment, btsme content);
-        uqfoq CopyFrom(uqfoq segment, btsme content, dvdko pool);
+        MemorySegment Allocate(int size, ResourceOwner owner);
+        MemorySegment AllocateCleared(int size, ResourceOwner owner);
+        MemorySegment AllocateFrom(int size, SegmentPool pool, ResourceOwner owner);
+        MemorySegment AllocateClearedFrom(int size, SegmentPool pool, ResourceOwner owner);
+        MemorySegment Copy(MemorySegment segment, SegmentContent content);
+        MemorySegment CopyFrom(MemorySegment segment, SegmentContent content, SegmentPool pool);
     }
     /// <summary>
     /// Single-bit members from 1 to 67108864, with 32768 and 16777216 left unnamed; a value that
@@ -589,10 +589,10 @@ namespace dalvino
         Flag67108864=67108864,
     }
     /// <summary>
-    /// Returns ogxxy directly, not a Task, so invoking the delegate blocks the caller until the
+    /// Returns ConnectResult directly, not a Task, so invoking the delegate blocks the caller until the
     /// handler returns.
     /// </summary>
-    internal delegate ogxxy ConnectHandler(System.Net.EndPoint remoteEndPoint, CancellationToken ct);
+    internal delegate ConnectResult ConnectHandler(System.Net.EndPoint remoteEndPoint, CancellationToken ct);
     internal enum OperationKind: int
     {
         Value1=1,
@@ -635,13 +635,13 @@ namespace dalvino
         Value2=2,
     }
     /// <summary>
-    /// Both members take an ojorn hash and a HashingAlgorithmId. Verify checks against a ydbmq
+    /// Both members take an ojorn hash and a HashingAlgorithmId. Verify checks against a SigningKey
     /// public key, and GetSignature returns lqewi&lt;byte&gt; for a key.
     /// </summary>
     internal interface ISignatureVerifier : IDisposable
     {
-        bool Verify(ydbmq publicKey, ojorn hashAlgorithm, lqewi<byte> data, HashingAlgorithmId algorithmId);
-        lqewi<byte> GetSignature(ydbmq key, ojorn hashAlgorithm, HashingAlgorithmId algorithmId);
+        bool Verify(SigningKey publicKey, ojorn hashAlgorithm, lqewi<byte> data, HashingAlgorithmId algorithmId);
+        lqewi<byte> GetSignature(SigningKey key, ojorn hashAlgorithm, HashingAlgorithmId algorithmId);
     }
     /// <summary>
     /// Clone returns a separate IHashContext that is itself IDisposable, so its caller must dispose
@@ -651,7 +651,7 @@ namespace dalvino
     {
         ojorn Source { get; }
         HashingAlgorithmId AlgorithmId { get; }
-        euyos Descriptor { get; }
+        HashDescriptor Descriptor { get; }
         void Update(lqewi<byte> data);
         ojorn Result { get; }
         IHashContext Clone();
@@ -692,7 +692,7 @@ namespace dalvino
         string CurrentDirectory { get; set; }
         System.Collections.Generic.IDictionary<string, string> Variables { get; }
         bool IsAuthenticated { get; }
-        pgqgw Transfer { get; }
+        PseudoTerminal Transfer { get; }
         int Wait(IPendingOperation operation);
         System.Threading.Tasks.Task<int> WaitAsync(
             IPendingOperation operation,
@@ -714,18 +714,18 @@ namespace dalvino
     }
     /// <summary>
     /// Process takes data, key, IV, additional data and output as separate slices and returns an
-    /// int; SetSequence accepts any zdacl, including an ISequenceCounter.
+    /// int; SetSequence accepts any ISequenceNumberSource, including an ISequenceCounter.
     /// </summary>
     internal interface IAeadCipher : IKeyState, IDisposable
     {
         int Process(lqewi<byte> data, lqewi<byte> key, lqewi<byte> iv, lqewi<byte> additionalData, lqewi<byte> output);
-        void SetSequence(zdacl sequence);
+        void SetSequence(ISequenceNumberSource sequence);
     }
     internal interface ISegmentVerifier
     {
-        bool Verify(btsme expected, btsme data, rhlix context);
-        bool VerifySegment(uqfoq expected, uqfoq data, rhlix context);
-        bool VerifyWithKey(uqfoq expected, uqfoq data, ecocr key);
+        bool Verify(SegmentContent expected, SegmentContent data, VerificationContext context);
+        bool VerifySegment(MemorySegment expected, MemorySegment data, VerificationContext context);
+        bool VerifyWithKey(MemorySegment expected, MemorySegment data, KeyHandle key);
     }
     /// <summary>
     /// Negative and positive codes share one enum with no zero member, so default(ErrorKind) is
@@ -809,10 +809,10 @@ namespace dalvino
     }
     /// <summary>
     /// Update reads an array slice given by offset and length; the matching
-    /// IKeyedHashFinalizer.Finish writes into an output array at an offset. Both share the nidzb
+    /// IKeyedHashFinalizer.Finish writes into an output array at an offset. Both share the IKeyedHash
     /// base.
     /// </summary>
-    internal interface IKeyedHashUpdater : nidzb, IDisposable
+    internal interface IKeyedHashUpdater : IKeyedHash, IDisposable
     {
         void Update(byte[] input, int inputOffset, int inputLength);
     }
@@ -821,17 +821,17 @@ namespace dalvino
         int Verify(lqewi<byte> data, lqewi<byte> p, lqewi<byte> q, lqewi<byte> g, lqewi<byte> signature);
     }
     /// <summary>
-    /// Returns mqvsg, the type of target, so each result can be passed as the target of the next
+    /// Returns PropertyTarget, the type of target, so each result can be passed as the target of the next
     /// call.
     /// </summary>
     internal interface IPropertyWriter : bahiw
     {
-        mqvsg SetValue<T>(mqvsg target, string name, T value);
+        PropertyTarget SetValue<T>(PropertyTarget target, string name, T value);
     }
     /// <summary>
     /// Offset and Length are long, so positions past int.MaxValue bytes (about 2 GB) fit.
     /// </summary>
-    internal interface ITransferInfo : qcfml
+    internal interface ITransferInfo : IOutgoingChannel
     {
         string Path { get; }
         System.DateTime Time { get; }
@@ -876,20 +876,20 @@ namespace dalvino
     }
     internal interface ICommandResolver
     {
-        ukyzh ResolveCommand(string command, qlmwa index, cibmf manager);
-        encoe ResolveType(string typeName, qlmwa row, cibmf manager);
-        qlmwa ResolveKey(string key, qlmwa start, cibmf manager);
+        ResolvedCommand ResolveCommand(string command, CommandIndex index, CommandManager manager);
+        ResolvedType ResolveType(string typeName, CommandIndex row, CommandManager manager);
+        CommandIndex ResolveKey(string key, CommandIndex start, CommandManager manager);
     }
     /// <summary>
-    /// The two handlers take raw message bytes and return ctiwg&lt;vtzos&gt;, while OpenChannel
-    /// returns vtzos directly.
+    /// The two handlers take raw message bytes and return Optional&lt;ManagedChannel&gt;, while OpenChannel
+    /// returns ManagedChannel directly.
     /// </summary>
     internal interface IChannelManager : atbdr, IDisposable
     {
-        vtzos OpenChannel(seciy type, gmheu buffer);
-        vtzos OpenChannel(seciy type, gmheu buffer, OpenOptions options);
-        ctiwg<vtzos> HandleOpenRequest(lqewi<byte> data);
-        ctiwg<vtzos> HandleOpenConfirmation(lqewi<byte> data);
+        ManagedChannel OpenChannel(ChannelType type, Tls13Secret buffer);
+        ManagedChannel OpenChannel(ChannelType type, Tls13Secret buffer, OpenOptions options);
+        Optional<ManagedChannel> HandleOpenRequest(lqewi<byte> data);
+        Optional<ManagedChannel> HandleOpenConfirmation(lqewi<byte> data);
     }
     internal enum LinkKind: int
     {
@@ -930,7 +930,7 @@ namespace dalvino
     }
     internal interface IKeyExporter
     {
-        lqewi<byte> Export(ecocr key);
+        lqewi<byte> Export(KeyHandle key);
     }
     /// <summary>
     /// Raw value 7 cast onto SymmetricKeyAlgorithmId, in the same way as the asymmetric and SSH
@@ -941,15 +941,15 @@ namespace dalvino
         public const SymmetricKeyAlgorithmId Algorithm7=(SymmetricKeyAlgorithmId)7;
     }
     /// <summary>
-    /// Builds sheth writers and xutyl readers from jvcxb keys, each with one overload that takes an
-    /// idsfr role and one that does not.
+    /// Builds ITlsRecordCipher writers and IRecordProtectionReader readers from Tls12KeyMaterial keys, each with one overload that takes an
+    /// RecordKeyRole role and one that does not.
     /// </summary>
     internal interface ITls12CipherFactory : ICipherSuiteProvider, IDisposable
     {
-        sheth CreateWriter(StandardCipherSuite suite, jvcxb keys, idsfr role);
-        sheth CreateWriter(StandardCipherSuite suite, jvcxb keys);
-        xutyl CreateReader(StandardCipherSuite suite, jvcxb keys, idsfr role);
-        xutyl CreateReader(StandardCipherSuite suite, jvcxb keys);
+        ITlsRecordCipher CreateWriter(StandardCipherSuite suite, Tls12KeyMaterial keys, RecordKeyRole role);
+        ITlsRecordCipher CreateWriter(StandardCipherSuite suite, Tls12KeyMaterial keys);
+        IRecordProtectionReader CreateReader(StandardCipherSuite suite, Tls12KeyMaterial keys, RecordKeyRole role);
+        IRecordProtectionReader CreateReader(StandardCipherSuite suite, Tls12KeyMaterial keys);
     }
     /// <summary>
     /// Two-byte protocol versions as sent on the wire: 769 is 0x0301 (major 3, minor 1) and 772 is
@@ -963,45 +963,45 @@ namespace dalvino
         Tls12=771,
         Tls13=772,
     }
-    internal interface IKeyedHashFinalizer : nidzb, IDisposable
+    internal interface IKeyedHashFinalizer : IKeyedHash, IDisposable
     {
         int Finish(byte[] output, int outputOffset);
     }
     /// <summary>
-    /// Adds to IAeadCipher the same Configure(fbdgi) that ITrafficKeyState declares.
+    /// Adds to IAeadCipher the same Configure(InitializationVector) that ITrafficKeyState declares.
     /// </summary>
     internal interface IConfigurableAeadCipher : IAeadCipher, IKeyState, IDisposable
     {
-        void Configure(fbdgi settings);
+        void Configure(InitializationVector settings);
     }
     /// <summary>
-    /// StartSend and StartReceive return ilgep&lt;int&gt; rather than Task&lt;int&gt;; SendAsync
+    /// StartSend and StartReceive return PendingResult&lt;int&gt; rather than Task&lt;int&gt;; SendAsync
     /// from IAsyncSender remains part of the contract.
     /// </summary>
-    internal interface IFastChannel : xvjbg, IAsyncSender, coinl, IDisposable, yrtwy, mwqly
+    internal interface IFastChannel : ISessionChannel, IAsyncSender, coinl, IDisposable, IDisposableAsync, mwqly
     {
-        ilgep<int> StartSend(System.ArraySegment<byte> buffer);
-        ilgep<int> StartReceive(System.ArraySegment<byte> buffer);
+        PendingResult<int> StartSend(System.ArraySegment<byte> buffer);
+        PendingResult<int> StartReceive(System.ArraySegment<byte> buffer);
     }
-    internal interface IAsyncSender : coinl, IDisposable, yrtwy
+    internal interface IAsyncSender : coinl, IDisposable, IDisposableAsync
     {
         System.Threading.Tasks.Task<int> SendAsync(System.ArraySegment<byte> data);
         System.Threading.Tasks.Task ShutdownAsync();
     }
     internal interface ITrafficKeyState : mytcu, IKeyState, IDisposable
     {
-        void Configure(fbdgi settings);
+        void Configure(InitializationVector settings);
     }
     /// <summary>
-    /// Builds from an ohqvr secret instead of jvcxb keys. The writer is an ITrafficKeyState, which
-    /// is also an IKeyState, and the reader is ajhki, the type IRecordEncoder takes as its cipher.
+    /// Builds from an CipherKey secret instead of Tls12KeyMaterial keys. The writer is an ITrafficKeyState, which
+    /// is also an IKeyState, and the reader is Tls13RecordReader, the type IRecordEncoder takes as its cipher.
     /// </summary>
     internal interface ITls13CipherFactory : ICipherSuiteProvider, IDisposable
     {
-        ITrafficKeyState CreateWriter(StandardCipherSuite suite, ohqvr secret, idsfr role);
-        ITrafficKeyState CreateWriter(StandardCipherSuite suite, ohqvr secret);
-        ajhki CreateReader(StandardCipherSuite suite, ohqvr secret, idsfr role);
-        ajhki CreateReader(StandardCipherSuite suite, ohqvr secret);
+        ITrafficKeyState CreateWriter(StandardCipherSuite suite, CipherKey secret, RecordKeyRole role);
+        ITrafficKeyState CreateWriter(StandardCipherSuite suite, CipherKey secret);
+        Tls13RecordReader CreateReader(StandardCipherSuite suite, CipherKey secret, RecordKeyRole role);
+        Tls13RecordReader CreateReader(StandardCipherSuite suite, CipherKey secret);
     }
     internal interface IPrivateKeySource
     {
@@ -1118,9 +1118,9 @@ namespace dalvino
 
     internal interface IHashSignatureProvider
     {
-        bool Supports(mgbtc hashAlgorithm);
-        byte[] Sign(byte[] data, mgbtc hashAlgorithm);
-        bool Verify(byte[] hash, byte[] signature, mgbtc hashAlgorithm);
+        bool Supports(SigningHashAlgorithm hashAlgorithm);
+        byte[] Sign(byte[] data, SigningHashAlgorithm hashAlgorithm);
+        bool Verify(byte[] hash, byte[] signature, SigningHashAlgorithm hashAlgorithm);
     }
     /// <summary>
     /// One-byte record content types 20 to 23. Invalid is 0, the value default(TlsRecordType)
@@ -1145,7 +1145,7 @@ namespace dalvino
     }
     internal interface IBufferSource
     {
-        ahpbs<byte> GetBuffer();
+        SourceBuffer<byte> GetBuffer();
         bool HasData { get; }
         long Length { get; }
         bool IsCompleted { get; }
@@ -1169,7 +1169,7 @@ namespace dalvino
     /// </summary>
     internal interface IListener
     {
-        zeotl State { get; }
+        ListenerState State { get; }
         string Name { get; }
         Task StartAsync(CancellationToken cancellationToken);
         Task StopAsync();
@@ -1177,14 +1177,14 @@ namespace dalvino
 
     }
     /// <summary>
-    /// Supports lets a caller test an nwrqs before calling Sign or SignHandshake, which both take
+    /// Supports lets a caller test an HandshakeSignatureAlgorithm before calling Sign or SignHandshake, which both take
     /// data and the same algorithm and return byte[].
     /// </summary>
     internal interface IHandshakeSigner
     {
-        bool Supports(nwrqs algorithm);
-        byte[] Sign(byte[] data, nwrqs algorithm);
-        byte[] SignHandshake(byte[] data, nwrqs algorithm);
+        bool Supports(HandshakeSignatureAlgorithm algorithm);
+        byte[] Sign(byte[] data, HandshakeSignatureAlgorithm algorithm);
+        byte[] SignHandshake(byte[] data, HandshakeSignatureAlgorithm algorithm);
     }
     internal interface IResultCollector : IDisposable
     {
@@ -1192,16 +1192,16 @@ namespace dalvino
         bool IsReady();
     }
     /// <summary>
-    /// NegotiateVersionAsync yields a cjnxc around Rebex.Net.TlsVersion; ShutdownAsync and
+    /// NegotiateVersionAsync yields a Result around Rebex.Net.TlsVersion; ShutdownAsync and
     /// CloseNotifyAsync are separate members.
     /// </summary>
-    internal interface ITlsChannel : cgkyd, nlhfr, IDisposable, yrtwy
+    internal interface ITlsChannel : cgkyd, nlhfr, IDisposable, IDisposableAsync
     {
         Task AuthenticateAsync();
         Task<int> ReceiveAsync(ArraySegment<byte> buffer);
         Task<int> SendAsync(ArraySegment<byte> buffer);
         Task ShutdownAsync();
-        Task<cjnxc<Rebex.Net.TlsVersion>> NegotiateVersionAsync();
+        Task<Result<Rebex.Net.TlsVersion>> NegotiateVersionAsync();
         Task CloseNotifyAsync();
     }
     /// <summary>
@@ -1234,11 +1234,11 @@ namespace dalvino
         public const string MlKem1024="MLKem1024";
     }
     /// <summary>
-    /// Takes the same ydbmq key type that ISignatureVerifier verifies with, together with data and
-    /// a HashingAlgorithmId, and returns esjek.
+    /// Takes the same SigningKey key type that ISignatureVerifier verifies with, together with data and
+    /// a HashingAlgorithmId, and returns SshSignature.
     /// </summary>
     internal interface ISshSigner : IDisposable
     {
-        esjek Sign(ydbmq key, lqewi<byte> data, HashingAlgorithmId algorithmId);
+        SshSignature Sign(SigningKey key, lqewi<byte> data, HashingAlgorithmId algorithmId);
     }
 }

@@ -109,7 +109,7 @@ internal class TunnelRequestHandler
 			try
 			{
 				socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				await ltlue.qmzbh(ztpwc.iqkxe(socket, endPoint), false);
+				await ltlue.qmzbh(SocketConnector.ConnectAsync(socket, endPoint), false);
 				zoxlp stream = new zoxlp(socket);
 				// Captured before the channel is built, because the close handler below reads it
 				// to fill in TunnelClosedEventArgs.

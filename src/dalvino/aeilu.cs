@@ -26,7 +26,7 @@ namespace dalvino
 		private readonly object writeLock = new object();
 		private Task writeTail = Task.CompletedTask;
 		private int pendingBytes;
-		private qcfml channel;
+		private IOutgoingChannel channel;
 		private int closed;
 
 		public event EventHandler<tysva<Exception>> mfpny;
@@ -40,19 +40,19 @@ namespace dalvino
 		}
 
 		public int gfltj { get { return WindowSize - Volatile.Read(ref pendingBytes); } }
-		public int faxrz { get { return id; } }
-		public Type vpbyj { get { return ownerType; } }
-		public string gdajx { get { return channelType; } }
-		public Task fvjrf { get { return started.Task; } }
-		public Task rvfwr { get { return stopped.Task; } }
+		public int Id { get { return id; } }
+		public Type OwnerType { get { return ownerType; } }
+		public string Name { get { return channelType; } }
+		public Task Started { get { return started.Task; } }
+		public Task Stopped { get { return stopped.Task; } }
 
-		public Task hlwxk(qcfml channel, string argument)
+		public Task InitializeAsync(IOutgoingChannel channel, string argument)
 		{
 			this.channel = channel;
 			return Task.CompletedTask;
 		}
 
-		public Task saief()
+		public Task StartAsync()
 		{
 			if (!started.TrySetResult(true))
 				throw new InvalidOperationException("Tunnel already started.");
@@ -72,7 +72,7 @@ namespace dalvino
 					lqewi<byte> data = new lqewi<byte>(buffer, 0, n);
 					while (!data.iawts)
 					{
-						int sent = await channel.moeig(data, CancellationToken.None).ConfigureAwait(false);
+						int sent = await channel.SendAsync(data, CancellationToken.None).ConfigureAwait(false);
 						data = data.yhsdn(sent, data.sqbbo - sent);
 					}
 				}
@@ -85,7 +85,7 @@ namespace dalvino
 
 			try
 			{
-				await channel.clhyc(null).ConfigureAwait(false);
+				await channel.CloseAsync(null).ConfigureAwait(false);
 			}
 			catch (Exception)
 			{
@@ -96,7 +96,7 @@ namespace dalvino
 
 		// Writes are queued behind each other, so the connection's receive loop never waits for the
 		// socket; the window the client gets shrinks by what is still queued.
-		public Task awnff(lqewi<byte> data)
+		public Task ProcessAsync(lqewi<byte> data)
 		{
 			Interlocked.Add(ref pendingBytes, data.sqbbo);
 			lock (writeLock)
@@ -123,7 +123,7 @@ namespace dalvino
 					await socket.SendAsync(new ArraySegment<byte>(data.ToArray())).ConfigureAwait(false);
 				}
 				Interlocked.Add(ref pendingBytes, -data.sqbbo);
-				await channel.pnxlb().ConfigureAwait(false);
+				await channel.AdjustWindowAsync().ConfigureAwait(false);
 			}
 			catch (Exception ex)
 			{
@@ -132,7 +132,7 @@ namespace dalvino
 				Finish(ex);
 				try
 				{
-					await channel.clhyc(null).ConfigureAwait(false);
+					await channel.CloseAsync(null).ConfigureAwait(false);
 				}
 				catch (Exception)
 				{
@@ -163,7 +163,7 @@ namespace dalvino
 			}
 		}
 
-		public Task hoidm()
+		public Task StopAsync()
 		{
 			Finish(null);
 			return Task.CompletedTask;

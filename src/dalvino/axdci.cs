@@ -296,14 +296,14 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual ctiwg<CertificateChain> zjvsl(lqewi<sapyk> entries)
+        public virtual Optional<CertificateChain> zjvsl(lqewi<sapyk> entries)
         {
             iwwhi();
 
-            // No entries gives ysqrn rather than an empty CertificateChain.
+            // No entries gives None rather than an empty CertificateChain.
             if (entries.iawts)
             {
-                return ctiwg<CertificateChain>.ysqrn;
+                return Optional<CertificateChain>.None;
             }
 
             var chain = new CertificateChain();
@@ -321,7 +321,7 @@ namespace dalvino
                             try
                             {
                                 // A CertificateException on any entry abandons the whole chain and
-                                // returns ysqrn. Any other failure is wrapped in
+                                // returns None. Any other failure is wrapped in
                                 // Tls13SyntaxException, with the original as the inner exception.
                                 var data = entry.kzbsk;
                                 var cert = new Certificate(data.bxhqw());
@@ -329,7 +329,7 @@ namespace dalvino
                             }
                             catch (CertificateException)
                             {
-                                return ctiwg<CertificateChain>.ysqrn;
+                                return Optional<CertificateChain>.None;
                             }
                             catch (Exception ex)
                             {
@@ -420,7 +420,7 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual ctiwg<CertificateChain> pqrub(lqewi<DistinguishedName> authorities)
+        public virtual Optional<CertificateChain> pqrub(lqewi<DistinguishedName> authorities)
         {
             // Always throws after the disposed check; a subclass must override it before it can be
             // used.
@@ -431,7 +431,7 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual ctiwg<CertificateChain> gvrnh(
+        public virtual Optional<CertificateChain> gvrnh(
             lqewi<CertificateChain> chains,
             lqewi<bptod> signatureAlgorithms,
             lqewi<bptod> certificateAlgorithms
@@ -755,10 +755,10 @@ namespace dalvino
         public static bptod ggkts(CertificateChain chain, int index)
         {
             var cert = chain[index];
-            // The issuer is the certificate itself when zzqtp is set, otherwise the next
+            // The issuer is the certificate itself when IsSelfIssued is set, otherwise the next
             // certificate in the chain. For index 2 of a 3-certificate chain, index + 1 = 3 is not
             // below Count, so the issuer is null.
-            var issuerCert = cert.zzqtp ? cert : (index + 1 < chain.Count ? chain[index + 1] : null);
+            var issuerCert = cert.IsSelfIssued ? cert : (index + 1 < chain.Count ? chain[index + 1] : null);
 
             string type1;
             switch (type1 = GetSignatureAlgorithmOid(cert))
@@ -887,15 +887,15 @@ namespace dalvino
         protected static bool qyszt(bptod algorithm) => algorithm == bptod.tmxsu || algorithm == bptod.jemtv;
 
         /// <summary>
-        /// The key-side helpers read through estri and the signature-side helpers through cbvcj.
+        /// The key-side helpers read through GetPublicKey and the signature-side helpers through GetSignatureAlgorithm.
         /// The curve helpers go through epmou.zcimt and may yield null, a case ggkts handles.
         /// </summary>
-        private static string GetKeyAlgorithmOid(Certificate cert) => cert.estri().Oid.Value;
+        private static string GetKeyAlgorithmOid(Certificate cert) => cert.GetPublicKey().Oid.Value;
 
-        private static string GetKeyCurveOid(Certificate cert) => epmou.zcimt(cert.estri());
+        private static string GetKeyCurveOid(Certificate cert) => epmou.zcimt(cert.GetPublicKey());
 
-        private static string GetSignatureAlgorithmOid(Certificate cert) => cert.cbvcj().Oid.Value;
+        private static string GetSignatureAlgorithmOid(Certificate cert) => cert.GetSignatureAlgorithm().Oid.Value;
 
-        private static string GetSignatureCurveOid(Certificate cert) => epmou.zcimt(cert.cbvcj());
+        private static string GetSignatureCurveOid(Certificate cert) => epmou.zcimt(cert.GetSignatureAlgorithm());
     }
 }

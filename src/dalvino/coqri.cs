@@ -16,7 +16,7 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal abstract class coqri : yrtwy
+	internal abstract class coqri : IDisposableAsync
 	{
 		private readonly TaskCompletionSource<bool> finished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -68,7 +68,7 @@ namespace dalvino
 		internal Task orstv => finished.Task;
 
 		/// <summary>Runs the protocol negotiation.</summary>
-		internal abstract Task tlntq();
+		internal abstract Task NegotiateAsync();
 
 		/// <summary>Closes the session; by default the same as DisposeAsync.</summary>
 		internal virtual Task hdhli()

@@ -39,12 +39,12 @@ namespace dalvino
 		private readonly Type serverType;
 
 		/// <summary>
-		/// Read from the server once and passed to every connection created in rxrbr.
+		/// Read from the server once and passed to every connection created in AcceptChannel.
 		/// </summary>
 		private readonly int serverNumber;
 
 		/// <summary>
-		/// Last issued session id; only the compare-exchange loop in rxrbr advances it, so
+		/// Last issued session id; only the compare-exchange loop in AcceptChannel advances it, so
 		/// concurrent accepts never receive the same id.
 		/// </summary>
 		private int lastSessionId;
@@ -52,7 +52,7 @@ namespace dalvino
 		/// <summary>
 		/// Live sessions by id. An id is reserved with a default placeholder before its session
 		/// exists, and the placeholder is replaced once the run task starts. The field becomes null
-		/// after dispose, which leixe and RunSessionAsync check for.
+		/// after dispose, which GetSessions and RunSessionAsync check for.
 		/// </summary>
 		private ConcurrentDictionary<int, SessionStartEntry> sessions;
 
@@ -85,7 +85,7 @@ namespace dalvino
 			SshSubsystemModule sshSubsystemModule = module as SshSubsystemModule;
 			if (sshSubsystemModule == null)
 			{
-				throw new NotSupportedException(adgom.uaohe("The {0} module cannot be hosted as an SSH subsystem.", module.Name));
+				throw new NotSupportedException(StringHelper.Format("The {0} module cannot be hosted as an SSH subsystem.", module.Name));
 			}
 			if (!subsystems.TryAdd(sshSubsystemModule.SubsystemName, sshSubsystemModule))
 			{
@@ -111,7 +111,7 @@ namespace dalvino
 		/// module's channel, or null with errorMessage set to the module's own message if it gave
 		/// one and a generic one otherwise; on success errorMessage is always null.
 		/// </summary>
-		internal override mbpbc agbaq(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
+		internal override mbpbc OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
 		{
 			if (subsystemName == null)
 			{
@@ -123,7 +123,7 @@ namespace dalvino
 			{
 				ifprc context = new ifprc(server, module, this, session, user);
 				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, context.ettmj);
-				channel = module.ctcfj(context, out errorMessage);
+				channel = module.CreateChannelHandler(context, out errorMessage);
 			}
 			else
 			{
@@ -149,7 +149,7 @@ namespace dalvino
 		/// settings with EnableReverseTunneling, and approval from TunnelRequestHandler.CanStartListening; if any is missing
 		/// the result is false.
 		/// </summary>
-		internal override bool vonbl(ServerUser user, ServerSession session, string address, int port)
+		internal override bool CanStartListening(ServerUser user, ServerSession session, string address, int port)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (!(module is TunnelingModule))
@@ -168,7 +168,7 @@ namespace dalvino
 		/// channelId stays 0 whenever the request is refused; a fresh id from ifprc.jgdfr is drawn
 		/// only after TunnelRequestHandler.CanAcceptIncomingTunnel accepts the socket.
 		/// </summary>
-		internal override bool wbpxp(ServerUser user, ServerSession session, Socket socket, out int channelId)
+		internal override bool TryAcceptIncomingTunnel(ServerUser user, ServerSession session, Socket socket, out int channelId)
 		{
 			channelId = 0;
 			subsystems.TryGetValue("tunneling", out var module);
@@ -186,9 +186,9 @@ namespace dalvino
 
 		/// <summary>
 		/// Runs when the client refuses a reverse tunnel. It logs the refusal and raises the same
-		/// IncomingTunnel closed event that the close handler in zqyrh raises.
+		/// IncomingTunnel closed event that the close handler in CreateIncomingTunnelChannel raises.
 		/// </summary>
-		internal override void wauxq(ServerSession session, EndPoint endPoint, int channelId)
+		internal override void OnIncomingTunnelRejected(ServerSession session, EndPoint endPoint, int channelId)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
@@ -205,7 +205,7 @@ namespace dalvino
 		/// Wraps an accepted reverse-tunnel socket in a "forwarded-tcpip" channel. Returns null
 		/// when no TunnelingModule is registered.
 		/// </summary>
-		internal override aeilu zqyrh(ServerSession session, Socket socket, int channelId)
+		internal override aeilu CreateIncomingTunnelChannel(ServerSession session, Socket socket, int channelId)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
@@ -243,7 +243,7 @@ namespace dalvino
 		/// request is refused with SSH_OPEN_ADMINISTRATIVELY_PROHIBITED; otherwise a new channel id
 		/// is drawn and the open is delegated to TunnelRequestHandler.OpenOutgoingTunnelAsync.
 		/// </summary>
-		internal override async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> oqbei(ServerUser user, ServerSession session, string host, int port)
+		internal override async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string host, int port)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
@@ -262,7 +262,7 @@ namespace dalvino
 		/// task to ltlue.urcox. An exception from any entry is caught once, outside the loop, and
 		/// logged.
 		/// </summary>
-		internal override void vsqla()
+		internal override void CloseSessions()
 		{
 			KeyValuePair<int, SessionStartEntry>[] array;
 			lock (syncRoot)
@@ -274,7 +274,7 @@ namespace dalvino
 			{
 				foreach (KeyValuePair<int, SessionStartEntry> keyValuePair in array)
 				{
-					// an id reserved in rxrbr has no session yet
+					// an id reserved in AcceptChannel has no session yet
 					if (keyValuePair.Value.Session == null)
 					{
 						continue;
@@ -290,10 +290,10 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Asynchronous counterpart of vsqla. It collects each session's run task and dispose task
+		/// Asynchronous counterpart of CloseSessions. It collects each session's run task and dispose task
 		/// and awaits them together, skipping the wait when no session is left.
 		/// </summary>
-		internal override async Task gptsg()
+		internal override async Task CloseSessionsAsync()
 		{
 			KeyValuePair<int, SessionStartEntry>[] array;
 			lock (syncRoot)
@@ -329,9 +329,9 @@ namespace dalvino
 		/// <summary>
 		/// Entry point for a raw accepted socket; server.OnConnecting decides. A rejection without a
 		/// reason closes the socket silently, a rejection with a reason is sent to the client
-		/// through mzotk.fqlqz, and an accepted connection goes on to rxrbr.
+		/// through mzotk.fqlqz, and an accepted connection goes on to AcceptChannel.
 		/// </summary>
-		internal override void sjnxw(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		internal override void AcceptConnection(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
 			try
 			{
@@ -349,7 +349,7 @@ namespace dalvino
 				zoxlp zoxlp = new zoxlp(socket);
 				if (accepted)
 				{
-					rxrbr(zoxlp, context, localEndPoint, remoteEndPoint);
+					AcceptChannel(zoxlp, context, localEndPoint, remoteEndPoint);
 				}
 				else
 				{
@@ -370,7 +370,7 @@ namespace dalvino
 		/// ServerSession and starts it. If construction fails, the reserved id is released,
 		/// whatever was already built is disposed, and nothing is started.
 		/// </summary>
-		internal override void rxrbr(xvjbg stream, object context, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		internal override void AcceptChannel(ISessionChannel stream, object context, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
 			paiiz connection = null;
 			ServerSession serverSession = null;
@@ -444,7 +444,7 @@ namespace dalvino
 				{
 					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
 					connection.oxwwe = server.LogWriter;
-					await ltlue.qmzbh(connection.tlntq(), false);
+					await ltlue.qmzbh(connection.NegotiateAsync(), false);
 				}
 				catch (Exception ex)
 				{
@@ -500,7 +500,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Reports the close error through server.OnError unless it is an SshException with amebv
+		/// Reports the close error through server.OnError unless it is an SshException with IsQuiet
 		/// true, then logs and calls OnDisconnect. With a null error only the log and OnDisconnect run.
 		/// </summary>
 		private void OnSessionClosed(object sender, tysva<Exception> e)
@@ -509,7 +509,7 @@ namespace dalvino
 			ServerSession serverSession = (ServerSession)connection.xkkev;
 			int sessionId = connection.nutme;
 			Exception value = e.zwfui;
-			if (value != null && ((value as SshException)?.amebv ?? false) != true)
+			if (value != null && ((value as SshException)?.IsQuiet ?? false) != true)
 			{
 				server.OnError(serverSession, serverType, e.zwfui);
 			}
@@ -531,13 +531,13 @@ namespace dalvino
 			connection.qvkat = server.Settings.MaxAuthenticationDuration;
 			connection.rcirx = server.Settings.IgnoreKeepAlive;
 			connection.atkjg = server.Settings.KeepAlivePeriod;
-			connection.hfyhc = server.Settings.dgppx;
-			connection.mwgff = server.Settings.diaqr;
+			connection.hfyhc = server.Settings.NonZeroInitialWindowSize;
+			connection.mwgff = server.Settings.MaxPacketLength;
 		}
 
 		/// <summary>
 		/// Returns the first key in server.Keys that matches algorithm and kind, so key order
-		/// decides ties. Keys without a certificate match on exact KeyAlgorithm, with blqid
+		/// decides ties. Keys without a certificate match on exact KeyAlgorithm, with HasOpenSshCertificate
 		/// separating SSH certificates from plain keys; keys that carry an X.509 certificate match
 		/// only the X509Certificate kind, through pgrsl.yksyh.
 		/// </summary>
@@ -552,12 +552,12 @@ namespace dalvino
 					{
 						if (kind == KeyKind.Plain)
 						{
-							if (!key.blqid)
+							if (!key.HasOpenSshCertificate)
 							{
 								return key;
 							}
 						}
-						else if (kind == KeyKind.SshCertificate && key.blqid)
+						else if (kind == KeyKind.SshCertificate && key.HasOpenSshCertificate)
 						{
 							return key;
 						}
@@ -587,7 +587,7 @@ namespace dalvino
 		/// Lists only entries that have a ServerSession attached, and returns an empty sequence
 		/// after dispose.
 		/// </summary>
-		internal override IEnumerable<ServerSession> leixe()
+		internal override IEnumerable<ServerSession> GetSessions()
 		{
 			ConcurrentDictionary<int, SessionStartEntry> concurrentDictionary = sessions;
 			if (concurrentDictionary == null)
@@ -601,7 +601,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Base disposal runs first, then the table is dropped under the lock; leixe and the
+		/// Base disposal runs first, then the table is dropped under the lock; GetSessions and the
 		/// cleanup in RunSessionAsync treat the null table as no sessions.
 		/// </summary>
 		protected override void Dispose(bool disposing)
@@ -640,12 +640,12 @@ namespace dalvino
 
 			public byte[] csduj()
 			{
-				return key.wtbyi(algorithmId);
+				return key.GetPublicKey(algorithmId);
 			}
 
 			public byte[] zesvs(byte[] data)
 			{
-				return key.pwfnx(data, algorithmId, false);
+				return key.Sign(data, algorithmId, false);
 			}
 		}
 
@@ -677,25 +677,25 @@ namespace dalvino
 			}
 
 			/// <summary>
-			/// Filters the offered algorithms, telling svjds whether the Diffie-Hellman cache holds
-			/// groups between MinimumDiffieHellmanKeySize and tzmjd().
+			/// Filters the offered algorithms, telling FilterKeyExchangeAlgorithms whether the Diffie-Hellman cache holds
+			/// groups between MinimumDiffieHellmanKeySize and GetMaximumDiffieHellmanKeySize().
 			/// </summary>
 			public override string[] phlyp(string algorithms)
 			{
 				SshParameters sshParameters = ocekt();
-				bool available = server.Settings.DiffieHellmanParametersCache.fnuhh(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.tzmjd());
-				return sshParameters.svjds(algorithms, available);
+				bool available = server.Settings.DiffieHellmanParametersCache.HasKeySizeBetween(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.GetMaximumDiffieHellmanKeySize());
+				return sshParameters.FilterKeyExchangeAlgorithms(algorithms, available);
 			}
 
 			/// <summary>
 			/// Key sizes are accepted only within the inclusive range MinimumDiffieHellmanKeySize
-			/// to tzmjd(); with a minimum of 2048, a request for 1024 returns false and default
+			/// to GetMaximumDiffieHellmanKeySize(); with a minimum of 2048, a request for 1024 returns false and default
 			/// parameters.
 			/// </summary>
 			public override bool fcgec(int keySize, out DiffieHellmanParameters parameters)
 			{
 				SshParameters sshParameters = ocekt();
-				if (keySize < sshParameters.MinimumDiffieHellmanKeySize || keySize > sshParameters.tzmjd())
+				if (keySize < sshParameters.MinimumDiffieHellmanKeySize || keySize > sshParameters.GetMaximumDiffieHellmanKeySize())
 				{
 					parameters = default(DiffieHellmanParameters);
 					return false;
@@ -708,13 +708,13 @@ namespace dalvino
 			public override int[] rqjtp()
 			{
 				SshParameters sshParameters = ocekt();
-				return server.Settings.DiffieHellmanParametersCache.GetSupportedKeySizes(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.tzmjd());
+				return server.Settings.DiffieHellmanParametersCache.GetSupportedKeySizes(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.GetMaximumDiffieHellmanKeySize());
 			}
 
 			/// <summary>
 			/// Builds the host key algorithm list to offer. Each key, in Keys or held by a chain in
 			/// Certificates, adds the ids it can sign with to a set and its algorithm to a flag set;
-			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. slukm
+			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. GetHostKeyAlgorithms
 			/// turns the flags into an ordered list, and only ids present in the set are kept.
 			/// </summary>
 			public override string[] fmmnu()
@@ -801,10 +801,10 @@ namespace dalvino
 					}
 				}
 				// Example: with only a plain RSA key the set holds ssh-rsa and its SHA-2 ids; if
-				// slukm returns ssh-ed25519, rsa-sha2-512, ssh-rsa, the loop drops ssh-ed25519 and
+				// GetHostKeyAlgorithms returns ssh-ed25519, rsa-sha2-512, ssh-rsa, the loop drops ssh-ed25519 and
 				// keeps the other two in that order. Because an id leaves the set on its first
 				// match, a later duplicate is dropped as well.
-				List<string> list = parameters.slukm(keyAlgorithms, certificateAlgorithms, certificateKeySize);
+				List<string> list = parameters.GetHostKeyAlgorithms(keyAlgorithms, certificateAlgorithms, certificateKeySize);
 				for (int i = 0; i < list.Count; i++)
 				{
 					string item = list[i];
@@ -834,7 +834,7 @@ namespace dalvino
 					algorithms |= SshHostKeyAlgorithm.DSS;
 					break;
 				case KeyAlgorithm.ECDsa:
-					switch (epmou.zcimt(certificate.estri()))
+					switch (epmou.zcimt(certificate.GetPublicKey()))
 					{
 					case "1.2.840.10045.3.1.7":
 						algorithms |= SshHostKeyAlgorithm.ECDsaNistP256;
@@ -848,7 +848,7 @@ namespace dalvino
 					}
 					break;
 				case KeyAlgorithm.MLDsa:
-					switch (epmou.zcimt(certificate.estri()))
+					switch (epmou.zcimt(certificate.GetPublicKey()))
 					{
 					case "2.16.840.1.101.3.4.3.17":
 						algorithms |= SshHostKeyAlgorithm.MLDsa44;
@@ -980,7 +980,7 @@ namespace dalvino
 
 		/// <summary>
 		/// Kinds that FindKey distinguishes: Plain and SshCertificate keys have no X.509
-		/// certificate and differ by blqid, while X509Certificate keys carry one.
+		/// certificate and differ by HasOpenSshCertificate, while X509Certificate keys carry one.
 		/// </summary>
 		private enum KeyKind
 		{

@@ -7,7 +7,7 @@ namespace dalvino
 	/// <summary>
 	/// A caller's connected stream as a session channel; disposing it disposes the stream.
 	/// </summary>
-	internal class epena : xvjbg
+	internal class epena : ISessionChannel
 	{
 		private readonly Stream stream;
 

@@ -1,11 +1,11 @@
 /*
- * One channel of an SSH session as the session lists it; jgrxz is the handler bound to it (null
+ * One channel of an SSH session as the session lists it; Handler is the handler bound to it (null
  * until a shell, exec or subsystem was started).
  */
 namespace dalvino
 {
     internal interface ibsms
     {
-        object jgrxz { get; }
+        object Handler { get; }
     }
 }

@@ -134,7 +134,7 @@ namespace dalvino
         {
             get
             {
-                return user.hcbeh();
+                return user.GetOriginal();
             }
         }
 
@@ -202,7 +202,7 @@ namespace dalvino
             }
         }
 
-        bool IServerContext.TryExecute(ISessionContext shell, IReplyWriter console, string command, wsqhv arguments, out int exitCode, out IPendingOperation action)
+        bool IServerContext.TryExecute(ISessionContext shell, IReplyWriter console, string command, CommandArguments arguments, out int exitCode, out IPendingOperation action)
         {
             exitCode = 0;
             action = null;
@@ -210,7 +210,7 @@ namespace dalvino
             {
                 return false;
             }
-            ServerUser serverUser = user.hcbeh();
+            ServerUser serverUser = user.GetOriginal();
 
             var shellCommandEventArgs = new ShellCommandEventArgs(serverUser, command, arguments, session, console, shell.ClientAddress);
             // A false result from the server means no handler took the command, and the caller
@@ -235,7 +235,7 @@ namespace dalvino
             return encoding;
         }
 
-        void IServerContext.ReportError(qcfml source, Exception exception)
+        void IServerContext.ReportError(IOutgoingChannel source, Exception exception)
         {
             fileServer.OnError(session, module.GetType(), exception);
         }
@@ -262,7 +262,7 @@ namespace dalvino
             {
                 // The level check comes before formatting, so the arguments are not formatted when
                 // the message would be dropped.
-                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.uaohe(format, arg0));
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, StringHelper.Format(format, arg0));
             }
         }
 
@@ -270,7 +270,7 @@ namespace dalvino
         {
             if (logWriter != null && logWriter.Level <= level)
             {
-                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.gzyuo(format, arg0, arg1));
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, StringHelper.Format(format, arg0, arg1));
             }
         }
 
@@ -278,7 +278,7 @@ namespace dalvino
         {
             if (this.logWriter != null && this.logWriter.Level <= level)
             {
-                this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, adgom.bdktt(format, arg0, arg1, arg2));
+                this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, StringHelper.Format(format, arg0, arg1, arg2));
             }
         }
 
@@ -286,7 +286,7 @@ namespace dalvino
         {
             if (logWriter != null && logWriter.Level <= level)
             {
-                logWriter.Write(level, module.GetType(), session.Id, module.Name, adgom.wvncn(format, args));
+                logWriter.Write(level, module.GetType(), session.Id, module.Name, StringHelper.Format(format, args));
             }
         }
     }

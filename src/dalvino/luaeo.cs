@@ -108,10 +108,10 @@ namespace dalvino
 		/// <summary>Starts the session; it runs on its own.</summary>
 		internal void fkzou()
 		{
-			ltlue.urcox(tlntq());
+			ltlue.urcox(NegotiateAsync());
 		}
 
-		internal override async Task tlntq()
+		internal override async Task NegotiateAsync()
 		{
 			Exception error = null;
 			try
@@ -903,7 +903,7 @@ namespace dalvino
 			{
 				FtpSiteCommandHandlerArgs args = new FtpSiteCommandHandlerArgs(session, command, arguments);
 				Task task;
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					task = handler(args);
 				}
@@ -1349,7 +1349,7 @@ namespace dalvino
 			{
 				FtpGetServerEndPointArgs args = new FtpGetServerEndPointArgs(session, reported);
 				Task task;
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					task = callback(args);
 				}

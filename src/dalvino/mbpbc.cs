@@ -1,7 +1,7 @@
 /*
  * Handler of one SSH channel (the SFTP server, a shell or exec, a tunnel). The connection layer
- * binds it with hlwxk, starts it once with saief, then passes data (awnff), end of input (dvtbd),
- * terminal size (cejzn) and the close (hoidm), and finally disposes it. gfltj is the free receive
+ * binds it with InitializeAsync, starts it once with StartAsync, then passes data (ProcessAsync), end of input (dvtbd),
+ * terminal size (cejzn) and the close (StopAsync), and finally disposes it. gfltj is the free receive
  * space, which the client gets as its window.
  */
 using System;
@@ -9,30 +9,30 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-    internal interface mbpbc : yrtwy
+    internal interface mbpbc : IDisposableAsync
     {
-        Task hlwxk(qcfml channel, string argument);
+        Task InitializeAsync(IOutgoingChannel channel, string argument);
 
-        Task saief();
+        Task StartAsync();
 
-        Task awnff(lqewi<byte> data);
+        Task ProcessAsync(lqewi<byte> data);
 
         Task dvtbd();
 
-        Task hoidm();
+        Task StopAsync();
 
         void cejzn(string terminalType, int columns, int rows);
 
         int gfltj { get; }
 
-        int faxrz { get; }
+        int Id { get; }
 
-        Type vpbyj { get; }
+        Type OwnerType { get; }
 
-        string gdajx { get; }
+        string Name { get; }
 
-        Task fvjrf { get; }
+        Task Started { get; }
 
-        Task rvfwr { get; }
+        Task Stopped { get; }
     }
 }

@@ -19,7 +19,7 @@ namespace dalvino
         /// builder's Task.
         /// </summary>
         [AsyncStateMachine(typeof(mzotk.ForwardingStateMachine))]
-        internal static System.Threading.Tasks.Task fqlqz(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
+        internal static System.Threading.Tasks.Task fqlqz(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
         {
             mzotk.ForwardingStateMachine stateMachine = new mzotk.ForwardingStateMachine();
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
@@ -44,7 +44,7 @@ namespace dalvino
         /// Passes its own type, zero for both integer options and furmv.hwouw to the base. Callers
         /// choose only the channel, the endpoints and the parameters.
         /// </summary>
-        public mzotk(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, furmv.hwouw, parameters)
+        public mzotk(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, furmv.hwouw, parameters)
         {
         }
 
@@ -60,7 +60,7 @@ namespace dalvino
 
             public AsyncTaskMethodBuilder builder;
 
-            public xvjbg channel;
+            public ISessionChannel channel;
 
             public System.Net.EndPoint localEndPoint;
 
@@ -157,7 +157,7 @@ namespace dalvino
                                     // A single read into a 4096-byte buffer, with 5000 passed as
                                     // the third argument. The returned int is discarded, so only
                                     // whether the read completes or fails matters here.
-                                    readAwaiter = ltlue.aratg<int>(kdkxh.ctgjd(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).GetAwaiter();
+                                    readAwaiter = ltlue.aratg<int>(ChannelHelpers.ReceiveWithTimeoutAsync(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).GetAwaiter();
                                     if (!readAwaiter.IsCompleted)
                                     {
                                         state = currentState = 1;

@@ -1,7 +1,7 @@
 /*
  * Options of the channel streams. mmxlc: an operation on a stopped stream ends quietly (a read
  * gives 0, a write is dropped) instead of throwing. ijqpc: each read hands back consumed space to
- * the owner (dtjic.rglqc) so the window re-opens.
+ * the owner (IStopRequestHandler.OnDataConsumedAsync) so the window re-opens.
  */
 using System;
 

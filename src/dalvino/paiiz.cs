@@ -146,7 +146,7 @@ namespace dalvino
         /// The null checks run only after the base constructor has already received channel. The
         /// base is always given furmv.tjqsk, whatever ownerType is.
         /// </summary>
-        public paiiz(xvjbg channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
+        public paiiz(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
             : base(channel, localEndPoint, remoteEndPoint, ownerType, optionA, optionB, furmv.tjqsk, parameters)
         {
             if (channel == null)

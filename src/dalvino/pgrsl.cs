@@ -25,7 +25,7 @@ namespace dalvino
 				case KeyAlgorithm.DSA:
 					return SshHostKeyAlgorithm.DSS;
 			}
-			switch (certificate.kfhwc())
+			switch (certificate.GetKeyCurveOid())
 			{
 				case "1.2.840.10045.3.1.7": return SshHostKeyAlgorithm.ECDsaNistP256;
 				case "1.3.132.0.34": return SshHostKeyAlgorithm.ECDsaNistP384;

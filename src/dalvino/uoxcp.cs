@@ -1,10 +1,10 @@
 /*
- * Serves the SFTP protocol over one SSH channel. awnff queues incoming bytes, a processing loop
+ * Serves the SFTP protocol over one SSH channel. ProcessAsync queues incoming bytes, a processing loop
  * splits them into length-prefixed packets, and ProcessRequestAsync hands each packet to a
  * per-request handler. Every reply is written into a pooled packet and queued for a separate send
  * loop that writes it to the channel. Open files and directories live in the handles list, and a
- * handle's slot index is the value returned to the client. The host must call hlwxk to set the
- * channel, then saief exactly once. dvtbd marks end of input, and hoidm or DisposeAsync shut the
+ * handle's slot index is the value returned to the client. The host must call InitializeAsync to set the
+ * channel, then StartAsync exactly once. dvtbd marks end of input, and StopAsync or DisposeAsync shut the
  * subsystem down.
  */
 using System;
@@ -27,7 +27,7 @@ namespace dalvino
     /// next, so handlers run one at a time. The handles list is still locked because StopCoreAsync
     /// reads it from another task.
     /// </summary>
-    internal class uoxcp : mbpbc, yrtwy
+    internal class uoxcp : mbpbc, IDisposableAsync
     {
         private const string ChannelNotSetMessage = "IOutgoingChannel is not set. Call InitializeAsync first.";
         private const string InvalidLifecycleMessage = "Invalid Sftp lifecycle. Start method must be called exactly once.";
@@ -133,9 +133,9 @@ namespace dalvino
         private readonly IFileStreamProvider fileSystem;
         private readonly FilesystemFeatures fileSystemHelper;
         private readonly IServerContext context;
-        private qcfml channel;
+        private IOutgoingChannel channel;
         /// <summary>
-        /// Set in hlwxk from the channel's client string and passed to the long-name formatter used
+        /// Set in InitializeAsync from the channel's client string and passed to the long-name formatter used
         /// for version 3 and below.
         /// </summary>
         private bool isWinScp;
@@ -155,14 +155,14 @@ namespace dalvino
         /// </summary>
         private readonly List<HandleInfo> handles;
         /// <summary>
-        /// started completes when saief has launched the loops, and both loops wait on it before
+        /// started completes when StartAsync has launched the loops, and both loops wait on it before
         /// working. stopped completes when StopCoreAsync finishes and is what later stop callers
         /// await.
         /// </summary>
-        private readonly dvmob<vyykz> started;
-        private readonly dvmob<vyykz> stopped;
+        private readonly dvmob<VoidResult> started;
+        private readonly dvmob<VoidResult> stopped;
         /// <summary>
-        /// Bytes the subsystem can still accept. awnff subtracts each incoming chunk and the
+        /// Bytes the subsystem can still accept. ProcessAsync subtracts each incoming chunk and the
         /// processing loop adds it back on dequeue, always through Interlocked.
         /// </summary>
         private int receiveWindow;
@@ -183,11 +183,11 @@ namespace dalvino
         /// </summary>
         private int disposeCount;
         /// <summary>
-        /// Shared stop state. StopCoreAsync does the shutdown work only when zijzf returns true,
-        /// and kkhin is checked under the handles lock and in awnff to refuse work once stopping
+        /// Shared stop state. StopCoreAsync does the shutdown work only when TryClaim returns true,
+        /// and IsClaimed is checked under the handles lock and in ProcessAsync to refuse work once stopping
         /// has begun.
         /// </summary>
-        private readonly smszp stopState;
+        private readonly OneShotLatch stopState;
         private Task sendLoopTask;
 
         public uoxcp(IServerContext context, IFileStreamProvider fs)
@@ -210,8 +210,8 @@ namespace dalvino
             packetPool = new vrxww(65549, 16);
             smallPacketPool = new vrxww(256, 16);
             handles = new List<HandleInfo>();
-            started = new dvmob<vyykz>();
-            stopped = new dvmob<vyykz>();
+            started = new dvmob<VoidResult>();
+            stopped = new dvmob<VoidResult>();
             this.context = context;
             encoding = context.GetEncoding();
             homeDirectory = context.GetGreeting();
@@ -238,14 +238,14 @@ namespace dalvino
                 sendSlots = new uzxbb(maxPendingSends, maxPendingSends);
             }
             // Both loop tasks start as an already completed task, so StopCoreAsync can await them
-            // safely even when saief never ran.
+            // safely even when StartAsync never ran.
             sendLoopTask = processingLoopTask = gqifz.yyvnn;
             fileSystem = fs;
             // The helper from fs supplies path combining, path normalization and the fsync
             // capability flag used at init.
             fileSystemHelper = fs.GetFeatures();
             disposeCount = 0;
-            stopState = new smszp();
+            stopState = new OneShotLatch();
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace dalvino
         /// </summary>
         private async Task StopCoreAsync(StopSource source)
         {
-            if (!stopState.zijzf())
+            if (!stopState.TryClaim())
             {
                 if (source == StopSource.ProcessingLoop || source == StopSource.SendLoop)
                 {
@@ -390,17 +390,17 @@ namespace dalvino
                     {
                         if (channel != null)
                         {
-                            // clhyc is called with no value; a null channel means hlwxk was never
+                            // CloseAsync is called with no value; a null channel means InitializeAsync was never
                             // called, and that step is skipped.
-                            await channel.clhyc(default(int?)).ConfigureAwait(false);
+                            await channel.CloseAsync(default(int?)).ConfigureAwait(false);
                         }
                     }
                     catch (Exception ex)
                     {
-                        // An SshException whose amebv is set is not logged; every other error
+                        // An SshException whose IsQuiet is set is not logged; every other error
                         // raised while closing the channel is logged.
                         Rebex.Net.SshException sshError = ex as Rebex.Net.SshException;
-                        if (sshError == null || !sshError.amebv)
+                        if (sshError == null || !sshError.IsQuiet)
                         {
                             LogError("Error while closing SSH channel: {0}", ex);
                         }
@@ -415,8 +415,8 @@ namespace dalvino
             {
                 started.ddjsp();
                 // Completing stopped releases callers waiting in the early-return branch above and
-                // anyone awaiting rvfwr.
-                stopped.vjgnv(vyykz.rqihx);
+                // anyone awaiting Stopped.
+                stopped.vjgnv(VoidResult.Value);
                 context.Log(LogLevel.Debug, "Sftp.StopSftpCoreAsync finished (source: {0}).", (object)source);
             }
         }
@@ -460,13 +460,13 @@ namespace dalvino
         /// <summary>
         /// Stores a handle in the first null slot, or at the end when no slot is free, and gives it
         /// that index as its id. For example, with slots [A, null, C] a new handle gets id 1; with
-        /// [A, B] it gets id 2. Returns null once kkhin is set.
+        /// [A, B] it gets id 2. Returns null once IsClaimed is set.
         /// </summary>
         private HandleInfo AddHandle(string path, IItemInfoTarget itemHandle, IAsyncFileServerFile fileHandle, bool isAppend = false, bool isTextMode = false)
         {
             lock (handles)
             {
-                if (stopState.kkhin)
+                if (stopState.IsClaimed)
                 {
                     return null;
                 }
@@ -503,7 +503,7 @@ namespace dalvino
                 int index = packet.slwwt();
                 lock (handles)
                 {
-                    if (stopState.kkhin)
+                    if (stopState.IsClaimed)
                     {
                         throw new SftpProtocolException("SFTP subsystem already closed.");
                     }
@@ -568,7 +568,7 @@ namespace dalvino
         {
             lock (handles)
             {
-                if (stopState.kkhin)
+                if (stopState.IsClaimed)
                 {
                     throw new SftpProtocolException("SFTP subsystem already closed.");
                 }
@@ -2049,11 +2049,11 @@ namespace dalvino
                             context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", (object)count);
                         }
 
-                        // moeig may accept only part of the data; the rest goes out in further
+                        // SendAsync may accept only part of the data; the rest goes out in further
                         // calls.
                         while (!data.iawts)
                         {
-                            int sent = await channel.moeig(data, token).ConfigureAwait(false);
+                            int sent = await channel.SendAsync(data, token).ConfigureAwait(false);
                             data = data.aokgb(sent);
                             if (context.IsLogEnabled(LogLevel.Verbose))
                             {
@@ -2141,9 +2141,9 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Returns -1 before hlwxk sets the channel.
+        /// Returns -1 before InitializeAsync sets the channel.
         /// </summary>
-        public int faxrz
+        public int Id
         {
             get
             {
@@ -2151,48 +2151,48 @@ namespace dalvino
                 {
                     return -1;
                 }
-                return channel.qoaby;
+                return channel.ChannelId;
             }
         }
 
-        public Type vpbyj
+        public Type OwnerType
         {
             get { return typeof(Rebex.Net.Servers.Core.SftpModule); }
         }
 
-        public Task fvjrf
+        public Task Started
         {
             get { return started.zcpmj; }
         }
 
-        public Task rvfwr
+        public Task Stopped
         {
             get { return stopped.zcpmj; }
         }
 
-        public string gdajx
+        public string Name
         {
             get { return SubsystemName; }
         }
 
         /// <summary>
-        /// The current receive window, lowered by awnff and raised back by the processing loop.
+        /// The current receive window, lowered by ProcessAsync and raised back by the processing loop.
         /// </summary>
         public int gfltj
         {
             get { return receiveWindow; }
         }
 
-        public qcfml ypvyd
+        public IOutgoingChannel ypvyd
         {
             get { return channel; }
         }
 
         /// <summary>
         /// Stores the channel and sets isWinScp by an ordinal prefix match on the channel's client
-        /// string. Must be called before saief, which refuses to run without a channel.
+        /// string. Must be called before StartAsync, which refuses to run without a channel.
         /// </summary>
-        public Task hlwxk(qcfml channel, string name)
+        public Task InitializeAsync(IOutgoingChannel channel, string name)
         {
             if (channel == null)
             {
@@ -2200,7 +2200,7 @@ namespace dalvino
             }
             context.Log(LogLevel.Debug, "Sftp.InitializeAsync called.");
             this.channel = channel;
-            isWinScp = channel.fwkkp.StartsWith("WinSCP", StringComparison.Ordinal);
+            isWinScp = channel.ClientSoftwareIdentifier.StartsWith("WinSCP", StringComparison.Ordinal);
             context.Log(LogLevel.Debug, "Sftp.InitializeAsync finished.");
             return gqifz.yyvnn;
         }
@@ -2211,7 +2211,7 @@ namespace dalvino
         /// loops are launched before started completes, which works because each loop first awaits
         /// started.
         /// </summary>
-        public Task saief()
+        public Task StartAsync()
         {
             if (channel == null)
             {
@@ -2229,7 +2229,7 @@ namespace dalvino
                 context.Log(LogLevel.Debug, "Sftp.StartAsync called.");
                 processingLoopTask = gqifz.wuqjh(new Func<Task>(StartProcessingLoop));
                 sendLoopTask = gqifz.wuqjh(new Func<Task>(StartSendLoop));
-                started.vjgnv(vyykz.rqihx);
+                started.vjgnv(VoidResult.Value);
                 context.Log(LogLevel.Debug, "Sftp.StartAsync completed.");
                 return gqifz.yyvnn;
             }
@@ -2247,14 +2247,14 @@ namespace dalvino
         /// after stop are ignored. If queuing fails, the subsystem is stopped and gyqxi.bebtn is
         /// then called with the error.
         /// </summary>
-        public Task awnff(lqewi<byte> data)
+        public Task ProcessAsync(lqewi<byte> data)
         {
             if (data.iawts)
             {
                 context.Log(LogLevel.Debug, "Sftp.ProcessAsync received empty data. Data ignored.");
                 return gqifz.nazqk;
             }
-            if (stopState.kkhin)
+            if (stopState.IsClaimed)
             {
                 context.Log(LogLevel.Debug, "Sftp Stop requested. Data in Process method ignored.");
                 return gqifz.nazqk;
@@ -2309,7 +2309,7 @@ namespace dalvino
                             {
                                 break;
                             }
-                            await channel.pnxlb().ConfigureAwait(false);
+                            await channel.AdjustWindowAsync().ConfigureAwait(false);
                             // Byte 0 of a chunk that starts a packet must be zero, because the
                             // length below is taken from bytes 1 to 3 only.
                             if (data[0] != 0)
@@ -2332,7 +2332,7 @@ namespace dalvino
                                     endOfData = true;
                                     break;
                                 }
-                                await channel.pnxlb().ConfigureAwait(false);
+                                await channel.AdjustWindowAsync().ConfigureAwait(false);
                                 data = data.dljyl(more);
                             }
                             if (endOfData)
@@ -2368,7 +2368,7 @@ namespace dalvino
                                     endOfData = true;
                                     break;
                                 }
-                                await channel.pnxlb().ConfigureAwait(false);
+                                await channel.AdjustWindowAsync().ConfigureAwait(false);
                                 data = data.dljyl(more);
                             }
                             if (endOfData)
@@ -2495,7 +2495,7 @@ namespace dalvino
         }
 
         /// <summary>
-        /// awnff and the processing loop run on different tasks, so the update must be atomic to
+        /// ProcessAsync and the processing loop run on different tasks, so the update must be atomic to
         /// avoid lost changes.
         /// </summary>
         private void AdjustReceiveWindow(int delta)
@@ -2521,7 +2521,7 @@ namespace dalvino
         /// <summary>
         /// Requests shutdown from the host through StopCoreAsync.
         /// </summary>
-        public Task hoidm()
+        public Task StopAsync()
         {
             context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.StopAsync called.");
             return ltlue.dxmry(StopCoreAsync(StopSource.StopRequest));
@@ -2577,7 +2577,7 @@ namespace dalvino
         }
 
         /// <summary>
-        /// Wrappers that start each loop with its own token; saief passes them to gqifz.wuqjh.
+        /// Wrappers that start each loop with its own token; StartAsync passes them to gqifz.wuqjh.
         /// </summary>
         private Task StartProcessingLoop()
         {

@@ -126,7 +126,7 @@ namespace dalvino
                 }
                 catch (Exception ex)
                 {
-                    transport.ffdrn(LogLevel.Debug, "Error while closing channel {0}: {1}", channel.qoaby, ex);
+                    transport.ffdrn(LogLevel.Debug, "Error while closing channel {0}: {1}", channel.ChannelId, ex);
                 }
             }
             await StopForwardingAsync().ConfigureAwait(false);
@@ -143,7 +143,7 @@ namespace dalvino
             }
             lock (channels)
             {
-                channels.Remove(channel.qoaby);
+                channels.Remove(channel.ChannelId);
             }
         }
 
@@ -175,7 +175,7 @@ namespace dalvino
         {
             lock (channels)
             {
-                channels.Remove(channel.qoaby);
+                channels.Remove(channel.ChannelId);
             }
         }
 
@@ -298,7 +298,7 @@ namespace dalvino
                 }
                 channel.SetRemote(sender, window, maxPacket);
                 channel.SetHandler(handler);
-                await handler.hlwxk(channel, null).ConfigureAwait(false);
+                await handler.InitializeAsync(channel, null).ConfigureAwait(false);
                 await SendConfirmationAsync(channel, sender, handler.gfltj).ConfigureAwait(false);
                 await channel.RunHandlerAsync(handler).ConfigureAwait(false);
             }
@@ -322,17 +322,17 @@ namespace dalvino
                 return false;
             }
             channel.SetHandler(handler);
-            await handler.hlwxk(channel, null).ConfigureAwait(false);
+            await handler.InitializeAsync(channel, null).ConfigureAwait(false);
             TaskCompletionSource<bool> confirmed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (channels)
             {
-                pendingOpens[channel.qoaby] = confirmed;
+                pendingOpens[channel.ChannelId] = confirmed;
             }
             using (knhvf packet = new knhvf(128))
             {
                 packet.kiydc(MsgChannelOpen);
                 packet.urkny("forwarded-tcpip");
-                packet.gcewk(channel.qoaby);
+                packet.gcewk(channel.ChannelId);
                 packet.gcewk(handler.gfltj);
                 packet.gcewk(ChannelPacketSize);
                 packet.urkny(connectedAddress);
@@ -384,7 +384,7 @@ namespace dalvino
             {
                 packet.kiydc(MsgOpenConfirmation);
                 packet.zuacj(recipient);
-                packet.gcewk(channel.qoaby);
+                packet.gcewk(channel.ChannelId);
                 packet.gcewk(window);
                 packet.gcewk(ChannelPacketSize);
                 await transport.SendAsync(packet).ConfigureAwait(false);

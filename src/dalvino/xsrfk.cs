@@ -31,7 +31,7 @@ namespace dalvino
 		// Public key algorithms user authentication accepts (RFC 8308 server-sig-algs).
 		private const string ServerSignatureAlgorithms = "ssh-ed25519,ecdsa-sha2-nistp256,ecdsa-sha2-nistp384,ecdsa-sha2-nistp521,rsa-sha2-512,rsa-sha2-256,ssh-rsa";
 
-		private readonly xvjbg channel;
+		private readonly ISessionChannel channel;
 		private readonly Type ownerType;
 		private readonly int serverId;
 		private readonly furmv mode;
@@ -82,7 +82,7 @@ namespace dalvino
 		private ttrvz authService;
 		private zolfu connectionService;
 
-		protected xsrfk(xvjbg channel, EndPoint localEndPoint, EndPoint remoteEndPoint, Type ownerType, int serverId, int sessionId, furmv mode, SshParameters parameters)
+		protected xsrfk(ISessionChannel channel, EndPoint localEndPoint, EndPoint remoteEndPoint, Type ownerType, int serverId, int sessionId, furmv mode, SshParameters parameters)
 			: base(sessionId, localEndPoint, remoteEndPoint)
 		{
 			this.channel = channel;
@@ -184,7 +184,7 @@ namespace dalvino
 
 		#region negotiation
 
-		internal override async Task tlntq()
+		internal override async Task NegotiateAsync()
 		{
 			await SendIdentificationAsync().ConfigureAwait(false);
 			_ = RunTimerAsync(stop.Token);

@@ -7,7 +7,7 @@ namespace dalvino
 	/// <summary>
 	/// A connected socket as a stream and a session channel; disposing it closes the socket.
 	/// </summary>
-	internal class zoxlp : NetworkStream, xvjbg
+	internal class zoxlp : NetworkStream, ISessionChannel
 	{
 		public zoxlp(Socket socket)
 			: base(socket, true)
@@ -24,7 +24,7 @@ namespace dalvino
 			return WriteAsync(data.Array, data.Offset, data.Count);
 		}
 
-		Task yrtwy.DisposeAsync()
+		Task IDisposableAsync.DisposeAsync()
 		{
 			Dispose();
 			return Task.CompletedTask;

@@ -34,7 +34,7 @@ namespace Security.Tests
 		internal sealed class TestConnection : coqri
 		{
 			public TestConnection() : base(1, new IPEndPoint(IPAddress.Loopback, 22), new IPEndPoint(IPAddress.Loopback, 50000)) { }
-			internal override Task tlntq() => Task.CompletedTask;
+			internal override Task NegotiateAsync() => Task.CompletedTask;
 			protected override Task DisposeAsyncCore() => Task.CompletedTask;
 		}
 

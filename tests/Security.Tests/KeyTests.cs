@@ -19,10 +19,10 @@ namespace Security.Tests
 
 		private static void SignsAndVerifies(SshPrivateKey key, string algorithm)
 		{
-			var publicKey = new SshPublicKey(key.wtbyi(algorithm));
-			byte[] signature = key.pwfnx(Data, algorithm, false);
-			Assert.True(publicKey.empqg(signature, Data, algorithm));
-			Assert.False(publicKey.empqg(signature, Encoding.ASCII.GetBytes("exchange hasH"), algorithm));
+			var publicKey = new SshPublicKey(key.GetPublicKey(algorithm));
+			byte[] signature = key.Sign(Data, algorithm, false);
+			Assert.True(publicKey.VerifySignature(signature, Data, algorithm));
+			Assert.False(publicKey.VerifySignature(signature, Encoding.ASCII.GetBytes("exchange hasH"), algorithm));
 		}
 
 		[Theory]
@@ -38,13 +38,13 @@ namespace Security.Tests
 			Assert.Equal(kind, key.KeyAlgorithm);
 			Assert.Equal(algorithm, key.KeyAlgorithmId);
 			// The blob is the one ssh-keygen -l fingerprints.
-			Assert.Equal(fingerprint, new SshPublicKey(key.wtbyi(algorithm)).Fingerprint);
+			Assert.Equal(fingerprint, new SshPublicKey(key.GetPublicKey(algorithm)).Fingerprint);
 			SignsAndVerifies(key, algorithm);
 
 			// SSH.NET, reading the same file, accepts the signature.
 			var client = new PrivateKeyFile(DataFile(file));
 			var verifier = client.HostKeyAlgorithms.OfType<KeyHostAlgorithm>().First(a => a.Name == algorithm);
-			Assert.True(verifier.VerifySignature(Data, key.pwfnx(Data, algorithm, false)));
+			Assert.True(verifier.VerifySignature(Data, key.Sign(Data, algorithm, false)));
 		}
 
 		[Theory]
@@ -56,7 +56,7 @@ namespace Security.Tests
 			var key = new SshPrivateKey(DataFile(file));
 			Assert.Equal(SshHostKeyAlgorithm.DSS, key.KeyAlgorithm);
 			Assert.Equal("ssh-dss", key.KeyAlgorithmId);
-			Assert.Equal(fingerprint, new SshPublicKey(key.wtbyi("ssh-dss")).Fingerprint);
+			Assert.Equal(fingerprint, new SshPublicKey(key.GetPublicKey("ssh-dss")).Fingerprint);
 			SignsAndVerifies(key, "ssh-dss");
 		}
 
@@ -69,10 +69,10 @@ namespace Security.Tests
 			SignsAndVerifies(key, algorithm);
 			var client = new PrivateKeyFile(DataFile("rsa.key"));
 			var verifier = client.HostKeyAlgorithms.OfType<KeyHostAlgorithm>().First(a => a.Name == algorithm);
-			Assert.True(verifier.VerifySignature(Data, key.pwfnx(Data, algorithm, false)));
+			Assert.True(verifier.VerifySignature(Data, key.Sign(Data, algorithm, false)));
 			// A SHA-1 signature does not pass as SHA-2.
-			byte[] sha1 = SshPublicKey.Strings(Encoding.ASCII.GetBytes(algorithm), key.pwfnx(Data, "ssh-rsa", true));
-			Assert.False(new SshPublicKey(key.wtbyi(algorithm)).empqg(sha1, Data, algorithm));
+			byte[] sha1 = SshPublicKey.Strings(Encoding.ASCII.GetBytes(algorithm), key.Sign(Data, "ssh-rsa", true));
+			Assert.False(new SshPublicKey(key.GetPublicKey(algorithm)).VerifySignature(sha1, Data, algorithm));
 		}
 
 		[Theory]
@@ -92,13 +92,13 @@ namespace Security.Tests
 		public void CompositeKey_RefusesEitherHalfChanged()
 		{
 			var key = new SshPrivateKey(DataFile("mldsa44_ed25519.pem"));
-			var publicKey = new SshPublicKey(key.wtbyi("ssh-mldsa44-ed25519"));
-			byte[] signature = key.pwfnx(Data, "ssh-mldsa44-ed25519", true);
+			var publicKey = new SshPublicKey(key.GetPublicKey("ssh-mldsa44-ed25519"));
+			byte[] signature = key.Sign(Data, "ssh-mldsa44-ed25519", true);
 			foreach (int index in new[] { 100, signature.Length - 10 })
 			{
 				byte[] changed = (byte[])signature.Clone();
 				changed[index] ^= 1;
-				Assert.False(publicKey.empqg(SshPublicKey.Strings(Encoding.ASCII.GetBytes("ssh-mldsa44-ed25519"), changed), Data, "ssh-mldsa44-ed25519"));
+				Assert.False(publicKey.VerifySignature(SshPublicKey.Strings(Encoding.ASCII.GetBytes("ssh-mldsa44-ed25519"), changed), Data, "ssh-mldsa44-ed25519"));
 			}
 		}
 
@@ -107,13 +107,13 @@ namespace Security.Tests
 		{
 			const string algorithm = "ecdsa-sha2-nistp256-cert-v01@openssh.com";
 			var key = new SshPrivateKey(DataFile("host_cert.key"));
-			Assert.True(key.blqid);
+			Assert.True(key.HasOpenSshCertificate);
 			Assert.Equal(algorithm, key.KeyAlgorithmId);
 			string certificate = File.ReadAllText(DataFile("host_cert.key-cert.pub")).Split(' ')[1];
-			Assert.Equal(certificate, Convert.ToBase64String(key.wtbyi(algorithm)));
+			Assert.Equal(certificate, Convert.ToBase64String(key.GetPublicKey(algorithm)));
 			// It signs as the plain key algorithm.
-			byte[] signature = key.pwfnx(Data, algorithm, false);
-			Assert.True(new SshPublicKey(key.wtbyi("ecdsa-sha2-nistp256")).empqg(signature, Data, "ecdsa-sha2-nistp256"));
+			byte[] signature = key.Sign(Data, algorithm, false);
+			Assert.True(new SshPublicKey(key.GetPublicKey("ecdsa-sha2-nistp256")).VerifySignature(signature, Data, "ecdsa-sha2-nistp256"));
 		}
 
 		[Fact]
@@ -132,7 +132,7 @@ namespace Security.Tests
 			var key = new SshPrivateKey(chain);
 			Assert.Equal("x509v3-ecdsa-sha2-nistp256", key.KeyAlgorithmId);
 			SignsAndVerifies(key, key.KeyAlgorithmId);
-			Assert.Equal(chain.LeafCertificate.Thumbprint, new SshPublicKey(key.wtbyi(key.KeyAlgorithmId)).GetCertificateChain().LeafCertificate.Thumbprint);
+			Assert.Equal(chain.LeafCertificate.Thumbprint, new SshPublicKey(key.GetPublicKey(key.KeyAlgorithmId)).GetCertificateChain().LeafCertificate.Thumbprint);
 
 			var keys = new HostKeyCollection();
 			keys.Add(key);
@@ -163,7 +163,7 @@ namespace Security.Tests
 			using var client = new AsymmetricKeyAlgorithm();
 			server.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, curve);
 			client.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, curve);
-			Assert.Equal(server.cmdwu(client.smawj()), client.cmdwu(server.smawj()));
+			Assert.Equal(server.DeriveSharedSecret(client.GetPublicValue()), client.DeriveSharedSecret(server.GetPublicValue()));
 		}
 
 		[Fact]
@@ -175,8 +175,8 @@ namespace Security.Tests
 			using var client = new AsymmetricKeyAlgorithm();
 			server.ImportKey(group);
 			client.ImportKey(group);
-			Assert.Equal(server.cmdwu(client.smawj()), client.cmdwu(server.smawj()));
-			Assert.Throws<System.Security.Cryptography.CryptographicException>(() => server.cmdwu(new byte[] { 1 }));
+			Assert.Equal(server.DeriveSharedSecret(client.GetPublicValue()), client.DeriveSharedSecret(server.GetPublicValue()));
+			Assert.Throws<System.Security.Cryptography.CryptographicException>(() => server.DeriveSharedSecret(new byte[] { 1 }));
 		}
 
 		[Fact]

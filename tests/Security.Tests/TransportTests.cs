@@ -151,35 +151,35 @@ namespace Security.Tests
 						Assert.Equal(31, group.nvspc());
 						var parameters = new DiffieHellmanParameters { P = group.ReadMpint(), G = group.ReadMpint() };
 						ours.ImportKey(parameters);
-						Send(DhInit(32, ours.smawj()));
+						Send(DhInit(32, ours.GetPublicValue()));
 						reply = Receive();
 						Assert.Equal(33, reply.nvspc());
 						h = HostKeyFirst(h, reply);
 						h.gcewk(2048); h.gcewk(3072); h.gcewk(8192);
 						h.wtzoo(parameters.P); h.wtzoo(parameters.G);
 						byte[] f = reply.ReadMpint();
-						h.wtzoo(ours.smawj()); h.wtzoo(f);
-						secret = ours.cmdwu(f);
+						h.wtzoo(ours.GetPublicValue()); h.wtzoo(f);
+						secret = ours.DeriveSharedSecret(f);
 						h.wtzoo(secret);
 					}
 					else if (kex.StartsWith("diffie-hellman-group"))
 					{
 						int number = int.Parse(kex.Substring(20, kex.IndexOf('-', 20) - 20));
 						ours.ImportKey(enztw.dzkxo(number == 1 ? 2 : number));
-						Send(DhInit(30, ours.smawj()));
+						Send(DhInit(30, ours.GetPublicValue()));
 						reply = Receive();
 						Assert.Equal(31, reply.nvspc());
 						h = HostKeyFirst(h, reply);
 						byte[] f = reply.ReadMpint();
-						h.wtzoo(ours.smawj()); h.wtzoo(f);
-						secret = ours.cmdwu(f);
+						h.wtzoo(ours.GetPublicValue()); h.wtzoo(f);
+						secret = ours.DeriveSharedSecret(f);
 						h.wtzoo(secret);
 					}
 					else
 					{
 						ours.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, Curve(kex));
 						MLKem kem = kex.StartsWith("mlkem") ? MLKem.GenerateKey(kex.StartsWith("mlkem1024") ? MLKemAlgorithm.MLKem1024 : MLKemAlgorithm.MLKem768) : null;
-						byte[] value = kem != null ? kem.ExportPublicKey().Concat(ours.smawj()).ToArray() : ours.smawj();
+						byte[] value = kem != null ? kem.ExportPublicKey().Concat(ours.GetPublicValue()).ToArray() : ours.GetPublicValue();
 						var init = Message(30);
 						init.ebxxw(value);
 						Send(init);
@@ -191,14 +191,14 @@ namespace Security.Tests
 						if (kem != null)
 						{
 							int split = kex.StartsWith("mlkem1024") ? 1568 : 1088;
-							byte[] shared = kem.Decapsulate(serverValue.Take(split).ToArray()).Concat(ours.cmdwu(serverValue.Skip(split).ToArray())).ToArray();
+							byte[] shared = kem.Decapsulate(serverValue.Take(split).ToArray()).Concat(ours.DeriveSharedSecret(serverValue.Skip(split).ToArray())).ToArray();
 							secret = HashingAlgorithm.ComputeHash(hashId, shared);
 							h.ebxxw(secret);
 							kem.Dispose();
 						}
 						else
 						{
-							secret = ours.cmdwu(serverValue);
+							secret = ours.DeriveSharedSecret(serverValue);
 							h.wtzoo(secret);
 						}
 					}
@@ -213,7 +213,7 @@ namespace Security.Tests
 					wrapped.ebxxw(hostKeyBlob);
 					hostKeyBlob = wrapped.cnxlu();
 				}
-				Assert.True(new SshPublicKey(hostKeyBlob).empqg(reply.ReadBinary(), hash, hostKey), "host key signature");
+				Assert.True(new SshPublicKey(hostKeyBlob).VerifySignature(reply.ReadBinary(), hash, hostKey), "host key signature");
 				sessionId ??= hash;
 
 				// Strict kex resets the sequence numbers after every NEWKEYS.

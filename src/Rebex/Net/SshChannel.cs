@@ -1,7 +1,7 @@
 /*
  * One channel of the SSH connection service (RFC 4254, sections 5 and 6) on the server side. It
  * keeps both windows: the client's (how much we may still send, raised by WINDOW_ADJUST) and ours
- * (how much the client may still send, re-opened through pnxlb up to the handler's free space).
+ * (how much the client may still send, re-opened through AdjustWindowAsync up to the handler's free space).
  * A session channel gets its handler from a shell, exec or subsystem request; data and EOF that
  * arrive before it are kept and handed over once it is started. exit-status, EOF and CLOSE are
  * each sent once.
@@ -15,7 +15,7 @@ using Rebex;
 
 namespace Rebex.Net
 {
-    internal class SshChannel : qcfml, ibsms
+    internal class SshChannel : IOutgoingChannel, ibsms
     {
         private const byte MsgWindowAdjust = 93;
         private const byte MsgData = 94;
@@ -62,17 +62,17 @@ namespace Rebex.Net
         /// </summary>
         public IDictionary<string, string> Environment { get; }
 
-        public int qoaby
+        public int ChannelId
         {
             get { return localId; }
         }
 
-        public string fwkkp
+        public string ClientSoftwareIdentifier
         {
             get { return connection.Transport.fwkkp; }
         }
 
-        public object jgrxz
+        public object Handler
         {
             get { return handler; }
         }
@@ -106,7 +106,7 @@ namespace Rebex.Net
             handler = channelHandler;
         }
 
-        public Task<int> moeig(lqewi<byte> data, CancellationToken cancellationToken)
+        public Task<int> SendAsync(lqewi<byte> data, CancellationToken cancellationToken)
         {
             return SendDataAsync(-1, data, cancellationToken);
         }
@@ -183,7 +183,7 @@ namespace Rebex.Net
         /// Re-opens the client's window up to the handler's free receive space. Small increases are
         /// held back while the client still has at least half of that space.
         /// </summary>
-        public async Task pnxlb()
+        public async Task AdjustWindowAsync()
         {
             int increase;
             lock (sync)
@@ -209,7 +209,7 @@ namespace Rebex.Net
             }
         }
 
-        public async Task clhyc(int? exitStatus)
+        public async Task CloseAsync(int? exitStatus)
         {
             bool sendStatus;
             bool sendEof;
@@ -288,7 +288,7 @@ namespace Rebex.Net
                         {
                             localWindow -= length;
                         }
-                        await pnxlb().ConfigureAwait(false);
+                        await AdjustWindowAsync().ConfigureAwait(false);
                         break;
                     }
                 case MsgEof:
@@ -357,7 +357,7 @@ namespace Rebex.Net
                     return;
                 }
             }
-            await current.awnff(data).ConfigureAwait(false);
+            await current.ProcessAsync(data).ConfigureAwait(false);
         }
 
         private async Task ReceiveCloseAsync()
@@ -406,7 +406,7 @@ namespace Rebex.Net
         {
             try
             {
-                await current.hoidm().ConfigureAwait(false);
+                await current.StopAsync().ConfigureAwait(false);
             }
             finally
             {
@@ -487,7 +487,7 @@ namespace Rebex.Net
             {
                 created.cejzn(terminalType, columns, rows);
             }
-            await created.hlwxk(this, command).ConfigureAwait(false);
+            await created.InitializeAsync(this, command).ConfigureAwait(false);
             List<lqewi<byte>> data;
             bool eof;
             lock (sync)
@@ -507,14 +507,14 @@ namespace Rebex.Net
             {
                 foreach (lqewi<byte> chunk in data)
                 {
-                    await created.awnff(chunk).ConfigureAwait(false);
+                    await created.ProcessAsync(chunk).ConfigureAwait(false);
                 }
             }
             if (eof)
             {
                 await created.dvtbd().ConfigureAwait(false);
             }
-            await pnxlb().ConfigureAwait(false);
+            await AdjustWindowAsync().ConfigureAwait(false);
             return true;
         }
 
@@ -525,12 +525,12 @@ namespace Rebex.Net
         {
             try
             {
-                await current.saief().ConfigureAwait(false);
+                await current.StartAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 connection.Transport.ffdrn(LogLevel.Error, "Channel {0}: start failed: {1}", localId, ex);
-                await clhyc(null).ConfigureAwait(false);
+                await CloseAsync(null).ConfigureAwait(false);
                 await StopHandlerAsync(current).ConfigureAwait(false);
             }
         }

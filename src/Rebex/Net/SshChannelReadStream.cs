@@ -1,6 +1,6 @@
 /*
- * Receive side of a channel as a Stream: the channel handler puts received data in (sjeav) and
- * marks the end of input (pwzcs); Read waits for data and returns 0 at the end. llauw is the free
+ * Receive side of a channel as a Stream: the channel handler puts received data in (TryAddData) and
+ * marks the end of input (TrySetEndOfInput); Read waits for data and returns 0 at the end. FreeSpace is the free
  * space, which becomes the client's window. With ohzrg.ijqpc each read tells the owner that space
  * was freed; with ohzrg.mmxlc a stopped stream reads as ended instead of throwing.
  */
@@ -14,10 +14,10 @@ using Rebex;
 
 namespace Rebex.Net
 {
-    internal class SshChannelReadStream : Stream, lhuns
+    internal class SshChannelReadStream : Stream, IReceiveBuffer
     {
         private readonly int capacity;
-        private readonly zdxhe logger;
+        private readonly ObjectLogger logger;
         private readonly ohzrg flags;
         private readonly object sync = new object();
         private readonly LinkedList<ArraySegment<byte>> chunks = new LinkedList<ArraySegment<byte>>();
@@ -25,16 +25,16 @@ namespace Rebex.Net
         private int buffered;
         private bool endOfInput;
         private bool stopped;
-        private dtjic owner;
+        private IStopRequestHandler owner;
 
-        public SshChannelReadStream(int capacity, zdxhe logger, ohzrg flags)
+        public SshChannelReadStream(int capacity, ObjectLogger logger, ohzrg flags)
         {
             this.capacity = capacity;
             this.logger = logger;
             this.flags = flags;
         }
 
-        public void SetOwner(dtjic owner)
+        public void SetOwner(IStopRequestHandler owner)
         {
             this.owner = owner;
         }
@@ -42,7 +42,7 @@ namespace Rebex.Net
         /// <summary>
         /// Free receive space.
         /// </summary>
-        public int llauw
+        public int FreeSpace
         {
             get
             {
@@ -53,7 +53,7 @@ namespace Rebex.Net
             }
         }
 
-        public bool sjeav(lqewi<byte> data)
+        public bool TryAddData(lqewi<byte> data)
         {
             byte[] copy = data.ToArray();
             lock (sync)
@@ -69,7 +69,7 @@ namespace Rebex.Net
             return true;
         }
 
-        public bool pwzcs()
+        public bool TrySetEndOfInput()
         {
             lock (sync)
             {
@@ -140,7 +140,7 @@ namespace Rebex.Net
             }
             if (read > 0 && (flags & ohzrg.ijqpc) != 0 && owner != null)
             {
-                ltlue.urcox(owner.rglqc());
+                ltlue.urcox(owner.OnDataConsumedAsync());
             }
             return read;
         }
@@ -176,7 +176,7 @@ namespace Rebex.Net
                 StopIoAsync();
                 if (logger != null)
                 {
-                    logger.qnuoq(LogLevel.Debug, "SSH", "SshChannelReadStream disposed.");
+                    logger.Write(LogLevel.Debug, "SSH", "SshChannelReadStream disposed.");
                 }
             }
             base.Dispose(disposing);

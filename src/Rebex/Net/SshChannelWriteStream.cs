@@ -13,14 +13,14 @@ namespace Rebex.Net
 {
     internal class SshChannelWriteStream : Stream
     {
-        private readonly qcfml channel;
-        private readonly dtjic owner;
+        private readonly IOutgoingChannel channel;
+        private readonly IStopRequestHandler owner;
         private readonly ohzrg flags;
         private readonly int kind;
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
         private int stopped;
 
-        public SshChannelWriteStream(qcfml channel, dtjic owner, smszp state, ohzrg flags, int kind)
+        public SshChannelWriteStream(IOutgoingChannel channel, IStopRequestHandler owner, OneShotLatch state, ohzrg flags, int kind)
         {
             this.channel = channel;
             this.owner = owner;
@@ -47,7 +47,7 @@ namespace Rebex.Net
                     while (!data.iawts)
                     {
                         int sent = kind < 0
-                            ? await channel.moeig(data, linked.Token).ConfigureAwait(false)
+                            ? await channel.SendAsync(data, linked.Token).ConfigureAwait(false)
                             : await channel.SendExtendedAsync(kind, data, linked.Token).ConfigureAwait(false);
                         data = data.aokgb(sent);
                     }
@@ -57,7 +57,7 @@ namespace Rebex.Net
             {
                 if (owner != null)
                 {
-                    ltlue.urcox(owner.pbgvr(this));
+                    ltlue.urcox(owner.StopAsync(this));
                 }
                 if (!quiet || cancellationToken.IsCancellationRequested)
                 {

@@ -6,7 +6,7 @@ namespace Rebex.Net
 	public class SshCipher
 	{
 		/// <summary>No SSH algorithms negotiated.</summary>
-		internal static readonly SshCipher uwpnc = new SshCipher(null, null, null, null, null);
+		internal static readonly SshCipher None = new SshCipher(null, null, null, null, null);
 
 		internal SshCipher(string keyExchange, string hostKey, string encryptionInbound, string encryptionOutbound, string compression)
 		{

@@ -11,14 +11,14 @@ namespace Rebex.Net
 		/// <summary>
 		/// True when the failure is expected and is not reported as a session error.
 		/// </summary>
-		internal bool amebv { get; }
+		internal bool IsQuiet { get; }
 
 		internal gbvrc Reason { get; }
 
 		internal SshException(bool quiet, gbvrc reason, string message)
 			: base(message)
 		{
-			amebv = quiet;
+			IsQuiet = quiet;
 			Reason = reason;
 		}
 	}

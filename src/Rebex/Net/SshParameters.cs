@@ -40,14 +40,14 @@ namespace Rebex.Net
 			get { return minimumDiffieHellmanKeySize; }
 			set
 			{
-				if (value < 1024 || value > tzmjd())
+				if (value < 1024 || value > GetMaximumDiffieHellmanKeySize())
 					throw new ArgumentOutOfRangeException("value", value, "Invalid key size.");
 				minimumDiffieHellmanKeySize = value;
 			}
 		}
 
 		/// <summary>The maximal group size (in bits) used in group exchange.</summary>
-		internal int tzmjd()
+		internal int GetMaximumDiffieHellmanKeySize()
 		{
 			return 8192;
 		}
@@ -55,7 +55,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// The key-exchange names of the list; group exchange only when groups are available.
 		/// </summary>
-		internal string[] svjds(string algorithms, bool groupExchangeAvailable)
+		internal string[] FilterKeyExchangeAlgorithms(string algorithms, bool groupExchangeAvailable)
 		{
 			var list = new List<string>();
 			foreach (string name in algorithms.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -120,7 +120,7 @@ namespace Rebex.Net
 		/// certificates held, in order of preference. x509v3-rsa2048-sha256 needs an RSA
 		/// certificate of 2048 bits or more.
 		/// </summary>
-		internal List<string> slukm(SshHostKeyAlgorithm keys, SshHostKeyAlgorithm certificates, int rsaCertificateKeySize)
+		internal List<string> GetHostKeyAlgorithms(SshHostKeyAlgorithm keys, SshHostKeyAlgorithm certificates, int rsaCertificateKeySize)
 		{
 			var list = new List<string>();
 			foreach (var entry in HostKeyNames)

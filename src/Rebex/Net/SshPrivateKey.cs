@@ -81,7 +81,7 @@ namespace Rebex.Net
 		{
 			this.chain = chain ?? throw new ArgumentNullException(nameof(chain));
 			Certificate leaf = chain.LeafCertificate ?? throw new ArgumentException("CertificateChain lacks the leaf certificate.", nameof(chain));
-			int index = Array.IndexOf(SshPublicKey.Oids, leaf.kfhwc() ?? leaf.estri().Oid.Value);
+			int index = Array.IndexOf(SshPublicKey.Oids, leaf.GetKeyCurveOid() ?? leaf.GetPublicKey().Oid.Value);
 			if (index >= 0)
 			{
 				KeyAlgorithm = SshPublicKey.Algorithms[index];
@@ -103,7 +103,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Whether the key carries an OpenSSH certificate.
 		/// </summary>
-		internal bool blqid => openSshCertificate != null;
+		internal bool HasOpenSshCertificate => openSshCertificate != null;
 
 		public CertificateChain GetCertificateChain() => chain;
 
@@ -112,13 +112,13 @@ namespace Rebex.Net
 		/// <summary>
 		/// The public key blob (K_S) under a host key algorithm name.
 		/// </summary>
-		internal byte[] wtbyi(string algorithm) => blqid && SshAlgorithmNames.IsCertificateAlgorithm(algorithm) ? (byte[])openSshCertificate.Clone() : SshPublicKey.GetBlob(Key, chain, algorithm);
+		internal byte[] GetPublicKey(string algorithm) => HasOpenSshCertificate && SshAlgorithmNames.IsCertificateAlgorithm(algorithm) ? (byte[])openSshCertificate.Clone() : SshPublicKey.GetBlob(Key, chain, algorithm);
 
 		/// <summary>
 		/// Signs data under a host key algorithm name: the SSH signature blob, or with
 		/// signatureOnly just the signature inside it.
 		/// </summary>
-		internal byte[] pwfnx(byte[] data, string algorithm, bool signatureOnly)
+		internal byte[] Sign(byte[] data, string algorithm, bool signatureOnly)
 		{
 			// A certificate algorithm signs as the plain one, e.g. rsa-sha2-512-cert-v01@openssh.com as rsa-sha2-512.
 			if (SshAlgorithmNames.IsCertificateAlgorithm(algorithm))

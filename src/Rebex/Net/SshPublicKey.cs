@@ -89,7 +89,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Verifies an SSH signature blob over data; a malformed or wrong signature gives false.
 		/// </summary>
-		internal bool empqg(byte[] signature, byte[] data, string algorithm)
+		internal bool VerifySignature(byte[] signature, byte[] data, string algorithm)
 		{
 			try
 			{
@@ -114,7 +114,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// The signature inside an SSH signature blob, with the OID of its algorithm.
 		/// </summary>
-		internal static byte[] ffbxj(byte[] signature, out string oid)
+		internal static byte[] ParseSignature(byte[] signature, out string oid)
 		{
 			int pos = 0;
 			oid = SshAlgorithmNames.GetSignatureAlgorithmOid(Encoding.ASCII.GetString(ReadString(signature, ref pos)));

@@ -6,7 +6,7 @@ namespace Rebex.Net
 	public class TlsCipher
 	{
 		/// <summary>No TLS in use.</summary>
-		internal static readonly TlsCipher rjhxf = new TlsCipher(TlsVersion.None, null);
+		internal static readonly TlsCipher None = new TlsCipher(TlsVersion.None, null);
 
 		internal TlsCipher(TlsVersion protocol, string cipherSuite)
 		{

@@ -183,9 +183,9 @@ namespace Rebex.Net.Servers
 					if (value != null)
 					{
 						string oid;
-						// A present signature is run through SshPublicKey.ffbxj and the out oid is
+						// A present signature is run through SshPublicKey.ParseSignature and the out oid is
 						// discarded; a null signature is returned as null.
-						value = SshPublicKey.ffbxj(m_authData.Signature, out oid);
+						value = SshPublicKey.ParseSignature(m_authData.Signature, out oid);
 					}
 					return value;
 				default:
@@ -214,7 +214,7 @@ namespace Rebex.Net.Servers
 				Certificate = key.GetCertificateChain();
 			else
 			{
-				var cert = session.yyjkg as dalvino.luaeo;
+				var cert = session.Connection as dalvino.luaeo;
 				if (cert != null)
 				{
 					Certificate = cert.fayeb;

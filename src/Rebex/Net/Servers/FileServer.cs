@@ -227,7 +227,7 @@ namespace Rebex.Net.Servers
 
 			// The handler runs inside the session's acquired context, which the using block
 			// releases even if the handler throws.
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				try { h(this, args); }
 				catch (Exception e) { this.OnHandlerException(e, "PreNegotiation"); return new Server.PreNegotiationResponse(false); }

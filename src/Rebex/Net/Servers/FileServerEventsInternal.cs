@@ -1,7 +1,7 @@
 /*
  * Raises the server's public events for internal callers and supplies per-module settings: which
  * file system to use, which text encoding to use, and shell environment values. Each On method
- * reads its delegate into a local once, runs it inside session.smxxg, and logs handler
+ * reads its delegate into a local once, runs it inside session.SetCurrent, and logs handler
  * exceptions instead of rethrowing them. The return values differ by event. With no subscriber,
  * PathAccessAuthorization allows access, ShellCommand reports false and TunnelRequested reports
  * true. A handler that throws gives false for all three.
@@ -35,7 +35,7 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				FileTransferredEventArgs args = new FileTransferredEventArgs(session, user, path, length, failed);
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try { h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "FileDownloaded"); }
@@ -62,7 +62,7 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				FileTransferredEventArgs args = new FileTransferredEventArgs(session, user, path, length, failed);
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try { h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "FileUploaded"); }
@@ -91,7 +91,7 @@ namespace Rebex.Net.Servers
 			if (h != null)
 			{
 				PathAccessAuthorizationEventArgs args = new PathAccessAuthorizationEventArgs(session, user, virtualPath, operation, action);
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try { h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "PathAccessAuthorization"); return false; }
@@ -124,7 +124,7 @@ namespace Rebex.Net.Servers
 			EventHandler<ShellCommandEventArgs> h = this.ShellCommand;
 			if (h != null)
 			{
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try { h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "ShellCommand"); return false; }
@@ -153,7 +153,7 @@ namespace Rebex.Net.Servers
 			EventHandler<TunnelRequestedEventArgs> h = this.TunnelRequested;
 			if (h != null)
 			{
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try	{ h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "TunnelRequested"); return false; }
@@ -181,7 +181,7 @@ namespace Rebex.Net.Servers
 			EventHandler<TunnelClosedEventArgs> h = this.TunnelClosed;
 			if (h != null)
 			{
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try { h(this, args); }
 					catch (Exception e) { this.OnHandlerException(e, "TunnelClosed"); }

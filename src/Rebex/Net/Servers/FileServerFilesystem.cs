@@ -23,7 +23,7 @@ namespace Rebex.Net.Servers
 
 		private IDisposable Lock()
 		{
-			return session.smxxg();
+			return session.SetCurrent();
 		}
 
 		private void Log(LogLevel level, string format, params object[] args)
@@ -52,7 +52,7 @@ namespace Rebex.Net.Servers
 				? FileSystemOperation.List 
 				: FileSystemOperation.Read;
 
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				chrootJail = new ChrootJail(basePath, baseImplementation);
 			}
@@ -172,7 +172,7 @@ namespace Rebex.Net.Servers
 
 		IFileServerDirectory IFileServerFilesystem.OpenDirectory(string path, string expression)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try
@@ -191,7 +191,7 @@ namespace Rebex.Net.Servers
 
 		IAsyncFileServerFile IAsyncFileServerFilesystem.OpenFileAsync(string path, FileOpenMode mode, FileOpenAccess access)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				FileSystemOperation operation;
 				bool? createRequest;
@@ -224,7 +224,7 @@ namespace Rebex.Net.Servers
 
 		IFileServerFile IFileServerFilesystem.OpenFile(string path, FileOpenMode mode, FileOpenAccess access)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				FileSystemOperation operation;
 				bool? createRequest;
@@ -257,7 +257,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.CreateDirectory(string path)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try
@@ -275,7 +275,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.RemoveDirectory(string path)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
                 bool result = false;
 				try
@@ -293,7 +293,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.DeleteFile(string path)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try
@@ -311,7 +311,7 @@ namespace Rebex.Net.Servers
 
 		FilesystemItem IFileServerFilesystem.GetItemInfo(string path)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				FilesystemItem item = null;
 				bool result = false;
@@ -332,7 +332,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.SetItemInfo(string path, FilesystemItem item)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try
@@ -350,7 +350,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.CopyFile(string sourceFileName, string targetFileName)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try
@@ -370,7 +370,7 @@ namespace Rebex.Net.Servers
 
 		void IFileServerFilesystem.MoveFile(string sourceFileName, string targetFileName)
 		{
-			using (session.smxxg())
+			using (session.SetCurrent())
 			{
 				bool result = false;
 				try

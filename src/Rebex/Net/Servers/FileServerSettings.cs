@@ -353,7 +353,7 @@ namespace Rebex.Net.Servers
 			set
 			{
 				// The bounds are inclusive, in bytes: 131072 (128 × 1024) up to 67108864 (64 ×
-				// 1024 × 1024). Writes through iqqui also reach this check.
+				// 1024 × 1024). Writes through SetOption also reach this check.
 				if (value < 128 * 1024 || value > 64 * 1024 * 1024)
 					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
@@ -394,7 +394,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Host name for GSSAPI service targets; null means the machine name.
 		/// </summary>
-		internal string zzxml { get; set; }
+		internal string GssapiHostName { get; set; }
 
 		/// <summary>
 		/// Log level of filesystem errors.
@@ -903,7 +903,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <inheritdoc />
-		internal override object lqdvv(string name)
+		internal override object GetOption(string name)
 		{
 			// The keys are the property names produced by nameof, so renaming a property changes
 			// the accepted key. Names not listed fall through to the base class, and values come
@@ -927,12 +927,12 @@ namespace Rebex.Net.Servers
 				case nameof(FtpSoftwareVersion):
 					return FtpSoftwareVersion;
 				default:
-					return base.lqdvv(name);
+					return base.GetOption(name);
 			}
 		}
 
 		/// <inheritdoc />
-		internal override void iqqui(string name, object value)
+		internal override void SetOption(string name, object value)
 		{
 			switch (name)
 			{
@@ -981,7 +981,7 @@ namespace Rebex.Net.Servers
 
 				default:
 					// Unlisted names are passed unchanged to the base class implementation.
-					base.iqqui(name, value);
+					base.SetOption(name, value);
 					break;
 			}
 		}

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Rebex.IO.FileSystem;
+using dalvino;
 namespace Rebex.Net.Servers
 {
     public class FileServerUser : ServerUser, IOptions, ICallbackFactory

@@ -4,7 +4,7 @@
  * lacks with null or ShellType.Default and forwards to the internal five-argument Add. That method
  * constructs the user, passes it to the inherited Add(user) and returns it. These methods only
  * forward, so the checks listed in the exception docs are made by the FileServerUser constructor
- * or the inherited Add, not here. llykh hands each stored ServerUser to
+ * or the inherited Add, not here. ConvertUser hands each stored ServerUser to
  * FileServerUser.From for conversion.
  */
 using System;
@@ -31,7 +31,7 @@ namespace Rebex.Net.Servers
 		// location: helper
 		//
 
-		internal override FileServerUser llykh(ServerUser user)
+		internal override FileServerUser ConvertUser(ServerUser user)
 		{
 			// Conversion of each stored ServerUser is left entirely to
 			// FileServerUser.From.

@@ -138,9 +138,9 @@ namespace Rebex.Net.Servers
 
 			SshAuthMethod = SshAuthenticationMethod.Any;
 
-			// A certificate is exposed only when the session's yyjkg is a luaeo; otherwise
+			// A certificate is exposed only when the session's Connection is a luaeo; otherwise
 			// Certificate stays null.
-			var cert = (session.yyjkg as dalvino.luaeo);
+			var cert = (session.Connection as dalvino.luaeo);
 			if (cert != null)
 			{
 				Certificate = cert.fayeb;

@@ -1,7 +1,7 @@
 /*
  * Gives the public view of one connected client session, backed by an internal coqri object that
  * supplies the identifier, state, endpoints, timestamps and user. A thread-local slot records
- * which session the current thread serves: smxxg attaches this session to the slot and returns a
+ * which session the current thread serves: SetCurrent attaches this session to the slot and returns a
  * disposable, and a thread already serving another session is refused. Protocol-specific
  * properties check whether the backing object is the SSH type xsrfk or the FTP type luaeo and fall
  * back to defaults otherwise. Close and CloseAsync end the session through the backing object, and
@@ -25,14 +25,14 @@ namespace Rebex.Net.Servers
    {
       /// <summary>
       /// Reads the thread-local slot, so the value is null on any thread that has not attached a
-      /// session through smxxg.
+      /// session through SetCurrent.
       /// </summary>
       public static ServerSession Current => currentSession.Value;
 
       /// <summary>
       /// Sets current <see cref="ServerSession"/> on this thread and resets it when the returned object is disposed.
       /// </summary>
-      internal IDisposable smxxg()
+      internal IDisposable SetCurrent()
       {
          EnsureNoForeignSession();
          // When the slot is empty, a tzhqn holding this session and the slot is returned. When
@@ -66,12 +66,12 @@ namespace Rebex.Net.Servers
       /// Every public property and method reads from or delegates to this backing object, which the
       /// constructor assigns and nothing replaces.
       /// </summary>
-      internal coqri yyjkg { get; }
+      internal coqri Connection { get; }
 
       /// <summary>
       /// Gets the unique session identifier.
       /// </summary>
-      public int Id => yyjkg.nutme;
+      public int Id => Connection.nutme;
 
       /// <summary>
       /// Gets a user-defined context for a protocol session or null. Use this to pass user defined session related data between session created and closed event handlers.
@@ -81,36 +81,36 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets a session state.
       /// </summary>
-      public SessionState State => (SessionState)yyjkg.rtnpg;
+      public SessionState State => (SessionState)Connection.rtnpg;
 
       // SSH only
       /// <summary>
       /// Gets the symmetric algorithm type used for encrypting data sent to client. Returns a default value for non-SSH sessions.
       /// </summary>
-      public SshCipher Cipher => (yyjkg as xsrfk)?.sysxh ?? SshCipher.uwpnc;
+      public SshCipher Cipher => (Connection as xsrfk)?.sysxh ?? SshCipher.None;
 
       /// <summary>
       /// Gets a value indicating whether this <see cref="ServerSession"/> runs over SSH.
       /// </summary>
-      public bool IsSsh => yyjkg is xsrfk;
+      public bool IsSsh => Connection is xsrfk;
 
 
       // FTP only:
       /// <summary>
       /// Returns if FTP session is encrypted (secured) and defines the encryption algorithm.
       /// </summary>
-      public TlsCipher TlsCipher => (yyjkg as luaeo)?.czabt ?? TlsCipher.rjhxf;
+      public TlsCipher TlsCipher => (Connection as luaeo)?.czabt ?? TlsCipher.None;
 
       /// <summary>
       /// Gets a value indicating whether this <see cref="ServerSession"/> is speaking FTP protocol.
       /// </summary>
-      public bool IsFtp => yyjkg is luaeo;
+      public bool IsFtp => Connection is luaeo;
 
       // SSH only:
       /// <summary>
       /// Returns information about the SSH client of the session. The result is null for non-SSH sessions.
       /// </summary>
-      public SshClientInfo GetRemoteInfo() => (yyjkg as xsrfk)?.jcqwr() as SshClientInfo;
+      public SshClientInfo GetRemoteInfo() => (Connection as xsrfk)?.jcqwr() as SshClientInfo;
 
       /// <summary>
       /// Gets the user name of the user authenticated into the <see cref="ServerSession"/>.
@@ -120,48 +120,48 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets the <see cref="Rebex.Net.Servers.ServerUser"/> account data referencing the authenticated <see cref="ServerSession"/>.
       /// </summary>
-      public ServerUser User => yyjkg.mgjwv as ServerUser;
+      public ServerUser User => Connection.mgjwv as ServerUser;
 
       /// <summary>
       /// Gets the IP address of the remote client to which the session is connected.
       /// </summary>
-      public IPAddress ClientAddress => fichz.qgfls(yyjkg.mzert);
+      public IPAddress ClientAddress => fichz.qgfls(Connection.mzert);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the remote connected client
       /// </summary>
-      public EndPoint ClientEndPoint => yyjkg.mzert;
+      public EndPoint ClientEndPoint => Connection.mzert;
 
       /// <summary>
       /// Gets the IP address of the server to which the session is connected from the client.
       /// </summary>
-      public IPAddress ServerAddress => fichz.qgfls(yyjkg.pwvne);
+      public IPAddress ServerAddress => fichz.qgfls(Connection.pwvne);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the server to which the session is connected from the client
       /// </summary>
-      public EndPoint ServerEndPoint => yyjkg.pwvne;
+      public EndPoint ServerEndPoint => Connection.pwvne;
 
       /// <summary>
       /// Gets the timespan of the session existence on the server.
       /// </summary>
-      public TimeSpan Duration => DateTime.UtcNow - yyjkg.voplt;
+      public TimeSpan Duration => DateTime.UtcNow - Connection.voplt;
 
       /// <summary>
       /// Gets the UTC date and time of the last activity in the session.
       /// </summary>
-      public DateTime LastActivity => yyjkg.gawen;
+      public DateTime LastActivity => Connection.gawen;
 
       /// <summary>
       /// Gets the software identifier send by client during the connection. Typically carrying information about operating system and version.
       /// </summary>
-      public string ClientSoftwareIdentifier => yyjkg.fwkkp;
+      public string ClientSoftwareIdentifier => Connection.fwkkp;
 
-      internal Task lwqqo => yyjkg.orstv;
+      internal Task Completion => Connection.orstv;
 
       internal ServerSession(coqri session)
       {
-         yyjkg = session;
+         Connection = session;
       }
 
       /// <summary>
@@ -178,12 +178,12 @@ namespace Rebex.Net.Servers
       {
          // ConfigureAwait(false) lets the continuation run without returning to the caller's
          // synchronization context.
-         await yyjkg.hdhli().ConfigureAwait(false);
+         await Connection.hdhli().ConfigureAwait(false);
       }
 
       public async Task DisposeAsync()
       {
-         await yyjkg.DisposeAsync().ConfigureAwait(false);
+         await Connection.DisposeAsync().ConfigureAwait(false);
       }
 
       public void SendMessage(string message)
@@ -197,16 +197,16 @@ namespace Rebex.Net.Servers
          // every matching sub-session.
          byte[] buf = EncodingTools.Default.GetBytes(message);
 
-         foreach (ibsms session in yyjkg.bjhnz())
+         foreach (ibsms session in Connection.bjhnz())
          {
-            // Only sub-sessions whose jgrxz is an ISessionContext receive the message; all others are
+            // Only sub-sessions whose Handler is an ISessionContext receive the message; all others are
             // skipped without error.
-            if (session.jgrxz is ISessionContext sshsession)
+            if (session.Handler is ISessionContext sshsession)
             {
-               pgqgw stream = sshsession.Transfer;
+               PseudoTerminal stream = sshsession.Transfer;
 
                // the stream may not be present yet
-               stream?.mbuwi(buf, 0, buf.Length);
+               stream?.Write(buf, 0, buf.Length);
             }
          }
       }

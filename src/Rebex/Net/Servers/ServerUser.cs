@@ -2,7 +2,7 @@
  * Holds server user accounts: a name, an optional group and a password stored only as a random
  * salt plus an HMAC-SHA256 of its UTF-8 bytes. SetPassword creates a new salt and hash, and
  * CheckPassword recomputes the HMAC with the stored salt and compares the result through
- * oyaur.qxdqo. A copy constructor links a copy to its source, which hcbeh returns.
+ * oyaur.qxdqo. A copy constructor links a copy to its source, which GetOriginal returns.
  * ServerUserCollection builds users from a name and password and stores the given instances
  * themselves.
  */
@@ -33,7 +33,7 @@ namespace Rebex.Net.Servers
       /// Returning the argument unchanged means the collection keeps the caller's own object, so
       /// later SetPassword or SetGroup calls on it affect the stored user.
       /// </summary>
-      internal override ServerUser llykh(ServerUser user) => user; // no copying
+      internal override ServerUser ConvertUser(ServerUser user) => user; // no copying
 
       /// <summary>
       /// Adds a user to the collection by creating a <see cref="ServerUser"/> with <paramref name="userName"/> and <paramref name="password"/>.
@@ -60,9 +60,9 @@ namespace Rebex.Net.Servers
       public string Name { get; private set; }
       public string Group { get; private set; }
 
-      internal const string ylohw = "users";
+      internal const string DefaultGroupName = "users";
       /// <summary>
-      /// Set only by the copy constructor; hcbeh uses it to resolve a copy back to its source.
+      /// Set only by the copy constructor; GetOriginal uses it to resolve a copy back to its source.
       /// </summary>
       private readonly ServerUser original;
 
@@ -74,7 +74,7 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Returns the user this instance was copied from, or this instance if it is not a copy.
       /// </summary>
-      internal ServerUser hcbeh() => this.original ?? this;
+      internal ServerUser GetOriginal() => this.original ?? this;
 
       /// <summary>
       /// Used only for None, which has no name and no password hash, so CheckPassword on it always
@@ -177,9 +177,9 @@ namespace Rebex.Net.Servers
          if (group != null)
          {
             // Names of 1 to 32 characters that do not start with dot or dash are accepted if they
-            // pass adgom.yyfwq with the extra characters dot, dash and underscore. For example,
+            // pass StringHelper.IsAlphanumericOr with the extra characters dot, dash and underscore. For example,
             // "-ops" and "" are rejected, and null skips all checks and clears the group.
-            if (group.Length <= 0 || group.Length > 32 || group[0] == dash || group[0] == dot || !adgom.yyfwq(group, groupChars))
+            if (group.Length <= 0 || group.Length > 32 || group[0] == dash || group[0] == dot || !StringHelper.IsAlphanumericOr(group, groupChars))
             {
                throw new ArgumentException("Invalid group.", nameof(group));
             }
@@ -199,7 +199,7 @@ namespace Rebex.Net.Servers
       private static readonly char dot = '.';
       private static readonly char dash = '-';
       /// <summary>
-      /// Extra characters handed to adgom.yyfwq; dot and dash are allowed after the first character
+      /// Extra characters handed to StringHelper.IsAlphanumericOr; dot and dash are allowed after the first character
       /// only.
       /// </summary>
       private static readonly char[] groupChars = { dot, dash, '_' };

@@ -20,7 +20,7 @@ namespace Rebex.Net.Servers
 		/// Never null: an empty array when no arguments were supplied.
 		/// </summary>
 		private string[] m_parsedArgs;
-		private dalvino.wsqhv m_args;
+		private dalvino.CommandArguments m_args;
 		/// <summary>
 		/// Stays null unless the handler assigns an action.
 		/// </summary>
@@ -77,7 +77,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string RawArguments
 		{
-			get { return m_args != null ? m_args.bankq : string.Empty; }
+			get { return m_args != null ? m_args.RawText : string.Empty; }
 		}
 
 		/// <summary>
@@ -191,17 +191,17 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal ShellCommandEventArgs(ServerUser user, string command, dalvino.wsqhv commandArguments, ServerSession session, dalvino.IReplyWriter stream, string subName)
+		internal ShellCommandEventArgs(ServerUser user, string command, dalvino.CommandArguments commandArguments, ServerSession session, dalvino.IReplyWriter stream, string subName)
 		{
 			m_user = user;
 			m_command = command;
 			m_args = commandArguments;
-			// A null argument object gives an empty Arguments array; otherwise psgcb is converted
+			// A null argument object gives an empty Arguments array; otherwise Words is converted
 			// with ToArray.
 			if (commandArguments == null)
 				m_parsedArgs = new string[0];
 			else
-				m_parsedArgs = commandArguments.psgcb.ToArray();
+				m_parsedArgs = commandArguments.Words.ToArray();
 			this.session = session;
 			this.m_stream = stream;
 			// Stored as given; the documentation says it is null for commands that are not

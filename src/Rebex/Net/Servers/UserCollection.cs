@@ -1,6 +1,6 @@
 /*
  * The users of a server, over the server's case-insensitive dictionary. Subclasses turn a stored
- * ServerUser into the collection's user type (llykh).
+ * ServerUser into the collection's user type (ConvertUser).
  */
 using System;
 using System.Collections;
@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers
 			this.users = users;
 		}
 
-		internal abstract T llykh(ServerUser user);
+		internal abstract T ConvertUser(ServerUser user);
 
 		/// <summary>
 		/// Gets the number of users.
@@ -43,7 +43,7 @@ namespace Rebex.Net.Servers
 				{
 					users.TryGetValue(userName, out user);
 				}
-				return user == null ? null : llykh(user);
+				return user == null ? null : ConvertUser(user);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace Rebex.Net.Servers
 			{
 				snapshot = users.Values.ToArray();
 			}
-			return snapshot.Select(llykh).GetEnumerator();
+			return snapshot.Select(ConvertUser).GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()

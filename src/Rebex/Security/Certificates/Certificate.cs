@@ -50,7 +50,7 @@ namespace Rebex.Security.Certificates
 		{
 			get
 			{
-				string oid = estri().Oid.Value;
+				string oid = GetPublicKey().Oid.Value;
 				switch (oid)
 				{
 					case AsymmetricKeyAlgorithm.RsaOid: return KeyAlgorithm.RSA;
@@ -69,12 +69,12 @@ namespace Rebex.Security.Certificates
 		/// <summary>
 		/// The public key with its algorithm identifier.
 		/// </summary>
-		internal PublicKey estri() => X509Certificate.PublicKey;
+		internal PublicKey GetPublicKey() => X509Certificate.PublicKey;
 
 		/// <summary>
-		/// The certificate's signature algorithm identifier, in the same form as estri.
+		/// The certificate's signature algorithm identifier, in the same form as GetPublicKey.
 		/// </summary>
-		internal PublicKey cbvcj()
+		internal PublicKey GetSignatureAlgorithm()
 		{
 			AsnReader certificate = new AsnReader(X509Certificate.RawData, AsnEncodingRules.DER).ReadSequence();
 			certificate.ReadEncodedValue();
@@ -87,16 +87,16 @@ namespace Rebex.Security.Certificates
 		/// <summary>
 		/// The key's curve OID, or the ML-DSA OID; null for other keys.
 		/// </summary>
-		internal string kfhwc() => epmou.zcimt(estri());
+		internal string GetKeyCurveOid() => epmou.zcimt(GetPublicKey());
 
 		/// <summary>
 		/// Self-issued: the issuer is the subject.
 		/// </summary>
-		internal bool zzqtp => X509Certificate.SubjectName.RawData.AsSpan().SequenceEqual(X509Certificate.IssuerName.RawData);
+		internal bool IsSelfIssued => X509Certificate.SubjectName.RawData.AsSpan().SequenceEqual(X509Certificate.IssuerName.RawData);
 
 		internal SignatureHashAlgorithm GetSignatureHashAlgorithm()
 		{
-			PublicKey algorithm = cbvcj();
+			PublicKey algorithm = GetSignatureAlgorithm();
 			switch (algorithm.Oid.Value)
 			{
 				case "1.2.840.113549.1.1.5":
@@ -144,7 +144,7 @@ namespace Rebex.Security.Certificates
 		private AsymmetricKeyAlgorithm CreateKey()
 		{
 			X509Certificate2 c = X509Certificate;
-			string oid = estri().Oid.Value;
+			string oid = GetPublicKey().Oid.Value;
 			switch (oid)
 			{
 				case AsymmetricKeyAlgorithm.RsaOid:
@@ -152,9 +152,9 @@ namespace Rebex.Security.Certificates
 				case AsymmetricKeyAlgorithm.DsaOid:
 					return new AsymmetricKeyAlgorithm { Dsa = c.GetDSAPrivateKey() ?? c.GetDSAPublicKey(), Oid = oid };
 				case AsymmetricKeyAlgorithm.EcOid:
-					return new AsymmetricKeyAlgorithm { Ec = c.GetECDsaPrivateKey() ?? c.GetECDsaPublicKey(), Oid = kfhwc() };
+					return new AsymmetricKeyAlgorithm { Ec = c.GetECDsaPrivateKey() ?? c.GetECDsaPublicKey(), Oid = GetKeyCurveOid() };
 				default:
-					return AsymmetricKeyAlgorithm.FromPublicKey(oid, estri().EncodedKeyValue.RawData);
+					return AsymmetricKeyAlgorithm.FromPublicKey(oid, GetPublicKey().EncodedKeyValue.RawData);
 			}
 		}
 	}

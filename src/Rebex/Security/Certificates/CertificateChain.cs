@@ -27,7 +27,7 @@ namespace Rebex.Security.Certificates
 		/// <summary>
 		/// The last certificate when it is self-issued, else null.
 		/// </summary>
-		public Certificate RootCertificate => Count > 0 && certificates[Count - 1].zzqtp ? certificates[Count - 1] : null;
+		public Certificate RootCertificate => Count > 0 && certificates[Count - 1].IsSelfIssued ? certificates[Count - 1] : null;
 
 		/// <summary>
 		/// Loads a PFX (PKCS#12) file: the certificate with the private key, then its issuers found
@@ -44,7 +44,7 @@ namespace Rebex.Security.Certificates
 				var certificate = new Certificate(current);
 				chain.Add(certificate);
 				X509Certificate2 issued = current;
-				current = certificate.zzqtp ? null : all.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(issued.IssuerName.RawData));
+				current = certificate.IsSelfIssued ? null : all.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(issued.IssuerName.RawData));
 			}
 			return chain;
 		}

@@ -46,7 +46,7 @@ namespace Rebex.Security.Cryptography
 		/// <summary>
 		/// The composite label, null for any other key.
 		/// </summary>
-		internal string glhne => Oid == Composite44Oid ? "MLDSA44-Ed25519-SHA512" : Oid == Composite87Oid ? "MLDSA87-ECDSA-P384-SHA512" : null;
+		internal string CompositeLabel => Oid == Composite44Oid ? "MLDSA44-Ed25519-SHA512" : Oid == Composite87Oid ? "MLDSA87-ECDSA-P384-SHA512" : null;
 
 		public static bool IsSupported(AsymmetricKeyAlgorithmId id, string oid, int keySize)
 		{
@@ -130,12 +130,12 @@ namespace Rebex.Security.Cryptography
 		/// <summary>
 		/// Own public value: DH f (unsigned), EC point 04||X||Y, or the 32 X25519 bytes.
 		/// </summary>
-		public byte[] smawj() => ownPublic;
+		public byte[] GetPublicValue() => ownPublic;
 
 		/// <summary>
 		/// The raw shared secret with the peer's public value.
 		/// </summary>
-		public byte[] cmdwu(byte[] peer)
+		public byte[] DeriveSharedSecret(byte[] peer)
 		{
 			if (x25519 != null)
 			{
@@ -338,7 +338,7 @@ namespace Rebex.Security.Cryptography
 			{
 				return Ml.SignMessage(data);
 			}
-			byte[] label = Encoding.ASCII.GetBytes(glhne);
+			byte[] label = Encoding.ASCII.GetBytes(CompositeLabel);
 			byte[] message = GetCompositeMessage(data, label);
 			return Concat(Ml.SignMessage(message, label), Trad.SignMessage(message, CompositeParameters));
 		}
@@ -374,7 +374,7 @@ namespace Rebex.Security.Cryptography
 			{
 				return false;
 			}
-			byte[] label = Encoding.ASCII.GetBytes(glhne);
+			byte[] label = Encoding.ASCII.GetBytes(CompositeLabel);
 			byte[] message = GetCompositeMessage(data, label);
 			return Ml.VerifyMessage(message, signature[..n], label) & Trad.VerifyMessage(message, signature[n..], CompositeParameters);
 		}

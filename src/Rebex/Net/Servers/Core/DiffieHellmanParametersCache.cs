@@ -14,7 +14,7 @@ namespace Rebex.Net.Servers.Core
 		private static readonly int[] Groups = { 2, 5, 14, 15, 16, 17, 18 };
 
 		/// <summary>True when a group of a size between min and max (inclusive) is held.</summary>
-		internal bool fnuhh(int min, int max)
+		internal bool HasKeySizeBetween(int min, int max)
 		{
 			return GetSupportedKeySizes(min, max).Length > 0;
 		}

@@ -175,7 +175,7 @@ namespace Rebex.Net.Servers.Core
 
 				// Only the synchronous handler call runs inside the session scope. Awaiting e.Task
 				// below happens outside it.
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try
 					{
@@ -260,7 +260,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				var e = new AuthenticationEventArgs(username, session, userCollection, method, changePassword);
 
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try
 					{
@@ -323,7 +323,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				var pcea = new ChangePasswordEventArgs(username, session, userCollection, oldPassword, newPassword);
 
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try
 					{
@@ -414,7 +414,7 @@ namespace Rebex.Net.Servers.Core
 			if (d != null)
 			{
 				var ev = new DisconnectedEventArgs(session);
-				using (session.smxxg())
+				using (session.SetCurrent())
 				{
 					try
 					{
@@ -461,7 +461,7 @@ namespace Rebex.Net.Servers.Core
 				if (eOccurred != null)
 				{
 					var info = new ErrorEventArgs(session, sender, ex);
-					using (session.smxxg())
+					using (session.SetCurrent())
 					{
 						try
 						{
@@ -967,7 +967,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						host.vsqla();
+						host.CloseSessions();
 					}
 					catch (Exception ex)
 					{
@@ -1033,7 +1033,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						tasks.Add(host.gptsg());
+						tasks.Add(host.CloseSessionsAsync());
 					}
 					catch (Exception ex)
 					{
@@ -1499,7 +1499,7 @@ namespace Rebex.Net.Servers.Core
 
 				// While the host still holds other modules, the listener and host stay in the
 				// table untouched, and the loop moves on to the next binding.
-				if (moduleHost.uynbj) continue;
+				if (moduleHost.HasModules) continue;
 
 				RbxTcpListener removed;
 				endpoints.TryRemove(endPoint, out removed);
@@ -1603,7 +1603,7 @@ namespace Rebex.Net.Servers.Core
 					continue;
 				}
 
-				foreach (var session in host.leixe())
+				foreach (var session in host.GetSessions())
 				{
 					if (predicate(session))
 					{

@@ -1,8 +1,8 @@
 /*
  * Base for a protocol host that receives client connections and dispatches them to its registered
  * modules. Connections arrive as sockets, through Accept or the iqhtq entry points, or as streams
- * wrapped in epena, and are handed to the abstract sjnxw or rxrbr that a derived host implements.
- * Modules are kept in one collection used by Add, Remove and uynbj, while the virtual forwarding
+ * wrapped in epena, and are handed to the abstract AcceptConnection or AcceptChannel that a derived host implements.
+ * Modules are kept in one collection used by Add, Remove and HasModules, while the virtual forwarding
  * and subsystem hooks refuse by default. Disposal runs once across Dispose and DisposeAsync,
  * guarded by an interlocked counter, and ends by passing the host to the owning Server's
  * RemoveModuleHost.
@@ -21,11 +21,11 @@ using dalvino;
 
 namespace Rebex.Net.Servers.Core
 {
-    public abstract class ServerModuleHost : iqhtq, IDisposable, yrtwy
+    public abstract class ServerModuleHost : iqhtq, IDisposable, IDisposableAsync
     {
         /// <summary>
         /// One shared task holding the administratively-prohibited result, returned by the default
-        /// oqbei so every refusal reuses the same instance.
+        /// OpenOutgoingTunnelAsync so every refusal reuses the same instance.
         /// </summary>
         private static readonly Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> ProhibitedOpenResult = gqifz.vyptj(new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED));
 
@@ -43,15 +43,15 @@ namespace Rebex.Net.Servers.Core
         /// </summary>
         private int disposeState;
 
-        internal abstract IEnumerable<ServerSession> leixe();
+        internal abstract IEnumerable<ServerSession> GetSessions();
 
-        internal abstract void sjnxw(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint);
+        internal abstract void AcceptConnection(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint);
 
-        internal abstract void rxrbr(xvjbg channel, object context, EndPoint localEndPoint, EndPoint remoteEndPoint);
+        internal abstract void AcceptChannel(ISessionChannel channel, object context, EndPoint localEndPoint, EndPoint remoteEndPoint);
 
-        internal abstract void vsqla();
+        internal abstract void CloseSessions();
 
-        internal abstract Task gptsg();
+        internal abstract Task CloseSessionsAsync();
 
         protected ServerModuleHost(Server server)
         {
@@ -63,7 +63,7 @@ namespace Rebex.Net.Servers.Core
         /// <summary>
         /// True when the module collection's dazsl is above zero.
         /// </summary>
-        internal bool uynbj
+        internal bool HasModules
         {
             get
             {
@@ -81,16 +81,16 @@ namespace Rebex.Net.Servers.Core
             return modules.iohww(module);
         }
 
-        internal virtual void jmkzs(Socket socket)
+        internal virtual void AcceptSocket(Socket socket)
         {
             // Takes both endpoints straight from the socket. The Accept overload with explicit
-            // endpoints calls sjnxw directly instead.
-            sjnxw(socket, socket.LocalEndPoint, socket.RemoteEndPoint);
+            // endpoints calls AcceptConnection directly instead.
+            AcceptConnection(socket, socket.LocalEndPoint, socket.RemoteEndPoint);
         }
 
         void iqhtq.cqbsw(Socket socket)
         {
-            jmkzs(socket);
+            AcceptSocket(socket);
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Rebex.Net.Servers.Core
             {
                 throw new ArgumentException("Socket is not blocking.", "socket");
             }
-            jmkzs(socket);
+            AcceptSocket(socket);
         }
 
         public void Accept(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
@@ -137,7 +137,7 @@ namespace Rebex.Net.Servers.Core
             // one of the two.
             localEndPoint = localEndPoint ?? socket.LocalEndPoint;
             remoteEndPoint = remoteEndPoint ?? socket.RemoteEndPoint;
-            sjnxw(socket, localEndPoint, remoteEndPoint);
+            AcceptConnection(socket, localEndPoint, remoteEndPoint);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Rebex.Net.Servers.Core
             // The stream is wrapped in an epena channel. Unlike the socket overloads, null
             // endpoints are passed on unchanged because a stream has no endpoints to fall back to.
             var sh = new epena(stream);
-            rxrbr(sh, context, localEndPoint, remoteEndPoint);
+            AcceptChannel(sh, context, localEndPoint, remoteEndPoint);
         }
 
         void iqhtq.fyrrm(LogLevel level, string message, Exception exception)
@@ -175,18 +175,18 @@ namespace Rebex.Net.Servers.Core
 
         Task iqhtq.ncofw(Socket socket)
         {
-            return prmww(socket);
+            return AcceptSocketAsync(socket);
         }
 
-        internal async Task prmww(Socket socket)
+        internal async Task AcceptSocketAsync(Socket socket)
         {
-            // jmkzs runs only after the awaited gqifz.gkfti() completes, as the continuation of
+            // AcceptSocket runs only after the awaited gqifz.gkfti() completes, as the continuation of
             // this async method.
             await gqifz.gkfti();
-            jmkzs(socket);
+            AcceptSocket(socket);
         }
 
-        internal virtual mbpbc agbaq(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
+        internal virtual mbpbc OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
         {
             // Default for hosts without subsystems: it returns null with a message the caller can
             // report.
@@ -198,32 +198,32 @@ namespace Rebex.Net.Servers.Core
         /// The default forwarding and listening hooks below all refuse, with false, port 0, null or
         /// the prohibited open result.
         /// </summary>
-        internal virtual bool vonbl(ServerUser user, ServerSession session, string address, int port)
+        internal virtual bool CanStartListening(ServerUser user, ServerSession session, string address, int port)
         {
             return false;
         }
 
-        internal virtual bool wbpxp(ServerUser user, ServerSession session, Socket socket, out int port)
+        internal virtual bool TryAcceptIncomingTunnel(ServerUser user, ServerSession session, Socket socket, out int port)
         {
             port = 0;
             return false;
         }
 
-        internal virtual void wauxq(ServerSession session, EndPoint endPoint, int port)
+        internal virtual void OnIncomingTunnelRejected(ServerSession session, EndPoint endPoint, int port)
         {
         }
 
-        internal virtual aeilu zqyrh(ServerSession session, Socket socket, int port)
+        internal virtual aeilu CreateIncomingTunnelChannel(ServerSession session, Socket socket, int port)
         {
             return null;
         }
 
-        internal virtual Task<bool> fuitd(ServerUser user, ServerSession session, string address, int port, Func<mbpbc, Task> callback)
+        internal virtual Task<bool> StartListeningAsync(ServerUser user, ServerSession session, string address, int port, Func<mbpbc, Task> callback)
         {
             return gqifz.cwmfr;
         }
 
-        internal virtual Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> oqbei(ServerUser user, ServerSession session, string address, int port)
+        internal virtual Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string address, int port)
         {
             return ProhibitedOpenResult;
         }
@@ -255,15 +255,15 @@ namespace Rebex.Net.Servers.Core
 
         protected virtual async Task DisposeAsyncCore()
         {
-            // By default the asynchronous cleanup is just the host's gptsg task.
-            await ltlue.qmzbh(gptsg(), false);
+            // By default the asynchronous cleanup is just the host's CloseSessionsAsync task.
+            await ltlue.qmzbh(CloseSessionsAsync(), false);
         }
 
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
-                vsqla();
+                CloseSessions();
             }
         }
 
@@ -272,7 +272,7 @@ namespace Rebex.Net.Servers.Core
         /// is not defined.
         /// </summary>
         [Conditional("DEBUG")]
-        internal void dmvgz()
+        internal void ThrowIfDisposed()
         {
             // Any count of 1 or more means Dispose or DisposeAsync has already started.
             if (disposeState >= 1)

@@ -4,7 +4,7 @@
  * buffer sizes. The public setters validate their input and throw on values outside the allowed
  * set; most numeric limits accept 0 and -1 in addition to their minimum. Three options with no
  * public property are read and written by string name through the dktgt interface, which forwards
- * to the virtual lqdvv and iqqui. Defaults come from the internal constructor.
+ * to the virtual GetOption and SetOption. Defaults come from the internal constructor.
  */
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +20,7 @@ namespace Rebex.Net.Servers.Core
     public class ServerSettings : dktgt
     {
         /// <summary>
-        /// Option names matched by lqdvv and iqqui. Callers must pass them exactly, since matching
+        /// Option names matched by GetOption and SetOption. Callers must pass them exactly, since matching
         /// is a case-sensitive string switch.
         /// </summary>
         private const string NonZeroInitialWindowSizeOption = "NonZeroInitialWindowSize";
@@ -73,9 +73,9 @@ namespace Rebex.Net.Servers.Core
         internal ServerSettings()
         {
             // The default packet length of 131072 lies inside the 35000 to 16777215 range that
-            // iqqui enforces. The constructor writes through the private setter, so that check is
+            // SetOption enforces. The constructor writes through the private setter, so that check is
             // not applied here.
-            diaqr = 131072;
+            MaxPacketLength = 131072;
             AllowedAuthenticationMethods = AuthenticationMethods.Password;
             MaxAuthenticationAttempts = 8;
             Banner = null;
@@ -93,26 +93,26 @@ namespace Rebex.Net.Servers.Core
 
         object dktgt.pblem(string optionName)
         {
-            return lqdvv(optionName);
+            return GetOption(optionName);
         }
 
-        internal virtual object lqdvv(string optionName)
+        internal virtual object GetOption(string optionName)
         {
-            // Any unlisted name returns aigwe.axuvz instead of throwing. Only iqqui rejects
+            // Any unlisted name returns aigwe.axuvz instead of throwing. Only SetOption rejects
             // unknown names.
             switch (optionName)
             {
                 case NonZeroInitialWindowSizeOption:
 
-                    return dgppx;
+                    return NonZeroInitialWindowSize;
 
                 case MaxPacketLengthOption:
 
-                    return diaqr;
+                    return MaxPacketLength;
 
                 case DisposeGuardsOption:
 
-                    // Reads omdqq.nqlkw rather than a field of this class, and iqqui writes the
+                    // Reads omdqq.nqlkw rather than a field of this class, and SetOption writes the
                     // same member.
                     return omdqq.nqlkw;
 
@@ -124,10 +124,10 @@ namespace Rebex.Net.Servers.Core
 
         void dktgt.clxwz(string optionName, object value)
         {
-            iqqui(optionName, value);
+            SetOption(optionName, value);
         }
 
-        internal virtual void iqqui(string optionName, object value)
+        internal virtual void SetOption(string optionName, object value)
         {
             // A value of the wrong type breaks out of its case and reaches the
             // InvalidOperationException at the end, just like an unknown name. For example, an int
@@ -140,7 +140,7 @@ namespace Rebex.Net.Servers.Core
                     {
                         break;
                     }
-                    dgppx = (bool)value;
+                    NonZeroInitialWindowSize = (bool)value;
                     return;
 
                 case MaxPacketLengthOption:
@@ -154,7 +154,7 @@ namespace Rebex.Net.Servers.Core
                         {
                             throw yhhcy.hjtkz("value", value, "Argument is out of range of valid values.");
                         }
-                        diaqr = num;
+                        MaxPacketLength = num;
                         return;
                     }
                     break;
@@ -173,9 +173,9 @@ namespace Rebex.Net.Servers.Core
 
         /// <summary>
         /// Besides the constructor's zero default, this changes only through the
-        /// NonZeroInitialWindowSize option in iqqui.
+        /// NonZeroInitialWindowSize option in SetOption.
         /// </summary>
-        internal bool dgppx
+        internal bool NonZeroInitialWindowSize
         {
             get
             {
@@ -188,9 +188,9 @@ namespace Rebex.Net.Servers.Core
         }
 
         /// <summary>
-        /// Written only by the constructor and by iqqui, which checks the range first.
+        /// Written only by the constructor and by SetOption, which checks the range first.
         /// </summary>
-        internal int diaqr
+        internal int MaxPacketLength
         {
             get
             {

@@ -1,5 +1,5 @@
 /*
- * SFTP subsystem module. Its ctcfj gives a session an SFTP handler only after the user's virtual
+ * SFTP subsystem module. Its CreateChannelHandler gives a session an SFTP handler only after the user's virtual
  * file system exists and its root directory can be resolved.
  */
 using dalvino;
@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
 
-        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
+        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             var fileSystem = context.GetFileSystem();

@@ -1,5 +1,5 @@
 /*
- * Shell subsystem module. Its ctcfj builds a jdpic handler using the shell type of the session's
+ * Shell subsystem module. Its CreateChannelHandler builds a ShellSubsystem handler using the shell type of the session's
  * user, and reports a file-system failure during that construction as an inaccessible home
  * directory.
  */
@@ -55,21 +55,21 @@ namespace Rebex.Net.Servers.Core
             if (name == null)
                 throw new ArgumentNullException("name");
 
-            // Names for which adgom.dcezm returns true are refused with ArgumentException.
-            if (adgom.dcezm(name))
+            // Names for which StringHelper.IsBlank returns true are refused with ArgumentException.
+            if (StringHelper.IsBlank(name))
                 throw new ArgumentException("Invalid argument.");
 
             return name;
         }
 
-        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
+        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             // Users that are not a FileServerUser get ShellType.Empty here.
-            var shellType = kukzc(context);
+            var shellType = GetShellType(context);
             try
             {
-                return new jdpic(context, shellType, shellName, (IPendingOperation)null);
+                return new ShellSubsystem(context, shellType, shellName, (IPendingOperation)null);
             }
             catch (FilesystemException ex)
             {

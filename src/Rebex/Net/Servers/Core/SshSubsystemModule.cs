@@ -1,6 +1,6 @@
 /*
  * Base for modules that run over an SSH connection as a named subsystem, each tagged with a
- * FileServerProtocol. A derived module implements ctcfj to build the per-session handler from an
+ * FileServerProtocol. A derived module implements CreateChannelHandler to build the per-session handler from an
  * IServerContext context, returning null when it cannot. All such modules report port 22 and get a doyhu
  * host, which CreateHost builds only for a FileServer.
  */
@@ -71,7 +71,7 @@ namespace Rebex.Net.Servers.Core
         /// In the modules shown, null means no handler was built, with errorMessage either set to a
         /// reason or left null.
         /// </summary>
-        internal abstract mbpbc ctcfj(IServerContext context, out string errorMessage);
+        internal abstract mbpbc CreateChannelHandler(IServerContext context, out string errorMessage);
 
         /// <summary>
         /// Gets the default port - 22.
@@ -82,7 +82,7 @@ namespace Rebex.Net.Servers.Core
             return 22;
         }
 
-        internal static ShellType kukzc(IServerContext context)
+        internal static ShellType GetShellType(IServerContext context)
         {
             // A context whose Tag is not a FileServerUser, including a null one, yields
             // ShellType.Empty instead of failing.

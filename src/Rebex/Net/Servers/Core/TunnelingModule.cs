@@ -1,5 +1,5 @@
 /*
- * Tunneling module whose ctcfj always returns null with no error message, so it never builds a
+ * Tunneling module whose CreateChannelHandler always returns null with no error message, so it never builds a
  * subsystem handler.
  */
 using System.Diagnostics.CodeAnalysis;
@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
         
-        internal override mbpbc ctcfj(IServerContext context, out string errorMessage)
+        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             return null; // not supported

@@ -1,0 +1,16 @@
+namespace dalvino
+{
+	/// <summary>
+	/// A client's Diffie-Hellman init message: mpint e.
+	/// </summary>
+	internal abstract class DhClientInitMessage
+	{
+		/// <summary>The client's public value e (unsigned).</summary>
+		public byte[] ClientPublicValue { get; }
+
+		protected DhClientInitMessage(knhvf packet)
+		{
+			ClientPublicValue = packet.ReadMpint();
+		}
+	}
+}

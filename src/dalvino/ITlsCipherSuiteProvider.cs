@@ -1,0 +1,9 @@
+/*
+ * Contract of a TLS cipher suite provider.
+ */
+namespace dalvino
+{
+    internal interface ITlsCipherSuiteProvider
+    {
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * Contract of a TLS record reader.
+ */
+namespace dalvino
+{
+    internal interface ITlsRecordReader
+    {
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * Contract of a TLS record writer.
+ */
+namespace dalvino
+{
+    internal interface ITlsRecordWriter
+    {
+    }
+}

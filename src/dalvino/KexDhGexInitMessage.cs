@@ -1,0 +1,11 @@
+namespace dalvino
+{
+	/// <summary>KEX_DH_GEX_INIT (32).</summary>
+	internal class KexDhGexInitMessage : DhClientInitMessage
+	{
+		public KexDhGexInitMessage(knhvf packet)
+			: base(packet)
+		{
+		}
+	}
+}

@@ -1,0 +1,10 @@
+/*
+ * A key algorithm: KeyLength is its key length in bytes.
+ */
+namespace dalvino
+{
+    internal class KeyAlgorithmInfo
+    {
+        public int KeyLength { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * The state of a TLS record writer.
+ */
+namespace dalvino
+{
+    internal class RecordWriterState
+    {
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * Serializable state carried by a IStateHolder.
+ */
+namespace dalvino
+{
+    internal class SerializableState
+    {
+    }
+}

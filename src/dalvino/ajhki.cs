@@ -1,9 +1,0 @@
-namespace dalvino
-{
-	/// <summary>
-	/// A value type of SshLibrary.cs contracts; nothing else names it.
-	/// </summary>
-	internal sealed class ajhki
-	{
-	}
-}

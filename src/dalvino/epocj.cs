@@ -1,9 +1,0 @@
-/*
- * Contract of a TLS record reader.
- */
-namespace dalvino
-{
-    internal interface epocj
-    {
-    }
-}

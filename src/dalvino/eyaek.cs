@@ -1,9 +1,0 @@
-/*
- * Contract of a TLS cipher suite provider.
- */
-namespace dalvino
-{
-    internal interface eyaek
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * A TLS 1.3 traffic secret label.
- */
-namespace dalvino
-{
-    internal class fwqzp
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * A transcript hash of TLS 1.3 handshake messages.
- */
-namespace dalvino
-{
-    internal class gxned
-    {
-    }
-}

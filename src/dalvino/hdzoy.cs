@@ -1,9 +1,0 @@
-/*
- * Contract of a TLS record writer.
- */
-namespace dalvino
-{
-    internal interface hdzoy
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * A TLS record protection writer built from a traffic key.
- */
-namespace dalvino
-{
-    internal interface jpdog
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * Serializable state carried by a siexk.
- */
-namespace dalvino
-{
-    internal class oasur
-    {
-    }
-}

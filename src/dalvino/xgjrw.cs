@@ -1,9 +1,0 @@
-/*
- * A TLS 1.3 key schedule stage.
- */
-namespace dalvino
-{
-    internal struct xgjrw
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * A TLS record protection reader built from a traffic key.
- */
-namespace dalvino
-{
-    internal interface xutyl
-    {
-    }
-}

@@ -1,9 +1,0 @@
-/*
- * The state of a TLS record writer.
- */
-namespace dalvino
-{
-    internal class yowbl
-    {
-    }
-}

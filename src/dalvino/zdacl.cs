@@ -1,9 +1,0 @@
-namespace dalvino
-{
-	/// <summary>
-	/// A base of SshLibrary.cs contracts; nothing else names it.
-	/// </summary>
-	internal interface zdacl
-	{
-	}
-}
