@@ -238,7 +238,7 @@ namespace dalvino
 				throw new InvalidOperationException(LocMsg_InvalidLifecycleForShellStop);
 			}
 
-			_shellProcTask = gqifz.lsdda<int?>(new Func<Task<int?>>(DoShellProcessingAsync));
+			_shellProcTask = gqifz.lsdda<int?>(DoShellProcessingAsync);
 
 			return gqifz.nazqk;
 		}

@@ -139,9 +139,9 @@ namespace dalvino
             {
                 return;
             }
-            // Compares levels as integers and returns before StringHelper.Format formats anything, so
+            // Compares levels and returns before StringHelper.Format formats anything, so
             // messages under the logger's level cost no formatting.
-            if ((int)level < (int)this.logger.Level)
+            if (level < this.logger.Level)
             {
                 return;
             }
@@ -154,7 +154,7 @@ namespace dalvino
             {
                 return;
             }
-            if ((int)level < (int)this.logger.Level)
+            if (level < this.logger.Level)
             {
                 return;
             }
@@ -589,9 +589,6 @@ namespace dalvino
         private sealed class ProcessClosure
         {
             public System.Exception error;
-            public ProcessClosure() : base()
-            {
-            }
             internal void Rethrow(System.Threading.Tasks.Task task)
             {
                 // Ignores the finished stop task and rethrows the stored exception, so a fault of

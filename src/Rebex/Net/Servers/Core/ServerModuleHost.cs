@@ -155,8 +155,7 @@ namespace Rebex.Net.Servers.Core
 
             // The stream is wrapped in an epena channel. Unlike the socket overloads, null
             // endpoints are passed on unchanged because a stream has no endpoints to fall back to.
-            var sh = new epena(stream);
-            AcceptChannel(sh, context, localEndPoint, remoteEndPoint);
+            AcceptChannel(new epena(stream), context, localEndPoint, remoteEndPoint);
         }
 
         void iqhtq.fyrrm(LogLevel level, string message, Exception exception)
@@ -275,7 +274,7 @@ namespace Rebex.Net.Servers.Core
         internal void ThrowIfDisposed()
         {
             // Any count of 1 or more means Dispose or DisposeAsync has already started.
-            if (disposeState >= 1)
+            if (disposeState >= Disposed)
             {
                 throw new ObjectDisposedException("ServerModuleHost");
             }

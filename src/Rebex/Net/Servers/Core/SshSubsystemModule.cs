@@ -7,7 +7,6 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using Rebex.Net.Servers.Core;
 using dalvino;
 
 namespace Rebex.Net.Servers.Core
@@ -95,9 +94,8 @@ namespace Rebex.Net.Servers.Core
 
         protected internal override ServerModuleHost CreateHost(Server server)
         {
-            var fileServer = server as FileServer;
             // Any other Server type is refused with NotSupportedException.
-            if (server is FileServer)
+            if (server is FileServer fileServer)
                 return new doyhu(fileServer);
 
             throw new NotSupportedException("SshModuleHost is only suitable for FileServer object.");
