@@ -25,7 +25,7 @@ namespace dalvino
 	internal class ShellSubsystem : SshChannelSubsystem, ISessionContext
 	{
 		/// <summary>
-		/// Milliseconds StopCoreAsync waits for the processing task after calling owugt on the runner,
+		/// Milliseconds StopCoreAsync waits for the processing task after calling Complete on the runner,
 		/// before it cancels the processing token.
 		/// </summary>
 		private const int _shellTerminationDelay = 1000;
@@ -52,7 +52,7 @@ namespace dalvino
 		private Task<int?> _shellProcTask;
 		private IPendingOperation _init;
 		/// <summary>
-		/// Command currently run by synlz or iledr, cleared in their finally blocks; StopCoreAsync stops it
+		/// Command currently run by Wait or WaitAsync, cleared in their finally blocks; StopCoreAsync stops it
 		/// before the runner.
 		/// </summary>
 		private IPendingOperation _childInit;
@@ -64,7 +64,7 @@ namespace dalvino
 		private readonly ConcurrentDictionary<string, string> _environment;
 		/// <summary>
 		/// Cancels the whole processing task, while _instopSourceCommand below cancels only nested
-		/// commands. StopCoreAsync always cancels the command source, so any later synlz call throws at its
+		/// commands. StopCoreAsync always cancels the command source, so any later Wait call throws at its
 		/// token check.
 		/// </summary>
 		private readonly CancellationTokenSource _iostopSourceShellProc;
@@ -253,7 +253,7 @@ namespace dalvino
 		bool ISessionContext.IsSecure { get { return StopGuard.IsClaimed; } }
 
 		/// <summary>
-		/// Refused once StopGuard.IsClaimed is set, the same flag exposed through cqjyh.
+		/// Refused once StopGuard.IsClaimed is set, the same flag exposed through IsSecure.
 		/// </summary>
 		Stream ISessionContext.OpenInput()
 		{
@@ -326,7 +326,7 @@ namespace dalvino
 		{
 			// Stop the running command (if any).
 			IPendingOperation thisInit = _init;
-			// Both runners are read once here, so synlz clearing _childInit during teardown does
+			// Both runners are read once here, so Wait clearing _childInit during teardown does
 			// not change what gets stopped.
 			IPendingOperation childInit = _childInit;
 			if (childInit != null)
@@ -364,7 +364,7 @@ namespace dalvino
 				{
 					try
 					{
-						// After owugt, waits at most _shellTerminationDelay through TaskWaitHelper.WithTimeout. A
+						// After Complete, waits at most _shellTerminationDelay through TaskWaitHelper.WithTimeout. A
 						// timeout is only reported through ReportError, and cancellation follows either
 						// way.
 						_init.Complete();
@@ -514,7 +514,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Awaits Started, then starts the runner with the token and awaits its wmaab result. Any
+		/// Awaits Started, then starts the runner with the token and awaits its Result result. Any
 		/// failure or cancellation leaves the status null. It then always calls DoStopAsync, so the
 		/// session stops itself whenever the command ends.
 		/// </summary>
@@ -639,8 +639,8 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Synchronous variant: calls uhlha, then blocks on the wait through ltlue.urcox before
-		/// reading wmaab. Only the session's command token can cancel the wait, and errors are
+		/// Synchronous variant: calls Start, then blocks on the wait through ltlue.urcox before
+		/// reading Result. Only the session's command token can cancel the wait, and errors are
 		/// logged and rethrown.
 		/// </summary>
 		int ISessionContext.Wait(IPendingOperation cmd)
