@@ -1,10 +1,10 @@
 /*
- * Gives callers one object for two ways of signing in: a single qbgkr provider, or multi-factor
+ * Gives callers one object for two ways of signing in: a single IAuthenticatedUser provider, or multi-factor
  * sign-in with a list of methods used besides public key plus a session object. The constructor
  * used fixes the mode. The provider constructor leaves IsMultiFactor false and AdditionalMethods
  * null, and the multi-factor constructor leaves Provider null. TryGetKeyboardInteractiveHandler
  * uses that null Provider to choose where the keyboard-interactive handler comes from: the
- * provider's sblvi() result, or otherwise the stored session.
+ * provider's GetUser() result, or otherwise the stored session.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace dalvino
     {
         // Authentication provider (if existing).
         //
-        private qbgkr provider;
+        private IAuthenticatedUser provider;
 
         // True if Multi-Factor authentication is active.
         //
@@ -39,7 +39,7 @@ namespace dalvino
         /// <summary>
         /// Gets the authentication provider.
         /// </summary>
-        public qbgkr Provider {
+        public IAuthenticatedUser Provider {
             get { return this.provider; }
             private set { this.provider = value; }
         }
@@ -68,7 +68,7 @@ namespace dalvino
         /// Initializes a new instance of the <see cref="AuthenticationHandler"/> class by providing authentication provider.
         /// </summary>
         /// <param name="provider">The interactive authentication provider.</param>
-        public AuthenticationHandler(qbgkr provider) {
+        public AuthenticationHandler(IAuthenticatedUser provider) {
             // Rejecting null means that in this mode Provider is never null, so
             // TryGetKeyboardInteractiveHandler never falls back to the session here.
             if (provider == null)
@@ -113,7 +113,7 @@ namespace dalvino
             var provider = this.Provider;
             // The as cast gives null when the source is not a ICallbackFactory, so an object without
             // keyboard-interactive support leads to a false result rather than an exception.
-            var mfaAuth = (provider == null ? this.session : provider.sblvi()) as ICallbackFactory;
+            var mfaAuth = (provider == null ? this.session : provider.GetUser()) as ICallbackFactory;
             // The out parameter must be assigned on every path, including the one where no ICallbackFactory
             // is found and GetMfaCallbackFunc is never called.
             tags = null;

@@ -1,7 +1,7 @@
 /*
  * Pairs key bytes with their KeyAlgorithmInfo algorithm information, and accepts only keys whose length
  * equals the algorithm's KeyLength. The implicit conversion to lqewi<byte> first runs ThrowIfNotSet, which
- * goes to anvqx.ihcid when the key was never set.
+ * goes to ThrowHelper.ThrowNotInitialized when the key was never set.
  */
 using System;
 using Rebex;
@@ -37,12 +37,12 @@ namespace dalvino
         {
             if (!IsSet)
             {
-                anvqx.ihcid<CipherKey>();
+                ThrowHelper.ThrowNotInitialized<CipherKey>();
             }
         }
 
         /// <summary>
-        /// A default(CipherKey) has IsSet false, so converting it reaches anvqx.ihcid; reading Bytes
+        /// A default(CipherKey) has IsSet false, so converting it reaches ThrowHelper.ThrowNotInitialized; reading Bytes
         /// directly skips that check.
         /// </summary>
         public static implicit operator lqewi<byte>(CipherKey key)

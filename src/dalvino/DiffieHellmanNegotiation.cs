@@ -257,7 +257,7 @@ namespace dalvino
                 var secret = dh.DeriveSharedSecret(clientKey);
 
                 // Encode share secret and compute exchange hash.
-                this.sharedSecret = oyaur.zulrr(secret);
+                this.sharedSecret = ByteArrayHelper.ToMpint(secret);
 
                 // The server's public value is read before the using block disposes the algorithm
                 // object.

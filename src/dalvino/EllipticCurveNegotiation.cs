@@ -168,17 +168,17 @@ namespace dalvino
                         byte[] kemCipher, kSecret;
                         pqKem.Encapsulate(out kemCipher, out kSecret);
 
-                        // The server's public value is built by oyaur.wmujt from kemCipher and
+                        // The server's public value is built by ByteArrayHelper.Concat from kemCipher and
                         // then ownKey, the same post-quantum-first order used to split the
                         // client's value.
-                        serverKey = oyaur.wmujt(kemCipher, ownKey);
+                        serverKey = ByteArrayHelper.Concat(kemCipher, ownKey);
 
                         // The curve secret is computed only from the curve part of the client's
                         // value.
                         byte[] classicalSecret = dh.DeriveSharedSecret(classicalKey);
 
                         // Compute the final shared secret k = hash(s_classic,s_pq)
-                        sharedSecret = HashingAlgorithm.ComputeHash(hashAlgorithmId, oyaur.wmujt(kSecret, classicalSecret));
+                        sharedSecret = HashingAlgorithm.ComputeHash(hashAlgorithmId, ByteArrayHelper.Concat(kSecret, classicalSecret));
                     }
                 }
                 else {
@@ -190,8 +190,8 @@ namespace dalvino
 
                     // RFC 5656: Encode shared secret as in 'mpint' encoding
                     byte[] secret = dh.DeriveSharedSecret(clientKey);
-                    // Encoded with oyaur.zulrr, as the plain Diffie-Hellman negotiation also does.
-                    this.sharedSecret = oyaur.zulrr(secret);
+                    // Encoded with ByteArrayHelper.ToMpint, as the plain Diffie-Hellman negotiation also does.
+                    this.sharedSecret = ByteArrayHelper.ToMpint(secret);
                 }
             }
         }
@@ -212,7 +212,7 @@ namespace dalvino
             output.ebxxw(clientKey);
             output.ebxxw(serverKey);
             // In combined mode the secret is the raw hash output, written with ebxxw. In plain
-            // mode the zulrr-encoded secret is written with wtzoo. Changing either choice makes
+            // mode the ToMpint-encoded secret is written with wtzoo. Changing either choice makes
             // the hash differ from the client's.
             if (this.postQuantumAlgorithm != null) {
                 output.ebxxw(this.sharedSecret);

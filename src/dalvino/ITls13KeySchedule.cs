@@ -8,7 +8,7 @@ namespace dalvino {
     
     
     internal interface ITls13KeySchedule : IDisposable {
-        Tls13Secret CreateInitialSecret(pjaqz p0, PreSharedKey p1, TranscriptHash p2, DheSharedSecret p3 = null);
+        Tls13Secret CreateInitialSecret(TlsRole p0, PreSharedKey p1, TranscriptHash p2, DheSharedSecret p3 = null);
         
         Tls13Secret ajcxb(Tls13Secret p0, TranscriptHash p1);
         

@@ -1,7 +1,7 @@
 /*
  * Pairs initialisation-vector bytes with their IVAlgorithmInfo algorithm information, and accepts only bytes
  * whose length equals the algorithm's IVLength. A default instance has IsSet false, and ThrowIfNotSet reports
- * that through anvqx.ihcid only in DEBUG builds.
+ * that through ThrowHelper.ThrowNotInitialized only in DEBUG builds.
  */
 using System;
 using System.Diagnostics;
@@ -37,7 +37,7 @@ namespace dalvino
         {
             if (!IsSet)
             {
-                anvqx.ihcid<InitializationVector>();
+                ThrowHelper.ThrowNotInitialized<InitializationVector>();
             }
         }
 

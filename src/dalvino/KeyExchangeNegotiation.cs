@@ -81,7 +81,7 @@ namespace dalvino
             // The base only records the data and finishes at once. Overrides can add their own
             // work but should still store these values, since the exchange hash depends on them.
             SetHashData(hashAlgorithm, clientVersion, serverVersion, clientKexInit, serverKexInit);
-            return gqifz.yyvnn;
+            return TaskEx.CompletedTask;
         }
         #endregion
 
@@ -124,7 +124,7 @@ namespace dalvino
         /// resources.
         /// </summary>
         protected virtual Task DisposeCoreAsync() {
-            return gqifz.nazqk;
+            return TaskEx.Completed;
         }
 
         /// <summary>

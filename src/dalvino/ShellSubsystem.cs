@@ -220,7 +220,7 @@ namespace dalvino
 				PushTerminalSettings();
 			}
 
-			return gqifz.nazqk;
+			return TaskEx.Completed;
 		}
 
 		/// <summary>
@@ -238,12 +238,12 @@ namespace dalvino
 				throw new InvalidOperationException(LocMsg_InvalidLifecycleForShellStop);
 			}
 
-			_shellProcTask = gqifz.lsdda<int?>(DoShellProcessingAsync);
+			_shellProcTask = TaskEx.Run<int?>(DoShellProcessingAsync);
 
-			return gqifz.nazqk;
+			return TaskEx.Completed;
 		}
 
-		private static readonly Task<int?> _shellProcTaskCanceled = gqifz.vyptj<int?>(null);
+		private static readonly Task<int?> _shellProcTaskCanceled = TaskEx.FromResult<int?>(null);
 
 		private Task<int?> DoShellProcessingAsync()
 		{

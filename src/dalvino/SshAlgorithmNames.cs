@@ -157,8 +157,8 @@ namespace dalvino
 					return "2.16.840.1.101.3.4.3.19";
 				default:
 					// Every name not listed above, including the composite names, is resolved by
-					// epmou.jxmpy.
-					return epmou.jxmpy(x509AlgorithmName);
+					// AlgorithmOids.GetSignatureAlgorithmOid.
+					return AlgorithmOids.GetSignatureAlgorithmOid(x509AlgorithmName);
 			}
 		}
 

@@ -1,5 +1,5 @@
 /*
- * Decides SSH user authentication for one session and one requested user name. vtglb must run
+ * Decides SSH user authentication for one session and one requested user name. InitializeAsync must run
  * first: it asks the server for the user's allowed methods, intersects them with the SSH settings
  * and fixes the list offered to the client. Each credential check (password, public key, SSPI)
  * goes through AuthenticateAsync, which calls the server's user store and pins the first user
@@ -23,7 +23,7 @@ namespace dalvino {
     /// One instance serves one session and one user name, and the fields below carry state across
     /// the client's successive requests, so the calls depend on each other's order.
     /// </summary>
-    internal class SshAuthenticationModule : pskyv {
+    internal class SshAuthenticationModule : IAuthenticationModule {
         private readonly FileServer server;
         private readonly ServerModuleHost moduleHost;
         private readonly ServerSession session;
@@ -31,8 +31,8 @@ namespace dalvino {
         private readonly string serviceName;
         private readonly string userName;
         /// <summary>
-        /// Set only after vtglb finishes a store lookup; for any service other than ssh-connection
-        /// it stays false, so vtglb repeats that check on every call.
+        /// Set only after InitializeAsync finishes a store lookup; for any service other than ssh-connection
+        /// it stays false, so InitializeAsync repeats that check on every call.
         /// </summary>
         private bool initialized;
         private bool authenticationAllowed;
@@ -42,12 +42,12 @@ namespace dalvino {
         /// </summary>
         private IList<string> availableMethods;
         /// <summary>
-        /// Kerberos and NTLM flags allowed by both the store and the platform; wkhen picks a
+        /// Kerberos and NTLM flags allowed by both the store and the platform; CreateSspiAuthentication picks a
         /// mechanism only from these.
         /// </summary>
         private AuthenticationMethods gssapiProviders;
         /// <summary>
-        /// Set only when the store marks the user External; cexbz then logs that user in with
+        /// Set only when the store marks the user External; AuthenticateNone then logs that user in with
         /// method none.
         /// </summary>
         private ServerUser externalUser;
@@ -91,11 +91,11 @@ namespace dalvino {
         /// SSH settings enable only KeyboardInteractive, so the list holds only
         /// keyboard-interactive.
         /// </summary>
-        public async Task vtglb() {
+        public async Task InitializeAsync() {
             if (initialized) {
                 return;
             }
-            // Every pskyv member checks this flag first and refuses when it is false.
+            // Every IAuthenticationModule member checks this flag first and refuses when it is false.
             authenticationAllowed = serviceName == "ssh-connection";
             if (!authenticationAllowed) {
                 return;
@@ -109,7 +109,7 @@ namespace dalvino {
             // settings allow it.
             sshMethods &= server.Settings.SshParameters.AuthenticationMethods;
             // External wins over all other flags: only none is offered, and the user is stored for
-            // cexbz.
+            // AuthenticateNone.
             if ((methods & AuthenticationMethods.External) == AuthenticationMethods.External) {
                 availableMethods = new string[]{
                     MethodNone
@@ -149,13 +149,13 @@ namespace dalvino {
             gssapiProviders = gssapi;
             initialized = true;
         }
-        bool pskyv.duogx() {
+        bool IAuthenticationModule.IsAuthenticationAllowed() {
             return authenticationAllowed;
         }
         /// <summary>
         /// Returns the live list, so later removals show up in it.
         /// </summary>
-        IEnumerable<string> pskyv.ezxyj() {
+        IEnumerable<string> IAuthenticationModule.GetAvailableMethods() {
             if (!authenticationAllowed) {
                 return new List<string>();
             }
@@ -165,7 +165,7 @@ namespace dalvino {
         /// Any request that is not a key query drops a pending key; only an External user succeeds
         /// here, all others get null.
         /// </summary>
-        qbgkr pskyv.cexbz() {
+        IAuthenticatedUser IAuthenticationModule.AuthenticateNone() {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -179,7 +179,7 @@ namespace dalvino {
         /// <summary>
         /// Always null once allowed, after clearing the pending key.
         /// </summary>
-        pksss pskyv.jxryg() {
+        IKeyboardInteractiveHandler IAuthenticationModule.GetKeyboardInteractiveHandler() {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -189,7 +189,7 @@ namespace dalvino {
         /// <summary>
         /// Only the success flag of the store's answer is used; its string part is ignored.
         /// </summary>
-        async Task<bool> pskyv.oifth(string oldPassword, string newPassword) {
+        async Task<bool> IAuthenticationModule.ChangePasswordAsync(string oldPassword, string newPassword) {
             if (!authenticationAllowed) {
                 return false;
             }
@@ -224,7 +224,7 @@ namespace dalvino {
             }
             return result;
         }
-        async Task<AuthenticationHandler> pskyv.fjhmi(string password) {
+        async Task<AuthenticationHandler> IAuthenticationModule.AuthenticatePasswordAsync(string password) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -253,18 +253,18 @@ namespace dalvino {
         }
         /// <summary>
         /// Key query without a signature: true means the key would be accepted once a signature is
-        /// sent to nlsfn.
+        /// sent to AuthenticatePublicKeyAsync.
         /// </summary>
-        async Task<bool> pskyv.kkeyk(SshPublicKey key, string keyAlgorithm) {
+        async Task<bool> IAuthenticationModule.QueryPublicKeyAsync(SshPublicKey key, string keyAlgorithm) {
             if (!authenticationAllowed) {
                 return false;
             }
             // Repeating the query for the key already pending answers true without asking the
             // store again.
-            if (pendingPublicKey != null && oyaur.apljw(pendingPublicKey, key.GetPublicKey())) {
+            if (pendingPublicKey != null && ByteArrayHelper.AreEqual(pendingPublicKey, key.GetPublicKey())) {
                 return true;
             }
-            // With psmvu set, the query answers true without the store; nlsfn then finds no
+            // With psmvu set, the query answers true without the store; AuthenticatePublicKeyAsync then finds no
             // pending key and runs the full signed check.
             if (disableSessionAuthentication) {
                 return true;
@@ -273,7 +273,7 @@ namespace dalvino {
             Server.AuthenticationCredentials request = new Server.AuthenticationCredentials(key, keyAlgorithm);
             Server.AuthenticationResponse result = await AuthenticateAsync(request).ConfigureAwait(false);
             bool furtherRequired = result.ChangePassword;
-            // Full or partial acceptance both keep the key and result so nlsfn can reuse them
+            // Full or partial acceptance both keep the key and result so AuthenticatePublicKeyAsync can reuse them
             // after verifying the signature.
             if (result.IsAuthenticated | furtherRequired) {
                 if (furtherRequired) {
@@ -292,7 +292,7 @@ namespace dalvino {
         /// Walks the client's mechanisms in the client's order and returns the first one whose
         /// provider is allowed; null input or no match gives null with no mechanism selected.
         /// </summary>
-        Rebex.Security.Authentication.SspiAuthentication pskyv.wkhen(IEnumerable<ObjectIdentifier> preferredMechanisms, out ObjectIdentifier selectedMechanism) {
+        Rebex.Security.Authentication.SspiAuthentication IAuthenticationModule.CreateSspiAuthentication(IEnumerable<ObjectIdentifier> preferredMechanisms, out ObjectIdentifier selectedMechanism) {
             selectedMechanism = null;
             if (preferredMechanisms == null) {
                 return null;
@@ -319,7 +319,7 @@ namespace dalvino {
         /// Runs after the SSPI exchange; a partial success removes only gssapi-with-mic from the
         /// offered methods.
         /// </summary>
-        async Task<AuthenticationHandler> pskyv.duhjr(IntPtr context) {
+        async Task<AuthenticationHandler> IAuthenticationModule.AuthenticateSspiAsync(IntPtr context) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -347,7 +347,7 @@ namespace dalvino {
         /// Signed public key request: the signature is checked before anything else, and a bad one
         /// also drops the pending key.
         /// </summary>
-        async Task<AuthenticationHandler> pskyv.nlsfn(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm) {
+        async Task<AuthenticationHandler> IAuthenticationModule.AuthenticatePublicKeyAsync(SshPublicKey key, byte[] signature, byte[] data, string keyAlgorithm) {
             if (!authenticationAllowed) {
                 return null;
             }
@@ -359,7 +359,7 @@ namespace dalvino {
             Server.AuthenticationResponse result = null;
             // A pending result for the same key is used once and then cleared, so no second store
             // call is needed.
-            if (pendingPublicKey != null && oyaur.apljw(pendingPublicKey, key.GetPublicKey())) {
+            if (pendingPublicKey != null && ByteArrayHelper.AreEqual(pendingPublicKey, key.GetPublicKey())) {
                 result = pendingKeyResult;
                 ClearPendingKey();
             }
@@ -396,10 +396,10 @@ namespace dalvino {
             pendingKeyResult = null;
         }
         /// <summary>
-        /// Forwards each qbgkr call to the module host with the session, and with the logged-in
-        /// user where the host call takes one; sblvi hands back that user.
+        /// Forwards each IAuthenticatedUser call to the module host with the session, and with the logged-in
+        /// user where the host call takes one; GetUser hands back that user.
         /// </summary>
-        internal class AuthenticatedUser : qbgkr {
+        internal class AuthenticatedUser : IAuthenticatedUser {
             private readonly ServerModuleHost moduleHost;
             private readonly ServerSession session;
             private readonly ServerUser user;
@@ -408,29 +408,29 @@ namespace dalvino {
                 this.session = session;
                 this.user = user;
             }
-            mbpbc qbgkr.plwit(string name, string argument, out string error) {
+            mbpbc IAuthenticatedUser.OpenSubsystemChannel(string name, string argument, out string error) {
                 return moduleHost.OpenSubsystemChannel(user, session, name, out error);
             }
-            bool qbgkr.vwhdy(string host, int port) {
+            bool IAuthenticatedUser.CanStartListening(string host, int port) {
                 return moduleHost.CanStartListening(user, session, host, port);
             }
-            bool qbgkr.uyhyo(Socket socket, out int port) {
+            bool IAuthenticatedUser.TryAcceptIncomingTunnel(Socket socket, out int port) {
                 return moduleHost.TryAcceptIncomingTunnel(user, session, socket, out port);
             }
-            void qbgkr.jhshc(EndPoint endPoint, int port) {
+            void IAuthenticatedUser.OnIncomingTunnelRejected(EndPoint endPoint, int port) {
                 moduleHost.OnIncomingTunnelRejected(session, endPoint, port);
             }
-            aeilu qbgkr.iooea(Socket socket, int port) {
+            aeilu IAuthenticatedUser.CreateIncomingTunnelChannel(Socket socket, int port) {
                 return moduleHost.CreateIncomingTunnelChannel(session, socket, port);
             }
             /// <summary>
-            /// Public rather than an explicit qbgkr member, so callers can reach it on the class
+            /// Public rather than an explicit IAuthenticatedUser member, so callers can reach it on the class
             /// type.
             /// </summary>
-            public Task<vmtoo<Rebex.Net.Protocols.Ssh.Packets.SSH_OPEN_RESULT, mbpbc>> njybw(string host, int port) {
+            public Task<vmtoo<Rebex.Net.Protocols.Ssh.Packets.SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(string host, int port) {
                 return moduleHost.OpenOutgoingTunnelAsync(user, session, host, port);
             }
-            object qbgkr.sblvi() {
+            object IAuthenticatedUser.GetUser() {
                 return user;
             }
         }

@@ -30,19 +30,19 @@ namespace dalvino
         private readonly Rebex.Net.SshChannelReadStream receiver;
         /// <summary>
         /// The same object as receiver, viewed through IReceiveBuffer; incoming data (TryAddData) and end-of-file
-        /// (TrySetEndOfInput) go through this view, while disposal and gfltj use receiver.
+        /// (TrySetEndOfInput) go through this view, while disposal and ReceiveWindow use receiver.
         /// </summary>
         private readonly IReceiveBuffer receiveBuffer;
         /// <summary>
         /// Completed by DoStopAsync only after the stop hook has finished, whether it succeeded or threw;
         /// late stop callers wait on this task.
         /// </summary>
-        private readonly dvmob<VoidResult> stopped;
+        private readonly AsyncCompletionSource<VoidResult> stopped;
         /// <summary>
         /// Completed by StartAsync when the start hook succeeds, or given the hook's exception when it
-        /// fails; DoStopAsync also calls ddjsp on it once stopping ends.
+        /// fails; DoStopAsync also calls TrySetCanceled on it once stopping ends.
         /// </summary>
-        private readonly dvmob<VoidResult> started;
+        private readonly AsyncCompletionSource<VoidResult> started;
         /// <summary>
         /// Raised with Interlocked.Increment by every DisposeAsync call and never lowered; any
         /// positive value makes StopAsync drop stop requests and ThrowIfDisposed throw.
@@ -54,11 +54,11 @@ namespace dalvino
         /// </summary>
         private readonly OneShotLatch stopGuard;
         /// <summary>
-        /// Set to true by StopAsync and dvtbd; nothing shown here ever resets it.
+        /// Set to true by StopAsync and EndOfFileAsync; nothing shown here ever resets it.
         /// </summary>
         private bool endOfInput;
         /// <summary>
-        /// Reached only through mbpbc.cejzn, which passes its arguments on unchanged.
+        /// Reached only through mbpbc.SetTerminal, which passes its arguments on unchanged.
         /// </summary>
         protected abstract void SetTerminalCore(string name, int firstValue, int secondValue);
         /// <summary>
@@ -114,8 +114,8 @@ namespace dalvino
             this.receiveBuffer = receiver;
             this.logger = logger;
             this.stopGuard = new OneShotLatch();
-            this.stopped = new dvmob<VoidResult>();
-            this.started = new dvmob<VoidResult>();
+            this.stopped = new AsyncCompletionSource<VoidResult>();
+            this.started = new AsyncCompletionSource<VoidResult>();
             // The value from InstanceIdGenerator<SshChannelSubsystem>.NextId() is fixed for the object's lifetime and exposed
             // through Id.
             this.instanceId = InstanceIdGenerator<SshChannelSubsystem>.NextId();
@@ -231,7 +231,7 @@ namespace dalvino
                     {
                         // A losing caller waits on the stopped task; it is released by the finally
                         // block below once the winner's hook has finished.
-                        ConfiguredTaskAwaitable<VoidResult> awaitable = ltlue.aratg<VoidResult>(self.stopped.zcpmj, false);
+                        ConfiguredTaskAwaitable<VoidResult> awaitable = ltlue.aratg<VoidResult>(self.stopped.Task, false);
                         ConfiguredTaskAwaitable<VoidResult>.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
@@ -292,8 +292,8 @@ namespace dalvino
                                 // Runs after both success and failure of the hook; completing
                                 // stopped here is what releases every caller waiting at the
                                 // stopped await.
-                                self.started.ddjsp();
-                                self.stopped.vjgnv(VoidResult.Value);
+                                self.started.TrySetCanceled();
+                                self.stopped.TrySetResult(VoidResult.Value);
                             }
                         }
                     }
@@ -434,7 +434,7 @@ namespace dalvino
                     // Checked only on first entry: if started has already completed, successfully
                     // or not, a second call gets a faulted task carrying InvalidLifecycleMessage
                     // and the hook is not run.
-                    if (step != 0 && self.started.zcpmj.IsCompleted)
+                    if (step != 0 && self.started.Task.IsCompleted)
                     {
                         throw new System.InvalidOperationException(InvalidLifecycleMessage);
                     }
@@ -465,14 +465,14 @@ namespace dalvino
                         awaiter.GetResult();
                         // started completes only after the hook's awaiter has returned without
                         // throwing.
-                        self.started.vjgnv(VoidResult.Value);
+                        self.started.TrySetResult(VoidResult.Value);
                     }
                     catch (System.Exception ex)
                     {
                         self.Logger.Write(Rebex.LogLevel.Debug, "SSH", StringHelper.Format("SshChannelSubsystem.StartAsync failed with exception: {0}", ex));
                         // The start hook's exception is moved onto started and logged, so the task
                         // returned by StartAsync still completes successfully.
-                        self.started.pnzgd(ex);
+                        self.started.TrySetException(ex);
                     }
                     finally
                     {
@@ -505,7 +505,7 @@ namespace dalvino
             {
                 // Completes when the start hook succeeds and faults with its exception when it
                 // fails.
-                return this.started.zcpmj;
+                return this.started.Task;
             }
         }
         public System.Threading.Tasks.Task Stopped
@@ -513,10 +513,10 @@ namespace dalvino
             get
             {
                 // Completes only after DoStopAsync's winning caller has finished the stop hook.
-                return this.stopped.zcpmj;
+                return this.stopped.Task;
             }
         }
-        int mbpbc.gfltj
+        int mbpbc.ReceiveWindow
         {
             get
             {
@@ -550,14 +550,14 @@ namespace dalvino
             if (data.iawts)
             {
                 this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync received empty data. Data ignored.");
-                return gqifz.nazqk;
+                return TaskEx.Completed;
             }
             // IsClaimed reflects the stop guard, so once any stop path has claimed it, further data
             // never reaches the receive buffer.
             if (this.stopGuard.IsClaimed)
             {
                 this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem Stop requested. Data in Process method ignored.");
-                return gqifz.nazqk;
+                return TaskEx.Completed;
             }
             closure.error = null;
             try
@@ -581,7 +581,7 @@ namespace dalvino
                 // then makes the result fault with the saved exception.
                 return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(this.StopCoreAsync(SshChannelSubsystem.StopReason.ProcessingEnded)), new System.Action<System.Threading.Tasks.Task>(closure.Rethrow)));
             }
-            return gqifz.nazqk;
+            return TaskEx.Completed;
         }
         /// <summary>
         /// Carries the processing exception to the continuation that runs after the stop hook.
@@ -593,7 +593,7 @@ namespace dalvino
             {
                 // Ignores the finished stop task and rethrows the stored exception, so a fault of
                 // the stop hook itself does not replace the original error.
-                gyqxi.bebtn(this.error);
+                ExceptionHelper.Rethrow(this.error);
             }
         }
         [AsyncStateMachine(typeof(SshChannelSubsystem.StopStateMachine))]
@@ -628,7 +628,7 @@ namespace dalvino
                             // runs, so the hook already sees the buffer closed.
                             self.EndOfInput = true;
                             // The buffer's accept or reject result is ignored here, unlike in
-                            // dvtbd.
+                            // EndOfFileAsync.
                             self.receiveBuffer.TrySetEndOfInput();
                             ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.DoStopAsync(SshChannelSubsystem.StopReason.Stop), false);
                             awaiter = awaitable.GetAwaiter();
@@ -683,11 +683,11 @@ namespace dalvino
         /// Handles end of file from the peer; it does not stop the subsystem, it only marks end of
         /// input and closes the receive buffer.
         /// </summary>
-        System.Threading.Tasks.Task mbpbc.dvtbd()
+        System.Threading.Tasks.Task mbpbc.EndOfFileAsync()
         {
             this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync called.");
             // EOF before a successful start is logged as an error but still handled in full below.
-            if (!this.started.zcpmj.IsCompleted)
+            if (!this.started.Task.IsCompleted)
             {
                 this.Logger.Write(Rebex.LogLevel.Error, "SSH", "Ssh Channel EOF received in invalid state. EOF ignored.");
             }
@@ -697,9 +697,9 @@ namespace dalvino
                 this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync - receive buffer rejected EndOfFile request.");
             }
             this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync finished.");
-            // Always returns gqifz.yyvnn; any failure here would be thrown synchronously rather
+            // Always returns TaskEx.CompletedTask; any failure here would be thrown synchronously rather
             // than carried on a task.
-            return gqifz.yyvnn;
+            return TaskEx.CompletedTask;
         }
         [AsyncStateMachine(typeof(SshChannelSubsystem.DisposeStateMachine))]
         public System.Threading.Tasks.Task DisposeAsync()
@@ -853,7 +853,7 @@ namespace dalvino
         /// <summary>
         /// Passes the three values straight to the SetTerminalCore hook.
         /// </summary>
-        void mbpbc.cejzn(string name, int firstValue, int secondValue)
+        void mbpbc.SetTerminal(string name, int firstValue, int secondValue)
         {
             this.SetTerminalCore(name, firstValue, secondValue);
         }

@@ -39,7 +39,7 @@ namespace dalvino
 			this.ownerType = ownerType;
 		}
 
-		public int gfltj { get { return WindowSize - Volatile.Read(ref pendingBytes); } }
+		public int ReceiveWindow { get { return WindowSize - Volatile.Read(ref pendingBytes); } }
 		public int Id { get { return id; } }
 		public Type OwnerType { get { return ownerType; } }
 		public string Name { get { return channelType; } }
@@ -116,7 +116,7 @@ namespace dalvino
 				if (data.glmaa)
 				{
 					await socket.SendAsync(new ArraySegment<byte>(data.poxmu, data.mpewp, data.sqbbo)).ConfigureAwait(false);
-					jwnkq.xplab.yigap(data.poxmu);
+					ReceiveBufferPool.Shared.Return(data.poxmu);
 				}
 				else
 				{
@@ -141,7 +141,7 @@ namespace dalvino
 			}
 		}
 
-		public Task dvtbd()
+		public Task EndOfFileAsync()
 		{
 			lock (writeLock)
 			{
@@ -176,7 +176,7 @@ namespace dalvino
 		}
 
 		// A tunnel has no terminal: pty-req and window-change do not apply.
-		public void cejzn(string terminalType, int columns, int rows)
+		public void SetTerminal(string terminalType, int columns, int rows)
 		{
 		}
 

@@ -317,7 +317,7 @@ namespace dalvino
 						list.Add(keyValuePair.Value.SessionStartTask);
 						list.Add(ltlue.dxmry(session.DisposeAsync()));
 					}
-					await ltlue.qmzbh(gqifz.lxezn(list), false);
+					await ltlue.qmzbh(TaskEx.WhenAll(list), false);
 				}
 			}
 			catch (Exception ex)
@@ -834,7 +834,7 @@ namespace dalvino
 					algorithms |= SshHostKeyAlgorithm.DSS;
 					break;
 				case KeyAlgorithm.ECDsa:
-					switch (epmou.zcimt(certificate.GetPublicKey()))
+					switch (AlgorithmOids.GetParameterSetOid(certificate.GetPublicKey()))
 					{
 					case "1.2.840.10045.3.1.7":
 						algorithms |= SshHostKeyAlgorithm.ECDsaNistP256;
@@ -848,7 +848,7 @@ namespace dalvino
 					}
 					break;
 				case KeyAlgorithm.MLDsa:
-					switch (epmou.zcimt(certificate.GetPublicKey()))
+					switch (AlgorithmOids.GetParameterSetOid(certificate.GetPublicKey()))
 					{
 					case "2.16.840.1.101.3.4.3.17":
 						algorithms |= SshHostKeyAlgorithm.MLDsa44;
@@ -963,7 +963,7 @@ namespace dalvino
 			/// Creates a new SshAuthenticationModule for each request, bound to this server, this host and the
 			/// connection's session.
 			/// </summary>
-			pskyv sxhll.scnuo(coqri connection, EndPoint endPoint, string p2, string p3)
+			IAuthenticationModule sxhll.scnuo(coqri connection, EndPoint endPoint, string p2, string p3)
 			{
 				ServerSession serverSession = (ServerSession)connection.xkkev;
 				return new SshAuthenticationModule(server, host, serverSession, endPoint, p2, p3);

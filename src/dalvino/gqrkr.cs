@@ -5,14 +5,14 @@ namespace dalvino
 {
     internal class gqrkr
     {
-        public gqrkr(lqxex level, ibuaw description)
+        public gqrkr(AlertLevel level, AlertDescription description)
         {
             lzqvh = level;
             vjfpd = description;
         }
 
-        public lqxex lzqvh { get; }
+        public AlertLevel lzqvh { get; }
 
-        public ibuaw vjfpd { get; }
+        public AlertDescription vjfpd { get; }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Handler of one SSH channel (the SFTP server, a shell or exec, a tunnel). The connection layer
- * binds it with InitializeAsync, starts it once with StartAsync, then passes data (ProcessAsync), end of input (dvtbd),
- * terminal size (cejzn) and the close (StopAsync), and finally disposes it. gfltj is the free receive
+ * binds it with InitializeAsync, starts it once with StartAsync, then passes data (ProcessAsync), end of input (EndOfFileAsync),
+ * terminal size (SetTerminal) and the close (StopAsync), and finally disposes it. ReceiveWindow is the free receive
  * space, which the client gets as its window.
  */
 using System;
@@ -17,13 +17,13 @@ namespace dalvino
 
         Task ProcessAsync(lqewi<byte> data);
 
-        Task dvtbd();
+        Task EndOfFileAsync();
 
         Task StopAsync();
 
-        void cejzn(string terminalType, int columns, int rows);
+        void SetTerminal(string terminalType, int columns, int rows);
 
-        int gfltj { get; }
+        int ReceiveWindow { get; }
 
         int Id { get; }
 

@@ -131,7 +131,7 @@ namespace dalvino
             return handler;
         }
 
-        internal zolfu wkxnb(string serviceName, qbgkr context)
+        internal zolfu wkxnb(string serviceName, IAuthenticatedUser context)
         {
             // String inequality is ordinal and case-sensitive, so any other service name throws,
             // and so does null.

@@ -20,12 +20,12 @@ namespace dalvino
         public readonly string owner;
         public readonly string group;
         public readonly uint permissions;
-        public readonly xrmbb type;
+        public readonly SftpFileType type;
         public readonly DateTime gvgub;
         public readonly DateTime jeyep;
         public readonly DateTime qvuxg;
 
-        public psqmi(int version, mxtxi flags, long size, int uid, int gid, string owner, string group, uint permissions, xrmbb type, DateTime created, DateTime accessed, DateTime modified)
+        public psqmi(int version, mxtxi flags, long size, int uid, int gid, string owner, string group, uint permissions, SftpFileType type, DateTime created, DateTime accessed, DateTime modified)
         {
             rrvam = version;
             nqitk = flags;
@@ -53,7 +53,7 @@ namespace dalvino
                 nqitk = (mxtxi)packet.rijty();
                 if (version >= 4)
                 {
-                    type = (xrmbb)packet.nvspc();
+                    type = (SftpFileType)packet.nvspc();
                 }
                 if ((nqitk & mxtxi.bzipm) != 0)
                 {
@@ -120,7 +120,7 @@ namespace dalvino
             }
             catch (Rebex.Net.SshException)
             {
-                throw new ynlec("Malformed attributes.");
+                throw new SftpParseException("Malformed attributes.");
             }
         }
 

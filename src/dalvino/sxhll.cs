@@ -14,7 +14,7 @@ namespace dalvino
 		Task<NegotiationResponse> rhcre(coqri connection, bool renegotiation);
 
 		/// <summary>The authentication module for a service and user.</summary>
-		pskyv scnuo(coqri connection, EndPoint endPoint, string service, string user);
+		IAuthenticationModule scnuo(coqri connection, EndPoint endPoint, string service, string user);
 
 		quxyt pxwob();
 	}

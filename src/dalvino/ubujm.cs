@@ -1,6 +1,6 @@
 /*
  * The ssh-userauth service (RFC 4252, keyboard-interactive from RFC 4256). For each request it
- * takes the pskyv of the named service and user from the provider (a new one whenever the client
+ * takes the IAuthenticationModule of the named service and user from the provider (a new one whenever the client
  * changes either), accepts only the methods that module lists and hands each credential to it. A
  * full success starts the connection service; a partial one answers FAILURE with partial success
  * and the methods left. When the user object gives a multi-factor callback, a full success first
@@ -30,7 +30,7 @@ namespace dalvino
 		private readonly paiiz transport;
 		private readonly sxhll provider;
 		private string banner;
-		private pskyv module;
+		private IAuthenticationModule module;
 		private string moduleService;
 		private string moduleUser;
 		private int failures;
@@ -44,7 +44,7 @@ namespace dalvino
 		/// Set after a full success whose user has a multi-factor callback: the login completes
 		/// only when the callback accepts a code.
 		/// </summary>
-		private qbgkr mfaUser;
+		private IAuthenticatedUser mfaUser;
 		private Func<string, Task<bool?>> mfaCallback;
 
 		public ubujm(paiiz transport, sxhll provider)
@@ -102,8 +102,8 @@ namespace dalvino
 				mfaUser = null;
 				mfaCallback = null;
 			}
-			await module.vtglb().ConfigureAwait(false);
-			if (!module.duogx())
+			await module.InitializeAsync().ConfigureAwait(false);
+			if (!module.IsAuthenticationAllowed())
 				throw new SshException(false, gbvrc.nyuux, "Service not supported by the server.");
 
 			// The first factor has succeeded: only the code prompt is left.
@@ -122,14 +122,14 @@ namespace dalvino
 			}
 
 			AuthenticationHandler result = null;
-			switch (method == "none" || module.ezxyj().Contains(method) ? method : null)
+			switch (method == "none" || module.GetAvailableMethods().Contains(method) ? method : null)
 			{
 				case "none":
-					qbgkr externalUser = module.cexbz();
+					IAuthenticatedUser externalUser = module.AuthenticateNone();
 					if (externalUser != null)
 						await SucceedAsync(externalUser).ConfigureAwait(false);
 					else
-						await SendFailureAsync(module.ezxyj(), false).ConfigureAwait(false);
+						await SendFailureAsync(module.GetAvailableMethods(), false).ConfigureAwait(false);
 					return;
 
 				case "password":
@@ -139,12 +139,12 @@ namespace dalvino
 					{
 						// A change the ChangePassword event saves logs in with the new password.
 						string newPassword = packet.vfwfd();
-						if (await module.oifth(password, newPassword).ConfigureAwait(false))
-							result = await module.fjhmi(newPassword).ConfigureAwait(false);
+						if (await module.ChangePasswordAsync(password, newPassword).ConfigureAwait(false))
+							result = await module.AuthenticatePasswordAsync(newPassword).ConfigureAwait(false);
 					}
 					else
 					{
-						result = await module.fjhmi(password).ConfigureAwait(false);
+						result = await module.AuthenticatePasswordAsync(password).ConfigureAwait(false);
 					}
 					break;
 
@@ -164,7 +164,7 @@ namespace dalvino
 					}
 					if (!signed)
 					{
-						if (await module.kkeyk(key, algorithm).ConfigureAwait(false))
+						if (await module.QueryPublicKeyAsync(key, algorithm).ConfigureAwait(false))
 						{
 							using (knhvf message = new knhvf())
 							{
@@ -192,12 +192,12 @@ namespace dalvino
 						signedData.ebxxw(blob);
 						data = signedData.cnxlu();
 					}
-					result = await module.nlsfn(key, signature, data, algorithm).ConfigureAwait(false);
+					result = await module.AuthenticatePublicKeyAsync(key, signature, data, algorithm).ConfigureAwait(false);
 					break;
 
 				case KeyboardInteractive:
 					// The module has no prompts of its own, so the password is asked for.
-					if (module.jxryg() == null)
+					if (module.GetKeyboardInteractiveHandler() == null)
 					{
 						passwordPrompt = true;
 						await SendInfoRequestAsync("Password: ").ConfigureAwait(false);
@@ -215,7 +215,7 @@ namespace dalvino
 			if (passwordPrompt)
 			{
 				passwordPrompt = false;
-				AuthenticationHandler result = answer == null ? null : await module.fjhmi(answer).ConfigureAwait(false);
+				AuthenticationHandler result = answer == null ? null : await module.AuthenticatePasswordAsync(answer).ConfigureAwait(false);
 				await CompleteAsync(result).ConfigureAwait(false);
 				return;
 			}
@@ -246,7 +246,7 @@ namespace dalvino
 			if (result == null)
 			{
 				CountFailure();
-				await SendFailureAsync(module.ezxyj(), false).ConfigureAwait(false);
+				await SendFailureAsync(module.GetAvailableMethods(), false).ConfigureAwait(false);
 				return;
 			}
 			if (result.IsMultiFactor)
@@ -274,10 +274,10 @@ namespace dalvino
 				throw new SshException(false, gbvrc.NoMoreAuthMethodsAvailable, "Too many authentication attempts.");
 		}
 
-		private async Task SucceedAsync(qbgkr user)
+		private async Task SucceedAsync(IAuthenticatedUser user)
 		{
 			authenticated = true;
-			transport.mgjwv = user.sblvi();
+			transport.mgjwv = user.GetUser();
 			transport.SetConnectionService(transport.wkxnb(moduleService, user));
 			using (knhvf message = new knhvf())
 			{

@@ -1,9 +1,9 @@
 /*
  * Remote forwarding (RFC 4254, 7.1): tcpip-forward starts a listener once the user's module host
- * approves it (qbgkr.vwhdy: a TunnelingModule, Settings.EnableReverseTunneling and the
- * TunnelRequested event); each accepted connection is approved again (uyhyo), wrapped in a
- * forwarded-tcpip tunnel (iooea) and opened as a channel towards the client. A refused channel is
- * reported through jhshc. cancel-tcpip-forward and the end of the session stop listeners.
+ * approves it (IAuthenticatedUser.CanStartListening: a TunnelingModule, Settings.EnableReverseTunneling and the
+ * TunnelRequested event); each accepted connection is approved again (TryAcceptIncomingTunnel), wrapped in a
+ * forwarded-tcpip tunnel (CreateIncomingTunnelChannel) and opened as a channel towards the client. A refused channel is
+ * reported through OnIncomingTunnelRejected. cancel-tcpip-forward and the end of the session stop listeners.
  */
 using System;
 using System.Collections.Generic;
@@ -43,7 +43,7 @@ namespace dalvino
 
 		private partial Task<int> StartForwardingAsync(string address, int port)
 		{
-			if (!User.vwhdy(address, port))
+			if (!User.CanStartListening(address, port))
 				return Task.FromResult(-1);
 
 			Socket listener = null;
@@ -94,7 +94,7 @@ namespace dalvino
 		private async Task ForwardConnectionAsync(Socket socket, string address, int port)
 		{
 			int id;
-			aeilu tunnel = User.uyhyo(socket, out id) ? User.iooea(socket, id) : null;
+			aeilu tunnel = User.TryAcceptIncomingTunnel(socket, out id) ? User.CreateIncomingTunnelChannel(socket, id) : null;
 			if (tunnel == null)
 			{
 				socket.Dispose();
@@ -114,7 +114,7 @@ namespace dalvino
 			}
 			if (!confirmed)
 			{
-				User.jhshc(origin, id);
+				User.OnIncomingTunnelRejected(origin, id);
 				await tunnel.DisposeAsync().ConfigureAwait(false);
 			}
 		}

@@ -31,20 +31,20 @@ namespace dalvino
         /// </summary>
         private const int ChannelPacketSize = 32768;
 
-        private readonly qbgkr user;
+        private readonly IAuthenticatedUser user;
         private readonly paiiz transport;
         private readonly Dictionary<int, SshChannel> channels = new Dictionary<int, SshChannel>();
         private readonly Dictionary<int, TaskCompletionSource<bool>> pendingOpens = new Dictionary<int, TaskCompletionSource<bool>>();
         private int lastId = -1;
         private bool closed;
 
-        public wiatt(qbgkr user, paiiz transport)
+        public wiatt(IAuthenticatedUser user, paiiz transport)
         {
             this.user = user;
             this.transport = transport;
         }
 
-        internal qbgkr User
+        internal IAuthenticatedUser User
         {
             get { return user; }
         }
@@ -282,7 +282,7 @@ namespace dalvino
                     await SendOpenFailureAsync(sender, SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED, "Tunneling not allowed.").ConfigureAwait(false);
                     return;
                 }
-                vmtoo<SSH_OPEN_RESULT, mbpbc> result = await authenticated.njybw(host, port).ConfigureAwait(false);
+                vmtoo<SSH_OPEN_RESULT, mbpbc> result = await authenticated.OpenOutgoingTunnelAsync(host, port).ConfigureAwait(false);
                 if (!result.IsSuccess || result.Value == null)
                 {
                     SSH_OPEN_RESULT reason = result.IsSuccess ? SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED : result.Error;
@@ -290,7 +290,7 @@ namespace dalvino
                     return;
                 }
                 mbpbc handler = result.Value;
-                SshChannel channel = AddChannel(handler.gfltj);
+                SshChannel channel = AddChannel(handler.ReceiveWindow);
                 if (channel == null)
                 {
                     await handler.DisposeAsync().ConfigureAwait(false);
@@ -299,7 +299,7 @@ namespace dalvino
                 channel.SetRemote(sender, window, maxPacket);
                 channel.SetHandler(handler);
                 await handler.InitializeAsync(channel, null).ConfigureAwait(false);
-                await SendConfirmationAsync(channel, sender, handler.gfltj).ConfigureAwait(false);
+                await SendConfirmationAsync(channel, sender, handler.ReceiveWindow).ConfigureAwait(false);
                 await channel.RunHandlerAsync(handler).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -316,7 +316,7 @@ namespace dalvino
         /// </summary>
         internal async Task<bool> OpenForwardedChannelAsync(string connectedAddress, int connectedPort, string originAddress, int originPort, mbpbc handler)
         {
-            SshChannel channel = AddChannel(handler.gfltj);
+            SshChannel channel = AddChannel(handler.ReceiveWindow);
             if (channel == null)
             {
                 return false;
@@ -333,7 +333,7 @@ namespace dalvino
                 packet.kiydc(MsgChannelOpen);
                 packet.urkny("forwarded-tcpip");
                 packet.gcewk(channel.ChannelId);
-                packet.gcewk(handler.gfltj);
+                packet.gcewk(handler.ReceiveWindow);
                 packet.gcewk(ChannelPacketSize);
                 packet.urkny(connectedAddress);
                 packet.gcewk(connectedPort);

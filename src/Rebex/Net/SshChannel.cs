@@ -192,7 +192,7 @@ namespace Rebex.Net
                 {
                     return;
                 }
-                int desired = handler.gfltj;
+                int desired = handler.ReceiveWindow;
                 increase = desired - localWindow;
                 if (increase <= 0 || increase < desired / 4 && localWindow >= desired / 2)
                 {
@@ -301,7 +301,7 @@ namespace Rebex.Net
                         }
                         if (current != null)
                         {
-                            await current.dvtbd().ConfigureAwait(false);
+                            await current.EndOfFileAsync().ConfigureAwait(false);
                         }
                         break;
                     }
@@ -318,7 +318,7 @@ namespace Rebex.Net
         }
 
         /// <summary>
-        /// Copies the data into an array of its own from jwnkq.xplab (the handler may return it
+        /// Copies the data into an array of its own from ReceiveBufferPool.Shared (the handler may return it
         /// there) and passes it on, or keeps it while there is no handler yet.
         /// </summary>
         private async Task ReceiveDataAsync(knhvf packet)
@@ -339,7 +339,7 @@ namespace Rebex.Net
             {
                 return;
             }
-            byte[] chunk = jwnkq.xplab.Rent(length);
+            byte[] chunk = ReceiveBufferPool.Shared.Rent(length);
             Buffer.BlockCopy(source.poxmu, source.mpewp, chunk, 0, length);
             lqewi<byte> data = new lqewi<byte>(chunk, 0, length);
             mbpbc current;
@@ -428,7 +428,7 @@ namespace Rebex.Net
                     hasTerminal = true;
                     if (handler != null)
                     {
-                        handler.cejzn(terminalType, columns, rows);
+                        handler.SetTerminal(terminalType, columns, rows);
                     }
                     success = true;
                     break;
@@ -437,7 +437,7 @@ namespace Rebex.Net
                     rows = packet.slwwt();
                     if (handler != null)
                     {
-                        handler.cejzn(terminalType, columns, rows);
+                        handler.SetTerminal(terminalType, columns, rows);
                     }
                     success = true;
                     break;
@@ -473,7 +473,7 @@ namespace Rebex.Net
         private async Task<bool> StartHandlerAsync(string subsystem, string command, bool wantReply)
         {
             string error;
-            mbpbc created = connection.User.plwit(subsystem, command, out error);
+            mbpbc created = connection.User.OpenSubsystemChannel(subsystem, command, out error);
             if (created == null)
             {
                 connection.Transport.ffdrn(LogLevel.Info, "Channel {0}: {1}", localId, error);
@@ -485,7 +485,7 @@ namespace Rebex.Net
             }
             if (hasTerminal)
             {
-                created.cejzn(terminalType, columns, rows);
+                created.SetTerminal(terminalType, columns, rows);
             }
             await created.InitializeAsync(this, command).ConfigureAwait(false);
             List<lqewi<byte>> data;
@@ -512,7 +512,7 @@ namespace Rebex.Net
             }
             if (eof)
             {
-                await created.dvtbd().ConfigureAwait(false);
+                await created.EndOfFileAsync().ConfigureAwait(false);
             }
             await AdjustWindowAsync().ConfigureAwait(false);
             return true;

@@ -101,7 +101,7 @@ namespace Rebex.Net
 					// mpint r and s, to the fixed-width r||s .NET verifies.
 					int n = (Key.Ec.KeySize + 7) / 8, p = 0;
 					byte[] r = AsymmetricKeyAlgorithm.Pad(ReadString(value, ref p), n), s = AsymmetricKeyAlgorithm.Pad(ReadString(value, ref p), n);
-					value = oyaur.wmujt(r, s);
+					value = ByteArrayHelper.Concat(r, s);
 				}
 				return Key.VerifyMessage(data, value, GetParameters(Key, name));
 			}
@@ -159,12 +159,12 @@ namespace Rebex.Net
 			if (key.Rsa != null)
 			{
 				var parameters = key.Rsa.ExportParameters(false);
-				return Strings(Encoding.ASCII.GetBytes(Names[0]), oyaur.zulrr(parameters.Exponent), oyaur.zulrr(parameters.Modulus));
+				return Strings(Encoding.ASCII.GetBytes(Names[0]), ByteArrayHelper.ToMpint(parameters.Exponent), ByteArrayHelper.ToMpint(parameters.Modulus));
 			}
 			if (key.Dsa != null)
 			{
 				var parameters = key.Dsa.ExportParameters(false);
-				return Strings(Encoding.ASCII.GetBytes(Names[1]), oyaur.zulrr(parameters.P), oyaur.zulrr(parameters.Q), oyaur.zulrr(parameters.G), oyaur.zulrr(parameters.Y));
+				return Strings(Encoding.ASCII.GetBytes(Names[1]), ByteArrayHelper.ToMpint(parameters.P), ByteArrayHelper.ToMpint(parameters.Q), ByteArrayHelper.ToMpint(parameters.G), ByteArrayHelper.ToMpint(parameters.Y));
 			}
 			if (key.Ec != null)
 			{
@@ -185,7 +185,7 @@ namespace Rebex.Net
 				return signature;
 			}
 			int n = signature.Length / 2;
-			return Strings(oyaur.zulrr(signature[..n]), oyaur.zulrr(signature[n..]));
+			return Strings(ByteArrayHelper.ToMpint(signature[..n]), ByteArrayHelper.ToMpint(signature[n..]));
 		}
 
 		// RSA hashes as its name says (SHA-1 when it names none), DSA with SHA-1, ECDSA by curve size.
@@ -242,7 +242,7 @@ namespace Rebex.Net
 		private static byte[] UInt32(int value)
 		{
 			var bytes = new byte[4];
-			oyaur.uikmk(bytes, 0, value);
+			ByteArrayHelper.WriteUInt32BigEndian(bytes, 0, value);
 			return bytes;
 		}
 

@@ -2,7 +2,7 @@
  * Holds server user accounts: a name, an optional group and a password stored only as a random
  * salt plus an HMAC-SHA256 of its UTF-8 bytes. SetPassword creates a new salt and hash, and
  * CheckPassword recomputes the HMAC with the stored salt and compares the result through
- * oyaur.qxdqo. A copy constructor links a copy to its source, which GetOriginal returns.
+ * ByteArrayHelper.FixedTimeEquals. A copy constructor links a copy to its source, which GetOriginal returns.
  * ServerUserCollection builds users from a name and password and stores the given instances
  * themselves.
  */
@@ -163,7 +163,7 @@ namespace Rebex.Net.Servers
             analysis.SetKey(salt);
 
             byte[] hash = analysis.ComputeHash(bytes);
-            return oyaur.qxdqo(passwordHash, hash);
+            return ByteArrayHelper.FixedTimeEquals(passwordHash, hash);
          }
       }
 

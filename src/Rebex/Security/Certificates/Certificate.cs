@@ -87,7 +87,7 @@ namespace Rebex.Security.Certificates
 		/// <summary>
 		/// The key's curve OID, or the ML-DSA OID; null for other keys.
 		/// </summary>
-		internal string GetKeyCurveOid() => epmou.zcimt(GetPublicKey());
+		internal string GetKeyCurveOid() => AlgorithmOids.GetParameterSetOid(GetPublicKey());
 
 		/// <summary>
 		/// Self-issued: the issuer is the subject.

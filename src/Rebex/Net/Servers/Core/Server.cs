@@ -137,7 +137,7 @@ namespace Rebex.Net.Servers.Core
 		/// </summary>
 		internal virtual Task<PreNegotiationResponse> OnPreNegotiationAsync(ServerSession session, bool isSsh)
 		{
-			return gqifz.vyptj(new PreNegotiationResponse(true));
+			return TaskEx.FromResult(new PreNegotiationResponse(true));
 		}
 
 		/// <summary>
@@ -1045,7 +1045,7 @@ namespace Rebex.Net.Servers.Core
 				// from its own Exception. A cancellation is ignored.
 				try
 				{
-					await ltlue.qmzbh(gqifz.lxezn(tasks), false);
+					await ltlue.qmzbh(TaskEx.WhenAll(tasks), false);
 				}
 				catch (OperationCanceledException)
 				{
@@ -1183,7 +1183,7 @@ namespace Rebex.Net.Servers.Core
 				tasks.Add(ltlue.dxmry(host.DisposeAsync()));
 			}
 
-			await ltlue.qmzbh(gqifz.lxezn(tasks), false);
+			await ltlue.qmzbh(TaskEx.WhenAll(tasks), false);
 
 			hosts.Clear();
 			listeners.Clear();

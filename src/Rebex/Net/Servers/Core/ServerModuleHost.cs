@@ -27,7 +27,7 @@ namespace Rebex.Net.Servers.Core
         /// One shared task holding the administratively-prohibited result, returned by the default
         /// OpenOutgoingTunnelAsync so every refusal reuses the same instance.
         /// </summary>
-        private static readonly Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> ProhibitedOpenResult = gqifz.vyptj(new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED));
+        private static readonly Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> ProhibitedOpenResult = TaskEx.FromResult(new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED));
 
         private const int Disposed = 1;
 
@@ -179,9 +179,9 @@ namespace Rebex.Net.Servers.Core
 
         internal async Task AcceptSocketAsync(Socket socket)
         {
-            // AcceptSocket runs only after the awaited gqifz.gkfti() completes, as the continuation of
+            // AcceptSocket runs only after the awaited TaskEx.Yield() completes, as the continuation of
             // this async method.
-            await gqifz.gkfti();
+            await TaskEx.Yield();
             AcceptSocket(socket);
         }
 
@@ -219,7 +219,7 @@ namespace Rebex.Net.Servers.Core
 
         internal virtual Task<bool> StartListeningAsync(ServerUser user, ServerSession session, string address, int port, Func<mbpbc, Task> callback)
         {
-            return gqifz.cwmfr;
+            return TaskEx.CompletedFalse;
         }
 
         internal virtual Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string address, int port)

@@ -112,9 +112,9 @@ namespace Rebex.Net.Servers.Core
 
                 case DisposeGuardsOption:
 
-                    // Reads omdqq.nqlkw rather than a field of this class, and SetOption writes the
+                    // Reads ChannelQueueSettings.EnableDisposeGuards rather than a field of this class, and SetOption writes the
                     // same member.
-                    return omdqq.nqlkw;
+                    return ChannelQueueSettings.EnableDisposeGuards;
 
                 default:
 
@@ -165,7 +165,7 @@ namespace Rebex.Net.Servers.Core
                     {
                         break;
                     }
-                    omdqq.nqlkw = (bool)value;
+                    ChannelQueueSettings.EnableDisposeGuards = (bool)value;
                     return;
             }
             throw new InvalidOperationException("Unsupported option.");

@@ -58,7 +58,7 @@ namespace Rebex.Net.Servers.Core
             }
 
             // The handler receives the same file system that was checked above.
-            return new uoxcp(context, fileSystem);
+            return new SftpSubsystem(context, fileSystem);
         }
     }
 }

@@ -1,0 +1,10 @@
+/*
+ * TLS alert level; Fatal is fatal.
+ */
+namespace dalvino
+{
+    internal enum AlertLevel : byte
+    {
+        Fatal = 2,
+    }
+}
