@@ -15,24 +15,24 @@ namespace dalvino
         /// <summary>
         /// A writer that fills the given slice in order (the slice's own array, not a copy).
         /// </summary>
-        public static SliceWriter<T> CreateSliceWriter<T>(lqewi<T> target)
+        public static SliceWriter<T> CreateSliceWriter<T>(ArraySequence<T> target)
         {
             return new SliceWriter<T>(target);
         }
 
         internal sealed class SliceWriter<T>
         {
-            private readonly lqewi<T> target;
+            private readonly ArraySequence<T> target;
             private int position;
 
-            public SliceWriter(lqewi<T> target)
+            public SliceWriter(ArraySequence<T> target)
             {
                 this.target = target;
             }
 
             public void Add(T item)
             {
-                target.poxmu[target.mpewp + position++] = item;
+                target.SegmentArray[target.SegmentOffset + position++] = item;
             }
         }
 

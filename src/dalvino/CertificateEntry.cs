@@ -5,7 +5,7 @@ namespace dalvino
 {
     internal class CertificateEntry
     {
-        public CertificateEntry(CertificateType type, lqewi<byte> context, lqewi<byte> data, CertificateEntryExtensions extensions)
+        public CertificateEntry(CertificateType type, ArraySequence<byte> context, ArraySequence<byte> data, CertificateEntryExtensions extensions)
         {
             Type = type;
             RequestContext = context;
@@ -15,9 +15,9 @@ namespace dalvino
 
         public CertificateType Type { get; }
 
-        public lqewi<byte> RequestContext { get; }
+        public ArraySequence<byte> RequestContext { get; }
 
-        public lqewi<byte> Data { get; }
+        public ArraySequence<byte> Data { get; }
 
         public CertificateEntryExtensions Extensions { get; }
     }

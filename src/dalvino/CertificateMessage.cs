@@ -5,14 +5,14 @@ namespace dalvino
 {
     internal class CertificateMessage
     {
-        public CertificateMessage(lqewi<byte> context, lqewi<CertificateEntry> entries)
+        public CertificateMessage(ArraySequence<byte> context, ArraySequence<CertificateEntry> entries)
         {
             RequestContext = context;
             Entries = entries;
         }
 
-        public lqewi<byte> RequestContext { get; }
+        public ArraySequence<byte> RequestContext { get; }
 
-        public lqewi<CertificateEntry> Entries { get; }
+        public ArraySequence<CertificateEntry> Entries { get; }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Pairs key bytes with their KeyAlgorithmInfo algorithm information, and accepts only keys whose length
- * equals the algorithm's KeyLength. The implicit conversion to lqewi<byte> first runs ThrowIfNotSet, which
+ * equals the algorithm's KeyLength. The implicit conversion to ArraySequence<byte> first runs ThrowIfNotSet, which
  * goes to ThrowHelper.ThrowNotInitialized when the key was never set.
  */
 using System;
@@ -10,11 +10,11 @@ namespace dalvino
 {
     internal struct CipherKey : IEquatable<CipherKey>
     {
-        public CipherKey(lqewi<byte> key, KeyAlgorithmInfo algorithm)
+        public CipherKey(ArraySequence<byte> key, KeyAlgorithmInfo algorithm)
         {
             // A 32-byte key with KeyLength 16, for example, throws ArgumentException before any field
             // is assigned.
-            if (key.sqbbo != algorithm.KeyLength)
+            if (key.Count != algorithm.KeyLength)
             {
                 throw new ArgumentException(nameof(key));
             }
@@ -26,7 +26,7 @@ namespace dalvino
 
         public bool IsSet => isSet;
 
-        public lqewi<byte> Bytes => keyData;
+        public ArraySequence<byte> Bytes => keyData;
 
         public KeyAlgorithmInfo Algorithm => algorithmInfo;
 
@@ -45,7 +45,7 @@ namespace dalvino
         /// A default(CipherKey) has IsSet false, so converting it reaches ThrowHelper.ThrowNotInitialized; reading Bytes
         /// directly skips that check.
         /// </summary>
-        public static implicit operator lqewi<byte>(CipherKey key)
+        public static implicit operator ArraySequence<byte>(CipherKey key)
         {
             key.ThrowIfNotSet();
             return key.Bytes;
@@ -78,7 +78,7 @@ namespace dalvino
         }
 
         [ttxri]
-        private lqewi<byte> keyData;
+        private ArraySequence<byte> keyData;
         [ttxri]
         private readonly KeyAlgorithmInfo algorithmInfo;
         [ttxri]

@@ -8,22 +8,22 @@ namespace dalvino
 {
     internal static class DataWiper
     {
-        public static void Wipe(lqewi<byte> data)
+        public static void Wipe(ArraySequence<byte> data)
         {
-            if (data.glmaa)
+            if (data.IsSingleSegment)
             {
-                Array.Clear(data.poxmu, data.mpewp, data.sqbbo);
+                Array.Clear(data.SegmentArray, data.SegmentOffset, data.Count);
                 return;
             }
-            foreach (lqewi<byte> segment in data.jmild)
+            foreach (ArraySequence<byte> segment in data.Parts)
             {
-                if (segment.qhimt)
+                if (segment.IsComposite)
                 {
                     Wipe(segment);
                 }
-                else if (!segment.iawts)
+                else if (!segment.IsEmpty)
                 {
-                    Array.Clear(segment.poxmu, segment.mpewp, segment.sqbbo);
+                    Array.Clear(segment.SegmentArray, segment.SegmentOffset, segment.Count);
                 }
             }
         }

@@ -8,7 +8,7 @@ namespace dalvino
 		/// <summary>The client's public value e (unsigned).</summary>
 		public byte[] ClientPublicValue { get; }
 
-		protected DhClientInitMessage(knhvf packet)
+		protected DhClientInitMessage(SshPacketBuffer packet)
 		{
 			ClientPublicValue = packet.ReadMpint();
 		}

@@ -58,7 +58,7 @@ namespace dalvino
         /// <summary>
         /// The transport.
         /// </summary>
-        protected readonly paiiz transport;
+        protected readonly SshServerTransport transport;
 
         /// <summary>
         /// The key-exchange algorithm.
@@ -80,7 +80,7 @@ namespace dalvino
         /// <param name="protocol">Protocol instance.</param>
         /// <param name="algorithm">The key-exchange algorithm.</param>
         /// <param name="keySize">The Diffie-Hellman key size to use.</param>
-        public DiffieHellmanNegotiation(paiiz transport, quxyt protocol, yelpj algorithm, int keySize)
+        public DiffieHellmanNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm, int keySize)
             : this(transport, protocol, algorithm) {
             // The chained constructor has just set isGroupExchange to true. Setting it to false
             // here, which a readonly field allows inside a constructor, switches this instance to
@@ -88,7 +88,7 @@ namespace dalvino
             this.isGroupExchange = false;
             // Because parameters are set here, NegotiateAsync never runs group selection in this
             // mode.
-            this.parameters = enztw.dzkxo(keySize);
+            this.parameters = ModpGroups.GetParameters(keySize);
 
         }
 
@@ -98,7 +98,7 @@ namespace dalvino
         /// <param name="transport">The transport.</param>
         /// <param name="protocol">Protocol instance.</param>
         /// <param name="algorithm">The key-exchange algorithm.</param>
-        public DiffieHellmanNegotiation(paiiz transport, quxyt protocol, yelpj algorithm) {
+        public DiffieHellmanNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm) {
             // In group exchange, parameters stay unset until the first NegotiateAsync call picks a
             // size.
             this.isGroupExchange = true;
@@ -119,25 +119,25 @@ namespace dalvino
         /// <returns>
         /// True if the negotiation has been started.
         /// </returns>
-        public override async Task<bool> NegotiateAsync(nxzjz initPacket, knhvf packetParser) {
+        public override async Task<bool> NegotiateAsync(KexMessageNumber initPacket, SshPacketBuffer packetParser) {
             // Only the first call in group mode takes this branch. Fixed mode always skips it,
             // because isGroupExchange is false and packetCounter stays 0.
             if (this.packetCounter == 0 && this.isGroupExchange) {
                 // Select group size and send the group parameters.
-                nxzjz expectedInitPacket;
+                KexMessageNumber expectedInitPacket;
                 // The request packet type decides which packet type the group reply is sent as:
-                // puxwe and tpxgs map to oyizu, kjsta maps to qghlo, and any other type ends the
+                // DhInit and GexRequest map to DhReply, GexRequestVariant maps to GexGroupVariant, and any other type ends the
                 // exchange with an SshException.
                 switch (initPacket) {
-                    case nxzjz.puxwe:
-                    case nxzjz.tpxgs:
-                        expectedInitPacket = nxzjz.oyizu;
+                    case KexMessageNumber.DhInit:
+                    case KexMessageNumber.GexRequest:
+                        expectedInitPacket = KexMessageNumber.DhReply;
                         break;
-                    case nxzjz.kjsta:
-                        expectedInitPacket = nxzjz.qghlo;
+                    case KexMessageNumber.GexRequestVariant:
+                        expectedInitPacket = KexMessageNumber.GexGroupVariant;
                         break;
                     default:
-                        throw new SshException(true, gbvrc.xgjue, "Unexpected packet received.");
+                        throw new SshException(true, SshDisconnectReason.ProtocolError, "Unexpected packet received.");
                 }
 
                 // groupRequest is kept in a field because ComputeExchangeHash reads its sizes and
@@ -166,14 +166,14 @@ namespace dalvino
                 // chosen size. Short-circuit evaluation means fcgec is only called with a nonzero
                 // size.
                 if (finalSize == 0 || !this.protocol.fcgec(finalSize, out this.parameters)) {
-                    throw new SshException(true, gbvrc.xgjue, StringHelper.Format("Requested key size [{0},{1},{2}] is not supported.", groupRequest.MinSize, groupRequest.PreferredSize, groupRequest.MaxSize));
+                    throw new SshException(true, SshDisconnectReason.ProtocolError, StringHelper.Format("Requested key size [{0},{1},{2}] is not supported.", groupRequest.MinSize, groupRequest.PreferredSize, groupRequest.MaxSize));
                 }
 
-                this.transport.ffdrn(Rebex.LogLevel.Debug, "Using {0}-bit ephemeral Diffie-Hellman key.", finalSize);
+                this.transport.Log(Rebex.LogLevel.Debug, "Using {0}-bit ephemeral Diffie-Hellman key.", finalSize);
                 // The chosen P and G go out in the packet type picked by the switch above.
-                var req = new aojsk(this.parameters.P, this.parameters.G, expectedInitPacket);
+                var req = new KexDhGexGroupMessage(this.parameters.P, this.parameters.G, expectedInitPacket);
 
-                await ltlue.qmzbh(this.transport.ffbph(req), false);
+                await ltlue.qmzbh(this.transport.SendMessageAsync(req), false);
 
                 // The counter rises only after the send has completed, so the next call takes the
                 // reply path.
@@ -186,18 +186,18 @@ namespace dalvino
 
             DhClientInitMessage reply;
 
-            // In the second step, group exchange accepts only bwlpu and fixed mode accepts only
-            // puxwe; each is parsed by its own reply class.
+            // In the second step, group exchange accepts only GexInit and fixed mode accepts only
+            // DhInit; each is parsed by its own reply class.
             if (this.isGroupExchange) {
-                if (initPacket != nxzjz.bwlpu) {
-                    throw new SshException(true, gbvrc.xgjue, "Unexpected packet received.");
+                if (initPacket != KexMessageNumber.GexInit) {
+                    throw new SshException(true, SshDisconnectReason.ProtocolError, "Unexpected packet received.");
                 }
 
                 reply = new KexDhGexInitMessage(packetParser);
             }
             else {
-                if (initPacket != nxzjz.puxwe) {
-                    throw new SshException(true, gbvrc.xgjue, "Unexpected packet received.");
+                if (initPacket != KexMessageNumber.DhInit) {
+                    throw new SshException(true, SshDisconnectReason.ProtocolError, "Unexpected packet received.");
                 }
 
                 reply = new KexDhInitMessage(packetParser);
@@ -220,18 +220,18 @@ namespace dalvino
             var hashSignature = this.algorithm.zesvs(this.ExchangeHash);
 
             // Send Diffie-Hellman key exchange reply.
-            jyplx req2;
+            OutgoingMessage req2;
 
             // Only the packet class depends on the mode. Both carry the host key, the server's
             // public value and the signature over the exchange hash.
             if (this.isGroupExchange) {
-                req2 = new fakfl(publicKey, hahk, hashSignature);
+                req2 = new KexDhGexReplyMessage(publicKey, hahk, hashSignature);
             }
             else {
-                req2 = new xbnec(publicKey, hahk, hashSignature);
+                req2 = new KexDhReplyMessage(publicKey, hahk, hashSignature);
             }
 
-            await ltlue.qmzbh(this.transport.ffbph(req2), false);
+            await ltlue.qmzbh(this.transport.SendMessageAsync(req2), false);
 
             // False signals that this negotiation expects no further packets.
             return false;
@@ -273,41 +273,41 @@ namespace dalvino
             // version, client KEXINIT, server KEXINIT and host key, then group fields, both public
             // values and the secret. Any reordering makes the hash differ from the client's, so
             // the signature would fail to verify.
-            var output = new knhvf();
+            var output = new SshPacketBuffer();
 
-            output.ebxxw(this.clientVersion);
-            output.ebxxw(this.serverVersion);
-            output.ebxxw(this.clientKexInit);
-            output.ebxxw(this.serverKexInit);
-            output.ebxxw(hostKey);
+            output.WriteBinary(this.clientVersion);
+            output.WriteBinary(this.serverVersion);
+            output.WriteBinary(this.clientKexInit);
+            output.WriteBinary(this.serverKexInit);
+            output.WriteBinary(hostKey);
 
             if (this.isGroupExchange) {
                 // When IsOldFormat is set, only the preferred size is hashed. Otherwise the lower bound,
                 // preferred size and upper bound are hashed in that order, matching the request
                 // that was received.
                 if (!this.groupRequest.IsOldFormat) {
-                    output.gcewk(this.groupRequest.MinSize);
+                    output.WriteInt32(this.groupRequest.MinSize);
                 }
 
-                output.gcewk(this.groupRequest.PreferredSize);
+                output.WriteInt32(this.groupRequest.PreferredSize);
 
                 if (!this.groupRequest.IsOldFormat) {
-                    output.gcewk(this.groupRequest.MaxSize);
+                    output.WriteInt32(this.groupRequest.MaxSize);
                 }
 
-                output.wtzoo(this.parameters.P);
-                output.wtzoo(this.parameters.G);
+                output.WriteMpint(this.parameters.P);
+                output.WriteMpint(this.parameters.G);
             }
 
-            output.wtzoo(clientKey);
-            output.wtzoo(serverKey);
+            output.WriteMpint(clientKey);
+            output.WriteMpint(serverKey);
             // sharedSecret was already encoded in GenerateSharedKey and is written as is.
-            output.ebxxw(this.sharedSecret);
+            output.WriteBinary(this.sharedSecret);
 
             // hashAlgorithm is null until SetHashData has run, so this step depends on
-            // OnNegotiatedAsync having been called first. Only the first sivvv bytes of the buffer
+            // OnNegotiatedAsync having been called first. Only the first Length bytes of the buffer
             // are hashed.
-            exchangeHash = this.hashAlgorithm.ComputeHash(output.sacih(), 0, output.sivvv);
+            exchangeHash = this.hashAlgorithm.ComputeHash(output.GetBuffer(), 0, output.Length);
         }
         #endregion
     }

@@ -53,7 +53,7 @@ namespace dalvino
         /// <summary>
         /// The transport.
         /// </summary>
-        protected readonly paiiz transport;
+        protected readonly SshServerTransport transport;
         /// <summary>
         /// The key-exchange algorithm.
         /// </summary>
@@ -71,7 +71,7 @@ namespace dalvino
         /// <param name="curveName">The elliptic curve to use.</param>
         /// <param name="postQuantumAlgorithm">The post-quantum algorithm to combine with, or null.</param>
         /// <param name="hashAlgorithmId">The hash algorithm for the combined shared secret.</param>
-        public EllipticCurveNegotiation(paiiz transport, quxyt protocol, yelpj algorithm, string curveName, string postQuantumAlgorithm = null, HashingAlgorithmId hashAlgorithmId = default(HashingAlgorithmId)) {
+        public EllipticCurveNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm, string curveName, string postQuantumAlgorithm = null, HashingAlgorithmId hashAlgorithmId = default(HashingAlgorithmId)) {
             // Nothing is validated here. hashAlgorithmId is read only when postQuantumAlgorithm is
             // not null, so its default value matters only in combined mode.
             this.transport = transport;
@@ -93,7 +93,7 @@ namespace dalvino
         /// <returns>
         /// True if the negotiation has been started.
         /// </returns>
-        public override async Task<bool> NegotiateAsync(nxzjz initPacket, knhvf packetParser) {
+        public override async Task<bool> NegotiateAsync(KexMessageNumber initPacket, SshPacketBuffer packetParser) {
             // There is no group step: the single client packet is parsed straight into the
             // key-exchange data.
             KexEcdhInitMessage reply = new KexEcdhInitMessage(packetParser);
@@ -114,10 +114,10 @@ namespace dalvino
             var hashSignature = this.algorithm.zesvs(this.ExchangeHash);
 
             // Send Elliptic curve key exchange reply.
-            xbwzo req = new xbwzo(publicKey, serverKey, hashSignature);
+            KexEcdhReplyMessage req = new KexEcdhReplyMessage(publicKey, serverKey, hashSignature);
 
             // After this reply nothing else is expected, so the method returns false.
-            await ltlue.qmzbh(this.transport.ffbph(req), false);
+            await ltlue.qmzbh(this.transport.SendMessageAsync(req), false);
 
             return false;
         }
@@ -153,7 +153,7 @@ namespace dalvino
                     // size, and also a negative one, which would otherwise fail in the array
                     // allocation below.
                     if (classicalKeySize < 1) {
-                        throw new SshException(false, gbvrc.xgjue, "Wrong composite key exchange INIT packet.");
+                        throw new SshException(false, SshDisconnectReason.ProtocolError, "Wrong composite key exchange INIT packet.");
                     }
 
                     byte[] classicalKey = new byte[classicalKeySize];
@@ -201,29 +201,29 @@ namespace dalvino
         /// </summary>
         protected void ComputeExchangeHash(byte[] hostKey, byte[] clientKey, byte[] serverKey) {
             // Same transcript order as plain Diffie-Hellman but with no group fields. The host key
-            // and both public values are written with ebxxw here.
-            var output = new knhvf();
+            // and both public values are written with WriteBinary here.
+            var output = new SshPacketBuffer();
 
-            output.ebxxw(this.clientVersion);
-            output.ebxxw(this.serverVersion);
-            output.ebxxw(this.clientKexInit);
-            output.ebxxw(this.serverKexInit);
-            output.ebxxw(hostKey);
-            output.ebxxw(clientKey);
-            output.ebxxw(serverKey);
-            // In combined mode the secret is the raw hash output, written with ebxxw. In plain
-            // mode the ToMpint-encoded secret is written with wtzoo. Changing either choice makes
+            output.WriteBinary(this.clientVersion);
+            output.WriteBinary(this.serverVersion);
+            output.WriteBinary(this.clientKexInit);
+            output.WriteBinary(this.serverKexInit);
+            output.WriteBinary(hostKey);
+            output.WriteBinary(clientKey);
+            output.WriteBinary(serverKey);
+            // In combined mode the secret is the raw hash output, written with WriteBinary. In plain
+            // mode the ToMpint-encoded secret is written with WriteMpint. Changing either choice makes
             // the hash differ from the client's.
             if (this.postQuantumAlgorithm != null) {
-                output.ebxxw(this.sharedSecret);
+                output.WriteBinary(this.sharedSecret);
             }
             else {
-                output.wtzoo(this.sharedSecret);
+                output.WriteMpint(this.sharedSecret);
             }
 
             // Depends on hashAlgorithm having been stored by OnNegotiatedAsync beforehand. Only
-            // the first sivvv bytes of the buffer are hashed.
-            exchangeHash = this.hashAlgorithm.ComputeHash(output.sacih(), 0, output.sivvv);
+            // the first Length bytes of the buffer are hashed.
+            exchangeHash = this.hashAlgorithm.ComputeHash(output.GetBuffer(), 0, output.Length);
         }
 
         #endregion

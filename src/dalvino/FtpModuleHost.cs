@@ -1,5 +1,5 @@
 /*
- * Hosts the one FTP module of a server. Each accepted socket is screened, then wrapped in a luaeo
+ * Hosts the one FTP module of a server. Each accepted socket is screened, then wrapped in a FtpSession
  * connection and a ServerSession, and stored in a dictionary keyed by an increasing session id.
  * That dictionary is shared by the accept path, the close handler and the session enumeration, so
  * every access locks syncRoot. Login, authentication, validation and file system lookup hand the
@@ -141,7 +141,7 @@ namespace dalvino
 			int sessionId = -1;
 			bool closeSocket = true;
 			EndPoint remoteEndPoint;
-			luaeo connection;
+			FtpSession connection;
 			ServerSession serverSession;
 			try
 			{
@@ -184,11 +184,11 @@ namespace dalvino
 								message.Replace("\r\n", " ").Replace("\n", " ")
 							});
 						}
-						ArraySegment<byte> buffer = mfyql.kqbpc("421", message, this.FileSettings.FtpEncoding);
+						ArraySegment<byte> buffer = FtpReplyEncoder.Encode("421", message, this.FileSettings.FtpEncoding);
 						// The asynchronous write now owns the socket and closes it when the write
 						// task ends, so the finally block must not close it first.
 						closeSocket = false;
-						ltlue.hsqne(ltlue.nvzlt(wabda.mfyxu(socket, buffer), new Action<Task>(task => socket.Close())));
+						ltlue.hsqne(ltlue.nvzlt(SocketHelper.SendAllAsync(socket, buffer), new Action<Task>(task => socket.Close())));
 					}
 					return;
 				}
@@ -225,10 +225,10 @@ namespace dalvino
 					return;
 				}
 				sessionId = Interlocked.Increment(ref FtpModuleHost.sessionCounter);
-				connection = new luaeo(this, sessionId, socket, this.sslMode, list.ToArray(), message);
+				connection = new FtpSession(this, sessionId, socket, this.sslMode, list.ToArray(), message);
 				serverSession = new ServerSession(connection);
 				serverSession.Context = context;
-				connection.yqzml(serverSession);
+				connection.SetServerSession(serverSession);
 				// The session is registered before ownership is released, so the close handler can
 				// always find it.
 				lock (this.syncRoot)
@@ -259,16 +259,16 @@ namespace dalvino
 				}
 			}
 			// Kept outside the first try so that a failure here is reported against the session
-			// through OnError. The close handler is attached before fkzou is called.
+			// through OnError. The close handler is attached before Start is called.
 			try
 			{
 				this.server.LogFtp(LogLevel.Info, this.serverType, sessionId, "Started on connection from {0}.", new object[]
 				{
 					remoteEndPoint
 				});
-				connection.oxwwe = this.server.LogWriter;
-				connection.ommsx += this.OnConnectionClosed;
-				connection.fkzou();
+				connection.LogWriter = this.server.LogWriter;
+				connection.Closed += this.OnConnectionClosed;
+				connection.Start();
 			}
 			catch (Exception ex)
 			{
@@ -280,24 +280,24 @@ namespace dalvino
 			}
 		}
 
-		private void OnConnectionClosed(object sender, tysva<Exception> e)
+		private void OnConnectionClosed(object sender, ValueEventArgs<Exception> e)
 		{
-			luaeo connection = (luaeo)sender;
+			FtpSession connection = (FtpSession)sender;
 			lock (this.syncRoot)
 			{
 				// Removing the id first makes the rest run at most once per connection; later
 				// calls, or a session already removed after a start failure, return here.
-				if (!this.sessions.Remove(connection.nutme))
+				if (!this.sessions.Remove(connection.Id))
 				{
 					return;
 				}
 			}
-			ServerSession serverSession = (ServerSession)connection.xkkev;
-			if (e.zwfui != null)
+			ServerSession serverSession = (ServerSession)connection.WrappingSession;
+			if (e.Value != null)
 			{
-				this.server.OnError(serverSession, this.serverType, e.zwfui);
+				this.server.OnError(serverSession, this.serverType, e.Value);
 			}
-			this.server.LogFtp(LogLevel.Info, this.serverType, connection.nutme, "Closed connection from {0}.", new object[]
+			this.server.LogFtp(LogLevel.Info, this.serverType, connection.Id, "Closed connection from {0}.", new object[]
 			{
 				serverSession.ClientEndPoint
 			});
@@ -363,7 +363,7 @@ namespace dalvino
 		internal IFileStreamProvider GetFileSystem(ServerSession session, ServerUser user, IServerContext handler)
 		{
 			// Only a FileServerUser on a FileServer gets its own file system, which must exist and
-			// have a root "/". Any other pairing gets a new eyxbk.
+			// have a root "/". Any other pairing gets a new EmptyFileSystem.
 			FileServerUser fileServerUser = user as FileServerUser;
 			FileServer fileServer = this.server as FileServer;
 			if (fileServerUser != null && fileServer != null)
@@ -381,7 +381,7 @@ namespace dalvino
 			}
 			else
 			{
-				return new eyxbk();
+				return new EmptyFileSystem();
 			}
 		}
 

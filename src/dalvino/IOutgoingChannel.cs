@@ -14,9 +14,9 @@ namespace dalvino
 
         string ClientSoftwareIdentifier { get; }
 
-        Task<int> SendAsync(lqewi<byte> data, CancellationToken cancellationToken);
+        Task<int> SendAsync(ArraySequence<byte> data, CancellationToken cancellationToken);
 
-        Task<int> SendExtendedAsync(int dataType, lqewi<byte> data, CancellationToken cancellationToken);
+        Task<int> SendExtendedAsync(int dataType, ArraySequence<byte> data, CancellationToken cancellationToken);
 
         Task AdjustWindowAsync();
 

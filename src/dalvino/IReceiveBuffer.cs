@@ -6,7 +6,7 @@ namespace dalvino
 {
     internal interface IReceiveBuffer
     {
-        bool TryAddData(lqewi<byte> data);
+        bool TryAddData(ArraySequence<byte> data);
 
         bool TrySetEndOfInput();
     }

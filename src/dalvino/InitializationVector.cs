@@ -11,11 +11,11 @@ namespace dalvino
 {
     internal struct InitializationVector : IEquatable<InitializationVector>
     {
-        public InitializationVector(lqewi<byte> ivValue, IVAlgorithmInfo algorithm)
+        public InitializationVector(ArraySequence<byte> ivValue, IVAlgorithmInfo algorithm)
         {
             // With IVLength 16, for example, a 12-byte value throws ArgumentException before any
             // field is assigned.
-            if (ivValue.sqbbo != algorithm.IVLength)
+            if (ivValue.Count != algorithm.IVLength)
             {
                 throw new ArgumentException(nameof(ivValue));
             }
@@ -25,7 +25,7 @@ namespace dalvino
             isSet = true;
         }
         public bool IsSet => isSet;
-        public lqewi<byte> Bytes => data;
+        public ArraySequence<byte> Bytes => data;
         public IVAlgorithmInfo Algorithm => algorithmInfo;
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace dalvino
         /// <summary>
         /// The conversion does not call ThrowIfNotSet, so an unset instance converts without complaint.
         /// </summary>
-        public static implicit operator lqewi<byte>(InitializationVector iv) => iv.Bytes;
+        public static implicit operator ArraySequence<byte>(InitializationVector iv) => iv.Bytes;
 
         /// <summary>
         /// Equality ignores isSet and compares only the bytes and the algorithm information.
@@ -75,7 +75,7 @@ namespace dalvino
         }
 
         [ttxri]
-        private lqewi<byte> data;
+        private ArraySequence<byte> data;
         [ttxri]
         private readonly IVAlgorithmInfo algorithmInfo;
         [ttxri]

@@ -3,7 +3,7 @@ namespace dalvino
 	/// <summary>KEX_DH_GEX_INIT (32).</summary>
 	internal class KexDhGexInitMessage : DhClientInitMessage
 	{
-		public KexDhGexInitMessage(knhvf packet)
+		public KexDhGexInitMessage(SshPacketBuffer packet)
 			: base(packet)
 		{
 		}

@@ -17,21 +17,21 @@ namespace dalvino
 		/// <summary>True for the old form (n only).</summary>
 		public bool IsOldFormat { get; }
 
-		public KexDhGexRequestMessage(knhvf packet, nxzjz type)
+		public KexDhGexRequestMessage(SshPacketBuffer packet, KexMessageNumber type)
 		{
-			if (type == nxzjz.puxwe)
+			if (type == KexMessageNumber.DhInit)
 			{
 				IsOldFormat = true;
-				PreferredSize = packet.slwwt();
+				PreferredSize = packet.ReadInt32();
 				// The old form carries no bounds; the usual group-exchange limits stand in.
 				MinSize = 1024;
 				MaxSize = 8192;
 			}
 			else
 			{
-				MinSize = packet.slwwt();
-				PreferredSize = packet.slwwt();
-				MaxSize = packet.slwwt();
+				MinSize = packet.ReadInt32();
+				PreferredSize = packet.ReadInt32();
+				MaxSize = packet.ReadInt32();
 			}
 		}
 	}

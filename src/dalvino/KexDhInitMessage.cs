@@ -3,7 +3,7 @@ namespace dalvino
 	/// <summary>KEXDH_INIT (30).</summary>
 	internal class KexDhInitMessage : DhClientInitMessage
 	{
-		public KexDhInitMessage(knhvf packet)
+		public KexDhInitMessage(SshPacketBuffer packet)
 			: base(packet)
 		{
 		}

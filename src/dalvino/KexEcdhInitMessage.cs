@@ -7,7 +7,7 @@ namespace dalvino
 	{
 		private readonly byte[] clientValue;
 
-		public KexEcdhInitMessage(knhvf packet)
+		public KexEcdhInitMessage(SshPacketBuffer packet)
 		{
 			clientValue = packet.ReadBinary();
 		}

@@ -67,7 +67,7 @@ namespace dalvino
         /// <summary>
         /// Processes a key-exchange packet.
         /// </summary>
-        public abstract Task<bool> NegotiateAsync(nxzjz packetType, knhvf packetParser);
+        public abstract Task<bool> NegotiateAsync(KexMessageNumber packetType, SshPacketBuffer packetParser);
 
         /// <summary>
         /// Passes the data needed for the exchange hash to the object.

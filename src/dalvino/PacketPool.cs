@@ -14,9 +14,9 @@ namespace dalvino
             this.bufferSize = bufferSize;
         }
 
-        public knhvf GetPacket()
+        public SshPacketBuffer GetPacket()
         {
-            return new knhvf(bufferSize);
+            return new SshPacketBuffer(bufferSize);
         }
     }
 }

@@ -5,9 +5,9 @@ namespace dalvino
 {
     internal class SftpAttributesReply : SftpReply
     {
-        private readonly psqmi attributes;
+        private readonly SftpAttributes attributes;
 
-        public SftpAttributesReply(psqmi attributes)
+        public SftpAttributesReply(SftpAttributes attributes)
         {
             this.attributes = attributes;
         }
@@ -17,9 +17,9 @@ namespace dalvino
             get { return SftpPacketType.Attrs; }
         }
 
-        public override void WriteTo(knhvf packet)
+        public override void WriteTo(SshPacketBuffer packet)
         {
-            attributes.cozyn(packet);
+            attributes.WriteTo(packet);
         }
     }
 }

@@ -19,9 +19,9 @@ namespace dalvino
             get { return SftpPacketType.ExtendedReply; }
         }
 
-        public override void WriteTo(knhvf packet)
+        public override void WriteTo(SshPacketBuffer packet)
         {
-            packet.urkny(algorithm);
+            packet.WriteString(algorithm);
             packet.WriteRaw(hashes, 0, hashes.Length);
         }
     }

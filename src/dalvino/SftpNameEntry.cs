@@ -8,9 +8,9 @@ namespace dalvino
     {
         private readonly string name;
         private readonly string longName;
-        private readonly psqmi attributes;
+        private readonly SftpAttributes attributes;
 
-        public SftpNameEntry(string name, string longName, psqmi attributes)
+        public SftpNameEntry(string name, string longName, SftpAttributes attributes)
         {
             this.name = name;
             this.longName = longName;
@@ -21,7 +21,7 @@ namespace dalvino
         /// A REALPATH answer: the path as both names and attributes with no fields.
         /// </summary>
         public SftpNameEntry(int version, string path)
-            : this(path, version < 4 ? path : null, new psqmi(version, 0, 0L, 0, 0, null, null, 0u, SftpFileType.Unknown, default(System.DateTime), default(System.DateTime), default(System.DateTime)))
+            : this(path, version < 4 ? path : null, new SftpAttributes(version, 0, 0L, 0, 0, null, null, 0u, SftpFileType.Unknown, default(System.DateTime), default(System.DateTime), default(System.DateTime)))
         {
         }
 
@@ -30,17 +30,17 @@ namespace dalvino
         /// </summary>
         public int EstimatedSize
         {
-            get { return 8 + name.Length * 2 + (longName != null ? longName.Length * 2 : 0) + attributes.waoke; }
+            get { return 8 + name.Length * 2 + (longName != null ? longName.Length * 2 : 0) + attributes.EstimatedSize; }
         }
 
-        public void WriteTo(knhvf packet)
+        public void WriteTo(SshPacketBuffer packet)
         {
-            packet.urkny(name);
-            if (attributes.rrvam < 4)
+            packet.WriteString(name);
+            if (attributes.protocolVersion < 4)
             {
-                packet.urkny(longName ?? name);
+                packet.WriteString(longName ?? name);
             }
-            attributes.cozyn(packet);
+            attributes.WriteTo(packet);
         }
     }
 }

@@ -24,9 +24,9 @@ namespace dalvino
             get { return SftpPacketType.Name; }
         }
 
-        public override void WriteTo(knhvf packet)
+        public override void WriteTo(SshPacketBuffer packet)
         {
-            packet.gcewk(entries.Count);
+            packet.WriteInt32(entries.Count);
             foreach (SftpNameEntry entry in entries)
             {
                 entry.WriteTo(packet);

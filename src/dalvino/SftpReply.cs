@@ -7,6 +7,6 @@ namespace dalvino
     {
         public abstract SftpPacketType PacketType { get; }
 
-        public abstract void WriteTo(knhvf packet);
+        public abstract void WriteTo(SshPacketBuffer packet);
     }
 }

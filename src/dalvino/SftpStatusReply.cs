@@ -19,11 +19,11 @@ namespace dalvino
             get { return SftpPacketType.Status; }
         }
 
-        public override void WriteTo(knhvf packet)
+        public override void WriteTo(SshPacketBuffer packet)
         {
-            packet.zuacj((uint)code);
-            packet.urkny(message ?? string.Empty);
-            packet.urkny(string.Empty);
+            packet.WriteUInt32((uint)code);
+            packet.WriteString(message ?? string.Empty);
+            packet.WriteString(string.Empty);
         }
     }
 }

@@ -167,8 +167,8 @@ namespace dalvino
         /// </summary>
         private int receiveWindow;
         private Task processingLoopTask;
-        private readonly ManyProducersSingleConsumerCollection<lqewi<byte>> receivedDataQueue;
-        private readonly ManyProducersSingleConsumerCollection<knhvf> sendDataQueue;
+        private readonly ManyProducersSingleConsumerCollection<ArraySequence<byte>> receivedDataQueue;
+        private readonly ManyProducersSingleConsumerCollection<SshPacketBuffer> sendDataQueue;
         private readonly CancellationTokenSource sendLoopCts;
         private readonly CancellationTokenSource processLoopCts;
         /// <summary>
@@ -203,8 +203,8 @@ namespace dalvino
             // Computed before the queues exist so ReceiveWindow reports a window even before any data
             // arrives.
             receiveWindow = GetReceiveBufferSize(context);
-            receivedDataQueue = new ManyProducersSingleConsumerCollection<lqewi<byte>>(CollectionOptions.Default.With(default(bool?), ReceivedDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
-            sendDataQueue = new ManyProducersSingleConsumerCollection<knhvf>(CollectionOptions.Default.With(default(bool?), SendDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
+            receivedDataQueue = new ManyProducersSingleConsumerCollection<ArraySequence<byte>>(CollectionOptions.Default.With(default(bool?), ReceivedDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
+            sendDataQueue = new ManyProducersSingleConsumerCollection<SshPacketBuffer>(CollectionOptions.Default.With(default(bool?), SendDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
             sendLoopCts = new CancellationTokenSource();
             processLoopCts = new CancellationTokenSource();
             packetPool = new PacketPool(65549, 16);
@@ -496,11 +496,11 @@ namespace dalvino
         /// an invalid-handle status and returns null, so callers simply return. With remove set,
         /// the slot is cleared inside the same lock, which is how a close frees the id.
         /// </summary>
-        private async Task<HandleInfo> GetHandleAsync(knhvf packet, int requestId, bool remove = false)
+        private async Task<HandleInfo> GetHandleAsync(SshPacketBuffer packet, int requestId, bool remove = false)
         {
-            if (packet.slwwt() == 4)
+            if (packet.ReadInt32() == 4)
             {
-                int index = packet.slwwt();
+                int index = packet.ReadInt32();
                 lock (handles)
                 {
                     if (stopState.IsClaimed)
@@ -529,7 +529,7 @@ namespace dalvino
         /// Like GetHandleAsync, but directory handles are refused with a status because they carry
         /// no FileHandle.
         /// </summary>
-        private async Task<HandleInfo> GetFileHandleAsync(knhvf packet, int requestId)
+        private async Task<HandleInfo> GetFileHandleAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetHandleAsync(packet, requestId, false).ConfigureAwait(false);
             if (handle == null)
@@ -548,9 +548,9 @@ namespace dalvino
         /// A negative result means the wire offset exceeded 2^63-1. Callers read the returned -1 as
         /// "status already sent" and stop.
         /// </summary>
-        private async Task<long> ReadOffsetAsync(knhvf packet, int requestId)
+        private async Task<long> ReadOffsetAsync(SshPacketBuffer packet, int requestId)
         {
-            long offset = packet.toqmo();
+            long offset = packet.ReadUInt64();
             if (offset >= 0L)
             {
                 return offset;
@@ -590,19 +590,19 @@ namespace dalvino
         /// time flags and use a different owner flag. Owner and group are sent only when both names
         /// are configured.
         /// </summary>
-        private psqmi CreateAttributes(FilesystemItem item)
+        private SftpAttributes CreateAttributes(FilesystemItem item)
         {
-            mxtxi flags = mxtxi.bzipm | mxtxi.Permissions;
-            mxtxi ownerFlag;
+            SftpAttributeFlags flags = SftpAttributeFlags.Size | SftpAttributeFlags.Permissions;
+            SftpAttributeFlags ownerFlag;
             if (protocolVersion < 4)
             {
-                flags |= mxtxi.tymaz;
-                ownerFlag = mxtxi.cagke;
+                flags |= SftpAttributeFlags.AccessTime;
+                ownerFlag = SftpAttributeFlags.UidGid;
             }
             else
             {
-                flags |= mxtxi.tymaz | mxtxi.aqjyn | mxtxi.syhfn;
-                ownerFlag = mxtxi.cxmga;
+                flags |= SftpAttributeFlags.AccessTime | SftpAttributeFlags.CreateTime | SftpAttributeFlags.ModifyTime;
+                ownerFlag = SftpAttributeFlags.OwnerGroup;
             }
 
             string owner = ownerName;
@@ -649,7 +649,7 @@ namespace dalvino
             DateTime accessed = item.Accessed;
             DateTime modified = item.Modified;
             DateTime created = item.Created;
-            return new psqmi(protocolVersion, flags, item.Length, 0, 0, owner, group, permissions, type, created, accessed, modified);
+            return new SftpAttributes(protocolVersion, flags, item.Length, 0, 0, owner, group, permissions, type, created, accessed, modified);
         }
 
         /// <summary>
@@ -675,39 +675,39 @@ namespace dalvino
         /// flags are set; type, attributes and name stay unset. Below version 4, one flag covers
         /// both access and modify time; later versions flag each time separately.
         /// </summary>
-        private static FilesystemItem ToItemInfo(psqmi attributes)
+        private static FilesystemItem ToItemInfo(SftpAttributes attributes)
         {
-            mxtxi flags = attributes.nqitk;
+            SftpAttributeFlags flags = attributes.validFlags;
             DateTime? accessed = null;
             DateTime? created = null;
             DateTime? modified = null;
             long? length = null;
-            if (attributes.rrvam < 4)
+            if (attributes.protocolVersion < 4)
             {
-                if ((flags & mxtxi.tymaz) != 0)
+                if ((flags & SftpAttributeFlags.AccessTime) != 0)
                 {
-                    accessed = attributes.jeyep;
-                    modified = attributes.qvuxg;
+                    accessed = attributes.accessTime;
+                    modified = attributes.modifyTime;
                 }
             }
             else
             {
-                if ((flags & mxtxi.tymaz) != 0)
+                if ((flags & SftpAttributeFlags.AccessTime) != 0)
                 {
-                    accessed = attributes.jeyep;
+                    accessed = attributes.accessTime;
                 }
-                if ((flags & mxtxi.aqjyn) != 0)
+                if ((flags & SftpAttributeFlags.CreateTime) != 0)
                 {
-                    created = attributes.gvgub;
+                    created = attributes.createTime;
                 }
-                if ((flags & mxtxi.syhfn) != 0)
+                if ((flags & SftpAttributeFlags.ModifyTime) != 0)
                 {
-                    modified = attributes.qvuxg;
+                    modified = attributes.modifyTime;
                 }
             }
-            if ((flags & mxtxi.bzipm) != 0)
+            if ((flags & SftpAttributeFlags.Size) != 0)
             {
-                length = attributes.jvaas;
+                length = attributes.fileSize;
             }
             return new FilesystemItem(default(ItemType?), default(FilesystemItemAttributes?), null, length, created, modified, accessed);
         }
@@ -766,9 +766,9 @@ namespace dalvino
         /// exceptions become a status reply for the same request id; any other exception propagates
         /// and ends the processing loop.
         /// </summary>
-        private async Task<bool> ProcessRequestAsync(knhvf packet)
+        private async Task<bool> ProcessRequestAsync(SshPacketBuffer packet)
         {
-            SftpPacketType type = (SftpPacketType)packet.nvspc();
+            SftpPacketType type = (SftpPacketType)packet.ReadByte();
             // Until init arrives, protocolVersion is zero and only init is accepted.
             if (protocolVersion == 0)
             {
@@ -788,7 +788,7 @@ namespace dalvino
             }
 
             // Every request after init starts with a request id, which the reply echoes.
-            int requestId = packet.slwwt();
+            int requestId = packet.ReadInt32();
             Task errorResponse = null;
             try
             {
@@ -913,9 +913,9 @@ namespace dalvino
         /// Routes an extended request by its name string; names not listed here get an unsupported
         /// status. Both check-file variants end in ComputeHashesAsync.
         /// </summary>
-        private async Task ProcessExtendedAsync(knhvf packet, int requestId)
+        private async Task ProcessExtendedAsync(SshPacketBuffer packet, int requestId)
         {
-            switch (packet.quhus())
+            switch (packet.ReadString())
             {
                 case CopyDataExtension:
                     await ProcessCopyDataAsync(packet, requestId).ConfigureAwait(false);
@@ -941,7 +941,7 @@ namespace dalvino
         /// field sends one status and stops. A length of zero means copy until the source reaches
         /// end of file.
         /// </summary>
-        private async Task ProcessCopyDataAsync(knhvf packet, int requestId)
+        private async Task ProcessCopyDataAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo source = await GetFileHandleAsync(packet, requestId).ConfigureAwait(false);
             if (source == null)
@@ -961,7 +961,7 @@ namespace dalvino
                 return;
             }
 
-            long length = packet.toqmo();
+            long length = packet.ReadUInt64();
             if (length < 0L)
             {
                 await SendStatusAsync(requestId, SftpStatusCode.Failure, LengthTooLargeMessage).ConfigureAwait(false);
@@ -1060,7 +1060,7 @@ namespace dalvino
             await SendOkAsync(requestId).ConfigureAwait(false);
         }
 
-        private async Task ProcessCheckFileHandleAsync(knhvf packet, int requestId)
+        private async Task ProcessCheckFileHandleAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetFileHandleAsync(packet, requestId).ConfigureAwait(false);
             if (handle == null)
@@ -1075,7 +1075,7 @@ namespace dalvino
         /// always closed with CloseAsync(true) before any hashing error is rethrown, so a failed check
         /// never leaves the file open.
         /// </summary>
-        private async Task ProcessCheckFileNameAsync(knhvf packet, int requestId)
+        private async Task ProcessCheckFileNameAsync(SshPacketBuffer packet, int requestId)
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
@@ -1102,23 +1102,23 @@ namespace dalvino
         /// CheckFileHashing.ComputeHashesAsync, and replies with the chosen algorithm name and the hash bytes. A block size
         /// of zero is allowed; 1 to 255 is refused. Handles in append or text mode are refused.
         /// </summary>
-        private async Task ComputeHashesAsync(knhvf packet, int requestId, IAsyncFileServerFile file, HandleInfo handle)
+        private async Task ComputeHashesAsync(SshPacketBuffer packet, int requestId, IAsyncFileServerFile file, HandleInfo handle)
         {
-            string algorithms = packet.quhus();
+            string algorithms = packet.ReadString();
             long offset = await ReadOffsetAsync(packet, requestId).ConfigureAwait(false);
             if (offset < 0L)
             {
                 return;
             }
 
-            long length = packet.toqmo();
+            long length = packet.ReadUInt64();
             if (length < 0L)
             {
                 await SendStatusAsync(requestId, SftpStatusCode.Failure, LengthTooLargeMessage).ConfigureAwait(false);
                 return;
             }
 
-            uint blockSize = packet.rijty();
+            uint blockSize = packet.ReadUInt32();
             if (blockSize > 0u && blockSize < 256u)
             {
                 await SendStatusAsync(requestId, SftpStatusCode.Failure, "Block size must be at least 256 bytes.").ConfigureAwait(false);
@@ -1204,9 +1204,9 @@ namespace dalvino
         /// allowing 4 gets 4, and a client sending 0 gets 1. The extension list is built as
         /// alternating name and value entries.
         /// </summary>
-        private async Task ProcessInitAsync(knhvf packet)
+        private async Task ProcessInitAsync(SshPacketBuffer packet)
         {
-            int clientVersion = packet.slwwt();
+            int clientVersion = packet.ReadInt32();
             protocolVersion = Math.Max(1, Math.Min(clientVersion, maxProtocolVersion));
 
             var extensions = ArrayBuilder.CreateBuilder<string>(8);
@@ -1252,27 +1252,27 @@ namespace dalvino
             // The processing loop reuses this same packet object for every later request, so
             // setting its encoding here makes all later strings decode with the negotiated
             // encoding.
-            packet.aluhz = encoding;
+            packet.TextEncoding = encoding;
             // The version reply carries no request id, hence null.
             await SendPacketAsync(null, version).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Serializes the fixed block sent to version 5 clients: five numeric fields followed by
-        /// the two extension names, returned as bytes by cnxlu.
+        /// the two extension names, returned as bytes by ToArray.
         /// </summary>
         private static byte[] CreateSupportedData()
         {
-            using (knhvf packet = new knhvf())
+            using (SshPacketBuffer packet = new SshPacketBuffer())
             {
-                packet.zuacj(445u);
-                packet.zuacj(0u);
-                packet.zuacj(47u);
-                packet.zuacj(3u);
-                packet.zuacj(65536u);
-                packet.urkny(CheckFileExtension);
-                packet.urkny(CopyDataExtension);
-                return packet.cnxlu();
+                packet.WriteUInt32(445u);
+                packet.WriteUInt32(0u);
+                packet.WriteUInt32(47u);
+                packet.WriteUInt32(3u);
+                packet.WriteUInt32(65536u);
+                packet.WriteString(CheckFileExtension);
+                packet.WriteString(CopyDataExtension);
+                return packet.ToArray();
             }
         }
 
@@ -1280,7 +1280,7 @@ namespace dalvino
         /// Opens a directory listing with the pattern "*" and returns the new slot index as the
         /// handle.
         /// </summary>
-        private async Task ProcessOpenDirAsync(knhvf packet, int requestId)
+        private async Task ProcessOpenDirAsync(SshPacketBuffer packet, int requestId)
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
@@ -1299,7 +1299,7 @@ namespace dalvino
         /// flag word. Each part is checked in turn, and the first bad part gets a status reply. The
         /// file is then opened through fileSystem and registered as a handle.
         /// </summary>
-        private async Task ProcessOpenAsync(knhvf packet, int requestId)
+        private async Task ProcessOpenAsync(SshPacketBuffer packet, int requestId)
         {
             string path = ReadPath(packet);
             OpenModeKind openMode;
@@ -1309,7 +1309,7 @@ namespace dalvino
 
             if (protocolVersion <= 4)
             {
-                uint openFlags = packet.rijty();
+                uint openFlags = packet.ReadUInt32();
                 // Only the low seven flag bits are understood; for example, 0x80 is refused as
                 // unsupported.
                 if ((openFlags & ~127u) != 0u)
@@ -1338,8 +1338,8 @@ namespace dalvino
             }
             else
             {
-                int access = packet.slwwt();
-                int openFlags = packet.slwwt();
+                int access = packet.ReadInt32();
+                int openFlags = packet.ReadInt32();
                 isAppend = (openFlags & AppendDataFlag) != 0;
                 isTextMode = (openFlags & TextModeFlag) != 0;
 
@@ -1380,7 +1380,7 @@ namespace dalvino
                 }
             }
 
-            new psqmi(packet, protocolVersion);
+            new SftpAttributes(packet, protocolVersion);
             string fullPath = GetFullPath(path);
             IAsyncFileServerFile file = fileSystem.OpenFileAsync(fullPath, openMode, accessMode);
             HandleInfo handle = AddHandle(fullPath, null, file, isAppend, isTextMode);
@@ -1397,7 +1397,7 @@ namespace dalvino
         /// Removes the handle from the table before closing it, so the id cannot be used while the
         /// close is awaited. OK is sent only after the close succeeds.
         /// </summary>
-        private async Task ProcessCloseAsync(knhvf packet, int requestId)
+        private async Task ProcessCloseAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetHandleAsync(packet, requestId, true).ConfigureAwait(false);
             if (handle == null)
@@ -1414,7 +1414,7 @@ namespace dalvino
         /// 100000 bytes is capped at 65536; if the file yields 1000 bytes and then 0, total is
         /// 1000.
         /// </summary>
-        private async Task ProcessReadAsync(knhvf packet, int requestId)
+        private async Task ProcessReadAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetFileHandleAsync(packet, requestId).ConfigureAwait(false);
             if (handle == null)
@@ -1434,12 +1434,12 @@ namespace dalvino
                 return;
             }
 
-            int requested = packet.slwwt();
+            int requested = packet.ReadInt32();
             int remaining = Math.Min(requested, MaxReadBlockSize);
             int total = 0;
             bool endOfFile = false;
             bool completed = false;
-            knhvf response = null;
+            SshPacketBuffer response = null;
             byte[] buffer = null;
             try
             {
@@ -1449,11 +1449,11 @@ namespace dalvino
                     handle.Position = file.Seek(FileSeekOrigin.Begin, offset);
                 }
 
-                // lyihn is asked for 13 plus the capped count, so the reads can write into the
+                // EnsureCapacity is asked for 13 plus the capped count, so the reads can write into the
                 // packet's own array from offset 13.
                 response = packetPool.GetPacket();
-                response.lyihn(13 + remaining);
-                buffer = response.sacih();
+                response.EnsureCapacity(13 + remaining);
+                buffer = response.GetBuffer();
 
                 while (remaining > 0)
                 {
@@ -1499,7 +1499,7 @@ namespace dalvino
             buffer[4] = 103;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 9, total);
-            response.sivvv = 13 + total;
+            response.Length = 13 + total;
             await EnqueueSendAsync(response).ConfigureAwait(false);
         }
 
@@ -1507,7 +1507,7 @@ namespace dalvino
         /// Writes the data of a write request at the given offset and replies OK once every byte is
         /// written.
         /// </summary>
-        private async Task ProcessWriteAsync(knhvf packet, int requestId)
+        private async Task ProcessWriteAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetFileHandleAsync(packet, requestId).ConfigureAwait(false);
             if (handle == null)
@@ -1522,12 +1522,12 @@ namespace dalvino
                 return;
             }
 
-            // The declared data length must equal the bytes left after the read position nhsxq.
+            // The declared data length must equal the bytes left after the read position Position.
             // For a 1040-byte packet at position 40 it must be 1000; anything else is answered as
             // a badly formed packet.
-            int length = packet.slwwt();
-            int start = packet.nhsxq;
-            if (length != packet.sivvv - start)
+            int length = packet.ReadInt32();
+            int start = packet.Position;
+            if (length != packet.Length - start)
             {
                 await SendStatusAsync(requestId, SftpStatusCode.BadMessage, "Badly formed packet received.").ConfigureAwait(false);
                 return;
@@ -1549,14 +1549,14 @@ namespace dalvino
 
                 // The data is sliced out of the packet's buffer without copying. A contiguous
                 // slice is written in one call, and a composite one is written segment by segment.
-                lqewi<byte> buffer = packet.gqdsw();
-                lqewi<byte> data = buffer.yhsdn(start, length);
-                if (!data.iawts)
+                ArraySequence<byte> buffer = packet.GetSegment();
+                ArraySequence<byte> data = buffer.Slice(start, length);
+                if (!data.IsEmpty)
                 {
-                    if (data.glmaa)
+                    if (data.IsSingleSegment)
                     {
-                        await file.WriteAsync(data.poxmu, data.mpewp, data.sqbbo).ConfigureAwait(false);
-                        handle.Position += data.sqbbo;
+                        await file.WriteAsync(data.SegmentArray, data.SegmentOffset, data.Count).ConfigureAwait(false);
+                        handle.Position += data.Count;
                     }
                     else
                     {
@@ -1581,14 +1581,14 @@ namespace dalvino
         /// advancing Position after each write. If one write fails, ProcessWriteAsync clears
         /// Position.
         /// </summary>
-        private static async Task WriteSegmentsAsync(lqewi<byte> data, IAsyncFileServerFile file, HandleInfo handle)
+        private static async Task WriteSegmentsAsync(ArraySequence<byte> data, IAsyncFileServerFile file, HandleInfo handle)
         {
-            foreach (lqewi<byte> segment in data.jmild)
+            foreach (ArraySequence<byte> segment in data.Parts)
             {
-                if (segment.glmaa)
+                if (segment.IsSingleSegment)
                 {
-                    await file.WriteAsync(segment.poxmu, segment.mpewp, segment.sqbbo).ConfigureAwait(false);
-                    handle.Position += segment.sqbbo;
+                    await file.WriteAsync(segment.SegmentArray, segment.SegmentOffset, segment.Count).ConfigureAwait(false);
+                    handle.Position += segment.Count;
                 }
                 else
                 {
@@ -1602,7 +1602,7 @@ namespace dalvino
         /// Read calls until it returns null; when a call yields no entries at all, an
         /// end-of-directory status is sent.
         /// </summary>
-        private async Task ProcessReadDirAsync(knhvf packet, int requestId)
+        private async Task ProcessReadDirAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetHandleAsync(packet, requestId, false).ConfigureAwait(false);
             if (handle == null)
@@ -1652,7 +1652,7 @@ namespace dalvino
         /// OK. RealPath replies with a name entry for the resolved path, and the symlink types and
         /// failed checks send their own status and return.
         /// </summary>
-        private async Task ProcessPathRequestAsync(knhvf packet, int requestId, SftpPacketType type)
+        private async Task ProcessPathRequestAsync(SshPacketBuffer packet, int requestId, SftpPacketType type)
         {
             string path = ReadPath(packet);
             path = GetFullPath(path);
@@ -1662,7 +1662,7 @@ namespace dalvino
                     {
                         // If the path is open as a handle, the attributes go through that handle,
                         // which also clears its cached position.
-                        FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
+                        FilesystemItem info = ToItemInfo(new SftpAttributes(packet, protocolVersion));
                         HandleInfo handle = FindHandleByPath(path);
                         if (handle != null)
                         {
@@ -1679,7 +1679,7 @@ namespace dalvino
                     break;
                 case SftpPacketType.MkDir:
                     {
-                        FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
+                        FilesystemItem info = ToItemInfo(new SftpAttributes(packet, protocolVersion));
                         // Attribute requests setting any FilesystemItemFields.Length bit are refused before
                         // anything is created.
                         if ((info.Fields & FilesystemItemFields.Length) != 0)
@@ -1707,7 +1707,7 @@ namespace dalvino
                         // versions rename without these checks.
                         if (protocolVersion >= 5)
                         {
-                            uint flags = packet.rijty();
+                            uint flags = packet.ReadUInt32();
                             if ((flags & RenameNative) == 0u)
                             {
                                 if ((flags & UnsupportedRenameFlags) != 0u)
@@ -1743,7 +1743,7 @@ namespace dalvino
         /// Finds the target from a path or, for FStat, from an open handle's stored path, then
         /// replies with freshly built attributes or a not-found status.
         /// </summary>
-        private async Task ProcessStatAsync(knhvf packet, int requestId, SftpPacketType type)
+        private async Task ProcessStatAsync(SshPacketBuffer packet, int requestId, SftpPacketType type)
         {
             string path;
             switch (type)
@@ -1772,7 +1772,7 @@ namespace dalvino
             // read past.
             if (protocolVersion >= 4)
             {
-                packet.rijty();
+                packet.ReadUInt32();
             }
 
             // A null result from GetItemInfo means the item does not exist.
@@ -1783,21 +1783,21 @@ namespace dalvino
                 return;
             }
 
-            psqmi attributes = CreateAttributes(item);
+            SftpAttributes attributes = CreateAttributes(item);
             await SendPacketAsync(requestId, new SftpAttributesReply(attributes)).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Applies client attributes through an open handle of either kind and answers OK.
         /// </summary>
-        private async Task ProcessSetStatHandleAsync(knhvf packet, int requestId)
+        private async Task ProcessSetStatHandleAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetHandleAsync(packet, requestId, false).ConfigureAwait(false);
             if (handle == null)
             {
                 return;
             }
-            FilesystemItem info = ToItemInfo(new psqmi(packet, protocolVersion));
+            FilesystemItem info = ToItemInfo(new SftpAttributes(packet, protocolVersion));
             handle.SetAttributes(info);
             await SendOkAsync(requestId).ConfigureAwait(false);
         }
@@ -1806,7 +1806,7 @@ namespace dalvino
         /// Flushes a file handle through LockAsync. A NotSupportedException becomes an unsupported
         /// status, and directory handles get OK without any flush.
         /// </summary>
-        private async Task ProcessFsyncAsync(knhvf packet, int requestId)
+        private async Task ProcessFsyncAsync(SshPacketBuffer packet, int requestId)
         {
             HandleInfo handle = await GetHandleAsync(packet, requestId, false).ConfigureAwait(false);
             if (handle == null)
@@ -1842,9 +1842,9 @@ namespace dalvino
         /// Reads a path string and normalizes it through SftpPathHelper.NormalizePath with resolvePathFlag;
         /// GetFullPath then applies the home directory.
         /// </summary>
-        private string ReadPath(knhvf packet)
+        private string ReadPath(SshPacketBuffer packet)
         {
-            string path = packet.vfwfd();
+            string path = packet.ReadText();
             context.Log(LogLevel.Verbose, "Resolving path: {0}", path);
             path = SftpPathHelper.NormalizePath(path, fileSystemHelper, resolvePathFlag);
             return path;
@@ -1906,14 +1906,14 @@ namespace dalvino
         /// </summary>
         private Task SendHandleAsync(int requestId, int handleId)
         {
-            knhvf packet = smallPacketPool.GetPacket();
-            byte[] buffer = packet.sacih();
+            SshPacketBuffer packet = smallPacketPool.GetPacket();
+            byte[] buffer = packet.GetBuffer();
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 0, 13);
             buffer[4] = 102;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 9, 4);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 13, handleId);
-            packet.sivvv = 17;
+            packet.Length = 17;
             return EnqueueSendAsync(packet);
         }
 
@@ -1923,8 +1923,8 @@ namespace dalvino
         /// </summary>
         private Task SendOkAsync(int requestId)
         {
-            knhvf packet = smallPacketPool.GetPacket();
-            byte[] buffer = packet.sacih();
+            SshPacketBuffer packet = smallPacketPool.GetPacket();
+            byte[] buffer = packet.GetBuffer();
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 0, 19);
             buffer[4] = 101;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
@@ -1933,7 +1933,7 @@ namespace dalvino
             buffer[17] = 79;
             buffer[18] = 75;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 19, 0);
-            packet.sivvv = 23;
+            packet.Length = 23;
             return EnqueueSendAsync(packet);
         }
 
@@ -1943,19 +1943,19 @@ namespace dalvino
         /// </summary>
         private Task SendPacketAsync(int? requestId, SftpReply response)
         {
-            knhvf packet = packetPool.GetPacket();
-            packet.aluhz = encoding;
-            packet.sivvv = 0;
-            packet.gcewk(0);
-            packet.kiydc((byte)response.PacketType);
+            SshPacketBuffer packet = packetPool.GetPacket();
+            packet.TextEncoding = encoding;
+            packet.Length = 0;
+            packet.WriteInt32(0);
+            packet.WriteByte((byte)response.PacketType);
             if (requestId.HasValue)
             {
-                packet.gcewk(requestId.Value);
+                packet.WriteInt32(requestId.Value);
             }
             response.WriteTo(packet);
             // Taken after WriteTo: a large reply may have grown the packet into a new array.
-            byte[] buffer = packet.sacih();
-            int length = packet.sivvv;
+            byte[] buffer = packet.GetBuffer();
+            int length = packet.Length;
             // The length field excludes its own 4 bytes. Only the low three bytes are written, so
             // byte 0 keeps the zero from the placeholder; a 50-byte packet gets 46.
             length -= 4;
@@ -1970,7 +1970,7 @@ namespace dalvino
         /// for a free slot. The wait uses sendLoopCts, so once the send loop is cancelled, a
         /// waiting producer fails with OperationCanceledException and its packet is not sent.
         /// </summary>
-        private async Task EnqueueSendAsync(knhvf packet)
+        private async Task EnqueueSendAsync(SshPacketBuffer packet)
         {
             if (sendSlots != null)
             {
@@ -1982,12 +1982,12 @@ namespace dalvino
                 }
                 catch (OperationCanceledException)
                 {
-                    context.Log(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", (object)packet.sivvv);
+                    context.Log(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", (object)packet.Length);
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    context.Log(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, (object)packet.sivvv);
+                    context.Log(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, (object)packet.Length);
                     throw;
                 }
             }
@@ -2003,13 +2003,13 @@ namespace dalvino
         private async Task RunSendLoopAsync(CancellationToken cancellationToken)
         {
             CancellationToken token = cancellationToken;
-            lqewi<knhvf>? pending = null;
+            ArraySequence<SshPacketBuffer>? pending = null;
             try
             {
                 await started.Task.ConfigureAwait(false);
                 context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop started.");
-                knhvf packet = null;
-                lqewi<byte> data = lqewi<byte>.tsqdy;
+                SshPacketBuffer packet = null;
+                ArraySequence<byte> data = ArraySequence<byte>.Empty;
                 while (true)
                 {
                     token.ThrowIfCancellationRequested();
@@ -2024,13 +2024,13 @@ namespace dalvino
                         }
                         else
                         {
-                            lqewi<knhvf> remaining = pending.Value;
-                            if (remaining.iawts)
+                            ArraySequence<SshPacketBuffer> remaining = pending.Value;
+                            if (remaining.IsEmpty)
                             {
                                 break;
                             }
                             packet = remaining[0];
-                            pending = remaining.aokgb(1);
+                            pending = remaining.Skip(1);
                         }
 
                         // A slot is released as soon as a packet leaves the queue, not after it is
@@ -2041,9 +2041,9 @@ namespace dalvino
                             sendSlots.Release();
                         }
 
-                        lqewi<byte> buffer = packet.gqdsw();
-                        data = buffer.yhsdn(0, packet.sivvv);
-                        int count = data.sqbbo;
+                        ArraySequence<byte> buffer = packet.GetSegment();
+                        data = buffer.Slice(0, packet.Length);
+                        int count = data.Count;
                         if (context.IsLogEnabled(LogLevel.Verbose))
                         {
                             context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", (object)count);
@@ -2051,17 +2051,17 @@ namespace dalvino
 
                         // SendAsync may accept only part of the data; the rest goes out in further
                         // calls.
-                        while (!data.iawts)
+                        while (!data.IsEmpty)
                         {
                             int sent = await channel.SendAsync(data, token).ConfigureAwait(false);
-                            data = data.aokgb(sent);
+                            data = data.Skip(sent);
                             if (context.IsLogEnabled(LogLevel.Verbose))
                             {
                                 context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sent {0} bytes.", (object)sent);
                             }
                         }
 
-                        packet.wnowy();
+                        packet.Clear();
                         packet.Dispose();
                     }
                     catch (OperationCanceledException)
@@ -2085,19 +2085,19 @@ namespace dalvino
                         // Takes everything still queued. If the current packet was only partly
                         // sent, its sent prefix goes to DataWiper.Wipe, the packet is pointed at the
                         // unsent rest, and it is added to pending.
-                        pending = (lqewi<knhvf>)sendDataQueue.TakeAll();
-                        if (!data.iawts)
+                        pending = (ArraySequence<SshPacketBuffer>)sendDataQueue.TakeAll();
+                        if (!data.IsEmpty)
                         {
-                            lqewi<byte> buffer = packet.gqdsw();
-                            DataWiper.Wipe(buffer.yhsdn(0, packet.sivvv - data.cnorh));
-                            packet.qtcmc(data);
-                            lqewi<knhvf> remaining = pending.Value;
-                            pending = remaining.wusgr(packet);
+                            ArraySequence<byte> buffer = packet.GetSegment();
+                            DataWiper.Wipe(buffer.Slice(0, packet.Length - data.Length));
+                            packet.SetData(data);
+                            ArraySequence<SshPacketBuffer> remaining = pending.Value;
+                            pending = remaining.Append(packet);
                         }
 
                         if (context.IsLogEnabled(LogLevel.Debug))
                         {
-                            context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", (object)pending.Value.cnorh);
+                            context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", (object)pending.Value.Length);
                         }
                         // Later sends use no token, so the drain cannot be cancelled a second
                         // time.
@@ -2111,9 +2111,9 @@ namespace dalvino
                 // drain had started.
                 if (!pending.HasValue)
                 {
-                    pending = (lqewi<knhvf>)sendDataQueue.TakeAll();
+                    pending = (ArraySequence<SshPacketBuffer>)sendDataQueue.TakeAll();
                 }
-                int abandoned = pending.Value.cnorh;
+                int abandoned = pending.Value.Length;
                 if (ex is OperationCanceledException)
                 {
                     if (context.IsLogEnabled(LogLevel.Debug))
@@ -2247,9 +2247,9 @@ namespace dalvino
         /// after stop are ignored. If queuing fails, the subsystem is stopped and ExceptionHelper.Rethrow is
         /// then called with the error.
         /// </summary>
-        public Task ProcessAsync(lqewi<byte> data)
+        public Task ProcessAsync(ArraySequence<byte> data)
         {
-            if (data.iawts)
+            if (data.IsEmpty)
             {
                 context.Log(LogLevel.Debug, "Sftp.ProcessAsync received empty data. Data ignored.");
                 return TaskEx.Completed;
@@ -2260,7 +2260,7 @@ namespace dalvino
                 return TaskEx.Completed;
             }
 
-            AdjustReceiveWindow(-data.cnorh);
+            AdjustReceiveWindow(-data.Length);
             Exception error = null;
             try
             {
@@ -2282,30 +2282,30 @@ namespace dalvino
         /// <summary>
         /// Rebuilds packets from the chunk stream. Each packet is a 4-byte length followed by that
         /// many bytes, and chunks may split or join packets in any way. An empty chunk, queued by
-        /// EndOfFileAsync, ends the loop. One knhvf is reused for all requests by pointing it at each
+        /// EndOfFileAsync, ends the loop. One SshPacketBuffer is reused for all requests by pointing it at each
         /// packet's bytes.
         /// </summary>
         private async Task RunProcessingLoopAsync(CancellationToken cancellationToken)
         {
-            knhvf packet = null;
-            lqewi<byte> data = lqewi<byte>.tsqdy;
+            SshPacketBuffer packet = null;
+            ArraySequence<byte> data = ArraySequence<byte>.Empty;
             try
             {
                 try
                 {
                     await started.Task.ConfigureAwait(false);
                     HashSet<byte[]> buffers = new HashSet<byte[]>();
-                    packet = new knhvf();
-                    packet.aluhz = encoding;
+                    packet = new SshPacketBuffer();
+                    packet.TextEncoding = encoding;
                     context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync started.");
 
                     while (true)
                     {
-                        if (data.iawts)
+                        if (data.IsEmpty)
                         {
                             data = (await receivedDataQueue.TakeAsync(cancellationToken)).Item;
-                            AdjustReceiveWindow(data.cnorh);
-                            if (data.iawts)
+                            AdjustReceiveWindow(data.Length);
+                            if (data.IsEmpty)
                             {
                                 break;
                             }
@@ -2320,20 +2320,20 @@ namespace dalvino
 
                         // Keeps appending chunks until the 4 length bytes are present; end of data
                         // at this point leaves a partial packet and ends the loop.
-                        if (data.cnorh < 4)
+                        if (data.Length < 4)
                         {
                             bool endOfData = false;
-                            while (data.cnorh < 4)
+                            while (data.Length < 4)
                             {
-                                lqewi<byte> more = (await receivedDataQueue.TakeAsync(cancellationToken)).Item;
-                                AdjustReceiveWindow(more.cnorh);
-                                if (more.iawts)
+                                ArraySequence<byte> more = (await receivedDataQueue.TakeAsync(cancellationToken)).Item;
+                                AdjustReceiveWindow(more.Length);
+                                if (more.IsEmpty)
                                 {
                                     endOfData = true;
                                     break;
                                 }
                                 await channel.AdjustWindowAsync().ConfigureAwait(false);
-                                data = data.dljyl(more);
+                                data = data.Concat(more);
                             }
                             if (endOfData)
                             {
@@ -2356,20 +2356,20 @@ namespace dalvino
                         int totalLength = length + 4;
                         // Appends chunks until the whole packet is present; data from later
                         // packets may arrive in the same chunk.
-                        if (totalLength > data.cnorh)
+                        if (totalLength > data.Length)
                         {
                             bool endOfData = false;
-                            while (totalLength > data.cnorh)
+                            while (totalLength > data.Length)
                             {
-                                lqewi<byte> more = (await receivedDataQueue.TakeAsync(cancellationToken)).Item;
-                                AdjustReceiveWindow(more.cnorh);
-                                if (more.iawts)
+                                ArraySequence<byte> more = (await receivedDataQueue.TakeAsync(cancellationToken)).Item;
+                                AdjustReceiveWindow(more.Length);
+                                if (more.IsEmpty)
                                 {
                                     endOfData = true;
                                     break;
                                 }
                                 await channel.AdjustWindowAsync().ConfigureAwait(false);
-                                data = data.dljyl(more);
+                                data = data.Concat(more);
                             }
                             if (endOfData)
                             {
@@ -2379,7 +2379,7 @@ namespace dalvino
 
                         // The packet sees only the payload after the length field. A false result
                         // from ProcessRequestAsync ends the session.
-                        packet.qtcmc(data.yhsdn(4, length));
+                        packet.SetData(data.Slice(4, length));
                         if (!await ProcessRequestAsync(packet).ConfigureAwait(false))
                         {
                             context.Log(LogLevel.Debug, "ProcessRequestAsync in Sftp.RunProcessingLoopAsync returned false.");
@@ -2388,12 +2388,12 @@ namespace dalvino
 
                         // The packet is detached before buffers are released, so it never points
                         // into returned arrays.
-                        packet.qtcmc(lqewi<byte>.tsqdy);
-                        lqewi<byte> processed = data;
+                        packet.SetData(ArraySequence<byte>.Empty);
+                        ArraySequence<byte> processed = data;
                         // Drops the processed bytes; whatever remains is the start of the next
                         // packet and stays in data for the next pass.
-                        data = data.aokgb(totalLength);
-                        bool consumed = data.iawts;
+                        data = data.Skip(totalLength);
+                        bool consumed = data.IsEmpty;
                         // Arrays that are fully consumed are returned; the last array is kept when
                         // unconsumed bytes still live in it.
                         ReleaseBuffers(processed, buffers, consumed);
@@ -2403,10 +2403,10 @@ namespace dalvino
                 {
                     // Cancelled by StopCoreAsync: chunks still queued are discarded and only
                     // counted for the log.
-                    lqewi<byte>[] abandoned = receivedDataQueue.TakeAll();
+                    ArraySequence<byte>[] abandoned = receivedDataQueue.TakeAll();
                     if (context.IsLogEnabled(LogLevel.Debug))
                     {
-                        context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", (object)abandoned.Length, (object)data.cnorh);
+                        context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", (object)abandoned.Length, (object)data.Length);
                     }
                 }
                 catch (Exception ex)
@@ -2443,16 +2443,16 @@ namespace dalvino
         /// into it. Example: data spanning arrays A and B, with bytes of B left over, releases only
         /// A; a single contiguous array with leftovers releases nothing.
         /// </summary>
-        private static void ReleaseBuffers(lqewi<byte> data, HashSet<byte[]> buffers, bool releaseLast)
+        private static void ReleaseBuffers(ArraySequence<byte> data, HashSet<byte[]> buffers, bool releaseLast)
         {
             buffers.Clear();
-            if (data.iawts || !releaseLast && data.glmaa)
+            if (data.IsEmpty || !releaseLast && data.IsSingleSegment)
             {
                 return;
             }
-            if (data.glmaa)
+            if (data.IsSingleSegment)
             {
-                ReceiveBufferPool.Shared.Return(data.poxmu);
+                ReceiveBufferPool.Shared.Return(data.SegmentArray);
                 return;
             }
 
@@ -2473,22 +2473,22 @@ namespace dalvino
         /// keeps an array from being released twice. Returns the array of the final segment even
         /// when that segment is empty.
         /// </summary>
-        private static byte[] CollectBuffers(lqewi<byte> data, HashSet<byte[]> buffers)
+        private static byte[] CollectBuffers(ArraySequence<byte> data, HashSet<byte[]> buffers)
         {
             byte[] last = null;
-            foreach (lqewi<byte> segment in data.jmild)
+            foreach (ArraySequence<byte> segment in data.Parts)
             {
-                if (segment.qhimt)
+                if (segment.IsComposite)
                 {
                     last = CollectBuffers(segment, buffers);
                 }
                 else
                 {
-                    if (!segment.iawts)
+                    if (!segment.IsEmpty)
                     {
-                        buffers.Add(segment.poxmu);
+                        buffers.Add(segment.SegmentArray);
                     }
-                    last = segment.poxmu;
+                    last = segment.SegmentArray;
                 }
             }
             return last;
@@ -2514,7 +2514,7 @@ namespace dalvino
             {
                 context.Log(LogLevel.Error, "Ssh Channel EOF received in invalid state. EOF ignored.");
             }
-            receivedDataQueue.Add(lqewi<byte>.tsqdy);
+            receivedDataQueue.Add(ArraySequence<byte>.Empty);
             return TaskEx.CompletedTask;
         }
 

@@ -24,18 +24,18 @@ namespace dalvino
             get { return SftpPacketType.Version; }
         }
 
-        public override void WriteTo(knhvf packet)
+        public override void WriteTo(SshPacketBuffer packet)
         {
-            packet.gcewk(version);
+            packet.WriteInt32(version);
             for (int i = 0; i + 1 < extensions.Length; i += 2)
             {
-                packet.ebxxw(Encoding.UTF8.GetBytes(extensions[i]));
-                packet.ebxxw(Encoding.UTF8.GetBytes(extensions[i + 1]));
+                packet.WriteBinary(Encoding.UTF8.GetBytes(extensions[i]));
+                packet.WriteBinary(Encoding.UTF8.GetBytes(extensions[i + 1]));
             }
             if (supported != null)
             {
-                packet.ebxxw(Encoding.ASCII.GetBytes("supported"));
-                packet.ebxxw(supported);
+                packet.WriteBinary(Encoding.ASCII.GetBytes("supported"));
+                packet.WriteBinary(supported);
             }
         }
     }

@@ -102,11 +102,11 @@ namespace dalvino
 
 			_shellType = shellType;
 
-			// A context that supplies no file system gets an eyxbk instance instead.
+			// A context that supplies no file system gets an EmptyFileSystem instance instead.
 			_vfs = context.GetFileSystem();
 			if (_vfs == null)
 			{
-				_vfs = new eyxbk();
+				_vfs = new EmptyFileSystem();
 			}
 
 			_currentDirectory = context.GetGreeting();

@@ -544,10 +544,10 @@ namespace dalvino
         /// logged. If the write throws, the returned task runs the stop hook and then fails with
         /// the original exception.
         /// </summary>
-        public System.Threading.Tasks.Task ProcessAsync(lqewi<byte> data)
+        public System.Threading.Tasks.Task ProcessAsync(ArraySequence<byte> data)
         {
             SshChannelSubsystem.ProcessClosure closure = new SshChannelSubsystem.ProcessClosure();
-            if (data.iawts)
+            if (data.IsEmpty)
             {
                 this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync received empty data. Data ignored.");
                 return TaskEx.Completed;
@@ -563,10 +563,10 @@ namespace dalvino
             try
             {
                 // A false result means the buffer discarded the chunk; the discarded byte count
-                // (data.sqbbo) is logged and processing goes on normally.
+                // (data.Count) is logged and processing goes on normally.
                 if (!this.receiveBuffer.TryAddData(data))
                 {
-                    LogHelper.Write(this.Logger, Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync - discarded {0} bytes.", (object)data.sqbbo);
+                    LogHelper.Write(this.Logger, Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync - discarded {0} bytes.", (object)data.Count);
                 }
             }
             catch (System.Exception ex)

@@ -45,7 +45,7 @@ namespace dalvino
 				if (result == JZlib.Z_BUF_ERROR || (result == JZlib.Z_OK && stream.avail_in == 0 && stream.avail_out > 0))
 					return output;
 				if (result != JZlib.Z_OK)
-					throw new SshException(false, gbvrc.CompressionError, "Compression failed.");
+					throw new SshException(false, SshDisconnectReason.CompressionError, "Compression failed.");
 			}
 		}
 	}

@@ -56,12 +56,12 @@ namespace dalvino
     {
         /// <summary>
         /// Close is declared separately from the Dispose inherited from IDisposable, and Read and
-        /// Write each report an int for a transfer through lqewi&lt;byte&gt;.
+        /// Write each report an int for a transfer through ArraySequence&lt;byte&gt;.
         /// </summary>
         void Open(SshAuthenticationAgentType type, int handle);
         void Close();
-        int Read(lqewi<byte> buffer);
-        int Write(lqewi<byte> buffer);
+        int Read(ArraySequence<byte> buffer);
+        int Write(ArraySequence<byte> buffer);
     }
     /// <summary>
     /// Each named member is a single bit, and All is exactly their union: 1+2+4+32+512+1024 = 1575.
@@ -279,8 +279,8 @@ namespace dalvino
     /// </summary>
     internal interface IRecordEncoder
     {
-        Result<EncodedRecord> EncodeRecord(lqewi<byte> data, TlsRecordType recordType, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
-        Result<EncodedRecord> EncodeVersionedRecord(lqewi<byte> data, TlsRecordType recordType, TlsWireVersion version, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
+        Result<EncodedRecord> EncodeRecord(ArraySequence<byte> data, TlsRecordType recordType, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
+        Result<EncodedRecord> EncodeVersionedRecord(ArraySequence<byte> data, TlsRecordType recordType, TlsWireVersion version, Optional<Tls13RecordReader> cipher, RecordEncodingMode mode);
     }
     /// <summary>
     /// Matches, member for member, the shape of .NET's SymmetricAlgorithm (Key, IV, KeySize,
@@ -325,15 +325,15 @@ namespace dalvino
         T[] ToArray();
     }
     /// <summary>
-    /// CreateTransform returns the knhvf that ITransformSink.SetTransform accepts. The IDisposable
+    /// CreateTransform returns the SshPacketBuffer that ITransformSink.SetTransform accepts. The IDisposable
     /// base puts disposal on whoever holds the key state.
     /// </summary>
     internal interface IKeyState : IDisposable
     {
         CipherAlgorithmInfo Algorithm { get; }
-        knhvf CreateTransform();
-        lqewi<byte> Key { get; }
-        lqewi<byte> IV { get; }
+        SshPacketBuffer CreateTransform();
+        ArraySequence<byte> Key { get; }
+        ArraySequence<byte> IV { get; }
 
     }
     /// <summary>
@@ -368,7 +368,7 @@ namespace dalvino
         IVAlgorithmInfo GetHashInfo(StandardCipherSuite suite);
         KeyDerivationInfo GetKeyDerivation(StandardCipherSuite suite);
         CipherAlgorithmInfo GetAlgorithm(StandardCipherSuite suite);
-        lqewi<StandardCipherSuite> GetSupportedSuites();
+        ArraySequence<StandardCipherSuite> GetSupportedSuites();
     }
     [Flags]
     internal enum ExtraFlags: int
@@ -482,7 +482,7 @@ namespace dalvino
     /// <summary>
     /// Position has a setter, so a reader can move back and read again. The typed readers follow
     /// SSH wire types (boolean, uint32, uint64, string, mpint, name-list), and the Segment readers
-    /// return lqewi&lt;byte&gt; where their counterparts return byte[].
+    /// return ArraySequence&lt;byte&gt; where their counterparts return byte[].
     /// </summary>
     internal interface IPacketReader : IDisposable
     {
@@ -492,7 +492,7 @@ namespace dalvino
         byte ReadByte();
         void Read(byte[] buffer, int startIndex, int length);
         byte[] ReadBytes(int length);
-        lqewi<byte> ReadSegment(int length);
+        ArraySequence<byte> ReadSegment(int length);
         byte[] ReadToEnd();
         bool ReadBoolean();
         long ReadInt64();
@@ -507,9 +507,9 @@ namespace dalvino
         string[] ReadNameList();
         byte[] ReadMpint();
         string ReadUtf8String();
-        lqewi<byte> ReadBinarySegment();
-        lqewi<byte> ReadMpintSegment();
-        lqewi<byte> ReadInto(lqewi<byte> data);
+        ArraySequence<byte> ReadBinarySegment();
+        ArraySequence<byte> ReadMpintSegment();
+        ArraySequence<byte> ReadInto(ArraySequence<byte> data);
     }
     internal enum PhaseKind: int
     {
@@ -524,7 +524,7 @@ namespace dalvino
     /// </summary>
     internal interface IHandshakeProcessor
     {
-        Result<HandshakeResult> Process(lqewi<byte> message, Optional<HandshakeContext> context, Optional<IRecordProtectionReader> reader, ISequenceCounter sequence);
+        Result<HandshakeResult> Process(ArraySequence<byte> message, Optional<HandshakeContext> context, Optional<IRecordProtectionReader> reader, ISequenceCounter sequence);
     }
     internal enum RoleKind: int
     {
@@ -636,12 +636,12 @@ namespace dalvino
     }
     /// <summary>
     /// Both members take an ojorn hash and a HashingAlgorithmId. Verify checks against a SigningKey
-    /// public key, and GetSignature returns lqewi&lt;byte&gt; for a key.
+    /// public key, and GetSignature returns ArraySequence&lt;byte&gt; for a key.
     /// </summary>
     internal interface ISignatureVerifier : IDisposable
     {
-        bool Verify(SigningKey publicKey, ojorn hashAlgorithm, lqewi<byte> data, HashingAlgorithmId algorithmId);
-        lqewi<byte> GetSignature(SigningKey key, ojorn hashAlgorithm, HashingAlgorithmId algorithmId);
+        bool Verify(SigningKey publicKey, ojorn hashAlgorithm, ArraySequence<byte> data, HashingAlgorithmId algorithmId);
+        ArraySequence<byte> GetSignature(SigningKey key, ojorn hashAlgorithm, HashingAlgorithmId algorithmId);
     }
     /// <summary>
     /// Clone returns a separate IHashContext that is itself IDisposable, so its caller must dispose
@@ -652,17 +652,17 @@ namespace dalvino
         ojorn Source { get; }
         HashingAlgorithmId AlgorithmId { get; }
         HashDescriptor Descriptor { get; }
-        void Update(lqewi<byte> data);
+        void Update(ArraySequence<byte> data);
         ojorn Result { get; }
         IHashContext Clone();
     }
     /// <summary>
-    /// Takes the signed data, p, g, y and the signature as separate lqewi&lt;byte&gt; slices, and
+    /// Takes the signed data, p, g, y and the signature as separate ArraySequence&lt;byte&gt; slices, and
     /// returns int like IDsaVerifier.
     /// </summary>
     internal interface IElGamalVerifier : IDisposable
     {
-        int Verify(lqewi<byte> signedData, lqewi<byte> p, lqewi<byte> g, lqewi<byte> y, lqewi<byte> signature);
+        int Verify(ArraySequence<byte> signedData, ArraySequence<byte> p, ArraySequence<byte> g, ArraySequence<byte> y, ArraySequence<byte> signature);
     }
     internal enum OpenModeKind: int
     {
@@ -718,7 +718,7 @@ namespace dalvino
     /// </summary>
     internal interface IAeadCipher : IKeyState, IDisposable
     {
-        int Process(lqewi<byte> data, lqewi<byte> key, lqewi<byte> iv, lqewi<byte> additionalData, lqewi<byte> output);
+        int Process(ArraySequence<byte> data, ArraySequence<byte> key, ArraySequence<byte> iv, ArraySequence<byte> additionalData, ArraySequence<byte> output);
         void SetSequence(ISequenceNumberSource sequence);
     }
     internal interface ISegmentVerifier
@@ -818,7 +818,7 @@ namespace dalvino
     }
     internal interface IDsaVerifier : IDisposable
     {
-        int Verify(lqewi<byte> data, lqewi<byte> p, lqewi<byte> q, lqewi<byte> g, lqewi<byte> signature);
+        int Verify(ArraySequence<byte> data, ArraySequence<byte> p, ArraySequence<byte> q, ArraySequence<byte> g, ArraySequence<byte> signature);
     }
     /// <summary>
     /// Returns PropertyTarget, the type of target, so each result can be passed as the target of the next
@@ -888,8 +888,8 @@ namespace dalvino
     {
         ManagedChannel OpenChannel(ChannelType type, Tls13Secret buffer);
         ManagedChannel OpenChannel(ChannelType type, Tls13Secret buffer, OpenOptions options);
-        Optional<ManagedChannel> HandleOpenRequest(lqewi<byte> data);
-        Optional<ManagedChannel> HandleOpenConfirmation(lqewi<byte> data);
+        Optional<ManagedChannel> HandleOpenRequest(ArraySequence<byte> data);
+        Optional<ManagedChannel> HandleOpenConfirmation(ArraySequence<byte> data);
     }
     internal enum LinkKind: int
     {
@@ -930,7 +930,7 @@ namespace dalvino
     }
     internal interface IKeyExporter
     {
-        lqewi<byte> Export(KeyHandle key);
+        ArraySequence<byte> Export(KeyHandle key);
     }
     /// <summary>
     /// Raw value 7 cast onto SymmetricKeyAlgorithmId, in the same way as the asymmetric and SSH
@@ -1036,7 +1036,7 @@ namespace dalvino
     }
     internal interface ITransformSink
     {
-        void SetTransform(knhvf transform);
+        void SetTransform(SshPacketBuffer transform);
     }
     internal enum ToggleKind: int
     {
@@ -1188,7 +1188,7 @@ namespace dalvino
     }
     internal interface IResultCollector : IDisposable
     {
-        bool TryGetResult(lqewi<byte> result);
+        bool TryGetResult(ArraySequence<byte> result);
         bool IsReady();
     }
     /// <summary>
@@ -1239,6 +1239,6 @@ namespace dalvino
     /// </summary>
     internal interface ISshSigner : IDisposable
     {
-        SshSignature Sign(SigningKey key, lqewi<byte> data, HashingAlgorithmId algorithmId);
+        SshSignature Sign(SigningKey key, ArraySequence<byte> data, HashingAlgorithmId algorithmId);
     }
 }

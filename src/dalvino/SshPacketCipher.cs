@@ -45,7 +45,7 @@ namespace dalvino
 					BlockLength = 8;
 					break;
 				default:
-					throw new SshException(false, gbvrc.ptwxn, "Unsupported cipher '" + algorithmName + "'.");
+					throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "Unsupported cipher '" + algorithmName + "'.");
 			}
 			name = algorithmName;
 		}
@@ -131,7 +131,7 @@ namespace dalvino
 				}
 				catch (CryptographicException)
 				{
-					throw new SshException(false, gbvrc.MacError, "Message authentication failed.");
+					throw new SshException(false, SshDisconnectReason.MacError, "Message authentication failed.");
 				}
 				NextNonce();
 				return;
@@ -142,7 +142,7 @@ namespace dalvino
 			byte[] tag = new byte[TagLength];
 			Poly(polyKey, data, offset, count, tag, 0);
 			if (!CryptographicOperations.FixedTimeEquals(tag, new ReadOnlySpan<byte>(data, offset + count, TagLength)))
-				throw new SshException(false, gbvrc.MacError, "Message authentication failed.");
+				throw new SshException(false, SshDisconnectReason.MacError, "Message authentication failed.");
 			engine.ProcessBytes(data, offset + 4, count - 4, data, offset + 4);
 		}
 

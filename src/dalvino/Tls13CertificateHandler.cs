@@ -114,7 +114,7 @@ namespace dalvino
             CertificateChain chain,
             CertificateChainMode chainMode,
             TlsRole role,
-            lqewi<byte> certificateRequestContext
+            ArraySequence<byte> certificateRequestContext
         )
         {
             // The disposed check comes first, so a disposed instance fails before any argument is
@@ -126,10 +126,10 @@ namespace dalvino
                 case TlsRole.Client:
                     break;
                 // For Server, the role that SignCertificateVerify signs with ServerVerifyContext, the request
-                // context must have iawts set or an ArgumentException is thrown; Client accepts any
+                // context must have IsEmpty set or an ArgumentException is thrown; Client accepts any
                 // context.
                 case TlsRole.Server:
-                    if (!certificateRequestContext.iawts)
+                    if (!certificateRequestContext.IsEmpty)
                     {
                         throw new ArgumentException(nameof(certificateRequestContext));
                     }
@@ -139,14 +139,14 @@ namespace dalvino
             }
 
             // Entries come from CreateCertificateEntries, so its chain-mode rules and exceptions apply here too; the
-            // result is passed through bfqlp into the new CertificateMessage.
+            // result is passed through ToContiguous into the new CertificateMessage.
             var entries = CreateCertificateEntries(chain, chainMode);
-            return new CertificateMessage(certificateRequestContext, entries.bfqlp());
+            return new CertificateMessage(certificateRequestContext, entries.ToContiguous());
         }
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual lqewi<CertificateEntry> CreateCertificateEntries(CertificateChain chain, CertificateChainMode chainMode)
+        public virtual ArraySequence<CertificateEntry> CreateCertificateEntries(CertificateChain chain, CertificateChainMode chainMode)
         {
             ThrowIfDisposed();
 
@@ -192,7 +192,7 @@ namespace dalvino
             // makes from it, and the array itself is what is returned.
             var entries = new CertificateEntry[count];
 
-            var tlscompat = ArrayBuilder.CreateSliceWriter((lqewi<CertificateEntry>)entries);
+            var tlscompat = ArrayBuilder.CreateSliceWriter((ArraySequence<CertificateEntry>)entries);
 
             // Indexes run from 0, so when ExcludeRoot shortens the count, the certificate left out is
             // the last one in the chain.
@@ -207,7 +207,7 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual lqewi<CertificateEntry> CreateCertificateEntries(CertificateChain chain)
+        public virtual ArraySequence<CertificateEntry> CreateCertificateEntries(CertificateChain chain)
         {
             // Same as CreateCertificateEntries with All: every certificate in the chain is sent, and no root is
             // required.
@@ -219,20 +219,20 @@ namespace dalvino
         public virtual CertificateVerifyMessage SignCertificateVerify(
             Certificate cert,
             IEnumerable<SignatureAlgorithm> algorithms,
-            lqewi<byte> transcriptHash,
+            ArraySequence<byte> transcriptHash,
             TlsRole role
         )
         {
             ThrowIfDisposed();
 
             // The checks run in a fixed order: disposed, null certificate, transcript hash with
-            // iawts set, missing private key. The first one that fails decides the exception.
+            // IsEmpty set, missing private key. The first one that fails decides the exception.
             if (cert == null)
             {
                 throw new ArgumentNullException(nameof(cert));
             }
 
-            if (transcriptHash.iawts)
+            if (transcriptHash.IsEmpty)
             {
                 throw new Tls13SemanticException(NoTranscriptHashMessage);
             }
@@ -274,13 +274,13 @@ namespace dalvino
 
             // The signed input is the 98-byte context block followed by the hash slice, so a
             // 32-byte hash gives a 130-byte buffer.
-            var inbuf = new byte[ctx.Length + transcriptHash.sqbbo];
+            var inbuf = new byte[ctx.Length + transcriptHash.Count];
 
             Buffer.BlockCopy(ctx, 0, inbuf, 0, ctx.Length);
 
-            // Only sqbbo bytes starting at offset mpewp are copied from poxmu, so a slice of a
+            // Only Count bytes starting at offset SegmentOffset are copied from SegmentArray, so a slice of a
             // larger buffer is signed without the bytes around it.
-            Buffer.BlockCopy(transcriptHash.poxmu, transcriptHash.mpewp, inbuf, ctx.Length, transcriptHash.sqbbo);
+            Buffer.BlockCopy(transcriptHash.SegmentArray, transcriptHash.SegmentOffset, inbuf, ctx.Length, transcriptHash.Count);
 
             // All three parameters come from the same algo. If any mapper throws, as for Ed448,
             // nothing is signed.
@@ -296,12 +296,12 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual Optional<CertificateChain> ParseCertificateChain(lqewi<CertificateEntry> entries)
+        public virtual Optional<CertificateChain> ParseCertificateChain(ArraySequence<CertificateEntry> entries)
         {
             ThrowIfDisposed();
 
             // No entries gives None rather than an empty CertificateChain.
-            if (entries.iawts)
+            if (entries.IsEmpty)
             {
                 return Optional<CertificateChain>.None;
             }
@@ -310,7 +310,7 @@ namespace dalvino
 
             // Entries are read in order and appended, so the rebuilt chain keeps the sender's
             // ordering.
-            using (var enumerator = entries.pexnk())
+            using (var enumerator = entries.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
@@ -324,7 +324,7 @@ namespace dalvino
                                 // returns None. Any other failure is wrapped in
                                 // Tls13SyntaxException, with the original as the inner exception.
                                 var data = entry.Data;
-                                var cert = new Certificate(data.bxhqw());
+                                var cert = new Certificate(data.CopyToNewArray());
                                 chain.Add(cert);
                             }
                             catch (CertificateException)
@@ -353,9 +353,9 @@ namespace dalvino
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
         public virtual bool VerifyCertificateVerify(
             Certificate cert,
-            lqewi<byte> signature,
+            ArraySequence<byte> signature,
             SignatureAlgorithm algorithm,
-            lqewi<byte> transcriptHash,
+            ArraySequence<byte> transcriptHash,
             TlsRole role
         )
         {
@@ -368,12 +368,12 @@ namespace dalvino
 
             // An empty signature or hash is an exception, while an algorithm the key cannot use
             // only gives a false result.
-            if (signature.iawts)
+            if (signature.IsEmpty)
             {
                 throw new Tls13SemanticException(NoSignatureMessage);
             }
 
-            if (transcriptHash.iawts)
+            if (transcriptHash.IsEmpty)
             {
                 throw new Tls13SemanticException(NoTranscriptHashMessage);
             }
@@ -402,11 +402,11 @@ namespace dalvino
 
             // This rebuilds the same context-plus-hash buffer that SignCertificateVerify signs, so both sides must
             // use the same role mapping and the same hash slice for the check to pass.
-            var inbuf = new byte[ctx.Length + transcriptHash.sqbbo];
+            var inbuf = new byte[ctx.Length + transcriptHash.Count];
 
             Buffer.BlockCopy(ctx, 0, inbuf, 0, ctx.Length);
 
-            Buffer.BlockCopy(transcriptHash.poxmu, transcriptHash.mpewp, inbuf, ctx.Length, transcriptHash.sqbbo);
+            Buffer.BlockCopy(transcriptHash.SegmentArray, transcriptHash.SegmentOffset, inbuf, ctx.Length, transcriptHash.Count);
 
             var par = new SignatureParameters
             {
@@ -415,12 +415,12 @@ namespace dalvino
                 PaddingScheme = GetPaddingScheme(algorithm)
             };
 
-            return cert.VerifyMessage(inbuf, signature.bxhqw(), par);
+            return cert.VerifyMessage(inbuf, signature.CopyToNewArray(), par);
         }
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual Optional<CertificateChain> RequestCertificateChain(lqewi<DistinguishedName> authorities)
+        public virtual Optional<CertificateChain> RequestCertificateChain(ArraySequence<DistinguishedName> authorities)
         {
             // Always throws after the disposed check; a subclass must override it before it can be
             // used.
@@ -432,9 +432,9 @@ namespace dalvino
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
         public virtual Optional<CertificateChain> SelectCertificateChain(
-            lqewi<CertificateChain> chains,
-            lqewi<SignatureAlgorithm> signatureAlgorithms,
-            lqewi<SignatureAlgorithm> certificateAlgorithms
+            ArraySequence<CertificateChain> chains,
+            ArraySequence<SignatureAlgorithm> signatureAlgorithms,
+            ArraySequence<SignatureAlgorithm> certificateAlgorithms
         )
         {
             // Like RequestCertificateChain, this only throws until it is overridden.
@@ -454,7 +454,7 @@ namespace dalvino
 
         /// <inheritdoc />
         /// <exception cref="ObjectDisposedException">The current instance is disposed.</exception>
-        public virtual lqewi<DistinguishedName> GetCertificateAuthorities(CertificateCheckContext context)
+        public virtual ArraySequence<DistinguishedName> GetCertificateAuthorities(CertificateCheckContext context)
         {
             ThrowIfDisposed();
 
@@ -654,11 +654,11 @@ namespace dalvino
 
         /// <summary>
         /// Uses CertificateType.X509, the only entry type ParseCertificateChain turns back into a Certificate, with the raw
-        /// certificate bytes from GetRawCertData, tsqdy as the first byte field and CertificateEntryExtensions.None.
+        /// certificate bytes from GetRawCertData, Empty as the first byte field and CertificateEntryExtensions.None.
         /// </summary>
         private static CertificateEntry CreateCertificateEntry(Certificate cert)
         {
-            return new CertificateEntry(CertificateType.X509, lqewi<byte>.tsqdy, (lqewi<byte>)cert.GetRawCertData(), CertificateEntryExtensions.None);
+            return new CertificateEntry(CertificateType.X509, ArraySequence<byte>.Empty, (ArraySequence<byte>)cert.GetRawCertData(), CertificateEntryExtensions.None);
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace dalvino
         {
             // Every handshake exception built here uses AlertLevel.Fatal together with the given AlertDescription
             // value.
-            return new Tls13HandshakeException(message, new gqrkr(AlertLevel.Fatal, description));
+            return new Tls13HandshakeException(message, new TlsAlert(AlertLevel.Fatal, description));
         }
 
         /// <summary>

@@ -86,16 +86,16 @@ internal class TunnelRequestHandler
 		aeilu channel = null;
 		try
 		{
-			IPEndPoint endPoint = wabda.umlwx(host, port);
-			// When umlwx gives no end point, the host name is looked up asynchronously and bgcia
+			IPEndPoint endPoint = SocketHelper.ParseIPEndPoint(host, port);
+			// When ParseIPEndPoint gives no end point, the host name is looked up asynchronously and SelectEndPoint
 			// picks the end point for the port; a lookup failure is logged and ends the request as
 			// connect-failed.
 			if (endPoint == null)
 			{
 				try
 				{
-					IPHostEntry hostEntry = await ltlue.aratg<IPHostEntry>(wabda.tuvgh(host), false);
-					endPoint = wabda.bgcia(hostEntry, port);
+					IPHostEntry hostEntry = await ltlue.aratg<IPHostEntry>(SocketHelper.GetHostEntryAsync(host), false);
+					endPoint = SocketHelper.SelectEndPoint(hostEntry, port);
 				}
 				catch (Exception ex)
 				{
@@ -117,11 +117,11 @@ internal class TunnelRequestHandler
 				channel = new aeilu("direct-tcpip", stream, remoteEndPoint, id, typeof(TunnelingModule), server.LogWriter);
 				channel.mfpny += (sender, e) =>
 				{
-					// zwfui decides which of the two messages is logged; in both cases the
+					// Value decides which of the two messages is logged; in both cases the
 					// tunnel-closed event is raised with the same session, end point and id.
-					if (e.zwfui != null)
+					if (e.Value != null)
 					{
-						server.LogWithSource(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}': {2}", new object[] { host, port, e.zwfui });
+						server.LogWithSource(LogLevel.Debug, moduleType, id, logSource, "Stopped tunnel to '{0}:{1}': {2}", new object[] { host, port, e.Value });
 					}
 					else
 					{

@@ -29,7 +29,7 @@ namespace dalvino
 		private IOutgoingChannel channel;
 		private int closed;
 
-		public event EventHandler<tysva<Exception>> mfpny;
+		public event EventHandler<ValueEventArgs<Exception>> mfpny;
 
 		public aeilu(string channelType, zoxlp socket, EndPoint remoteEndPoint, int id, Type ownerType, ILogWriter logWriter)
 		{
@@ -69,11 +69,11 @@ namespace dalvino
 				int n;
 				while ((n = await socket.ReceiveAsync(new ArraySegment<byte>(buffer)).ConfigureAwait(false)) > 0)
 				{
-					lqewi<byte> data = new lqewi<byte>(buffer, 0, n);
-					while (!data.iawts)
+					ArraySequence<byte> data = new ArraySequence<byte>(buffer, 0, n);
+					while (!data.IsEmpty)
 					{
 						int sent = await channel.SendAsync(data, CancellationToken.None).ConfigureAwait(false);
-						data = data.yhsdn(sent, data.sqbbo - sent);
+						data = data.Slice(sent, data.Count - sent);
 					}
 				}
 			}
@@ -96,9 +96,9 @@ namespace dalvino
 
 		// Writes are queued behind each other, so the connection's receive loop never waits for the
 		// socket; the window the client gets shrinks by what is still queued.
-		public Task ProcessAsync(lqewi<byte> data)
+		public Task ProcessAsync(ArraySequence<byte> data)
 		{
-			Interlocked.Add(ref pendingBytes, data.sqbbo);
+			Interlocked.Add(ref pendingBytes, data.Count);
 			lock (writeLock)
 			{
 				writeTail = WriteAfterAsync(writeTail, data);
@@ -106,23 +106,23 @@ namespace dalvino
 			return Task.CompletedTask;
 		}
 
-		private async Task WriteAfterAsync(Task previous, lqewi<byte> data)
+		private async Task WriteAfterAsync(Task previous, ArraySequence<byte> data)
 		{
 			await previous.ConfigureAwait(false);
 			try
 			{
 				if (Volatile.Read(ref closed) != 0)
 					return;
-				if (data.glmaa)
+				if (data.IsSingleSegment)
 				{
-					await socket.SendAsync(new ArraySegment<byte>(data.poxmu, data.mpewp, data.sqbbo)).ConfigureAwait(false);
-					ReceiveBufferPool.Shared.Return(data.poxmu);
+					await socket.SendAsync(new ArraySegment<byte>(data.SegmentArray, data.SegmentOffset, data.Count)).ConfigureAwait(false);
+					ReceiveBufferPool.Shared.Return(data.SegmentArray);
 				}
 				else
 				{
 					await socket.SendAsync(new ArraySegment<byte>(data.ToArray())).ConfigureAwait(false);
 				}
-				Interlocked.Add(ref pendingBytes, -data.sqbbo);
+				Interlocked.Add(ref pendingBytes, -data.Count);
 				await channel.AdjustWindowAsync().ConfigureAwait(false);
 			}
 			catch (Exception ex)
@@ -188,9 +188,9 @@ namespace dalvino
 			stopped.TrySetResult(true);
 			if (started.Task.IsCompleted)
 			{
-				EventHandler<tysva<Exception>> handler = mfpny;
+				EventHandler<ValueEventArgs<Exception>> handler = mfpny;
 				if (handler != null)
-					handler(this, new tysva<Exception>(error));
+					handler(this, new ValueEventArgs<Exception>(error));
 			}
 		}
 	}

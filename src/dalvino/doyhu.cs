@@ -222,9 +222,9 @@ namespace dalvino
 				// tunnel-closed event for this channel id.
 				tunnel.mfpny += (sender, e) =>
 				{
-					if (e.zwfui != null)
+					if (e.Value != null)
 					{
-						server.LogWithSource(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}': {1}", remoteEndPoint, e.zwfui);
+						server.LogWithSource(Rebex.LogLevel.Debug, moduleType, channelId, category, "Stopped reverse tunnel from '{0}': {1}", remoteEndPoint, e.Value);
 					}
 					else
 					{
@@ -372,7 +372,7 @@ namespace dalvino
 		/// </summary>
 		internal override void AcceptChannel(ISessionChannel stream, object context, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
-			paiiz connection = null;
+			SshServerTransport connection = null;
 			ServerSession serverSession = null;
 			int sessionId = -1;
 			Exception error = null;
@@ -392,14 +392,14 @@ namespace dalvino
 					}
 				}
 				SshParameters sshParameters = server.Settings.SshParameters;
-				connection = new paiiz(stream, localEndPoint, remoteEndPoint, serverType, serverNumber, sessionId, callbacks, sshParameters);
+				connection = new SshServerTransport(stream, localEndPoint, remoteEndPoint, serverType, serverNumber, sessionId, callbacks, sshParameters);
 				// Settings are applied before the session wraps the connection.
 				ApplySettings(connection);
 				serverSession = new ServerSession(connection);
 				serverSession.Context = context;
-				// OnSessionClosed and the callbacks cast xkkev back to ServerSession, so it is set
+				// OnSessionClosed and the callbacks cast WrappingSession back to ServerSession, so it is set
 				// before the connection runs.
-				connection.xkkev = serverSession;
+				connection.WrappingSession = serverSession;
 			}
 			catch (Exception ex)
 			{
@@ -432,18 +432,18 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Runs one session: negotiation through tlntq, then a wait for completion on orstv, then
+		/// Runs one session: negotiation through tlntq, then a wait for completion on Completion, then
 		/// the close report. The finally block always disposes the connection and removes the id,
 		/// even after the early return.
 		/// </summary>
-		private async Task RunSessionAsync(coqri connection, ServerSession session, int sessionId, EndPoint remoteEndPoint)
+		private async Task RunSessionAsync(ServerConnection connection, ServerSession session, int sessionId, EndPoint remoteEndPoint)
 		{
 			try
 			{
 				try
 				{
 					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
-					connection.oxwwe = server.LogWriter;
+					connection.LogWriter = server.LogWriter;
 					await ltlue.qmzbh(connection.NegotiateAsync(), false);
 				}
 				catch (Exception ex)
@@ -451,7 +451,7 @@ namespace dalvino
 					// Negotiation failed, so the id is freed at once and the session closes
 					// without going through OnSessionClosed.
 					sessions?.TryRemove(sessionId, out var _);
-					int errorCode = (ex is SocketException socketException) ? wabda.qaxhq(socketException) : 0;
+					int errorCode = (ex is SocketException socketException) ? SocketHelper.GetErrorCode(socketException) : 0;
 					// These two socket error codes are logged as a client abort and are not
 					// reported; any other failure is also passed to server.OnError.
 					if (errorCode == 10053 || errorCode == 10054)
@@ -470,22 +470,22 @@ namespace dalvino
 				Exception exception = null;
 				try
 				{
-					await ltlue.qmzbh(connection.orstv, false);
+					await ltlue.qmzbh(connection.Completion, false);
 				}
 				catch (Exception ex2)
 				{
 					exception = ex2;
-					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while waiting for session {0} completion: {1}", connection.nutme, ex2);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while waiting for session {0} completion: {1}", connection.Id, ex2);
 				}
 				try
 				{
-					// The connection's own error, urtnm, takes precedence over an exception from
+					// The connection's own error, ClosingError, takes precedence over an exception from
 					// the wait; if both are null the close is reported as normal.
-					OnSessionClosed(connection, new tysva<Exception>(connection.urtnm ?? exception));
+					OnSessionClosed(connection, new ValueEventArgs<Exception>(connection.ClosingError ?? exception));
 				}
 				catch (Exception ex3)
 				{
-					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while calling OnClosed for session {0} : {1}", connection.nutme, ex3);
+					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "An exception occurred while calling OnClosed for session {0} : {1}", connection.Id, ex3);
 				}
 			}
 			finally
@@ -495,7 +495,7 @@ namespace dalvino
 				// sessions may already be null after dispose, and the id may already be gone after
 				// the negotiation failure path, so both cases are handled and only logged.
 				bool removed = concurrentDictionary != null && concurrentDictionary.TryRemove(sessionId, out var _);
-				server.Log(Rebex.LogLevel.Debug, "StartSessionAsync: Session {0} {1}.", connection.nutme, removed ? "removed from Sessions collection" : "not found. Already removed from Sessions collection");
+				server.Log(Rebex.LogLevel.Debug, "StartSessionAsync: Session {0} {1}.", connection.Id, removed ? "removed from Sessions collection" : "not found. Already removed from Sessions collection");
 			}
 		}
 
@@ -503,15 +503,15 @@ namespace dalvino
 		/// Reports the close error through server.OnError unless it is an SshException with IsQuiet
 		/// true, then logs and calls OnDisconnect. With a null error only the log and OnDisconnect run.
 		/// </summary>
-		private void OnSessionClosed(object sender, tysva<Exception> e)
+		private void OnSessionClosed(object sender, ValueEventArgs<Exception> e)
 		{
-			coqri connection = (coqri)sender;
-			ServerSession serverSession = (ServerSession)connection.xkkev;
-			int sessionId = connection.nutme;
-			Exception value = e.zwfui;
+			ServerConnection connection = (ServerConnection)sender;
+			ServerSession serverSession = (ServerSession)connection.WrappingSession;
+			int sessionId = connection.Id;
+			Exception value = e.Value;
 			if (value != null && ((value as SshException)?.IsQuiet ?? false) != true)
 			{
-				server.OnError(serverSession, serverType, e.zwfui);
+				server.OnError(serverSession, serverType, e.Value);
 			}
 			server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Closed connection from {0}.", serverSession.ClientEndPoint);
 			server.OnDisconnect(serverSession);
@@ -521,18 +521,18 @@ namespace dalvino
 		/// Copies the banner, limits and keep-alive values from the current settings onto the
 		/// connection; they are read only once, when the connection is built.
 		/// </summary>
-		private void ApplySettings(paiiz connection)
+		private void ApplySettings(SshServerTransport connection)
 		{
-			connection.fvxlm = server.Settings.Banner;
-			connection.pokpj = server.Settings.MaxAuthenticationAttempts;
-			connection.jfyoz = server.Settings.MaxSessionTransferredBytes;
-			connection.qnaic = server.Settings.MaxSessionDuration;
-			connection.trhrp = server.Settings.MaxIdleDuration;
-			connection.qvkat = server.Settings.MaxAuthenticationDuration;
-			connection.rcirx = server.Settings.IgnoreKeepAlive;
-			connection.atkjg = server.Settings.KeepAlivePeriod;
-			connection.hfyhc = server.Settings.NonZeroInitialWindowSize;
-			connection.mwgff = server.Settings.MaxPacketLength;
+			connection.Banner = server.Settings.Banner;
+			connection.MaxAuthenticationAttempts = server.Settings.MaxAuthenticationAttempts;
+			connection.RekeyByteLimit = server.Settings.MaxSessionTransferredBytes;
+			connection.RekeyInterval = server.Settings.MaxSessionDuration;
+			connection.IdleTimeout = server.Settings.MaxIdleDuration;
+			connection.AuthenticationTimeout = server.Settings.MaxAuthenticationDuration;
+			connection.IgnoreKeepAlive = server.Settings.IgnoreKeepAlive;
+			connection.KeepAlivePeriod = server.Settings.KeepAlivePeriod;
+			connection.NonZeroInitialWindowSize = server.Settings.NonZeroInitialWindowSize;
+			connection.MaxChannelPacketLength = server.Settings.MaxPacketLength;
 		}
 
 		/// <summary>
@@ -670,9 +670,9 @@ namespace dalvino
 				return server.Settings.SshParameters;
 			}
 
-			public async Task<NegotiationResponse> rhcre(coqri connection, bool flag)
+			public async Task<NegotiationResponse> rhcre(ServerConnection connection, bool flag)
 			{
-				ServerSession session = (ServerSession)connection.xkkev;
+				ServerSession session = (ServerSession)connection.WrappingSession;
 				return await ltlue.aratg(server.OnPreNegotiationAsync(session, flag), false);
 			}
 
@@ -963,9 +963,9 @@ namespace dalvino
 			/// Creates a new SshAuthenticationModule for each request, bound to this server, this host and the
 			/// connection's session.
 			/// </summary>
-			IAuthenticationModule sxhll.scnuo(coqri connection, EndPoint endPoint, string p2, string p3)
+			IAuthenticationModule sxhll.scnuo(ServerConnection connection, EndPoint endPoint, string p2, string p3)
 			{
-				ServerSession serverSession = (ServerSession)connection.xkkev;
+				ServerSession serverSession = (ServerSession)connection.WrappingSession;
 				return new SshAuthenticationModule(server, host, serverSession, endPoint, p2, p3);
 			}
 

@@ -15,7 +15,7 @@ namespace dalvino
 
         Task StartAsync();
 
-        Task ProcessAsync(lqewi<byte> data);
+        Task ProcessAsync(ArraySequence<byte> data);
 
         Task EndOfFileAsync();
 

@@ -1,7 +1,7 @@
 /*
  * Opens a forwarded connection for a channel and tears it down again as one awaitable operation.
  * fqlqz loads a resumable state machine with the channel, both endpoints, host, port and
- * parameters, then starts it. The machine builds an mzotk over that channel, awaits its ptwfx call
+ * parameters, then starts it. The machine builds an mzotk over that channel, awaits its RefuseAsync call
  * with host and port, does one read from the channel, and then disposes the channel. The mzotk is
  * disposed whether or not those steps fail. Any failure is rethrown only after that disposal, so
  * it becomes the failure of the returned task.
@@ -11,7 +11,7 @@ using dalvino;
 
 namespace dalvino
 {
-    internal class mzotk : xsrfk
+    internal class mzotk : SshTransport
     {
         /// <summary>
         /// Copies every argument into a fresh state machine and marks it as not started with state
@@ -35,16 +35,16 @@ namespace dalvino
         }
 
         /// <summary>
-        /// This forwarder always reports false. In paiiz the value comes from the provider's
+        /// This forwarder always reports false. In SshServerTransport the value comes from the provider's
         /// options instead.
         /// </summary>
-        internal override bool autcf => false;
+        internal override bool OffersStrictKex => false;
 
         /// <summary>
-        /// Passes its own type, zero for both integer options and furmv.hwouw to the base. Callers
+        /// Passes its own type, zero for both integer options and TransportMode.Refusal to the base. Callers
         /// choose only the channel, the endpoints and the parameters.
         /// </summary>
-        public mzotk(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, furmv.hwouw, parameters)
+        public mzotk(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, TransportMode.Refusal, parameters)
         {
         }
 
@@ -129,7 +129,7 @@ namespace dalvino
                                     // saves the awaiter, asks the builder to call MoveNext again
                                     // later and returns. The same pattern guards every await
                                     // below.
-                                    awaiter = ltlue.qmzbh(forwarder.ptwfx(host, port), false).GetAwaiter();
+                                    awaiter = ltlue.qmzbh(forwarder.RefuseAsync(host, port), false).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
                                         state = currentState = 0;
@@ -138,7 +138,7 @@ namespace dalvino
                                         return;
                                     }
                                 }
-                                // Getting the result rethrows any failure from ptwfx. That failure
+                                // Getting the result rethrows any failure from RefuseAsync. That failure
                                 // lands in the catch below, which skips both the read and the
                                 // channel disposal.
                                 awaiter.GetResult();

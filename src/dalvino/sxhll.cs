@@ -11,10 +11,10 @@ namespace dalvino
 	internal interface sxhll
 	{
 		/// <summary>Asks the host whether the session may negotiate (again, on a re-key).</summary>
-		Task<NegotiationResponse> rhcre(coqri connection, bool renegotiation);
+		Task<NegotiationResponse> rhcre(ServerConnection connection, bool renegotiation);
 
 		/// <summary>The authentication module for a service and user.</summary>
-		IAuthenticationModule scnuo(coqri connection, EndPoint endPoint, string service, string user);
+		IAuthenticationModule scnuo(ServerConnection connection, EndPoint endPoint, string service, string user);
 
 		quxyt pxwob();
 	}

@@ -31,7 +31,7 @@ namespace Security.Tests
 			Directory.Delete(top, true);
 		}
 
-		internal sealed class TestConnection : coqri
+		internal sealed class TestConnection : ServerConnection
 		{
 			public TestConnection() : base(1, new IPEndPoint(IPAddress.Loopback, 22), new IPEndPoint(IPAddress.Loopback, 50000)) { }
 			internal override Task NegotiateAsync() => Task.CompletedTask;

@@ -137,9 +137,9 @@ namespace Security.Tests
 			var keys = new HostKeyCollection();
 			keys.Add(key);
 			Assert.True(keys.HasCertificates());
-			var certificates = new razed();
+			var certificates = new CertificateChainCollection();
 			certificates.Add(chain);
-			Assert.True(certificates.iprvf());
+			Assert.True(certificates.ContainsSshKeys());
 			Assert.Throws<InvalidOperationException>(() => certificates.Add(chain));
 		}
 

@@ -64,17 +64,17 @@ namespace Security.Tests
 				serverVersion = line.Take(line.Count - 1).ToArray();
 			}
 
-			public void Send(knhvf payload)
+			public void Send(SshPacketBuffer payload)
 			{
 				int block = outCipher?.BlockLength ?? 8;
-				int padding = block - ((outCipher != null ? 1 : 5) + payload.sivvv) % block;
+				int padding = block - ((outCipher != null ? 1 : 5) + payload.Length) % block;
 				if (padding < 4)
 					padding += block;
-				int length = 1 + payload.sivvv + padding;
+				int length = 1 + payload.Length + padding;
 				var packet = new byte[4 + length + (outCipher != null ? SshPacketCipher.TagLength : 0)];
 				packet[0] = (byte)(length >> 24); packet[1] = (byte)(length >> 16); packet[2] = (byte)(length >> 8); packet[3] = (byte)length;
 				packet[4] = (byte)padding;
-				Buffer.BlockCopy(payload.sacih(), 0, packet, 5, payload.sivvv);
+				Buffer.BlockCopy(payload.GetBuffer(), 0, packet, 5, payload.Length);
 				outCipher?.Seal(outSequence, packet, 0, 4 + length);
 				outSequence++;
 				stream.Write(packet);
@@ -85,7 +85,7 @@ namespace Security.Tests
 				stream.ReadExactly(buffer, offset, count);
 			}
 
-			public knhvf Receive()
+			public SshPacketBuffer Receive()
 			{
 				var head = new byte[4];
 				ReadExactly(head, 0, 4);
@@ -95,25 +95,25 @@ namespace Security.Tests
 				ReadExactly(packet, 4, packet.Length - 4);
 				inCipher?.Open(inSequence, packet, 0, 4 + length);
 				inSequence++;
-				var payload = new knhvf(packet, 5, length - 1 - packet[4]);
-				return payload.sacih()[5] == 2 ? Receive() : new knhvf(payload.cnxlu(), 0, payload.sivvv);
+				var payload = new SshPacketBuffer(packet, 5, length - 1 - packet[4]);
+				return payload.GetBuffer()[5] == 2 ? Receive() : new SshPacketBuffer(payload.ToArray(), 0, payload.Length);
 			}
 
-			static knhvf Message(byte number)
+			static SshPacketBuffer Message(byte number)
 			{
-				var payload = new knhvf();
-				payload.kiydc(number);
+				var payload = new SshPacketBuffer();
+				payload.WriteByte(number);
 				return payload;
 			}
 
-			public knhvf SendKexInit(string kex, string hostKey, string cipher)
+			public SshPacketBuffer SendKexInit(string kex, string hostKey, string cipher)
 			{
 				var init = Message(20);
 				init.WriteRaw(new byte[16], 0, 16);
 				foreach (string list in new[] { kex, hostKey, cipher, cipher, "hmac-sha2-256", "hmac-sha2-256", "none", "none", "", "" })
-					init.urkny(list);
+					init.WriteString(list);
 				init.WriteBoolean(false);
-				init.gcewk(0);
+				init.WriteInt32(0);
 				Send(init);
 				return init;
 			}
@@ -126,54 +126,54 @@ namespace Security.Tests
 				: kex.EndsWith("sha384") || kex.EndsWith("nistp384") ? HashingAlgorithmId.SHA384 : HashingAlgorithmId.SHA256;
 
 			// One key exchange; the host key signature over H is checked with the host key blob.
-			public void Exchange(string kex, string hostKey, string cipher = "aes128-gcm@openssh.com", bool strict = false, knhvf serverInit = null)
+			public void Exchange(string kex, string hostKey, string cipher = "aes128-gcm@openssh.com", bool strict = false, SshPacketBuffer serverInit = null)
 			{
 				strictKex |= strict;
-				byte[] clientInit = SendKexInit(strict ? kex + ",kex-strict-c-v00@openssh.com" : kex, hostKey, cipher).cnxlu();
+				byte[] clientInit = SendKexInit(strict ? kex + ",kex-strict-c-v00@openssh.com" : kex, hostKey, cipher).ToArray();
 				serverInit ??= Receive();
-				Assert.Equal(20, serverInit.sacih()[0]);
+				Assert.Equal(20, serverInit.GetBuffer()[0]);
 				HashingAlgorithmId hashId = Hash(kex);
-				var h = new knhvf();
-				h.ebxxw(clientVersion);
-				h.ebxxw(serverVersion);
-				h.ebxxw(clientInit);
-				h.ebxxw(serverInit.cnxlu());
+				var h = new SshPacketBuffer();
+				h.WriteBinary(clientVersion);
+				h.WriteBinary(serverVersion);
+				h.WriteBinary(clientInit);
+				h.WriteBinary(serverInit.ToArray());
 				byte[] secret;
-				knhvf reply;
+				SshPacketBuffer reply;
 				using (var ours = new AsymmetricKeyAlgorithm())
 				{
 					if (kex.StartsWith("diffie-hellman-group-exchange"))
 					{
 						var request = Message(34);
-						request.gcewk(2048); request.gcewk(3072); request.gcewk(8192);
+						request.WriteInt32(2048); request.WriteInt32(3072); request.WriteInt32(8192);
 						Send(request);
-						knhvf group = Receive();
-						Assert.Equal(31, group.nvspc());
+						SshPacketBuffer group = Receive();
+						Assert.Equal(31, group.ReadByte());
 						var parameters = new DiffieHellmanParameters { P = group.ReadMpint(), G = group.ReadMpint() };
 						ours.ImportKey(parameters);
 						Send(DhInit(32, ours.GetPublicValue()));
 						reply = Receive();
-						Assert.Equal(33, reply.nvspc());
+						Assert.Equal(33, reply.ReadByte());
 						h = HostKeyFirst(h, reply);
-						h.gcewk(2048); h.gcewk(3072); h.gcewk(8192);
-						h.wtzoo(parameters.P); h.wtzoo(parameters.G);
+						h.WriteInt32(2048); h.WriteInt32(3072); h.WriteInt32(8192);
+						h.WriteMpint(parameters.P); h.WriteMpint(parameters.G);
 						byte[] f = reply.ReadMpint();
-						h.wtzoo(ours.GetPublicValue()); h.wtzoo(f);
+						h.WriteMpint(ours.GetPublicValue()); h.WriteMpint(f);
 						secret = ours.DeriveSharedSecret(f);
-						h.wtzoo(secret);
+						h.WriteMpint(secret);
 					}
 					else if (kex.StartsWith("diffie-hellman-group"))
 					{
 						int number = int.Parse(kex.Substring(20, kex.IndexOf('-', 20) - 20));
-						ours.ImportKey(enztw.dzkxo(number == 1 ? 2 : number));
+						ours.ImportKey(ModpGroups.GetParameters(number == 1 ? 2 : number));
 						Send(DhInit(30, ours.GetPublicValue()));
 						reply = Receive();
-						Assert.Equal(31, reply.nvspc());
+						Assert.Equal(31, reply.ReadByte());
 						h = HostKeyFirst(h, reply);
 						byte[] f = reply.ReadMpint();
-						h.wtzoo(ours.GetPublicValue()); h.wtzoo(f);
+						h.WriteMpint(ours.GetPublicValue()); h.WriteMpint(f);
 						secret = ours.DeriveSharedSecret(f);
-						h.wtzoo(secret);
+						h.WriteMpint(secret);
 					}
 					else
 					{
@@ -181,37 +181,37 @@ namespace Security.Tests
 						MLKem kem = kex.StartsWith("mlkem") ? MLKem.GenerateKey(kex.StartsWith("mlkem1024") ? MLKemAlgorithm.MLKem1024 : MLKemAlgorithm.MLKem768) : null;
 						byte[] value = kem != null ? kem.ExportPublicKey().Concat(ours.GetPublicValue()).ToArray() : ours.GetPublicValue();
 						var init = Message(30);
-						init.ebxxw(value);
+						init.WriteBinary(value);
 						Send(init);
 						reply = Receive();
-						Assert.Equal(31, reply.nvspc());
+						Assert.Equal(31, reply.ReadByte());
 						h = HostKeyFirst(h, reply);
 						byte[] serverValue = reply.ReadBinary();
-						h.ebxxw(value); h.ebxxw(serverValue);
+						h.WriteBinary(value); h.WriteBinary(serverValue);
 						if (kem != null)
 						{
 							int split = kex.StartsWith("mlkem1024") ? 1568 : 1088;
 							byte[] shared = kem.Decapsulate(serverValue.Take(split).ToArray()).Concat(ours.DeriveSharedSecret(serverValue.Skip(split).ToArray())).ToArray();
 							secret = HashingAlgorithm.ComputeHash(hashId, shared);
-							h.ebxxw(secret);
+							h.WriteBinary(secret);
 							kem.Dispose();
 						}
 						else
 						{
 							secret = ours.DeriveSharedSecret(serverValue);
-							h.wtzoo(secret);
+							h.WriteMpint(secret);
 						}
 					}
 				}
-				byte[] hash = HashingAlgorithm.ComputeHash(hashId, h.cnxlu());
+				byte[] hash = HashingAlgorithm.ComputeHash(hashId, h.ToArray());
 				if (hostKey.StartsWith("x509v3-sign-"))
 				{
 					// These names send the bare certificate; SshPublicKey reads the RFC 6187 form.
-					var wrapped = new knhvf();
-					wrapped.urkny(hostKey);
-					wrapped.gcewk(1);
-					wrapped.ebxxw(hostKeyBlob);
-					hostKeyBlob = wrapped.cnxlu();
+					var wrapped = new SshPacketBuffer();
+					wrapped.WriteString(hostKey);
+					wrapped.WriteInt32(1);
+					wrapped.WriteBinary(hostKeyBlob);
+					hostKeyBlob = wrapped.ToArray();
 				}
 				Assert.True(new SshPublicKey(hostKeyBlob).VerifySignature(reply.ReadBinary(), hash, hostKey), "host key signature");
 				sessionId ??= hash;
@@ -220,34 +220,34 @@ namespace Security.Tests
 				Send(Message(21));
 				if (strictKex)
 					outSequence = 0;
-				Assert.Equal(21, Receive().nvspc());
+				Assert.Equal(21, Receive().ReadByte());
 				if (strictKex)
 					inSequence = 0;
-				var k = new knhvf();
+				var k = new SshPacketBuffer();
 				if (kex.StartsWith("mlkem"))
-					k.ebxxw(secret);
+					k.WriteBinary(secret);
 				else
-					k.wtzoo(secret);
+					k.WriteMpint(secret);
 				outCipher = new SshPacketCipher(cipher);
-				outCipher.Init(Derive(hashId, k.cnxlu(), hash, 'C', outCipher.KeyLength), Derive(hashId, k.cnxlu(), hash, 'A', outCipher.IvLength));
+				outCipher.Init(Derive(hashId, k.ToArray(), hash, 'C', outCipher.KeyLength), Derive(hashId, k.ToArray(), hash, 'A', outCipher.IvLength));
 				inCipher = new SshPacketCipher(cipher);
-				inCipher.Init(Derive(hashId, k.cnxlu(), hash, 'D', inCipher.KeyLength), Derive(hashId, k.cnxlu(), hash, 'B', inCipher.IvLength));
+				inCipher.Init(Derive(hashId, k.ToArray(), hash, 'D', inCipher.KeyLength), Derive(hashId, k.ToArray(), hash, 'B', inCipher.IvLength));
 			}
 
 			byte[] hostKeyBlob;
 
-			knhvf HostKeyFirst(knhvf h, knhvf reply)
+			SshPacketBuffer HostKeyFirst(SshPacketBuffer h, SshPacketBuffer reply)
 			{
-				reply.nhsxq = 1;
+				reply.Position = 1;
 				hostKeyBlob = reply.ReadBinary();
-				h.ebxxw(hostKeyBlob);
+				h.WriteBinary(hostKeyBlob);
 				return h;
 			}
 
-			static knhvf DhInit(byte number, byte[] e)
+			static SshPacketBuffer DhInit(byte number, byte[] e)
 			{
 				var init = Message(number);
-				init.wtzoo(e);
+				init.WriteMpint(e);
 				return init;
 			}
 
@@ -262,11 +262,11 @@ namespace Security.Tests
 			public void RequestService(string name)
 			{
 				var request = Message(5);
-				request.urkny(name);
+				request.WriteString(name);
 				Send(request);
-				knhvf accept = Receive();
-				Assert.Equal(6, accept.nvspc());
-				Assert.Equal(name, accept.quhus());
+				SshPacketBuffer accept = Receive();
+				Assert.Equal(6, accept.ReadByte());
+				Assert.Equal(name, accept.ReadString());
 			}
 
 			public void Dispose()
@@ -376,12 +376,12 @@ namespace Security.Tests
 			using var server = new TestServer(s => s.Settings.MaxSessionTransferredBytes = 16 * 1024 * 1024, "auth_host_ed25519");
 			using var client = new Client(server.Port);
 			client.Exchange("curve25519-sha256", "ssh-ed25519");
-			var ignore = new knhvf();
-			ignore.kiydc(2);
-			ignore.ebxxw(new byte[32 * 1024]);
+			var ignore = new SshPacketBuffer();
+			ignore.WriteByte(2);
+			ignore.WriteBinary(new byte[32 * 1024]);
 			for (int i = 0; i < 600; i++)
 				client.Send(ignore);
-			knhvf kexInit = client.Receive();
+			SshPacketBuffer kexInit = client.Receive();
 			client.Exchange("ecdh-sha2-nistp384", "ssh-ed25519", serverInit: kexInit);
 			client.RequestService("ssh-userauth");
 		}
@@ -392,10 +392,10 @@ namespace Security.Tests
 			using var server = new TestServer(null, "auth_host_ed25519");
 			using var client = new Client(server.Port);
 			client.SendKexInit("unknown-kex@example.org", "unknown-key", "unknown-cipher");
-			Assert.Equal(20, client.Receive().nvspc());
-			knhvf disconnect = client.Receive();
-			Assert.Equal(1, disconnect.nvspc());
-			Assert.Equal(3u, disconnect.rijty());
+			Assert.Equal(20, client.Receive().ReadByte());
+			SshPacketBuffer disconnect = client.Receive();
+			Assert.Equal(1, disconnect.ReadByte());
+			Assert.Equal(3u, disconnect.ReadUInt32());
 		}
 
 		[Fact]
@@ -403,10 +403,10 @@ namespace Security.Tests
 		{
 			using var server = new TestServer(s => s.PreNegotiation += (sender, e) => { e.Accept = false; e.Reason = 12; e.CustomMessage = "Too busy."; }, "auth_host_ed25519");
 			using var client = new Client(server.Port);
-			knhvf disconnect = client.Receive();
-			Assert.Equal(1, disconnect.nvspc());
-			Assert.Equal(12u, disconnect.rijty());
-			Assert.Equal("Too busy.", disconnect.quhus());
+			SshPacketBuffer disconnect = client.Receive();
+			Assert.Equal(1, disconnect.ReadByte());
+			Assert.Equal(12u, disconnect.ReadUInt32());
+			Assert.Equal("Too busy.", disconnect.ReadString());
 		}
 
 		[Fact]
@@ -414,10 +414,10 @@ namespace Security.Tests
 		{
 			using var server = new TestServer(s => s.Connecting += (sender, e) => { e.Accept = false; e.Reason = 1; e.CustomMessage = "Not from here."; }, "auth_host_ed25519");
 			using var client = new Client(server.Port);
-			knhvf disconnect = client.Receive();
-			Assert.Equal(1, disconnect.nvspc());
-			Assert.Equal(1u, disconnect.rijty());
-			Assert.Equal("Not from here.", disconnect.quhus());
+			SshPacketBuffer disconnect = client.Receive();
+			Assert.Equal(1, disconnect.ReadByte());
+			Assert.Equal(1u, disconnect.ReadUInt32());
+			Assert.Equal("Not from here.", disconnect.ReadString());
 		}
 	}
 }

@@ -15,7 +15,7 @@ using Rebex;
 
 namespace Rebex.Net
 {
-    internal class SshChannel : IOutgoingChannel, ibsms
+    internal class SshChannel : IOutgoingChannel, ISubSession
     {
         private const byte MsgWindowAdjust = 93;
         private const byte MsgData = 94;
@@ -26,7 +26,7 @@ namespace Rebex.Net
         private const byte MsgSuccess = 99;
         private const byte MsgFailure = 100;
 
-        private readonly wiatt connection;
+        private readonly SshConnectionService connection;
         private readonly int localId;
         private readonly int maxPacket;
         private readonly object sync = new object();
@@ -41,14 +41,14 @@ namespace Rebex.Net
         private bool closeReceived;
         private bool aborted;
         // Kept until a handler exists.
-        private List<lqewi<byte>> pendingData;
+        private List<ArraySequence<byte>> pendingData;
         private bool pendingEof;
         private string terminalType;
         private int columns;
         private int rows;
         private bool hasTerminal;
 
-        public SshChannel(wiatt connection, int localId, int localWindow, int maxPacket)
+        public SshChannel(SshConnectionService connection, int localId, int localWindow, int maxPacket)
         {
             this.connection = connection;
             this.localId = localId;
@@ -69,7 +69,7 @@ namespace Rebex.Net
 
         public string ClientSoftwareIdentifier
         {
-            get { return connection.Transport.fwkkp; }
+            get { return connection.Transport.ClientSoftwareIdentifier; }
         }
 
         public object Handler
@@ -106,12 +106,12 @@ namespace Rebex.Net
             handler = channelHandler;
         }
 
-        public Task<int> SendAsync(lqewi<byte> data, CancellationToken cancellationToken)
+        public Task<int> SendAsync(ArraySequence<byte> data, CancellationToken cancellationToken)
         {
             return SendDataAsync(-1, data, cancellationToken);
         }
 
-        public Task<int> SendExtendedAsync(int dataType, lqewi<byte> data, CancellationToken cancellationToken)
+        public Task<int> SendExtendedAsync(int dataType, ArraySequence<byte> data, CancellationToken cancellationToken)
         {
             return SendDataAsync(dataType, data, cancellationToken);
         }
@@ -120,7 +120,7 @@ namespace Rebex.Net
         /// Sends as much of data as the client's window and packet size allow, waiting while the
         /// window is closed. dataType -1 is plain data, anything else extended data of that type.
         /// </summary>
-        private async Task<int> SendDataAsync(int dataType, lqewi<byte> data, CancellationToken cancellationToken)
+        private async Task<int> SendDataAsync(int dataType, ArraySequence<byte> data, CancellationToken cancellationToken)
         {
             int count;
             while (true)
@@ -130,10 +130,10 @@ namespace Rebex.Net
                 {
                     if (closeSent || closeReceived || aborted)
                     {
-                        throw new SshException(true, gbvrc.ByApplication, "Channel is closed.");
+                        throw new SshException(true, SshDisconnectReason.ByApplication, "Channel is closed.");
                     }
-                    count = (int)Math.Min(Math.Min(remoteWindow, (long)remoteMaxPacket), (long)data.cnorh);
-                    if (count > 0 || data.iawts)
+                    count = (int)Math.Min(Math.Min(remoteWindow, (long)remoteMaxPacket), (long)data.Length);
+                    if (count > 0 || data.IsEmpty)
                     {
                         remoteWindow -= count;
                         break;
@@ -146,34 +146,34 @@ namespace Rebex.Net
             {
                 return 0;
             }
-            using (knhvf packet = new knhvf(count + 16))
+            using (SshPacketBuffer packet = new SshPacketBuffer(count + 16))
             {
                 if (dataType < 0)
                 {
-                    packet.kiydc(MsgData);
-                    packet.zuacj(remoteId);
+                    packet.WriteByte(MsgData);
+                    packet.WriteUInt32(remoteId);
                 }
                 else
                 {
-                    packet.kiydc(MsgExtendedData);
-                    packet.zuacj(remoteId);
-                    packet.gcewk(dataType);
+                    packet.WriteByte(MsgExtendedData);
+                    packet.WriteUInt32(remoteId);
+                    packet.WriteInt32(dataType);
                 }
-                packet.gcewk(count);
-                WriteSegments(packet, data.yhsdn(0, count));
+                packet.WriteInt32(count);
+                WriteSegments(packet, data.Slice(0, count));
                 await connection.Transport.SendAsync(packet).ConfigureAwait(false);
             }
             return count;
         }
 
-        private static void WriteSegments(knhvf packet, lqewi<byte> data)
+        private static void WriteSegments(SshPacketBuffer packet, ArraySequence<byte> data)
         {
-            if (data.glmaa)
+            if (data.IsSingleSegment)
             {
-                packet.WriteRaw(data.poxmu, data.mpewp, data.sqbbo);
+                packet.WriteRaw(data.SegmentArray, data.SegmentOffset, data.Count);
                 return;
             }
-            foreach (lqewi<byte> segment in data.jmild)
+            foreach (ArraySequence<byte> segment in data.Parts)
             {
                 WriteSegments(packet, segment);
             }
@@ -200,11 +200,11 @@ namespace Rebex.Net
                 }
                 localWindow += increase;
             }
-            using (knhvf packet = new knhvf(16))
+            using (SshPacketBuffer packet = new SshPacketBuffer(16))
             {
-                packet.kiydc(MsgWindowAdjust);
-                packet.zuacj(remoteId);
-                packet.gcewk(increase);
+                packet.WriteByte(MsgWindowAdjust);
+                packet.WriteUInt32(remoteId);
+                packet.WriteInt32(increase);
                 await connection.Transport.SendAsync(packet).ConfigureAwait(false);
             }
         }
@@ -227,13 +227,13 @@ namespace Rebex.Net
             windowChanged.TrySetResult(true);
             if (sendStatus)
             {
-                using (knhvf packet = new knhvf(64))
+                using (SshPacketBuffer packet = new SshPacketBuffer(64))
                 {
-                    packet.kiydc(MsgRequest);
-                    packet.zuacj(remoteId);
-                    packet.urkny("exit-status");
+                    packet.WriteByte(MsgRequest);
+                    packet.WriteUInt32(remoteId);
+                    packet.WriteString("exit-status");
                     packet.WriteBoolean(false);
-                    packet.gcewk(exitStatus.Value);
+                    packet.WriteInt32(exitStatus.Value);
                     await connection.Transport.SendAsync(packet).ConfigureAwait(false);
                 }
             }
@@ -247,10 +247,10 @@ namespace Rebex.Net
 
         private async Task SendSimpleAsync(byte messageNumber)
         {
-            using (knhvf packet = new knhvf(16))
+            using (SshPacketBuffer packet = new SshPacketBuffer(16))
             {
-                packet.kiydc(messageNumber);
-                packet.zuacj(remoteId);
+                packet.WriteByte(messageNumber);
+                packet.WriteUInt32(remoteId);
                 await connection.Transport.SendAsync(packet).ConfigureAwait(false);
             }
         }
@@ -259,13 +259,13 @@ namespace Rebex.Net
         /// Handles a channel message (93 to 100) addressed to this channel. Never waits for the
         /// handler to stop: a close runs that on its own task.
         /// </summary>
-        internal async Task HandleAsync(byte messageNumber, knhvf packet)
+        internal async Task HandleAsync(byte messageNumber, SshPacketBuffer packet)
         {
             switch (messageNumber)
             {
                 case MsgWindowAdjust:
                     {
-                        uint add = packet.rijty();
+                        uint add = packet.ReadUInt32();
                         TaskCompletionSource<bool> changed;
                         lock (sync)
                         {
@@ -282,8 +282,8 @@ namespace Rebex.Net
                 case MsgExtendedData:
                     {
                         // Nothing reads client stderr: the data is dropped and its window given back.
-                        packet.rijty();
-                        int length = packet.slwwt();
+                        packet.ReadUInt32();
+                        int length = packet.ReadInt32();
                         lock (sync)
                         {
                             localWindow -= length;
@@ -321,27 +321,27 @@ namespace Rebex.Net
         /// Copies the data into an array of its own from ReceiveBufferPool.Shared (the handler may return it
         /// there) and passes it on, or keeps it while there is no handler yet.
         /// </summary>
-        private async Task ReceiveDataAsync(knhvf packet)
+        private async Task ReceiveDataAsync(SshPacketBuffer packet)
         {
-            int length = packet.slwwt();
-            int start = packet.nhsxq;
-            if (length < 0 || length > packet.sivvv - start)
+            int length = packet.ReadInt32();
+            int start = packet.Position;
+            if (length < 0 || length > packet.Length - start)
             {
-                throw new SshException(false, gbvrc.xgjue, "Malformed channel data.");
+                throw new SshException(false, SshDisconnectReason.ProtocolError, "Malformed channel data.");
             }
             if (length > maxPacket)
             {
-                throw new SshException(false, gbvrc.xgjue, "Channel packet too long.");
+                throw new SshException(false, SshDisconnectReason.ProtocolError, "Channel packet too long.");
             }
-            lqewi<byte> source = packet.gqdsw().yhsdn(start, length);
-            packet.nhsxq = start + length;
+            ArraySequence<byte> source = packet.GetSegment().Slice(start, length);
+            packet.Position = start + length;
             if (length == 0)
             {
                 return;
             }
             byte[] chunk = ReceiveBufferPool.Shared.Rent(length);
-            Buffer.BlockCopy(source.poxmu, source.mpewp, chunk, 0, length);
-            lqewi<byte> data = new lqewi<byte>(chunk, 0, length);
+            Buffer.BlockCopy(source.SegmentArray, source.SegmentOffset, chunk, 0, length);
+            ArraySequence<byte> data = new ArraySequence<byte>(chunk, 0, length);
             mbpbc current;
             lock (sync)
             {
@@ -351,7 +351,7 @@ namespace Rebex.Net
                 {
                     if (pendingData == null)
                     {
-                        pendingData = new List<lqewi<byte>>();
+                        pendingData = new List<ArraySequence<byte>>();
                     }
                     pendingData.Add(data);
                     return;
@@ -414,17 +414,17 @@ namespace Rebex.Net
             }
         }
 
-        private async Task HandleRequestAsync(knhvf packet)
+        private async Task HandleRequestAsync(SshPacketBuffer packet)
         {
-            string type = packet.quhus();
+            string type = packet.ReadString();
             bool wantReply = packet.ReadBoolean();
             bool success = false;
             switch (type)
             {
                 case "pty-req":
-                    terminalType = packet.quhus();
-                    columns = packet.slwwt();
-                    rows = packet.slwwt();
+                    terminalType = packet.ReadString();
+                    columns = packet.ReadInt32();
+                    rows = packet.ReadInt32();
                     hasTerminal = true;
                     if (handler != null)
                     {
@@ -433,8 +433,8 @@ namespace Rebex.Net
                     success = true;
                     break;
                 case "window-change":
-                    columns = packet.slwwt();
-                    rows = packet.slwwt();
+                    columns = packet.ReadInt32();
+                    rows = packet.ReadInt32();
                     if (handler != null)
                     {
                         handler.SetTerminal(terminalType, columns, rows);
@@ -443,8 +443,8 @@ namespace Rebex.Net
                     break;
                 case "env":
                     {
-                        string name = packet.quhus();
-                        Environment[name] = packet.quhus();
+                        string name = packet.ReadString();
+                        Environment[name] = packet.ReadString();
                         success = true;
                         break;
                     }
@@ -453,7 +453,7 @@ namespace Rebex.Net
                 case "subsystem":
                     if (handler == null)
                     {
-                        string argument = packet.nhsxq < packet.sivvv ? packet.quhus() : null;
+                        string argument = packet.Position < packet.Length ? packet.ReadString() : null;
                         success = await StartHandlerAsync(type == "subsystem" ? argument : null, type == "exec" ? argument : null, wantReply).ConfigureAwait(false);
                         return;
                     }
@@ -476,7 +476,7 @@ namespace Rebex.Net
             mbpbc created = connection.User.OpenSubsystemChannel(subsystem, command, out error);
             if (created == null)
             {
-                connection.Transport.ffdrn(LogLevel.Info, "Channel {0}: {1}", localId, error);
+                connection.Transport.Log(LogLevel.Info, "Channel {0}: {1}", localId, error);
                 if (wantReply)
                 {
                     await SendSimpleAsync(MsgFailure).ConfigureAwait(false);
@@ -488,7 +488,7 @@ namespace Rebex.Net
                 created.SetTerminal(terminalType, columns, rows);
             }
             await created.InitializeAsync(this, command).ConfigureAwait(false);
-            List<lqewi<byte>> data;
+            List<ArraySequence<byte>> data;
             bool eof;
             lock (sync)
             {
@@ -505,7 +505,7 @@ namespace Rebex.Net
             ltlue.urcox(RunHandlerAsync(created));
             if (data != null)
             {
-                foreach (lqewi<byte> chunk in data)
+                foreach (ArraySequence<byte> chunk in data)
                 {
                     await created.ProcessAsync(chunk).ConfigureAwait(false);
                 }
@@ -529,7 +529,7 @@ namespace Rebex.Net
             }
             catch (Exception ex)
             {
-                connection.Transport.ffdrn(LogLevel.Error, "Channel {0}: start failed: {1}", localId, ex);
+                connection.Transport.Log(LogLevel.Error, "Channel {0}: start failed: {1}", localId, ex);
                 await CloseAsync(null).ConfigureAwait(false);
                 await StopHandlerAsync(current).ConfigureAwait(false);
             }

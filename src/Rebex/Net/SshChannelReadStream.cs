@@ -53,7 +53,7 @@ namespace Rebex.Net
             }
         }
 
-        public bool TryAddData(lqewi<byte> data)
+        public bool TryAddData(ArraySequence<byte> data)
         {
             byte[] copy = data.ToArray();
             lock (sync)

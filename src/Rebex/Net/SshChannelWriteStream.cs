@@ -39,17 +39,17 @@ namespace Rebex.Net
                 }
                 throw new ObjectDisposedException(GetType().Name);
             }
-            lqewi<byte> data = new lqewi<byte>(buffer, offset, count);
+            ArraySequence<byte> data = new ArraySequence<byte>(buffer, offset, count);
             try
             {
                 using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stop.Token))
                 {
-                    while (!data.iawts)
+                    while (!data.IsEmpty)
                     {
                         int sent = kind < 0
                             ? await channel.SendAsync(data, linked.Token).ConfigureAwait(false)
                             : await channel.SendExtendedAsync(kind, data, linked.Token).ConfigureAwait(false);
-                        data = data.aokgb(sent);
+                        data = data.Skip(sent);
                     }
                 }
             }

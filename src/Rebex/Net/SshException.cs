@@ -13,9 +13,9 @@ namespace Rebex.Net
 		/// </summary>
 		internal bool IsQuiet { get; }
 
-		internal gbvrc Reason { get; }
+		internal SshDisconnectReason Reason { get; }
 
-		internal SshException(bool quiet, gbvrc reason, string message)
+		internal SshException(bool quiet, SshDisconnectReason reason, string message)
 			: base(message)
 		{
 			IsQuiet = quiet;

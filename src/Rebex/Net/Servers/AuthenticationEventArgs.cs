@@ -208,16 +208,16 @@ namespace Rebex.Net.Servers
 			PartiallyAccepted = partially;
 
 			// The certificate comes from the public key when one was supplied; otherwise it comes
-			// from the session's luaeo, if there is one.
+			// from the session's FtpSession, if there is one.
 			SshPublicKey key = authData.PublicKey;
 			if (key != null)
 				Certificate = key.GetCertificateChain();
 			else
 			{
-				var cert = session.Connection as dalvino.luaeo;
+				var cert = session.Connection as dalvino.FtpSession;
 				if (cert != null)
 				{
-					Certificate = cert.fayeb;
+					Certificate = cert.ClientCertificateChain;
 				}
 			}
 		}

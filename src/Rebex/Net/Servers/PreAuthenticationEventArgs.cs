@@ -138,12 +138,12 @@ namespace Rebex.Net.Servers
 
 			SshAuthMethod = SshAuthenticationMethod.Any;
 
-			// A certificate is exposed only when the session's Connection is a luaeo; otherwise
+			// A certificate is exposed only when the session's Connection is a FtpSession; otherwise
 			// Certificate stays null.
-			var cert = (session.Connection as dalvino.luaeo);
+			var cert = (session.Connection as dalvino.FtpSession);
 			if (cert != null)
 			{
-				Certificate = cert.fayeb;
+				Certificate = cert.ClientCertificateChain;
 			}
 			// Starts rejected, so a handler that never calls Accept denies the attempt.
 			Reject();

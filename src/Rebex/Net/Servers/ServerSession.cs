@@ -1,9 +1,9 @@
 /*
- * Gives the public view of one connected client session, backed by an internal coqri object that
+ * Gives the public view of one connected client session, backed by an internal ServerConnection object that
  * supplies the identifier, state, endpoints, timestamps and user. A thread-local slot records
  * which session the current thread serves: SetCurrent attaches this session to the slot and returns a
  * disposable, and a thread already serving another session is refused. Protocol-specific
- * properties check whether the backing object is the SSH type xsrfk or the FTP type luaeo and fall
+ * properties check whether the backing object is the SSH type SshTransport or the FTP type FtpSession and fall
  * back to defaults otherwise. Close and CloseAsync end the session through the backing object, and
  * SendMessage writes text to the streams of its SSH sub-sessions.
  */
@@ -66,12 +66,12 @@ namespace Rebex.Net.Servers
       /// Every public property and method reads from or delegates to this backing object, which the
       /// constructor assigns and nothing replaces.
       /// </summary>
-      internal coqri Connection { get; }
+      internal ServerConnection Connection { get; }
 
       /// <summary>
       /// Gets the unique session identifier.
       /// </summary>
-      public int Id => Connection.nutme;
+      public int Id => Connection.Id;
 
       /// <summary>
       /// Gets a user-defined context for a protocol session or null. Use this to pass user defined session related data between session created and closed event handlers.
@@ -81,36 +81,36 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets a session state.
       /// </summary>
-      public SessionState State => (SessionState)Connection.rtnpg;
+      public SessionState State => (SessionState)Connection.State;
 
       // SSH only
       /// <summary>
       /// Gets the symmetric algorithm type used for encrypting data sent to client. Returns a default value for non-SSH sessions.
       /// </summary>
-      public SshCipher Cipher => (Connection as xsrfk)?.sysxh ?? SshCipher.None;
+      public SshCipher Cipher => (Connection as SshTransport)?.NegotiatedCipher ?? SshCipher.None;
 
       /// <summary>
       /// Gets a value indicating whether this <see cref="ServerSession"/> runs over SSH.
       /// </summary>
-      public bool IsSsh => Connection is xsrfk;
+      public bool IsSsh => Connection is SshTransport;
 
 
       // FTP only:
       /// <summary>
       /// Returns if FTP session is encrypted (secured) and defines the encryption algorithm.
       /// </summary>
-      public TlsCipher TlsCipher => (Connection as luaeo)?.czabt ?? TlsCipher.None;
+      public TlsCipher TlsCipher => (Connection as FtpSession)?.TlsCipher ?? TlsCipher.None;
 
       /// <summary>
       /// Gets a value indicating whether this <see cref="ServerSession"/> is speaking FTP protocol.
       /// </summary>
-      public bool IsFtp => Connection is luaeo;
+      public bool IsFtp => Connection is FtpSession;
 
       // SSH only:
       /// <summary>
       /// Returns information about the SSH client of the session. The result is null for non-SSH sessions.
       /// </summary>
-      public SshClientInfo GetRemoteInfo() => (Connection as xsrfk)?.jcqwr() as SshClientInfo;
+      public SshClientInfo GetRemoteInfo() => (Connection as SshTransport)?.GetClientInfo() as SshClientInfo;
 
       /// <summary>
       /// Gets the user name of the user authenticated into the <see cref="ServerSession"/>.
@@ -120,46 +120,46 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets the <see cref="Rebex.Net.Servers.ServerUser"/> account data referencing the authenticated <see cref="ServerSession"/>.
       /// </summary>
-      public ServerUser User => Connection.mgjwv as ServerUser;
+      public ServerUser User => Connection.AuthenticatedUser as ServerUser;
 
       /// <summary>
       /// Gets the IP address of the remote client to which the session is connected.
       /// </summary>
-      public IPAddress ClientAddress => fichz.qgfls(Connection.mzert);
+      public IPAddress ClientAddress => fichz.qgfls(Connection.RemoteEndPoint);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the remote connected client
       /// </summary>
-      public EndPoint ClientEndPoint => Connection.mzert;
+      public EndPoint ClientEndPoint => Connection.RemoteEndPoint;
 
       /// <summary>
       /// Gets the IP address of the server to which the session is connected from the client.
       /// </summary>
-      public IPAddress ServerAddress => fichz.qgfls(Connection.pwvne);
+      public IPAddress ServerAddress => fichz.qgfls(Connection.LocalEndPoint);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the server to which the session is connected from the client
       /// </summary>
-      public EndPoint ServerEndPoint => Connection.pwvne;
+      public EndPoint ServerEndPoint => Connection.LocalEndPoint;
 
       /// <summary>
       /// Gets the timespan of the session existence on the server.
       /// </summary>
-      public TimeSpan Duration => DateTime.UtcNow - Connection.voplt;
+      public TimeSpan Duration => DateTime.UtcNow - Connection.StartTime;
 
       /// <summary>
       /// Gets the UTC date and time of the last activity in the session.
       /// </summary>
-      public DateTime LastActivity => Connection.gawen;
+      public DateTime LastActivity => Connection.LastActivity;
 
       /// <summary>
       /// Gets the software identifier send by client during the connection. Typically carrying information about operating system and version.
       /// </summary>
-      public string ClientSoftwareIdentifier => Connection.fwkkp;
+      public string ClientSoftwareIdentifier => Connection.ClientSoftwareIdentifier;
 
-      internal Task Completion => Connection.orstv;
+      internal Task Completion => Connection.Completion;
 
-      internal ServerSession(coqri session)
+      internal ServerSession(ServerConnection session)
       {
          Connection = session;
       }
@@ -178,7 +178,7 @@ namespace Rebex.Net.Servers
       {
          // ConfigureAwait(false) lets the continuation run without returning to the caller's
          // synchronization context.
-         await Connection.hdhli().ConfigureAwait(false);
+         await Connection.CloseAsync().ConfigureAwait(false);
       }
 
       public async Task DisposeAsync()
@@ -197,7 +197,7 @@ namespace Rebex.Net.Servers
          // every matching sub-session.
          byte[] buf = EncodingTools.Default.GetBytes(message);
 
-         foreach (ibsms session in Connection.bjhnz())
+         foreach (ISubSession session in Connection.GetSubSessions())
          {
             // Only sub-sessions whose Handler is an ISessionContext receive the message; all others are
             // skipped without error.

@@ -8,13 +8,13 @@ namespace Rebex.Net.Tls13
 	/// </summary>
 	internal class Tls13HandshakeException : Exception
 	{
-		public Tls13HandshakeException(string message, gqrkr alert)
+		public Tls13HandshakeException(string message, TlsAlert alert)
 			: base(message)
 		{
 			Alert = alert;
 		}
 
 		/// <summary>The alert to send.</summary>
-		internal gqrkr Alert { get; private set; }
+		internal TlsAlert Alert { get; private set; }
 	}
 }

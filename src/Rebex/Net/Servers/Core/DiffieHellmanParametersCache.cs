@@ -27,9 +27,9 @@ namespace Rebex.Net.Servers.Core
 			for (int i = 0; i < Sizes.Length; i++)
 			{
 				if (Sizes[i] >= keySize)
-					return enztw.dzkxo(Groups[i]);
+					return ModpGroups.GetParameters(Groups[i]);
 			}
-			return enztw.dzkxo(Groups[Groups.Length - 1]);
+			return ModpGroups.GetParameters(Groups[Groups.Length - 1]);
 		}
 
 		/// <summary>

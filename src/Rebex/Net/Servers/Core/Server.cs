@@ -681,17 +681,17 @@ namespace Rebex.Net.Servers.Core
 
 		internal IEnumerable<SshPrivateKey> CertificateKeys
 		{
-			get { return certificates.tvhny; }
+			get { return certificates.Keys; }
 		}
 
 		internal bool HasCertificate(string thumbprint)
 		{
-			return certificates.nhvou(thumbprint);
+			return certificates.ContainsThumbprint(thumbprint);
 		}
 
 		internal bool HasKeyAlgorithm(string name)
 		{
-			return certificates.nhvou(name);
+			return certificates.ContainsThumbprint(name);
 		}
 
 		/// <summary>
@@ -900,7 +900,7 @@ namespace Rebex.Net.Servers.Core
 					}
 				}
 
-				if (needsKeys && keys.Count == 0 && !certificates.iprvf())
+				if (needsKeys && keys.Count == 0 && !certificates.ContainsSshKeys())
 				{
 					throw new InvalidOperationException("No SSH server keys found in FileServer.Keys collection. Add some keys before starting the server.");
 				}

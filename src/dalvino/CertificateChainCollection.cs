@@ -16,12 +16,12 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-   internal class razed : ICollection<CertificateChain>
+   internal class CertificateChainCollection : ICollection<CertificateChain>
    {
       /// <summary>
-      /// Initializes a new instance of the <see cref="razed"/> class.
+      /// Initializes a new instance of the <see cref="CertificateChainCollection"/> class.
       /// </summary>
-      internal razed()
+      internal CertificateChainCollection()
       {
          // Ordinal comparison means thumbprints differing only in letter case count as different
          // keys.
@@ -138,10 +138,10 @@ namespace dalvino
          }
 
          // As in Remove, only the leaf thumbprint is compared; the rest of the chain is ignored.
-         return nhvou(certificate.Thumbprint);
+         return ContainsThumbprint(certificate.Thumbprint);
       }
 
-      internal bool nhvou(string thumbprint) => keys.ContainsKey(thumbprint);
+      internal bool ContainsThumbprint(string thumbprint) => keys.ContainsKey(thumbprint);
 
       void ICollection<CertificateChain>.CopyTo(CertificateChain[] array, int arrayIndex)
       {
@@ -190,13 +190,13 @@ namespace dalvino
 
       System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-      internal IEnumerable<SshPrivateKey> tvhny => keys.Values;
+      internal IEnumerable<SshPrivateKey> Keys => keys.Values;
 
       /// <summary>
       /// Returns true as soon as one stored key's certificate passes pgrsl.pwydo; an empty
       /// collection returns false.
       /// </summary>
-      internal bool iprvf()
+      internal bool ContainsSshKeys()
       {
          foreach (var w in keys.Values)
          {

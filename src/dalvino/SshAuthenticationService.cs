@@ -16,7 +16,7 @@ using Rebex.Net;
 
 namespace dalvino
 {
-	internal class ubujm : ttrvz
+	internal class SshAuthenticationService : SshAuthenticationServiceBase
 	{
 		private const byte MsgRequest = 50;
 		private const byte MsgFailure = 51;
@@ -27,7 +27,7 @@ namespace dalvino
 		private const byte MsgInfoResponse = 61;
 		private const string KeyboardInteractive = "keyboard-interactive";
 
-		private readonly paiiz transport;
+		private readonly SshServerTransport transport;
 		private readonly sxhll provider;
 		private string banner;
 		private IAuthenticationModule module;
@@ -47,7 +47,7 @@ namespace dalvino
 		private IAuthenticatedUser mfaUser;
 		private Func<string, Task<bool?>> mfaCallback;
 
-		public ubujm(paiiz transport, sxhll provider)
+		public SshAuthenticationService(SshServerTransport transport, sxhll provider)
 		{
 			this.transport = transport;
 			this.provider = provider;
@@ -56,12 +56,12 @@ namespace dalvino
 		/// <summary>
 		/// Sets the banner text; null or empty sends none.
 		/// </summary>
-		internal void fevur(string banner)
+		internal void SetBanner(string banner)
 		{
 			this.banner = banner;
 		}
 
-		internal override Task HandleMessageAsync(byte messageNumber, knhvf packet)
+		internal override Task HandleMessageAsync(byte messageNumber, SshPacketBuffer packet)
 		{
 			// Requests after a success are ignored (RFC 4252 section 5.1), and so is a response
 			// no prompt asked for.
@@ -74,21 +74,21 @@ namespace dalvino
 			return Task.CompletedTask;
 		}
 
-		private async Task ProcessRequestAsync(knhvf packet)
+		private async Task ProcessRequestAsync(SshPacketBuffer packet)
 		{
-			string user = packet.vfwfd();
-			string service = packet.vfwfd();
-			string method = packet.vfwfd();
+			string user = packet.ReadText();
+			string service = packet.ReadText();
+			string method = packet.ReadText();
 			passwordPrompt = false;
 			codePrompt = false;
 
 			if (!string.IsNullOrEmpty(banner))
 			{
-				using (knhvf message = new knhvf())
+				using (SshPacketBuffer message = new SshPacketBuffer())
 				{
-					message.kiydc(MsgBanner);
-					message.urkny(banner);
-					message.urkny("");
+					message.WriteByte(MsgBanner);
+					message.WriteString(banner);
+					message.WriteString("");
 					await transport.SendAsync(message).ConfigureAwait(false);
 				}
 				banner = null;
@@ -96,7 +96,7 @@ namespace dalvino
 
 			if (module == null || user != moduleUser || service != moduleService)
 			{
-				module = provider.scnuo(transport, transport.mzert, service, user);
+				module = provider.scnuo(transport, transport.RemoteEndPoint, service, user);
 				moduleUser = user;
 				moduleService = service;
 				mfaUser = null;
@@ -104,7 +104,7 @@ namespace dalvino
 			}
 			await module.InitializeAsync().ConfigureAwait(false);
 			if (!module.IsAuthenticationAllowed())
-				throw new SshException(false, gbvrc.nyuux, "Service not supported by the server.");
+				throw new SshException(false, SshDisconnectReason.ServiceNotAvailable, "Service not supported by the server.");
 
 			// The first factor has succeeded: only the code prompt is left.
 			if (mfaUser != null)
@@ -134,11 +134,11 @@ namespace dalvino
 
 				case "password":
 					bool change = packet.ReadBoolean();
-					string password = packet.vfwfd();
+					string password = packet.ReadText();
 					if (change)
 					{
 						// A change the ChangePassword event saves logs in with the new password.
-						string newPassword = packet.vfwfd();
+						string newPassword = packet.ReadText();
 						if (await module.ChangePasswordAsync(password, newPassword).ConfigureAwait(false))
 							result = await module.AuthenticatePasswordAsync(newPassword).ConfigureAwait(false);
 					}
@@ -150,7 +150,7 @@ namespace dalvino
 
 				case "publickey":
 					bool signed = packet.ReadBoolean();
-					string algorithm = packet.vfwfd();
+					string algorithm = packet.ReadText();
 					byte[] blob = packet.ReadBinary();
 					SshPublicKey key;
 					try
@@ -166,11 +166,11 @@ namespace dalvino
 					{
 						if (await module.QueryPublicKeyAsync(key, algorithm).ConfigureAwait(false))
 						{
-							using (knhvf message = new knhvf())
+							using (SshPacketBuffer message = new SshPacketBuffer())
 							{
-								message.kiydc(MsgPkOk);
-								message.urkny(algorithm);
-								message.ebxxw(blob);
+								message.WriteByte(MsgPkOk);
+								message.WriteString(algorithm);
+								message.WriteBinary(blob);
 								await transport.SendAsync(message).ConfigureAwait(false);
 							}
 							return;
@@ -180,17 +180,17 @@ namespace dalvino
 					byte[] signature = packet.ReadBinary();
 					// The client signed the session id and the request up to the signature.
 					byte[] data;
-					using (knhvf signedData = new knhvf())
+					using (SshPacketBuffer signedData = new SshPacketBuffer())
 					{
-						signedData.ebxxw(transport.SessionId);
-						signedData.kiydc(MsgRequest);
-						signedData.urkny(user);
-						signedData.urkny(service);
-						signedData.urkny(method);
+						signedData.WriteBinary(transport.SessionId);
+						signedData.WriteByte(MsgRequest);
+						signedData.WriteString(user);
+						signedData.WriteString(service);
+						signedData.WriteString(method);
 						signedData.WriteBoolean(true);
-						signedData.urkny(algorithm);
-						signedData.ebxxw(blob);
-						data = signedData.cnxlu();
+						signedData.WriteString(algorithm);
+						signedData.WriteBinary(blob);
+						data = signedData.ToArray();
 					}
 					result = await module.AuthenticatePublicKeyAsync(key, signature, data, algorithm).ConfigureAwait(false);
 					break;
@@ -208,10 +208,10 @@ namespace dalvino
 			await CompleteAsync(result).ConfigureAwait(false);
 		}
 
-		private async Task ProcessInfoResponseAsync(knhvf packet)
+		private async Task ProcessInfoResponseAsync(SshPacketBuffer packet)
 		{
-			int count = packet.slwwt();
-			string answer = count == 1 ? packet.vfwfd() : null;
+			int count = packet.ReadInt32();
+			string answer = count == 1 ? packet.ReadText() : null;
 			if (passwordPrompt)
 			{
 				passwordPrompt = false;
@@ -269,28 +269,28 @@ namespace dalvino
 		private void CountFailure()
 		{
 			failures++;
-			int limit = transport.pokpj;
+			int limit = transport.MaxAuthenticationAttempts;
 			if (limit > 0 && failures >= limit)
-				throw new SshException(false, gbvrc.NoMoreAuthMethodsAvailable, "Too many authentication attempts.");
+				throw new SshException(false, SshDisconnectReason.NoMoreAuthMethodsAvailable, "Too many authentication attempts.");
 		}
 
 		private async Task SucceedAsync(IAuthenticatedUser user)
 		{
 			authenticated = true;
-			transport.mgjwv = user.GetUser();
-			transport.SetConnectionService(transport.wkxnb(moduleService, user));
-			using (knhvf message = new knhvf())
+			transport.AuthenticatedUser = user.GetUser();
+			transport.SetConnectionService(transport.CreateConnectionService(moduleService, user));
+			using (SshPacketBuffer message = new SshPacketBuffer())
 			{
-				message.kiydc(MsgSuccess);
+				message.WriteByte(MsgSuccess);
 				await transport.SendAsync(message).ConfigureAwait(false);
 			}
 		}
 
 		private async Task SendFailureAsync(IEnumerable<string> methods, bool partialSuccess)
 		{
-			using (knhvf message = new knhvf())
+			using (SshPacketBuffer message = new SshPacketBuffer())
 			{
-				message.kiydc(MsgFailure);
+				message.WriteByte(MsgFailure);
 				message.WriteNameList(methods);
 				message.WriteBoolean(partialSuccess);
 				await transport.SendAsync(message).ConfigureAwait(false);
@@ -299,14 +299,14 @@ namespace dalvino
 
 		private async Task SendInfoRequestAsync(string prompt)
 		{
-			using (knhvf message = new knhvf())
+			using (SshPacketBuffer message = new SshPacketBuffer())
 			{
-				message.kiydc(MsgInfoRequest);
-				message.urkny("");
-				message.urkny("");
-				message.urkny("");
-				message.gcewk(1);
-				message.urkny(prompt);
+				message.WriteByte(MsgInfoRequest);
+				message.WriteString("");
+				message.WriteString("");
+				message.WriteString("");
+				message.WriteInt32(1);
+				message.WriteString(prompt);
 				message.WriteBoolean(false);
 				await transport.SendAsync(message).ConfigureAwait(false);
 			}

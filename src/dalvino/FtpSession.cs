@@ -5,7 +5,7 @@
  * reach it while it runs, and any other command waits for it to end. Login goes through the host
  * (PreAuthentication and Authentication events); file commands go through the user's session file
  * system, whose wrapper raises the access and transfer events. TLS (implicit at accept, or AUTH
- * TLS) and protected data connections use TlsSocket. When the session ends, ommsx is raised once
+ * TLS) and protected data connections use TlsSocket. When the session ends, Closed is raised once
  * with the error that ended it, or null.
  */
 using System;
@@ -28,7 +28,7 @@ using Rebex.Security.Certificates;
 
 namespace dalvino
 {
-	internal class luaeo : coqri
+	internal class FtpSession : ServerConnection
 	{
 		private const int BufferSize = 64 * 1024;
 		private const int MaxLineLength = 8192;
@@ -75,7 +75,7 @@ namespace dalvino
 		private CancellationTokenSource transferCancel;
 		private volatile bool transferAborted;
 
-		public luaeo(FtpModuleHost host, int id, Socket socket, SslMode sslMode, CertificateChain[] chains, string connectMessage)
+		public FtpSession(FtpModuleHost host, int id, Socket socket, SslMode sslMode, CertificateChain[] chains, string connectMessage)
 			: base(id, socket.LocalEndPoint, socket.RemoteEndPoint)
 		{
 			this.host = host;
@@ -91,22 +91,22 @@ namespace dalvino
 		}
 
 		/// <summary>Raised once when the session is over, with the error that ended it or null.</summary>
-		internal event EventHandler<tysva<Exception>> ommsx;
+		internal event EventHandler<ValueEventArgs<Exception>> Closed;
 
 		/// <summary>The control connection's TLS cipher; null while it is not secured.</summary>
-		internal TlsCipher czabt => controlTls?.Cipher;
+		internal TlsCipher TlsCipher => controlTls?.Cipher;
 
 		/// <summary>The certificate chain the client sent on the control connection, or null.</summary>
-		internal CertificateChain fayeb => controlTls?.RemoteChain;
+		internal CertificateChain ClientCertificateChain => controlTls?.RemoteChain;
 
-		internal void yqzml(ServerSession serverSession)
+		internal void SetServerSession(ServerSession serverSession)
 		{
 			session = serverSession;
-			xkkev = serverSession;
+			WrappingSession = serverSession;
 		}
 
 		/// <summary>Starts the session; it runs on its own.</summary>
-		internal void fkzou()
+		internal void Start()
 		{
 			ltlue.urcox(NegotiateAsync());
 		}
@@ -134,7 +134,7 @@ namespace dalvino
 			await transfer.ConfigureAwait(false);
 			if (Interlocked.Exchange(ref closeRaised, 1) == 0)
 			{
-				ommsx?.Invoke(this, new tysva<Exception>(error));
+				Closed?.Invoke(this, new ValueEventArgs<Exception>(error));
 			}
 		}
 
@@ -185,7 +185,7 @@ namespace dalvino
 				while (idle > 0 && !pending.IsCompleted)
 				{
 					// Data transfers count as activity; a running one keeps the session alive.
-					TimeSpan left = TimeSpan.FromMilliseconds(idle) - (DateTime.UtcNow - gawen);
+					TimeSpan left = TimeSpan.FromMilliseconds(idle) - (DateTime.UtcNow - LastActivity);
 					if (left <= TimeSpan.Zero)
 					{
 						if (transfer.IsCompleted)
@@ -204,7 +204,7 @@ namespace dalvino
 				{
 					return;
 				}
-				gawen = DateTime.UtcNow;
+				LastActivity = DateTime.UtcNow;
 				if (!await ProcessLineAsync(line).ConfigureAwait(false))
 				{
 					return;
@@ -290,12 +290,12 @@ namespace dalvino
 
 		private Task ReplyAsync(string code, string text)
 		{
-			return WriteReplyAsync(mfyql.kqbpc(code, text, encoding));
+			return WriteReplyAsync(FtpReplyEncoder.Encode(code, text, encoding));
 		}
 
 		private Task ReplyAsync(string code, FtpReplyLines lines)
 		{
-			return WriteReplyAsync(mfyql.kqbpc(code, lines, encoding));
+			return WriteReplyAsync(FtpReplyEncoder.Encode(code, lines, encoding));
 		}
 
 		private async Task WriteReplyAsync(ArraySegment<byte> reply)
@@ -318,7 +318,7 @@ namespace dalvino
 
 		private void Log(LogLevel level, string format, params object[] args)
 		{
-			server.LogFtp(level, GetType(), nutme, format, args);
+			server.LogFtp(level, GetType(), Id, format, args);
 		}
 
 		#endregion
@@ -598,7 +598,7 @@ namespace dalvino
 				// A new security context starts a new login (RFC 4217 section 4).
 				userGiven = false;
 				user = null;
-				mgjwv = null;
+				AuthenticatedUser = null;
 				await StartTlsAsync().ConfigureAwait(false);
 				// SSL and TLS-P (the old drafts) protect data connections too.
 				dataProtected = mechanism == "SSL" || mechanism == "TLS-P";
@@ -694,7 +694,7 @@ namespace dalvino
 			}
 
 			user = null;
-			mgjwv = null;
+			AuthenticatedUser = null;
 			fileSystem = null;
 			userGiven = false;
 			preAuthenticatedUser = null;
@@ -766,7 +766,7 @@ namespace dalvino
 
 			fileSystem = fs;
 			user = authenticated;
-			mgjwv = authenticated;
+			AuthenticatedUser = authenticated;
 			preAuthenticatedUser = null;
 			await ReplyAsync("230", message ?? "User logged in.").ConfigureAwait(false);
 		}
@@ -1107,7 +1107,7 @@ namespace dalvino
 			if (argument.Length == 0)
 			{
 				lines.Add("FTP server status:");
-				lines.Add(" Connected to " + mzert);
+				lines.Add(" Connected to " + RemoteEndPoint);
 				lines.Add(" Logged in as " + user.Name);
 				lines.Add(" TYPE: " + (binaryType ? "BINARY" : "ASCII") + ", STRUcture: File, MODE: Stream");
 				lines.Add(" Control connection: " + (Secure ? controlTls.Cipher.ToString() : "plain") + ", data connections: " + (dataProtected ? "protected" : "plain"));
@@ -1317,7 +1317,7 @@ namespace dalvino
 			ClosePassiveListener();
 			activeEndPoint = null;
 
-			IPAddress localAddress = ((IPEndPoint)pwvne).Address;
+			IPAddress localAddress = ((IPEndPoint)LocalEndPoint).Address;
 			if (localAddress.IsIPv4MappedToIPv6)
 			{
 				localAddress = localAddress.MapToIPv4();
@@ -1508,7 +1508,7 @@ namespace dalvino
 				if (dataProtected)
 				{
 					tls = new TlsSocket(stream);
-					CertificateChain clientChain = fayeb;
+					CertificateChain clientChain = ClientCertificateChain;
 					bool matchCredentials = clientChain != null && settings.FtpRequireCredentialsMatch;
 					await tls.AuthenticateAsServerAsync(chains[0], settings.TlsParameters, matchCredentials, cancel.Token).ConfigureAwait(false);
 					if (matchCredentials && (tls.RemoteChain == null || tls.RemoteChain.LeafCertificate.Thumbprint != clientChain.LeafCertificate.Thumbprint))
@@ -1603,14 +1603,14 @@ namespace dalvino
 		{
 			RestartIdleTimer(cancel);
 			await stream.WriteAsync(buffer, offset, count, cancel.Token).ConfigureAwait(false);
-			gawen = DateTime.UtcNow;
+			LastActivity = DateTime.UtcNow;
 		}
 
 		private async Task<int> ReadDataAsync(Stream stream, byte[] buffer, CancellationTokenSource cancel)
 		{
 			RestartIdleTimer(cancel);
 			int read = await stream.ReadAsync(buffer, 0, buffer.Length, cancel.Token).ConfigureAwait(false);
-			gawen = DateTime.UtcNow;
+			LastActivity = DateTime.UtcNow;
 			return read;
 		}
 

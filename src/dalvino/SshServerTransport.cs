@@ -1,8 +1,8 @@
 /*
- * Server-side session that draws its settings, host keys and handler from an sxhll provider. tyzot
- * turns a negotiated key-exchange name and host-key algorithm into an exchange object. wkxnb
- * accepts only the connection service. ellcx builds a ubujm handler that carries the name stored
- * through fvxlm, so fvxlm must be set before ellcx if the handler is to see it. The remaining
+ * Server-side session that draws its settings, host keys and handler from an sxhll provider. CreateKeyExchange
+ * turns a negotiated key-exchange name and host-key algorithm into an exchange object. CreateConnectionService
+ * accepts only the connection service. CreateAuthenticationService builds a SshAuthenticationService handler that carries the name stored
+ * through Banner, so Banner must be set before CreateAuthenticationService if the handler is to see it. The remaining
  * overrides forward to the provider and pass this session along.
  */
 using System;
@@ -13,7 +13,7 @@ using dalvino;
 
 namespace dalvino
 {
-    internal class paiiz : xsrfk
+    internal class SshServerTransport : SshTransport
     {
         /// <summary>
         /// Never null once construction finishes. Each override reaches the options through pxwob
@@ -25,7 +25,7 @@ namespace dalvino
 
         private string name;
 
-        public int pokpj
+        public int MaxAuthenticationAttempts
         {
             get
             {
@@ -37,7 +37,7 @@ namespace dalvino
             }
         }
 
-        public string fvxlm
+        public string Banner
         {
             get
             {
@@ -49,22 +49,22 @@ namespace dalvino
             }
         }
 
-        internal override bool autcf => provider.pxwob().vibcn;
+        internal override bool OffersStrictKex => provider.pxwob().vibcn;
 
-        protected override Task<NegotiationResponse> avumn(bool flag)
+        protected override Task<NegotiationResponse> GetPreNegotiationResponseAsync(bool flag)
         {
             return provider.rhcre(this, flag);
         }
 
         /// <summary>
-        /// Uses furmv.tjqsk, the same value this session passes to its base constructor.
+        /// Uses TransportMode.FullSession, the same value this session passes to its base constructor.
         /// </summary>
-        internal override qjldy ybrbj(string algorithmName, bool option)
+        internal override KexInitMessage CreateKexInit(string algorithmName, bool option)
         {
-            return new qjldy(provider.pxwob(), this, furmv.tjqsk, algorithmName, option);
+            return new KexInitMessage(provider.pxwob(), this, TransportMode.FullSession, algorithmName, option);
         }
 
-        internal override KeyExchangeNegotiation tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+        internal override KeyExchangeNegotiation CreateKeyExchange(string keyExchangeAlgorithm, string hostKeyAlgorithm)
         {
             // The host key is looked up before the exchange name is checked. A missing key
             // therefore throws even for a name the switch would not recognise.
@@ -72,7 +72,7 @@ namespace dalvino
             yelpj serverKey = serverOptions.ojkfd(hostKeyAlgorithm);
             if (serverKey == null)
             {
-                throw new SshException(false, gbvrc.ptwxn, "Server key not found.");
+                throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "Server key not found.");
             }
             // Matching is exact and case-sensitive. Elliptic names become a EllipticCurveNegotiation with the
             // identifier string shown, and fixed-group names become a DiffieHellmanNegotiation with the number shown.
@@ -123,31 +123,31 @@ namespace dalvino
             }
         }
 
-        internal override ttrvz ellcx()
+        internal override SshAuthenticationServiceBase CreateAuthenticationService()
         {
-            ubujm handler = new ubujm(this, provider);
-            // name is still null here if fvxlm was never set.
-            handler.fevur(name);
+            SshAuthenticationService handler = new SshAuthenticationService(this, provider);
+            // name is still null here if Banner was never set.
+            handler.SetBanner(name);
             return handler;
         }
 
-        internal zolfu wkxnb(string serviceName, IAuthenticatedUser context)
+        internal SshConnectionServiceBase CreateConnectionService(string serviceName, IAuthenticatedUser context)
         {
             // String inequality is ordinal and case-sensitive, so any other service name throws,
             // and so does null.
             if (serviceName != "ssh-connection")
             {
-                throw new SshException(true, gbvrc.nyuux, "Service not supported by the server.");
+                throw new SshException(true, SshDisconnectReason.ServiceNotAvailable, "Service not supported by the server.");
             }
-            return new wiatt(context, this);
+            return new SshConnectionService(context, this);
         }
 
         /// <summary>
         /// The null checks run only after the base constructor has already received channel. The
-        /// base is always given furmv.tjqsk, whatever ownerType is.
+        /// base is always given TransportMode.FullSession, whatever ownerType is.
         /// </summary>
-        public paiiz(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
-            : base(channel, localEndPoint, remoteEndPoint, ownerType, optionA, optionB, furmv.tjqsk, parameters)
+        public SshServerTransport(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
+            : base(channel, localEndPoint, remoteEndPoint, ownerType, optionA, optionB, TransportMode.FullSession, parameters)
         {
             if (channel == null)
             {

@@ -4,7 +4,7 @@
  */
 namespace dalvino
 {
-    internal interface ibsms
+    internal interface ISubSession
     {
         object Handler { get; }
     }

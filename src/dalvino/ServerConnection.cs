@@ -1,7 +1,7 @@
 /*
- * Protocol-neutral base of a server-side connection, shared by the SSH transport (xsrfk) and the
- * FTP control session (luaeo). It holds what ServerSession shows: id, state, endpoints, start and
- * last-activity times, client software id and authenticated user. orstv completes once the
+ * Protocol-neutral base of a server-side connection, shared by the SSH transport (SshTransport) and the
+ * FTP control session (FtpSession). It holds what ServerSession shows: id, state, endpoints, start and
+ * last-activity times, client software id and authenticated user. Completion completes once the
  * session is over; a subclass reports the end through Complete (with the closing error, if any),
  * and DisposeAsync runs the subclass clean-up once and then completes it too.
  */
@@ -16,70 +16,70 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal abstract class coqri : IDisposableAsync
+	internal abstract class ServerConnection : IDisposableAsync
 	{
 		private readonly TaskCompletionSource<bool> finished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 		private int disposed;
 
-		protected coqri(int id, EndPoint localEndPoint, EndPoint remoteEndPoint)
+		protected ServerConnection(int id, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
-			nutme = id;
-			pwvne = localEndPoint;
-			mzert = remoteEndPoint;
-			voplt = DateTime.UtcNow;
-			gawen = voplt;
+			Id = id;
+			LocalEndPoint = localEndPoint;
+			RemoteEndPoint = remoteEndPoint;
+			StartTime = DateTime.UtcNow;
+			LastActivity = StartTime;
 		}
 
 		/// <summary>Session id.</summary>
-		internal int nutme { get; }
+		internal int Id { get; }
 
 		/// <summary>Session state; Disconnected once the session is over.</summary>
-		internal SessionState rtnpg { get; set; }
+		internal SessionState State { get; set; }
 
 		/// <summary>Remote (client) endpoint.</summary>
-		internal EndPoint mzert { get; }
+		internal EndPoint RemoteEndPoint { get; }
 
 		/// <summary>Local (server) endpoint.</summary>
-		internal EndPoint pwvne { get; }
+		internal EndPoint LocalEndPoint { get; }
 
 		/// <summary>UTC start time.</summary>
-		internal DateTime voplt { get; }
+		internal DateTime StartTime { get; }
 
 		/// <summary>UTC time of the last activity; subclasses update it as data arrives.</summary>
-		internal DateTime gawen { get; set; }
+		internal DateTime LastActivity { get; set; }
 
 		/// <summary>Software identifier sent by the client.</summary>
-		internal string fwkkp { get; set; }
+		internal string ClientSoftwareIdentifier { get; set; }
 
 		/// <summary>The authenticated ServerUser, null before login.</summary>
-		internal object mgjwv { get; set; }
+		internal object AuthenticatedUser { get; set; }
 
 		/// <summary>The ServerSession wrapping this connection.</summary>
-		internal object xkkev { get; set; }
+		internal object WrappingSession { get; set; }
 
 		/// <summary>Log sink of the session.</summary>
-		internal ILogWriter oxwwe { get; set; }
+		internal ILogWriter LogWriter { get; set; }
 
 		/// <summary>The error that ended the session, null on a normal close.</summary>
-		internal Exception urtnm { get; private set; }
+		internal Exception ClosingError { get; private set; }
 
 		/// <summary>Completes when the session is over.</summary>
-		internal Task orstv => finished.Task;
+		internal Task Completion => finished.Task;
 
 		/// <summary>Runs the protocol negotiation.</summary>
 		internal abstract Task NegotiateAsync();
 
 		/// <summary>Closes the session; by default the same as DisposeAsync.</summary>
-		internal virtual Task hdhli()
+		internal virtual Task CloseAsync()
 		{
 			return DisposeAsync();
 		}
 
 		/// <summary>Sub-sessions (SSH channels); none by default.</summary>
-		internal virtual IEnumerable<ibsms> bjhnz()
+		internal virtual IEnumerable<ISubSession> GetSubSessions()
 		{
-			return Enumerable.Empty<ibsms>();
+			return Enumerable.Empty<ISubSession>();
 		}
 
 		/// <summary>
@@ -88,11 +88,11 @@ namespace dalvino
 		/// </summary>
 		protected bool Complete(Exception error)
 		{
-			if (error != null && urtnm == null)
+			if (error != null && ClosingError == null)
 			{
-				urtnm = error;
+				ClosingError = error;
 			}
-			rtnpg = SessionState.Disconnected;
+			State = SessionState.Disconnected;
 			return finished.TrySetResult(true);
 		}
 

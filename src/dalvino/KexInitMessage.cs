@@ -8,14 +8,14 @@ namespace dalvino
 	/// host, ciphers and compression from the transport's SshParameters. On the first exchange it
 	/// may also carry the strict-kex marker.
 	/// </summary>
-	internal class qjldy : jyplx
+	internal class KexInitMessage : OutgoingMessage
 	{
 		private readonly byte[] cookie = RandomNumberGenerator.GetBytes(16);
 
-		public qjldy(quxyt provider, xsrfk transport, furmv mode, string keyExchangeAlgorithms, bool strictKex)
+		public KexInitMessage(quxyt provider, SshTransport transport, TransportMode mode, string keyExchangeAlgorithms, bool strictKex)
 		{
 			var kex = new List<string>(provider.phlyp(keyExchangeAlgorithms));
-			if (strictKex && mode == furmv.tjqsk)
+			if (strictKex && mode == TransportMode.FullSession)
 				kex.Add(SshAlgorithmNames.KexStrictServer);
 			KeyExchangeAlgorithms = kex.ToArray();
 			HostKeyAlgorithms = provider.fmmnu();
@@ -31,9 +31,9 @@ namespace dalvino
 
 		public string[] CompressionAlgorithms { get; }
 
-		public override void WriteTo(knhvf payload)
+		public override void WriteTo(SshPacketBuffer payload)
 		{
-			payload.kiydc(20);
+			payload.WriteByte(20);
 			payload.WriteRaw(cookie, 0, cookie.Length);
 			payload.WriteNameList(KeyExchangeAlgorithms);
 			payload.WriteNameList(HostKeyAlgorithms);
@@ -47,7 +47,7 @@ namespace dalvino
 			payload.WriteNameList(new string[0]);
 			payload.WriteNameList(new string[0]);
 			payload.WriteBoolean(false);
-			payload.gcewk(0);
+			payload.WriteInt32(0);
 		}
 	}
 }

@@ -5,13 +5,13 @@ namespace dalvino
 	/// <summary>
 	/// Event data carrying one value (e.g. the error a connection closed with, or null).
 	/// </summary>
-	internal class tysva<T> : EventArgs
+	internal class ValueEventArgs<T> : EventArgs
 	{
-		public tysva(T value)
+		public ValueEventArgs(T value)
 		{
-			zwfui = value;
+			Value = value;
 		}
 
-		public T zwfui { get; }
+		public T Value { get; }
 	}
 }

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-	internal partial class wiatt
+	internal partial class SshConnectionService
 	{
 		private readonly Dictionary<string, Socket> forwardListeners = new Dictionary<string, Socket>();
 

@@ -3,21 +3,21 @@ namespace dalvino
 	/// <summary>
 	/// SSH_MSG_DISCONNECT reason codes (RFC 4253 section 11.1).
 	/// </summary>
-	internal enum gbvrc
+	internal enum SshDisconnectReason
 	{
 		HostNotAllowedToConnect = 1,
 
 		/// <summary>Protocol error.</summary>
-		xgjue = 2,
+		ProtocolError = 2,
 
 		/// <summary>Key exchange failed.</summary>
-		ptwxn = 3,
+		KeyExchangeFailed = 3,
 
 		MacError = 5,
 		CompressionError = 6,
 
 		/// <summary>Service not available.</summary>
-		nyuux = 7,
+		ServiceNotAvailable = 7,
 
 		ProtocolVersionNotSupported = 8,
 		HostKeyNotVerifiable = 9,

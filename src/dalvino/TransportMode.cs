@@ -3,12 +3,12 @@ namespace dalvino
 	/// <summary>
 	/// What a transport session is for.
 	/// </summary>
-	internal enum furmv
+	internal enum TransportMode
 	{
 		/// <summary>A full server session: key exchange, services, limits.</summary>
-		tjqsk = 0,
+		FullSession = 0,
 
 		/// <summary>A refused connection: version exchange and DISCONNECT only.</summary>
-		hwouw = 1,
+		Refusal = 1,
 	}
 }

@@ -1,6 +1,6 @@
 /*
  * The SSH connection service as the transport drives it: HandleMessageAsync takes every message
- * numbered 80 to 127 in order, with the packet's read position after the message number; bjhnz
+ * numbered 80 to 127 in order, with the packet's read position after the message number; GetSubSessions
  * lists the open channels; CloseAsync runs once when the transport ends.
  */
 using System.Collections.Generic;
@@ -9,18 +9,18 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-    internal abstract class zolfu
+    internal abstract class SshConnectionServiceBase
     {
-        internal abstract Task HandleMessageAsync(byte messageNumber, knhvf packet);
+        internal abstract Task HandleMessageAsync(byte messageNumber, SshPacketBuffer packet);
 
         internal virtual Task CloseAsync()
         {
             return Task.CompletedTask;
         }
 
-        internal virtual IEnumerable<ibsms> bjhnz()
+        internal virtual IEnumerable<ISubSession> GetSubSessions()
         {
-            return Enumerable.Empty<ibsms>();
+            return Enumerable.Empty<ISubSession>();
         }
     }
 }

@@ -1,8 +1,8 @@
 /*
- * The "ssh-connection" service (RFC 4254) that paiiz.wkxnb starts after user authentication: the
+ * The "ssh-connection" service (RFC 4254) that SshServerTransport.CreateConnectionService starts after user authentication: the
  * channel table, channel open (session, direct-tcpip) with confirmation or failure, the messages
  * of each channel, and the global requests. tcpip-forward and cancel-tcpip-forward are served by
- * the tunnelling part of this class (wiatt.Forwarding.cs), which opens forwarded-tcpip channels
+ * the tunnelling part of this class (SshConnectionService.Forwarding.cs), which opens forwarded-tcpip channels
  * through OpenForwardedChannelAsync. Work that may wait (tunnel connects, handler stops) runs on
  * its own task, so the transport's receive loop never waits for another incoming packet.
  */
@@ -17,7 +17,7 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-    internal partial class wiatt : zolfu
+    internal partial class SshConnectionService : SshConnectionServiceBase
     {
         private const byte MsgGlobalRequest = 80;
         private const byte MsgRequestSuccess = 81;
@@ -32,13 +32,13 @@ namespace dalvino
         private const int ChannelPacketSize = 32768;
 
         private readonly IAuthenticatedUser user;
-        private readonly paiiz transport;
+        private readonly SshServerTransport transport;
         private readonly Dictionary<int, SshChannel> channels = new Dictionary<int, SshChannel>();
         private readonly Dictionary<int, TaskCompletionSource<bool>> pendingOpens = new Dictionary<int, TaskCompletionSource<bool>>();
         private int lastId = -1;
         private bool closed;
 
-        public wiatt(IAuthenticatedUser user, paiiz transport)
+        public SshConnectionService(IAuthenticatedUser user, SshServerTransport transport)
         {
             this.user = user;
             this.transport = transport;
@@ -49,17 +49,17 @@ namespace dalvino
             get { return user; }
         }
 
-        internal paiiz Transport
+        internal SshServerTransport Transport
         {
             get { return transport; }
         }
 
         internal ServerSession Session
         {
-            get { return transport.xkkev as ServerSession; }
+            get { return transport.WrappingSession as ServerSession; }
         }
 
-        internal override IEnumerable<ibsms> bjhnz()
+        internal override IEnumerable<ISubSession> GetSubSessions()
         {
             lock (channels)
             {
@@ -67,7 +67,7 @@ namespace dalvino
             }
         }
 
-        internal override async Task HandleMessageAsync(byte messageNumber, knhvf packet)
+        internal override async Task HandleMessageAsync(byte messageNumber, SshPacketBuffer packet)
         {
             switch (messageNumber)
             {
@@ -86,7 +86,7 @@ namespace dalvino
                     HandleOpenReply(messageNumber, packet);
                     return;
             }
-            int id = packet.slwwt();
+            int id = packet.ReadInt32();
             SshChannel channel;
             lock (channels)
             {
@@ -95,7 +95,7 @@ namespace dalvino
             if (channel == null)
             {
                 // A late message for a channel that both sides have closed.
-                transport.ffdrn(LogLevel.Debug, "Message {0} for unknown channel {1} ignored.", messageNumber, id);
+                transport.Log(LogLevel.Debug, "Message {0} for unknown channel {1} ignored.", messageNumber, id);
                 return;
             }
             await channel.HandleAsync(messageNumber, packet).ConfigureAwait(false);
@@ -126,7 +126,7 @@ namespace dalvino
                 }
                 catch (Exception ex)
                 {
-                    transport.ffdrn(LogLevel.Debug, "Error while closing channel {0}: {1}", channel.ChannelId, ex);
+                    transport.Log(LogLevel.Debug, "Error while closing channel {0}: {1}", channel.ChannelId, ex);
                 }
             }
             await StopForwardingAsync().ConfigureAwait(false);
@@ -179,46 +179,46 @@ namespace dalvino
             }
         }
 
-        private async Task HandleGlobalRequestAsync(knhvf packet)
+        private async Task HandleGlobalRequestAsync(SshPacketBuffer packet)
         {
-            string name = packet.quhus();
+            string name = packet.ReadString();
             bool wantReply = packet.ReadBoolean();
-            knhvf reply = new knhvf(16);
+            SshPacketBuffer reply = new SshPacketBuffer(16);
             try
             {
                 switch (name)
                 {
                     case "tcpip-forward":
                         {
-                            string address = packet.quhus();
-                            int port = (int)packet.rijty();
+                            string address = packet.ReadString();
+                            int port = (int)packet.ReadUInt32();
                             int bound = await StartForwardingAsync(address, port).ConfigureAwait(false);
                             if (bound < 0)
                             {
-                                reply.kiydc(MsgRequestFailure);
+                                reply.WriteByte(MsgRequestFailure);
                             }
                             else
                             {
-                                reply.kiydc(MsgRequestSuccess);
+                                reply.WriteByte(MsgRequestSuccess);
                                 // The port chosen by the server is reported when the client asked for any port.
                                 if (port == 0)
                                 {
-                                    reply.gcewk(bound);
+                                    reply.WriteInt32(bound);
                                 }
                             }
                             break;
                         }
                     case "cancel-tcpip-forward":
                         {
-                            string address = packet.quhus();
-                            int port = (int)packet.rijty();
+                            string address = packet.ReadString();
+                            int port = (int)packet.ReadUInt32();
                             bool cancelled = await CancelForwardingAsync(address, port).ConfigureAwait(false);
-                            reply.kiydc(cancelled ? MsgRequestSuccess : MsgRequestFailure);
+                            reply.WriteByte(cancelled ? MsgRequestSuccess : MsgRequestFailure);
                             break;
                         }
                     default:
                         // keepalive@openssh.com and other requests this server does not know.
-                        reply.kiydc(MsgRequestFailure);
+                        reply.WriteByte(MsgRequestFailure);
                         break;
                 }
                 if (wantReply)
@@ -232,33 +232,33 @@ namespace dalvino
             }
         }
 
-        private async Task HandleOpenAsync(knhvf packet)
+        private async Task HandleOpenAsync(SshPacketBuffer packet)
         {
-            string type = packet.quhus();
-            uint sender = packet.rijty();
-            uint window = packet.rijty();
-            uint maxPacket = packet.rijty();
+            string type = packet.ReadString();
+            uint sender = packet.ReadUInt32();
+            uint window = packet.ReadUInt32();
+            uint maxPacket = packet.ReadUInt32();
             switch (type)
             {
                 case "session":
                     {
                         // Without the NonZeroInitialWindowSize option the window opens only when a
                         // handler is bound.
-                        SshChannel channel = AddChannel(transport.hfyhc ? ChannelPacketSize : 0);
+                        SshChannel channel = AddChannel(transport.NonZeroInitialWindowSize ? ChannelPacketSize : 0);
                         if (channel == null)
                         {
                             return;
                         }
                         channel.SetRemote(sender, window, maxPacket);
-                        await SendConfirmationAsync(channel, sender, transport.hfyhc ? ChannelPacketSize : 0).ConfigureAwait(false);
+                        await SendConfirmationAsync(channel, sender, transport.NonZeroInitialWindowSize ? ChannelPacketSize : 0).ConfigureAwait(false);
                         return;
                     }
                 case "direct-tcpip":
                     {
-                        string host = packet.quhus();
-                        int port = (int)packet.rijty();
-                        packet.quhus();
-                        packet.rijty();
+                        string host = packet.ReadString();
+                        int port = (int)packet.ReadUInt32();
+                        packet.ReadString();
+                        packet.ReadUInt32();
                         ltlue.urcox(OpenDirectAsync(sender, window, maxPacket, host, port));
                         return;
                     }
@@ -304,7 +304,7 @@ namespace dalvino
             }
             catch (Exception ex)
             {
-                transport.ffdrn(LogLevel.Info, "Opening direct-tcpip channel to {0}:{1} failed: {2}", host, port, ex);
+                transport.Log(LogLevel.Info, "Opening direct-tcpip channel to {0}:{1} failed: {2}", host, port, ex);
             }
         }
 
@@ -328,17 +328,17 @@ namespace dalvino
             {
                 pendingOpens[channel.ChannelId] = confirmed;
             }
-            using (knhvf packet = new knhvf(128))
+            using (SshPacketBuffer packet = new SshPacketBuffer(128))
             {
-                packet.kiydc(MsgChannelOpen);
-                packet.urkny("forwarded-tcpip");
-                packet.gcewk(channel.ChannelId);
-                packet.gcewk(handler.ReceiveWindow);
-                packet.gcewk(ChannelPacketSize);
-                packet.urkny(connectedAddress);
-                packet.gcewk(connectedPort);
-                packet.urkny(originAddress);
-                packet.gcewk(originPort);
+                packet.WriteByte(MsgChannelOpen);
+                packet.WriteString("forwarded-tcpip");
+                packet.WriteInt32(channel.ChannelId);
+                packet.WriteInt32(handler.ReceiveWindow);
+                packet.WriteInt32(ChannelPacketSize);
+                packet.WriteString(connectedAddress);
+                packet.WriteInt32(connectedPort);
+                packet.WriteString(originAddress);
+                packet.WriteInt32(originPort);
                 await transport.SendAsync(packet).ConfigureAwait(false);
             }
             if (!await confirmed.Task.ConfigureAwait(false))
@@ -350,9 +350,9 @@ namespace dalvino
             return true;
         }
 
-        private void HandleOpenReply(byte messageNumber, knhvf packet)
+        private void HandleOpenReply(byte messageNumber, SshPacketBuffer packet)
         {
-            int id = packet.slwwt();
+            int id = packet.ReadInt32();
             TaskCompletionSource<bool> open;
             SshChannel channel;
             lock (channels)
@@ -366,9 +366,9 @@ namespace dalvino
             }
             if (messageNumber == MsgOpenConfirmation && channel != null)
             {
-                uint sender = packet.rijty();
-                uint window = packet.rijty();
-                uint maxPacket = packet.rijty();
+                uint sender = packet.ReadUInt32();
+                uint window = packet.ReadUInt32();
+                uint maxPacket = packet.ReadUInt32();
                 channel.SetRemote(sender, window, maxPacket);
                 open.TrySetResult(true);
             }
@@ -380,31 +380,31 @@ namespace dalvino
 
         private async Task SendConfirmationAsync(SshChannel channel, uint recipient, int window)
         {
-            using (knhvf packet = new knhvf(32))
+            using (SshPacketBuffer packet = new SshPacketBuffer(32))
             {
-                packet.kiydc(MsgOpenConfirmation);
-                packet.zuacj(recipient);
-                packet.gcewk(channel.ChannelId);
-                packet.gcewk(window);
-                packet.gcewk(ChannelPacketSize);
+                packet.WriteByte(MsgOpenConfirmation);
+                packet.WriteUInt32(recipient);
+                packet.WriteInt32(channel.ChannelId);
+                packet.WriteInt32(window);
+                packet.WriteInt32(ChannelPacketSize);
                 await transport.SendAsync(packet).ConfigureAwait(false);
             }
         }
 
         private async Task SendOpenFailureAsync(uint recipient, SSH_OPEN_RESULT reason, string description)
         {
-            using (knhvf packet = new knhvf(64))
+            using (SshPacketBuffer packet = new SshPacketBuffer(64))
             {
-                packet.kiydc(MsgOpenFailure);
-                packet.zuacj(recipient);
-                packet.gcewk((int)reason);
-                packet.urkny(description);
-                packet.urkny(string.Empty);
+                packet.WriteByte(MsgOpenFailure);
+                packet.WriteUInt32(recipient);
+                packet.WriteInt32((int)reason);
+                packet.WriteString(description);
+                packet.WriteString(string.Empty);
                 await transport.SendAsync(packet).ConfigureAwait(false);
             }
         }
 
-        // The tunnelling part (wiatt.Forwarding.cs) implements these.
+        // The tunnelling part (SshConnectionService.Forwarding.cs) implements these.
         private partial Task<int> StartForwardingAsync(string address, int port);
 
         private partial Task<bool> CancelForwardingAsync(string address, int port);

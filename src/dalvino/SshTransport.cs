@@ -1,8 +1,8 @@
 /*
  * Server side of the SSH transport (RFC 4253 and its successors): version exchange, the binary
  * packet protocol with the authenticated ciphers and zlib, key exchange through the kex objects
- * tyzot makes (with strict kex and ext-info), re-keying, the transport messages and the dispatch
- * of service messages to the user-authentication service (ellcx) and the connection service.
+ * CreateKeyExchange makes (with strict kex and ext-info), re-keying, the transport messages and the dispatch
+ * of service messages to the user-authentication service (CreateAuthenticationService) and the connection service.
  * One receive loop reads and dispatches packets in order; sends from any thread are serialized and
  * held back while a key exchange this side started is running.
  */
@@ -22,7 +22,7 @@ using Rebex.Security.Cryptography;
 
 namespace dalvino
 {
-	internal abstract class xsrfk : coqri
+	internal abstract class SshTransport : ServerConnection
 	{
 		private const string Identification = "SSH-2.0-FileServer";
 
@@ -34,7 +34,7 @@ namespace dalvino
 		private readonly ISessionChannel channel;
 		private readonly Type ownerType;
 		private readonly int serverId;
-		private readonly furmv mode;
+		private readonly TransportMode mode;
 
 		private readonly CancellationTokenSource stop = new CancellationTokenSource();
 		private readonly TaskCompletionSource<bool> firstKexDone = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -64,7 +64,7 @@ namespace dalvino
 		private byte[] clientVersion;
 		private byte[] serverVersion;
 		private byte[] serverKexInit;
-		private qjldy serverKexInitPacket;
+		private KexInitMessage serverKexInitPacket;
 		private KeyExchangeNegotiation negotiation;
 		private HashingAlgorithm kexHash;
 		private HashingAlgorithmId kexHashId;
@@ -79,10 +79,10 @@ namespace dalvino
 		private SshClientInfo clientInfo;
 
 		// services
-		private ttrvz authService;
-		private zolfu connectionService;
+		private SshAuthenticationServiceBase authService;
+		private SshConnectionServiceBase connectionService;
 
-		protected xsrfk(ISessionChannel channel, EndPoint localEndPoint, EndPoint remoteEndPoint, Type ownerType, int serverId, int sessionId, furmv mode, SshParameters parameters)
+		protected SshTransport(ISessionChannel channel, EndPoint localEndPoint, EndPoint remoteEndPoint, Type ownerType, int serverId, int sessionId, TransportMode mode, SshParameters parameters)
 			: base(sessionId, localEndPoint, remoteEndPoint)
 		{
 			this.channel = channel;
@@ -99,84 +99,84 @@ namespace dalvino
 		internal SshParameters Parameters { get; }
 
 		/// <summary>Bytes after which the keys are exchanged again (0 or -1: never).</summary>
-		internal long jfyoz { get; set; }
+		internal long RekeyByteLimit { get; set; }
 
 		/// <summary>Seconds after which the keys are exchanged again (0 or -1: never).</summary>
-		internal int qnaic { get; set; }
+		internal int RekeyInterval { get; set; }
 
 		/// <summary>Seconds without a packet from the client before the session is closed.</summary>
-		internal int trhrp { get; set; }
+		internal int IdleTimeout { get; set; }
 
 		/// <summary>Seconds the client has to complete user authentication.</summary>
-		internal int qvkat { get; set; }
+		internal int AuthenticationTimeout { get; set; }
 
 		/// <summary>When true, keep-alive messages do not count as activity.</summary>
-		internal bool rcirx { get; set; }
+		internal bool IgnoreKeepAlive { get; set; }
 
 		/// <summary>Seconds without sending after which a keep-alive is sent.</summary>
-		internal int atkjg { get; set; }
+		internal int KeepAlivePeriod { get; set; }
 
 		/// <summary>Channels open with a non-zero initial window.</summary>
-		internal bool hfyhc { get; set; }
+		internal bool NonZeroInitialWindowSize { get; set; }
 
 		/// <summary>Maximal channel packet length.</summary>
-		internal int mwgff { get; set; }
+		internal int MaxChannelPacketLength { get; set; }
 
 		/// <summary>The negotiated algorithms; null before the first key exchange.</summary>
-		internal SshCipher sysxh { get; private set; }
+		internal SshCipher NegotiatedCipher { get; private set; }
 
 		/// <summary>The first exchange hash.</summary>
 		internal byte[] SessionId { get; private set; }
 
-		internal object jcqwr()
+		internal object GetClientInfo()
 		{
 			return clientInfo;
 		}
 
 		/// <summary>True when the strict-kex extension is offered.</summary>
-		internal abstract bool autcf { get; }
+		internal abstract bool OffersStrictKex { get; }
 
 		/// <summary>The pre-negotiation answer; null accepts.</summary>
-		protected virtual Task<NegotiationResponse> avumn(bool renegotiation)
+		protected virtual Task<NegotiationResponse> GetPreNegotiationResponseAsync(bool renegotiation)
 		{
 			return Task.FromResult<NegotiationResponse>(null);
 		}
 
 		/// <summary>The KEXINIT to send, or null when this session offers no key exchange.</summary>
-		internal virtual qjldy ybrbj(string keyExchangeAlgorithms, bool strictKex)
+		internal virtual KexInitMessage CreateKexInit(string keyExchangeAlgorithms, bool strictKex)
 		{
 			return null;
 		}
 
 		/// <summary>The key-exchange object for the negotiated names, or null.</summary>
-		internal virtual KeyExchangeNegotiation tyzot(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+		internal virtual KeyExchangeNegotiation CreateKeyExchange(string keyExchangeAlgorithm, string hostKeyAlgorithm)
 		{
 			return null;
 		}
 
 		/// <summary>The user-authentication service, or null when none is offered.</summary>
-		internal virtual ttrvz ellcx()
+		internal virtual SshAuthenticationServiceBase CreateAuthenticationService()
 		{
 			return null;
 		}
 
-		internal void SetConnectionService(zolfu service)
+		internal void SetConnectionService(SshConnectionServiceBase service)
 		{
 			connectionService = service;
 		}
 
-		internal override IEnumerable<ibsms> bjhnz()
+		internal override IEnumerable<ISubSession> GetSubSessions()
 		{
-			zolfu service = connectionService;
-			return service != null ? service.bjhnz() : base.bjhnz();
+			SshConnectionServiceBase service = connectionService;
+			return service != null ? service.GetSubSessions() : base.GetSubSessions();
 		}
 
-		internal void ffdrn(LogLevel level, string format, params object[] args)
+		internal void Log(LogLevel level, string format, params object[] args)
 		{
-			ILogWriter log = oxwwe;
+			ILogWriter log = LogWriter;
 			if (log != null && log.Level <= level)
 			{
-				log.Write(level, ownerType, serverId, "SSH", "Session " + nutme + ": " + (args.Length == 0 ? format : string.Format(format, args)));
+				log.Write(level, ownerType, serverId, "SSH", "Session " + Id + ": " + (args.Length == 0 ? format : string.Format(format, args)));
 			}
 		}
 
@@ -189,7 +189,7 @@ namespace dalvino
 			await SendIdentificationAsync().ConfigureAwait(false);
 			_ = RunTimerAsync(stop.Token);
 			await ReadIdentificationAsync().ConfigureAwait(false);
-			ffdrn(LogLevel.Debug, "Client: {0}", Encoding.ASCII.GetString(clientVersion));
+			Log(LogLevel.Debug, "Client: {0}", Encoding.ASCII.GetString(clientVersion));
 			if (!await PreNegotiateAsync(false).ConfigureAwait(false))
 			{
 				Complete(null);
@@ -202,10 +202,10 @@ namespace dalvino
 		/// <summary>
 		/// Refuses a connection: sends the identification and a DISCONNECT with the reason.
 		/// </summary>
-		internal async Task ptwfx(string message, int reason)
+		internal async Task RefuseAsync(string message, int reason)
 		{
 			await SendIdentificationAsync().ConfigureAwait(false);
-			await SendDisconnectAsync(reason > 0 ? reason : (int)gbvrc.ByApplication, message).ConfigureAwait(false);
+			await SendDisconnectAsync(reason > 0 ? reason : (int)SshDisconnectReason.ByApplication, message).ConfigureAwait(false);
 		}
 
 		private async Task SendIdentificationAsync()
@@ -224,7 +224,7 @@ namespace dalvino
 				while ((end = Array.IndexOf(inBuffer, (byte)'\n', inStart, inEnd - inStart)) < 0)
 				{
 					if (inEnd - inStart > 8192)
-						throw new SshException(false, gbvrc.xgjue, "Invalid identification string.");
+						throw new SshException(false, SshDisconnectReason.ProtocolError, "Invalid identification string.");
 					if (!await FillAsync(inEnd - inStart + 1).ConfigureAwait(false))
 						throw new SocketException((int)SocketError.ConnectionReset);
 				}
@@ -238,15 +238,15 @@ namespace dalvino
 					continue;
 				if (!line.StartsWith("SSH-2.0-", StringComparison.Ordinal) && !line.StartsWith("SSH-1.99-", StringComparison.Ordinal))
 				{
-					await SendDisconnectAsync((int)gbvrc.ProtocolVersionNotSupported, "Protocol version not supported.").ConfigureAwait(false);
-					throw new SshException(true, gbvrc.ProtocolVersionNotSupported, "Unsupported protocol version: " + line);
+					await SendDisconnectAsync((int)SshDisconnectReason.ProtocolVersionNotSupported, "Protocol version not supported.").ConfigureAwait(false);
+					throw new SshException(true, SshDisconnectReason.ProtocolVersionNotSupported, "Unsupported protocol version: " + line);
 				}
 				clientVersion = new byte[length];
 				Buffer.BlockCopy(inBuffer, start, clientVersion, 0, length);
-				fwkkp = line.Substring(line.IndexOf('-', 4) + 1);
+				ClientSoftwareIdentifier = line.Substring(line.IndexOf('-', 4) + 1);
 				return;
 			}
-			throw new SshException(false, gbvrc.xgjue, "Identification string not received.");
+			throw new SshException(false, SshDisconnectReason.ProtocolError, "Identification string not received.");
 		}
 
 		/// <summary>
@@ -254,20 +254,20 @@ namespace dalvino
 		/// </summary>
 		private async Task<bool> PreNegotiateAsync(bool renegotiation)
 		{
-			NegotiationResponse response = await avumn(renegotiation).ConfigureAwait(false);
+			NegotiationResponse response = await GetPreNegotiationResponseAsync(renegotiation).ConfigureAwait(false);
 			if (response == null || response.Accept)
 				return true;
-			ffdrn(LogLevel.Info, "Refused by the pre-negotiation handler.");
-			await SendDisconnectAsync(response.Reason > 0 ? response.Reason : (int)gbvrc.ByApplication, response.Message ?? "Connection refused.").ConfigureAwait(false);
+			Log(LogLevel.Info, "Refused by the pre-negotiation handler.");
+			await SendDisconnectAsync(response.Reason > 0 ? response.Reason : (int)SshDisconnectReason.ByApplication, response.Message ?? "Connection refused.").ConfigureAwait(false);
 			return false;
 		}
 
 		private async Task SendKexInitAsync()
 		{
-			qjldy packet = ybrbj(Parameters.KeyExchangeAlgorithms, firstKex && autcf);
+			KexInitMessage packet = CreateKexInit(Parameters.KeyExchangeAlgorithms, firstKex && OffersStrictKex);
 			if (packet == null)
-				throw new SshException(false, gbvrc.ptwxn, "Key exchange is not available.");
-			var payload = new knhvf();
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "Key exchange is not available.");
+			var payload = new SshPacketBuffer();
 			packet.WriteTo(payload);
 			await sendLock.WaitAsync().ConfigureAwait(false);
 			try
@@ -276,7 +276,7 @@ namespace dalvino
 					return;
 				sendingKex = true;
 				serverKexInitPacket = packet;
-				serverKexInit = payload.cnxlu();
+				serverKexInit = payload.ToArray();
 				await WritePacketAsync(serverKexInit, serverKexInit.Length).ConfigureAwait(false);
 			}
 			finally
@@ -306,12 +306,12 @@ namespace dalvino
 			return HashingAlgorithmId.SHA256;
 		}
 
-		private async Task OnKexInitAsync(knhvf packet)
+		private async Task OnKexInitAsync(SshPacketBuffer packet)
 		{
 			if (negotiation != null || nextInReady)
-				throw new SshException(false, gbvrc.xgjue, "Unexpected KEXINIT received.");
-			byte[] clientKexInit = packet.cnxlu();
-			packet.nhsxq = 17;
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Unexpected KEXINIT received.");
+			byte[] clientKexInit = packet.ToArray();
+			packet.Position = 17;
 			string[] kex = packet.ReadNameList();
 			string[] hostKeys = packet.ReadNameList();
 			string[] ciphersIn = packet.ReadNameList();
@@ -327,20 +327,20 @@ namespace dalvino
 			if (firstKex)
 			{
 				clientInfo = new SshClientInfo(Encoding.ASCII.GetString(clientVersion), kex, hostKeys, ciphersIn, compressionIn);
-				strictKex = autcf && Array.IndexOf(kex, SshAlgorithmNames.KexStrictClient) >= 0;
+				strictKex = OffersStrictKex && Array.IndexOf(kex, SshAlgorithmNames.KexStrictClient) >= 0;
 				clientExtInfo = Array.IndexOf(kex, SshAlgorithmNames.ExtInfoClient) >= 0;
 				if (strictKex && packetsReceived != 1)
-					throw new SshException(false, gbvrc.xgjue, "KEXINIT was not the first packet (strict key exchange).");
+					throw new SshException(false, SshDisconnectReason.ProtocolError, "KEXINIT was not the first packet (strict key exchange).");
 			}
 
 			if (!sendingKex)
 			{
 				if (!firstKex && !await PreNegotiateAsync(true).ConfigureAwait(false))
-					throw new SshException(true, gbvrc.ByApplication, "Re-negotiation refused.");
+					throw new SshException(true, SshDisconnectReason.ByApplication, "Re-negotiation refused.");
 				await SendKexInitAsync().ConfigureAwait(false);
 			}
 
-			qjldy server = serverKexInitPacket;
+			KexInitMessage server = serverKexInitPacket;
 			string kexName = Choose(kex, server.KeyExchangeAlgorithms);
 			if (kexName == SshAlgorithmNames.KexStrictServer)
 				kexName = null;
@@ -350,35 +350,35 @@ namespace dalvino
 			string compIn = Choose(compressionIn, server.CompressionAlgorithms);
 			string compOut = Choose(compressionOut, server.CompressionAlgorithms);
 			if (kexName == null)
-				throw new SshException(false, gbvrc.ptwxn, "No common key exchange algorithm.");
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "No common key exchange algorithm.");
 			if (hostKey == null)
-				throw new SshException(false, gbvrc.ptwxn, "No common host key algorithm.");
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "No common host key algorithm.");
 			if (cipherIn == null || cipherOut == null)
-				throw new SshException(false, gbvrc.ptwxn, "No common encryption algorithm.");
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "No common encryption algorithm.");
 			if (compIn == null || compOut == null)
-				throw new SshException(false, gbvrc.ptwxn, "No common compression algorithm.");
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "No common compression algorithm.");
 			chosen = new[] { kexName, hostKey, cipherIn, cipherOut, compIn, compOut };
 			skipGuessedPacket = guessFollows && (kex.Length == 0 || kex[0] != kexName || hostKeys.Length == 0 || hostKeys[0] != hostKey);
-			ffdrn(LogLevel.Debug, "Negotiated {0}, {1}, {2}/{3}, {4}/{5}.", kexName, hostKey, cipherIn, cipherOut, compIn, compOut);
+			Log(LogLevel.Debug, "Negotiated {0}, {1}, {2}/{3}, {4}/{5}.", kexName, hostKey, cipherIn, cipherOut, compIn, compOut);
 
-			negotiation = tyzot(kexName, hostKey);
+			negotiation = CreateKeyExchange(kexName, hostKey);
 			if (negotiation == null)
-				throw new SshException(false, gbvrc.ptwxn, "Unsupported key exchange algorithm '" + kexName + "'.");
+				throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "Unsupported key exchange algorithm '" + kexName + "'.");
 			kexHashId = GetHash(kexName);
 			kexHash = new HashingAlgorithm(kexHashId);
 			await negotiation.OnNegotiatedAsync(kexHash, clientVersion, serverVersion, clientKexInit, serverKexInit).ConfigureAwait(false);
 		}
 
-		private async Task OnKexPacketAsync(byte number, knhvf packet)
+		private async Task OnKexPacketAsync(byte number, SshPacketBuffer packet)
 		{
 			if (negotiation == null)
-				throw new SshException(false, gbvrc.xgjue, "Unexpected key exchange packet received.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Unexpected key exchange packet received.");
 			if (skipGuessedPacket)
 			{
 				skipGuessedPacket = false;
 				return;
 			}
-			if (await negotiation.NegotiateAsync((nxzjz)number, packet).ConfigureAwait(false))
+			if (await negotiation.NegotiateAsync((KexMessageNumber)number, packet).ConfigureAwait(false))
 				return;
 
 			// RFC 4253 section 7.2: keys from K, H and the session id.
@@ -410,12 +410,12 @@ namespace dalvino
 				if (firstKex && clientExtInfo)
 				{
 					// RFC 8308: EXT_INFO right after the first NEWKEYS.
-					var info = new knhvf();
-					info.kiydc(7);
-					info.gcewk(1);
-					info.urkny("server-sig-algs");
-					info.urkny(ServerSignatureAlgorithms);
-					await WritePacketAsync(info.sacih(), info.sivvv).ConfigureAwait(false);
+					var info = new SshPacketBuffer();
+					info.WriteByte(7);
+					info.WriteInt32(1);
+					info.WriteString("server-sig-algs");
+					info.WriteString(ServerSignatureAlgorithms);
+					await WritePacketAsync(info.GetBuffer(), info.Length).ConfigureAwait(false);
 				}
 				sendingKex = false;
 				foreach (byte[] held in heldPackets)
@@ -426,24 +426,24 @@ namespace dalvino
 			{
 				sendLock.Release();
 			}
-			sysxh = new SshCipher(chosen[0], chosen[1], chosen[2], chosen[3], chosen[5]);
+			NegotiatedCipher = new SshCipher(chosen[0], chosen[1], chosen[2], chosen[3], chosen[5]);
 		}
 
 		private byte[] DeriveKey(byte[] k, byte[] h, char letter, int length)
 		{
-			var data = new knhvf();
-			data.ebxxw(k);
+			var data = new SshPacketBuffer();
+			data.WriteBinary(k);
 			data.WriteRaw(h, 0, h.Length);
-			data.kiydc((byte)letter);
+			data.WriteByte((byte)letter);
 			data.WriteRaw(SessionId, 0, SessionId.Length);
-			byte[] key = HashingAlgorithm.ComputeHash(kexHashId, data.cnxlu());
+			byte[] key = HashingAlgorithm.ComputeHash(kexHashId, data.ToArray());
 			while (key.Length < length)
 			{
-				data = new knhvf();
-				data.ebxxw(k);
+				data = new SshPacketBuffer();
+				data.WriteBinary(k);
 				data.WriteRaw(h, 0, h.Length);
 				data.WriteRaw(key, 0, key.Length);
-				byte[] more = HashingAlgorithm.ComputeHash(kexHashId, data.cnxlu());
+				byte[] more = HashingAlgorithm.ComputeHash(kexHashId, data.ToArray());
 				byte[] longer = new byte[key.Length + more.Length];
 				Buffer.BlockCopy(key, 0, longer, 0, key.Length);
 				Buffer.BlockCopy(more, 0, longer, key.Length, more.Length);
@@ -457,7 +457,7 @@ namespace dalvino
 		private void OnNewKeys()
 		{
 			if (!nextInReady)
-				throw new SshException(false, gbvrc.xgjue, "Unexpected NEWKEYS received.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Unexpected NEWKEYS received.");
 			inCipher?.Dispose();
 			inCipher = nextInCipher;
 			inCompression = nextInCompression;
@@ -473,7 +473,7 @@ namespace dalvino
 				firstKex = false;
 				firstKexDone.TrySetResult(true);
 			}
-			ffdrn(LogLevel.Debug, "Key exchange completed.");
+			Log(LogLevel.Debug, "Key exchange completed.");
 		}
 
 		#endregion
@@ -488,7 +488,7 @@ namespace dalvino
 				await SendKexInitAsync().ConfigureAwait(false);
 				while (true)
 				{
-					knhvf packet = await ReceivePacketAsync().ConfigureAwait(false);
+					SshPacketBuffer packet = await ReceivePacketAsync().ConfigureAwait(false);
 					if (packet == null || !await DispatchAsync(packet).ConfigureAwait(false))
 						break;
 				}
@@ -504,18 +504,18 @@ namespace dalvino
 				var sshError = error as SshException;
 				if (sshError != null)
 				{
-					ffdrn(LogLevel.Info, "Disconnecting: {0}", sshError.Message);
+					Log(LogLevel.Info, "Disconnecting: {0}", sshError.Message);
 					await SendDisconnectAsync((int)sshError.Reason, sshError.Message).ConfigureAwait(false);
 				}
 				else if (error is IOException || error is SocketException || error is ObjectDisposedException)
 				{
-					ffdrn(LogLevel.Info, "Connection lost: {0}", error.Message);
-					error = firstKex ? (Exception)(error as SocketException ?? error.InnerException as SocketException ?? new SocketException((int)SocketError.ConnectionReset)) : new SshException(true, gbvrc.ConnectionLost, error.Message);
+					Log(LogLevel.Info, "Connection lost: {0}", error.Message);
+					error = firstKex ? (Exception)(error as SocketException ?? error.InnerException as SocketException ?? new SocketException((int)SocketError.ConnectionReset)) : new SshException(true, SshDisconnectReason.ConnectionLost, error.Message);
 				}
 				else
 				{
-					ffdrn(LogLevel.Error, "Error: {0}", error);
-					await SendDisconnectAsync((int)gbvrc.xgjue, "Internal server error.").ConfigureAwait(false);
+					Log(LogLevel.Error, "Error: {0}", error);
+					await SendDisconnectAsync((int)SshDisconnectReason.ProtocolError, "Internal server error.").ConfigureAwait(false);
 				}
 			}
 			else if (firstKex && Volatile.Read(ref closing) == 0)
@@ -538,41 +538,41 @@ namespace dalvino
 			return number == 20 || number == 21 || (number >= 30 && number <= 49);
 		}
 
-		private async Task<bool> DispatchAsync(knhvf packet)
+		private async Task<bool> DispatchAsync(SshPacketBuffer packet)
 		{
-			byte number = packet.nvspc();
-			if (!rcirx || !IsKeepAlive(number, packet))
-				gawen = DateTime.UtcNow;
+			byte number = packet.ReadByte();
+			if (!IgnoreKeepAlive || !IsKeepAlive(number, packet))
+				LastActivity = DateTime.UtcNow;
 			if (firstKex && !IsKexMessage(number) && (strictKex || number > 4))
-				throw new SshException(false, gbvrc.xgjue, "Unexpected packet received during key exchange.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Unexpected packet received during key exchange.");
 			switch (number)
 			{
 				case 1:
 					{
-						uint reason = packet.rijty();
-						string description = packet.quhus();
-						ffdrn(LogLevel.Info, "Client disconnected: {0} ({1}).", description, reason);
+						uint reason = packet.ReadUInt32();
+						string description = packet.ReadString();
+						Log(LogLevel.Info, "Client disconnected: {0} ({1}).", description, reason);
 						return false;
 					}
 				case 2:
 					return true;
 				case 3:
-					ffdrn(LogLevel.Debug, "Client does not implement packet {0}.", packet.rijty());
+					Log(LogLevel.Debug, "Client does not implement packet {0}.", packet.ReadUInt32());
 					return true;
 				case 4:
 					packet.ReadBoolean();
-					ffdrn(LogLevel.Debug, "Client debug message: {0}", packet.quhus());
+					Log(LogLevel.Debug, "Client debug message: {0}", packet.ReadString());
 					return true;
 				case 5:
 					{
-						string service = packet.quhus();
+						string service = packet.ReadString();
 						if (service == "ssh-userauth" && authService == null)
-							authService = ellcx();
+							authService = CreateAuthenticationService();
 						if (service != "ssh-userauth" || authService == null)
-							throw new SshException(true, gbvrc.nyuux, "Service not available.");
-						var accept = new knhvf();
-						accept.kiydc(6);
-						accept.urkny(service);
+							throw new SshException(true, SshDisconnectReason.ServiceNotAvailable, "Service not available.");
+						var accept = new SshPacketBuffer();
+						accept.WriteByte(6);
+						accept.WriteString(service);
 						await SendAsync(accept).ConfigureAwait(false);
 						return true;
 					}
@@ -599,24 +599,24 @@ namespace dalvino
 			}
 			else
 			{
-				var reply = new knhvf();
-				reply.kiydc(3);
-				reply.zuacj(inSequence - 1);
+				var reply = new SshPacketBuffer();
+				reply.WriteByte(3);
+				reply.WriteUInt32(inSequence - 1);
 				await SendAsync(reply).ConfigureAwait(false);
 			}
 			return true;
 		}
 
 		// IGNORE and the keepalive@ global requests.
-		private static bool IsKeepAlive(byte number, knhvf packet)
+		private static bool IsKeepAlive(byte number, SshPacketBuffer packet)
 		{
 			if (number == 2)
 				return true;
 			if (number != 80)
 				return false;
-			int position = packet.nhsxq;
-			string name = packet.quhus();
-			packet.nhsxq = position;
+			int position = packet.Position;
+			string name = packet.ReadString();
+			packet.Position = position;
 			return name.StartsWith("keepalive@", StringComparison.Ordinal);
 		}
 
@@ -639,14 +639,14 @@ namespace dalvino
 				{
 					if (inEnd == inStart)
 						return false;
-					throw new SshException(true, gbvrc.ConnectionLost, "Connection closed in the middle of a packet.");
+					throw new SshException(true, SshDisconnectReason.ConnectionLost, "Connection closed in the middle of a packet.");
 				}
 				inEnd += read;
 			}
 			return true;
 		}
 
-		private async Task<knhvf> ReceivePacketAsync()
+		private async Task<SshPacketBuffer> ReceivePacketAsync()
 		{
 			if (!await FillAsync(4).ConfigureAwait(false))
 				return null;
@@ -655,15 +655,15 @@ namespace dalvino
 				? inBuffer[inStart] << 24 | inBuffer[inStart + 1] << 16 | inBuffer[inStart + 2] << 8 | inBuffer[inStart + 3]
 				: cipher.DecryptLength(inSequence, inBuffer, inStart);
 			if (length < 5 || length > MaxPacketLength)
-				throw new SshException(false, gbvrc.xgjue, "Invalid packet length.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Invalid packet length.");
 			int total = 4 + length + (cipher != null ? SshPacketCipher.TagLength : 0);
 			if (!await FillAsync(total).ConfigureAwait(false))
-				throw new SshException(true, gbvrc.ConnectionLost, "Connection closed in the middle of a packet.");
+				throw new SshException(true, SshDisconnectReason.ConnectionLost, "Connection closed in the middle of a packet.");
 			cipher?.Open(inSequence, inBuffer, inStart, 4 + length);
 			int padding = inBuffer[inStart + 4];
 			int payloadLength = length - 1 - padding;
 			if (payloadLength < 1)
-				throw new SshException(false, gbvrc.xgjue, "Invalid padding length.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Invalid padding length.");
 			byte[] payload;
 			if (inCompression != null)
 			{
@@ -680,7 +680,7 @@ namespace dalvino
 			inSequence++;
 			packetsReceived++;
 			Interlocked.Add(ref bytesSinceKex, total);
-			return new knhvf(payload, 0, payloadLength);
+			return new SshPacketBuffer(payload, 0, payloadLength);
 		}
 
 		#endregion
@@ -688,17 +688,17 @@ namespace dalvino
 		#region sending
 
 		/// <summary>Sends a packet object.</summary>
-		internal Task ffbph(jyplx packet)
+		internal Task SendMessageAsync(OutgoingMessage packet)
 		{
-			var payload = new knhvf();
+			var payload = new SshPacketBuffer();
 			packet.WriteTo(payload);
-			return SendPayloadAsync(payload.sacih(), payload.sivvv);
+			return SendPayloadAsync(payload.GetBuffer(), payload.Length);
 		}
 
-		/// <summary>Sends the payload in [0, sivvv) of the buffer (message number first).</summary>
-		internal Task SendAsync(knhvf payload)
+		/// <summary>Sends the payload in [0, Length) of the buffer (message number first).</summary>
+		internal Task SendAsync(SshPacketBuffer payload)
 		{
-			byte[] data = payload.cnxlu();
+			byte[] data = payload.ToArray();
 			return SendPayloadAsync(data, data.Length);
 		}
 
@@ -755,15 +755,15 @@ namespace dalvino
 		{
 			try
 			{
-				var payload = new knhvf();
-				payload.kiydc(1);
-				payload.gcewk(reason);
-				payload.urkny(message ?? string.Empty);
-				payload.urkny(string.Empty);
+				var payload = new SshPacketBuffer();
+				payload.WriteByte(1);
+				payload.WriteInt32(reason);
+				payload.WriteString(message ?? string.Empty);
+				payload.WriteString(string.Empty);
 				await sendLock.WaitAsync().ConfigureAwait(false);
 				try
 				{
-					await WritePacketAsync(payload.sacih(), payload.sivvv).ConfigureAwait(false);
+					await WritePacketAsync(payload.GetBuffer(), payload.Length).ConfigureAwait(false);
 				}
 				finally
 				{
@@ -772,21 +772,21 @@ namespace dalvino
 			}
 			catch (Exception ex)
 			{
-				ffdrn(LogLevel.Debug, "Unable to send DISCONNECT: {0}", ex.Message);
+				Log(LogLevel.Debug, "Unable to send DISCONNECT: {0}", ex.Message);
 			}
 		}
 
 		/// <summary>Sends DISCONNECT with the reason and closes the session.</summary>
-		internal async Task DisconnectAsync(gbvrc reason, string message)
+		internal async Task DisconnectAsync(SshDisconnectReason reason, string message)
 		{
 			if (Interlocked.Exchange(ref closing, 1) == 0)
 				await SendDisconnectAsync((int)reason, message).ConfigureAwait(false);
 			await DisposeAsync().ConfigureAwait(false);
 		}
 
-		internal override Task hdhli()
+		internal override Task CloseAsync()
 		{
-			return DisconnectAsync(gbvrc.ByApplication, "Session closed by the server.");
+			return DisconnectAsync(SshDisconnectReason.ByApplication, "Session closed by the server.");
 		}
 
 		#endregion
@@ -801,36 +801,36 @@ namespace dalvino
 				{
 					await Task.Delay(1000, token).ConfigureAwait(false);
 					DateTime now = DateTime.UtcNow;
-					if (trhrp > 0 && (now - gawen).TotalSeconds > trhrp)
+					if (IdleTimeout > 0 && (now - LastActivity).TotalSeconds > IdleTimeout)
 					{
-						ffdrn(LogLevel.Info, "Closing idle session.");
-						await DisconnectAsync(gbvrc.ByApplication, "Idle timeout.").ConfigureAwait(false);
+						Log(LogLevel.Info, "Closing idle session.");
+						await DisconnectAsync(SshDisconnectReason.ByApplication, "Idle timeout.").ConfigureAwait(false);
 						return;
 					}
-					if (qvkat > 0 && connectionService == null && (now - voplt).TotalSeconds > qvkat)
+					if (AuthenticationTimeout > 0 && connectionService == null && (now - StartTime).TotalSeconds > AuthenticationTimeout)
 					{
-						ffdrn(LogLevel.Info, "Authentication took too long.");
-						await DisconnectAsync(gbvrc.ByApplication, "Authentication timeout.").ConfigureAwait(false);
+						Log(LogLevel.Info, "Authentication took too long.");
+						await DisconnectAsync(SshDisconnectReason.ByApplication, "Authentication timeout.").ConfigureAwait(false);
 						return;
 					}
 					if (firstKex || sendingKex)
 						continue;
-					if ((jfyoz > 0 && Interlocked.Read(ref bytesSinceKex) >= jfyoz) || (qnaic > 0 && (now - lastKex).TotalSeconds > qnaic))
+					if ((RekeyByteLimit > 0 && Interlocked.Read(ref bytesSinceKex) >= RekeyByteLimit) || (RekeyInterval > 0 && (now - lastKex).TotalSeconds > RekeyInterval))
 					{
-						ffdrn(LogLevel.Debug, "Starting key re-exchange.");
+						Log(LogLevel.Debug, "Starting key re-exchange.");
 						lastKex = now;
 						if (!await PreNegotiateAsync(true).ConfigureAwait(false))
 						{
-							await DisconnectAsync(gbvrc.ByApplication, "Re-negotiation refused.").ConfigureAwait(false);
+							await DisconnectAsync(SshDisconnectReason.ByApplication, "Re-negotiation refused.").ConfigureAwait(false);
 							return;
 						}
 						await SendKexInitAsync().ConfigureAwait(false);
 					}
-					else if (atkjg > 0 && (now - lastSent).TotalSeconds > atkjg)
+					else if (KeepAlivePeriod > 0 && (now - lastSent).TotalSeconds > KeepAlivePeriod)
 					{
-						var ignore = new knhvf();
-						ignore.kiydc(2);
-						ignore.gcewk(0);
+						var ignore = new SshPacketBuffer();
+						ignore.WriteByte(2);
+						ignore.WriteInt32(0);
 						await SendAsync(ignore).ConfigureAwait(false);
 					}
 				}
@@ -840,7 +840,7 @@ namespace dalvino
 			}
 			catch (Exception ex)
 			{
-				ffdrn(LogLevel.Debug, "Session timer stopped: {0}", ex.Message);
+				Log(LogLevel.Debug, "Session timer stopped: {0}", ex.Message);
 			}
 		}
 
@@ -848,8 +848,8 @@ namespace dalvino
 		{
 			Interlocked.Exchange(ref closing, 1);
 			stop.Cancel();
-			ttrvz auth = authService;
-			zolfu connection = connectionService;
+			SshAuthenticationServiceBase auth = authService;
+			SshConnectionServiceBase connection = connectionService;
 			try
 			{
 				if (connection != null)
@@ -859,7 +859,7 @@ namespace dalvino
 			}
 			catch (Exception ex)
 			{
-				ffdrn(LogLevel.Debug, "Error while closing services: {0}", ex.Message);
+				Log(LogLevel.Debug, "Error while closing services: {0}", ex.Message);
 			}
 			await channel.DisposeAsync().ConfigureAwait(false);
 			firstKexDone.TrySetResult(true);

@@ -9,19 +9,19 @@ using System.Text;
 
 namespace dalvino
 {
-	internal static class mfyql
+	internal static class FtpReplyEncoder
 	{
-		public static ArraySegment<byte> kqbpc(string code, string text, Encoding encoding)
+		public static ArraySegment<byte> Encode(string code, string text, Encoding encoding)
 		{
 			FtpReplyLines lines = new FtpReplyLines();
 			foreach (string line in (text ?? "").Replace("\r\n", "\n").Split('\n'))
 			{
 				lines.Add(line);
 			}
-			return kqbpc(code, lines, encoding);
+			return Encode(code, lines, encoding);
 		}
 
-		public static ArraySegment<byte> kqbpc(string code, FtpReplyLines lines, Encoding encoding)
+		public static ArraySegment<byte> Encode(string code, FtpReplyLines lines, Encoding encoding)
 		{
 			StringBuilder sb = new StringBuilder(lines.Length + lines.Count * 5);
 			int last = lines.Count - 1;

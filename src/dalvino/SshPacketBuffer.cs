@@ -6,28 +6,28 @@ using Rebex.Net;
 namespace dalvino
 {
 	/// <summary>
-	/// SSH packet buffer (RFC 4251 section 5 data types). Writers append at sivvv; readers take
-	/// from the read position nhsxq up to sivvv.
+	/// SSH packet buffer (RFC 4251 section 5 data types). Writers append at Length; readers take
+	/// from the read position Position up to Length.
 	/// </summary>
-	internal class knhvf : IDisposable
+	internal class SshPacketBuffer : IDisposable
 	{
 		private byte[] buffer;
 		private int origin;
 		private int length;
 		private int position;
 
-		public knhvf()
+		public SshPacketBuffer()
 			: this(256)
 		{
 		}
 
-		public knhvf(int capacity)
+		public SshPacketBuffer(int capacity)
 		{
 			buffer = new byte[Math.Max(capacity, 16)];
 		}
 
 		/// <summary>Reads the given payload bytes (not copied).</summary>
-		public knhvf(byte[] data, int offset, int count)
+		public SshPacketBuffer(byte[] data, int offset, int count)
 		{
 			buffer = data;
 			origin = offset;
@@ -35,21 +35,21 @@ namespace dalvino
 		}
 
 		/// <summary>Text encoding of string fields.</summary>
-		public Encoding aluhz { get; set; } = new UTF8Encoding(false);
+		public Encoding TextEncoding { get; set; } = new UTF8Encoding(false);
 
 		/// <summary>The underlying array; data starts at index 0 for a written buffer.</summary>
-		public byte[] sacih()
+		public byte[] GetBuffer()
 		{
 			return buffer;
 		}
 
 		/// <summary>Data length.</summary>
-		public int sivvv
+		public int Length
 		{
 			get { return length; }
 			set
 			{
-				lyihn(value);
+				EnsureCapacity(value);
 				length = value;
 				if (position > length)
 					position = length;
@@ -57,14 +57,14 @@ namespace dalvino
 		}
 
 		/// <summary>Read position.</summary>
-		public int nhsxq
+		public int Position
 		{
 			get { return position; }
 			set { position = value; }
 		}
 
 		/// <summary>Makes room for at least size bytes of data.</summary>
-		public void lyihn(int size)
+		public void EnsureCapacity(int size)
 		{
 			if (origin + size <= buffer.Length)
 				return;
@@ -75,7 +75,7 @@ namespace dalvino
 		}
 
 		/// <summary>A copy of the data.</summary>
-		public byte[] cnxlu()
+		public byte[] ToArray()
 		{
 			byte[] copy = new byte[length];
 			Buffer.BlockCopy(buffer, origin, copy, 0, length);
@@ -83,30 +83,30 @@ namespace dalvino
 		}
 
 		/// <summary>The buffer from the start of the data on, as a segment.</summary>
-		public lqewi<byte> gqdsw()
+		public ArraySequence<byte> GetSegment()
 		{
-			return new lqewi<byte>(buffer, origin, buffer.Length - origin);
+			return new ArraySequence<byte>(buffer, origin, buffer.Length - origin);
 		}
 
 		/// <summary>Reads from the given bytes from now on (a composite is copied).</summary>
-		public void qtcmc(lqewi<byte> data)
+		public void SetData(ArraySequence<byte> data)
 		{
-			if (data.glmaa)
+			if (data.IsSingleSegment)
 			{
-				buffer = data.poxmu;
-				origin = data.mpewp;
+				buffer = data.SegmentArray;
+				origin = data.SegmentOffset;
 			}
 			else
 			{
 				buffer = data.ToArray();
 				origin = 0;
 			}
-			length = data.sqbbo;
+			length = data.Count;
 			position = 0;
 		}
 
 		/// <summary>Empties the buffer.</summary>
-		public void wnowy()
+		public void Clear()
 		{
 			length = 0;
 			position = 0;
@@ -114,20 +114,20 @@ namespace dalvino
 
 		public void Dispose()
 		{
-			wnowy();
+			Clear();
 		}
 
 		#region writing
 
 		private int Grow(int count)
 		{
-			lyihn(length + count);
+			EnsureCapacity(length + count);
 			int at = origin + length;
 			length += count;
 			return at;
 		}
 
-		public void kiydc(byte value)
+		public void WriteByte(byte value)
 		{
 			int at = Grow(1);
 			buffer[at] = value;
@@ -135,10 +135,10 @@ namespace dalvino
 
 		public void WriteBoolean(bool value)
 		{
-			kiydc(value ? (byte)1 : (byte)0);
+			WriteByte(value ? (byte)1 : (byte)0);
 		}
 
-		public void zuacj(uint value)
+		public void WriteUInt32(uint value)
 		{
 			int at = Grow(4);
 			buffer[at] = (byte)(value >> 24);
@@ -147,15 +147,15 @@ namespace dalvino
 			buffer[at + 3] = (byte)value;
 		}
 
-		public void gcewk(int value)
+		public void WriteInt32(int value)
 		{
-			zuacj((uint)value);
+			WriteUInt32((uint)value);
 		}
 
 		public void WriteUInt64(long value)
 		{
-			zuacj((uint)(value >> 32));
-			zuacj((uint)value);
+			WriteUInt32((uint)(value >> 32));
+			WriteUInt32((uint)value);
 		}
 
 		public void WriteRaw(byte[] data, int offset, int count)
@@ -165,38 +165,38 @@ namespace dalvino
 		}
 
 		/// <summary>string: uint32 length and the bytes.</summary>
-		public void ebxxw(byte[] data)
+		public void WriteBinary(byte[] data)
 		{
-			ebxxw(data, 0, data.Length);
+			WriteBinary(data, 0, data.Length);
 		}
 
-		public void ebxxw(byte[] data, int offset, int count)
+		public void WriteBinary(byte[] data, int offset, int count)
 		{
-			gcewk(count);
+			WriteInt32(count);
 			WriteRaw(data, offset, count);
 		}
 
-		public void urkny(string value)
+		public void WriteString(string value)
 		{
-			ebxxw(aluhz.GetBytes(value));
+			WriteBinary(TextEncoding.GetBytes(value));
 		}
 
 		public void WriteNameList(IEnumerable<string> names)
 		{
-			ebxxw(Encoding.ASCII.GetBytes(string.Join(",", names)));
+			WriteBinary(Encoding.ASCII.GetBytes(string.Join(",", names)));
 		}
 
 		/// <summary>mpint from an unsigned big-endian magnitude.</summary>
-		public void wtzoo(byte[] magnitude)
+		public void WriteMpint(byte[] magnitude)
 		{
 			int start = 0;
 			while (start < magnitude.Length && magnitude[start] == 0)
 				start++;
 			int count = magnitude.Length - start;
 			bool pad = count > 0 && magnitude[start] >= 0x80;
-			gcewk(count + (pad ? 1 : 0));
+			WriteInt32(count + (pad ? 1 : 0));
 			if (pad)
-				kiydc(0);
+				WriteByte(0);
 			WriteRaw(magnitude, start, count);
 		}
 
@@ -207,62 +207,62 @@ namespace dalvino
 		private int Take(int count)
 		{
 			if (count < 0 || count > length - position)
-				throw new SshException(false, gbvrc.xgjue, "Malformed packet.");
+				throw new SshException(false, SshDisconnectReason.ProtocolError, "Malformed packet.");
 			int at = origin + position;
 			position += count;
 			return at;
 		}
 
-		public byte nvspc()
+		public byte ReadByte()
 		{
 			return buffer[Take(1)];
 		}
 
 		public bool ReadBoolean()
 		{
-			return nvspc() != 0;
+			return ReadByte() != 0;
 		}
 
-		public uint rijty()
+		public uint ReadUInt32()
 		{
 			int at = Take(4);
 			return (uint)(buffer[at] << 24 | buffer[at + 1] << 16 | buffer[at + 2] << 8 | buffer[at + 3]);
 		}
 
-		public int slwwt()
+		public int ReadInt32()
 		{
-			return (int)rijty();
+			return (int)ReadUInt32();
 		}
 
-		public long toqmo()
+		public long ReadUInt64()
 		{
-			long high = rijty();
-			return high << 32 | rijty();
+			long high = ReadUInt32();
+			return high << 32 | ReadUInt32();
 		}
 
 		public byte[] ReadBinary()
 		{
-			int count = slwwt();
+			int count = ReadInt32();
 			int at = Take(count);
 			byte[] data = new byte[count];
 			Buffer.BlockCopy(buffer, at, data, 0, count);
 			return data;
 		}
 
-		public string quhus()
+		public string ReadString()
 		{
-			int count = slwwt();
-			return aluhz.GetString(buffer, Take(count), count);
+			int count = ReadInt32();
+			return TextEncoding.GetString(buffer, Take(count), count);
 		}
 
-		public string vfwfd()
+		public string ReadText()
 		{
-			return quhus();
+			return ReadString();
 		}
 
 		public string[] ReadNameList()
 		{
-			int count = slwwt();
+			int count = ReadInt32();
 			string text = Encoding.ASCII.GetString(buffer, Take(count), count);
 			return text.Length == 0 ? new string[0] : text.Split(',');
 		}

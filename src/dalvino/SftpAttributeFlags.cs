@@ -8,18 +8,18 @@ using System;
 namespace dalvino
 {
     [Flags]
-    internal enum mxtxi : uint
+    internal enum SftpAttributeFlags : uint
     {
-        bzipm = 1,
-        cagke = 2,
+        Size = 1,
+        UidGid = 2,
         Permissions = 4,
-        tymaz = 8,
-        aqjyn = 16,
-        syhfn = 32,
-        vqnhp = 64,
-        cxmga = 128,
-        wzkfe = 256,
-        fsjxa = 512,
-        gqwli = 0x80000000,
+        AccessTime = 8,
+        CreateTime = 16,
+        ModifyTime = 32,
+        Acl = 64,
+        OwnerGroup = 128,
+        SubsecondTimes = 256,
+        AttributeBits = 512,
+        Extended = 0x80000000,
     }
 }

@@ -7,16 +7,16 @@ namespace dalvino
 	/// A read-only run of items: one array segment, or a composite of such runs joined without
 	/// copying.
 	/// </summary>
-	internal struct lqewi<T> : IEquatable<lqewi<T>>
+	internal struct ArraySequence<T> : IEquatable<ArraySequence<T>>
 	{
 		private readonly T[] array;
 		private readonly int offset;
 		private readonly int count;
-		private readonly lqewi<T>[] parts;
+		private readonly ArraySequence<T>[] parts;
 
-		public static readonly lqewi<T> tsqdy = new lqewi<T>(new T[0], 0, 0);
+		public static readonly ArraySequence<T> Empty = new ArraySequence<T>(new T[0], 0, 0);
 
-		public lqewi(T[] array, int offset, int count)
+		public ArraySequence(T[] array, int offset, int count)
 		{
 			if (array == null)
 				throw new ArgumentNullException("array");
@@ -28,7 +28,7 @@ namespace dalvino
 			parts = null;
 		}
 
-		private lqewi(lqewi<T>[] parts, int count)
+		private ArraySequence(ArraySequence<T>[] parts, int count)
 		{
 			array = null;
 			offset = 0;
@@ -36,34 +36,34 @@ namespace dalvino
 			this.parts = parts;
 		}
 
-		public static implicit operator lqewi<T>(T[] array)
+		public static implicit operator ArraySequence<T>(T[] array)
 		{
-			return array == null ? tsqdy : new lqewi<T>(array, 0, array.Length);
+			return array == null ? Empty : new ArraySequence<T>(array, 0, array.Length);
 		}
 
 		/// <summary>Number of items.</summary>
-		public int sqbbo => count;
+		public int Count => count;
 
 		/// <summary>Number of items.</summary>
-		public int cnorh => count;
+		public int Length => count;
 
 		/// <summary>True when there are no items.</summary>
-		public bool iawts => count == 0;
+		public bool IsEmpty => count == 0;
 
 		/// <summary>True for a single array segment.</summary>
-		public bool glmaa => parts == null;
+		public bool IsSingleSegment => parts == null;
 
 		/// <summary>True for a composite.</summary>
-		public bool qhimt => parts != null;
+		public bool IsComposite => parts != null;
 
 		/// <summary>The array of a single segment.</summary>
-		public T[] poxmu => array;
+		public T[] SegmentArray => array;
 
 		/// <summary>The offset of a single segment.</summary>
-		public int mpewp => offset;
+		public int SegmentOffset => offset;
 
 		/// <summary>The direct parts of a composite, or the segment itself.</summary>
-		public IEnumerable<lqewi<T>> jmild => parts ?? new[] { this };
+		public IEnumerable<ArraySequence<T>> Parts => parts ?? new[] { this };
 
 		public T this[int index]
 		{
@@ -73,7 +73,7 @@ namespace dalvino
 					throw new ArgumentOutOfRangeException("index");
 				if (parts == null)
 					return array[offset + index];
-				foreach (lqewi<T> part in parts)
+				foreach (ArraySequence<T> part in parts)
 				{
 					if (index < part.count)
 						return part[index];
@@ -84,14 +84,14 @@ namespace dalvino
 		}
 
 		/// <summary>The items from start on, count of them.</summary>
-		public lqewi<T> yhsdn(int start, int length)
+		public ArraySequence<T> Slice(int start, int length)
 		{
 			if (start < 0 || length < 0 || start + length > count)
 				throw new ArgumentOutOfRangeException("start");
 			if (parts == null)
-				return new lqewi<T>(array, offset + start, length);
-			var list = new List<lqewi<T>>();
-			foreach (lqewi<T> part in parts)
+				return new ArraySequence<T>(array, offset + start, length);
+			var list = new List<ArraySequence<T>>();
+			foreach (ArraySequence<T> part in parts)
 			{
 				if (length == 0)
 					break;
@@ -101,7 +101,7 @@ namespace dalvino
 					continue;
 				}
 				int n = Math.Min(part.count - start, length);
-				list.Add(part.yhsdn(start, n));
+				list.Add(part.Slice(start, n));
 				start = 0;
 				length -= n;
 			}
@@ -109,37 +109,37 @@ namespace dalvino
 		}
 
 		/// <summary>The items after the first n.</summary>
-		public lqewi<T> aokgb(int n)
+		public ArraySequence<T> Skip(int n)
 		{
-			return yhsdn(n, count - n);
+			return Slice(n, count - n);
 		}
 
 		/// <summary>These items followed by other.</summary>
-		public lqewi<T> dljyl(lqewi<T> other)
+		public ArraySequence<T> Concat(ArraySequence<T> other)
 		{
-			return Join(new List<lqewi<T>> { this, other });
+			return Join(new List<ArraySequence<T>> { this, other });
 		}
 
 		/// <summary>These items followed by one more.</summary>
-		public lqewi<T> wusgr(T item)
+		public ArraySequence<T> Append(T item)
 		{
-			return dljyl(new T[] { item });
+			return Concat(new T[] { item });
 		}
 
 		/// <summary>A contiguous copy.</summary>
-		public lqewi<T> bfqlp()
+		public ArraySequence<T> ToContiguous()
 		{
 			return ToArray();
 		}
 
 		/// <summary>The items in a new array.</summary>
-		public T[] bxhqw()
+		public T[] CopyToNewArray()
 		{
 			return ToArray();
 		}
 
 		/// <summary>Enumerates the items.</summary>
-		public IEnumerator<T> pexnk()
+		public IEnumerator<T> GetEnumerator()
 		{
 			for (int i = 0; i < count; i++)
 				yield return this[i];
@@ -153,7 +153,7 @@ namespace dalvino
 			return result;
 		}
 
-		private static void Copy(lqewi<T> source, T[] target, ref int at)
+		private static void Copy(ArraySequence<T> source, T[] target, ref int at)
 		{
 			if (source.parts == null)
 			{
@@ -161,31 +161,31 @@ namespace dalvino
 				at += source.count;
 				return;
 			}
-			foreach (lqewi<T> part in source.parts)
+			foreach (ArraySequence<T> part in source.parts)
 				Copy(part, target, ref at);
 		}
 
-		private static lqewi<T> Join(List<lqewi<T>> list)
+		private static ArraySequence<T> Join(List<ArraySequence<T>> list)
 		{
 			list.RemoveAll(p => p.count == 0);
 			if (list.Count == 0)
-				return tsqdy;
+				return Empty;
 			if (list.Count == 1)
 				return list[0];
 			int total = 0;
-			foreach (lqewi<T> part in list)
+			foreach (ArraySequence<T> part in list)
 				total += part.count;
-			return new lqewi<T>(list.ToArray(), total);
+			return new ArraySequence<T>(list.ToArray(), total);
 		}
 
-		public bool Equals(lqewi<T> other)
+		public bool Equals(ArraySequence<T> other)
 		{
 			return array == other.array && offset == other.offset && count == other.count && parts == other.parts;
 		}
 
 		public override bool Equals(object obj)
 		{
-			return obj is lqewi<T> other && Equals(other);
+			return obj is ArraySequence<T> other && Equals(other);
 		}
 
 		public override int GetHashCode()

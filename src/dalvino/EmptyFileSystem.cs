@@ -8,7 +8,7 @@ using Rebex.Net.Servers;
 
 namespace dalvino
 {
-	internal class eyxbk : IFileStreamProvider
+	internal class EmptyFileSystem : IFileStreamProvider
 	{
 		private static readonly FilesystemFeatures features = new FilesystemFeatures(false);
 

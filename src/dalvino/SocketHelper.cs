@@ -8,10 +8,10 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-	internal static class wabda
+	internal static class SocketHelper
 	{
 		/// <summary>The Windows Sockets error code (e.g. 10054 for a connection reset).</summary>
-		public static int qaxhq(SocketException ex)
+		public static int GetErrorCode(SocketException ex)
 		{
 			return (int)ex.SocketErrorCode;
 		}
@@ -23,7 +23,7 @@ namespace dalvino
 		}
 
 		/// <summary>Sends the whole buffer.</summary>
-		public static async Task mfyxu(Socket socket, ArraySegment<byte> buffer)
+		public static async Task SendAllAsync(Socket socket, ArraySegment<byte> buffer)
 		{
 			while (buffer.Count > 0)
 			{
@@ -33,18 +33,18 @@ namespace dalvino
 		}
 
 		/// <summary>The endpoint when host is an IP address; null when it is a name.</summary>
-		public static IPEndPoint umlwx(string host, int port)
+		public static IPEndPoint ParseIPEndPoint(string host, int port)
 		{
 			return IPAddress.TryParse(host, out IPAddress address) ? new IPEndPoint(address, port) : null;
 		}
 
-		public static Task<IPHostEntry> tuvgh(string host)
+		public static Task<IPHostEntry> GetHostEntryAsync(string host)
 		{
 			return Dns.GetHostEntryAsync(host);
 		}
 
 		/// <summary>The first address of the entry, IPv4 preferred.</summary>
-		public static IPEndPoint bgcia(IPHostEntry entry, int port)
+		public static IPEndPoint SelectEndPoint(IPHostEntry entry, int port)
 		{
 			IPAddress found = null;
 			foreach (IPAddress address in entry.AddressList)

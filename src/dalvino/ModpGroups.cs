@@ -10,9 +10,9 @@ namespace dalvino
 	/// <summary>
 	/// The fixed MODP groups of RFC 2409 and RFC 3526, by group number.
 	/// </summary>
-	internal static class enztw
+	internal static class ModpGroups
 	{
-		public static DiffieHellmanParameters dzkxo(int group)
+		public static DiffieHellmanParameters GetParameters(int group)
 		{
 			switch (group)
 			{
