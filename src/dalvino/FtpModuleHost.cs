@@ -188,7 +188,7 @@ namespace dalvino
 						// The asynchronous write now owns the socket and closes it when the write
 						// task ends, so the finally block must not close it first.
 						closeSocket = false;
-						ltlue.hsqne(ltlue.nvzlt(SocketHelper.SendAllAsync(socket, buffer), new Action<Task>(task => socket.Close())));
+						ltlue.hsqne(ltlue.nvzlt(SocketHelper.SendAllAsync(socket, buffer), task => socket.Close()));
 					}
 					return;
 				}

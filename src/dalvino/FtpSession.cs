@@ -274,7 +274,7 @@ namespace dalvino
 			while (skipTlsRecords && lineEnd - lineStart >= 5)
 			{
 				byte type = lineBuffer[lineStart];
-				if (type != 0x15 && type != 0x17)
+				if (type != (byte)TlsRecordType.Alert && type != (byte)TlsRecordType.ApplicationData)
 				{
 					skipTlsRecords = false;
 					return;

@@ -18,7 +18,7 @@ namespace dalvino
 
 		public override void WriteTo(SshPacketBuffer payload)
 		{
-			payload.WriteByte(33);
+			payload.WriteByte((byte)KexMessageNumber.GexReply);
 			payload.WriteBinary(hostKey);
 			payload.WriteMpint(f);
 			payload.WriteBinary(signature);

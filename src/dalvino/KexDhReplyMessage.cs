@@ -18,7 +18,7 @@ namespace dalvino
 
 		public override void WriteTo(SshPacketBuffer payload)
 		{
-			payload.WriteByte(31);
+			payload.WriteByte((byte)KexMessageNumber.DhReply);
 			payload.WriteBinary(hostKey);
 			payload.WriteMpint(f);
 			payload.WriteBinary(signature);

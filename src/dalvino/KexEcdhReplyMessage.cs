@@ -19,7 +19,7 @@ namespace dalvino
 
 		public override void WriteTo(SshPacketBuffer payload)
 		{
-			payload.WriteByte(31);
+			payload.WriteByte((byte)KexMessageNumber.DhReply);
 			payload.WriteBinary(hostKey);
 			payload.WriteBinary(serverValue);
 			payload.WriteBinary(signature);

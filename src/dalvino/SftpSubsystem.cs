@@ -99,7 +99,7 @@ namespace dalvino
         /// Built once on first use, in a thread-safe way, and shared by all instances; only version
         /// 5 sessions send it in the init reply.
         /// </summary>
-        private static readonly Lazy<byte[]> SupportedData = new Lazy<byte[]>(new Func<byte[]>(CreateSupportedData), LazyThreadSafetyMode.ExecutionAndPublication);
+        private static readonly Lazy<byte[]> SupportedData = new Lazy<byte[]>(CreateSupportedData, LazyThreadSafetyMode.ExecutionAndPublication);
 
         /// <summary>
         /// packetPool is created with 65549, which is 13 header bytes plus MaxReadBlockSize, the
@@ -203,8 +203,8 @@ namespace dalvino
             // Computed before the queues exist so ReceiveWindow reports a window even before any data
             // arrives.
             receiveWindow = GetReceiveBufferSize(context);
-            receivedDataQueue = new ManyProducersSingleConsumerCollection<ArraySequence<byte>>(CollectionOptions.Default.With(default(bool?), ReceivedDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
-            sendDataQueue = new ManyProducersSingleConsumerCollection<SshPacketBuffer>(CollectionOptions.Default.With(default(bool?), SendDataQueueName, new bool?(ChannelQueueSettings.EnableDisposeGuards)));
+            receivedDataQueue = new ManyProducersSingleConsumerCollection<ArraySequence<byte>>(CollectionOptions.Default.With(default(bool?), ReceivedDataQueueName, ChannelQueueSettings.EnableDisposeGuards));
+            sendDataQueue = new ManyProducersSingleConsumerCollection<SshPacketBuffer>(CollectionOptions.Default.With(default(bool?), SendDataQueueName, ChannelQueueSettings.EnableDisposeGuards));
             sendLoopCts = new CancellationTokenSource();
             processLoopCts = new CancellationTokenSource();
             packetPool = new PacketPool(65549, 16);
@@ -1496,7 +1496,7 @@ namespace dalvino
             // the request id at 5 and the data length at 9. For 1000 bytes it writes 1009 and sets
             // the packet length to 1013.
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 0, total + 9);
-            buffer[4] = 103;
+            buffer[4] = (byte)SftpPacketType.Data;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 9, total);
             response.Length = 13 + total;
@@ -1909,7 +1909,7 @@ namespace dalvino
             SshPacketBuffer packet = smallPacketPool.GetPacket();
             byte[] buffer = packet.GetBuffer();
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 0, 13);
-            buffer[4] = 102;
+            buffer[4] = (byte)SftpPacketType.Handle;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 9, 4);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 13, handleId);
@@ -1926,7 +1926,7 @@ namespace dalvino
             SshPacketBuffer packet = smallPacketPool.GetPacket();
             byte[] buffer = packet.GetBuffer();
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 0, 19);
-            buffer[4] = 101;
+            buffer[4] = (byte)SftpPacketType.Status;
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 5, requestId);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 9, 0);
             ByteArrayHelper.WriteUInt32BigEndian(buffer, 13, 2);
@@ -2227,8 +2227,8 @@ namespace dalvino
             try
             {
                 context.Log(LogLevel.Debug, "Sftp.StartAsync called.");
-                processingLoopTask = TaskEx.Run(new Func<Task>(StartProcessingLoop));
-                sendLoopTask = TaskEx.Run(new Func<Task>(StartSendLoop));
+                processingLoopTask = TaskEx.Run(StartProcessingLoop);
+                sendLoopTask = TaskEx.Run(StartSendLoop);
                 started.TrySetResult(VoidResult.Value);
                 context.Log(LogLevel.Debug, "Sftp.StartAsync completed.");
                 return TaskEx.CompletedTask;
@@ -2274,7 +2274,7 @@ namespace dalvino
 
             if (error != null)
             {
-                return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(StopCoreAsync(StopSource.ProcessError)), new Action<Task>(task => ExceptionHelper.Rethrow(error))));
+                return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(StopCoreAsync(StopSource.ProcessError)), task => ExceptionHelper.Rethrow(error)));
             }
             return TaskEx.Completed;
         }

@@ -264,7 +264,7 @@ namespace dalvino {
             if (pendingPublicKey != null && ByteArrayHelper.AreEqual(pendingPublicKey, key.GetPublicKey())) {
                 return true;
             }
-            // With psmvu set, the query answers true without the store; AuthenticatePublicKeyAsync then finds no
+            // With disableSessionAuthentication set, the query answers true without the store; AuthenticatePublicKeyAsync then finds no
             // pending key and runs the full signed check.
             if (disableSessionAuthentication) {
                 return true;

@@ -9,7 +9,6 @@ using System;
 using System.Threading.Tasks;
 using Rebex.Net;
 using Rebex.Net.Servers.Core;
-using dalvino;
 
 namespace dalvino
 {

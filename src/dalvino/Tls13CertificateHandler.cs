@@ -683,8 +683,7 @@ namespace dalvino
         /// </summary>
         protected static SignatureAlgorithm[] GetAllowedAlgorithms(Certificate cert, bool throwOnUnknown)
         {
-            string type1;
-            switch (type1 = GetKeyAlgorithmOid(cert))
+            switch (GetKeyAlgorithmOid(cert))
             {
                 case "1.2.840.113549.1.1.1":
                     return RsaAlgorithms;
@@ -702,8 +701,7 @@ namespace dalvino
                 // UnknownAlgorithms even when throwOnUnknown is true.
                 case "1.2.840.10045.2.1":
 
-                    string type2;
-                    switch (type2 = GetKeyCurveOid(cert))
+                    switch (GetKeyCurveOid(cert))
                     {
                         case "1.2.840.10045.3.1.7":
                             return EcdsaP256Algorithms;
@@ -760,8 +758,7 @@ namespace dalvino
             // below Count, so the issuer is null.
             var issuerCert = cert.IsSelfIssued ? cert : (index + 1 < chain.Count ? chain[index + 1] : null);
 
-            string type1;
-            switch (type1 = GetSignatureAlgorithmOid(cert))
+            switch (GetSignatureAlgorithmOid(cert))
             {
                 case "1.3.101.112":
                     return SignatureAlgorithm.Ed25519;
@@ -774,9 +771,7 @@ namespace dalvino
                 case "1.2.840.10045.4.3.2":
                 case "1.2.840.10045.4.3.3":
                 case "1.2.840.10045.4.3.4":
-                    var type2 = GetSignatureCurveOid(cert);
-
-                    switch (type2)
+                    switch (GetSignatureCurveOid(cert))
                     {
                         case "1.2.840.10045.3.1.7":
                             return SignatureAlgorithm.EcdsaSecp256r1Sha256;

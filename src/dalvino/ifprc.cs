@@ -13,7 +13,6 @@ using Rebex.IO;
 using Rebex.Net.Protocols.Ssh.Packets;
 using Rebex.Net.Servers;
 using Rebex.Net.Servers.Core;
-using dalvino;
 
 namespace dalvino
 {

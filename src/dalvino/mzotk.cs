@@ -7,7 +7,6 @@
  * it becomes the failure of the returned task.
  */
 using System.Runtime.CompilerServices;
-using dalvino;
 
 namespace dalvino
 {
