@@ -9,5 +9,4 @@ global using VirtualObject = Rebex.Net.Servers.PathInfo;
 global using SessionFileSystem = Rebex.Net.Servers.FileServerFilesystem;
 global using IShellFileService = dalvino.IServerContext;
 global using SshPrivateKeyCollection = dalvino.HostKeyCollection;
-global using SshModuleHost = dalvino.doyhu;
-global using FileServerModuleHost = dalvino.doyhu;
+global using FileServerModuleHost = dalvino.SshModuleHost;

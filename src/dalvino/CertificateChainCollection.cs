@@ -4,7 +4,7 @@
  * rebuild chains from the stored keys instead of returning the added objects. Add only accepts
  * chains whose leaf certificate has a private key. While IsReadOnly is set, every mutating call
  * throws InvalidOperationException. Internal members expose the raw keys and test them with
- * pgrsl.pwydo.
+ * HostKeyCertificateHelper.IsSupported.
  */
 using System;
 using System.Collections;
@@ -152,7 +152,7 @@ namespace dalvino
 
          if (arrayIndex < 0)
          {
-            throw yhhcy.hjtkz(nameof(arrayIndex), arrayIndex, "Index is less than zero.");
+            throw CoreHelpers.CreateInvalidParameterException(nameof(arrayIndex), arrayIndex, "Index is less than zero.");
          }
 
          // Example: with Count 3 and arrayIndex 2, an array of length 4 is rejected because 2 + 3
@@ -193,14 +193,14 @@ namespace dalvino
       internal IEnumerable<SshPrivateKey> Keys => keys.Values;
 
       /// <summary>
-      /// Returns true as soon as one stored key's certificate passes pgrsl.pwydo; an empty
+      /// Returns true as soon as one stored key's certificate passes HostKeyCertificateHelper.IsSupported; an empty
       /// collection returns false.
       /// </summary>
       internal bool ContainsSshKeys()
       {
          foreach (var w in keys.Values)
          {
-            if (pgrsl.pwydo(w.Certificate))
+            if (HostKeyCertificateHelper.IsSupported(w.Certificate))
             {
                return true;
             }

@@ -32,7 +32,7 @@ namespace dalvino
         // DH parameters
         //
         private Rebex.Security.Cryptography.DiffieHellmanParameters parameters;
-        private readonly quxyt protocol;
+        private readonly IKeyExchangeProvider protocol;
         private KexDhGexRequestMessage groupRequest;
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace dalvino
         /// <summary>
         /// The key-exchange algorithm.
         /// </summary>
-        protected readonly yelpj algorithm;
+        protected readonly IHostKeySigner algorithm;
 
         // Packet counter
         //
@@ -80,7 +80,7 @@ namespace dalvino
         /// <param name="protocol">Protocol instance.</param>
         /// <param name="algorithm">The key-exchange algorithm.</param>
         /// <param name="keySize">The Diffie-Hellman key size to use.</param>
-        public DiffieHellmanNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm, int keySize)
+        public DiffieHellmanNegotiation(SshServerTransport transport, IKeyExchangeProvider protocol, IHostKeySigner algorithm, int keySize)
             : this(transport, protocol, algorithm) {
             // The chained constructor has just set isGroupExchange to true. Setting it to false
             // here, which a readonly field allows inside a constructor, switches this instance to
@@ -98,7 +98,7 @@ namespace dalvino
         /// <param name="transport">The transport.</param>
         /// <param name="protocol">Protocol instance.</param>
         /// <param name="algorithm">The key-exchange algorithm.</param>
-        public DiffieHellmanNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm) {
+        public DiffieHellmanNegotiation(SshServerTransport transport, IKeyExchangeProvider protocol, IHostKeySigner algorithm) {
             // In group exchange, parameters stay unset until the first NegotiateAsync call picks a
             // size.
             this.isGroupExchange = true;
@@ -144,7 +144,7 @@ namespace dalvino
                 // its IsOldFormat flag during the second call.
                 this.groupRequest = new KexDhGexRequestMessage(packetParser, initPacket);
 
-                int[] acceptedSizes = this.protocol.rqjtp();
+                int[] acceptedSizes = this.protocol.GetDiffieHellmanKeySizes();
                 int preferredSize = this.groupRequest.PreferredSize;
                 int finalSize = 0;
                 // Scans acceptedSizes in their given order and keeps the last size within
@@ -162,10 +162,10 @@ namespace dalvino
                     }
                 }
 
-                // Fails when no accepted size fits or when fcgec provides no parameters for the
-                // chosen size. Short-circuit evaluation means fcgec is only called with a nonzero
+                // Fails when no accepted size fits or when TryGetDiffieHellmanParameters provides no parameters for the
+                // chosen size. Short-circuit evaluation means TryGetDiffieHellmanParameters is only called with a nonzero
                 // size.
-                if (finalSize == 0 || !this.protocol.fcgec(finalSize, out this.parameters)) {
+                if (finalSize == 0 || !this.protocol.TryGetDiffieHellmanParameters(finalSize, out this.parameters)) {
                     throw new SshException(true, SshDisconnectReason.ProtocolError, StringHelper.Format("Requested key size [{0},{1},{2}] is not supported.", groupRequest.MinSize, groupRequest.PreferredSize, groupRequest.MaxSize));
                 }
 
@@ -173,7 +173,7 @@ namespace dalvino
                 // The chosen P and G go out in the packet type picked by the switch above.
                 var req = new KexDhGexGroupMessage(this.parameters.P, this.parameters.G, expectedInitPacket);
 
-                await ltlue.qmzbh(this.transport.SendMessageAsync(req), false);
+                await TaskUtils.ConfigureAwait(this.transport.SendMessageAsync(req), false);
 
                 // The counter rises only after the send has completed, so the next call takes the
                 // reply path.
@@ -211,13 +211,13 @@ namespace dalvino
             this.GenerateSharedKey(reply, out gexa, out hahk);
 
             // Get the host key.
-            var publicKey = this.algorithm.csduj();
+            var publicKey = this.algorithm.GetPublicKey();
 
             // Compute exchange hash.
             this.ComputeExchangeHash(publicKey, gexa, hahk);
 
             // Sign exchange hash.
-            var hashSignature = this.algorithm.zesvs(this.ExchangeHash);
+            var hashSignature = this.algorithm.Sign(this.ExchangeHash);
 
             // Send Diffie-Hellman key exchange reply.
             OutgoingMessage req2;
@@ -231,7 +231,7 @@ namespace dalvino
                 req2 = new KexDhReplyMessage(publicKey, hahk, hashSignature);
             }
 
-            await ltlue.qmzbh(this.transport.SendMessageAsync(req2), false);
+            await TaskUtils.ConfigureAwait(this.transport.SendMessageAsync(req2), false);
 
             // False signals that this negotiation expects no further packets.
             return false;
@@ -248,7 +248,7 @@ namespace dalvino
         /// <param name="serverKey">The server's public value.</param>
         protected void GenerateSharedKey(DhClientInitMessage reply, out byte[] clientKey, out byte[] serverKey) {
             using (var dh = new AsymmetricKeyAlgorithm()) {
-                // Uses the parameters fixed by the constructor, or those chosen by fcgec in the
+                // Uses the parameters fixed by the constructor, or those chosen by TryGetDiffieHellmanParameters in the
                 // first group-exchange call.
                 dh.ImportKey(this.parameters);
 

@@ -18,7 +18,7 @@ namespace dalvino
     /// Elliptic curve key exchange negotiation.
     /// </summary>
     internal class EllipticCurveNegotiation : KeyExchangeNegotiation {
-        private readonly quxyt protocol;
+        private readonly IKeyExchangeProvider protocol;
 
         // Shared secret (encoded).
         //
@@ -57,7 +57,7 @@ namespace dalvino
         /// <summary>
         /// The key-exchange algorithm.
         /// </summary>
-        protected readonly yelpj algorithm;
+        protected readonly IHostKeySigner algorithm;
 
 
         #region Constructor
@@ -71,7 +71,7 @@ namespace dalvino
         /// <param name="curveName">The elliptic curve to use.</param>
         /// <param name="postQuantumAlgorithm">The post-quantum algorithm to combine with, or null.</param>
         /// <param name="hashAlgorithmId">The hash algorithm for the combined shared secret.</param>
-        public EllipticCurveNegotiation(SshServerTransport transport, quxyt protocol, yelpj algorithm, string curveName, string postQuantumAlgorithm = null, HashingAlgorithmId hashAlgorithmId = default(HashingAlgorithmId)) {
+        public EllipticCurveNegotiation(SshServerTransport transport, IKeyExchangeProvider protocol, IHostKeySigner algorithm, string curveName, string postQuantumAlgorithm = null, HashingAlgorithmId hashAlgorithmId = default(HashingAlgorithmId)) {
             // Nothing is validated here. hashAlgorithmId is read only when postQuantumAlgorithm is
             // not null, so its default value matters only in combined mode.
             this.transport = transport;
@@ -105,19 +105,19 @@ namespace dalvino
             this.GenerateSharedKey(reply, out gexa, out serverKey);
 
             // Get the host key.
-            var publicKey = this.algorithm.csduj();
+            var publicKey = this.algorithm.GetPublicKey();
 
             // Compute exchange hash.
             this.ComputeExchangeHash(publicKey, gexa, serverKey);
 
             // Sign exchange hash.
-            var hashSignature = this.algorithm.zesvs(this.ExchangeHash);
+            var hashSignature = this.algorithm.Sign(this.ExchangeHash);
 
             // Send Elliptic curve key exchange reply.
             KexEcdhReplyMessage req = new KexEcdhReplyMessage(publicKey, serverKey, hashSignature);
 
             // After this reply nothing else is expected, so the method returns false.
-            await ltlue.qmzbh(this.transport.SendMessageAsync(req), false);
+            await TaskUtils.ConfigureAwait(this.transport.SendMessageAsync(req), false);
 
             return false;
         }

@@ -4,7 +4,7 @@
  * That dictionary is shared by the accept path, the close handler and the session enumeration, so
  * every access locks syncRoot. Login, authentication, validation and file system lookup hand the
  * session to the server and turn its results into simple tuples. Shutdown either passes each
- * session's close task to ltlue.urcox without awaiting it, or awaits the closes one after another.
+ * session's close task to TaskUtils.FireAndForget without awaiting it, or awaits the closes one after another.
  */
 using Rebex;
 using Rebex.Net;
@@ -188,7 +188,7 @@ namespace dalvino
 						// The asynchronous write now owns the socket and closes it when the write
 						// task ends, so the finally block must not close it first.
 						closeSocket = false;
-						ltlue.hsqne(ltlue.nvzlt(SocketHelper.SendAllAsync(socket, buffer), task => socket.Close()));
+						TaskUtils.ForceSynchronous(TaskUtils.ContinueWith(SocketHelper.SendAllAsync(socket, buffer), task => socket.Close()));
 					}
 					return;
 				}
@@ -306,7 +306,7 @@ namespace dalvino
 
 		internal async Task<Tuple<bool, ServerUser, string>> BeginLoginAsync(ServerSession session, string userName)
 		{
-			Server.PreAuthenticationResponse result = await ltlue.aratg<Server.PreAuthenticationResponse>(this.server.OnPreAuthenticationAsync(session, userName), false);
+			Server.PreAuthenticationResponse result = await TaskUtils.ConfigureAwait<Server.PreAuthenticationResponse>(this.server.OnPreAuthenticationAsync(session, userName), false);
 			// A null result (a failed handler) refuses the login.
 			AuthenticationMethods methods = result?.AllowedMethods ?? AuthenticationMethods.None;
 			ServerUser user = result?.User;
@@ -319,7 +319,7 @@ namespace dalvino
 		{
 			bool allowPartial = false;
 			Server.AuthenticationCredentials credentials = new Server.AuthenticationCredentials(password);
-			Server.AuthenticationResponse result = await ltlue.aratg<Server.AuthenticationResponse>(this.server.OnAuthenticationAsync(session, userName, credentials, allowPartial), false);
+			Server.AuthenticationResponse result = await TaskUtils.ConfigureAwait<Server.AuthenticationResponse>(this.server.OnAuthenticationAsync(session, userName, credentials, allowPartial), false);
 			// A null result (a failed handler) counts as a failed attempt.
 			ServerUser user = result?.User;
 			bool isPartial = result?.ChangePassword ?? false;
@@ -352,12 +352,12 @@ namespace dalvino
 
 		internal async Task<Tuple<bool, string>> ValidateAsync(ServerSession session, string first, string second, string third)
 		{
-			return await ltlue.aratg<Tuple<bool, string>>(this.server.OnChangePasswordAsync(session, first, second, third), false);
+			return await TaskUtils.ConfigureAwait<Tuple<bool, string>>(this.server.OnChangePasswordAsync(session, first, second, third), false);
 		}
 
 		internal IServerContext CreateSessionHandler(ServerSession session, ServerUser user)
 		{
-			return new ifprc(this.server, this.ftpModule, this, session, user);
+			return new ServerContext(this.server, this.ftpModule, this, session, user);
 		}
 
 		internal IFileStreamProvider GetFileSystem(ServerSession session, ServerUser user, IServerContext handler)
@@ -405,7 +405,7 @@ namespace dalvino
 		{
 			foreach (ServerSession serverSession in this.GetSessions())
 			{
-				ltlue.urcox(serverSession.CloseAsync());
+				TaskUtils.FireAndForget(serverSession.CloseAsync());
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace dalvino
 		{
 			foreach (ServerSession serverSession in this.GetSessions())
 			{
-				await ltlue.qmzbh(serverSession.CloseAsync(), false);
+				await TaskUtils.ConfigureAwait(serverSession.CloseAsync(), false);
 			}
 		}
 	}

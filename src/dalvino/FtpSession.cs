@@ -108,7 +108,7 @@ namespace dalvino
 		/// <summary>Starts the session; it runs on its own.</summary>
 		internal void Start()
 		{
-			ltlue.urcox(NegotiateAsync());
+			TaskUtils.FireAndForget(NegotiateAsync());
 		}
 
 		internal override async Task NegotiateAsync()

@@ -9,7 +9,7 @@ namespace dalvino
 	/// </summary>
 	internal interface IAuthenticatedUser
 	{
-		mbpbc OpenSubsystemChannel(string name, string argument, out string error);
+		IAsyncSubSystem OpenSubsystemChannel(string name, string argument, out string error);
 
 		bool CanStartListening(string host, int port);
 
@@ -17,7 +17,7 @@ namespace dalvino
 
 		void OnIncomingTunnelRejected(EndPoint endPoint, int port);
 
-		aeilu CreateIncomingTunnelChannel(Socket socket, int port);
+		TunnelChannel CreateIncomingTunnelChannel(Socket socket, int port);
 
 		object GetUser();
 	}

@@ -12,13 +12,13 @@ namespace dalvino
 	{
 		private readonly byte[] cookie = RandomNumberGenerator.GetBytes(16);
 
-		public KexInitMessage(quxyt provider, SshTransport transport, TransportMode mode, string keyExchangeAlgorithms, bool strictKex)
+		public KexInitMessage(IKeyExchangeProvider provider, SshTransport transport, TransportMode mode, string keyExchangeAlgorithms, bool strictKex)
 		{
-			var kex = new List<string>(provider.phlyp(keyExchangeAlgorithms));
+			var kex = new List<string>(provider.FilterKeyExchangeAlgorithms(keyExchangeAlgorithms));
 			if (strictKex && mode == TransportMode.FullSession)
 				kex.Add(SshAlgorithmNames.KexStrictServer);
 			KeyExchangeAlgorithms = kex.ToArray();
-			HostKeyAlgorithms = provider.fmmnu();
+			HostKeyAlgorithms = provider.GetHostKeyAlgorithms();
 			EncryptionAlgorithms = transport.Parameters.EncryptionAlgorithms;
 			CompressionAlgorithms = transport.Parameters.CompressionAlgorithms;
 		}

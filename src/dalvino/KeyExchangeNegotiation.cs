@@ -112,7 +112,7 @@ namespace dalvino
             // DisposeCoreAsync, even under concurrent calls. Later calls only raise the counter
             // further and return.
             if (Interlocked.Increment(ref this.disposeCounter) == 1) {
-                await ltlue.qmzbh(this.DisposeCoreAsync(), false);
+                await TaskUtils.ConfigureAwait(this.DisposeCoreAsync(), false);
 
                 // Finalization is suppressed only after the core disposal has completed.
                 GC.SuppressFinalize(this);

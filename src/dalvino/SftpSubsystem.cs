@@ -27,7 +27,7 @@ namespace dalvino
     /// next, so handlers run one at a time. The handles list is still locked because StopCoreAsync
     /// reads it from another task.
     /// </summary>
-    internal class SftpSubsystem : mbpbc, IDisposableAsync
+    internal class SftpSubsystem : IAsyncSubSystem, IDisposableAsync
     {
         private const string ChannelNotSetMessage = "IOutgoingChannel is not set. Call InitializeAsync first.";
         private const string InvalidLifecycleMessage = "Invalid Sftp lifecycle. Start method must be called exactly once.";
@@ -2274,7 +2274,7 @@ namespace dalvino
 
             if (error != null)
             {
-                return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(StopCoreAsync(StopSource.ProcessError)), task => ExceptionHelper.Rethrow(error)));
+                return TaskUtils.Wrap(TaskUtils.ContinueWith(TaskUtils.IgnoreExceptions(StopCoreAsync(StopSource.ProcessError)), task => ExceptionHelper.Rethrow(error)));
             }
             return TaskEx.Completed;
         }
@@ -2524,7 +2524,7 @@ namespace dalvino
         public Task StopAsync()
         {
             context.Log(LogLevel.Debug, "Sftp.IAsyncSubSystem.StopAsync called.");
-            return ltlue.dxmry(StopCoreAsync(StopSource.StopRequest));
+            return TaskUtils.IgnoreExceptions(StopCoreAsync(StopSource.StopRequest));
         }
 
         /// <summary>

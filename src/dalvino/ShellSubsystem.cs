@@ -82,7 +82,7 @@ namespace dalvino
 		/// stream to own.
 		/// </summary>
 		public ShellSubsystem(IServerContext context, ShellType shellType, string environment, IPendingOperation init = null)
-			: this(context, shellType, environment, new SshChannelReadStream(131072, null, ohzrg.mmxlc | ohzrg.ijqpc), init)
+			: this(context, shellType, environment, new SshChannelReadStream(131072, null, ChannelStreamOptions.QuietWhenStopped | ChannelStreamOptions.NotifyDataConsumed), init)
 		{
 		}
 
@@ -153,7 +153,7 @@ namespace dalvino
 			IOutgoingChannel thisChannel = _channel;
 			if (thisChannel != null)
 			{
-				await ltlue.qmzbh(thisChannel.AdjustWindowAsync(), false);
+				await TaskUtils.ConfigureAwait(thisChannel.AdjustWindowAsync(), false);
 			}
 		}
 
@@ -288,7 +288,7 @@ namespace dalvino
 
 					if (_stdin == null)
 					{
-						_stdin = new SshChannelWriteStream(thisChannel, this, _outWriteState, ohzrg.mmxlc, -1);
+						_stdin = new SshChannelWriteStream(thisChannel, this, _outWriteState, ChannelStreamOptions.QuietWhenStopped, -1);
 					}
 				}
 			}
@@ -314,7 +314,7 @@ namespace dalvino
 
 					if (_stdErr == null)
 					{
-						_stdErr = new SshChannelWriteStream(thisChannel, this, _outWriteState, ohzrg.mmxlc, 1);
+						_stdErr = new SshChannelWriteStream(thisChannel, this, _outWriteState, ChannelStreamOptions.QuietWhenStopped, 1);
 					}
 				}
 			}
@@ -368,7 +368,7 @@ namespace dalvino
 						// timeout is only reported through ReportError, and cancellation follows either
 						// way.
 						_init.Complete();
-						await ltlue.aratg(TaskWaitHelper.WithTimeout(_shellProcTask, TimeSpan.FromMilliseconds(_shellTerminationDelay)), false);
+						await TaskUtils.ConfigureAwait(TaskWaitHelper.WithTimeout(_shellProcTask, TimeSpan.FromMilliseconds(_shellTerminationDelay)), false);
 					}
 					catch (TimeoutException ex)
 					{
@@ -386,7 +386,7 @@ namespace dalvino
 						// RunCommandProcessing catches OperationCanceledException, so this await
 						// normally returns instead of throwing.
 						_iostopSourceShellProc.Cancel();
-						await ltlue.aratg(_shellProcTask, false);
+						await TaskUtils.ConfigureAwait(_shellProcTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -429,7 +429,7 @@ namespace dalvino
 			{
 				try
 				{
-					await ltlue.qmzbh(inputStream.StopIoAsync(), false);
+					await TaskUtils.ConfigureAwait(inputStream.StopIoAsync(), false);
 				}
 				catch (Exception ex)
 				{
@@ -441,7 +441,7 @@ namespace dalvino
 			{
 				try
 				{
-					await ltlue.qmzbh(stdin.StopIoAsync(), false);
+					await TaskUtils.ConfigureAwait(stdin.StopIoAsync(), false);
 				}
 				catch (Exception ex)
 				{
@@ -453,7 +453,7 @@ namespace dalvino
 			{
 				try
 				{
-					await ltlue.qmzbh(stderr.StopIoAsync(), false);
+					await TaskUtils.ConfigureAwait(stderr.StopIoAsync(), false);
 				}
 				catch (Exception ex)
 				{
@@ -469,7 +469,7 @@ namespace dalvino
 					int? exitStatus = _exitStatus;
 					// Closes with the recorded exit status, which is null unless the runner
 					// finished normally.
-					await ltlue.qmzbh(thisChannel.CloseAsync(exitStatus), false);
+					await TaskUtils.ConfigureAwait(thisChannel.CloseAsync(exitStatus), false);
 				}
 				catch (Exception ex)
 				{
@@ -489,7 +489,7 @@ namespace dalvino
 		/// </summary>
 		protected override async Task DisposeCoreAsync()
 		{
-			await ltlue.qmzbh(base.DisposeCoreAsync(), false);
+			await TaskUtils.ConfigureAwait(base.DisposeCoreAsync(), false);
 
 			_iostopSourceShellProc.Dispose();
 			_instopSourceCommand.Dispose();
@@ -497,19 +497,19 @@ namespace dalvino
 			SshChannelReadStream readStream = _readStream;
 			if (readStream != null)
 			{
-				await ltlue.qmzbh(readStream.DisposeAsync(), false);
+				await TaskUtils.ConfigureAwait(readStream.DisposeAsync(), false);
 			}
 
 			SshChannelWriteStream stdOut = _stdin;
 			if (stdOut != null)
 			{
-				await ltlue.qmzbh(stdOut.DisposeAsync(), false);
+				await TaskUtils.ConfigureAwait(stdOut.DisposeAsync(), false);
 			}
 
 			SshChannelWriteStream stdErr = _stdErr;
 			if (stdErr != null)
 			{
-				await ltlue.qmzbh(stdErr.DisposeAsync(), false);
+				await TaskUtils.ConfigureAwait(stdErr.DisposeAsync(), false);
 			}
 		}
 
@@ -524,9 +524,9 @@ namespace dalvino
 			int? exitStatus = null;
 			try
 			{
-				await ltlue.qmzbh(Started, false);
-				await ltlue.qmzbh(TaskWaitHelper.WithCancellation(_init.WaitAsync(cancel), cancel), false);
-				exitStatus = await ltlue.aratg(TaskWaitHelper.WithCancellation<int>(_init.Result, cancel), false);
+				await TaskUtils.ConfigureAwait(Started, false);
+				await TaskUtils.ConfigureAwait(TaskWaitHelper.WithCancellation(_init.WaitAsync(cancel), cancel), false);
+				exitStatus = await TaskUtils.ConfigureAwait(TaskWaitHelper.WithCancellation<int>(_init.Result, cancel), false);
 			}
 			catch (OperationCanceledException)
 			{
@@ -545,7 +545,7 @@ namespace dalvino
 
 			try
 			{
-				await ltlue.qmzbh(DoStopAsync(StopReason.ProcessingEnded), false);
+				await TaskUtils.ConfigureAwait(DoStopAsync(StopReason.ProcessingEnded), false);
 				_context.Log(Rebex.LogLevel.Debug, "Shell.RunProcessingLoopAsync finished.");
 			}
 			catch (Exception ex)
@@ -624,8 +624,8 @@ namespace dalvino
 			{
 				_childInit = cmd;
 
-				await ltlue.qmzbh(cmd.WaitAsync(linkedSource.Token), false);
-				return await ltlue.aratg(TaskWaitHelper.WithCancellation<int>(cmd.Result, linkedSource.Token), false);
+				await TaskUtils.ConfigureAwait(cmd.WaitAsync(linkedSource.Token), false);
+				return await TaskUtils.ConfigureAwait(TaskWaitHelper.WithCancellation<int>(cmd.Result, linkedSource.Token), false);
 			}
 			finally
 			{
@@ -639,7 +639,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Synchronous variant: calls Start, then blocks on the wait through ltlue.urcox before
+		/// Synchronous variant: calls Start, then blocks on the wait through TaskUtils.FireAndForget before
 		/// reading Result. Only the session's command token can cancel the wait, and errors are
 		/// logged and rethrown.
 		/// </summary>
@@ -651,9 +651,9 @@ namespace dalvino
 				_childInit = cmd;
 
 				cmd.Start();
-				ltlue.urcox(TaskWaitHelper.WithCancellation<int>(cmd.Result, linkedSource.Token));
+				TaskUtils.FireAndForget(TaskWaitHelper.WithCancellation<int>(cmd.Result, linkedSource.Token));
 
-				return ltlue.byiwv<int>(cmd.Result);
+				return TaskUtils.ForceSynchronous<int>(cmd.Result);
 			}
 			catch (Exception ex)
 			{

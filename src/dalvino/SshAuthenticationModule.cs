@@ -408,7 +408,7 @@ namespace dalvino {
                 this.session = session;
                 this.user = user;
             }
-            mbpbc IAuthenticatedUser.OpenSubsystemChannel(string name, string argument, out string error) {
+            IAsyncSubSystem IAuthenticatedUser.OpenSubsystemChannel(string name, string argument, out string error) {
                 return moduleHost.OpenSubsystemChannel(user, session, name, out error);
             }
             bool IAuthenticatedUser.CanStartListening(string host, int port) {
@@ -420,14 +420,14 @@ namespace dalvino {
             void IAuthenticatedUser.OnIncomingTunnelRejected(EndPoint endPoint, int port) {
                 moduleHost.OnIncomingTunnelRejected(session, endPoint, port);
             }
-            aeilu IAuthenticatedUser.CreateIncomingTunnelChannel(Socket socket, int port) {
+            TunnelChannel IAuthenticatedUser.CreateIncomingTunnelChannel(Socket socket, int port) {
                 return moduleHost.CreateIncomingTunnelChannel(session, socket, port);
             }
             /// <summary>
             /// Public rather than an explicit IAuthenticatedUser member, so callers can reach it on the class
             /// type.
             /// </summary>
-            public Task<vmtoo<Rebex.Net.Protocols.Ssh.Packets.SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(string host, int port) {
+            public Task<ErrorOrValue<Rebex.Net.Protocols.Ssh.Packets.SSH_OPEN_RESULT, IAsyncSubSystem>> OpenOutgoingTunnelAsync(string host, int port) {
                 return moduleHost.OpenOutgoingTunnelAsync(user, session, host, port);
             }
             object IAuthenticatedUser.GetUser() {

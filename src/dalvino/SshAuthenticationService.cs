@@ -28,7 +28,7 @@ namespace dalvino
 		private const string KeyboardInteractive = "keyboard-interactive";
 
 		private readonly SshServerTransport transport;
-		private readonly sxhll provider;
+		private readonly ISessionHost provider;
 		private string banner;
 		private IAuthenticationModule module;
 		private string moduleService;
@@ -47,7 +47,7 @@ namespace dalvino
 		private IAuthenticatedUser mfaUser;
 		private Func<string, Task<bool?>> mfaCallback;
 
-		public SshAuthenticationService(SshServerTransport transport, sxhll provider)
+		public SshAuthenticationService(SshServerTransport transport, ISessionHost provider)
 		{
 			this.transport = transport;
 			this.provider = provider;
@@ -96,7 +96,7 @@ namespace dalvino
 
 			if (module == null || user != moduleUser || service != moduleService)
 			{
-				module = provider.scnuo(transport, transport.RemoteEndPoint, service, user);
+				module = provider.CreateAuthenticationModule(transport, transport.RemoteEndPoint, service, user);
 				moduleUser = user;
 				moduleService = service;
 				mfaUser = null;

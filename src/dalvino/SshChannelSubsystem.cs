@@ -18,7 +18,7 @@ namespace dalvino
     /// containment around them, so a hook never has to guard against being called out of lifecycle
     /// order by these entry points.
     /// </summary>
-    internal abstract class SshChannelSubsystem : mbpbc, IDisposableAsync, IStopRequestHandler
+    internal abstract class SshChannelSubsystem : IAsyncSubSystem, IDisposableAsync, IStopRequestHandler
     {
         /// <summary>
         /// Carried by the InvalidOperationException that StartAsync puts on its returned task when
@@ -58,7 +58,7 @@ namespace dalvino
         /// </summary>
         private bool endOfInput;
         /// <summary>
-        /// Reached only through mbpbc.SetTerminal, which passes its arguments on unchanged.
+        /// Reached only through IAsyncSubSystem.SetTerminal, which passes its arguments on unchanged.
         /// </summary>
         protected abstract void SetTerminalCore(string name, int firstValue, int secondValue);
         /// <summary>
@@ -231,7 +231,7 @@ namespace dalvino
                     {
                         // A losing caller waits on the stopped task; it is released by the finally
                         // block below once the winner's hook has finished.
-                        ConfiguredTaskAwaitable<VoidResult> awaitable = ltlue.aratg<VoidResult>(self.stopped.Task, false);
+                        ConfiguredTaskAwaitable<VoidResult> awaitable = TaskUtils.ConfigureAwait<VoidResult>(self.stopped.Task, false);
                         ConfiguredTaskAwaitable<VoidResult>.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
@@ -254,7 +254,7 @@ namespace dalvino
                                 // before suspending.
                                 if (step != 1)
                                 {
-                                    ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.StopCoreAsync(this.reason), false);
+                                    ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.StopCoreAsync(this.reason), false);
                                     awaiter = awaitable.GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
@@ -386,7 +386,7 @@ namespace dalvino
                             throw new System.ArgumentNullException("channel");
                         }
                         self.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.InitializeAsync called.");
-                        ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.InitializeCoreAsync(this.channel, this.argument), false);
+                        ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.InitializeCoreAsync(this.channel, this.argument), false);
                         awaiter = awaitable.GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
@@ -444,7 +444,7 @@ namespace dalvino
                         if (step != 0)
                         {
                             self.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.StartAsync called.");
-                            ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.StartCoreAsync(), false);
+                            ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.StartCoreAsync(), false);
                             awaiter = awaitable.GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
@@ -516,7 +516,7 @@ namespace dalvino
                 return this.stopped.Task;
             }
         }
-        int mbpbc.ReceiveWindow
+        int IAsyncSubSystem.ReceiveWindow
         {
             get
             {
@@ -579,7 +579,7 @@ namespace dalvino
                 // Calls the stop hook directly with ProcessingEnded rather than through DoStopAsync, so stopGuard
                 // is not claimed here and stopped is not completed by this path; closure.Rethrow
                 // then makes the result fault with the saved exception.
-                return ltlue.tgivz(ltlue.nvzlt(ltlue.dxmry(this.StopCoreAsync(SshChannelSubsystem.StopReason.ProcessingEnded)), new System.Action<System.Threading.Tasks.Task>(closure.Rethrow)));
+                return TaskUtils.Wrap(TaskUtils.ContinueWith(TaskUtils.IgnoreExceptions(this.StopCoreAsync(SshChannelSubsystem.StopReason.ProcessingEnded)), new System.Action<System.Threading.Tasks.Task>(closure.Rethrow)));
             }
             return TaskEx.Completed;
         }
@@ -630,7 +630,7 @@ namespace dalvino
                             // The buffer's accept or reject result is ignored here, unlike in
                             // EndOfFileAsync.
                             self.receiveBuffer.TrySetEndOfInput();
-                            ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.DoStopAsync(SshChannelSubsystem.StopReason.Stop), false);
+                            ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.DoStopAsync(SshChannelSubsystem.StopReason.Stop), false);
                             awaiter = awaitable.GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
@@ -683,7 +683,7 @@ namespace dalvino
         /// Handles end of file from the peer; it does not stop the subsystem, it only marks end of
         /// input and closes the receive buffer.
         /// </summary>
-        System.Threading.Tasks.Task mbpbc.EndOfFileAsync()
+        System.Threading.Tasks.Task IAsyncSubSystem.EndOfFileAsync()
         {
             this.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.EndOfFileAsync called.");
             // EOF before a successful start is logged as an error but still handled in full below.
@@ -730,7 +730,7 @@ namespace dalvino
                         // Counted before DisposeCoreAsync starts, so stop requests arriving during the
                         // disposal are already dropped by StopAsync.
                         System.Threading.Interlocked.Increment(ref self.disposeCount);
-                        ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.DisposeCoreAsync(), false);
+                        ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.DisposeCoreAsync(), false);
                         awaiter = awaitable.GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
@@ -810,7 +810,7 @@ namespace dalvino
                             // DoStopAsync swallows the stop hook's errors, so a failing hook does not
                             // stop the stream's disposal; on a repeated disposal this caller
                             // normally loses the guard and waits for stopped.
-                            ConfiguredTaskAwaitable stopAwaitable = ltlue.qmzbh(self.DoStopAsync(SshChannelSubsystem.StopReason.Dispose), false);
+                            ConfiguredTaskAwaitable stopAwaitable = TaskUtils.ConfigureAwait(self.DoStopAsync(SshChannelSubsystem.StopReason.Dispose), false);
                             awaiter = stopAwaitable.GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
@@ -823,7 +823,7 @@ namespace dalvino
                         awaiter.GetResult();
                         // The stream's disposal is started only after the stop has finished; a
                         // fault from it propagates to DisposeAsync's task.
-                        ConfiguredTaskAwaitable disposeAwaitable = ltlue.qmzbh(self.receiver.DisposeAsync(), false);
+                        ConfiguredTaskAwaitable disposeAwaitable = TaskUtils.ConfigureAwait(self.receiver.DisposeAsync(), false);
                         awaiter = disposeAwaitable.GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
@@ -853,7 +853,7 @@ namespace dalvino
         /// <summary>
         /// Passes the three values straight to the SetTerminalCore hook.
         /// </summary>
-        void mbpbc.SetTerminal(string name, int firstValue, int secondValue)
+        void IAsyncSubSystem.SetTerminal(string name, int firstValue, int secondValue)
         {
             this.SetTerminalCore(name, firstValue, secondValue);
         }
@@ -915,7 +915,7 @@ namespace dalvino
                                         reason = SshChannelSubsystem.StopReason.ReadStreamRequest;
                                     }
                                     self.Logger.Write(Rebex.LogLevel.Debug, "SSH", StringHelper.Format("IStopRequestHandler.StopAsync called. Request source: {0}", (object)reason));
-                                    ConfiguredTaskAwaitable awaitable = ltlue.qmzbh(self.DoStopAsync(reason), false);
+                                    ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.DoStopAsync(reason), false);
                                     ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {

@@ -94,7 +94,7 @@ namespace dalvino
 		private async Task ForwardConnectionAsync(Socket socket, string address, int port)
 		{
 			int id;
-			aeilu tunnel = User.TryAcceptIncomingTunnel(socket, out id) ? User.CreateIncomingTunnelChannel(socket, id) : null;
+			TunnelChannel tunnel = User.TryAcceptIncomingTunnel(socket, out id) ? User.CreateIncomingTunnelChannel(socket, id) : null;
 			if (tunnel == null)
 			{
 				socket.Dispose();

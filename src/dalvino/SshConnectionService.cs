@@ -259,7 +259,7 @@ namespace dalvino
                         int port = (int)packet.ReadUInt32();
                         packet.ReadString();
                         packet.ReadUInt32();
-                        ltlue.urcox(OpenDirectAsync(sender, window, maxPacket, host, port));
+                        TaskUtils.FireAndForget(OpenDirectAsync(sender, window, maxPacket, host, port));
                         return;
                     }
                 default:
@@ -282,14 +282,14 @@ namespace dalvino
                     await SendOpenFailureAsync(sender, SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED, "Tunneling not allowed.").ConfigureAwait(false);
                     return;
                 }
-                vmtoo<SSH_OPEN_RESULT, mbpbc> result = await authenticated.OpenOutgoingTunnelAsync(host, port).ConfigureAwait(false);
+                ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem> result = await authenticated.OpenOutgoingTunnelAsync(host, port).ConfigureAwait(false);
                 if (!result.IsSuccess || result.Value == null)
                 {
                     SSH_OPEN_RESULT reason = result.IsSuccess ? SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED : result.Error;
                     await SendOpenFailureAsync(sender, reason, reason == SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED ? "Administratively prohibited." : "Connect failed.").ConfigureAwait(false);
                     return;
                 }
-                mbpbc handler = result.Value;
+                IAsyncSubSystem handler = result.Value;
                 SshChannel channel = AddChannel(handler.ReceiveWindow);
                 if (channel == null)
                 {
@@ -314,7 +314,7 @@ namespace dalvino
         /// its confirmation at once; on confirmation the handler is started and true is returned; false
         /// means the client refused (or the session is over).
         /// </summary>
-        internal async Task<bool> OpenForwardedChannelAsync(string connectedAddress, int connectedPort, string originAddress, int originPort, mbpbc handler)
+        internal async Task<bool> OpenForwardedChannelAsync(string connectedAddress, int connectedPort, string originAddress, int originPort, IAsyncSubSystem handler)
         {
             SshChannel channel = AddChannel(handler.ReceiveWindow);
             if (channel == null)
@@ -346,7 +346,7 @@ namespace dalvino
                 RemoveChannel(channel);
                 return false;
             }
-            ltlue.urcox(channel.RunHandlerAsync(handler));
+            TaskUtils.FireAndForget(channel.RunHandlerAsync(handler));
             return true;
         }
 

@@ -837,7 +837,7 @@ namespace dalvino
         System.DateTime Time { get; }
         long Offset { get; }
         long Length { get; }
-        mbpbc Direction { get; }
+        IAsyncSubSystem Direction { get; }
 
     }
     /// <summary>

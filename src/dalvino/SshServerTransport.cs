@@ -1,5 +1,5 @@
 /*
- * Server-side session that draws its settings, host keys and handler from an sxhll provider. CreateKeyExchange
+ * Server-side session that draws its settings, host keys and handler from an ISessionHost provider. CreateKeyExchange
  * turns a negotiated key-exchange name and host-key algorithm into an exchange object. CreateConnectionService
  * accepts only the connection service. CreateAuthenticationService builds a SshAuthenticationService handler that carries the name stored
  * through Banner, so Banner must be set before CreateAuthenticationService if the handler is to see it. The remaining
@@ -15,10 +15,10 @@ namespace dalvino
     internal class SshServerTransport : SshTransport
     {
         /// <summary>
-        /// Never null once construction finishes. Each override reaches the options through pxwob
+        /// Never null once construction finishes. Each override reaches the options through GetKeyExchangeProvider
         /// every time, with nothing cached.
         /// </summary>
-        private readonly sxhll provider;
+        private readonly ISessionHost provider;
 
         private int number;
 
@@ -48,11 +48,11 @@ namespace dalvino
             }
         }
 
-        internal override bool OffersStrictKex => provider.pxwob().vibcn;
+        internal override bool OffersStrictKex => provider.GetKeyExchangeProvider().OffersStrictKex;
 
         protected override Task<NegotiationResponse> GetPreNegotiationResponseAsync(bool flag)
         {
-            return provider.rhcre(this, flag);
+            return provider.GetPreNegotiationResponseAsync(this, flag);
         }
 
         /// <summary>
@@ -60,15 +60,15 @@ namespace dalvino
         /// </summary>
         internal override KexInitMessage CreateKexInit(string algorithmName, bool option)
         {
-            return new KexInitMessage(provider.pxwob(), this, TransportMode.FullSession, algorithmName, option);
+            return new KexInitMessage(provider.GetKeyExchangeProvider(), this, TransportMode.FullSession, algorithmName, option);
         }
 
         internal override KeyExchangeNegotiation CreateKeyExchange(string keyExchangeAlgorithm, string hostKeyAlgorithm)
         {
             // The host key is looked up before the exchange name is checked. A missing key
             // therefore throws even for a name the switch would not recognise.
-            quxyt serverOptions = provider.pxwob();
-            yelpj serverKey = serverOptions.ojkfd(hostKeyAlgorithm);
+            IKeyExchangeProvider serverOptions = provider.GetKeyExchangeProvider();
+            IHostKeySigner serverKey = serverOptions.GetHostKeySigner(hostKeyAlgorithm);
             if (serverKey == null)
             {
                 throw new SshException(false, SshDisconnectReason.KeyExchangeFailed, "Server key not found.");
@@ -145,7 +145,7 @@ namespace dalvino
         /// The null checks run only after the base constructor has already received channel. The
         /// base is always given TransportMode.FullSession, whatever ownerType is.
         /// </summary>
-        public SshServerTransport(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, sxhll provider, SshParameters parameters)
+        public SshServerTransport(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Type ownerType, int optionA, int optionB, ISessionHost provider, SshParameters parameters)
             : base(channel, localEndPoint, remoteEndPoint, ownerType, optionA, optionB, TransportMode.FullSession, parameters)
         {
             if (channel == null)

@@ -69,7 +69,7 @@ internal class TunnelRequestHandler
 		return false;
 	}
 
-	public static async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(FileServer server, ServerUser user, ServerSession session, int id, string host, int port)
+	public static async Task<ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>> OpenOutgoingTunnelAsync(FileServer server, ServerUser user, ServerSession session, int id, string host, int port)
 	{
 		Type moduleType = typeof(TunnelingModule);
 		string logSource = "Tunnel";
@@ -80,10 +80,10 @@ internal class TunnelRequestHandler
 		if (!request.Accept || !allowed)
 		{
 			server.LogWithSource(LogLevel.Info, moduleType, id, logSource, "Rejected tunneling request to '{0}:{1}'.", new object[] { host, port });
-			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED;
+			return (ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>)SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED;
 		}
 
-		aeilu channel = null;
+		TunnelChannel channel = null;
 		try
 		{
 			IPEndPoint endPoint = SocketHelper.ParseIPEndPoint(host, port);
@@ -94,13 +94,13 @@ internal class TunnelRequestHandler
 			{
 				try
 				{
-					IPHostEntry hostEntry = await ltlue.aratg<IPHostEntry>(SocketHelper.GetHostEntryAsync(host), false);
+					IPHostEntry hostEntry = await TaskUtils.ConfigureAwait<IPHostEntry>(SocketHelper.GetHostEntryAsync(host), false);
 					endPoint = SocketHelper.SelectEndPoint(hostEntry, port);
 				}
 				catch (Exception ex)
 				{
 					server.LogWithSource(LogLevel.Error, moduleType, id, logSource, "Unable to resolve host name '{0}': {1}", new object[] { host, ex });
-					return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+					return (ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 				}
 			}
 
@@ -109,13 +109,13 @@ internal class TunnelRequestHandler
 			try
 			{
 				socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				await ltlue.qmzbh(SocketConnector.ConnectAsync(socket, endPoint), false);
-				zoxlp stream = new zoxlp(socket);
+				await TaskUtils.ConfigureAwait(SocketConnector.ConnectAsync(socket, endPoint), false);
+				SocketChannel stream = new SocketChannel(socket);
 				// Captured before the channel is built, because the close handler below reads it
 				// to fill in TunnelClosedEventArgs.
 				remoteEndPoint = socket.RemoteEndPoint;
-				channel = new aeilu("direct-tcpip", stream, remoteEndPoint, id, typeof(TunnelingModule), server.LogWriter);
-				channel.mfpny += (sender, e) =>
+				channel = new TunnelChannel("direct-tcpip", stream, remoteEndPoint, id, typeof(TunnelingModule), server.LogWriter);
+				channel.Closed += (sender, e) =>
 				{
 					// Value decides which of the two messages is logged; in both cases the
 					// tunnel-closed event is raised with the same session, end point and id.
@@ -143,13 +143,13 @@ internal class TunnelRequestHandler
 			{
 				if (channel != null)
 				{
-					await ltlue.qmzbh(channel.DisposeAsync(), false);
+					await TaskUtils.ConfigureAwait(channel.DisposeAsync(), false);
 				}
 				else if (socket != null)
 				{
 					socket.Close();
 				}
-				return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+				return (ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 			}
 
 			return channel;
@@ -157,7 +157,7 @@ internal class TunnelRequestHandler
 		catch (Exception ex)
 		{
 			server.OnError(session, moduleType, ex);
-			return (vmtoo<SSH_OPEN_RESULT, mbpbc>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
+			return (ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>)SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED;
 		}
 	}
 }

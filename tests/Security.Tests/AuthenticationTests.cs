@@ -129,7 +129,7 @@ namespace Security.Tests
 				t.Server.Settings.AllowedAuthenticationMethods = AuthenticationMethods.Password | AuthenticationMethods.PublicKey;
 				t.Server.Authentication += (o, e) =>
 				{
-					keyOnly.Add((bool)((dalvino.dktgt)e).pblem("KeyOnly"));
+					keyOnly.Add((bool)((dalvino.IInternalOptions)e).GetOption("KeyOnly"));
 					e.Accept(t.Alice);
 				};
 			});

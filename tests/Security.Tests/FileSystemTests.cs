@@ -41,7 +41,7 @@ namespace Security.Tests
 		private static SessionFs Open(FileServer server, FileServerUser user)
 		{
 			var session = new ServerSession(new TestConnection());
-			var context = new ifprc(server, new SftpModule(), null, session, user);
+			var context = new ServerContext(server, new SftpModule(), null, session, user);
 			return user.GetSessionFileSystem(server, session, context);
 		}
 

@@ -1,5 +1,5 @@
 /*
- * Listens on one TCP endpoint and hands every accepted socket to its UserState (an iqhtq, the
+ * Listens on one TCP endpoint and hands every accepted socket to its UserState (an IListenerHost, the
  * module host). Start and Stop may alternate; Close ends it for good. The accept loop logs
  * failures through the UserState and goes on until the listener is stopped.
  */
@@ -25,7 +25,7 @@ namespace Rebex.Net
 
 		/// <param name="endPoint">Endpoint to listen on.</param>
 		/// <param name="socket">An already bound socket to listen with, or null to create one on each start.</param>
-		/// <param name="userState">Receives the accepted sockets when it is an iqhtq.</param>
+		/// <param name="userState">Receives the accepted sockets when it is an IListenerHost.</param>
 		public RbxTcpListener(IPEndPoint endPoint, Socket socket, object userState)
 		{
 			this.endPoint = endPoint ?? throw new ArgumentNullException(nameof(endPoint));
@@ -130,7 +130,7 @@ namespace Rebex.Net
 		private async Task AcceptLoopAsync(Socket socket)
 		{
 			await Task.Yield();
-			iqhtq host = UserState as iqhtq;
+			IListenerHost host = UserState as IListenerHost;
 			while (true)
 			{
 				Socket client;
@@ -147,7 +147,7 @@ namespace Rebex.Net
 							return;
 						}
 					}
-					host?.fyrrm(LogLevel.Error, "Error while accepting connection.", ex);
+					host?.LogListenerEvent(LogLevel.Error, "Error while accepting connection.", ex);
 					await Task.Delay(100).ConfigureAwait(false);
 					continue;
 				}
@@ -168,16 +168,16 @@ namespace Rebex.Net
 					}
 					else if (UseOnlyOverlappedIO)
 					{
-						ltlue.urcox(host.ncofw(client));
+						TaskUtils.FireAndForget(host.HandOverSocketAsync(client));
 					}
 					else
 					{
-						host.cqbsw(client);
+						host.HandOverSocket(client);
 					}
 				}
 				catch (Exception ex)
 				{
-					host?.fyrrm(LogLevel.Error, "Error while handing over accepted connection.", ex);
+					host?.LogListenerEvent(LogLevel.Error, "Error while handing over accepted connection.", ex);
 					client.Close();
 				}
 			}

@@ -34,7 +34,7 @@ namespace Rebex.Net
         private long remoteWindow;
         private int remoteMaxPacket;
         private int localWindow;
-        private mbpbc handler;
+        private IAsyncSubSystem handler;
         private TaskCompletionSource<bool> windowChanged = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         private bool eofSent;
         private bool closeSent;
@@ -101,7 +101,7 @@ namespace Rebex.Net
         /// <summary>
         /// Binds a handler that already exists when the channel opens (tunnels).
         /// </summary>
-        internal void SetHandler(mbpbc channelHandler)
+        internal void SetHandler(IAsyncSubSystem channelHandler)
         {
             handler = channelHandler;
         }
@@ -293,7 +293,7 @@ namespace Rebex.Net
                     }
                 case MsgEof:
                     {
-                        mbpbc current;
+                        IAsyncSubSystem current;
                         lock (sync)
                         {
                             current = handler;
@@ -342,7 +342,7 @@ namespace Rebex.Net
             byte[] chunk = ReceiveBufferPool.Shared.Rent(length);
             Buffer.BlockCopy(source.SegmentArray, source.SegmentOffset, chunk, 0, length);
             ArraySequence<byte> data = new ArraySequence<byte>(chunk, 0, length);
-            mbpbc current;
+            IAsyncSubSystem current;
             lock (sync)
             {
                 localWindow -= length;
@@ -363,7 +363,7 @@ namespace Rebex.Net
         private async Task ReceiveCloseAsync()
         {
             bool answer;
-            mbpbc current;
+            IAsyncSubSystem current;
             lock (sync)
             {
                 closeReceived = true;
@@ -379,7 +379,7 @@ namespace Rebex.Net
             connection.Forget(this);
             if (current != null)
             {
-                ltlue.urcox(StopHandlerAsync(current));
+                TaskUtils.FireAndForget(StopHandlerAsync(current));
             }
         }
 
@@ -388,7 +388,7 @@ namespace Rebex.Net
         /// </summary>
         internal Task AbortAsync()
         {
-            mbpbc current;
+            IAsyncSubSystem current;
             lock (sync)
             {
                 if (aborted)
@@ -402,7 +402,7 @@ namespace Rebex.Net
             return current != null ? StopHandlerAsync(current) : Task.CompletedTask;
         }
 
-        private async Task StopHandlerAsync(mbpbc current)
+        private async Task StopHandlerAsync(IAsyncSubSystem current)
         {
             try
             {
@@ -473,7 +473,7 @@ namespace Rebex.Net
         private async Task<bool> StartHandlerAsync(string subsystem, string command, bool wantReply)
         {
             string error;
-            mbpbc created = connection.User.OpenSubsystemChannel(subsystem, command, out error);
+            IAsyncSubSystem created = connection.User.OpenSubsystemChannel(subsystem, command, out error);
             if (created == null)
             {
                 connection.Transport.Log(LogLevel.Info, "Channel {0}: {1}", localId, error);
@@ -502,7 +502,7 @@ namespace Rebex.Net
                 await SendSimpleAsync(MsgSuccess).ConfigureAwait(false);
             }
             // Not awaited: a shell's start may run until its command ends.
-            ltlue.urcox(RunHandlerAsync(created));
+            TaskUtils.FireAndForget(RunHandlerAsync(created));
             if (data != null)
             {
                 foreach (ArraySequence<byte> chunk in data)
@@ -521,7 +521,7 @@ namespace Rebex.Net
         /// <summary>
         /// Starts the handler; a failed start closes the channel.
         /// </summary>
-        internal async Task RunHandlerAsync(mbpbc current)
+        internal async Task RunHandlerAsync(IAsyncSubSystem current)
         {
             try
             {

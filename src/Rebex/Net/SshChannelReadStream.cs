@@ -1,8 +1,8 @@
 /*
  * Receive side of a channel as a Stream: the channel handler puts received data in (TryAddData) and
  * marks the end of input (TrySetEndOfInput); Read waits for data and returns 0 at the end. FreeSpace is the free
- * space, which becomes the client's window. With ohzrg.ijqpc each read tells the owner that space
- * was freed; with ohzrg.mmxlc a stopped stream reads as ended instead of throwing.
+ * space, which becomes the client's window. With ChannelStreamOptions.NotifyDataConsumed each read tells the owner that space
+ * was freed; with ChannelStreamOptions.QuietWhenStopped a stopped stream reads as ended instead of throwing.
  */
 using System;
 using System.Collections.Generic;
@@ -18,7 +18,7 @@ namespace Rebex.Net
     {
         private readonly int capacity;
         private readonly ObjectLogger logger;
-        private readonly ohzrg flags;
+        private readonly ChannelStreamOptions flags;
         private readonly object sync = new object();
         private readonly LinkedList<ArraySegment<byte>> chunks = new LinkedList<ArraySegment<byte>>();
         private TaskCompletionSource<bool> changed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -27,7 +27,7 @@ namespace Rebex.Net
         private bool stopped;
         private IStopRequestHandler owner;
 
-        public SshChannelReadStream(int capacity, ObjectLogger logger, ohzrg flags)
+        public SshChannelReadStream(int capacity, ObjectLogger logger, ChannelStreamOptions flags)
         {
             this.capacity = capacity;
             this.logger = logger;
@@ -108,7 +108,7 @@ namespace Rebex.Net
                 {
                     if (stopped)
                     {
-                        if ((flags & ohzrg.mmxlc) != 0)
+                        if ((flags & ChannelStreamOptions.QuietWhenStopped) != 0)
                         {
                             return 0;
                         }
@@ -138,9 +138,9 @@ namespace Rebex.Net
                 }
                 await wait.WaitAsync(cancellationToken).ConfigureAwait(false);
             }
-            if (read > 0 && (flags & ohzrg.ijqpc) != 0 && owner != null)
+            if (read > 0 && (flags & ChannelStreamOptions.NotifyDataConsumed) != 0 && owner != null)
             {
-                ltlue.urcox(owner.OnDataConsumedAsync());
+                TaskUtils.FireAndForget(owner.OnDataConsumedAsync());
             }
             return read;
         }

@@ -1,7 +1,7 @@
 /*
  * Send side of a channel as a Stream: each write goes out as channel data (kind -1) or extended
  * data of type kind (1 = stderr), waiting for the client's window. A failed send asks the owner to
- * stop; with ohzrg.mmxlc writes after a stop or a failure are dropped instead of throwing.
+ * stop; with ChannelStreamOptions.QuietWhenStopped writes after a stop or a failure are dropped instead of throwing.
  */
 using System;
 using System.IO;
@@ -15,12 +15,12 @@ namespace Rebex.Net
     {
         private readonly IOutgoingChannel channel;
         private readonly IStopRequestHandler owner;
-        private readonly ohzrg flags;
+        private readonly ChannelStreamOptions flags;
         private readonly int kind;
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
         private int stopped;
 
-        public SshChannelWriteStream(IOutgoingChannel channel, IStopRequestHandler owner, OneShotLatch state, ohzrg flags, int kind)
+        public SshChannelWriteStream(IOutgoingChannel channel, IStopRequestHandler owner, OneShotLatch state, ChannelStreamOptions flags, int kind)
         {
             this.channel = channel;
             this.owner = owner;
@@ -30,7 +30,7 @@ namespace Rebex.Net
 
         public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
-            bool quiet = (flags & ohzrg.mmxlc) != 0;
+            bool quiet = (flags & ChannelStreamOptions.QuietWhenStopped) != 0;
             if (Volatile.Read(ref stopped) != 0)
             {
                 if (quiet)
@@ -57,7 +57,7 @@ namespace Rebex.Net
             {
                 if (owner != null)
                 {
-                    ltlue.urcox(owner.StopAsync(this));
+                    TaskUtils.FireAndForget(owner.StopAsync(this));
                 }
                 if (!quiet || cancellationToken.IsCancellationRequested)
                 {

@@ -3,7 +3,7 @@
  * password, public key and handle. The handler calls Accept with a user, AcceptPartially to
  * confirm the credentials without logging in (SSH), or Reject. acceptedUser stays null until the
  * handler accepts, so doing nothing rejects. Signature details are readable as named options
- * through dktgt, but setting an option always throws.
+ * through IInternalOptions, but setting an option always throws.
  */
 using System;
 using Rebex.Net.Servers.Core;
@@ -13,7 +13,7 @@ namespace Rebex.Net.Servers
 	/// <summary>
 	/// Provides data for the AuthenticationBasic event.
 	/// </summary>
-	public class AuthenticationEventArgs : AuthenticationBaseEventArgs, dalvino.dktgt
+	public class AuthenticationEventArgs : AuthenticationBaseEventArgs, dalvino.IInternalOptions
 	{
 		readonly Core.Server.AuthenticationCredentials m_authData;
 		Rebex.Security.Certificates.CertificateChain m_certificate;
@@ -166,10 +166,10 @@ namespace Rebex.Net.Servers
 
 		const string KeyAlgorithmOption = "KeyAlgorithmId";
 
-		object dalvino.dktgt.pblem(string name)
+		object dalvino.IInternalOptions.GetOption(string name)
 		{
 			// Named options map to fields of the authentication data. Unknown names return null,
-			// while PreAuthenticationEventArgs returns dalvino.aigwe.axuvz for them.
+			// while PreAuthenticationEventArgs returns dalvino.UnsupportedOption.Value for them.
 			switch (name)
 			{
 				case KeyOnlyOption:
@@ -193,7 +193,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void dalvino.dktgt.clxwz(string name, object value)
+		void dalvino.IInternalOptions.SetOption(string name, object value)
 		{
 			// Options on this event are read-only.
 			throw new NotSupportedException();

@@ -104,7 +104,7 @@ namespace Rebex.Net.Servers
 			// Ports must be 1 to 65535, so 0 and negative values are rejected; the private filter
 			// uses -1 to mean any port.
 			if (port <= 0 || port > 65535)
-				throw dalvino.yhhcy.hjtkz("port", port, "Invalid port.");
+				throw dalvino.CoreHelpers.CreateInvalidParameterException("port", port, "Invalid port.");
 
 			return GetBindings(null, port, null);
 		}

@@ -33,7 +33,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the remote (client) endpoint IP address for the connection.
 		/// </summary>
-		public IPAddress ClientAddress { get { return dalvino.fichz.qgfls(m_clientEndPoint); } }
+		public IPAddress ClientAddress { get { return dalvino.EndPointHelper.GetAddress(m_clientEndPoint); } }
 		/// <summary>
 		/// Gets the remote (client) endpoint for the connection.
 		/// </summary>
@@ -41,7 +41,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the local (server) endpoint IP address for the connection.
 		/// </summary>
-		public IPAddress ServerAddress { get { return dalvino.fichz.qgfls(m_serverEndPoint); } }
+		public IPAddress ServerAddress { get { return dalvino.EndPointHelper.GetAddress(m_serverEndPoint); } }
 		/// <summary>
 		/// Gets the local (server) endpoint for the connection.
 		/// </summary>

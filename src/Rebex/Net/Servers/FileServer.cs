@@ -19,6 +19,7 @@ using Rebex.Net;
 using Rebex.Net.Servers;
 using Rebex.Net.Servers.Core;
 using Rebex.Net.Servers.Ftp;
+using dalvino;
 
 namespace Rebex.Net.Servers
 {
@@ -102,7 +103,7 @@ namespace Rebex.Net.Servers
 			// added.
 			if (modules == null)
 				throw new ArgumentException("Collection cannot be empty.");
-			FileServerModuleHost host = new FileServerModuleHost(this);
+			SshModuleHost host = new SshModuleHost(this);
 			AddModuleHost(host);
 			foreach (FileServerProtocol p in modules)
 			{

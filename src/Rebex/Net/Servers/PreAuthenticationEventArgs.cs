@@ -2,7 +2,7 @@
  * Holds the decision made before credentials are checked. The allowed methods are fixed at
  * construction, and the object starts rejected with AcceptedMethods None. The handler narrows the
  * methods with Accept, or skips checking with AcceptWithoutAuthentication, which sets External and
- * supplies the user. If it does nothing, the attempt stays rejected. Through the dktgt interface,
+ * supplies the user. If it does nothing, the attempt stays rejected. Through the IInternalOptions interface,
  * one string-keyed option holds the SSH authentication method, which defaults to Any.
  */
 using System;
@@ -13,7 +13,7 @@ namespace Rebex.Net.Servers
 	/// <summary>
 	/// Provides data for the PreAuthentication event.
 	/// </summary>
-	public class PreAuthenticationEventArgs : AuthenticationBaseEventArgs, dalvino.dktgt
+	public class PreAuthenticationEventArgs : AuthenticationBaseEventArgs, dalvino.IInternalOptions
 	{
 		/// <summary>
 		/// Fixed at construction; it caps every Accept call.
@@ -159,11 +159,11 @@ namespace Rebex.Net.Servers
 			private set { m_sshAuthMethod = value; }
 		}
 
-		object dalvino.dktgt.pblem(string name)
+		object dalvino.IInternalOptions.GetOption(string name)
 		{
-			// Any name other than SshAuthenticationMethods yields dalvino.aigwe.axuvz, not null.
+			// Any name other than SshAuthenticationMethods yields dalvino.UnsupportedOption.Value, not null.
 			if (name != SshAuthenticationMethodsKey)
-				return dalvino.aigwe.axuvz;
+				return dalvino.UnsupportedOption.Value;
 			return SshAuthMethod;
 		}
 
@@ -171,7 +171,7 @@ namespace Rebex.Net.Servers
 		/// Only the SshAuthenticationMethods key is writable. A value of another type throws
 		/// ArgumentException, and any other name throws InvalidOperationException.
 		/// </summary>
-		void dalvino.dktgt.clxwz(string name, object value)
+		void dalvino.IInternalOptions.SetOption(string name, object value)
 		{
 			if (name == SshAuthenticationMethodsKey)
 			{

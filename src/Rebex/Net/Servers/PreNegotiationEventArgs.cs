@@ -39,7 +39,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the local (server) endpoint IP address for the connection.
 		/// </summary>
-		public IPAddress ServerAddress { get { return dalvino.fichz.qgfls(m_localEndPoint); } }
+		public IPAddress ServerAddress { get { return dalvino.EndPointHelper.GetAddress(m_localEndPoint); } }
 		/// <summary>
 		/// Gets the remote (client) endpoint for the connection.
 		/// </summary>
@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the remote (client) endpoint IP address for the connection.
 		/// </summary>
-		public IPAddress ClientAddress { get { return dalvino.fichz.qgfls(m_remoteEndPoint); } }
+		public IPAddress ClientAddress { get { return dalvino.EndPointHelper.GetAddress(m_remoteEndPoint); } }
 		/// <summary>
 		/// Gets the remote (client) software identifier.
 		/// </summary>

@@ -35,10 +35,10 @@ namespace Rebex.Net.Servers
       internal IDisposable SetCurrent()
       {
          EnsureNoForeignSession();
-         // When the slot is empty, a tzhqn holding this session and the slot is returned. When
-         // this session is already attached, default(wqtka) is returned instead, so nested calls
+         // When the slot is empty, a ThreadLocalScope holding this session and the slot is returned. When
+         // this session is already attached, default(EmptyScope) is returned instead, so nested calls
          // do not own the slot again.
-         return currentSession.Value == null ? new tzhqn<ServerSession>(this, currentSession) : (IDisposable)default(wqtka);
+         return currentSession.Value == null ? new ThreadLocalScope<ServerSession>(this, currentSession) : (IDisposable)default(EmptyScope);
       }
 
       /// <summary>
@@ -125,7 +125,7 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets the IP address of the remote client to which the session is connected.
       /// </summary>
-      public IPAddress ClientAddress => fichz.qgfls(Connection.RemoteEndPoint);
+      public IPAddress ClientAddress => EndPointHelper.GetAddress(Connection.RemoteEndPoint);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the remote connected client
@@ -135,7 +135,7 @@ namespace Rebex.Net.Servers
       /// <summary>
       /// Gets the IP address of the server to which the session is connected from the client.
       /// </summary>
-      public IPAddress ServerAddress => fichz.qgfls(Connection.LocalEndPoint);
+      public IPAddress ServerAddress => EndPointHelper.GetAddress(Connection.LocalEndPoint);
 
       /// <summary>
       /// Gets the <see cref="EndPoint"/> of the server to which the session is connected from the client
@@ -169,9 +169,9 @@ namespace Rebex.Net.Servers
       /// </summary>
       public void Close()
       {
-         // Runs CloseAsync and passes the resulting task to ltlue.hsqne, giving synchronous
+         // Runs CloseAsync and passes the resulting task to TaskUtils.ForceSynchronous, giving synchronous
          // callers the same close path.
-         ltlue.hsqne(this.CloseAsync());
+         TaskUtils.ForceSynchronous(this.CloseAsync());
       }
 
       public async Task CloseAsync()

@@ -197,7 +197,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await ltlue.qmzbh(handlerTask, false);
+						await TaskUtils.ConfigureAwait(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -280,7 +280,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await ltlue.qmzbh(handlerTask, false);
+						await TaskUtils.ConfigureAwait(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -341,7 +341,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					try
 					{
-						await ltlue.qmzbh(handlerTask, false);
+						await TaskUtils.ConfigureAwait(handlerTask, false);
 					}
 					catch (Exception ex)
 					{
@@ -755,7 +755,7 @@ namespace Rebex.Net.Servers.Core
 				StartCore();
 				foreach (var listener in endpoints.Values)
 				{
-					await ltlue.qmzbh(StartListenerAsync(listener), false);
+					await TaskUtils.ConfigureAwait(StartListenerAsync(listener), false);
 				}
 				started = true;
 				Log(LogLevel.Info, "Server started.");
@@ -780,7 +780,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (listener.Active)
 					{
-						await ltlue.qmzbh(StopListenerAsync(listener), false);
+						await TaskUtils.ConfigureAwait(StopListenerAsync(listener), false);
 					}
 				}
 				catch (Exception ex)
@@ -814,7 +814,7 @@ namespace Rebex.Net.Servers.Core
 				StartCore();
 				foreach (var binding in endpoints.Values)
 				{
-					ltlue.hsqne(StartListenerAsync(binding));
+					TaskUtils.ForceSynchronous(StartListenerAsync(binding));
 				}
 				started = true;
 				Log(LogLevel.Info, "Server started.");
@@ -827,7 +827,7 @@ namespace Rebex.Net.Servers.Core
 					{
 						if (binding.Active)
 						{
-							ltlue.hsqne(StopListenerAsync(binding));
+							TaskUtils.ForceSynchronous(StopListenerAsync(binding));
 						}
 					}
 					lock (lock_sync)
@@ -953,7 +953,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				try
 				{
-					ltlue.hsqne(StopListenerAsync(listener.Value));
+					TaskUtils.ForceSynchronous(StopListenerAsync(listener.Value));
 				}
 				catch (Exception ex)
 				{
@@ -1017,7 +1017,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				try
 				{
-					await ltlue.qmzbh(StopListenerAsync(listener.Value), false);
+					await TaskUtils.ConfigureAwait(StopListenerAsync(listener.Value), false);
 				}
 				catch (Exception ex)
 				{
@@ -1045,7 +1045,7 @@ namespace Rebex.Net.Servers.Core
 				// from its own Exception. A cancellation is ignored.
 				try
 				{
-					await ltlue.qmzbh(TaskEx.WhenAll(tasks), false);
+					await TaskUtils.ConfigureAwait(TaskEx.WhenAll(tasks), false);
 				}
 				catch (OperationCanceledException)
 				{
@@ -1082,14 +1082,14 @@ namespace Rebex.Net.Servers.Core
 				return;
 			}
 
-			await ltlue.qmzbh(listener.StopAsync(), false);
+			await TaskUtils.ConfigureAwait(listener.StopAsync(), false);
 
 			Log(LogLevel.Info, "No longer listening for connections at {0}.", listener.Port);
 		}
 
 		async Task StartListenerAsync(RbxTcpListener listener)
 		{
-			await ltlue.qmzbh(listener.StartAsync(), false);
+			await TaskUtils.ConfigureAwait(listener.StartAsync(), false);
 
 			// The log line names only the listener's port, not its address.
 			Log(LogLevel.Info, "Listening for connections at {0}.", listener.Port);
@@ -1135,7 +1135,7 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var listener in listeners.Values)
 			{
-				ltlue.hsqne(ltlue.dxmry(listener.CloseAsync()));
+				TaskUtils.ForceSynchronous(TaskUtils.IgnoreExceptions(listener.CloseAsync()));
 			}
 			foreach (var host in hosts)
 			{
@@ -1176,14 +1176,14 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var listener in listeners.Values)
 			{
-				tasks.Add(ltlue.dxmry(listener.CloseAsync()));
+				tasks.Add(TaskUtils.IgnoreExceptions(listener.CloseAsync()));
 			}
 			foreach (var host in hosts)
 			{
-				tasks.Add(ltlue.dxmry(host.DisposeAsync()));
+				tasks.Add(TaskUtils.IgnoreExceptions(host.DisposeAsync()));
 			}
 
-			await ltlue.qmzbh(TaskEx.WhenAll(tasks), false);
+			await TaskUtils.ConfigureAwait(TaskEx.WhenAll(tasks), false);
 
 			hosts.Clear();
 			listeners.Clear();
@@ -1229,7 +1229,7 @@ namespace Rebex.Net.Servers.Core
 		public void Bind(IPEndPoint endPoint, ServerModule module)
 		{
 			// Blocks the calling thread on BindInternal, which does the null checks.
-			ltlue.hsqne(BindInternal(endPoint, module));
+			TaskUtils.ForceSynchronous(BindInternal(endPoint, module));
 		}
 
 		/// <summary>
@@ -1239,7 +1239,7 @@ namespace Rebex.Net.Servers.Core
 		/// <param name="module">Module to be bound.</param>
 		public async Task BindAsync(IPEndPoint endPoint, ServerModule module)
 		{
-			await ltlue.qmzbh(BindInternal(endPoint, module), false);
+			await TaskUtils.ConfigureAwait(BindInternal(endPoint, module), false);
 		}
 
 		/// <summary>
@@ -1251,7 +1251,7 @@ namespace Rebex.Net.Servers.Core
 			if (module == null)
 				throw new ArgumentNullException(nameof(module));
 
-			await ltlue.qmzbh(BindInternal(new IPEndPoint(IPAddress.Any, module.GetDefaultPort()), module), false);
+			await TaskUtils.ConfigureAwait(BindInternal(new IPEndPoint(IPAddress.Any, module.GetDefaultPort()), module), false);
 		}
 
 		/// <summary>
@@ -1264,7 +1264,7 @@ namespace Rebex.Net.Servers.Core
 			if (module == null)
 				throw new ArgumentNullException(nameof(module));
 
-			await ltlue.qmzbh(BindInternal(new IPEndPoint(IPAddress.Any, port), module), false);
+			await TaskUtils.ConfigureAwait(BindInternal(new IPEndPoint(IPAddress.Any, port), module), false);
 		}
 
 
@@ -1286,7 +1286,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Module is not bound.");
 			}
 
-			ltlue.hsqne(UnbindAsync(bindings));
+			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1306,7 +1306,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Endpoint is not bound.");
 			}
 
-			ltlue.hsqne(UnbindAsync(bindings));
+			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1326,7 +1326,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Address is not bound.");
 			}
 
-			ltlue.hsqne(UnbindAsync(bindings));
+			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1338,7 +1338,7 @@ namespace Rebex.Net.Servers.Core
 			if (port <= 0 || port > 0xFFFF)
 			{
 				// Valid ports are 1 through 65535, so 0 or 70000 throw before any lookup.
-				throw yhhcy.hjtkz("port", port, "Invalid port.");
+				throw CoreHelpers.CreateInvalidParameterException("port", port, "Invalid port.");
 			}
 
 			var bindings = bindingCollection.GetBindings(port);
@@ -1347,7 +1347,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Port is not bound.");
 			}
 
-			ltlue.hsqne(UnbindAsync(bindings));
+			TaskUtils.ForceSynchronous(UnbindAsync(bindings));
 		}
 
 		/// <summary>
@@ -1361,7 +1361,7 @@ namespace Rebex.Net.Servers.Core
 			var currentBindings = bindingCollection.Clone();
 			if (currentBindings.Count > 0)
 			{
-				ltlue.hsqne(UnbindAsync(currentBindings));
+				TaskUtils.ForceSynchronous(UnbindAsync(currentBindings));
 			}
 		}
 
@@ -1373,7 +1373,7 @@ namespace Rebex.Net.Servers.Core
 			var currentBindings = bindingCollection.Clone();
 			if (currentBindings.Count > 0)
 			{
-				await ltlue.qmzbh(UnbindAsync(currentBindings), false);
+				await TaskUtils.ConfigureAwait(UnbindAsync(currentBindings), false);
 			}
 		}
 
@@ -1394,7 +1394,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Module is not bound.");
 			}
 
-			await ltlue.qmzbh(UnbindAsync(bindings), false);
+			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1414,7 +1414,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Endpoint is not bound.");
 			}
 
-			await ltlue.qmzbh(UnbindAsync(bindings), false);
+			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1434,7 +1434,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Address is not bound.");
 			}
 
-			await ltlue.qmzbh(UnbindAsync(bindings), false);
+			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1445,7 +1445,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (port <= 0 || port > 0xFFFF)
 			{
-				throw yhhcy.hjtkz("port", port, "Invalid port.");
+				throw CoreHelpers.CreateInvalidParameterException("port", port, "Invalid port.");
 			}
 
 			var bindings = bindingCollection.GetBindings(port);
@@ -1454,7 +1454,7 @@ namespace Rebex.Net.Servers.Core
 				throw new InvalidOperationException("Port is not bound.");
 			}
 
-			await ltlue.qmzbh(UnbindAsync(bindings), false);
+			await TaskUtils.ConfigureAwait(UnbindAsync(bindings), false);
 		}
 
 		/// <summary>
@@ -1504,11 +1504,11 @@ namespace Rebex.Net.Servers.Core
 				RbxTcpListener removed;
 				endpoints.TryRemove(endPoint, out removed);
 
-				await ltlue.qmzbh(listener.CloseAsync(), false);
+				await TaskUtils.ConfigureAwait(listener.CloseAsync(), false);
 
 				Log(LogLevel.Info, "No longer listening for connections at {0}.", listener.Port);
 
-				await ltlue.qmzbh(moduleHost.DisposeAsync(), false);
+				await TaskUtils.ConfigureAwait(moduleHost.DisposeAsync(), false);
 			}
 		}
 
@@ -1563,8 +1563,8 @@ namespace Rebex.Net.Servers.Core
 				}
 				else
 				{
-					await ltlue.qmzbh(newListener.CloseAsync(), false);
-					await ltlue.qmzbh(moduleHost.DisposeAsync(), false);
+					await TaskUtils.ConfigureAwait(newListener.CloseAsync(), false);
+					await TaskUtils.ConfigureAwait(moduleHost.DisposeAsync(), false);
 				}
 			}
 
@@ -1582,7 +1582,7 @@ namespace Rebex.Net.Servers.Core
 			// whatever state it already had.
 			if (!addEndpoint && running)
 			{
-				await ltlue.qmzbh(StartListenerAsync(listener), false);
+				await TaskUtils.ConfigureAwait(StartListenerAsync(listener), false);
 			}
 		}
 

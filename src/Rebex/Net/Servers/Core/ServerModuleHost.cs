@@ -1,7 +1,7 @@
 /*
  * Base for a protocol host that receives client connections and dispatches them to its registered
- * modules. Connections arrive as sockets, through Accept or the iqhtq entry points, or as streams
- * wrapped in epena, and are handed to the abstract AcceptConnection or AcceptChannel that a derived host implements.
+ * modules. Connections arrive as sockets, through Accept or the IListenerHost entry points, or as streams
+ * wrapped in StreamChannel, and are handed to the abstract AcceptConnection or AcceptChannel that a derived host implements.
  * Modules are kept in one collection used by Add, Remove and HasModules, while the virtual forwarding
  * and subsystem hooks refuse by default. Disposal runs once across Dispose and DisposeAsync,
  * guarded by an interlocked counter, and ends by passing the host to the owning Server's
@@ -21,13 +21,13 @@ using dalvino;
 
 namespace Rebex.Net.Servers.Core
 {
-    public abstract class ServerModuleHost : iqhtq, IDisposable, IDisposableAsync
+    public abstract class ServerModuleHost : IListenerHost, IDisposable, IDisposableAsync
     {
         /// <summary>
         /// One shared task holding the administratively-prohibited result, returned by the default
         /// OpenOutgoingTunnelAsync so every refusal reuses the same instance.
         /// </summary>
-        private static readonly Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> ProhibitedOpenResult = TaskEx.FromResult(new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED));
+        private static readonly Task<ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>> ProhibitedOpenResult = TaskEx.FromResult(new ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED));
 
         private const int Disposed = 1;
 
@@ -35,7 +35,7 @@ namespace Rebex.Net.Servers.Core
 
         private readonly Server owner;
 
-        private readonly euldy<ServerModule> modules;
+        private readonly SynchronizedList<ServerModule> modules;
 
         /// <summary>
         /// Counts dispose calls: 0 means live, the first Interlocked increment makes it 1, and any
@@ -56,29 +56,29 @@ namespace Rebex.Net.Servers.Core
         protected ServerModuleHost(Server server)
         {
             owner = server;
-            modules = new euldy<ServerModule>();
+            modules = new SynchronizedList<ServerModule>();
             disposeState = NotDisposed;
         }
 
         /// <summary>
-        /// True when the module collection's dazsl is above zero.
+        /// True when the module collection's Count is above zero.
         /// </summary>
         internal bool HasModules
         {
             get
             {
-                return modules.dazsl > 0;
+                return modules.Count > 0;
             }
         }
 
         protected internal virtual void Add(ServerModule module)
         {
-            modules.grwbf(module);
+            modules.Add(module);
         }
 
         protected internal virtual bool Remove(ServerModule module)
         {
-            return modules.iohww(module);
+            return modules.Remove(module);
         }
 
         internal virtual void AcceptSocket(Socket socket)
@@ -88,7 +88,7 @@ namespace Rebex.Net.Servers.Core
             AcceptConnection(socket, socket.LocalEndPoint, socket.RemoteEndPoint);
         }
 
-        void iqhtq.cqbsw(Socket socket)
+        void IListenerHost.HandOverSocket(Socket socket)
         {
             AcceptSocket(socket);
         }
@@ -153,12 +153,12 @@ namespace Rebex.Net.Servers.Core
             if (stream == null)
                 throw new ArgumentNullException("stream");
 
-            // The stream is wrapped in an epena channel. Unlike the socket overloads, null
+            // The stream is wrapped in an StreamChannel channel. Unlike the socket overloads, null
             // endpoints are passed on unchanged because a stream has no endpoints to fall back to.
-            AcceptChannel(new epena(stream), context, localEndPoint, remoteEndPoint);
+            AcceptChannel(new StreamChannel(stream), context, localEndPoint, remoteEndPoint);
         }
 
-        void iqhtq.fyrrm(LogLevel level, string message, Exception exception)
+        void IListenerHost.LogListenerEvent(LogLevel level, string message, Exception exception)
         {
             // With an exception, the message is logged through the owner's formatted call as "{0}
             // Exception: {1}". Otherwise it is logged as written.
@@ -172,7 +172,7 @@ namespace Rebex.Net.Servers.Core
             }
         }
 
-        Task iqhtq.ncofw(Socket socket)
+        Task IListenerHost.HandOverSocketAsync(Socket socket)
         {
             return AcceptSocketAsync(socket);
         }
@@ -185,7 +185,7 @@ namespace Rebex.Net.Servers.Core
             AcceptSocket(socket);
         }
 
-        internal virtual mbpbc OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
+        internal virtual IAsyncSubSystem OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
         {
             // Default for hosts without subsystems: it returns null with a message the caller can
             // report.
@@ -212,17 +212,17 @@ namespace Rebex.Net.Servers.Core
         {
         }
 
-        internal virtual aeilu CreateIncomingTunnelChannel(ServerSession session, Socket socket, int port)
+        internal virtual TunnelChannel CreateIncomingTunnelChannel(ServerSession session, Socket socket, int port)
         {
             return null;
         }
 
-        internal virtual Task<bool> StartListeningAsync(ServerUser user, ServerSession session, string address, int port, Func<mbpbc, Task> callback)
+        internal virtual Task<bool> StartListeningAsync(ServerUser user, ServerSession session, string address, int port, Func<IAsyncSubSystem, Task> callback)
         {
             return TaskEx.CompletedFalse;
         }
 
-        internal virtual Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string address, int port)
+        internal virtual Task<ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string address, int port)
         {
             return ProhibitedOpenResult;
         }
@@ -246,7 +246,7 @@ namespace Rebex.Net.Servers.Core
                 return;
             // The asynchronous cleanup finishes before Dispose(bool) and the owner notification,
             // which then run in the same order as in Dispose.
-            await ltlue.qmzbh(DisposeAsyncCore(), false);
+            await TaskUtils.ConfigureAwait(DisposeAsyncCore(), false);
             Dispose(false);
             owner.RemoveModuleHost(this);
             GC.SuppressFinalize(this);
@@ -255,7 +255,7 @@ namespace Rebex.Net.Servers.Core
         protected virtual async Task DisposeAsyncCore()
         {
             // By default the asynchronous cleanup is just the host's CloseSessionsAsync task.
-            await ltlue.qmzbh(CloseSessionsAsync(), false);
+            await TaskUtils.ConfigureAwait(CloseSessionsAsync(), false);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -3,7 +3,7 @@
  * duration and byte caps, keep-alive and idle timeouts, the pending-connection queue and socket
  * buffer sizes. The public setters validate their input and throw on values outside the allowed
  * set; most numeric limits accept 0 and -1 in addition to their minimum. Three options with no
- * public property are read and written by string name through the dktgt interface, which forwards
+ * public property are read and written by string name through the IInternalOptions interface, which forwards
  * to the virtual GetOption and SetOption. Defaults come from the internal constructor.
  */
 using System;
@@ -17,7 +17,7 @@ namespace Rebex.Net.Servers.Core
     /// <summary>
     /// Various settings that are common to all server protocols.
     /// </summary>
-    public class ServerSettings : dktgt
+    public class ServerSettings : IInternalOptions
     {
         /// <summary>
         /// Option names matched by GetOption and SetOption. Callers must pass them exactly, since matching
@@ -91,14 +91,14 @@ namespace Rebex.Net.Servers.Core
             maxAuthenticationDuration = 300;
         }
 
-        object dktgt.pblem(string optionName)
+        object IInternalOptions.GetOption(string optionName)
         {
             return GetOption(optionName);
         }
 
         internal virtual object GetOption(string optionName)
         {
-            // Any unlisted name returns aigwe.axuvz instead of throwing. Only SetOption rejects
+            // Any unlisted name returns UnsupportedOption.Value instead of throwing. Only SetOption rejects
             // unknown names.
             switch (optionName)
             {
@@ -118,11 +118,11 @@ namespace Rebex.Net.Servers.Core
 
                 default:
 
-                    return aigwe.axuvz;
+                    return UnsupportedOption.Value;
             }
         }
 
-        void dktgt.clxwz(string optionName, object value)
+        void IInternalOptions.SetOption(string optionName, object value)
         {
             SetOption(optionName, value);
         }
@@ -152,7 +152,7 @@ namespace Rebex.Net.Servers.Core
                         // or 16777216 throw and leave the current value unchanged.
                         if ((35000 > num) || (num > 16777215))
                         {
-                            throw yhhcy.hjtkz("value", value, "Argument is out of range of valid values.");
+                            throw CoreHelpers.CreateInvalidParameterException("value", value, "Argument is out of range of valid values.");
                         }
                         MaxPacketLength = num;
                         return;
@@ -255,7 +255,7 @@ namespace Rebex.Net.Servers.Core
                     maxAuthenticationDuration = value;
                     return;
                 }
-                throw yhhcy.hjtkz("value", value, "Invalid value.");
+                throw CoreHelpers.CreateInvalidParameterException("value", value, "Invalid value.");
             }
         }
 
@@ -310,7 +310,7 @@ namespace Rebex.Net.Servers.Core
                     maxSessionTransferredBytes = value;
                     return;
                 }
-                throw yhhcy.hjtkz("value", value, "Invalid value.");
+                throw CoreHelpers.CreateInvalidParameterException("value", value, "Invalid value.");
             }
         }
 
@@ -334,7 +334,7 @@ namespace Rebex.Net.Servers.Core
                     maxSessionDuration = value;
                     return;
                 }
-                throw yhhcy.hjtkz("value", value, "Invalid value.");
+                throw CoreHelpers.CreateInvalidParameterException("value", value, "Invalid value.");
             }
         }
 
@@ -356,7 +356,7 @@ namespace Rebex.Net.Servers.Core
                     keepAlivePeriod = value;
                     return;
                 }
-                throw yhhcy.hjtkz("value", value, "Invalid value.");
+                throw CoreHelpers.CreateInvalidParameterException("value", value, "Invalid value.");
             }
         }
 
@@ -377,7 +377,7 @@ namespace Rebex.Net.Servers.Core
                     maxIdleDuration = value;
                     return;
                 }
-                throw yhhcy.hjtkz("value", value, "Invalid value.");
+                throw CoreHelpers.CreateInvalidParameterException("value", value, "Invalid value.");
             }
         }
 
@@ -413,7 +413,7 @@ namespace Rebex.Net.Servers.Core
                 // Both ends are inclusive: 1 and 65535 are stored, while 0 or 65536 throw.
                 if (value < 1 || value > 65535)
                 {
-                    throw yhhcy.hjtkz("value", value, "Argument is out of range of valid values.");
+                    throw CoreHelpers.CreateInvalidParameterException("value", value, "Argument is out of range of valid values.");
                 }
                 maxPendingConnectionsQueueLength = value;
             }

@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
 
-        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
+        internal override IAsyncSubSystem CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             var fileSystem = context.GetFileSystem();

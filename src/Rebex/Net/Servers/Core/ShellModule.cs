@@ -62,7 +62,7 @@ namespace Rebex.Net.Servers.Core
             return name;
         }
 
-        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
+        internal override IAsyncSubSystem CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             // Users that are not a FileServerUser get ShellType.Empty here.

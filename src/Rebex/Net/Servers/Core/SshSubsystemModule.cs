@@ -1,7 +1,7 @@
 /*
  * Base for modules that run over an SSH connection as a named subsystem, each tagged with a
  * FileServerProtocol. A derived module implements CreateChannelHandler to build the per-session handler from an
- * IServerContext context, returning null when it cannot. All such modules report port 22 and get a doyhu
+ * IServerContext context, returning null when it cannot. All such modules report port 22 and get a SshModuleHost
  * host, which CreateHost builds only for a FileServer.
  */
 using System;
@@ -70,7 +70,7 @@ namespace Rebex.Net.Servers.Core
         /// In the modules shown, null means no handler was built, with errorMessage either set to a
         /// reason or left null.
         /// </summary>
-        internal abstract mbpbc CreateChannelHandler(IServerContext context, out string errorMessage);
+        internal abstract IAsyncSubSystem CreateChannelHandler(IServerContext context, out string errorMessage);
 
         /// <summary>
         /// Gets the default port - 22.
@@ -96,7 +96,7 @@ namespace Rebex.Net.Servers.Core
         {
             // Any other Server type is refused with NotSupportedException.
             if (server is FileServer fileServer)
-                return new doyhu(fileServer);
+                return new SshModuleHost(fileServer);
 
             throw new NotSupportedException("SshModuleHost is only suitable for FileServer object.");
         }

@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers.Core
         {
         }
         
-        internal override mbpbc CreateChannelHandler(IServerContext context, out string errorMessage)
+        internal override IAsyncSubSystem CreateChannelHandler(IServerContext context, out string errorMessage)
         {
             errorMessage = null;
             return null; // not supported

@@ -7,9 +7,9 @@ namespace dalvino
 	/// <summary>
 	/// A connected socket as a stream and a session channel; disposing it closes the socket.
 	/// </summary>
-	internal class zoxlp : NetworkStream, ISessionChannel
+	internal class SocketChannel : NetworkStream, ISessionChannel
 	{
-		public zoxlp(Socket socket)
+		public SocketChannel(Socket socket)
 			: base(socket, true)
 		{
 		}

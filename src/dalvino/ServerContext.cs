@@ -16,7 +16,7 @@ using Rebex.Net.Servers.Core;
 
 namespace dalvino
 {
-    internal class ifprc : IServerContext
+    internal class ServerContext : IServerContext
     {
         private readonly string userName;
 
@@ -39,11 +39,11 @@ namespace dalvino
         private readonly ILogWriter logWriter;
 
         /// <summary>
-        /// Shared by all instances and changed only through Interlocked in jgdfr.
+        /// Shared by all instances and changed only through Interlocked in NextId.
         /// </summary>
         private static int lastId;
 
-        public int ettmj
+        public int Id
         {
             get
             {
@@ -51,11 +51,11 @@ namespace dalvino
             }
         }
 
-        public ifprc(Server server, ServerModule serverModule, ServerModuleHost host, ServerSession serverSession, ServerUser serverUser)
+        public ServerContext(Server server, ServerModule serverModule, ServerModuleHost host, ServerSession serverSession, ServerUser serverUser)
         {
             // The first instance created in the process gets id 1, the next gets 2, and so on,
             // even across threads.
-            id = jgdfr();
+            id = NextId();
             fileServer = server as FileServer;
             module = serverModule;
             moduleHost = host;
@@ -76,7 +76,7 @@ namespace dalvino
             encoding = System.Text.Encoding.UTF8;
         }
 
-        public static int jgdfr()
+        public static int NextId()
         {
             return Interlocked.Increment(ref lastId);
         }

@@ -3,10 +3,10 @@ namespace dalvino
 	/// <summary>
 	/// Reads and writes options that have no public property, by name.
 	/// </summary>
-	internal interface dktgt
+	internal interface IInternalOptions
 	{
-		object pblem(string name);
+		object GetOption(string name);
 
-		void clxwz(string name, object value);
+		void SetOption(string name, object value);
 	}
 }

@@ -7,11 +7,11 @@ namespace dalvino
 	/// <summary>
 	/// A caller's connected stream as a session channel; disposing it disposes the stream.
 	/// </summary>
-	internal class epena : ISessionChannel
+	internal class StreamChannel : ISessionChannel
 	{
 		private readonly Stream stream;
 
-		public epena(Stream stream)
+		public StreamChannel(Stream stream)
 		{
 			this.stream = stream ?? throw new ArgumentNullException("stream");
 		}

@@ -3,16 +3,16 @@ namespace dalvino
 	/// <summary>
 	/// Either a failure code (T1) or a result (T2), e.g. the outcome of opening a channel.
 	/// </summary>
-	internal struct vmtoo<T1, T2>
+	internal struct ErrorOrValue<T1, T2>
 	{
-		public vmtoo(T1 error)
+		public ErrorOrValue(T1 error)
 		{
 			Error = error;
 			Value = default(T2);
 			IsSuccess = false;
 		}
 
-		public vmtoo(T2 value)
+		public ErrorOrValue(T2 value)
 		{
 			Error = default(T1);
 			Value = value;
@@ -25,14 +25,14 @@ namespace dalvino
 
 		public T2 Value { get; }
 
-		public static implicit operator vmtoo<T1, T2>(T1 error)
+		public static implicit operator ErrorOrValue<T1, T2>(T1 error)
 		{
-			return new vmtoo<T1, T2>(error);
+			return new ErrorOrValue<T1, T2>(error);
 		}
 
-		public static implicit operator vmtoo<T1, T2>(T2 value)
+		public static implicit operator ErrorOrValue<T1, T2>(T2 value)
 		{
-			return new vmtoo<T1, T2>(value);
+			return new ErrorOrValue<T1, T2>(value);
 		}
 	}
 }

@@ -7,14 +7,14 @@ namespace dalvino
 	/// <summary>
 	/// Which SSH host key algorithm a certificate's key can serve.
 	/// </summary>
-	internal static class pgrsl
+	internal static class HostKeyCertificateHelper
 	{
 		/// <summary>
 		/// Whether the certificate's key serves as an x509v3 SSH host key.
 		/// </summary>
-		internal static bool pwydo(Certificate certificate) => GetAlgorithm(certificate) != SshHostKeyAlgorithm.None;
+		internal static bool IsSupported(Certificate certificate) => GetAlgorithm(certificate) != SshHostKeyAlgorithm.None;
 
-		internal static bool yksyh(Certificate certificate, SshHostKeyAlgorithm algorithm) => GetAlgorithm(certificate) == algorithm;
+		internal static bool HasAlgorithm(Certificate certificate, SshHostKeyAlgorithm algorithm) => GetAlgorithm(certificate) == algorithm;
 
 		private static SshHostKeyAlgorithm GetAlgorithm(Certificate certificate)
 		{

@@ -1,10 +1,10 @@
 namespace dalvino
 {
-	internal static class aigwe
+	internal static class UnsupportedOption
 	{
 		/// <summary>
 		/// Returned for an option name the object does not know.
 		/// </summary>
-		public static readonly object axuvz = new object();
+		public static readonly object Value = new object();
 	}
 }

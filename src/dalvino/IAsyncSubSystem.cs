@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-    internal interface mbpbc : IDisposableAsync
+    internal interface IAsyncSubSystem : IDisposableAsync
     {
         Task InitializeAsync(IOutgoingChannel channel, string argument);
 

@@ -8,34 +8,34 @@ using System.Threading.Tasks;
 
 namespace dalvino
 {
-	internal static class ltlue
+	internal static class TaskUtils
 	{
 		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
-		public static ConfiguredTaskAwaitable qmzbh(Task task, bool continueOnCapturedContext)
+		public static ConfiguredTaskAwaitable ConfigureAwait(Task task, bool continueOnCapturedContext)
 		{
 			return task.ConfigureAwait(continueOnCapturedContext);
 		}
 
 		/// <summary>Awaits the task with the given context capture (ConfigureAwait).</summary>
-		public static ConfiguredTaskAwaitable<T> aratg<T>(Task<T> task, bool continueOnCapturedContext)
+		public static ConfiguredTaskAwaitable<T> ConfigureAwait<T>(Task<T> task, bool continueOnCapturedContext)
 		{
 			return task.ConfigureAwait(continueOnCapturedContext);
 		}
 
 		/// <summary>Blocks until the task ends; rethrows its exception unwrapped.</summary>
-		public static void hsqne(Task task)
+		public static void ForceSynchronous(Task task)
 		{
 			task.GetAwaiter().GetResult();
 		}
 
 		/// <summary>Blocks until the task ends and returns its result.</summary>
-		public static T byiwv<T>(Task<T> task)
+		public static T ForceSynchronous<T>(Task<T> task)
 		{
 			return task.GetAwaiter().GetResult();
 		}
 
 		/// <summary>Lets the task run on without waiting; its exception is observed.</summary>
-		public static void urcox(Task task)
+		public static void FireAndForget(Task task)
 		{
 			if (task != null && !task.IsCompleted)
 			{
@@ -48,7 +48,7 @@ namespace dalvino
 		}
 
 		/// <summary>A task that completes when the given one does, never faulted or cancelled.</summary>
-		public static async Task dxmry(Task task)
+		public static async Task IgnoreExceptions(Task task)
 		{
 			try
 			{
@@ -61,13 +61,13 @@ namespace dalvino
 		}
 
 		/// <summary>Runs the action once the task has ended (in any state).</summary>
-		public static Task nvzlt(Task task, Action<Task> continuation)
+		public static Task ContinueWith(Task task, Action<Task> continuation)
 		{
 			return task.ContinueWith(continuation, TaskScheduler.Default);
 		}
 
 		/// <summary>The task of a continuation, ended with the continuation's own exception, if any.</summary>
-		public static async Task tgivz(Task task)
+		public static async Task Wrap(Task task)
 		{
 			await task.ConfigureAwait(false);
 		}

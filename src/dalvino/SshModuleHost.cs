@@ -26,7 +26,7 @@ using Rebex.Security.Cryptography;
 
 namespace dalvino
 {
-	internal class doyhu : ServerModuleHost
+	internal class SshModuleHost : ServerModuleHost
 	{
 		/// <summary>
 		/// Guards the snapshot-and-clear of sessions during shutdown and the nulling of that field
@@ -64,7 +64,7 @@ namespace dalvino
 		/// </summary>
 		private readonly ConcurrentDictionary<string, SshSubsystemModule> subsystems;
 
-		public doyhu(FileServer fileServer)
+		public SshModuleHost(FileServer fileServer)
 			: base(fileServer)
 		{
 			syncRoot = new object();
@@ -111,18 +111,18 @@ namespace dalvino
 		/// module's channel, or null with errorMessage set to the module's own message if it gave
 		/// one and a generic one otherwise; on success errorMessage is always null.
 		/// </summary>
-		internal override mbpbc OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
+		internal override IAsyncSubSystem OpenSubsystemChannel(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
 		{
 			if (subsystemName == null)
 			{
 				subsystemName = "shell";
 			}
-			mbpbc channel = null;
+			IAsyncSubSystem channel = null;
 			subsystems.TryGetValue(subsystemName, out var module);
 			if (module != null)
 			{
-				ifprc context = new ifprc(server, module, this, session, user);
-				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, context.ettmj);
+				ServerContext context = new ServerContext(server, module, this, session, user);
+				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, context.Id);
 				channel = module.CreateChannelHandler(context, out errorMessage);
 			}
 			else
@@ -165,7 +165,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// channelId stays 0 whenever the request is refused; a fresh id from ifprc.jgdfr is drawn
+		/// channelId stays 0 whenever the request is refused; a fresh id from ServerContext.NextId is drawn
 		/// only after TunnelRequestHandler.CanAcceptIncomingTunnel accepts the socket.
 		/// </summary>
 		internal override bool TryAcceptIncomingTunnel(ServerUser user, ServerSession session, Socket socket, out int channelId)
@@ -180,7 +180,7 @@ namespace dalvino
 			{
 				return false;
 			}
-			channelId = ifprc.jgdfr();
+			channelId = ServerContext.NextId();
 			return true;
 		}
 
@@ -205,22 +205,22 @@ namespace dalvino
 		/// Wraps an accepted reverse-tunnel socket in a "forwarded-tcpip" channel. Returns null
 		/// when no TunnelingModule is registered.
 		/// </summary>
-		internal override aeilu CreateIncomingTunnelChannel(ServerSession session, Socket socket, int channelId)
+		internal override TunnelChannel CreateIncomingTunnelChannel(ServerSession session, Socket socket, int channelId)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
 			{
 				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, channelId);
-				zoxlp input = new zoxlp(socket);
+				SocketChannel input = new SocketChannel(socket);
 				// The remote endpoint is read once and captured, so the close handler below logs
 				// and reports this value instead of reading the socket again.
 				EndPoint remoteEndPoint = socket.RemoteEndPoint;
-				aeilu tunnel = new aeilu("forwarded-tcpip", input, remoteEndPoint, channelId, typeof(TunnelingModule), server.LogWriter);
+				TunnelChannel tunnel = new TunnelChannel("forwarded-tcpip", input, remoteEndPoint, channelId, typeof(TunnelingModule), server.LogWriter);
 				Type moduleType = typeof(TunnelingModule);
 				string category = "Tunnel";
 				// On close, logs the attached error text if there is one, then raises the
 				// tunnel-closed event for this channel id.
-				tunnel.mfpny += (sender, e) =>
+				tunnel.Closed += (sender, e) =>
 				{
 					if (e.Value != null)
 					{
@@ -243,23 +243,23 @@ namespace dalvino
 		/// request is refused with SSH_OPEN_ADMINISTRATIVELY_PROHIBITED; otherwise a new channel id
 		/// is drawn and the open is delegated to TunnelRequestHandler.OpenOutgoingTunnelAsync.
 		/// </summary>
-		internal override async Task<vmtoo<SSH_OPEN_RESULT, mbpbc>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string host, int port)
+		internal override async Task<ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>> OpenOutgoingTunnelAsync(ServerUser user, ServerSession session, string host, int port)
 		{
 			subsystems.TryGetValue("tunneling", out var module);
 			if (module is TunnelingModule)
 			{
-				int id = ifprc.jgdfr();
+				int id = ServerContext.NextId();
 				server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Starting {0}({1}) subsystem.", module.GetType().Name, id);
-				return await ltlue.aratg(TunnelRequestHandler.OpenOutgoingTunnelAsync(server, user, session, id, host, port), false);
+				return await TaskUtils.ConfigureAwait(TunnelRequestHandler.OpenOutgoingTunnelAsync(server, user, session, id, host, port), false);
 			}
 			server.Log(Rebex.LogLevel.Debug, serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", host, port);
-			return new vmtoo<SSH_OPEN_RESULT, mbpbc>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED);
+			return new ErrorOrValue<SSH_OPEN_RESULT, IAsyncSubSystem>(SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED);
 		}
 
 		/// <summary>
 		/// Synchronous shutdown: snapshots and empties the table under the lock so later callers
 		/// find nothing, then disposes each session and passes both the dispose task and the run
-		/// task to ltlue.urcox. An exception from any entry is caught once, outside the loop, and
+		/// task to TaskUtils.FireAndForget. An exception from any entry is caught once, outside the loop, and
 		/// logged.
 		/// </summary>
 		internal override void CloseSessions()
@@ -279,8 +279,8 @@ namespace dalvino
 					{
 						continue;
 					}
-					ltlue.urcox(ltlue.dxmry(keyValuePair.Value.Session.DisposeAsync()));
-					ltlue.urcox(keyValuePair.Value.SessionStartTask);
+					TaskUtils.FireAndForget(TaskUtils.IgnoreExceptions(keyValuePair.Value.Session.DisposeAsync()));
+					TaskUtils.FireAndForget(keyValuePair.Value.SessionStartTask);
 				}
 			}
 			catch (Exception ex)
@@ -315,9 +315,9 @@ namespace dalvino
 							continue;
 						}
 						list.Add(keyValuePair.Value.SessionStartTask);
-						list.Add(ltlue.dxmry(session.DisposeAsync()));
+						list.Add(TaskUtils.IgnoreExceptions(session.DisposeAsync()));
 					}
-					await ltlue.qmzbh(TaskEx.WhenAll(list), false);
+					await TaskUtils.ConfigureAwait(TaskEx.WhenAll(list), false);
 				}
 			}
 			catch (Exception ex)
@@ -329,7 +329,7 @@ namespace dalvino
 		/// <summary>
 		/// Entry point for a raw accepted socket; server.OnConnecting decides. A rejection without a
 		/// reason closes the socket silently, a rejection with a reason is sent to the client
-		/// through mzotk.fqlqz, and an accepted connection goes on to AcceptChannel.
+		/// through SshRefusingTransport.RefuseChannelAsync, and an accepted connection goes on to AcceptChannel.
 		/// </summary>
 		internal override void AcceptConnection(Socket socket, EndPoint localEndPoint, EndPoint remoteEndPoint)
 		{
@@ -346,7 +346,7 @@ namespace dalvino
 					socket.Close();
 					return;
 				}
-				zoxlp zoxlp = new zoxlp(socket);
+				SocketChannel zoxlp = new SocketChannel(socket);
 				if (accepted)
 				{
 					AcceptChannel(zoxlp, context, localEndPoint, remoteEndPoint);
@@ -354,7 +354,7 @@ namespace dalvino
 				else
 				{
 					SshParameters sshParameters = server.Settings.SshParameters;
-					ltlue.hsqne(mzotk.fqlqz(zoxlp, localEndPoint, remoteEndPoint, rejectReason, rejectCode, sshParameters));
+					TaskUtils.ForceSynchronous(SshRefusingTransport.RefuseChannelAsync(zoxlp, localEndPoint, remoteEndPoint, rejectReason, rejectCode, sshParameters));
 				}
 			}
 			catch (Exception ex)
@@ -413,11 +413,11 @@ namespace dalvino
 				// otherwise the bare connection.
 				if (serverSession != null)
 				{
-					ltlue.hsqne(ltlue.dxmry(serverSession.DisposeAsync()));
+					TaskUtils.ForceSynchronous(TaskUtils.IgnoreExceptions(serverSession.DisposeAsync()));
 				}
 				else if (connection != null)
 				{
-					ltlue.hsqne(ltlue.dxmry(connection.DisposeAsync()));
+					TaskUtils.ForceSynchronous(TaskUtils.IgnoreExceptions(connection.DisposeAsync()));
 				}
 			}
 			else
@@ -444,7 +444,7 @@ namespace dalvino
 				{
 					server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
 					connection.LogWriter = server.LogWriter;
-					await ltlue.qmzbh(connection.NegotiateAsync(), false);
+					await TaskUtils.ConfigureAwait(connection.NegotiateAsync(), false);
 				}
 				catch (Exception ex)
 				{
@@ -470,7 +470,7 @@ namespace dalvino
 				Exception exception = null;
 				try
 				{
-					await ltlue.qmzbh(connection.Completion, false);
+					await TaskUtils.ConfigureAwait(connection.Completion, false);
 				}
 				catch (Exception ex2)
 				{
@@ -490,7 +490,7 @@ namespace dalvino
 			}
 			finally
 			{
-				await ltlue.qmzbh(connection.DisposeAsync(), false);
+				await TaskUtils.ConfigureAwait(connection.DisposeAsync(), false);
 				ConcurrentDictionary<int, SessionStartEntry> concurrentDictionary = sessions;
 				// sessions may already be null after dispose, and the id may already be gone after
 				// the negotiation failure path, so both cases are handled and only logged.
@@ -539,7 +539,7 @@ namespace dalvino
 		/// Returns the first key in server.Keys that matches algorithm and kind, so key order
 		/// decides ties. Keys without a certificate match on exact KeyAlgorithm, with HasOpenSshCertificate
 		/// separating SSH certificates from plain keys; keys that carry an X.509 certificate match
-		/// only the X509Certificate kind, through pgrsl.yksyh.
+		/// only the X509Certificate kind, through HostKeyCertificateHelper.HasAlgorithm.
 		/// </summary>
 		private SshPrivateKey FindKey(SshHostKeyAlgorithm algorithm, KeyKind kind = KeyKind.Plain)
 		{
@@ -563,7 +563,7 @@ namespace dalvino
 						}
 					}
 				}
-				else if (kind == KeyKind.X509Certificate && pgrsl.yksyh(certificate, algorithm))
+				else if (kind == KeyKind.X509Certificate && HostKeyCertificateHelper.HasAlgorithm(certificate, algorithm))
 				{
 					return key;
 				}
@@ -574,7 +574,7 @@ namespace dalvino
 			{
 				foreach (SshPrivateKey key2 in server.CertificateKeys)
 				{
-					if (pgrsl.yksyh(key2.Certificate, algorithm))
+					if (HostKeyCertificateHelper.HasAlgorithm(key2.Certificate, algorithm))
 					{
 						return key2;
 					}
@@ -615,7 +615,7 @@ namespace dalvino
 
 		protected override async Task DisposeAsyncCore()
 		{
-			await ltlue.qmzbh(base.DisposeAsyncCore(), false);
+			await TaskUtils.ConfigureAwait(base.DisposeAsyncCore(), false);
 			lock (syncRoot)
 			{
 				sessions = null;
@@ -624,9 +624,9 @@ namespace dalvino
 
 		/// <summary>
 		/// Signer for one key fixed to one algorithm id. The same key may back several ids, so
-		/// ojkfd gives each id its own signer, and both methods pass that id to the key.
+		/// GetHostKeySigner gives each id its own signer, and both methods pass that id to the key.
 		/// </summary>
-		private class HostKeySigner : yelpj
+		private class HostKeySigner : IHostKeySigner
 		{
 			private readonly SshPrivateKey key;
 
@@ -638,51 +638,51 @@ namespace dalvino
 				this.algorithmId = algorithmId;
 			}
 
-			public byte[] csduj()
+			public byte[] GetPublicKey()
 			{
 				return key.GetPublicKey(algorithmId);
 			}
 
-			public byte[] zesvs(byte[] data)
+			public byte[] Sign(byte[] data)
 			{
 				return key.Sign(data, algorithmId, false);
 			}
 		}
 
 		/// <summary>
-		/// Callbacks shared by every connection of this host. ocekt reads server.Settings on every
+		/// Callbacks shared by every connection of this host. GetParameters reads server.Settings on every
 		/// call, so changed parameters reach later negotiations.
 		/// </summary>
-		private class SessionCallbacks : etlnv, sxhll
+		private class SessionCallbacks : KeyExchangeProviderBase, ISessionHost
 		{
 			private readonly FileServer server;
 
-			private readonly doyhu host;
+			private readonly SshModuleHost host;
 
-			public SessionCallbacks(FileServer server, doyhu host)
+			public SessionCallbacks(FileServer server, SshModuleHost host)
 			{
 				this.server = server;
 				this.host = host;
 			}
 
-			protected override SshParameters ocekt()
+			protected override SshParameters GetParameters()
 			{
 				return server.Settings.SshParameters;
 			}
 
-			public async Task<NegotiationResponse> rhcre(ServerConnection connection, bool flag)
+			public async Task<NegotiationResponse> GetPreNegotiationResponseAsync(ServerConnection connection, bool flag)
 			{
 				ServerSession session = (ServerSession)connection.WrappingSession;
-				return await ltlue.aratg(server.OnPreNegotiationAsync(session, flag), false);
+				return await TaskUtils.ConfigureAwait(server.OnPreNegotiationAsync(session, flag), false);
 			}
 
 			/// <summary>
 			/// Filters the offered algorithms, telling FilterKeyExchangeAlgorithms whether the Diffie-Hellman cache holds
 			/// groups between MinimumDiffieHellmanKeySize and GetMaximumDiffieHellmanKeySize().
 			/// </summary>
-			public override string[] phlyp(string algorithms)
+			public override string[] FilterKeyExchangeAlgorithms(string algorithms)
 			{
-				SshParameters sshParameters = ocekt();
+				SshParameters sshParameters = GetParameters();
 				bool available = server.Settings.DiffieHellmanParametersCache.HasKeySizeBetween(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.GetMaximumDiffieHellmanKeySize());
 				return sshParameters.FilterKeyExchangeAlgorithms(algorithms, available);
 			}
@@ -692,9 +692,9 @@ namespace dalvino
 			/// to GetMaximumDiffieHellmanKeySize(); with a minimum of 2048, a request for 1024 returns false and default
 			/// parameters.
 			/// </summary>
-			public override bool fcgec(int keySize, out DiffieHellmanParameters parameters)
+			public override bool TryGetDiffieHellmanParameters(int keySize, out DiffieHellmanParameters parameters)
 			{
-				SshParameters sshParameters = ocekt();
+				SshParameters sshParameters = GetParameters();
 				if (keySize < sshParameters.MinimumDiffieHellmanKeySize || keySize > sshParameters.GetMaximumDiffieHellmanKeySize())
 				{
 					parameters = default(DiffieHellmanParameters);
@@ -705,9 +705,9 @@ namespace dalvino
 				return true;
 			}
 
-			public override int[] rqjtp()
+			public override int[] GetDiffieHellmanKeySizes()
 			{
-				SshParameters sshParameters = ocekt();
+				SshParameters sshParameters = GetParameters();
 				return server.Settings.DiffieHellmanParametersCache.GetSupportedKeySizes(sshParameters.MinimumDiffieHellmanKeySize, sshParameters.GetMaximumDiffieHellmanKeySize());
 			}
 
@@ -717,9 +717,9 @@ namespace dalvino
 			/// certificate keys and certificate chains add their flags through PakAlgAddKeyAlg. GetHostKeyAlgorithms
 			/// turns the flags into an ordered list, and only ids present in the set are kept.
 			/// </summary>
-			public override string[] fmmnu()
+			public override string[] GetHostKeyAlgorithms()
 			{
-				SshParameters parameters = ocekt();
+				SshParameters parameters = GetParameters();
 				SshHostKeyAlgorithm keyAlgorithms = SshHostKeyAlgorithm.None;
 				SshHostKeyAlgorithm certificateAlgorithms = SshHostKeyAlgorithm.None;
 				int certificateKeySize = 0;
@@ -868,7 +868,7 @@ namespace dalvino
 			/// Returns null when no stored key matches; otherwise returns a signer bound to the
 			/// requested id.
 			/// </summary>
-			public override yelpj ojkfd(string algorithmId)
+			public override IHostKeySigner GetHostKeySigner(string algorithmId)
 			{
 				SshPrivateKey hostKey = FindHostKey(algorithmId);
 				if (hostKey == null)
@@ -963,16 +963,16 @@ namespace dalvino
 			/// Creates a new SshAuthenticationModule for each request, bound to this server, this host and the
 			/// connection's session.
 			/// </summary>
-			IAuthenticationModule sxhll.scnuo(ServerConnection connection, EndPoint endPoint, string p2, string p3)
+			IAuthenticationModule ISessionHost.CreateAuthenticationModule(ServerConnection connection, EndPoint endPoint, string p2, string p3)
 			{
 				ServerSession serverSession = (ServerSession)connection.WrappingSession;
 				return new SshAuthenticationModule(server, host, serverSession, endPoint, p2, p3);
 			}
 
 			/// <summary>
-			/// This same object also serves as the quxyt for connections.
+			/// This same object also serves as the IKeyExchangeProvider for connections.
 			/// </summary>
-			quxyt sxhll.pxwob()
+			IKeyExchangeProvider ISessionHost.GetKeyExchangeProvider()
 			{
 				return this;
 			}

@@ -5,21 +5,21 @@ namespace dalvino
 	/// <summary>
 	/// Small thread-safe list: add, remove, count.
 	/// </summary>
-	internal sealed class euldy<T>
+	internal sealed class SynchronizedList<T>
 	{
 		private readonly List<T> items = new List<T>();
 
-		public int dazsl
+		public int Count
 		{
 			get { lock (items) { return items.Count; } }
 		}
 
-		public void grwbf(T item)
+		public void Add(T item)
 		{
 			lock (items) { items.Add(item); }
 		}
 
-		public bool iohww(T item)
+		public bool Remove(T item)
 		{
 			lock (items) { return items.Remove(item); }
 		}

@@ -8,14 +8,14 @@ namespace dalvino
 	/// The host of server sessions: pre-negotiation answer, authentication modules and key
 	/// exchange answers.
 	/// </summary>
-	internal interface sxhll
+	internal interface ISessionHost
 	{
 		/// <summary>Asks the host whether the session may negotiate (again, on a re-key).</summary>
-		Task<NegotiationResponse> rhcre(ServerConnection connection, bool renegotiation);
+		Task<NegotiationResponse> GetPreNegotiationResponseAsync(ServerConnection connection, bool renegotiation);
 
 		/// <summary>The authentication module for a service and user.</summary>
-		IAuthenticationModule scnuo(ServerConnection connection, EndPoint endPoint, string service, string user);
+		IAuthenticationModule CreateAuthenticationModule(ServerConnection connection, EndPoint endPoint, string service, string user);
 
-		quxyt pxwob();
+		IKeyExchangeProvider GetKeyExchangeProvider();
 	}
 }

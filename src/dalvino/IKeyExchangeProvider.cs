@@ -6,24 +6,24 @@ namespace dalvino
 	/// What a server's key exchange asks of its host: algorithm lists, Diffie-Hellman groups and
 	/// host keys.
 	/// </summary>
-	internal interface quxyt
+	internal interface IKeyExchangeProvider
 	{
 		/// <summary>True when the transport offers strict key exchange.</summary>
-		bool vibcn { get; }
+		bool OffersStrictKex { get; }
 
 		/// <summary>The key-exchange algorithms to offer, from the given comma-separated list.</summary>
-		string[] phlyp(string algorithms);
+		string[] FilterKeyExchangeAlgorithms(string algorithms);
 
 		/// <summary>The host key algorithms to offer.</summary>
-		string[] fmmnu();
+		string[] GetHostKeyAlgorithms();
 
 		/// <summary>The signer for a host key algorithm, or null.</summary>
-		yelpj ojkfd(string algorithm);
+		IHostKeySigner GetHostKeySigner(string algorithm);
 
 		/// <summary>Group sizes for group exchange, ascending.</summary>
-		int[] rqjtp();
+		int[] GetDiffieHellmanKeySizes();
 
 		/// <summary>Parameters of the given group size.</summary>
-		bool fcgec(int keySize, out DiffieHellmanParameters parameters);
+		bool TryGetDiffieHellmanParameters(int keySize, out DiffieHellmanParameters parameters);
 	}
 }

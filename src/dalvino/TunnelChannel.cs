@@ -2,7 +2,7 @@
  * A TCP tunnel as a channel handler (direct-tcpip and forwarded-tcpip): bytes read from the socket
  * go out as channel data, channel data is written to the socket. The client's EOF shuts down the
  * socket's sending side; the end of the socket's data closes the channel. When a started tunnel
- * ends, mfpny is raised once, with the error that ended it or null.
+ * ends, Closed is raised once, with the error that ended it or null.
  */
 using System;
 using System.Net;
@@ -13,12 +13,12 @@ using Rebex;
 
 namespace dalvino
 {
-	internal class aeilu : mbpbc
+	internal class TunnelChannel : IAsyncSubSystem
 	{
 		private const int WindowSize = 256 * 1024;
 
 		private readonly string channelType;
-		private readonly zoxlp socket;
+		private readonly SocketChannel socket;
 		private readonly int id;
 		private readonly Type ownerType;
 		private readonly TaskCompletionSource<bool> started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -29,9 +29,9 @@ namespace dalvino
 		private IOutgoingChannel channel;
 		private int closed;
 
-		public event EventHandler<ValueEventArgs<Exception>> mfpny;
+		public event EventHandler<ValueEventArgs<Exception>> Closed;
 
-		public aeilu(string channelType, zoxlp socket, EndPoint remoteEndPoint, int id, Type ownerType, ILogWriter logWriter)
+		public TunnelChannel(string channelType, SocketChannel socket, EndPoint remoteEndPoint, int id, Type ownerType, ILogWriter logWriter)
 		{
 			this.channelType = channelType;
 			this.socket = socket;
@@ -188,7 +188,7 @@ namespace dalvino
 			stopped.TrySetResult(true);
 			if (started.Task.IsCompleted)
 			{
-				EventHandler<ValueEventArgs<Exception>> handler = mfpny;
+				EventHandler<ValueEventArgs<Exception>> handler = Closed;
 				if (handler != null)
 					handler(this, new ValueEventArgs<Exception>(error));
 			}

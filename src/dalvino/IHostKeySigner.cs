@@ -3,12 +3,12 @@ namespace dalvino
 	/// <summary>
 	/// Host key bound to the negotiated host key algorithm.
 	/// </summary>
-	internal interface yelpj
+	internal interface IHostKeySigner
 	{
 		/// <summary>The public host key blob (K_S).</summary>
-		byte[] csduj();
+		byte[] GetPublicKey();
 
 		/// <summary>The signature blob over the given exchange hash.</summary>
-		byte[] zesvs(byte[] data);
+		byte[] Sign(byte[] data);
 	}
 }

@@ -5,7 +5,7 @@ namespace dalvino
 	/// <summary>
 	/// Disposable that owns nothing; returned when a scope is already held by an outer caller.
 	/// </summary>
-	internal struct wqtka : IDisposable
+	internal struct EmptyScope : IDisposable
 	{
 		public void Dispose()
 		{

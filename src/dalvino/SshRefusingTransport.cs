@@ -1,8 +1,8 @@
 /*
  * Opens a forwarded connection for a channel and tears it down again as one awaitable operation.
- * fqlqz loads a resumable state machine with the channel, both endpoints, host, port and
- * parameters, then starts it. The machine builds an mzotk over that channel, awaits its RefuseAsync call
- * with host and port, does one read from the channel, and then disposes the channel. The mzotk is
+ * RefuseChannelAsync loads a resumable state machine with the channel, both endpoints, host, port and
+ * parameters, then starts it. The machine builds an SshRefusingTransport over that channel, awaits its RefuseAsync call
+ * with host and port, does one read from the channel, and then disposes the channel. The SshRefusingTransport is
  * disposed whether or not those steps fail. Any failure is rethrown only after that disposal, so
  * it becomes the failure of the returned task.
  */
@@ -10,17 +10,17 @@ using System.Runtime.CompilerServices;
 
 namespace dalvino
 {
-    internal class mzotk : SshTransport
+    internal class SshRefusingTransport : SshTransport
     {
         /// <summary>
         /// Copies every argument into a fresh state machine and marks it as not started with state
         /// -1. It then hands the machine to the builder's Start and returns the task exposed by the
         /// builder's Task.
         /// </summary>
-        [AsyncStateMachine(typeof(mzotk.ForwardingStateMachine))]
-        internal static System.Threading.Tasks.Task fqlqz(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
+        [AsyncStateMachine(typeof(SshRefusingTransport.ForwardingStateMachine))]
+        internal static System.Threading.Tasks.Task RefuseChannelAsync(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
         {
-            mzotk.ForwardingStateMachine stateMachine = new mzotk.ForwardingStateMachine();
+            SshRefusingTransport.ForwardingStateMachine stateMachine = new SshRefusingTransport.ForwardingStateMachine();
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.channel = channel;
             stateMachine.localEndPoint = localEndPoint;
@@ -29,7 +29,7 @@ namespace dalvino
             stateMachine.port = port;
             stateMachine.parameters = parameters;
             stateMachine.state = -1;
-            stateMachine.builder.Start<mzotk.ForwardingStateMachine>(ref stateMachine);
+            stateMachine.builder.Start<SshRefusingTransport.ForwardingStateMachine>(ref stateMachine);
             return stateMachine.builder.Task;
         }
 
@@ -43,7 +43,7 @@ namespace dalvino
         /// Passes its own type, zero for both integer options and TransportMode.Refusal to the base. Callers
         /// choose only the channel, the endpoints and the parameters.
         /// </summary>
-        public mzotk(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(mzotk), 0, 0, TransportMode.Refusal, parameters)
+        public SshRefusingTransport(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, Rebex.Net.SshParameters parameters) : base(channel, localEndPoint, remoteEndPoint, typeof(SshRefusingTransport), 0, 0, TransportMode.Refusal, parameters)
         {
         }
 
@@ -75,7 +75,7 @@ namespace dalvino
             /// Created only on the first entry and kept across suspensions. It is set to null on
             /// both the success exit and the failure exit.
             /// </summary>
-            private mzotk forwarder;
+            private SshRefusingTransport forwarder;
 
             /// <summary>
             /// Holds a failure from the connect, read or channel-dispose step until the forwarder
@@ -106,7 +106,7 @@ namespace dalvino
                         {
                             // Runs only on the first entry. A resumed machine must keep using the
                             // forwarder it created before it suspended.
-                            forwarder = new mzotk(channel, localEndPoint, remoteEndPoint, parameters);
+                            forwarder = new SshRefusingTransport(channel, localEndPoint, remoteEndPoint, parameters);
                             pendingException = null;
                         }
                         try
@@ -128,7 +128,7 @@ namespace dalvino
                                     // saves the awaiter, asks the builder to call MoveNext again
                                     // later and returns. The same pattern guards every await
                                     // below.
-                                    awaiter = ltlue.qmzbh(forwarder.RefuseAsync(host, port), false).GetAwaiter();
+                                    awaiter = TaskUtils.ConfigureAwait(forwarder.RefuseAsync(host, port), false).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
                                         state = currentState = 0;
@@ -156,7 +156,7 @@ namespace dalvino
                                     // A single read into a 4096-byte buffer, with 5000 passed as
                                     // the third argument. The returned int is discarded, so only
                                     // whether the read completes or fails matters here.
-                                    readAwaiter = ltlue.aratg<int>(ChannelHelpers.ReceiveWithTimeoutAsync(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).GetAwaiter();
+                                    readAwaiter = TaskUtils.ConfigureAwait<int>(ChannelHelpers.ReceiveWithTimeoutAsync(channel, new System.ArraySegment<byte>(new byte[1024 * 4]), 5000), false).GetAwaiter();
                                     if (!readAwaiter.IsCompleted)
                                     {
                                         state = currentState = 1;
@@ -177,7 +177,7 @@ namespace dalvino
                             {
                                 // The channel is disposed only after the connect and the read have
                                 // both succeeded.
-                                awaiter = ltlue.qmzbh(channel.DisposeAsync(), false).GetAwaiter();
+                                awaiter = TaskUtils.ConfigureAwait(channel.DisposeAsync(), false).GetAwaiter();
                                 if (!awaiter.IsCompleted)
                                 {
                                     state = currentState = 2;
@@ -195,7 +195,7 @@ namespace dalvino
                             pendingException = exception;
                         }
                         // Runs after both success and failure of the steps above.
-                        awaiter = ltlue.qmzbh(forwarder.DisposeAsync(), false).GetAwaiter();
+                        awaiter = TaskUtils.ConfigureAwait(forwarder.DisposeAsync(), false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = currentState = 3;
