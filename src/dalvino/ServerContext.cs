@@ -220,7 +220,7 @@ namespace dalvino
             }
             exitCode = shellCommandEventArgs.ExitCode;
             // An Action set by the handler is wrapped in SessionStdoutStream together with the possibly changed
-            // Arguments and returned as true. Otherwise the result is the event args' ylbkr.
+            // Arguments and returned as true. Otherwise the result is the event args' m_onWriteCalled.
             if (shellCommandEventArgs.Action != null)
             {
                 action = new SessionStdoutStream(serverUser, shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);

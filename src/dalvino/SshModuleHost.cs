@@ -432,7 +432,7 @@ namespace dalvino
 		}
 
 		/// <summary>
-		/// Runs one session: negotiation through tlntq, then a wait for completion on Completion, then
+		/// Runs one session: negotiation through NegotiateAsync, then a wait for completion on Completion, then
 		/// the close report. The finally block always disposes the connection and removes the id,
 		/// even after the early return.
 		/// </summary>
