@@ -346,15 +346,15 @@ namespace dalvino
 					socket.Close();
 					return;
 				}
-				SocketChannel zoxlp = new SocketChannel(socket);
+				SocketChannel channel = new SocketChannel(socket);
 				if (accepted)
 				{
-					AcceptChannel(zoxlp, context, localEndPoint, remoteEndPoint);
+					AcceptChannel(channel, context, localEndPoint, remoteEndPoint);
 				}
 				else
 				{
 					SshParameters sshParameters = server.Settings.SshParameters;
-					TaskUtils.ForceSynchronous(SshRefusingTransport.RefuseChannelAsync(zoxlp, localEndPoint, remoteEndPoint, rejectReason, rejectCode, sshParameters));
+					TaskUtils.ForceSynchronous(SshRefusingTransport.RefuseChannelAsync(channel, localEndPoint, remoteEndPoint, rejectReason, rejectCode, sshParameters));
 				}
 			}
 			catch (Exception ex)
@@ -454,7 +454,7 @@ namespace dalvino
 					int errorCode = (ex is SocketException socketException) ? SocketHelper.GetErrorCode(socketException) : 0;
 					// These two socket error codes are logged as a client abort and are not
 					// reported; any other failure is also passed to server.OnError.
-					if (errorCode == 10053 || errorCode == 10054)
+					if (errorCode == (int)SocketError.ConnectionAborted || errorCode == (int)SocketError.ConnectionReset)
 					{
 						server.Log(Rebex.LogLevel.Info, serverType, sessionId, "Connection from {0} aborted by client before negotiation.", remoteEndPoint);
 					}
@@ -670,10 +670,10 @@ namespace dalvino
 				return server.Settings.SshParameters;
 			}
 
-			public async Task<NegotiationResponse> GetPreNegotiationResponseAsync(ServerConnection connection, bool flag)
+			public async Task<NegotiationResponse> GetPreNegotiationResponseAsync(ServerConnection connection, bool renegotiation)
 			{
 				ServerSession session = (ServerSession)connection.WrappingSession;
-				return await TaskUtils.ConfigureAwait(server.OnPreNegotiationAsync(session, flag), false);
+				return await TaskUtils.ConfigureAwait(server.OnPreNegotiationAsync(session, renegotiation), false);
 			}
 
 			/// <summary>
@@ -700,8 +700,7 @@ namespace dalvino
 					parameters = default(DiffieHellmanParameters);
 					return false;
 				}
-				Rebex.Net.Servers.Core.DiffieHellmanParametersCache diffieHellmanParametersCache = server.Settings.DiffieHellmanParametersCache;
-				parameters = diffieHellmanParametersCache.GetDiffieHellmanParameters(keySize);
+				parameters = server.Settings.DiffieHellmanParametersCache.GetDiffieHellmanParameters(keySize);
 				return true;
 			}
 
@@ -963,10 +962,10 @@ namespace dalvino
 			/// Creates a new SshAuthenticationModule for each request, bound to this server, this host and the
 			/// connection's session.
 			/// </summary>
-			IAuthenticationModule ISessionHost.CreateAuthenticationModule(ServerConnection connection, EndPoint endPoint, string p2, string p3)
+			IAuthenticationModule ISessionHost.CreateAuthenticationModule(ServerConnection connection, EndPoint endPoint, string service, string user)
 			{
 				ServerSession serverSession = (ServerSession)connection.WrappingSession;
-				return new SshAuthenticationModule(server, host, serverSession, endPoint, p2, p3);
+				return new SshAuthenticationModule(server, host, serverSession, endPoint, service, user);
 			}
 
 			/// <summary>

@@ -1,8 +1,8 @@
 /*
- * Opens a forwarded connection for a channel and tears it down again as one awaitable operation.
- * RefuseChannelAsync loads a resumable state machine with the channel, both endpoints, host, port and
+ * Refuses a connection on a channel and tears it down again as one awaitable operation.
+ * RefuseChannelAsync loads a resumable state machine with the channel, both endpoints, message, reason and
  * parameters, then starts it. The machine builds an SshRefusingTransport over that channel, awaits its RefuseAsync call
- * with host and port, does one read from the channel, and then disposes the channel. The SshRefusingTransport is
+ * with message and reason, does one read from the channel, and then disposes the channel. The SshRefusingTransport is
  * disposed whether or not those steps fail. Any failure is rethrown only after that disposal, so
  * it becomes the failure of the returned task.
  */
@@ -17,24 +17,24 @@ namespace dalvino
         /// -1. It then hands the machine to the builder's Start and returns the task exposed by the
         /// builder's Task.
         /// </summary>
-        [AsyncStateMachine(typeof(SshRefusingTransport.ForwardingStateMachine))]
-        internal static System.Threading.Tasks.Task RefuseChannelAsync(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string host, int port, Rebex.Net.SshParameters parameters)
+        [AsyncStateMachine(typeof(SshRefusingTransport.RefuseChannelStateMachine))]
+        internal static System.Threading.Tasks.Task RefuseChannelAsync(ISessionChannel channel, System.Net.EndPoint localEndPoint, System.Net.EndPoint remoteEndPoint, string message, int reason, Rebex.Net.SshParameters parameters)
         {
-            SshRefusingTransport.ForwardingStateMachine stateMachine = new SshRefusingTransport.ForwardingStateMachine();
+            SshRefusingTransport.RefuseChannelStateMachine stateMachine = new SshRefusingTransport.RefuseChannelStateMachine();
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.channel = channel;
             stateMachine.localEndPoint = localEndPoint;
             stateMachine.remoteEndPoint = remoteEndPoint;
-            stateMachine.host = host;
-            stateMachine.port = port;
+            stateMachine.message = message;
+            stateMachine.reason = reason;
             stateMachine.parameters = parameters;
             stateMachine.state = -1;
-            stateMachine.builder.Start<SshRefusingTransport.ForwardingStateMachine>(ref stateMachine);
+            stateMachine.builder.Start<SshRefusingTransport.RefuseChannelStateMachine>(ref stateMachine);
             return stateMachine.builder.Task;
         }
 
         /// <summary>
-        /// This forwarder always reports false. In SshServerTransport the value comes from the provider's
+        /// This transport always reports false. In SshServerTransport the value comes from the provider's
         /// options instead.
         /// </summary>
         internal override bool OffersStrictKex => false;
@@ -53,7 +53,7 @@ namespace dalvino
         /// next call to MoveNext can resume at that point.
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ForwardingStateMachine : IAsyncStateMachine
+        private struct RefuseChannelStateMachine : IAsyncStateMachine
         {
             public int state;
 
@@ -67,18 +67,18 @@ namespace dalvino
 
             public Rebex.Net.SshParameters parameters;
 
-            public string host;
+            public string message;
 
-            public int port;
+            public int reason;
 
             /// <summary>
             /// Created only on the first entry and kept across suspensions. It is set to null on
             /// both the success exit and the failure exit.
             /// </summary>
-            private SshRefusingTransport forwarder;
+            private SshRefusingTransport transport;
 
             /// <summary>
-            /// Holds a failure from the connect, read or channel-dispose step until the forwarder
+            /// Holds a failure from the connect, read or channel-dispose step until the transport
             /// has been disposed.
             /// </summary>
             private System.Exception pendingException;
@@ -94,7 +94,7 @@ namespace dalvino
             void IAsyncStateMachine.MoveNext()
             {
                 // Reading state once into a local lets each branch below test where to resume.
-                // State 3 skips the inner try entirely because only the forwarder disposal is left
+                // State 3 skips the inner try entirely because only the transport disposal is left
                 // to finish.
                 int currentState = state;
                 try
@@ -105,8 +105,8 @@ namespace dalvino
                         if (currentState < 0)
                         {
                             // Runs only on the first entry. A resumed machine must keep using the
-                            // forwarder it created before it suspended.
-                            forwarder = new SshRefusingTransport(channel, localEndPoint, remoteEndPoint, parameters);
+                            // transport it created before it suspended.
+                            transport = new SshRefusingTransport(channel, localEndPoint, remoteEndPoint, parameters);
                             pendingException = null;
                         }
                         try
@@ -128,7 +128,7 @@ namespace dalvino
                                     // saves the awaiter, asks the builder to call MoveNext again
                                     // later and returns. The same pattern guards every await
                                     // below.
-                                    awaiter = TaskUtils.ConfigureAwait(forwarder.RefuseAsync(host, port), false).GetAwaiter();
+                                    awaiter = TaskUtils.ConfigureAwait(transport.RefuseAsync(message, reason), false).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
                                         state = currentState = 0;
@@ -190,12 +190,12 @@ namespace dalvino
                         }
                         catch (System.Exception exception)
                         {
-                            // Stored instead of thrown so that the forwarder disposal below still
+                            // Stored instead of thrown so that the transport disposal below still
                             // runs.
                             pendingException = exception;
                         }
                         // Runs after both success and failure of the steps above.
-                        awaiter = TaskUtils.ConfigureAwait(forwarder.DisposeAsync(), false).GetAwaiter();
+                        awaiter = TaskUtils.ConfigureAwait(transport.DisposeAsync(), false).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = currentState = 3;
@@ -225,14 +225,14 @@ namespace dalvino
                     // Any failure, including a rethrown stored one, ends the machine at -2 and
                     // passes the exception to the builder's SetException.
                     state = -2;
-                    forwarder = null;
+                    transport = null;
                     builder.SetException(exception);
                     return;
                 }
                 // Normal completion: mark the machine finished and complete the builder without a
                 // value.
                 state = -2;
-                forwarder = null;
+                transport = null;
                 builder.SetResult();
             }
 
