@@ -33,7 +33,7 @@ namespace dalvino
 
 		public override void WriteTo(SshPacketBuffer payload)
 		{
-			payload.WriteByte(20);
+			payload.WriteByte((byte)SshMessageNumber.KexInit);
 			payload.WriteRaw(cookie, 0, cookie.Length);
 			payload.WriteNameList(KeyExchangeAlgorithms);
 			payload.WriteNameList(HostKeyAlgorithms);

@@ -411,7 +411,7 @@ namespace dalvino
 				{
 					// RFC 8308: EXT_INFO right after the first NEWKEYS.
 					var info = new SshPacketBuffer();
-					info.WriteByte(7);
+					info.WriteByte((byte)SshMessageNumber.ExtInfo);
 					info.WriteInt32(1);
 					info.WriteString("server-sig-algs");
 					info.WriteString(ServerSignatureAlgorithms);
@@ -535,7 +535,7 @@ namespace dalvino
 
 		private static bool IsKexMessage(byte number)
 		{
-			return number == 20 || number == 21 || (number >= 30 && number <= 49);
+			return number == (byte)SshMessageNumber.KexInit || number == (byte)SshMessageNumber.NewKeys || (number >= 30 && number <= 49);
 		}
 
 		private async Task<bool> DispatchAsync(SshPacketBuffer packet)
@@ -547,23 +547,23 @@ namespace dalvino
 				throw new SshException(false, SshDisconnectReason.ProtocolError, "Unexpected packet received during key exchange.");
 			switch (number)
 			{
-				case 1:
+				case (byte)SshMessageNumber.Disconnect:
 					{
 						uint reason = packet.ReadUInt32();
 						string description = packet.ReadString();
 						Log(LogLevel.Info, "Client disconnected: {0} ({1}).", description, reason);
 						return false;
 					}
-				case 2:
+				case (byte)SshMessageNumber.Ignore:
 					return true;
-				case 3:
+				case (byte)SshMessageNumber.Unimplemented:
 					Log(LogLevel.Debug, "Client does not implement packet {0}.", packet.ReadUInt32());
 					return true;
-				case 4:
+				case (byte)SshMessageNumber.Debug:
 					packet.ReadBoolean();
 					Log(LogLevel.Debug, "Client debug message: {0}", packet.ReadString());
 					return true;
-				case 5:
+				case (byte)SshMessageNumber.ServiceRequest:
 					{
 						string service = packet.ReadString();
 						if (service == "ssh-userauth" && authService == null)
@@ -571,17 +571,17 @@ namespace dalvino
 						if (service != "ssh-userauth" || authService == null)
 							throw new SshException(true, SshDisconnectReason.ServiceNotAvailable, "Service not available.");
 						var accept = new SshPacketBuffer();
-						accept.WriteByte(6);
+						accept.WriteByte((byte)SshMessageNumber.ServiceAccept);
 						accept.WriteString(service);
 						await SendAsync(accept).ConfigureAwait(false);
 						return true;
 					}
-				case 7:
+				case (byte)SshMessageNumber.ExtInfo:
 					return true;
-				case 20:
+				case (byte)SshMessageNumber.KexInit:
 					await OnKexInitAsync(packet).ConfigureAwait(false);
 					return true;
-				case 21:
+				case (byte)SshMessageNumber.NewKeys:
 					OnNewKeys();
 					return true;
 			}
@@ -600,7 +600,7 @@ namespace dalvino
 			else
 			{
 				var reply = new SshPacketBuffer();
-				reply.WriteByte(3);
+				reply.WriteByte((byte)SshMessageNumber.Unimplemented);
 				reply.WriteUInt32(inSequence - 1);
 				await SendAsync(reply).ConfigureAwait(false);
 			}
@@ -756,7 +756,7 @@ namespace dalvino
 			try
 			{
 				var payload = new SshPacketBuffer();
-				payload.WriteByte(1);
+				payload.WriteByte((byte)SshMessageNumber.Disconnect);
 				payload.WriteInt32(reason);
 				payload.WriteString(message ?? string.Empty);
 				payload.WriteString(string.Empty);
@@ -829,7 +829,7 @@ namespace dalvino
 					else if (KeepAlivePeriod > 0 && (now - lastSent).TotalSeconds > KeepAlivePeriod)
 					{
 						var ignore = new SshPacketBuffer();
-						ignore.WriteByte(2);
+						ignore.WriteByte((byte)SshMessageNumber.Ignore);
 						ignore.WriteInt32(0);
 						await SendAsync(ignore).ConfigureAwait(false);
 					}
