@@ -237,10 +237,10 @@ namespace dalvino
             }
 
             [System.Diagnostics.DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine p0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
                 // Hands the given IAsyncStateMachine on to the builder's SetStateMachine unchanged.
-                builder.SetStateMachine(p0);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }
