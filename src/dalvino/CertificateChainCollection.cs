@@ -71,9 +71,7 @@ namespace dalvino
 
          // The chain is converted to an SshPrivateKey only after every check has passed, so a
          // rejected item leaves the dictionary unchanged.
-         var x = new SshPrivateKey(item);
-
-         keys.Add(thumbPrint, x);
+         keys.Add(thumbPrint, new SshPrivateKey(item));
       }
 
       /// <summary>
