@@ -262,7 +262,7 @@ namespace dalvino
             }
             if (size != DefaultReceiveBufferSize)
             {
-                context.Log(LogLevel.Verbose, "Receive buffer size: {0}", (object)size);
+                context.Log(LogLevel.Verbose, "Receive buffer size: {0}", size);
             }
             return size;
         }
@@ -417,7 +417,7 @@ namespace dalvino
                 // Completing stopped releases callers waiting in the early-return branch above and
                 // anyone awaiting Stopped.
                 stopped.TrySetResult(VoidResult.Value);
-                context.Log(LogLevel.Debug, "Sftp.StopSftpCoreAsync finished (source: {0}).", (object)source);
+                context.Log(LogLevel.Debug, "Sftp.StopSftpCoreAsync finished (source: {0}).", source);
             }
         }
 
@@ -774,7 +774,7 @@ namespace dalvino
             {
                 if (type != SftpPacketType.Init)
                 {
-                    context.Log(LogLevel.Debug, "Unexpected SFTP packet type {0} received. Expected SSH_FXP_INIT.", (object)(int)type);
+                    context.Log(LogLevel.Debug, "Unexpected SFTP packet type {0} received. Expected SSH_FXP_INIT.", (int)type);
                     return false;
                 }
                 await ProcessInitAsync(packet).ConfigureAwait(false);
@@ -891,7 +891,7 @@ namespace dalvino
                 // example, code 5 logs as (0x00000005).
                 if (ex.NativeErrorCode != 0 && ex.Status == default(FilesystemExceptionStatus))
                 {
-                    context.Log(fileSystemErrorLogLevel, "Filesystem access error: {0} (0x{1:X8}){2}", message, (object)ex.NativeErrorCode, detail);
+                    context.Log(fileSystemErrorLogLevel, "Filesystem access error: {0} (0x{1:X8}){2}", message, ex.NativeErrorCode, detail);
                 }
                 else
                 {
@@ -1247,7 +1247,7 @@ namespace dalvino
                 supported = SupportedData.Value;
             }
 
-            context.Log(LogLevel.Debug, "Using SFTPv{0}.", (object)protocolVersion);
+            context.Log(LogLevel.Debug, "Using SFTPv{0}.", protocolVersion);
             SftpVersionReply version = new SftpVersionReply(protocolVersion, extensions.ToArray(), supported);
             // The processing loop reuses this same packet object for every later request, so
             // setting its encoding here makes all later strings decode with the negotiated
@@ -1982,12 +1982,12 @@ namespace dalvino
                 }
                 catch (OperationCanceledException)
                 {
-                    context.Log(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", (object)packet.Length);
+                    context.Log(LogLevel.Debug, "Waiting for slot in Sftp.InitiateSendAsync canceled. Data ({0} bytes) not sent.", packet.Length);
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    context.Log(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, (object)packet.Length);
+                    context.Log(LogLevel.Error, "Waiting for slot in Sftp.InitiateSendAsync failed with exception: {0}. Data ({1} bytes) not sent.", ex, packet.Length);
                     throw;
                 }
             }
@@ -2046,7 +2046,7 @@ namespace dalvino
                         int count = data.Count;
                         if (context.IsLogEnabled(LogLevel.Verbose))
                         {
-                            context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", (object)count);
+                            context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sending {0} bytes.", count);
                         }
 
                         // SendAsync may accept only part of the data; the rest goes out in further
@@ -2057,7 +2057,7 @@ namespace dalvino
                             data = data.Skip(sent);
                             if (context.IsLogEnabled(LogLevel.Verbose))
                             {
-                                context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sent {0} bytes.", (object)sent);
+                                context.Log(LogLevel.Verbose, "Sftp.RunSendDataLoop. Sent {0} bytes.", sent);
                             }
                         }
 
@@ -2097,7 +2097,7 @@ namespace dalvino
 
                         if (context.IsLogEnabled(LogLevel.Debug))
                         {
-                            context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", (object)pending.Value.Length);
+                            context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Remaining send requests: {0}.", pending.Value.Length);
                         }
                         // Later sends use no token, so the drain cannot be cancelled a second
                         // time.
@@ -2118,12 +2118,12 @@ namespace dalvino
                 {
                     if (context.IsLogEnabled(LogLevel.Debug))
                     {
-                        context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Abandoned send requests: {0}.", (object)abandoned);
+                        context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop canceled. Abandoned send requests: {0}.", abandoned);
                     }
                 }
                 else if (context.IsLogEnabled(LogLevel.Debug))
                 {
-                    context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop. Error while sending data: {0}. Abandoned send request {1}", ex, (object)abandoned);
+                    context.Log(LogLevel.Debug, "Sftp.RunSendDataLoop. Error while sending data: {0}. Abandoned send request {1}", ex, abandoned);
                 }
             }
 
@@ -2406,7 +2406,7 @@ namespace dalvino
                     ArraySequence<byte>[] abandoned = receivedDataQueue.TakeAll();
                     if (context.IsLogEnabled(LogLevel.Debug))
                     {
-                        context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", (object)abandoned.Length, (object)data.Length);
+                        context.Log(LogLevel.Debug, "Sftp.RunProcessingLoopAsync canceled. Abandoned items in queue: {0}. Unprocessed last packet data: {1}", abandoned.Length, data.Length);
                     }
                 }
                 catch (Exception ex)

@@ -145,7 +145,7 @@ namespace dalvino
             {
                 return;
             }
-            this.WriteLog(level, StringHelper.Format(format, (object)argument));
+            this.WriteLog(level, StringHelper.Format(format, argument));
         }
         [System.Diagnostics.Conditional("SSH_CHECKED_BUILD")]
         protected void WriteCheckedLog(Rebex.LogLevel level, string message)
@@ -566,7 +566,7 @@ namespace dalvino
                 // (data.Count) is logged and processing goes on normally.
                 if (!this.receiveBuffer.TryAddData(data))
                 {
-                    LogHelper.Write(this.Logger, Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync - discarded {0} bytes.", (object)data.Count);
+                    LogHelper.Write(this.Logger, Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.ProcessAsync - discarded {0} bytes.", data.Count);
                 }
             }
             catch (System.Exception ex)
@@ -748,7 +748,7 @@ namespace dalvino
                     }
                     awaiter.GetResult();
                     // Reached only after DisposeCoreAsync has completed successfully.
-                    System.GC.SuppressFinalize((object)self);
+                    System.GC.SuppressFinalize(self);
                     self.Logger.Write(Rebex.LogLevel.Debug, "SSH", "SshChannelSubsystem.DisposeAsync finished.");
                 }
                 catch (System.Exception ex)
@@ -914,7 +914,7 @@ namespace dalvino
                                     {
                                         reason = SshChannelSubsystem.StopReason.ReadStreamRequest;
                                     }
-                                    self.Logger.Write(Rebex.LogLevel.Debug, "SSH", StringHelper.Format("IStopRequestHandler.StopAsync called. Request source: {0}", (object)reason));
+                                    self.Logger.Write(Rebex.LogLevel.Debug, "SSH", StringHelper.Format("IStopRequestHandler.StopAsync called. Request source: {0}", reason));
                                     ConfiguredTaskAwaitable awaitable = TaskUtils.ConfigureAwait(self.DoStopAsync(reason), false);
                                     ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = awaitable.GetAwaiter();
                                     if (!awaiter.IsCompleted)
